@@ -51,7 +51,7 @@ public static partial class LevelTool
             if (part.Twin)
                 continue;
             var pair  = i + 1 < f.Parts.Count && f.Parts[i + 1].Twin;
-            var moves = part.Moves == PartMoves.None ? "stays still" : "moves as a " + part.Moves.ToString().ToLowerInvariant();
+            var moves = part.Moves == PartMoves.Still ? "stays still" : "moves as a " + part.Moves.ToString().ToLowerInvariant();
             o.Append($"  {part.Name}  {part.W} x {part.H} x {part.D} at {{ {Show(part.X)}, {Show(part.Y)}, {Show(part.Z)} }}, {moves}");
             if (part.Round) o.Append(", round: drawn as a ball (paint its six faces as a box's; each is wrapped round where it lay)");
             if (pair) o.Append(", a pair: the other on the left is its mirror image (paint outer and inner)");
@@ -181,7 +181,7 @@ public static partial class LevelTool
             Figure.DefaultJoint(blank);
             if (blank.JointX != part.JointX || blank.JointY != part.JointY || blank.JointZ != part.JointZ)
                 o.Append($", joint = {{ {Show(part.JointX)}, {Show(part.JointY)}, {Show(part.JointZ)} }}");
-            if (part.Moves != PartMoves.None)
+            if (part.Moves != PartMoves.Still)
                 o.Append($", moves = \"{part.Moves.ToString().ToLowerInvariant()}\"");
             if (part.Round)
                 o.Append(", round = true");

@@ -344,12 +344,12 @@ public static partial class LevelTool
         // A body in the air is lifted half its height, but never less than 0.4 blocks, so a small
         // body still clears the floor.
         double lift = situation is "air" or "fly" ? Math.Max(0.4, 0.5 * size) : 0;
-        bool wings = l.Defs.Figures[animal.Figure].Parts.Exists(p => p.Moves == PartMoves.Wings);
+        bool wings = l.Defs.Figures[animal.Figure].Parts.Exists(p => p.Moves == PartMoves.Wing);
         // A stride needs a speed above 0 and a wingbeat needs a wing part; otherwise the strip
         // falls back to a moment in the air or a breath.
-        bool stride = point.Has(BodyMove.Stride) && moving > 0, flutter = point.Has(BodyMove.Wingbeat) && wings;
+        bool stride = point.Has(BodyMove.Stride) && moving > 0, flutter = point.Has(BodyMove.Flap) && wings;
         string round = stride && lift == 0 ? "one stride" : flutter ? "one beat of its wings"
-            : lift > 0 ? "a moment in the air" : point.Has(BodyMove.Breath) ? "one breath, asleep"
+            : lift > 0 ? "a moment in the air" : point.Has(BodyMove.Breathe) ? "one breath, asleep"
             : situation == "hurt" ? "a blow, as it flinches and comes back" : situation == "stand" ? "one breath, standing" : "one breath";
         string said = situation == "stand" ? "standing" : situation == "walk" ? "walking" : situation == "run" ? "running" : situation == "air" ? "in the air" : situation == "fly" ? "flying" : situation == "sleep" ? "asleep" : situation == "carried" ? "carried (on nothing here: on a player's head in play)" : "hurt, standing";
         if (point.Variant) said = "in its state " + state + " (" + said + ", while it is " + BodyStates.Words(point.When).Replace(", ", " and ") + ")";
@@ -357,10 +357,10 @@ public static partial class LevelTool
         if (ridden) said += $", with a rider on each of its {seats.Count.ToString(CultureInfo.InvariantCulture)} seat{(seats.Count == 1 ? "" : "s")} (" +
             string.Join("; ", seats.ConvertAll(t => (t.Name.Length > 0 ? t.Name : "a seat")
                 + (t.Driver ? ", who steers" : "")
-                + (t.Pose == SeatPose.Sits ? ", sitting as on a bench" : ", astride")
+                + (t.Pose == SeatPose.Sit ? ", sitting as on a bench" : ", astride")
                 + (t.Facing != 0 ? ", facing " + t.Facing.ToString(CultureInfo.InvariantCulture) + " degrees from its front" : ""))) +
             "), each sitting where the game seats a rider: look that each is on its seat, not sunk into the body nor floating";
-        string ate = point.Has(BodyMove.Eat) || point.Has(BodyMove.Look) ? "; now and then it grazes or looks about, which a strip does not show" : "";
+        string ate = point.Has(BodyMove.Graze) || point.Has(BodyMove.LookAbout) ? "; now and then it grazes or looks about, which a strip does not show" : "";
         // round is passed by ref: when the level's own moves give a span, it is replaced by that
         // span and the moves' names.
         string written = WrittenSaid(l.Defs, point, frames, ref round);
@@ -399,9 +399,9 @@ public static partial class LevelTool
                 if (at > span) continue;
                 string named = cue.Kind == CueKind.Sound ? "the sound " + cue.Name
                     : cue.Kind == CueKind.Tell ? "the tell " + cue.Name
-                    : "the " + (cue.Kind == CueKind.StartAim ? "aimed " : "") + "effect "
+                    : "the " + (cue.Kind == CueKind.Aimed ? "aimed " : "") + "effect "
                         + (cue.Effect >= 0 && cue.Effect < defs.Effects.Count ? defs.Effects[cue.Effect].Name : "?")
-                        + (cue.Kind == CueKind.StartAim ? " for " + Num(cue.Seconds / 100.0) + " s " + (cue.AtTarget ? "at the play's target" : "ahead") : "");
+                        + (cue.Kind == CueKind.Aimed ? " for " + Num(cue.Seconds / 100.0) + " s " + (cue.AtTarget ? "at the play's target" : "ahead") : "");
                 cued.Add($"{named} at {Num(at / 100.0)} s (frame {Moves.FrameOf(at, span, frames) + 1})");
             }
         }

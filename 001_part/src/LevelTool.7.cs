@@ -330,7 +330,7 @@ public static partial class LevelTool
 				{ spread++; Paint(col, row, block.Tint >> 16 & 255, block.Tint >> 8 & 255, block.Tint & 255); continue; }
 				// A cell block counts as hollow as well as empty air, but only empty air is shaded
 				// by its depth.
-				if (placed == 0 || block?.Shape == BlockShape.Cell)
+				if (placed == 0 || block?.Shape == BlockShape.Plant)
 				{
 					hollow++;
 					int depth = 0;

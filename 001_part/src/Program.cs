@@ -35,7 +35,7 @@ public static partial class LevelTool
 				notes++; pause |= step == 2;
 				if (first.Count < MostFrames) first.Add(step == 2 ? "x" : Synth.NoteName(step - 3));
 			}
-			var drums = voice.Wave == Wave.Drums ? voice.Pitch.ToString("0", CultureInfo.InvariantCulture) + " new levels a second" : voice.Pitch.ToString("0", CultureInfo.InvariantCulture) + " hertz (near " + Synth.NoteName(Synth.NearestNote(voice.Pitch)) + ")";
+			var drums = voice.Wave == Wave.Noise ? voice.Pitch.ToString("0", CultureInfo.InvariantCulture) + " new levels a second" : voice.Pitch.ToString("0", CultureInfo.InvariantCulture) + " hertz (near " + Synth.NoteName(Synth.NearestNote(voice.Pitch)) + ")";
 			Console.WriteLine($"  voice {v + 1}: {voice.Wave.ToString().ToLowerInvariant()}, {notes} {(notes == 1 ? "note" : "notes")} ({string.Join(" ", first)}{(notes > first.Count ? " ..." : "")}) over {voice.Steps.Length} {(voice.Steps.Length == 1 ? "step" : "steps")} of {Seconds(voice.Time)}{(voice.Repeat ? ", starting again until the longest voice is done" : "")}"
 				+ (pause ? "; x is " + drums : "")
 				+ (voice.Bend == 0f ? "" : $", each note bending {(voice.Bend > 0f ? "up" : "down")} {Math.Abs(voice.Bend).ToString("0.#", CultureInfo.InvariantCulture)} semitones"));

@@ -212,7 +212,7 @@ public sealed partial class Room
         if( Defs.Atlas is not { } atlas || Tick % (uint) AtlasEvery != 0 ) return;
 
         // Every player still in lifts his party's fog around where he stands.
-        if( atlas.Fog != AtlasFog.All )
+        if( atlas.Fog != AtlasFog.None )
             foreach( var s in sessions )
             {
                 if( s.State.Out ) continue;
@@ -239,7 +239,7 @@ public sealed partial class Room
             if( ( changed is null || changed.Count == 0 ) && !markersGone ) continue;
 
             var ship = new List<(long, ulong[])>();
-            if( changed is not null && atlas.Fog != AtlasFog.All )
+            if( changed is not null && atlas.Fog != AtlasFog.None )
             {
                 var seen = FogOf( party );
                 foreach( var region in changed )
@@ -276,7 +276,7 @@ public sealed partial class Room
     void TellAtlasWhole( Session s, string party )
     {
         var all = new List<(long Region, ulong[] Cells)>();
-        if( Defs.Atlas!.Fog != AtlasFog.All )
+        if( Defs.Atlas!.Fog != AtlasFog.None )
             foreach( var (region, cells) in FogOf( party ).Regions ) all.Add( ( region, cells ) );
 
         var done = 0;
@@ -389,7 +389,7 @@ public sealed partial class Room
     // Lifts or covers a circle of fog: the party of the player given, or every party with no player given. How much it changed.
     public int RevealAtlas( IMatchPlayer? who, int x, int z, int radius, bool hide )
     {
-        if( AtlasHere().Fog == AtlasFog.All ) return 0;
+        if( AtlasHere().Fog == AtlasFog.None ) return 0;
         // The radius is held between 1 and TouchReach.
         radius = Math.Max( 1, Math.Min( TouchReach, radius ) );
         var changed = 0;
@@ -417,7 +417,7 @@ public sealed partial class Room
         var terrain = World.Recipe?.Terrain;
         if( terrain?.Regions is null || region <= 0 || region >= terrain.Regions.Count )
             throw new ArgumentException( $"there is no region {region}" );
-        if( map.Fog == AtlasFog.All ) return 0;
+        if( map.Fog == AtlasFog.None ) return 0;
 
         // A guard before the work begins, for a world too wide to go through area by area.
         var areasX = Atlas.AreasAcross( World.SizeX );
@@ -504,7 +504,7 @@ public sealed partial class Room
 
     public double Explored( IMatchPlayer player )
     {
-        if( AtlasHere().Fog == AtlasFog.All ) return 1;
+        if( AtlasHere().Fog == AtlasFog.None ) return 1;
         // Anything other than a session has explored nothing on a level with fog.
         return player is not Session only ? 0 : Atlas.Share( FogOf( PartyOf( only ) ), World.SizeX, World.SizeZ );
     }

@@ -230,7 +230,7 @@ namespace Vellevan.Server
                 // A bomb whose block was replaced or removed is dropped without exploding.
                 if (this.World.Get(b.Cell) != b.Block) { bombs.RemoveAt(i--); continue; }
                 // Bombs outside the Running phase stay lit and wait, rather than being dropped.
-                if (this.Phase != MatchPhase.Running) continue;
+                if (this.Phase != MatchPhase.Playing) continue;
                 // When MayBlast refuses, the due bombs stay for a later tick.
                 if (!MayBlast()) break;
                 bombs.RemoveAt(i--);
@@ -250,7 +250,7 @@ namespace Vellevan.Server
         void Placed(Session s, Cell c, ushort block)
         {
             BlockDef def = Defs.Block(block);
-            if (def.FuseMs > 0 && def.Explode != null && this.Phase == MatchPhase.Running)
+            if (def.FuseMs > 0 && def.Explode != null && this.Phase == MatchPhase.Playing)
                 Light(c, block, s, 0, def.FuseMs);
         }
 
@@ -258,14 +258,14 @@ namespace Vellevan.Server
         void Throw(Session s, in PlayerInput input, uint seq, byte id)
         {
             ItemDef item = Defs.Item(id);
-            if (item == null || this.Phase != MatchPhase.Running) return;
+            if (item == null || this.Phase != MatchPhase.Playing) return;
             int flying = 0;
             foreach (Arrow other in arrows)
-                if (other.Bow.Kind == ItemKind.Bomb) flying++;
+                if (other.Bow.Kind == ItemKind.Throw) flying++;
             // Only 32 flying bombs are allowed. Once there are that many, the first one found is
             // ended to make room.
             if (flying >= 32)
-                End(arrows.Find(x => x.Bow.Kind == ItemKind.Bomb), ArrowEnd.Replaced, (Session) null);
+                End(arrows.Find(x => x.Bow.Kind == ItemKind.Throw), ArrowEnd.Replaced, (Session) null);
             // The whole arrow list is capped at 64, and the oldest entry is ended first.
             if (arrows.Count >= 64)
                 End(arrows[0], ArrowEnd.Replaced, (Session) null);
@@ -293,7 +293,7 @@ namespace Vellevan.Server
         void Lay(Arrow a, in Flight from, in Flight to)
         {
             ItemDef kind = a.Bow;
-            if (kind.Trail == Blocks.Air || a.Laid >= kind.TrailLength || this.Phase != MatchPhase.Running || !Defs.World.Building) return;
+            if (kind.Trail == Blocks.Air || a.Laid >= kind.TrailLength || this.Phase != MatchPhase.Playing || !Defs.World.Building) return;
             long dX = to.X - from.X, dY = to.Y - from.Y, dZ = to.Z - from.Z;
             // One step is taken per 16384 fixed units on the longest axis, plus one. For example,
             // a move of 40000 on one axis gives 2 + 1 = 3 steps.
@@ -327,7 +327,7 @@ namespace Vellevan.Server
         {
             ItemDef item = a.Bow;
             Session thrower = a.Shooter != null && sessions.Contains(a.Shooter) ? a.Shooter : null;
-            if (this.Phase != MatchPhase.Running) return;
+            if (this.Phase != MatchPhase.Playing) return;
             // Exploding items blow up where they land and nothing else happens, whether or not
             // they met a player.
             if (item.Explode != null)
@@ -340,7 +340,7 @@ namespace Vellevan.Server
                     Where(met, at, out hitX, out feetY, out hitZ);
                     long kx = thrower != null ? hitX - thrower.State.Motion.X : a.Flight.VX;
                     long kz = thrower != null ? hitZ - thrower.State.Motion.Z : a.Flight.VZ;
-                    double part = item.Damage * (thrower != null ? StatOf(thrower, Stat.ItemDamage) : 1);
+                    double part = item.Damage * (thrower != null ? StatOf(thrower, Stat.Damage) : 1);
                     Knock blow = Combat.Hit(kx, kz, item.Knockback, false, Blocks.Air);
                     bool gapped;
                     double dealt = Hit(met, thrower, item, part, blow, out gapped, a.ByAnimal, MostCountedATick, false, 0L, 0L);
@@ -367,7 +367,7 @@ namespace Vellevan.Server
             if (s.MovedAt != 0 && this.Tick - s.MovedAt < (uint) asked)
                 throw new InvalidOperationException("a player can be moved at most 4 times a second");
             if (s.State.Out) throw new InvalidOperationException("the player is out of play: bring them back with p:spawn");
-            if (this.Phase == MatchPhase.Done) return;
+            if (this.Phase == MatchPhase.Over) return;
             // The margin keeps the player's half width plus 1024 fixed units inside the world
             // edges.
             int side = Defs.Tuning.HalfWidth + 1024;

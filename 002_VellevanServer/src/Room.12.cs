@@ -46,7 +46,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
         {
             // Each item is reset to a stack of 64 that is kept when it runs out, so a builder
             // never runs dry.
-            item.Count = 64; item.Ammo = 0; item.LowerTo = 0; item.Trail = 0; item.OnOut = ItemOnOut.KeepCarrying;
+            item.Count = 64; item.Ammo = 0; item.LowerTo = 0; item.Trail = 0; item.OnOut = ItemOnOut.Keep;
             Defs.Add(item);
         }
         Defs.Kits.Clear();
@@ -57,7 +57,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
         // The zone count stays under 255; marks beyond that get no build zone.
         foreach (var mark in Map.Marks)
             if (Map.Zones.Count < 255)
-                Map.Zones.Add(new Zone { Name = "mark " + mark.Name, Min = mark.Cell, Max = mark.Cell, Effects = ZoneEffect.BuildIn | ZoneEffect.BreakIn });
+                Map.Zones.Add(new Zone { Name = "mark " + mark.Name, Min = mark.Cell, Max = mark.Cell, Effects = ZoneEffect.NoBuild | ZoneEffect.NoBreak });
         StandStill();
     }
     /// <summary>Opens an empty match to be flown about and looked at: nothing to build with, and the animals stand still.</summary>
@@ -80,7 +80,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
     /// <summary>The animals stand where they are: an editor sits still enough to be looked at.</summary>
     void StandStill()
     {
-        foreach (var a in animals) { a.Told = true; a.Move = AnimalMove.Roam; a.ToPlayer = null; a.ToAnimal = null; }
+        foreach (var a in animals) { a.Told = true; a.Move = AnimalMove.Stand; a.ToPlayer = null; a.ToAnimal = null; }
         // A flying animal hovers where it is.
         foreach (var a in animals)
             if (a.Flying) { a.HoverSet = a.HoverThere = true; a.HoverX = a.Motion.X; a.HoverY = a.Motion.Y; a.HoverZ = a.Motion.Z; }
@@ -463,7 +463,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
         bool aimed = Defs.Effects.Exists(e => e.Throw > 0);
         foreach (var move in Defs.Moves)
             foreach (var cue in move.Cues)
-                if (cue.Kind == CueKind.AimedEffect)
+                if (cue.Kind == CueKind.Aimed)
                 {
                     aimed = true;
                     // Cue seconds are in hundredths, so they are measured against the rounded

@@ -211,7 +211,7 @@ namespace Vellevan.Server
 
         private void FirstCharacter(Session s)
         {
-            if (Defs.CharacterRule != CharacterRule.FirstChosen || Defs.CharacterDefs.Count == 0) return;
+            if (Defs.CharacterRule != CharacterRule.First || Defs.CharacterDefs.Count == 0) return;
             // First chosen always gives character 0, without team, limit or mod checks.
             s.Character = -1;
             var def = Defs.CharacterDefs[0];
@@ -548,7 +548,7 @@ namespace Vellevan.Server
                 if (s.Chest >= 0 && s.ChestCell == c.Cell) CloseChest(s);
             // While restoring or after the match ends, a gone chest's contents are dropped rather
             // than laid.
-            if (restoring || Phase == MatchPhase.Ended) return;
+            if (restoring || Phase == MatchPhase.Over) return;
             long x = Fix.MiddleOf(c.Cell.X), y = Fix.MiddleOf(c.Cell.Y), z = Fix.MiddleOf(c.Cell.Z);
             for (int i = 0; i < c.Items.Length; i++)
                 if (c.Counts[i] > 0 && c.Items[i] != 0) Lay(c.Items[i], c.Counts[i], x, y, z);
@@ -657,7 +657,7 @@ namespace Vellevan.Server
 
         private void LayAll(ChestState c, long x, long y, long z)
         {
-            if (restoring || Phase == MatchPhase.Ended) return;
+            if (restoring || Phase == MatchPhase.Over) return;
             for (int i = 0; i < c.Items.Length; i++)
                 if (c.Counts[i] > 0 && c.Items[i] != 0) Lay(c.Items[i], c.Counts[i], x, y, z);
         }

@@ -44,7 +44,7 @@ namespace Vellevan.Server
 				shortItems.Add(new RecipePart { Item = r.Repairs, Count = 1 });
 			if (shortItems.Count > 0 || shortCounters.Count > 0)
 			{
-				answer.Result = CraftResult.Short;
+				answer.Result = CraftResult.Missing;
 				answer.Short = shortItems.ToArray();
 				answer.Owed = shortCounters.ToArray();
 				return false;
@@ -55,7 +55,7 @@ namespace Vellevan.Server
 			{
 				// Gear that is worn rather than held fails because it is no better than what is
 				// on, not for lack of room.
-				answer.Result = Wears(Defs.Item(r.Gives)) ? CraftResult.NotBetter : CraftResult.NoRoom;
+				answer.Result = Wears(Defs.Item(r.Gives)) ? CraftResult.WearBetter : CraftResult.Full;
 				return false;
 			}
 			return true;
@@ -266,14 +266,14 @@ namespace Vellevan.Server
 			foreach (Session s in sessions.ToArray())
 			{
 				if (!sessions.Contains(s)) continue;
-				if (s.Craft >= 0 && (Phase != MatchPhase.Running || s.State.Out || !StationHere(s)))
+				if (s.Craft >= 0 && (Phase != MatchPhase.Playing || s.State.Out || !StationHere(s)))
 					CloseCraft(s);
 				if (s.TakeWaiting != 0 && s.Craft >= 0 &&
 				    Tick - s.CraftChoseAt >= (uint)Math.Max(1d, Math.Round(TickRate / ChoicesASecond)))
 					TakeResult(s, s.TakeWaiting == 2);
 				// TakeResult can remove the session, so membership is checked again.
 				if (!sessions.Contains(s)) continue;
-				if (s.Making >= 0 && (Phase != MatchPhase.Running || s.State.Out))
+				if (s.Making >= 0 && (Phase != MatchPhase.Playing || s.State.Out))
 					StopMaking(s, true);
 				if (s.Making < 0 || Tick < s.MakingEnds) continue;
 
@@ -453,7 +453,7 @@ namespace Vellevan.Server
 			Hotbar h = s.State.Hotbar;
 			switch (m.Move)
 			{
-				case EquipMoveKind.Box:
+				case EquipMoveKind.Click:
 				{
 					int box = m.At;
 					if (box >= boxes) return;
@@ -491,7 +491,7 @@ namespace Vellevan.Server
 					return;
 				}
 
-				case EquipMoveKind.Off:
+				case EquipMoveKind.Shift:
 				{
 					int box = m.At;
 					if (box >= boxes) return;
@@ -507,7 +507,7 @@ namespace Vellevan.Server
 					return;
 				}
 
-				case EquipMoveKind.On:
+				case EquipMoveKind.Wear:
 				{
 					int at = m.At;
 					if (at >= h.Size || h.CursorItem != 0 || !Inventory.Holds(h, at, Defs)) return;
@@ -627,7 +627,7 @@ namespace Vellevan.Server
 		}
 
 		static bool CountsWorn(ItemDef def) =>
-			def.When == ItemWhen.Equipped || def.When == ItemWhen.Both;
+			def.When == ItemWhen.Worn || def.When == ItemWhen.Carried;
 
 		/// <summary>What each thing the level gave a player says happens to it the moment they leave.</summary>
 		void EquippedOnOut(Session s, Action<byte, int, ItemState> drop)

@@ -49,7 +49,7 @@ namespace Vellevan.Server
         /// mod fails.</summary>
         private FeedAnswer AskFeed(Session s, Animal a, ItemDef item)
         {
-            if (Phase == MatchPhase.Between || ByHand || restoring) return null;
+            if (Phase == MatchPhase.Gathering || ByHand || restoring) return null;
             try { return Mod.Feeding(this, s, a, item.Name); }
             catch (Exception e) { log.Warn($"[{Id}] {Info.Id}: feed failed: {e.Message}"); return null; }
         }
@@ -222,7 +222,7 @@ namespace Vellevan.Server
             }
             else switch (a.Move)
             {
-                case AnimalMove.Stay:
+                case AnimalMove.Stand:
                     Hover(a, ref goalX, ref goalZ, ref wantY, ref set);
                     break;
                 case AnimalMove.Wander:
@@ -280,7 +280,7 @@ namespace Vellevan.Server
                     {
                         // On arrival the animal becomes a Stay hover fixed at the target, at least
                         // one block over the ground.
-                        a.Move = AnimalMove.Stay; a.HoverSet = true; a.HoverThere = true;
+                        a.Move = AnimalMove.Stand; a.HoverSet = true; a.HoverThere = true;
                         a.HoverX = a.ToX; a.HoverY = Math.Max(a.ToY, OffTheGround(a)); a.HoverZ = a.ToZ;
                         Animal who = a;
                         // The arrival is raised later, so it checks again that the animal has not

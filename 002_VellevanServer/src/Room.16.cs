@@ -20,10 +20,10 @@ public sealed partial class Room : IMatch, IToolsMatch, ISiteMatch, IHoldingMatc
     {
         var held = Find(s.Carried);
         var slows = held != null && held.State.Kind >= 0 ? Defs.Things[held.State.Kind].Slows : Fix.One;
-        var norm = StatOf(s, Stat.MoveSpeed);
-        var speed = norm * StatOf(s, Stat.GroundSpeed);
-        var run = norm * StatOf(s, Stat.RunSpeed);
-        var sneak = norm * StatOf(s, Stat.SneakSpeed);
+        var norm = StatOf(s, Stat.Speed);
+        var speed = norm * StatOf(s, Stat.Walk);
+        var run = norm * StatOf(s, Stat.Run);
+        var sneak = norm * StatOf(s, Stat.Sneak);
         // The ground speed is scaled by what the carried thing slows by; every value here is a
         // boost, the stat minus one. For example, speed 1 with Slows 0.5 gives a boost of -0.5.
         var speedBoost = Fix.Mul(Fix.From(speed), slows) - Fix.One;
@@ -31,15 +31,15 @@ public sealed partial class Room : IMatch, IToolsMatch, ISiteMatch, IHoldingMatc
         // not positive, which keeps the division away from zero.
         var runBoost = speed > 0 ? Fix.From(run / speed) - Fix.One : 0;
         var sneakBoost = speed > 0 ? Fix.From(sneak / speed) - Fix.One : 0;
-        var jump = Fix.From(StatOf(s, Stat.JumpHeight)) - Fix.One;
+        var jump = Fix.From(StatOf(s, Stat.Jump)) - Fix.One;
         var physics = new BodyPhysics
         {
             Gravity = Fix.From(StatOf(s, Stat.Gravity)),
-            Push = Fix.From(StatOf(s, Stat.Terminal)),
-            Ground = Fix.From(StatOf(s, Stat.Friction)),
+            Push = Fix.From(StatOf(s, Stat.Push)),
+            Ground = Fix.From(StatOf(s, Stat.Ground)),
         };
         Moving(s, speedBoost, runBoost, sneakBoost, jump, in physics, now);
-        s.State.DigBoost = Fix.From(StatOf(s, Stat.DigStrength)) - Fix.One;
+        s.State.DigBoost = Fix.From(StatOf(s, Stat.Dig)) - Fix.One;
         s.State.ReachBoost = Fix.From(StatOf(s, Stat.Reach)) - Fix.One;
     }
 
@@ -99,13 +99,13 @@ public sealed partial class Room : IMatch, IToolsMatch, ISiteMatch, IHoldingMatc
     // the world's.
     private ItemOnOut RuleFor(ItemDef item)
     {
-        // Only Default defers to the world; any world rule other than Drop or Revert means keeping
+        // Only Default defers to the world; any world rule other than Lose or Drop means keeping
         // the item.
-        if (item.OnOut != ItemOnOut.Default) return item.OnOut;
+        if (item.OnOut != ItemOnOut.AsRules) return item.OnOut;
         return Defs.World.OnOut switch
         {
+            OnOut.Lose => ItemOnOut.Lose,
             OnOut.Drop => ItemOnOut.Drop,
-            OnOut.Revert => ItemOnOut.Revert,
             _ => ItemOnOut.Keep,
         };
     }
@@ -134,19 +134,19 @@ public sealed partial class Room : IMatch, IToolsMatch, ISiteMatch, IHoldingMatc
             if (def == null) continue;
             switch (RuleFor(def))
             {
-                // Drop empties the slot and leaves nothing in the world; only Revert makes a lying
+                // Lose empties the slot and leaves nothing in the world; only Drop makes a lying
                 // stack.
-                case ItemOnOut.Drop:
+                case ItemOnOut.Lose:
                     h = h.With(i, 0, 0);
                     break;
-                case ItemOnOut.Revert:
+                case ItemOnOut.Drop:
                     // Only a slot that really holds something becomes a drop; the slot is emptied
                     // either way.
                     if (Inventory.Holds(h, i, Defs))
                         drops.Add((id, h.Count(i), h.State(i)));
                     h = h.With(i, 0, 0);
                     break;
-                case ItemOnOut.Downgrade:
+                case ItemOnOut.Lower:
                     var next = Defs.Item(def.LowerTo);
                     // A downgrade with no lower item empties the slot; a counted lower item gets
                     // its full count, any other a count of 1.
@@ -161,14 +161,14 @@ public sealed partial class Room : IMatch, IToolsMatch, ISiteMatch, IHoldingMatc
         {
             switch (RuleFor(worn))
             {
-                case ItemOnOut.Drop:
+                case ItemOnOut.Lose:
                     s.State.Worn = 0;
                     break;
-                case ItemOnOut.Revert:
+                case ItemOnOut.Drop:
                     drops.Add((worn.Id, 1, null));
                     s.State.Worn = 0;
                     break;
-                case ItemOnOut.Downgrade:
+                case ItemOnOut.Lower:
                     // A worn piece only downgrades into armour, and the off hand only into a
                     // shield; anything else leaves the place empty.
                     s.State.Worn = (byte)(Defs.Item(worn.LowerTo) is { Kind: ItemKind.Armour }
@@ -182,14 +182,14 @@ public sealed partial class Room : IMatch, IToolsMatch, ISiteMatch, IHoldingMatc
         {
             switch (RuleFor(shield))
             {
-                case ItemOnOut.Drop:
+                case ItemOnOut.Lose:
                     s.State.OffHand = 0;
                     break;
-                case ItemOnOut.Revert:
+                case ItemOnOut.Drop:
                     drops.Add((shield.Id, 1, null));
                     s.State.OffHand = 0;
                     break;
-                case ItemOnOut.Downgrade:
+                case ItemOnOut.Lower:
                     s.State.OffHand = (byte)(Defs.Item(shield.LowerTo) is { Kind: ItemKind.Shield }
                         ? shield.LowerTo : 0);
                     break;
@@ -235,7 +235,7 @@ public sealed partial class Room : IMatch, IToolsMatch, ISiteMatch, IHoldingMatc
             {
                 if (id == item) return true;
                 var def = Defs.Item(id);
-                id = def != null && def.OnOut == ItemOnOut.Downgrade ? def.LowerTo : (byte)0;
+                id = def != null && def.OnOut == ItemOnOut.Lower ? def.LowerTo : (byte)0;
             }
         }
 
@@ -382,7 +382,7 @@ public sealed partial class Room : IMatch, IToolsMatch, ISiteMatch, IHoldingMatc
             Blocked = true, ShotBy = a.ByAnimal,
         });
         Say(met.Name + "'s shield stopped a " + a.Bow.Name);
-        if (a.Bow.Kind == ItemKind.Thrown) Landed(a, null, at);
+        if (a.Bow.Kind == ItemKind.Throw) Landed(a, null, at);
         return true;
     }
 
@@ -419,9 +419,9 @@ public sealed partial class Room : IMatch, IToolsMatch, ISiteMatch, IHoldingMatc
     private ItemDef AnimalWeapon(Animal a)
     {
         var right = Defs.Item(a.Right);
-        if (right is { Kind: ItemKind.Melee or ItemKind.Bow }) return right;
+        if (right is { Kind: ItemKind.Sword or ItemKind.Bow }) return right;
         var left = Defs.Item(a.Left);
-        return left is { Kind: ItemKind.Melee or ItemKind.Bow } ? left : null;
+        return left is { Kind: ItemKind.Sword or ItemKind.Bow } ? left : null;
     }
 
     private void AnimalAttacks(Animal a)

@@ -104,12 +104,12 @@ namespace Vellevan.Server
                     {
                         var d = Defs.Item(h.Item(i));
                         if (d != null && d.Numbers.Length > 0
-                            && (d.When == ItemWhen.OnHotbar || d.When == ItemWhen.WhenSelected && i == s.State.Held))
-                            for (int n = Math.Max(1, Math.Min(8, d.When == ItemWhen.OnHotbar ? h.Count(i) : 1)), copy = 0; copy < n; copy++)
+                            && (d.When == ItemWhen.Carried || d.When == ItemWhen.Held && i == s.State.Held))
+                            for (int n = Math.Max(1, Math.Min(8, d.When == ItemWhen.Carried ? h.Count(i) : 1)), copy = 0; copy < n; copy++)
                                 v = With(stat, v, d.Numbers);
                     }
                 foreach (byte id in new[] { s.State.Worn, s.State.OffHand })
-                    if (Defs.Item(id) is { } d && d.Numbers.Length > 0 && d.When == ItemWhen.WhileWorn)
+                    if (Defs.Item(id) is { } d && d.Numbers.Length > 0 && d.When == ItemWhen.Worn)
                         v = With(stat, v, d.Numbers);
                 foreach (var d in EquippedDefs(s))
                     if (d.Numbers.Length > 0 && CountsWorn(d))
@@ -127,10 +127,10 @@ namespace Vellevan.Server
         }
         /// <summary>
         /// Share stats combine as independent chances. For example 0.5 and 0.2 give 1 - 0.5*0.8 =
-        /// 0.6. DamageAdd adds, and every other stat multiplies.
+        /// 0.6. Regen adds, and every other stat multiplies.
         /// </summary>
         static double Apply(Stat stat, double v, double x) => Stats.Share(stat) ? 1 - (1 - v) * (1 - x)
-            : stat == Stat.DamageAdd ? v + x : v * x;
+            : stat == Stat.Regen ? v + x : v * x;
 
         public void SetStatFor(Session s, Stat stat, double value, double seconds)
         {
@@ -300,7 +300,7 @@ namespace Vellevan.Server
                 if (track.Target == MoveTarget.Part && (body == null || track.Part < 0 || track.Part >= body.Parts.Count))
                     return "a track names a part its body does not have";
             foreach (var cue in m.Cues)
-                if ((cue.Kind == CueKind.Effect || cue.Kind == CueKind.Burst)
+                if ((cue.Kind == CueKind.Effect || cue.Kind == CueKind.Aimed)
                     && (cue.Effect < 0 || cue.Effect >= Defs.Effects.Count
                         || cue.Target == MoveTarget.Part && (body == null || cue.Part < 0 || cue.Part >= body.Parts.Count)))
                     return "a cue names an effect or a part the tables do not have";

@@ -347,7 +347,7 @@ namespace Vellevan.Server {
         /// no answer is expected, and when the mod fails.</summary>
         bool? AskRide(Session s, Animal a, int seat) {
             // While restoring, the mod is not asked, so saved rides come back as they were.
-            if (Phase == MatchPhase.Restore || ByHand || restoring) return null;
+            if (Phase == MatchPhase.Gathering || ByHand || restoring) return null;
             try {
                 return Mod.RideAsked(this, s, a, seat);
             } catch (Exception e) { log.Warn($"[{Id}] {Info.Id}: ride failed: {e.Message}"); }
@@ -357,7 +357,7 @@ namespace Vellevan.Server {
         /// <summary>Asks the mod whether a crash counts: yes while restoring or when no
         /// answer is expected, and when the mod fails.</summary>
         bool AskCrash(Animal a, double speed, string how) {
-            if (Phase == MatchPhase.Restore || ByHand || restoring) return true;
+            if (Phase == MatchPhase.Gathering || ByHand || restoring) return true;
             try {
                 return Mod.Crashing(this, a, speed, how);
             } catch (Exception e) { log.Warn($"[{Id}] {Info.Id}: crash failed: {e.Message}"); }

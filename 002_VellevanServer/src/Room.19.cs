@@ -438,7 +438,7 @@ namespace Vellevan.Server
         /// <summary>What either kind of shooter may be shot with.</summary>
         private void CheckShot(ItemDef item, double spread)
         {
-            if (item == null || Defs.Item(item.Id) != item || (item.Kind != ItemKind.Ranged && item.Kind != ItemKind.Throw))
+            if (item == null || Defs.Item(item.Id) != item || (item.Kind != ItemKind.Bow && item.Kind != ItemKind.Throw))
                 throw new ArgumentException("an animal or a place shoots one of the match's bows, or throws one of its things to throw");
             if (double.IsNaN(spread) || spread < 0 || spread > StrongestPush)
                 throw new ArgumentException("a shot is off its aim by 0 to " + StrongestPush.ToString(CultureInfo.InvariantCulture) + " degrees, not " + spread.ToString("0.##", CultureInfo.InvariantCulture));
@@ -446,7 +446,7 @@ namespace Vellevan.Server
 
         /// <summary>The ticks between the shots of one source: the item's draw
         /// or cooldown, and at least a quarter of a second.</summary>
-        private int Wait(ItemDef item) => System.Math.Max(ItemDef.Ticks(item.Kind == ItemKind.Ranged ? item.DrawMs : item.CooldownMs, TickRate), (int)System.Math.Ceiling(0.25 * TickRate));
+        private int Wait(ItemDef item) => System.Math.Max(ItemDef.Ticks(item.Kind == ItemKind.Bow ? item.DrawMs : item.CooldownMs, TickRate), (int)System.Math.Ceiling(0.25 * TickRate));
 
         /// <summary>Where an aim points: a player, the middle of his body, an
         /// animal, the middle of its body, or a point of the world. A target
@@ -615,7 +615,7 @@ namespace Vellevan.Server
                 if (sh == null) continue;
                 any = true;
                 ItemDef item = Defs.Item(sh.Item);
-                if (item == null || (item.Kind != ItemKind.Ranged && item.Kind != ItemKind.Throw))
+                if (item == null || (item.Kind != ItemKind.Bow && item.Kind != ItemKind.Throw))
                     throw new InvalidOperationException($"{Info.Id}: the animal '{k.Name}' shoots {(item == null ? "an item the mode does not declare" : $"'{item.Name}', which is not a bow nor a thing to throw")}");
                 string problem = sh.Problem();
                 if (problem != null) throw new InvalidOperationException($"{Info.Id}: the animal '{k.Name}' cannot be: {problem}");

@@ -420,7 +420,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
 	private void Sites()
 	{
 		// Runs once per second of ticks, and only in the Play phase.
-		if (siteRules == null || ByHand || Phase != MatchPhase.Play || Tick % TickRate != 0)
+		if (siteRules == null || ByHand || Phase != MatchPhase.Playing || Tick % TickRate != 0)
 		{
 			return;
 		}
@@ -475,7 +475,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
 	private void WakeSite(int i)
 	{
 		SiteCopy copy = Map.Sites[i];
-		bool first = copy.Save.State == SiteState.Fresh;
+		bool first = copy.Save.State == SiteState.Unvisited;
 		// Seconds asleep. It is 0 for a fresh site and never negative.
 		double away = (first ? 0.0 : Math.Max(0.0, Played - copy.Save.SleptAt));
 		Stopwatch sw = Stopwatch.StartNew();
@@ -731,7 +731,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
 		for (int i = 0; i < Map.Sites.Count; i++)
 		{
 			SiteCopy siteCopy = Map.Sites[i];
-			if (siteCopy.Save.State == SiteState.Fresh)
+			if (siteCopy.Save.State == SiteState.Unvisited)
 			{
 				continue;
 			}
@@ -805,7 +805,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
 			}
 			SiteSave siteSave = new SiteSave
 			{
-				State = SiteState.Saved,
+				State = SiteState.Asleep,
 				SleptAt = Played - Math.Max(0.0, s.Slept) - Math.Max(0.0, away)
 			};
 			foreach (var item in s.Memory)

@@ -876,7 +876,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
             for (int i = 0; i < def.Props.Length; i++)
             {
                 double v = ItemState.Prop(st, def, i);
-                saved.Props.Add(def.Props[i].Kind == PropKind.Words
+                saved.Props.Add(def.Props[i].Kind == PropKind.Text
                     ? (def.Props[i].Name, 0, v >= 0 && v < Defs.Texts.Count ? Defs.Texts[(int)v].Key : "")
                     : (def.Props[i].Name, v, null));
             }
@@ -906,7 +906,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
                     continue;
                 }
 
-                if (def.Props[i].Kind == PropKind.Words)
+                if (def.Props[i].Kind == PropKind.Text)
                 {
                     int t = words != null ? Defs.TextIndex(words) : -1;
                     if (t >= 0)
@@ -918,7 +918,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
                 {
                     // An on/off property loads as exactly 0 or 1; a saved value carrying text does
                     // not go into a number property.
-                    props[i] = def.Props[i].Kind == PropKind.On ? (number != 0 ? 1 : 0) : number;
+                    props[i] = def.Props[i].Kind == PropKind.Flag ? (number != 0 ? 1 : 0) : number;
                 }
             }
         }

@@ -193,7 +193,7 @@ namespace Vellevan.Server
                 if (!fighting) continue;
                 // Animals only drown from liquid that kills. Liquid that only hurts does not harm
                 // them.
-                if (Defs.Block(feet2).Kills || Defs.Block(head).Kills) PutOut(a, OutReason.Drowned);
+                if (Defs.Block(feet2).Kills || Defs.Block(head).Kills) PutOut(a, OutReason.Block);
             }
             Dispatch();
         }
@@ -235,7 +235,7 @@ namespace Vellevan.Server
         private ItemDef MeleeHeld(Session s)
         {
             var held = Held(s);
-            if (held != null && held.Kind == ItemKind.Weapon) return held;
+            if (held != null && held.Kind == ItemKind.Sword) return held;
             // With punching off, a player holding no weapon has nothing to swing.
             return Defs.World.Punch ? Weapons.FistOf(ref s.State, Defs) : null;
         }
@@ -277,7 +277,7 @@ namespace Vellevan.Server
             // A bow scales its draw time by attack speed, but a sling passes 0 instead. The 15L
             // product is done in long to avoid overflow. For example, Drawn 10 of 20 ticks shows
             // 15*10/20 = 7, and past full draw it stays at 15.
-            if (held != null && (held.Kind == ItemKind.Bow || held.Kind == ItemKind.Sling) && st.Drawn > 0)
+            if (held != null && (held.Kind == ItemKind.Bow || held.Kind == ItemKind.Bow) && st.Drawn > 0)
                 return (int)Math.Min(15, 15L * st.Drawn / Weapons.Ticks(held.DrawMs, TickRate,
                     held.Kind == ItemKind.Bow ? st.AttackSpeed : 0));
             // A melee windup shows only for a weapon that draws. Otherwise it is 0.
@@ -725,7 +725,7 @@ namespace Vellevan.Server
             room = new Room(Id + "/" + name, mod, chosenOptions, TickRate, log, WorldSave(name)) { MainRoom = this, AddWorldRoom = AddWorldRoom };
             if (store is SharedStore shared) room.KeepIn(shared.For(name));
             worldRooms[name] = room;
-            if (room.Phase == MatchPhase.Waiting) room.Begin();
+            if (room.Phase == MatchPhase.Gathering) room.Begin();
             AddWorldRoom?.Invoke(room);
             log.Info("[" + Id + "] world \"" + name + "\" made: room '" + room.Id + "'");
             return room;

@@ -137,7 +137,7 @@ namespace Vellevan.Server
                 Raise("placed", () => Mod.Placed(this, s, block, at));
                 if (ByHand) { FillAgain(s, input.Slot); Edited?.Invoke(at); }
             }
-            else if (ev.Kind == EditKind.Break)
+            else if (ev.Kind == EditKind.Mine)
             {
                 var block = World.Get(ev.Cell);
                 var at = ev.Cell;
@@ -177,7 +177,7 @@ namespace Vellevan.Server
             if (ev.Out != 0)
             {
                 var why = ev.Out;
-                if (Phase == MatchPhase.Waiting) Respawn(s);
+                if (Phase == MatchPhase.Gathering) Respawn(s);
                 else
                 {
                     var by = RecentHitter(s);
@@ -454,11 +454,11 @@ namespace Vellevan.Server
             var held = Held(s);
             if (held != null && ItemState.WornOut(s.State.Hotbar?.State(s.State.Held), held)) held = null;
             // With punching on, holding a non-weapon swings a fist instead.
-            if (held != null && held.Kind != ItemKind.Weapon && Defs.World.Punch) held = null;
+            if (held != null && held.Kind != ItemKind.Sword && Defs.World.Punch) held = null;
             var weapon = held ?? (Defs.World.Punch ? Weapons.FistOf(s.State, Defs) : null);
             Told(s, weapon, row, strength);
             // Told runs before this return, so clients still see the swing when nothing can hit.
-            if (held == null && !Defs.World.Punch || Phase == MatchPhase.Ended) return;
+            if (held == null && !Defs.World.Punch || Phase == MatchPhase.Over) return;
 
             int reach = weapon.Reach;
             double seen = SeenAt(input);
@@ -539,7 +539,7 @@ namespace Vellevan.Server
         void Shoot(Session s, in PlayerInput input, uint seq, int power, int strength = 65536, byte bowItem = 0)
         {
             var bow = bowItem != 0 ? Defs.Item(bowItem) : Held(s);
-            if (bow == null || Phase == MatchPhase.Ended) return;
+            if (bow == null || Phase == MatchPhase.Over) return;
             // At 64 live arrows the oldest is ended to make room.
             if (arrows.Count >= 64) End(arrows[0], ArrowEnd.Gone, (Session)null);
             // Arrow ids wrap past zero, which is never used as an id.
@@ -568,7 +568,7 @@ namespace Vellevan.Server
                 var from = arrow.Flight;
                 var end = Combat.Step(ref arrow.Flight, World, arrow.Bow.Gravity, TickRate);
                 arrow.Steps++;
-                bool laying = arrow.Bow.Kind == ItemKind.Layer;
+                bool laying = arrow.Bow.Kind == ItemKind.Throw;
                 if (laying) Lay(arrow, from, arrow.Flight);
                 // The time this step reached in the shooter's view: birth tick plus steps flown.
                 double at = arrow.Born / 16.0 + arrow.Steps;
@@ -647,11 +647,11 @@ namespace Vellevan.Server
                         i--;
                     }
                 }
-                else if (end != FlightEnd.Flying || arrow.Steps >= ArrowLife * TickRate)
+                else if (end != FlightEnd.None || arrow.Steps >= ArrowLife * TickRate)
                 {
-                    End(arrow, end == FlightEnd.Stuck ? ArrowEnd.Stuck : ArrowEnd.Gone, (Session)null);
+                    End(arrow, end == FlightEnd.Block ? ArrowEnd.Stuck : ArrowEnd.Gone, (Session)null);
                     i--;
-                    if (laying && end == FlightEnd.Stuck) Landed(arrow, (Session)null, at);
+                    if (laying && end == FlightEnd.Block) Landed(arrow, (Session)null, at);
                 }
             }
         }

@@ -54,7 +54,7 @@ namespace Vellevan.Server
             long relZ = by != null ? az - by.State.Motion.Z : a.Flight.VZ;
             // A spear only does damage and reports a strike when it has no explosion. Either way
             // it lands where it hit rather than vanishing.
-            if (a.Bow.Kind == ItemKind.Spear)
+            if (a.Bow.Kind == ItemKind.Throw)
             {
                 if (a.Bow.Explode == null)
                 {
@@ -71,7 +71,7 @@ namespace Vellevan.Server
             }
             // Power is a 16.16 fixed-point share: 65536 is full power, so 32768 halves the damage.
             double power = a.Power / 65536.0;
-            double damage = drawn * power * (by != null ? StatOf(by, Stat.Attack) : 1.0) * luck;
+            double damage = drawn * power * (by != null ? StatOf(by, Stat.Damage) : 1.0) * luck;
             double amount = HitAnimal(beast, by, a.Bow, damage,
                 Combat.Hit(relX, relZ, a.Bow.Knockback, false, 0), true, out bool taken);
             // The number is shown only when the hit was taken; a hit let go during the gap still
@@ -184,13 +184,13 @@ namespace Vellevan.Server
             s.SpawnPending = false;
             // While the match is getting ready, a death sends the player straight back, and the
             // mode hears of no out.
-            if (Phase == MatchPhase.Ready)
+            if (Phase == MatchPhase.Gathering)
             {
                 Respawn(s);
                 return;
             }
             GoingOut(s, by);
-            Raise("out", () => Mod.Out(this, s, OutReason.Death, by));
+            Raise("out", () => Mod.Out(this, s, OutReason.Beaten, by));
         }
 
         /// <summary>
@@ -215,7 +215,7 @@ namespace Vellevan.Server
             // damage follows, so the next fall starts from this landing.
             int distance = Fix.Small(s.FallFrom - next.Y);
             s.FallFrom = next.Y;
-            if (stood || !HasHealth || !Defs.World.FallDamage || Phase != MatchPhase.Run) return;
+            if (stood || !HasHealth || !Defs.World.FallDamage || Phase != MatchPhase.Playing) return;
             if (World.Launch(Motion.Underfoot(World, ref next)) > 0) return;  // a jump pad: jumped from, not landed on
             // Distance is 16.16 fixed point, one block being 65536. A fall of 5.5 blocks gives 5 −
             // 3 = 2 damage, and anything under 4 whole blocks gives none.
@@ -287,7 +287,7 @@ namespace Vellevan.Server
             touchingAnimals.AddRange(animals);
             foreach (Animal a in touchingAnimals)
                 if (!a.Gone && a.Carrier == null && Touches(in a.Motion, a.Def.HalfWidth, a.Def.Height, out _))
-                    PutOut(a, OutReason.HitByBlock);
+                    PutOut(a, OutReason.Block);
             Dispatch();
         }
 
@@ -340,7 +340,7 @@ namespace Vellevan.Server
             s.SpawnPending = false;
             Session by = RecentHitter(s);
             GoingOut(s, by);
-            Raise("out", () => Mod.Out(this, s, OutReason.HitByBlock, by));
+            Raise("out", () => Mod.Out(this, s, OutReason.Block, by));
         }
 
         // ----- what a mode sees and changes of the world -----

@@ -594,7 +594,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
             if (onOut != OnOut.Keep && s.Counters[i] != 0) {
                 // A Pass counter goes to the player who put s out, only when that is another
                 // player still in the room; otherwise it is lost.
-                if (onOut == OnOut.Pass && by != null && by != s && sessions.Contains(by)) {
+                if (onOut == OnOut.Drop && by != null && by != s && sessions.Contains(by)) {
                     by.Counters[i] = (int)Math.Min(1000000L, (long)by.Counters[i] + s.Counters[i]);
                     by.OwnDirty = true;
                 }

@@ -295,7 +295,7 @@ namespace Vellevan.Server
                     missing.Add(new Cost { Counter = cost.Counter, Amount = cost.Amount - s.Counters[cost.Counter] });
             if (missing.Count > 0)
             {
-                answer.Result = Answer.CannotPay;
+                answer.Result = Answer.TooDear;
                 answer.Missing = missing.ToArray();
                 Say(s.Name + " cannot pay for " + def.Name + "." + e.Id);
                 SendAnswer(s, answer);
@@ -306,13 +306,13 @@ namespace Vellevan.Server
             // the hotbar room check.
             if (Wears(item) && !Better(s, item))
             {
-                answer.Result = Answer.NotBetter;
+                answer.Result = Answer.HaveBetter;
                 SendAnswer(s, answer);
                 return;
             }
             if (e.Item != 0 && !Wears(item) && (s.State.Hotbar == null || !Inventory.Fits(s.State.Hotbar, e.Item, e.Count, Defs, false)))
             {
-                answer.Result = Answer.NoRoom;
+                answer.Result = Answer.Full;
                 SendAnswer(s, answer);
                 return;
             }
@@ -394,7 +394,7 @@ namespace Vellevan.Server
             lines.Clear();
             lines.Add(("engine", text));
             foreach (var s in sessions) SendEvent(s, EventKind.Message, text);
-            End(ResultKind.Stopped, 0);
+            End(ResultKind.None, 0);
             log.Info("[" + Id + "] ended by the server: " + Defs.Texts[engineText].Template);
             return true;
         }
@@ -601,7 +601,7 @@ namespace Vellevan.Server
         {
             CheckAnimal(a);
             // Pushed animals accept only Stop through this call.
-            if (a.Def.Pushed && move != AnimalMove.Stop) throw new InvalidOperationException("a " + a.Def.Name + " is moved by what kicks it: use a:push or a:move");
+            if (a.Def.Pushed && move != AnimalMove.Stand) throw new InvalidOperationException("a " + a.Def.Name + " is moved by what kicks it: use a:push or a:move");
             var who = aim.Player as Session;
             var other = aim.Animal as Animal;
             if (aim.Player != null && (who == null || !sessions.Contains(who)))
@@ -617,16 +617,16 @@ namespace Vellevan.Server
             var already = a.Told && a.Move == move && a.ToPlayer == who && a.ToAnimal == other;
             // Repeating the same order does not reset the path. For Goto, Y is ignored when
             // comparing.
-            if (already && nothing && (move == AnimalMove.Goto || move == AnimalMove.GoOn))
-                already = a.ToX == aim.X && a.ToZ == aim.Z && (move == AnimalMove.Goto || a.ToY == aim.Y);
-            if (already && move == AnimalMove.Home)
+            if (already && nothing && (move == AnimalMove.Go || move == AnimalMove.Go))
+                already = a.ToX == aim.X && a.ToZ == aim.Z && (move == AnimalMove.Go || a.ToY == aim.Y);
+            if (already && move == AnimalMove.Wander)
                 already = a.HomeRadius == amount && (amount == 0 || a.HomeX == aim.X && a.HomeZ == aim.Z);
             // any move but stop wakes the animal first
-            if (move != AnimalMove.Stop) WakeAnimal(a);
+            if (move != AnimalMove.Stand) WakeAnimal(a);
             a.Told = true;
             // Follow distance and GoOn speed apply even when the order is a repeat.
             if (move == AnimalMove.Follow) a.Distance = amount > 0 ? amount : FollowsWithin;
-            if (move == AnimalMove.GoOn)
+            if (move == AnimalMove.Go)
             {
                 // amount is in fixed point, with an upper limit of 12 blocks a second.
                 if (amount > Fix.From(12d)) throw new ArgumentException(string.Format("an animal moves at 0 to {0} blocks a second", 12));
@@ -634,8 +634,8 @@ namespace Vellevan.Server
             }
             if (already) return;
             a.Move = move; a.ToPlayer = who; a.ToAnimal = other;
-            if (nothing && move != AnimalMove.Home) { a.ToX = aim.X; a.ToY = aim.Y; a.ToZ = aim.Z; }
-            if (move == AnimalMove.Home) { a.HomeX = aim.X; a.HomeZ = aim.Z; a.HomeRadius = amount; }
+            if (nothing && move != AnimalMove.Wander) { a.ToX = aim.X; a.ToY = aim.Y; a.ToZ = aim.Z; }
+            if (move == AnimalMove.Wander) { a.HomeX = aim.X; a.HomeZ = aim.Z; a.HomeRadius = amount; }
             EndSwoop(a);
             StartAfresh(a);
         }

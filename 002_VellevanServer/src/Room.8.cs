@@ -238,7 +238,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
         // The kind's own drop only comes when the drop index is a real thing, the match is not
         // paused, fewer than 256 things lie about, and ground is found under it.
         if (a.Def.Drops >= 0 && a.Def.Drops < Defs.Things.Count
-            && Phase != MatchPhase.Paused
+            && Phase != MatchPhase.Gathering
             && Lying() < 256
             && Ground(a.Motion.X, a.Motion.Y + 32768, a.Motion.Z, out long dy)) {
             PutThing(a.Def.Drops, a.Motion.X, dy, a.Motion.Z, 1);
@@ -258,7 +258,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
             $"a {a.Def.Name} has no health: give its kind health = 6");
         if (double.IsNaN(amount) || amount < 0 || amount > MostHealthChange)
             throw new ArgumentException($"hurt takes 0 to {MostHealthChange}, not {amount}");
-        if (Phase == MatchPhase.Paused || amount == 0) return;
+        if (Phase == MatchPhase.Gathering || amount == 0) return;
         // A hurter who has left the match is not credited.
         if (by != null && !sessions.Contains(by)) by = null;
         a.Health = Math.Max(0d, a.Health - amount);
@@ -286,7 +286,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
         var carried = Find(s.Carried);
         if (carried != null) throw new InvalidOperationException($"{s.Name} already carries a {(carried.State.Kind >= 0 ? Defs.Things[carried.State.Kind].Name : "thing")}");
         // Picking up the one already held does nothing, even after the checks above.
-        if (Phase == MatchPhase.Paused || s.CarriedAnimal == a) return;
+        if (Phase == MatchPhase.Gathering || s.CarriedAnimal == a) return;
         if (s.CarriedAnimal != null) PutDown(s);
         // Takes it off any other player who held it, so an animal has only one carrier.
         if (a.Carrier != null) a.Carrier.CarriedAnimal = null;
@@ -492,7 +492,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
     {
         if (double.IsNaN(strength) || strength < 1 || strength > StrongestPush)
             throw new ArgumentException($"a push is {1} to {StrongestPush} blocks a second, not {strength}");
-        if (s.State.Out || Phase == MatchPhase.Paused) return;
+        if (s.State.Out || Phase == MatchPhase.Gathering) return;
         // Counts pushes over a window of one second of ticks, starting again once a full second
         // has gone by.
         if (Tick - s.PushesSince >= TickRate) { s.PushesSince = Tick; s.PushesCounted = 0; }
@@ -560,7 +560,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
             toward = NearestPlayer(a, a.Def.Whom, a.Def.Within);
             if (toward == null) move = AnimalMove.Wander;
         }
-        else if (move == AnimalMove.Scripted) move = AnimalMove.Stand;
+        else if (move == AnimalMove.Go) move = AnimalMove.Stand;
         // Nothing is restarted when the behaviour has not changed, so the animal does not start
         // over every tick.
         if (a.Move == move && a.ToPlayer == toward && a.ToAnimal == null) return;

@@ -101,7 +101,7 @@ public sealed partial class Room : IMatch, IBreathMatch, IHoldingMatch, IToolsMa
                 }
                 break;
 
-            case AnimalMove.Goto:
+            case AnimalMove.Go:
                 if (a.GoSpeed != 0) speed = a.GoSpeed;
                 if (a.WayAt >= a.Way.Count && grounded)
                 {
@@ -109,7 +109,7 @@ public sealed partial class Room : IMatch, IBreathMatch, IHoldingMatch, IToolsMa
                     // Arrived means the same column and within one cell of height; the arrived
                     // event then fires once, and the move becomes Stay so it does not fire again.
                     if (from.X == goal.X && from.Z == goal.Z && Math.Abs(from.Y - goal.Y) <= 1)
-                    { a.Move = AnimalMove.Stay; var who = a; Raise("arrived", () => { if (!who.Gone) Mod.Arrived(this, who); }); }
+                    { a.Move = AnimalMove.Stand; var who = a; Raise("arrived", () => { if (!who.Gone) Mod.Arrived(this, who); }); }
                     else if (Tick >= a.PlanAt + (uint)(a.WayGoal == goal && !a.WayThere ? 2 * TickRate : 0))
                         Plan(a, in how, from, goal, 0);
                 }
@@ -397,7 +397,7 @@ public sealed partial class Room : IMatch, IBreathMatch, IHoldingMatch, IToolsMa
         if (wanting) a.BlockedSince = 0;
         switch (a.Move)
         {
-            case AnimalMove.Stay:
+            case AnimalMove.Stand:
                 a.Going = false;
                 break;
 
@@ -412,20 +412,20 @@ public sealed partial class Room : IMatch, IBreathMatch, IHoldingMatch, IToolsMa
                 break;
 
             case AnimalMove.Follow:
-            case AnimalMove.Goto:
+            case AnimalMove.Go:
                 if (!Where(a, out var tx, out var ty, out var tz))
                 { a.Going = false; break; }
 
                 var dx = tx - a.Motion.X;
                 var dz = tz - a.Motion.Z;
                 var dy = ty - a.Motion.Y;
-                if (a.Move == AnimalMove.Goto)
+                if (a.Move == AnimalMove.Go)
                 {
                     //arrived when the mark lies within its footprint and it stands on the ground
                     if (a.GoSpeed != 0) speed = a.GoSpeed;
                     if (Math.Abs(dx) <= def.HalfWidth && Math.Abs(dz) <= def.HalfWidth
                         && Math.Abs(dy) <= def.Height && a.Motion.Grounded)
-                    { a.Going = false; a.Move = AnimalMove.Stay;
+                    { a.Going = false; a.Move = AnimalMove.Stand;
                       var who = a; Raise("arrived", () => { if (!who.Gone) Mod.Arrived(this, who); }); break; }
                 }
                 else
@@ -691,9 +691,9 @@ public sealed partial class Room : IMatch, IBreathMatch, IHoldingMatch, IToolsMa
     {
         var at = new Cell(Fix.Cell(a.Motion.X), Fix.Cell(a.Motion.Y), Fix.Cell(a.Motion.Z));
         // Falling below the void line removes it before any zone or touch events.
-        if (at.Y < Defs.World.VoidY) { PutOut(a, OutReason.TorePast); return; }
+        if (at.Y < Defs.World.VoidY) { PutOut(a, OutReason.Void); return; }
         if ((World.EffectsAt(a.Motion.X, a.Motion.Y, a.Motion.Z) & Blocks.Killing) != 0)
-        { PutOut(a, OutReason.Killed); return; }
+        { PutOut(a, OutReason.Block); return; }
         // Zone and touch events are raised only while the match is playing.
         if (Phase != MatchPhase.Playing) return;
 

@@ -262,7 +262,7 @@ namespace Vellevan.Server
             CheckAnimal(a);
             if (double.IsNaN(strength) || strength < 0d || strength > StrongestPush) throw new ArgumentException(string.Format("a push is 0 to {0} blocks a second across, not {1}", StrongestPush, strength.ToString(CultureInfo.InvariantCulture)));
             if (double.IsNaN(lift) || lift < 0d || lift > 15d) throw new ArgumentException(string.Format("a push lifts 0 to {0} blocks a second, not {1}", 15d, lift.ToString(CultureInfo.InvariantCulture)));
-            if (a.Carrier != null || Phase == MatchPhase.Done) return;
+            if (a.Carrier != null || Phase == MatchPhase.Over) return;
             // Push counts reset once a full second of ticks has passed since the window began, so
             // an animal takes at most 4 pushes per second. Later pushes still pass argument checks
             // and then do nothing.
@@ -423,7 +423,7 @@ namespace Vellevan.Server
             CheckBlast(blast);
             if (by != null && !(by is Session)) throw new ArgumentException("not a player of this match");
             // A finished match ignores explosions quietly, after the arguments have been checked.
-            if (Phase == MatchPhase.Done) return;
+            if (Phase == MatchPhase.Over) return;
             // An over-limit explosion throws rather than being dropped, so callers see the rate
             // limit.
             if (!MayBlast()) throw new InvalidOperationException("at most " + MostBlastsPerTick + " explosions in one tick and " + MostBlastsPerSecond + " in a second");

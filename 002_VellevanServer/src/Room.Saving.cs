@@ -71,9 +71,9 @@ namespace Vellevan.Server
             }
             // What he wore and held in his off hand: worn again, if it is still one.
             var worn = p.Worn.Length > 0 ? Defs.Item(p.Worn) : null;
-            if (worn != null && worn.Kind == ItemKind.Armor) s.State.Worn = worn.Id;
+            if (worn != null && worn.Kind == ItemKind.Armour) s.State.Worn = worn.Id;
             var offhand = !string.IsNullOrEmpty(p.OffHand) ? Defs.Item(p.OffHand) : null;
-            if (offhand != null && offhand.Kind == ItemKind.OffHand) s.State.OffHand = offhand.Id;
+            if (offhand != null && offhand.Kind == ItemKind.Shield) s.State.OffHand = offhand.Id;
             EquippedFromSave(s, p);
             PacksFromSave(s, p);
             // His numbers: those the level still keeps, and none above the most a score can be.

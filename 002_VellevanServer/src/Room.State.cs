@@ -384,7 +384,7 @@ namespace Vellevan.Server
                 if (s.CraftAskedAt != 0 && Tick - s.CraftAskedAt < min) return;
                 s.CraftAskedAt = Tick;
             }
-            if (Phase != MatchPhase.Running || s.State.Out || ByHand) return;
+            if (Phase != MatchPhase.Playing || s.State.Out || ByHand) return;
             // Station making stops when the screen moves to another station, another cell, or
             // between a cell and anywhere. Making by hand goes on.
             if (!(s.Craft == station && (!at.HasValue ? s.CraftAnywhere : !s.CraftAnywhere && s.CraftCell == at.Value))
@@ -472,25 +472,25 @@ namespace Vellevan.Server
             RecipeDef r = Defs.Recipes[recipe];
             // The player needs the right screen open, the recipe known and the station still in
             // reach.
-            if (Phase != MatchPhase.Running || s.State.Out || s.Craft < 0 || r.At != s.Craft
+            if (Phase != MatchPhase.Playing || s.State.Out || s.Craft < 0 || r.At != s.Craft
                 || !KnownBy(s)[recipe] || !StationHere(s)) { SendCraftAnswer(s, answer); return; }
-            if (s.Making >= 0) { answer.Result = CraftResult.Occupied; SendCraftAnswer(s, answer); return; }
+            if (s.Making >= 0) { answer.Result = CraftResult.Busy; SendCraftAnswer(s, answer); return; }
             if (!Ready(s, r, ref answer)) { SendCraftAnswer(s, answer); return; }
             int veto = AskRules(s, r);
-            if (veto != -1) { answer.Result = CraftResult.Barred; answer.Reason = veto >= 0 ? veto : -1; Say(s.Name + " may not make " + r.Name); SendCraftAnswer(s, answer); Dispatch(); return; }
+            if (veto != -1) { answer.Result = CraftResult.NotHere; answer.Reason = veto >= 0 ? veto : -1; Say(s.Name + " may not make " + r.Name); SendCraftAnswer(s, answer); Dispatch(); return; }
             // what was asked with is not trusted to still hold once the mode has decided
-            if (Phase != MatchPhase.Running || s.State.Out || s.Craft != r.At || s.Making >= 0 || !Ready(s, r, ref answer))
+            if (Phase != MatchPhase.Playing || s.State.Out || s.Craft != r.At || s.Making >= 0 || !Ready(s, r, ref answer))
             { SendCraftAnswer(s, answer); Dispatch(); return; }
             // One choice makes 1 to 10 at most.
             count = Math.Max(1, Math.Min(10, count));
-            if (r.TakesMs > 0) { Begin(s, r, count); answer.Result = CraftResult.Began; SendCraftAnswer(s, answer); Dispatch(); return; }
+            if (r.TakesMs > 0) { Begin(s, r, count); answer.Result = CraftResult.Started; SendCraftAnswer(s, answer); Dispatch(); return; }
             // How many times the player's things and counters allow, up to count.
             int takes = Crafting.Times(r, s.State.Hotbar, s.State.Worn, c => s.Counters[c], Defs, count);
             if (Wears(Defs.Item(r.Gives))) takes = Math.Min(takes, 1);   // things that wear down are made one at a time
             if (r.Repairs != 0) takes = Math.Min(takes, 1);              // one tool is mended at a time
             while (takes > 1 && !Fits(s, r, takes, out _, out _)) takes--;   // as many as fit
             Make(s, r, takes);
-            answer.Result = CraftResult.Done; answer.Made = takes;
+            answer.Result = CraftResult.Made; answer.Made = takes;
             Say($"{s.Name} made {r.Name} x{takes}");
             SendCraftAnswer(s, answer);
             int made = takes; Raise("craft", () => Mod.Crafted(this, s, r, made));
@@ -509,22 +509,22 @@ namespace Vellevan.Server
             // Without a grid or an open screen nothing matches, and the answer is Busy.
             int rec = g != null && s.Craft >= 0 ? Grids.Match(g, Defs, s.Craft, out _) : -1;
             var answer = new CraftAnswer { Recipe = Math.Max(0, rec), Result = CraftResult.Busy, Reason = -1 };
-            if (rec < 0 || Phase != MatchPhase.Running || s.State.Out
+            if (rec < 0 || Phase != MatchPhase.Playing || s.State.Out
                 || !StationHere(s)) { SendCraftAnswer(s, answer); return; }
             s.CraftChoseAt = Tick;
             RecipeDef r = Defs.Recipes[rec];
             // Unknown recipes can be taken from the grid only where the world allows it.
             if (!Defs.World.CraftUnknown && !KnownBy(s)[rec]) { SendCraftAnswer(s, answer); return; }
-            if (s.Making >= 0) { answer.Result = CraftResult.Occupied; SendCraftAnswer(s, answer); return; }
+            if (s.Making >= 0) { answer.Result = CraftResult.Busy; SendCraftAnswer(s, answer); return; }
             shortItems.Clear(); shortCounters.Clear();
             // Each kept item needs at least one carried. Each counter payment reports how much is
             // still owed.
             foreach (byte keep in r.Keeps) if (Crafting.Have(s.State.Hotbar, s.State.Worn, keep, Defs) < 1) shortItems.Add(new RecipePart { Item = keep, Count = 1 });
             foreach (Cost c in r.Pays) if (s.Counters[c.Counter] < c.Amount) shortCounters.Add(new Cost { Counter = c.Counter, Amount = c.Amount - s.Counters[c.Counter] });
             if (shortItems.Count > 0 || shortCounters.Count > 0)
-            { answer.Result = CraftResult.Ingredients; answer.Short = shortItems.ToArray(); answer.Owed = shortCounters.ToArray(); SendCraftAnswer(s, answer); return; }
+            { answer.Result = CraftResult.Missing; answer.Short = shortItems.ToArray(); answer.Owed = shortCounters.ToArray(); SendCraftAnswer(s, answer); return; }
             int veto = AskRules(s, r);
-            if (veto != -1) { answer.Result = CraftResult.Barred; answer.Reason = veto >= 0 ? veto : -1; SendCraftAnswer(s, answer); Dispatch(); return; }
+            if (veto != -1) { answer.Result = CraftResult.NotHere; answer.Reason = veto >= 0 ? veto : -1; SendCraftAnswer(s, answer); Dispatch(); return; }
             // what was worked out from what was asked with is not trusted to still hold once the mode has decided
             g = s.State.Grid;
             // The grid must still match the same recipe. ruleRec then says how many times it can
@@ -549,12 +549,12 @@ namespace Vellevan.Server
                 // MakingEnds is the tick the making finishes, from the recipe's time at the
                 // current tick rate.
                 s.Making = r.Id; s.MakingEnds = Tick + (uint)r.Ticks(TickRate); s.MakingLeft = 0; s.OwnDirty = true;
-                answer.Result = CraftResult.Began; SendCraftAnswer(s, answer); Dispatch(); return;
+                answer.Result = CraftResult.Started; SendCraftAnswer(s, answer); Dispatch(); return;
             }
             s.State.Grid = Grids.Take(g, r, count);
             foreach (Cost c in r.Pays) AddCount(s, c.Counter, -c.Amount * count);
             Give(s, r, count);
-            answer.Result = CraftResult.Done; answer.Made = count;
+            answer.Result = CraftResult.Made; answer.Made = count;
             Say($"{s.Name} made {r.Name} x{count} from the grid");
             SendCraftAnswer(s, answer);
             int made = count; Raise("craft", () => Mod.Crafted(this, s, r, made));

@@ -19,8 +19,8 @@ public static class BreathCodec
         w.Write((uint)a.Kind & 3, 2);
         switch (a.Kind)
         {
-            case AimKind.Soul: w.Byte((byte)a.Id); break;
-            case AimKind.Effect: w.Write((uint)a.Id, 14); break;
+            case AimKind.Player: w.Byte((byte)a.Id); break;
+            case AimKind.Animal: w.Write((uint)a.Id, 14); break;
             // A place is only written when asked for. Each axis drops its low 8 bits, and the
             // reader shifts back, so a place returns on a 256-unit grain.
             case AimKind.Place when place: w.Signed(Fix.Small(a.X >> 8), 26); w.Signed(Fix.Small(a.Y >> 8), 24); w.Signed(Fix.Small(a.Z >> 8), 26); break;
@@ -33,9 +33,9 @@ public static class BreathCodec
         switch (a.Kind)
         {
             // A soul byte of 255 is refused.
-            case AimKind.Soul: a.Id = r.Byte(); if (a.Id == 255) r.Refuse(); break;
-            // An effect id of 0 is refused.
-            case AimKind.Effect: a.Id = (int)r.Read(14); if (a.Id == 0) r.Refuse(); break;
+            case AimKind.Player: a.Id = r.Byte(); if (a.Id == 255) r.Refuse(); break;
+            // An animal id of 0 is refused.
+            case AimKind.Animal: a.Id = (int)r.Read(14); if (a.Id == 0) r.Refuse(); break;
             case AimKind.Place:
                 if (place)
                 {

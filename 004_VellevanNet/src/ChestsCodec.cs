@@ -90,8 +90,8 @@ public static class ChestsCodec
 
     private static bool Sent(InvMove m)
     {
-        return m == InvMove.TakeOut || m == InvMove.PutIn
-            || m == InvMove.Split || m == InvMove.SplitSlot || m == InvMove.SplitBack;
+        return m == InvMove.Click || m == InvMove.Shift
+            || m == InvMove.Half || m == InvMove.One || m == InvMove.Gather;
     }
 
     public static void WriteInput(BitWriter w, in PlayerInput input)

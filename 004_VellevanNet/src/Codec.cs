@@ -74,9 +74,9 @@ public static class Codec {
         if (input.Interact) WriteCell(w, input.InteractAt);
         w.Bool(input.Inv.Move != InvMove.None);
         if (input.Inv.Move != InvMove.None) { w.Write((uint)input.Inv.Move, 4); w.Write(input.Inv.Slot, 6); w.Write(input.Inv.To, 4);
-            if (input.Inv.Move == InvMove.SortMark) w.Write(input.Inv.Mask, 25);
+            if (input.Inv.Move == InvMove.Spread) w.Write(input.Inv.Mask, 25);
             // The recipe is clamped to 0..255 to fit 8 bits.
-            if (input.Inv.Move == InvMove.Craft) w.Write((uint)Math.Max(0, Math.Min(255, input.Inv.Recipe)), 8); }
+            if (input.Inv.Move == InvMove.Lay) w.Write((uint)Math.Max(0, Math.Min(255, input.Inv.Recipe)), 8); }
         w.Bool(input.Keeper != 0);
         if (input.Keeper != 0) w.Write(input.Keeper, 5);
         w.Bool(input.Animal != 0);
@@ -121,8 +121,8 @@ public static class Codec {
         if (r.Bool()) {
             // The inventory move is capped at 12 on reading.
             i.Inv = new InvAction { Move = (InvMove)Math.Min(12u, r.Read(4)), Slot = (byte)r.Read(6), To = (byte)r.Read(4) };
-            if (i.Inv.Move == InvMove.SortMark) i.Inv.Mask = r.Read(25);
-            if (i.Inv.Move == InvMove.Craft) i.Inv.Recipe = (int)r.Read(8);
+            if (i.Inv.Move == InvMove.Spread) i.Inv.Mask = r.Read(25);
+            if (i.Inv.Move == InvMove.Lay) i.Inv.Recipe = (int)r.Read(8);
         }
         if (r.Bool()) i.Keeper = (byte)r.Read(5);
         if (r.Bool()) i.Animal = (ushort)r.Read(AnimalIdBits);
@@ -930,7 +930,7 @@ public static class Codec {
             k.Roof = Formula(whereNames);
             k.Hollow = Formula(caveNames);
             // A cave of shape Own must carry its own hollow formula.
-            if (k.Shape == CaveShape.Own && k.Hollow == null) throw new InvalidDataException("a hollow of the level's own has no formula");
+            if (k.Shape == CaveShape.Hollow && k.Hollow == null) throw new InvalidDataException("a hollow of the level's own has no formula");
             caves.Kinds.Add(k);
         }
         for (int i = 0, n = RuleCount(); i < n && !r.Overrun; i++)
@@ -1402,7 +1402,7 @@ public static class Codec {
             if (shaped) {
                 w.Write((uint)b.Shape, 3); w.Bool(b.Aimed);
                 // Varies is clamped to 0..10 here; the reader refuses a value above 10.
-                if (b.Shape == BlockShape.Tuft) w.Write((uint)Math.Max(0, Math.Min(10, b.Varies)), 4);
+                if (b.Shape == BlockShape.Plant) w.Write((uint)Math.Max(0, Math.Min(10, b.Varies)), 4);
                 // Swim is clamped to 10..100 and See to 0..255; the reader refuses a Swim outside
                 // 10..100.
                 if (b.Shape == BlockShape.Liquid) { w.Write((uint)Math.Max(10, Math.Min(100, b.Swim)), 7); w.Write((uint)Math.Max(0, Math.Min(255, b.See)), 8); }
@@ -1521,7 +1521,7 @@ public static class Codec {
                 uint s = r.Read(3);
                 if (s > (uint)BlockShape.Liquid) { s = 0; r.Refuse(); }
                 b.Shape = (BlockShape)s; b.Aimed = r.Bool();
-                if (b.Shape == BlockShape.Tuft) { b.Varies = (int)r.Read(4);
+                if (b.Shape == BlockShape.Plant) { b.Varies = (int)r.Read(4);
                     if (b.Varies > 10) r.Refuse(); }
                 if (b.Shape == BlockShape.Liquid) { b.Swim = (int)r.Read(7); b.See = (int)r.Read(8);
                     if (b.Swim < 10 || b.Swim > 100) r.Refuse(); }

@@ -609,7 +609,7 @@ namespace Vellevan.Net
         public int Bumped { get; private set; }
         public uint ComesBackAt { get; private set; }
         public bool OutOnServer { get; private set; }
-        public bool OutForGood => Joined && OutOnServer && ComesBackAt == 0 && View.Phase != MatchPhase.Waiting;
+        public bool OutForGood => Joined && OutOnServer && ComesBackAt == 0 && View.Phase != MatchPhase.Gathering;
         public const int MostArrows = 96;
         public readonly Dictionary<ushort, ArrowView> Arrows = new();
         public int Corrections { get; private set; }
@@ -876,9 +876,9 @@ namespace Vellevan.Net
                     Cell = locally.Cell,
                     Before = World.Value(locally.Cell),
                     BeforePlaced = World.IsPlaced(locally.Cell),
-                    Placed = locally.Kind == EditKind.Set,
+                    Placed = locally.Kind == EditKind.Place,
                 });
-                if (locally.Kind == EditKind.Set)
+                if (locally.Kind == EditKind.Place)
                     World.Place(locally.Cell, Edits.Settled(World, locally.Cell, locally.Block));
                 else
                     World.Clear(locally.Cell);
@@ -902,7 +902,7 @@ namespace Vellevan.Net
                         BlockSet?.Invoke(cell, getting, 0);
                     }
                 var stem = locally.Cell.Offset(0, 1, 0);
-                if (locally.Kind == EditKind.Grow && World.Plant(stem))
+                if (locally.Kind == EditKind.Mine && World.Plant(stem))
                 {
                     ushort above = World.Get(stem);
                     guesses.Add(new Guess
@@ -2046,7 +2046,7 @@ namespace Vellevan.Net
                 // A placement that went through when first predicted but fails on replay still
                 // uses up one item from the slot. Otherwise the hotbar count would drift away from
                 // the server's.
-                if (redone.Kind != EditKind.Set && inputs[s % Ring].Edit == EditKind.Set
+                if (redone.Kind != EditKind.Place && inputs[s % Ring].Edit == EditKind.Place
                     && guesses.Exists(g => g.Seq == s && g.Placed))
                     Player.TakeOne(ref State, inputs[s % Ring].Slot);
                 predicted[s % Ring] = State;

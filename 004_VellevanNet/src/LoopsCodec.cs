@@ -22,7 +22,7 @@ namespace Vellevan.Net
             {
                 w.String(n.Name ?? "");
                 w.Write((uint)n.At.Where, 2);
-                if (n.At.Where == SoundWhere.Point)
+                if (n.At.Where == SoundWhere.Place)
                 {
                     // Point coordinates are sent with their low 8 bits dropped and clamped to int,
                     // so a position is precise only to steps of 256.
@@ -54,7 +54,7 @@ namespace Vellevan.Net
             {
                 n.Name = r.String();
                 n.At.Where = (SoundWhere)(byte)r.Read(2);
-                if (n.At.Where == SoundWhere.Point)
+                if (n.At.Where == SoundWhere.Place)
                 {
                     n.At.X = (long)BitReader.UnZigZag(r.VarUInt()) << 8;
                     n.At.Y = (long)BitReader.UnZigZag(r.VarUInt()) << 8;

@@ -28,22 +28,22 @@ public static class MovesCodec
             {
                 w.VarUInt(c.At);
                 w.Write((uint)c.Kind, 3);
-                // Sound and stop-sound cues carry an effect and an aim; every other kind carries
+                // Effect and aimed cues carry an effect and an aim; every other kind carries
                 // only a name.
-                if (c.Kind is not CueKind.Sound and not CueKind.StopSound)
+                if (c.Kind is not CueKind.Effect and not CueKind.Aimed)
                 {
                     w.String(c.Name);
                     continue;
                 }
                 // Negative values are written as zero, since the wire holds only unsigned numbers.
                 w.VarUInt((uint)Math.Max(0, c.Effect));
-                w.Bool(c.Target == MoveTarget.Group);
-                if (c.Target == MoveTarget.Group) w.Write((uint)c.Role, 3); else w.VarUInt((uint)Math.Max(0, c.Part));
+                w.Bool(c.Target == MoveTarget.Role);
+                if (c.Target == MoveTarget.Role) w.Write((uint)c.Role, 3); else w.VarUInt((uint)Math.Max(0, c.Part));
                 w.Write((uint)c.Point, 2);
                 w.Write((uint)c.Side, 2);
                 w.VarUInt((uint)Math.Max(0, c.NearGround));
-                // Only a stop-sound goes on to carry its target flag and fade seconds.
-                if (c.Kind != CueKind.StopSound) continue;
+                // Only an aimed cue goes on to carry its target flag and fade seconds.
+                if (c.Kind != CueKind.Aimed) continue;
                 w.Bool(c.AtTarget);
                 w.VarUInt(c.Seconds);
             }
@@ -56,7 +56,7 @@ public static class MovesCodec
     {
         w.Write((uint)t.Target, 2);
         if (t.Target == MoveTarget.Part) w.VarUInt((uint)Math.Max(0, t.Part));
-        else if (t.Target == MoveTarget.Group) w.Write((uint)t.Role, 3);
+        else if (t.Target == MoveTarget.Role) w.Write((uint)t.Role, 3);
         w.Write((uint)t.Side, 2);
         w.Bool(t.OutOfStep);
         w.VarUInt((uint)t.At.Length);
@@ -100,13 +100,13 @@ public static class MovesCodec
             track.Part = (int)Math.Min(r.VarUInt(), 1000u);
             if (view || figure == null || track.Part >= figure.Parts.Count) { r.Refuse(); return null; }
         }
-        else if (track.Target == MoveTarget.Group)
+        else if (track.Target == MoveTarget.Role)
         {
             track.Role = (PartMoves)r.Read(3);
             // a view's group can only be the body
-            if (track.Role == PartMoves.None || (int)track.Role > 5 || view && track.Role != PartMoves.Body) { r.Refuse(); return null; }
+            if (track.Role == PartMoves.Still || (int)track.Role > 5 || view && track.Role != PartMoves.Arm) { r.Refuse(); return null; }
         }
-        else if (view && track.Target == MoveTarget.Path) { r.Refuse(); return null; }
+        else if (view && track.Target == MoveTarget.Whole) { r.Refuse(); return null; }
         track.Side = (MoveSide)r.Read(2);
         track.OutOfStep = r.Bool();
         uint n = r.VarUInt();
@@ -125,7 +125,7 @@ public static class MovesCodec
         }
         uint mask = r.Read(6);
         // a track moves by naming a pivot; none named moves nothing, and a group outside a view only turns
-        if (mask == 0 || track.Target == MoveTarget.Group && !view && (mask >> 3) != 0) { r.Refuse(); return null; }
+        if (mask == 0 || track.Target == MoveTarget.Role && !view && (mask >> 3) != 0) { r.Refuse(); return null; }
         // Stopping on overrun keeps a short stream from filling arrays with padding.
         for (int p = 0; p < 6 && !r.Overrun; p++)
         {
@@ -190,30 +190,30 @@ public static class MovesCodec
                 // The clamp keeps the time within a ushort before it is compared with the length.
                 var cue = new MoveCue { At = (ushort)Math.Min(r.VarUInt(), 65535u), Kind = (CueKind)r.Read(3) };
                 if (cue.At > length || (int)cue.Kind > 3) { r.Refuse(); return; }
-                if (cue.Kind is not CueKind.Sound and not CueKind.StopSound)
+                if (cue.Kind is not CueKind.Effect and not CueKind.Aimed)
                 {
                     cue.Name = r.String() ?? "";
-                    // A picture cue may use any picture name, while the other named kinds need a
+                    // A sound cue may use any picture name, while the other named kinds need a
                     // name that Pictures.IsName accepts.
-                    if (cue.Kind == CueKind.Picture ? !Pictures.IsAnyName(cue.Name) : !Pictures.IsName(cue.Name)) { r.Refuse(); return; }
+                    if (cue.Kind == CueKind.Sound ? !Pictures.IsAnyName(cue.Name) : !Pictures.IsName(cue.Name)) { r.Refuse(); return; }
                 }
                 else
                 {
                     // an index, a target and two points — bounded; the seconds, bounded
                     cue.Effect = (int)Math.Min(r.VarUInt(), 1000u);
-                    if (r.Bool()) { cue.Target = MoveTarget.Group; cue.Role = (PartMoves)r.Read(3); }
+                    if (r.Bool()) { cue.Target = MoveTarget.Role; cue.Role = (PartMoves)r.Read(3); }
                     else { cue.Target = MoveTarget.Part; cue.Part = (int)Math.Min(r.VarUInt(), 1000u); }
                     cue.Point = (CuePoint)r.Read(2);
                     cue.Side = (MoveSide)r.Read(2);
                     cue.NearGround = (int)Math.Min(r.VarUInt(), 100000u);
-                    bool aimed = cue.Target == MoveTarget.Group
-                        ? cue.Role != PartMoves.None && (int)cue.Role <= 5
+                    bool aimed = cue.Target == MoveTarget.Role
+                        ? cue.Role != PartMoves.Still && (int)cue.Role <= 5
                         : figure != null && cue.Part < figure.Parts.Count;
                     // A group-aimed cue is never checked against the figure, so it stays valid
                     // even with no body.
                     if (cue.Effect >= d.Effects.Count || !aimed || (int)cue.Point > 2 || (int)cue.Side > 2 || cue.NearGround > 256)
                     { r.Refuse(); return; }
-                    if (cue.Kind == CueKind.StopSound)
+                    if (cue.Kind == CueKind.Aimed)
                     {
                         cue.AtTarget = r.Bool();
                         uint seconds = r.VarUInt();

@@ -41,7 +41,7 @@ public static class PlayerStatesCodec
     {
         w.Write((uint)t.Kind, 4);
         if (t.Kind == PlayerMeasure.Chance) return;                        // a chance has nothing more to say
-        if (t.Kind == PlayerMeasure.Condition || t.Kind == PlayerMeasure.Battering) { w.VarUInt((uint)Math.Max(0, t.Word)); return; }
+        if (t.Kind == PlayerMeasure.Condition || t.Kind == PlayerMeasure.Holding) { w.VarUInt((uint)Math.Max(0, t.Word)); return; }
 
         // Example: 1.25 seconds travels as 125; the reader divides by 100 to get it back.
         w.Int((int)Math.Round(t.Lo * Hundredths));
@@ -95,7 +95,7 @@ public static class PlayerStatesCodec
         if (test.Kind == PlayerMeasure.Chance) return test;
         if ((int)test.Kind > 9)
         { r.Refuse($"a player's state tests measure {(int)test.Kind}, which no game knows"); return test; }
-        if (test.Kind == PlayerMeasure.Condition || test.Kind == PlayerMeasure.Battering)
+        if (test.Kind == PlayerMeasure.Condition || test.Kind == PlayerMeasure.Holding)
         {
             test.Word = (int)Math.Min(int.MaxValue, r.VarUInt());
             if (test.Kind == PlayerMeasure.Condition && test.Word >= d.PlayerConditions.Count)

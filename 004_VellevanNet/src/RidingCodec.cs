@@ -41,7 +41,7 @@ namespace Vellevan.Net
                     w.Signed(Round(st.Z * 4f), 10);           // wire
                     w.Signed(st.Facing, 9);
                     w.Bool(st.Driver);
-                    w.Bool(st.Pose == SeatPose.Stand);
+                    w.Bool(st.Pose == SeatPose.Astride);
                 }
             }
 
@@ -83,7 +83,7 @@ namespace Vellevan.Net
                         Z = r.Signed(10) / 4f,
                         Facing = r.Signed(9),
                         Driver = r.Bool(),
-                        Pose = r.Bool() ? SeatPose.Stand : SeatPose.Sit
+                        Pose = r.Bool() ? SeatPose.Astride : SeatPose.Sit
                     };
                     if (st.Part >= fg.Parts.Count) { r.Refuse("Saddle on a part the figure does not have."); return; }
                     fg.Seats.Add(st);

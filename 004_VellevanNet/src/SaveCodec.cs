@@ -196,7 +196,7 @@ namespace Vellevan.Net
         {
             w.Write((uint)v.Kind, 2);
             if (v.Kind == MemoryKind.Number) ZigZag(w, v.Thousandths);
-            else if (v.Kind == MemoryKind.Truth) w.Bool(v.Flag);
+            else if (v.Kind == MemoryKind.Flag) w.Bool(v.Flag);
             else w.String(v.Word ?? "");
             if (v.Kind == MemoryKind.Player) w.String(v.Who ?? "");
         }
@@ -207,8 +207,8 @@ namespace Vellevan.Net
             // cover all four.
             MemoryKind kind = (MemoryKind)r.Read(2);
             if (kind == MemoryKind.Number) return new MemoryValue { Kind = kind, Thousandths = ZigZag(r) };
-            if (kind == MemoryKind.Truth) return MemoryValue.Yes(r.Bool());
-            if (kind == MemoryKind.Name) return MemoryValue.Named(r.String());
+            if (kind == MemoryKind.Flag) return MemoryValue.Yes(r.Bool());
+            if (kind == MemoryKind.Word) return MemoryValue.Named(r.String());
             // These two strings are read in the same order Value writes them: the word first, then
             // Who.
             if (kind == MemoryKind.Player) return MemoryValue.OfPlayer(r.String(), r.String());
@@ -385,7 +385,7 @@ namespace Vellevan.Net
                     (TextValueKind kind, string word, long whole) = l.Values[i];
                     w.Write((uint)kind, 2);
                     if (kind == TextValueKind.Number) ZigZag(w, whole);
-                    else if (kind != TextValueKind.Length) w.String(word ?? "");
+                    else if (kind != TextValueKind.Player) w.String(word ?? "");
                 }
             }
         }
@@ -400,7 +400,7 @@ namespace Vellevan.Net
                 {
                     TextValueKind kind = (TextValueKind)r.Read(2);
                     if (kind == TextValueKind.Number) l.Values.Add((kind, "", ZigZag(r)));
-                    else if (kind == TextValueKind.Length) l.Values.Add((kind, "", 0));
+                    else if (kind == TextValueKind.Player) l.Values.Add((kind, "", 0));
                     else l.Values.Add((kind, r.String(), 0));
                 }
                 into.Add(l);

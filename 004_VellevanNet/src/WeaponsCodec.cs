@@ -56,7 +56,7 @@ public static class WeaponsCodec
         if (r.Overrun || !r.Bool()) return;
         // The fist is rebuilt from scratch instead of patched, so nothing carries over from the
         // old fist.
-        var f = new ItemDef { Name = "fist", Kind = ItemKind.Weapon };
+        var f = new ItemDef { Name = "fist", Kind = ItemKind.Sword };
         ReadFist(r, f);
         f.Grip = ReadGrip(r, d);
         d.Fist = f;
@@ -198,7 +198,7 @@ public static class WeaponsCodec
         s.Windup = (int)Math.Min(100_000, r.VarUInt());
         if (r.Bool()) s.AttackSpeed = r.Int();
         if (!r.Bool()) return;
-        var f = new ItemDef { Name = "fist", Kind = ItemKind.Weapon };
+        var f = new ItemDef { Name = "fist", Kind = ItemKind.Sword };
         ReadFist(r, f);
         s.Fist = f;
     }

@@ -43,7 +43,7 @@ public static class WordsCodec
             case MarkerAimKind.None: return;
             case MarkerAimKind.Player: w.Byte((byte)a.Id); break;
             case MarkerAimKind.Animal: w.Write((uint)a.Id, 14); break;
-            case MarkerAimKind.Label: w.Write((uint)a.Id, 16); break;
+            case MarkerAimKind.Thing: w.Write((uint)a.Id, 16); break;
             default:
                 // The position loses its low eight bits and is squeezed into its field width, so
                 // aims round to whole units.
@@ -72,7 +72,7 @@ public static class WordsCodec
             case MarkerAimKind.None: return a;
             case MarkerAimKind.Player: a.Id = r.Byte(); break;
             case MarkerAimKind.Animal: a.Id = (int)r.Read(14); break;
-            case MarkerAimKind.Label: a.Id = (int)r.Read(16); break;
+            case MarkerAimKind.Thing: a.Id = (int)r.Read(16); break;
             default:
                 a.X = r.Signed(26) << PosShift;
                 a.Y = r.Signed(UpBits) << PosShift;
@@ -150,7 +150,7 @@ public static class WordsCodec
     /// carries a player's own lines, watch and marker—or a single flag when there is none.
     public static void WriteOwn(BitWriter w, OwnView o)
     {
-        var any = o.Lines.Count > 0 || o.Watch != WatchState.Off || o.Marker.On;
+        var any = o.Lines.Count > 0 || o.Watch != WatchState.None || o.Marker.On;
         w.Bool(any);
         if (!any) return;
         var n = Math.Min(MostLines, o.Lines.Count);
@@ -158,7 +158,7 @@ public static class WordsCodec
         w.Write((uint)n, 3);
         for (var i = 0; i < n; i++) Codec.WriteText(w, o.Lines[i]);
         w.Write((uint)o.Watch, 2);
-        if (o.Watch != WatchState.Off) w.UInt(o.WatchTick);
+        if (o.Watch != WatchState.None) w.UInt(o.WatchTick);
         WriteAim(w, o.Marker);
     }
 
@@ -174,7 +174,7 @@ public static class WordsCodec
         // Watch has three states, so the fourth two-bit value is refused.
         if (w > 2) { r.Refuse(); return; }
         o.Watch = (WatchState)w;
-        if (o.Watch != WatchState.Off) o.WatchTick = r.UInt();
+        if (o.Watch != WatchState.None) o.WatchTick = r.UInt();
         o.Marker = ReadAim(r);
     }
 

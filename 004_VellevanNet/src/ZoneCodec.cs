@@ -59,9 +59,9 @@ public static class ZoneCodec
     public static void WriteZone(BitWriter w, Zone z)
     {
         w.Write((uint)z.Show, 2);
-        if (z.Show == ZoneShow.Colour) w.Write((uint)(z.Colour & 0xFFFFFF), 24);
-        else if (z.Show == ZoneShow.Block) w.VarUInt(z.Block);
-        if (z.Show != ZoneShow.Off) w.Bool(z.Shown);
+        if (z.Show == ZoneShow.Wall) w.Write((uint)(z.Colour & 0xFFFFFF), 24);
+        else if (z.Show == ZoneShow.Pool) w.VarUInt(z.Block);
+        if (z.Show != ZoneShow.None) w.Bool(z.Shown);
         WritePhysics(w, z.Physics);
         w.Bool(z.Move is not null);
         if (z.Move is not null)
@@ -82,10 +82,10 @@ public static class ZoneCodec
     public static void ReadZone(BitReader r, Zone z, Definitions defs, World world)
     {
         var show = r.Read(2);
-        if (show > (uint)ZoneShow.Block) { r.Refuse(); return; }
+        if (show > (uint)ZoneShow.Pool) { r.Refuse(); return; }
         z.Show = (ZoneShow)show;
-        if (z.Show == ZoneShow.Colour) z.Colour = (int)r.Read(24);
-        else if (z.Show == ZoneShow.Block)
+        if (z.Show == ZoneShow.Wall) z.Colour = (int)r.Read(24);
+        else if (z.Show == ZoneShow.Pool)
         {
             var b = r.VarUInt();
             // Block 0 is not allowed, and the number must be a loaded block index.
@@ -93,7 +93,7 @@ public static class ZoneCodec
             z.Block = (ushort)b;
         }
 
-        if (z.Show != ZoneShow.Off) z.Shown = r.Bool();
+        if (z.Show != ZoneShow.None) z.Shown = r.Bool();
         z.Physics = ReadPhysics(r);
         if (r.Bool())
         {

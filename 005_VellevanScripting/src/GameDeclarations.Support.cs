@@ -10,7 +10,7 @@ namespace Vellevan.Scripting
         public string Name = "", Blurb = "";
         public int MinPlayers, MaxPlayers;
         public bool Stays;
-        public Play Play = Play.First;
+        public Play Play = Play.PartyOnly;
         public readonly List<TeamDecl> Teams = new List<TeamDecl>();
         public readonly List<OptionDecl> Options = new List<OptionDecl>();
     }

@@ -1066,11 +1066,11 @@ namespace Vellevan.Scripting
             if (v.TryRead<LuaBody>(out LuaBody b))
             {
                 if (b.Gone) throw new ScriptFail($"{call}: that {(b.Ref.IsAnimal ? "animal" : "player")} is gone");
-                return new StageWay { Kind = WayKind.Toward, Body = b.Ref };
+                return new StageWay { Kind = WayKind.Body, Body = b.Ref };
             }
             // Anything else must be a place. Place raises the mistake when it is not one.
             StagePlace place = Place(v, call);
-            return new StageWay { Kind = WayKind.Point, X = place.X, Y = place.Y, Z = place.Z };
+            return new StageWay { Kind = WayKind.Place, X = place.X, Y = place.Y, Z = place.Z };
         }
 
         // One number between two, or a mistake told in the given words.

@@ -50,7 +50,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
             ReadItemNumbers(fs, it);
             ReadToolItem(fs, name, kind, it);
             // light: a torch
-            if (fs.Has("light")) it.Light = ReadMovingLight(fs, "items." + name, "light", ShadowRule.None);
+            if (fs.Has("light")) it.Light = ReadMovingLight(fs, "items." + name, "light", ShadowRule.Off);
             // the picture the item is shown with
             if (fs.Has("look"))
             {
@@ -66,7 +66,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                 // an item that says nothing is shown with the looks a skinless level uses, and needs the picture
                 var needed = ItemLooks.Default(kind switch
                 {
-                    "sword" => ItemKind.Sword, "bow" => ItemKind.Bow, "ammo" => ItemKind.Arrow, "tool" => ItemKind.Tool,
+                    "sword" => ItemKind.Sword, "bow" => ItemKind.Bow, "ammo" => ItemKind.Ammo, "tool" => ItemKind.Tool,
                     "armour" => ItemKind.Armour, "throw" => ItemKind.Throw, "use" => ItemKind.Use, "material" => ItemKind.Material,
                     "shield" => ItemKind.Shield, "charm" => ItemKind.Charm, _ => ItemKind.Food,
                 });

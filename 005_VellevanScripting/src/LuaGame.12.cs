@@ -360,7 +360,7 @@ namespace Vellevan.Scripting
 		{
 			SoundAt at = new SoundAt
 			{
-				Where = SoundWhere.World
+				Where = SoundWhere.Ears
 			};
 			bool loop = false;
 			float volume = 1f;
@@ -405,7 +405,7 @@ namespace Vellevan.Scripting
 			}
 			// A sound that neither loops nor has a place is just play(name), so the options table
 			// is rejected rather than ignored.
-			if (!loop && at.Where == SoundWhere.World)
+			if (!loop && at.Where == SoundWhere.Ears)
 			{
 				throw new ScriptFail($"play(\"{name}\", {{ ... }}) without at or loop is play(\"{name}\"): say where it is heard (at = p, at = a, at = {{ x, y, z }}) or loop = true");
 			}
@@ -477,7 +477,7 @@ namespace Vellevan.Scripting
 			Within(num, num2, num3, "play");
 			return new SoundAt
 			{
-				Where = SoundWhere.Point,
+				Where = SoundWhere.Place,
 				X = num,
 				Y = num2,
 				Z = num3

@@ -313,7 +313,7 @@ namespace Vellevan.Scripting {
 				}
 			}
 			foreach (ItemDef item in defs.Items)
-				if (item.Kind != ItemKind.None) Need(item.ShownLook, "the item \"" + item.Name + "\"");
+				if (item.Kind != ItemKind.Block) Need(item.ShownLook, "the item \"" + item.Name + "\"");
 			foreach (ThingDef thing in defs.Things)
 				Need(thing.Look, "the pickup \"" + thing.Name + "\"");
 			foreach (CounterDef counter in defs.Counters)

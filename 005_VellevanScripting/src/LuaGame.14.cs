@@ -201,7 +201,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         defs.World.Building = r.Building;
         defs.World.Flying = r.Flying;
         defs.World.Compass = r.Compass;
-        defs.World.Aim = r.Aim == "face" ? AimLines.Face : r.Aim == NoWord ? AimLines.None : AimLines.FootAndCrosshair;
+        defs.World.Aim = r.Aim == "face" ? AimLines.Face : r.Aim == NoWord ? AimLines.None : AimLines.Block;
         defs.World.AimColour = r.AimColour;
         // Gravity and reach change only when the card sets them; otherwise the engine values stay.
         if (r.Gravity is { } cg) defs.World.Gravity = Fix.From(cg);
@@ -218,7 +218,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         defs.World.DamageNumbers = r.DamageNumbers;
         // -1 marks that the card set no hit gap, so the engine's own gap applies.
         defs.World.HitGapMs = r.HitGap is { } hg ? (int)Math.Round(hg * 1000) : -1;   // card says seconds; World keeps the cooldown in ms
-        defs.World.Watch = r.Watch == "team" ? WatchRule.Team : r.Watch == NoWord ? WatchRule.None : WatchRule.Player;
+        defs.World.Watch = r.Watch == "team" ? WatchRule.Team : r.Watch == NoWord ? WatchRule.None : WatchRule.All;
         defs.World.OnOut = r.OnOut == "lose" ? OnOut.Lose : r.OnOut == "drop" ? OnOut.Drop : OnOut.Keep;
         // Ammo and lower-to links are resolved in a second pass, below. Trail and breaks refer to
         // blocks, which already exist at this point.
@@ -228,13 +228,13 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                 Name = it.Name,
                 Kind = it.Kind switch
                 {
-                    "block" => ItemKind.Block, "sword" => ItemKind.Melee, "bow" => ItemKind.Bow,
+                    "block" => ItemKind.Block, "sword" => ItemKind.Sword, "bow" => ItemKind.Bow,
                     "ammo" => ItemKind.Ammo, "tool" => ItemKind.Tool, "armour" => ItemKind.Armour,
-                    "throw" => ItemKind.Throwable, "use" => ItemKind.Use, "material" => ItemKind.Material,
-                    "shield" => ItemKind.Shield, "charm" => ItemKind.Charm, _ => ItemKind.Other
+                    "throw" => ItemKind.Throw, "use" => ItemKind.Use, "material" => ItemKind.Material,
+                    "shield" => ItemKind.Shield, "charm" => ItemKind.Charm, _ => ItemKind.Food
                 },
                 Numbers = it.Numbers.ToArray(),
-                When = it.When == "held" ? ItemWhen.Show : it.When == "worn" ? ItemWhen.Wear : ItemWhen.Later,
+                When = it.When == "held" ? ItemWhen.Held : it.When == "worn" ? ItemWhen.Worn : ItemWhen.Carried,
                 Light = it.Light?.Copy(),
                 Block = it.Block != null ? defs.Block(it.Block).Id : (ushort)0,
                 // Count is how many, for stackable kinds; a bow without its own ammo carries its arrows
@@ -253,7 +253,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                 OnOut = it.OnOut switch
                 {
                     "keep" => ItemOnOut.Keep, "lose" => ItemOnOut.Lose, "drop" => ItemOnOut.Drop, "lower" => ItemOnOut.Lower,
-                    _ => ItemOnOut.Break
+                    _ => ItemOnOut.AsRules
                 }
             });
         foreach (ItemDecl it in Declared.Items)

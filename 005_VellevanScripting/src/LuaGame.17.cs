@@ -30,7 +30,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                 if (st.Kind == MapRecipe.StepKind.Cells)
                     foreach (var c in st.Cells)
                     { if (asking.IsPlant(c.Value.Kind())) plants.Add((c.X, c.Y, c.Z)); }
-                else if (st.Kind == MapRecipe.StepKind.Box && asking.IsPlant(st.Value.Kind()))
+                else if (st.Kind == MapRecipe.StepKind.Fill && asking.IsPlant(st.Value.Kind()))
                     for (var y = st.Y0; y <= st.Y1; y++)
                         for (var z = st.Z0; z <= st.Z1; z++)
                             for (var x = st.X0; x <= st.X1; x++) plants.Add((x, y, z));
@@ -257,7 +257,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                     Effects = p.Effects, Hurt = p.Hurt, Heal = p.Heal,
                     Air = p.Air != null && !p.Air.Empty ? p.Air : null, Physics = p.Physics?.Copy(),
                     Show = p.Show, Colour = p.Colour,
-                    Block = p.Show == ZoneShow.Blocks ? Block(p.Block) : (ushort)0,
+                    Block = p.Show == ZoneShow.Pool ? Block(p.Block) : (ushort)0,
                     Shown = p.Shown,
                 });
         // The level's own animals.

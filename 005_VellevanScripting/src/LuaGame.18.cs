@@ -183,7 +183,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules {
 			// Texts may be declared in any file, so this check waits until every file has been
 			// read.
 			if (k.Meters != null) foreach (MeterRule m in k.Meters) if (m.Shown.Length > 0 && !Declared.Texts.ContainsKey(m.Shown)) throw new ScriptFail($"animals.{k.Name}.meters.{m.Name}.shown \"{m.Shown}\" is not a key of texts{Words.Suggest(m.Shown, Declared.Texts.Keys)}: the bar's word is the level's own, like texts {{ {(Words.IsId(m.Shown) ? m.Shown : "stamina_word")} = \"Stamina\" }}", 0);
-			if (k.Remembers != null) foreach (MemoryName m in k.Remembers) if (m.Start.Kind == MemoryKind.Name && !levelWords.Contains(m.Start.Word)) throw new ScriptFail($"animals.{k.Name}.remembers.{m.Name} starts as \"{m.Start.Word}\", which is none of the level's names{Words.Suggest(m.Start.Word, levelWords)}. A remembered word is the name of an item, a block, a kit, a counter, a kind of animal, a team or a text's key (or \"none\"), and \"player\" keeps a player", m.Line);
+			if (k.Remembers != null) foreach (MemoryName m in k.Remembers) if (m.Start.Kind == MemoryKind.Word && !levelWords.Contains(m.Start.Word)) throw new ScriptFail($"animals.{k.Name}.remembers.{m.Name} starts as \"{m.Start.Word}\", which is none of the level's names{Words.Suggest(m.Start.Word, levelWords)}. A remembered word is the name of an item, a block, a kit, a counter, a kind of animal, a team or a text's key (or \"none\"), and \"player\" keeps a player", m.Line);
 		}
 		// The 256 bound is on the sum across all kinds, not on each kind.
 		if (meters > 256) throw new ScriptFail($"the level's kinds have {meters} meters together; a level has at most 256 (the bound is on them all, not on each kind)", 0);

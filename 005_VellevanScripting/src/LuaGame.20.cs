@@ -87,7 +87,7 @@ namespace Vellevan.Scripting
                 // Body is -1 when the movement names no body.
                 move.Def.Body = move.BodyName != null ? defs.FigureIndex(move.BodyName) : -1;
                 for (int i = 0; i < move.Def.Cues.Length; i++)
-                    if (move.Def.Cues[i].Kind == CueKind.Effect || move.Def.Cues[i].Kind == CueKind.Emit)
+                    if (move.Def.Cues[i].Kind == CueKind.Effect || move.Def.Cues[i].Kind == CueKind.Aimed)
                         move.Def.Cues[i].Effect = defs.EffectIndex(move.EffectNames[i]);
                 // Each index is taken before its Add, so it equals the movement's position in
                 // defs.Moves.
@@ -319,8 +319,8 @@ namespace Vellevan.Scripting
             {
                 var value = f["shadows"];
                 // True and false set Always and Never; only "own" gives OwnGame.
-                if (value.Type == LuaValueType.Boolean) made.Shadows = value.Read<bool>() ? ShadowRule.Always : ShadowRule.Never;
-                else if (value.Type == LuaValueType.String && value.Read<string>() == "own") made.Shadows = ShadowRule.OwnGame;
+                if (value.Type == LuaValueType.Boolean) made.Shadows = value.Read<bool>() ? ShadowRule.On : ShadowRule.Off;
+                else if (value.Type == LuaValueType.String && value.Read<string>() == "own") made.Shadows = ShadowRule.Own;
                 else throw f.Fail($"{where}.shadows is \"own\" (only in its carrier's own game), true (in every game) or false; not " + Fields.Show(value), "shadows");
             }
             return made;
@@ -358,7 +358,7 @@ namespace Vellevan.Scripting
                 var at = f.Has("at") ? Decimals(f, "at", 3, "at = { -5, 4, 12 } (squares from the part's middle: x to the right, y up, z ahead)", -FurthestFollow, FurthestFollow, 0.25) : new double[3];
                 // Tilt and turn are rounded to whole degrees, so 12.6 becomes 13.
                 float tilt = (float)Math.Round(f.Number("tilt", 0, -89, 89)), turn = (float)Math.Round(f.Number("turn", 0, -180, 180));
-                figure.Lights.Add(new BodyLight { Part = part, X = (float)at[0], Y = (float)at[1], Z = (float)at[2], Tilt = tilt, Turn = turn, Light = LightFrom(f, $"{where}.lights[{i + 1}]", ShadowRule.Always) });
+                figure.Lights.Add(new BodyLight { Part = part, X = (float)at[0], Y = (float)at[1], Z = (float)at[2], Tilt = tilt, Turn = turn, Light = LightFrom(f, $"{where}.lights[{i + 1}]", ShadowRule.On) });
             }
         }
         void MovingLightMethods(Dictionary<string, LuaValue> methods)
@@ -372,7 +372,7 @@ namespace Vellevan.Scripting
                 if (light.Type == LuaValueType.Table)
                 {
                     var f = new Fields(this, light.Read<LuaTable>(), "p:light", "p:light", script.CallerLine(), null, "A light", LightFields);
-                    made = LightFrom(f, "p:light", ShadowRule.OwnGame);
+                    made = LightFrom(f, "p:light", ShadowRule.Own);
                 }
                 else if ((light.Type != LuaValueType.Boolean || light.Read<bool>()) && light.Type != LuaValueType.Nil) throw new ScriptFail(
                     "p:light({ reach = 6, colour = \"#80FFC0\" }) gives a player a light of their own; p:light(false) takes it away; not " + Fields.Show(light), 0);
@@ -405,7 +405,7 @@ namespace Vellevan.Scripting
             // A beam takes only one colour, and this check comes before LightFrom, which would
             // accept a list.
             if (f.Has("colour") && f["colour"].Type == LuaValueType.Table) throw f.Fail($"{where}.beam.colour is one colour, like colour = \"#FFE8B0\": a block's beam is worked into the world's light once and does not step through colours (a light that blinks goes on a body: lights = {{ ... }})", "colour");
-            made.Beam = LightFrom(f, where + ".beam", ShadowRule.Never);
+            made.Beam = LightFrom(f, where + ".beam", ShadowRule.Off);
             // Tilt and turn are read from the same table as the light, so the beam's fields must
             // allow them.
             made.BeamTilt = (float)Math.Round(f.Number("tilt", 0, -89, 89));

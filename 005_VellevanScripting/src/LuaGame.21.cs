@@ -689,8 +689,8 @@ namespace Vellevan.Scripting
             string unit, shown;
             switch (measure)
             {
-                case PlayerMeasure.Turn: unit = "degrees a second"; break;
-                case PlayerMeasure.Climb: case PlayerMeasure.Fall: unit = "blocks"; break;
+                case PlayerMeasure.Turning: unit = "degrees a second"; break;
+                case PlayerMeasure.Altitude: case PlayerMeasure.Height: unit = "blocks"; break;
                 default: unit = "blocks a second"; break;
             }
             shown = strength ? name + " = { 5, 12 }" : name + " = { 4 } (" + name + " 4 or more) or " + name + " = { 0, 2 }";

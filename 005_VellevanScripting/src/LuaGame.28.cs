@@ -189,7 +189,7 @@ namespace Vellevan.Scripting
             }
             // With no shape, a whole block, the way counts as Turned, so a facing is allowed and
             // optional but a corner is refused below.
-            var way = shape?.Way ?? ShapeWay.Turned;
+            var way = shape?.Way ?? ShapeWay.Facing;
             if (way == ShapeWay.Corner)
             {
                 if (w.Facing != null)

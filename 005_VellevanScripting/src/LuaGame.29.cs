@@ -141,7 +141,7 @@ public sealed partial class LuaGame : Api.Mod, Api.ISiteMaker, Api.ISiteRules
                             throw PieceFail(p, "team", "site " + s.Name + ": a site's zone belongs to no team: a site is the same whoever plays it");
                         if ((p.Hurt > 0 || p.Heal > 0) && Declared.Rules.Health == 0)
                             throw PieceFail(p, p.Hurt > 0 ? "hurt" : "heal", "zone \"" + p.Name + "\" hurts or heals, but the game has no health: declare it in rules { health = 20 }");
-                        if (p.Show == ZoneShow.Block)
+                        if (p.Show == ZoneShow.Pool)
                             block(p);
                         break;
                     case "mark":
@@ -339,8 +339,8 @@ public sealed partial class LuaGame : Api.Mod, Api.ISiteMaker, Api.ISiteRules
         // The copy's index is the count before it is added at the end, so it matches its position
         // in map.Sites.
         var placed = new SiteCopy { Name = p.Name, Site = s.Name, Scope = scope, Wakes = s.Wakes, Index = map.Sites.Count };
-        var effects = (s.Building == false ? ZoneEffect.NoBuilding : ZoneEffect.None)
-            | (s.Breaking == false ? ZoneEffect.NoBreaking : ZoneEffect.None);
+        var effects = (s.Building == false ? ZoneEffect.NoBuild : ZoneEffect.None)
+            | (s.Breaking == false ? ZoneEffect.NoBreak : ZoneEffect.None);
         // The whole copy is a zone with no team that carries the site's building and breaking
         // bans, which every inner zone also takes.
         map.Zones.Add(new Zone { Name = p.Name, Tag = s.Name, Team = -1, Copy = true, Min = scope.Min, Max = scope.Max, Effects = effects });
@@ -366,7 +366,7 @@ public sealed partial class LuaGame : Api.Mod, Api.ISiteMaker, Api.ISiteRules
                         Air = y.Air is { Empty: false } ? y.Air : null,
                         Show = y.Show,
                         Colour = y.Colour,
-                        Block = y.Show == ZoneShow.Block ? defs.Block(y.Block).Id : (ushort)0,
+                        Block = y.Show == ZoneShow.Pool ? defs.Block(y.Block).Id : (ushort)0,
                         Shown = y.Shown,
                     });
                     break;

@@ -199,7 +199,7 @@ namespace Vellevan.Scripting
             // With no look given, the atlas is painted when the terrain has a regions map and
             // plain land otherwise, so a level gains the painted look once it adds regions.
             var at = new AtlasDef { Look = d.Look == null ? (Declared.Terrain != null && Declared.Terrain.Regions != null && Declared.Terrain.Regions.Map != null ? AtlasLook.Painted : AtlasLook.Land)
-                    : (d.Look == "painted" ? AtlasLook.Painted : d.Look == "land" ? AtlasLook.Land : AtlasLook.Named),
+                    : (d.Look == "painted" ? AtlasLook.Painted : d.Look == "land" ? AtlasLook.Land : AtlasLook.Picture),
                 Picture = d.Look != null && d.Look != "painted" && d.Look != "land" ? d.Look : "",
                 Fog = d.Fog == "team" ? AtlasFog.Team : d.Fog == PlayerWord ? AtlasFog.Player : d.Fog == NoWord ? AtlasFog.None : AtlasFog.Party,
                 Reveal = d.Reveal, ZoomLeast = d.ZoomLeast, ZoomMost = d.ZoomMost,
@@ -208,7 +208,7 @@ namespace Vellevan.Scripting
             // and adds only what is listed.
             if (d.Shows != null) { at.Shows = AtlasShows.None;
                 foreach (string shown in d.Shows) at.Shows |= shown == "party" ? AtlasShows.Party : shown == "sites" ? AtlasShows.Sites
-                    : shown == "regions" ? AtlasShows.Regions : shown == "markers" ? AtlasShows.Markers : AtlasShows.Animals; }
+                    : shown == "regions" ? AtlasShows.Regions : shown == "markers" ? AtlasShows.Markers : AtlasShows.Players; }
             // Every icon name was checked against Atlas.Icons when it was read, so IndexOf finds
             // it here and the byte cast keeps the icon's position.
             if (d.Markers != null) at.Icons = d.Markers.ConvertAll(delegate (string m) { return (byte)Array.IndexOf(Atlas.Icons, m); }).ToArray();

@@ -150,7 +150,7 @@ public sealed partial class LuaGame : Vellevan.Api.Mod, Vellevan.Api.ISiteMaker,
         // Clearing after both paths keeps the animals from being put back a second time on the
         // next wake.
         copy.Save.Animals.Clear();       // a kept herd is no longer in a saved state
-        copy.Save.State = SiteState.Active;
+        copy.Save.State = SiteState.Awake;
 
         // The start or wake handler runs after the herd is in place and the state is Active, so
         // scripts see their animals.

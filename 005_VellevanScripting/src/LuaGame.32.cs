@@ -81,7 +81,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         {
             switch (s.Kind)
             {
-                case MapRecipe.StepKind.Blocks:
+                case MapRecipe.StepKind.Fill:
                     Cell a = frame.At(s.X0, s.Y0, s.Z0), b = frame.At(s.X1, s.Y1, s.Z1);
                     // Turning the copy can swap which corner is smaller on an axis, so the box is
                     // rebuilt from the per-axis min and max before it is filled.
@@ -505,7 +505,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                 (string name, GroundRule.When when, long height) = GroundRuleOf(v.Read<string>(), g, i + 1, where);
                 // Shore and deep rules need the water, so they mark it as used, just as a where
                 // formula reading water does.
-                if (when == GroundRule.When.Shore || when == GroundRule.When.Deep) d.UsesWater = true;
+                if (when == GroundRule.When.NearWater || when == GroundRule.When.UnderWater) d.UsesWater = true;
                 rules.Add((name, when, height, null));
             }
             else throw g.Fail($"{where}: rule {i + 1} is words, like \"grass\", \"snow above 90\", \"rock where steep\" or \"sand near water\", or a block with a where, like {{ \"snow\", where = \"...\" }}; not {Fields.Show(v)}", i + 1);

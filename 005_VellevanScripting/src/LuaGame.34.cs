@@ -371,7 +371,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                     }
                     else if (raw2.Type == Lua.LuaValueType.Boolean)
                     {
-                        decl.Kind = PropKind.Switch;
+                        decl.Kind = PropKind.Flag;
                         // A switch is kept as a number, 1 for true and 0 for false
                         decl.Number = raw2.Read<bool>() ? 1 : 0;
                     }

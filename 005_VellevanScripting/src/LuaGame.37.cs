@@ -200,7 +200,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
             // it, so its cues may only play.
             foreach (MoveCue cue in m.Def.Cues)
             {
-                if (cue.Kind != CueKind.Play)
+                if (cue.Kind != CueKind.Sound)
                 {
                     throw new ScriptFail($"{where}.{field}: {move} has {(cue.Kind == CueKind.Effect ? "a cue with an effect" : "a cue that tells the rules \"" + cue.Name + "\"")}, and a weapon's movement is played by " +
                         $"every game on whoever holds it: {(cue.Kind == CueKind.Effect ? "it may sound (sound = \"whoosh\"), and fires no effect" : "the rules hear a blow in on.hit(p, by, item, amount)")}. Take that cue out", g.Line);
@@ -309,7 +309,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         var punchDef = new ItemDef
         {
             Name = "fist",
-            Kind = ItemKind.Melee,
+            Kind = ItemKind.Sword,
             Damage = punch.Damage,
             Knockback = punch.Knockback,
             Reach = fist != null ? Fix.From(fist.Reach) : WorldRules.PunchReach,
@@ -447,7 +447,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         ItemDef def = new()
         {
             Name = "fist",
-            Kind = ItemKind.Melee,
+            Kind = ItemKind.Sword,
             Damage = level.Damage,
             Knockback = level.Knockback,
             Reach = level.Reach,

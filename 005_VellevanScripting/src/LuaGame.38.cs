@@ -256,7 +256,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
 				"show");
 		if (f.Has("shown"))
 		{
-			if (p.Show == ZoneShow.Hidden)
+			if (p.Show == ZoneShow.None)
 				throw f.Fail("zone.shown says whether its look is drawn as the match begins: it goes with show = \"wall\" or show = \"pool\"",
 					"shown");
 			p.Shown = f.Flag("shown", true);

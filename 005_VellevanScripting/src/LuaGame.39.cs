@@ -130,7 +130,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
     private static readonly string[] AtlasFields = ["look", "fog", "reveal", "shows", "markers", "zoom", "frame", "needs",
         "minimap"];
     private static readonly string[] AtlasShowNames = ["party", "sites", "regions", "markers", "players"];
-    private static readonly Situation[] Rolled = [Situation.walk, Situation.run, Situation.stand, Situation.sleep];
+    private static readonly Situation[] Rolled = [Situation.Walk, Situation.Run, Situation.Stand, Situation.Sleep];
     private static readonly string[] BlockSeatFields = ["name", "at", "facing", "driver", "pose", "part"];
     private static readonly string[] BodyFields = ["box", "hands", "lights", "seats", "structure"];
     private static readonly string[] PartFields = ["name", "size", "at", "joint", "moves", "both", "late", "on", "like", "round", "glow"];
@@ -146,13 +146,13 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
 
     /// <summary>What each cave shape's card keeps.</summary>
     private static readonly Dictionary<CaveShape, string[]> CaveFields = new() {
-        [CaveShape.blobs]   = ["size", "every"],
-        [CaveShape.pillars] = ["size", "pillars"],
-        [CaveShape.tunnels] = ["width"],
-        [CaveShape.layer]   = ["from", "to", "floor", "roof"],
-        [CaveShape.wells]   = ["every", "radius"],
-        [CaveShape.pockets] = ["size"],
-        [CaveShape.hollow]  = ["hollow"],
+        [CaveShape.Tunnels]   = ["size", "every"],
+        [CaveShape.Halls] = ["size", "pillars"],
+        [CaveShape.Chasm] = ["width"],
+        [CaveShape.Deep]   = ["from", "to", "floor", "roof"],
+        [CaveShape.Shafts]   = ["every", "radius"],
+        [CaveShape.Geodes] = ["size"],
+        [CaveShape.Hollow]  = ["hollow"],
     };
     /// <summary>
     /// Every field any cave shape keeps, plus "where", which is not tied to a single shape.
@@ -179,7 +179,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
     }
 
     /// <summary>Whether a figure has a round or a rolling part.</summary>
-    internal static bool Swings(Figure f) => f?.Parts.Exists(p => p.Round || p.Moves == PartMoves.roll) == true;
+    internal static bool Swings(Figure f) => f?.Parts.Exists(p => p.Round || p.Moves == PartMoves.Roll) == true;
 
     private static readonly string[] CharacterFields = ["name", "look", "walk", "run", "sneak", "jump", "reach", "dig", "damage",
         "protection", "regen", "accuracy", "dodge", "health", "kit", "teams", "max", "attributes"];

@@ -195,7 +195,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
 
         internal bool IsWeapon(ItemDef i)
         {
-            return i.Kind == ItemKind.Weapon;
+            return i.Kind == ItemKind.Sword;
         }
 
         internal string WeaponName(ItemDef i)

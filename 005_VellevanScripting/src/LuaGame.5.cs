@@ -128,7 +128,7 @@ namespace Vellevan.Scripting
             // blocks each way from the middle of the feet.
             double[] at = Decimals(p, "at", 3, "at = { 6, 10, -2 } (squares from the middle of the feet, in quarters, within " + eightsPerBlock + " of them)", -eightsPerBlock, eightsPerBlock, 0.25);
             string moves = p.Text("moves", null, null);
-            PartMoves way = PartMoves.None;
+            PartMoves way = PartMoves.Still;
             if (moves != null)
             {
                 int i = Array.IndexOf(PartMovesNames, moves);
@@ -141,7 +141,7 @@ namespace Vellevan.Scripting
             bool late = p.Flag("late", false);
             // late is allowed only on the two swinging kinds, because for any other kind there is
             // no swing for it to reverse.
-            if (late && way != PartMoves.Leg && way != PartMoves.Arms) throw p.Fail(spot + ".late makes a leg or an arm swing the other way first (the hind legs of four, so the diagonal pairs step together); this part moves as " + (moves ?? "nothing") + ": give it moves = \"leg\", or leave late out", "late");
+            if (late && way != PartMoves.Leg && way != PartMoves.Arm) throw p.Fail(spot + ".late makes a leg or an arm swing the other way first (the hind legs of four, so the diagonal pairs step together); this part moves as " + (moves ?? "nothing") + ": give it moves = \"leg\", or leave late out", "late");
             // Mirroring flips x, so a part at x 0 would land on top of itself. A part off the
             // middle mirrors cleanly: x 6 gives a twin at -6.
             if (both && at[0] == 0) throw p.Fail(spot + ".both makes the part's mirror image on the body's other side, but its at has x 0, in the middle, where its mirror image would be itself: set its x to one side (at = { 6, " + Fields.Show(at[1]) + ", " + Fields.Show(at[2]) + " }), or leave both out", "both");
@@ -451,7 +451,7 @@ namespace Vellevan.Scripting
         private bool UsesBreath()
         {
             if (Declared.Effects.Exists(delegate (EffectDef e) { return e.Throw > 0; }) ||
-                Declared.Moves.Exists(delegate (MoveDecl m) { return m.Cues.Exists(delegate (CueDecl c) { return c.Kind == CueKind.Breath; }); }))
+                Declared.Moves.Exists(delegate (MoveDecl m) { return m.Cues.Exists(delegate (CueDecl c) { return c.Kind == CueKind.Aimed; }); }))
                 return true;
             // The source is scanned only once, and the answer is kept in callsAimed, including a
             // false one.

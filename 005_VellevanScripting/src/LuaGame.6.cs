@@ -296,7 +296,7 @@ namespace Vellevan.Scripting
                 var b = Of(ore.Block, "terrain.underground.ores");
                 // An ore's block has to be solid and shaped as a layer or a plain block; && binds
                 // tighter than ||, so either shape passes when solid.
-                if (b != null && (!b.Solid || b.Shape != BlockShape.Layer && b.Shape != BlockShape.Block))
+                if (b != null && (!b.Solid || b.Shape != BlockShape.Cube && b.Shape != BlockShape.Cube))
                     throw new ScriptFail($"terrain.underground.ores: an ore lies in the rock, a solid block, and \"{ore.Block}\" is not one", d.Line);
             }
             foreach (var fill in u.Fills)
@@ -522,8 +522,8 @@ namespace Vellevan.Scripting
         // Sets one part of an animal's fight: the factor on its blows' chance to land, the share of blows that miss it, or how tight its shots are; below nought gives its kind's back.
         private void SetAnimalFight(string call, LuaAnimal a, AnimalFight what, double x)
         {
-            var most = what == AnimalFight.Chance ? Stats.Most(Stat.Accuracy) : what == AnimalFight.Dodge ? 0.9 : 1.0;
-            var shape = what == AnimalFight.Chance ? "a factor on its blows' chance to land (1 is normal)" : what == AnimalFight.Dodge ? "the share of blows that miss it" : "how tight its shots are, 0 (wild) to 1 (perfect)";
+            var most = what == AnimalFight.Accuracy ? Stats.Most(Stat.Accuracy) : what == AnimalFight.Dodge ? 0.9 : 1.0;
+            var shape = what == AnimalFight.Accuracy ? "a factor on its blows' chance to land (1 is normal)" : what == AnimalFight.Dodge ? "the share of blows that miss it" : "how tight its shots are, 0 (wild) to 1 (perfect)";
             // Only NaN and values over the top are refused; any value below nought asks for the
             // kind's own value back.
             if (double.IsNaN(x) || x > most)

@@ -169,7 +169,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
 		foreach (var c in defs.CharacterDefs) c.Words = c.Text.Length > 0 ? defs.TextIndex(c.Text) : -1;
 		// With no characters the rule is None. Otherwise "first" gives First, "rules" gives Rules,
 		// and any other word gives Choose.
-		defs.CharacterRule = Declared.Characters.Count == 0 ? CharacterRule.None : r.Characters == "first" ? CharacterRule.First : r.Characters == "rules" ? CharacterRule.Rules : CharacterRule.Choose;
+		defs.CharacterRule = Declared.Characters.Count == 0 ? CharacterRule.None : r.Characters == "first" ? CharacterRule.First : r.Characters == "rules" ? CharacterRule.Rules : CharacterRule.Pick;
 		defs.PickAgain = r.PickAgain;
 		var walk = r.Walk ?? 4.317;
 		defs.BaseWalk = walk;

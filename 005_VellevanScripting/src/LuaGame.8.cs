@@ -305,7 +305,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
             {
                 words += b.Remembers.Count;
                 foreach (var name in b.Remembers)
-                    if (name.Start.Kind == MemoryKind.Named && !levelWords.Contains(name.Start.Word))
+                    if (name.Start.Kind == MemoryKind.Word && !levelWords.Contains(name.Start.Word))
                         throw new ScriptFail($"{where}.remembers.{name.Name} starts as " +
                             $"\"{name.Start.Word}\", which is none of the level's names" +
                             $"{Words.Suggest(name.Start.Word, levelWords)}. A remembered word is the " +
@@ -525,7 +525,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         t.Metatable = Locked((_, key) =>
         {
             var (store, i) = BlockRemembered(cell, key);
-            return store[i].Kind == MemoryKind.Person
+            return store[i].Kind == MemoryKind.Player
                 ? PlayerRemembered(store[i])
                 : ToLua(store[i]);
         }, (_, key, value) =>
@@ -534,7 +534,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
             var name = store.Names[i];
             // How a value is checked depends on how the name started: a player slot takes players
             // or nil, and any other slot keeps the kind it started with.
-            store.Set(i, name.Start.Kind == MemoryKind.Person
+            store.Set(i, name.Start.Kind == MemoryKind.Player
                 ? BlockPlayer(name, value)
                 : BlockWord(name, value));
         });
@@ -563,7 +563,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
     {
         // Names that started as numbers or true/false are converted by FromLua; only named words
         // are checked here against the level's words.
-        if (name.Start.Kind != MemoryKind.Named)
+        if (name.Start.Kind != MemoryKind.Word)
             return FromLua(name, value, "world.memory(place)");
         if (value.Type != LuaValueType.String)
             throw new ScriptFail($"world.memory(place).{name.Name} is one of the level's names in quotes " +

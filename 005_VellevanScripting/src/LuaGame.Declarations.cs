@@ -80,7 +80,7 @@ public sealed partial class LuaGame {
       // A value that is not a string becomes null and falls to the default case, which names it in
       // the complaint.
       for (var i = 0; i < box.List.Count; i++) switch (box.List[i].Type == LuaValueType.String ? box.List[i].Read<string>() : null) {
-        case "party": card.Play |= Play.Party; break;
+        case "party": card.Play |= Play.PartyOnly; break;
         case "matchmaking": card.Play |= Play.Matchmaking; break;
         default: throw box.Fail("card.play: " + Fields.Show(box.List[i]) + " is not a way to play; the ways are \"party\" and \"matchmaking\"", i + 1);
       }

@@ -171,7 +171,7 @@ public sealed partial class LuaGame
             if (x.Meters != null) foreach (var m in x.Meters)
                 if (m.Shown.Length > 0) m.Shown = Made(words, m.Shown);
             if (x.Remembers != null) foreach (var r in x.Remembers)
-                if (r.Start.Kind == MemoryKind.Name)
+                if (r.Start.Kind == MemoryKind.Word)
                 {
                     var start = r.Start.Word;
                     // A start name is tried as an item or block first, then as an animal of the
@@ -396,7 +396,7 @@ public sealed partial class LuaGame
     {
         "block" => ItemKind.Block, "sword" => ItemKind.Sword, "bow" => ItemKind.Bow, "ammo" => ItemKind.Ammo,
         "tool" => ItemKind.Tool, "armour" => ItemKind.Armour, "throw" => ItemKind.Throw, "use" => ItemKind.Use,
-        "material" => ItemKind.Material, "shield" => ItemKind.Shield, "charm" => ItemKind.Charm, _ => ItemKind.Misc,
+        "material" => ItemKind.Material, "shield" => ItemKind.Shield, "charm" => ItemKind.Charm, _ => ItemKind.Food,
     };
 
     /// <summary>Whether this level equips: named a slot, gave an item a wear or skin, or handles wear or unwear.</summary>

@@ -120,7 +120,7 @@ public sealed unsafe partial class LuaGame:Mod,ISiteMaker,ISiteRules
 						if(Declared.Rules.Health==0)
 							throw PieceFail(p,p.Hurt>0?"hurt":"heal","zone \""+p.Name+"\" hurts or heals, but the game has no health: declare it in rules { health = 20 }");
 					}
-					if(p.Show==ZoneShow.Block)
+					if(p.Show==ZoneShow.Pool)
 						Inside(p);
 					break;
 				case "spawn":
@@ -307,7 +307,7 @@ public sealed unsafe partial class LuaGame:Mod,ISiteMaker,ISiteRules
 				used.AddRange(["castle stone",p.Team+" cloth"]);
 			if((p.Kind=="pillar"||p.Kind=="fill"||p.Kind=="mark"||p.Kind=="stairs")&&p.Block!="air")
 				used.Add(p.Block);
-			if(p.Kind=="zone"&&p.Show==ZoneShow.Block)
+			if(p.Kind=="zone"&&p.Show==ZoneShow.Pool)
 				used.Add(p.Block);
 			if(p.Kind=="passage")
 				used.Add(p.Block);

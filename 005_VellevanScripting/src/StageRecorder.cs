@@ -172,7 +172,7 @@ namespace Vellevan.Scripting
         {
             if (at.Ears) return "in the ears";
             // A tracked point reads "at" the body; any other point reads "on" it.
-            if (at.OnBody) return (at.Point == BodyPoint.Tracked ? "at " : "on ") + Name(at.Body);
+            if (at.OnBody) return (at.Point == BodyPoint.Feet ? "at " : "on ") + Name(at.Body);
             return "at " + Num(at.X) + ", " + Num(at.Y) + ", " + Num(at.Z);
         }
 
@@ -185,7 +185,7 @@ namespace Vellevan.Scripting
                 case WayKind.Up: return "up";
                 case WayKind.Down: return "down";
                 case WayKind.Body: return "toward " + Name(way.Body);
-                case WayKind.Spot: return "toward " + Num(way.X) + ", " + Num(way.Y) + ", " + Num(way.Z);
+                case WayKind.Place: return "toward " + Num(way.X) + ", " + Num(way.Y) + ", " + Num(way.Z);
                 default: return null;
             }
         }

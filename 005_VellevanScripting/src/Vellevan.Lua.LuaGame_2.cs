@@ -352,7 +352,7 @@ namespace Vellevan.Scripting {
                     // must match PartMoves. The view's held track uses Role 0.
                     mt.Role = (PartMoves)(Array.IndexOf(Moves.RoleNames, td.Role) + 1);
                 } else if (td.Part == "all") {
-                    mt.Target = MoveTarget.Body;
+                    mt.Target = MoveTarget.Whole;
                 } else if (td.Part == "held") {
                     mt.Target = MoveTarget.Held;
                 } else {
@@ -440,7 +440,7 @@ namespace Vellevan.Scripting {
             part = "";
             // A whole-body or held track clashes only with another track of the same kind. The
             // label is set before the return, though it is used only when the tracks clash.
-            if (a.Target == MoveTarget.Body || b.Target == MoveTarget.Body) {
+            if (a.Target == MoveTarget.Whole || b.Target == MoveTarget.Whole) {
                 part = "the whole body (\"all\")";
                 return a.Target == b.Target;
             }

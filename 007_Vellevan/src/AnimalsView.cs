@@ -533,11 +533,11 @@ public sealed class AnimalsView : MonoBehaviour
         s.Still = s.Grazing = 0f;
         var written = moves != null && (s.Writes || state.Playing > 0);
         if (written) PlayedNow(s, def, state, moves!, tick, tickRate, time);
-        Play(s, def, Situation.Idle, state.Doing, dt, time);
-        s.Flap = s.Playing(BodyMove.Wings) ? 1f : 0f;
-        s.Sleep = s.Playing(BodyMove.Asleep) ? Mathf.MoveTowards(s.Sleep, 1f, dt / SleepSeconds) : 0f;
+        Play(s, def, Situation.Carried, state.Doing, dt, time);
+        s.Flap = s.Playing(BodyMove.Flap) ? 1f : 0f;
+        s.Sleep = s.Playing(BodyMove.Lie) ? Mathf.MoveTowards(s.Sleep, 1f, dt / SleepSeconds) : 0f;
         // Speed[6] is the Undead move's speed, as in Move.
-        s.Hang = s.Playing(BodyMove.Undead) ? Mathf.Lerp(s.Hang, 1f, 1 - Mathf.Exp(-10 * dt * s.Speed[6])) : 0f;
+        s.Hang = s.Playing(BodyMove.Hang) ? Mathf.Lerp(s.Hang, 1f, 1 - Mathf.Exp(-10 * dt * s.Speed[6])) : 0f;
         s.Swaying = s.Playing(BodyMove.Sway) ? Mathf.MoveTowards(s.Swaying, 1f, dt / AmountSeconds) : 0f;
         s.Breathing = s.Playing(BodyMove.Breathe) ? Mathf.MoveTowards(s.Breathing, 1f, dt / AmountSeconds) : 0f;
         var pose = written ? WrittenPose(s, def, state, moves!, tick, tickRate, 0, dt, time) : null;
@@ -614,10 +614,10 @@ public sealed class AnimalsView : MonoBehaviour
         }
         l.Level[(int)BodyMove.Sway] = s.Swaying * s.Amount[(int)BodyMove.Sway];
         l.Level[(int)BodyMove.Breathe] = s.Breathing * s.Amount[(int)BodyMove.Breathe];
-        l.Level[(int)BodyMove.Undead] = s.Hang * s.Amount[(int)BodyMove.Undead];
+        l.Level[(int)BodyMove.Hang] = s.Hang * s.Amount[(int)BodyMove.Hang];
         // Flinch and Flapping levels count only while a state asks for them.
         if (!s.Playing(BodyMove.Flinch)) l.Level[(int)BodyMove.Flinch] = 0;
-        if (!s.Playing(BodyMove.Flapping)) l.Level[(int)BodyMove.Flapping] = 0;
+        if (!s.Playing(BodyMove.Flap)) l.Level[(int)BodyMove.Flap] = 0;
         return l;
     }
 
@@ -670,7 +670,7 @@ public sealed class AnimalsView : MonoBehaviour
     {
         var leg = 0.0f;
         foreach (var p in figure.Parts)
-            if (p.Moves == PartMoves.WithWalk) leg = Mathf.Max(leg, p.H);
+            if (p.Moves == PartMoves.Leg) leg = Mathf.Max(leg, p.H);
         // Graze seconds times the longest walking part height times size, over 16: a part 10 high
         // at size 1 gives 1.6 * 10 / 16 = 1.0.
         return Mathf.Max(0.12f, GrazeSeconds * leg * size * 0.0625f);
@@ -710,23 +710,23 @@ public sealed class AnimalsView : MonoBehaviour
         Play(s, def, BodyStates.SituationOf(false, state.Asleep, state.Grounded, state.Flying, speed, s.Run), state.Doing, dt, time);
         // One stride of Step length moves the stride by pi; it wraps every hundred turns so the
         // float keeps its precision.
-        s.Stride += walked * Mathf.PI / s.Step * s.Speed[(int)BodyMove.Walk];
+        s.Stride += walked * Mathf.PI / s.Step * s.Speed[(int)BodyMove.Stride];
         if (s.Stride > Mathf.PI * 2 * 100) s.Stride -= Mathf.PI * 2 * 100;
-        var standing = s.Playing(BodyMove.Walk) ? target : 0;
+        var standing = s.Playing(BodyMove.Stride) ? target : 0;
         s.Swing = Mathf.Lerp(s.Swing, standing, 1 - Mathf.Exp(-10 * dt));
         // Once the animal has nearly stopped swinging, the stride resets so the next walk starts
         // from a standing pose.
         if (standing < 0.02f && s.Swing < 0.03f) s.Stride = 0;
         s.Air = Mathf.Lerp(s.Air, state.Grounded ? 0 : 1f, 1 - Mathf.Exp(-10 * dt));
-        s.Hang = Mathf.Lerp(s.Hang, s.Playing(BodyMove.Undead) ? 1 : 0, 1 - Mathf.Exp(-10 * dt * s.Speed[(int)BodyMove.Undead]));
-        s.Flap = s.Playing(BodyMove.Wings) ? 1f : Mathf.MoveTowards(s.Flap, 0, dt / AmountSeconds);
+        s.Hang = Mathf.Lerp(s.Hang, s.Playing(BodyMove.Hang) ? 1 : 0, 1 - Mathf.Exp(-10 * dt * s.Speed[(int)BodyMove.Hang]));
+        s.Flap = s.Playing(BodyMove.Flap) ? 1f : Mathf.MoveTowards(s.Flap, 0, dt / AmountSeconds);
         s.Swaying = Mathf.MoveTowards(s.Swaying, s.Playing(BodyMove.Sway) ? 1f : 0f, dt / AmountSeconds);
         s.Breathing = Mathf.MoveTowards(s.Breathing, s.Playing(BodyMove.Breathe) ? 1f : 0f, dt / AmountSeconds);
-        s.Sleep = Mathf.MoveTowards(s.Sleep, s.Playing(BodyMove.Asleep) ? 1f : 0f, dt / SleepSeconds);
+        s.Sleep = Mathf.MoveTowards(s.Sleep, s.Playing(BodyMove.Lie) ? 1f : 0f, dt / SleepSeconds);
         var grazing = s.Playing(BodyMove.Graze) && s.Sleep <= 0;
-        var lookable = s.Playing(BodyMove.Look) && s.Sleep <= 0;
+        var lookable = s.Playing(BodyMove.LookAbout) && s.Sleep <= 0;
         var orbs = dt * s.Speed[(int)BodyMove.Graze];
-        var glances = dt * s.Speed[(int)BodyMove.Look];
+        var glances = dt * s.Speed[(int)BodyMove.LookAbout];
         var chewing = false;
         // Without grazing the stillness clock resets and a new delay before the first graze is
         // rolled.
@@ -946,7 +946,7 @@ public sealed class AnimalsView : MonoBehaviour
         var back = o < prev;
         foreach (var cue in w.Move.Cues)
         {
-            if (cue.Kind == CueKind.Strike) continue;
+            if (cue.Kind == CueKind.Tell) continue;
             // When the clock went back the move wrapped, and the cues fire that lie after the old
             // reading or at or before the new one.
             if (back ? cue.At > prev || cue.At <= o : cue.At > prev && cue.At <= o) s.Fired.Add(cue);
@@ -967,13 +967,13 @@ public sealed class AnimalsView : MonoBehaviour
                 var clip = game.Art != null ? game.Art.Sound(cue.Name) : null;
                 if (clip && sounds && sounds.AnimalVoice(clip, at)) { CueSounds++; LastCueSound = at; }
             }
-            else if ((cue.Kind == CueKind.Effect || cue.Kind == CueKind.AimedEffect)
+            else if ((cue.Kind == CueKind.Effect || cue.Kind == CueKind.Aimed)
                      && cue.Effect >= 0 && cue.Effect < defs.Effects.Count)
             {
                 if (!effects) effects = FindFirstObjectByType<EffectsView>();
                 var figure = s.Body.Figure;
                 var aim = EffectAim.Ahead;
-                if (cue.Kind == CueKind.AimedEffect && cue.AtTarget
+                if (cue.Kind == CueKind.Aimed && cue.AtTarget
                     && game.Client.Animals.TryGetValue(id, out var held) && held.State.Playing > 0)
                     aim = held.State.PlayAim;
                 for (var part = 0; part < figure.Parts.Count; part++)
@@ -983,7 +983,7 @@ public sealed class AnimalsView : MonoBehaviour
                     var at = s.Body.Point(part, cue.Point);
                     // NearGround is in eighths of a block.
                     if (cue.NearGround > 0 && !NearGround(at, cue.NearGround / 8f)) continue;
-                    if (cue.Kind == CueKind.AimedEffect)
+                    if (cue.Kind == CueKind.Aimed)
                     {
                         if (effects) effects.AimFromPart(cue.Effect, id, part, cue.Point, aim,
                             cue.Seconds / 100f, at);

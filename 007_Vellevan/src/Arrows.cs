@@ -90,7 +90,7 @@ namespace Vellevan
                 {
                     // A missile is drawn as a thrown thing, anything else
                     // as an arrow.
-                    bool thrown = view.Bow != null && view.Bow.Kind == ItemKind.Missile;
+                    bool thrown = view.Bow != null && view.Bow.Kind == ItemKind.Throw;
                     // Thrown, Fire and the model are chosen once, when the id is first seen, and
                     // are never redone for that id.
                     drawn[view.Id] = d = new Drawn

@@ -67,7 +67,7 @@ namespace Vellevan
                 making = null;
             }
             // A map with Clearly fog never builds the fog, so Fog stays null.
-            if (def.Fog == AtlasFog.Clearly) return;
+            if (def.Fog == AtlasFog.None) return;
             // Skips the redraw while the seen count has not changed; a null Fog always forces the
             // first draw.
             if (client.AtlasChanges == fogChanges && Fog != null) return;

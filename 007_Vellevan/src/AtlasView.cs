@@ -151,7 +151,7 @@ public sealed class AtlasView : VisualElement
         if (map.Land != null && land.style.backgroundImage.value.texture != map.Land)
             land.style.backgroundImage = new StyleBackground(map.Land);
 
-        bool fogged = h.Fog != AtlasFog.Open && map.Fog != null;
+        bool fogged = h.Fog != AtlasFog.None && map.Fog != null;
         fog.style.display = fogged ? DisplayStyle.Flex : DisplayStyle.None;
         if (fogged)
         {
@@ -241,8 +241,8 @@ public sealed class AtlasView : VisualElement
                 int team = who?.Team ?? -1;
                 // This skip applies only while bit 16 of Shows is clear and the fog is neither
                 // Ground nor Open. Under Teams fog, team-mates still pass.
-                if (((int)h.Shows & 16) == 0 && h.Fog != AtlasFog.Ground && h.Fog != AtlasFog.Open &&
-                    !(h.Fog == AtlasFog.Teams && team >= 0 && team == MyTeam(client))) continue;
+                if (((int)h.Shows & 16) == 0 && h.Fog != AtlasFog.Party && h.Fog != AtlasFog.None &&
+                    !(h.Fog == AtlasFog.Team && team >= 0 && team == MyTeam(client))) continue;
                 var colour = team >= 0 && team < client.Teams.Count
                     ? Rgb(client.Teams[team].Colour) : new Color(0.55f, 0.85f, 1f);
                 Arrow(ref a, Fix.ToFloat(o.X), Fix.ToFloat(o.Z), o.Yaw,

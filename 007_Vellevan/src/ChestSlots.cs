@@ -100,7 +100,7 @@ namespace Vellevan
         public void Click(int slot, bool right = false, bool shift = false)
         {
             // Shift wins over right, and right over left.
-            var mode = shift ? InvMove.Shift : right ? InvMove.Right : InvMove.Left;
+            var mode = shift ? InvMove.Shift : right ? InvMove.Half : InvMove.Click;
             hud.player.MoveInChest(new ChestMove(mode, slot));
             hud.Click();
         }

@@ -381,7 +381,7 @@ namespace Vellevan
         {
             // Grid boxes are sent as slot 36 upwards, box 0 being slot 36 and box 4 slot 40; shift
             // wins over right, and right over a plain pick.
-            hud.player.Move(new InvAction(shift ? InvMove.SendToGrid : right ? InvMove.PutOneDown : InvMove.Pick, 36 + box, 0));
+            hud.player.Move(new InvAction(shift ? InvMove.Shift : right ? InvMove.One : InvMove.Click, 36 + box, 0));
             hud.Click();
         }
 
@@ -718,7 +718,7 @@ namespace Vellevan
                     answer.text = "Making " + NameOf(client, r, count: false) + "…";
                     answer.style.color = Ui.Gold;
                     break;
-                case CraftResult.NotEnough:
+                case CraftResult.Missing:
                     var parts = new List<string>();
                     // A missing list is taken as empty, and with nothing listed a general message
                     // is given.
@@ -731,7 +731,7 @@ namespace Vellevan
                     answer.style.color = bad;
                     hud.Sound("nope");
                     break;
-                case CraftResult.NoRoom:
+                case CraftResult.Full:
                     // Which is full is told by whether a backpack is carried.
                     answer.text = client.State.Hotbar != null && client.State.Hotbar.Backpack > 0
                         ? "No room in your backpack" : "No room in your hotbar";
@@ -755,7 +755,7 @@ namespace Vellevan
                     answer.text = "Stopped: what it used is back with you";
                     answer.style.color = bad;
                     break;
-                case CraftResult.Worse:
+                case CraftResult.WearBetter:
                     answer.text = "You already wear armour as good as that, or better";
                     answer.style.color = bad;
                     hud.Sound("nope");

@@ -295,19 +295,19 @@ namespace Vellevan
             if (near)
                 switch (way)
                 {
-                    case DigWay.Chip:
+                    case DigWay.Chips:
                         Throw(def, at, normal, 4, 0.06f, 0.12f, 2.6f, Shape.Chunk);
                         Dust(def, at, normal, 4, 0.5f);
                         break;
                     // Grit sprung loose by a blow: a soft puff that settles at
                     // once, so a long dig does not fog the area it is digging in.
-                    case DigWay.Crumble:
+                    case DigWay.Dust:
                         Dust(def, at, normal, 7, 0.7f);
                         break;
-                    case DigWay.Splinter:
+                    case DigWay.Splinters:
                         Throw(def, at, normal, 4, 0.05f, 0.08f, 2.8f, Shape.Splinter);
                         break;
-                    case DigWay.Shatter:
+                    case DigWay.Clods:
                         Throw(def, at, normal, 3, 0.09f, 0.15f, 2f, Shape.Chunk);
                         Dust(def, at, normal, 2, 0.35f);
                         break;
@@ -317,10 +317,10 @@ namespace Vellevan
                     case DigWay.Leaves:
                         Throw(def, at, normal, 4, 0.1f, 0.15f, 1.4f, Shape.Leaf);
                         break;
-                    case DigWay.Fibre:
+                    case DigWay.Fibres:
                         Throw(def, at, normal, 5, 0.06f, 0.09f, 1.2f, Shape.Fibre);
                         break;
-                    case DigWay.Glitter:
+                    case DigWay.Shards:
                         Throw(def, at, normal, 5, 0.05f, 0.1f, 3.2f, Shape.Shard);
                         Glint(at, normal, 4);
                         break;
@@ -509,7 +509,7 @@ namespace Vellevan
             var shape = Digging.WayOf(def);
             // Blocks that fall instead of breaking throw no bits of their own; only their dig
             // effect below still plays.
-            if (shape != DigWay.Fall)
+            if (shape != DigWay.None)
             {
                 for (var chip = 0; chip < 9; chip++)
                 {
@@ -517,18 +517,18 @@ namespace Vellevan
                     Throw(def, at + outward * 0.3f, outward, 1, 0.14f, 0.22f, 3f, shape switch
                     {
                         DigWay.Leaves => Shape.Leaf,
-                        DigWay.Fibre => Shape.Fibre,
-                        DigWay.Splinter => Shape.Splinter,
-                        DigWay.Glitter => Shape.Shard,
+                        DigWay.Fibres => Shape.Fibre,
+                        DigWay.Splinters => Shape.Splinter,
+                        DigWay.Shards => Shape.Shard,
                         _ => Shape.Big,
                     });
                 }
                 // Dust only for ways that make grit. Leaves, fibre, splinter and glitter breaks
                 // stay clean.
-                if (shape is DigWay.Chip or DigWay.Shatter or DigWay.Crumble or DigWay.Pour)
+                if (shape is DigWay.Chips or DigWay.Clods or DigWay.Dust or DigWay.Pour)
                     Dust(def, at, Vector3.up, 9, 0.8f);
                 // A little sparkle off a mineral: the tell that it is worth chasing.
-                if (shape == DigWay.Glitter)
+                if (shape == DigWay.Shards)
                     Glint(at, Vector3.up, 10);
             }
             if (def.DigEffect >= 0 && effects)

@@ -917,7 +917,7 @@ namespace Vellevan
 
             // With no target the effect follows the mouth's look. If the target is lost, the last
             // way is kept.
-            if (entry.Toward.Kind == AimKind.None)
+            if (entry.Toward.Kind == AimKind.Ahead)
                 way = look;
             else if (TargetOf(client, in entry.Toward, out Vector3 target))
                 way = target - mouth;
@@ -977,7 +977,7 @@ namespace Vellevan
             float half = Fix.ToFloat(client.Defs.Tuning.Height) / 2f;
             switch (aim.Kind)
             {
-                case AimKind.Point:
+                case AimKind.Place:
                     at = PointOf(in aim);
                     return true;
                 case AimKind.Player:

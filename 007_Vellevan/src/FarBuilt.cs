@@ -57,7 +57,7 @@ namespace Vellevan
             {
                 // Index 0 stays false, so air never counts. Blocks of the Reads shape are left out
                 // of the far view.
-                counts[k] = blocks[k].Shape != BlockShape.Reads;
+                counts[k] = blocks[k].Shape != BlockShape.Plant;
                 top[k] = art != null ? art.MeanTop(k, blocks[k]) : Color.gray;
                 side[k] = art != null ? art.MeanSide(k, blocks[k]) : Color.gray;
             }
@@ -112,7 +112,7 @@ namespace Vellevan
             {
                 switch (step.Kind)
                 {
-                    case MapRecipe.StepKind.Box:
+                    case MapRecipe.StepKind.Fill:
                         {
                             int x0 = Math.Max(0, step.X0), y0 = Math.Max(0, step.Y0), z0 = Math.Max(0, step.Z0);
                             int x1 = Math.Min(run.sx - 1, step.X1), y1 = Math.Min(run.sy - 1, step.Y1), z1 = Math.Min(run.sz - 1, step.Z1);
@@ -136,7 +136,7 @@ namespace Vellevan
                     case MapRecipe.StepKind.Cells:
                         foreach (var cell in step.Cells) Think(cell.X, cell.Y, cell.Z, cell.Value, ref run);
                         break;
-                    case MapRecipe.StepKind.Mound:
+                    case MapRecipe.StepKind.Island:
                         {
                             if (step.Rx <= 0 || step.Rz <= 0) break;
                             for (int z = step.Cz - step.Rz; z <= step.Cz + step.Rz; z++)

@@ -161,7 +161,7 @@ namespace Vellevan
             Pose.End();
 
             // A ranged weapon being drawn or released follows the aim's pitch.
-            if (weapon != null && weapon.Kind == Core.ItemKind.Ranged && shows > 0f && Pose.Any && body == Person)
+            if (weapon != null && weapon.Kind == Core.ItemKind.Bow && shows > 0f && Pose.Any && body == Person)
                 foreach (int p in new[] { 2, 3 })        // right, left
                     if (Pose.Weight[p] > 0f) Pose.TurnX[p] -= aimPitch * shows;
 
@@ -213,7 +213,7 @@ namespace Vellevan
                         self = true;
                         float w = heldLeft * weight; v.HeldTurn += w * turns; v.HeldShift += w * shifts; v.Held += w;
                     }
-                    else if (track.Target == Core.MoveTarget.Person)
+                    else if (track.Target == Core.MoveTarget.Role)
                     {
                         // A track with neither side given moves both arms.
                         if (track.Side != Core.MoveSide.Left && !right)

@@ -147,7 +147,7 @@ namespace Vellevan
         {
             // A bow's wait is not turned into seconds here; zero tells the rig there is no
             // cooldown to show.
-            if (w == null || w.Kind == ItemKind.Charging) return 0; // a bow waits its own time out
+            if (w == null || w.Kind == ItemKind.Bow) return 0; // a bow waits its own time out
             // The cooldown is counted in ticks, then divided by the tick rate: 10 ticks at a rate
             // of 20 is half a second.
             return (float)Weapons.Ticks(w.CooldownMs, game.Client.TickRate, game.Client.State.AttackSpeed)
@@ -473,9 +473,9 @@ namespace Vellevan
             if (look == null) return;
             // Things drunk, shared or eaten are held as a potion is; a bow as a
             // bow; anything else as its picture's slice.
-            bool bottled = held.Kind == ItemKind.Drinking || held.Kind == ItemKind.Sharing
-                || held.Kind == ItemKind.Bair || held.Kind == ItemKind.Eating;
-            PictureModels.Shape mount = held.Kind == ItemKind.Charging ? PictureModels.Shape.Bow
+            bool bottled = held.Kind == ItemKind.Use || held.Kind == ItemKind.Material
+                || held.Kind == ItemKind.Charm || held.Kind == ItemKind.Food;
+            PictureModels.Shape mount = held.Kind == ItemKind.Bow ? PictureModels.Shape.Bow
                 : bottled ? PictureModels.Shape.Potion : PictureModels.Shape.Slice;
             var made = models.Make(look, holder, false, mount);
             // When the model fails the look is forgotten, so the next frame tries to make it
@@ -486,7 +486,7 @@ namespace Vellevan
             if (bottled) item.localScale = Vector3.one * 0.5f;
             // A nocked arrow on the string (hidden until the bow is drawn past
             // its threshold): the bow's one shared shape, like the potion's.
-            if (held.Kind == ItemKind.Charging)
+            if (held.Kind == ItemKind.Bow)
             {
                 var nock = models.Make("arrow", item, false, PictureModels.Shape.Arrow);
                 if (nock) { nocked = nock.transform; nock.SetActive(false); }
@@ -512,9 +512,9 @@ namespace Vellevan
         void Pose(ItemDef held)
         {
             float dt = Time.unscaledDeltaTime;
-            if (held.Kind == ItemKind.Drinking || held.Kind == ItemKind.Sharing
-                || held.Kind == ItemKind.Bair || held.Kind == ItemKind.Eating) { grip.Hold(null, null, viewTime); Small(held, dt); return; }
-            holder.localScale = Vector3.one * (held.Kind == ItemKind.Charging ? bowSize : itemSize);
+            if (held.Kind == ItemKind.Use || held.Kind == ItemKind.Material
+                || held.Kind == ItemKind.Charm || held.Kind == ItemKind.Food) { grip.Hold(null, null, viewTime); Small(held, dt); return; }
+            holder.localScale = Vector3.one * (held.Kind == ItemKind.Bow ? bowSize : itemSize);
             grip.Hold(held.Grip != null ? held : null, held.Grip, viewTime);
 
             // A thing with a grip of its own (remade from its idea: its length
@@ -529,7 +529,7 @@ namespace Vellevan
                 return;
             }
 
-            if (held.Kind == ItemKind.Charging)
+            if (held.Kind == ItemKind.Bow)
             {
                 // Everything charges as it is held: a pull, an inhale, a wind-up.
                 float draw = player.Draw;
@@ -590,7 +590,7 @@ namespace Vellevan
         void Gripped(ItemDef held, Definitions defs, float dt)
         {
             GripDef g = held.Grip;
-            bool bow = held.Kind == ItemKind.Charging;
+            bool bow = held.Kind == ItemKind.Bow;
             if (player.Swings != gripSwingsSeen)
             {
                 gripSwingsSeen = player.Swings;
@@ -690,7 +690,7 @@ namespace Vellevan
             // A zero off-hand id means nothing is held there.
             ItemDef shield = playing && client.State.OffHand != 0
                 ? client.Defs.Item(client.State.OffHand) : null;
-            string look = shield != null && shield.Kind == ItemKind.Guarding
+            string look = shield != null && shield.Kind == ItemKind.Shield
                 && models && models.Has(shield.ShownLook) ? shield.ShownLook : null;
             if (look != shieldLook || (look != null && !this.shield))
             {

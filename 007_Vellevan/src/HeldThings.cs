@@ -26,10 +26,10 @@ namespace Vellevan
         static bool LeftIsMain(Definitions defs, byte right, byte left)
         {
             var r = defs.Item(right);
-            if (r != null && (r.Kind == ItemKind.Bow || r.Kind == ItemKind.TwoHanded))
+            if (r != null && (r.Kind == ItemKind.Bow || r.Kind == ItemKind.Throw))
                 return false;
             var l = defs.Item(left);
-            return l != null && (l.Kind == ItemKind.Bow || l.Kind == ItemKind.TwoHanded);
+            return l != null && (l.Kind == ItemKind.Bow || l.Kind == ItemKind.Throw);
         }
 
         /// <summary>Take off what it is holding (before it is set on another model's arm).</summary>
@@ -55,7 +55,7 @@ namespace Vellevan
             Main.Hold(mainDef, GripPlay.GripOf(mainDef, defs), clock);
             // A two-handed item goes on the left hand when there is one, a leading left item on
             // the left hand, and anything else on the right hand, falling back to the left.
-            var mark = mainDef != null && mainDef.Kind == ItemKind.TwoHanded && figure.LeftHand != null ? figure.LeftHand
+            var mark = mainDef != null && mainDef.Kind == ItemKind.Throw && figure.LeftHand != null ? figure.LeftHand
                 : lead ? figure.LeftHand : figure.RightHand ?? figure.LeftHand;
             var other = lead ? figure.RightHand : figure.LeftHand;
             // A figure with one hand for both points gets no off piece, so two models never share
@@ -89,7 +89,7 @@ namespace Vellevan
             hand.localScale = Vector3.one / 0.0625f;
             grip = new GameObject("Grip").transform; grip.SetParent(hand, false);  // what it holds, on the grip a move writes
             GameObject piece;
-            if (def.Kind == ItemKind.BlockBiased)
+            if (def.Kind == ItemKind.Block)
             {
                 piece = game ? BlockModel.Make(defs.Block(def.Block), game, grip, 0.26f, true) : null;
                 if (piece) { piece.transform.localPosition = new Vector3(0f, -0.13f, 0.156f); piece.transform.localRotation = Quaternion.Euler(20f, 30f, 0f); }
@@ -97,8 +97,8 @@ namespace Vellevan
             else
             {
                 // blades and clubs point down the grip, a shield sits on the arm
-                bool downsword = def.Kind == ItemKind.Sword || def.Kind == ItemKind.Cudgel || def.Kind == ItemKind.Whip || def.Kind == ItemKind.Rapier || def.Kind == ItemKind.Axe;
-                var shape = def.Kind == ItemKind.Shield ? PictureModels.Shape.Shield : def.Kind == ItemKind.TwoHanded ? PictureModels.Shape.Spear
+                bool downsword = def.Kind == ItemKind.Sword || def.Kind == ItemKind.Sword || def.Kind == ItemKind.Sword || def.Kind == ItemKind.Sword || def.Kind == ItemKind.Sword;
+                var shape = def.Kind == ItemKind.Shield ? PictureModels.Shape.Shield : def.Kind == ItemKind.Throw ? PictureModels.Shape.Spear
                     : downsword ? PictureModels.Shape.Sword : PictureModels.Shape.Mace;
                 piece = models ? models.Make(def.ShownLook, grip, true, shape) : null;
                 if (piece)
@@ -107,7 +107,7 @@ namespace Vellevan
                     // joint is on.
                     if (def.Kind == ItemKind.Shield) piece.transform.localPosition = new Vector3(part.JointX < 0f ? Puppets.ShieldOnArm.x : -Puppets.ShieldOnArm.x, Puppets.ShieldOnArm.y, Puppets.ShieldOnArm.z);
                     else if (downsword) { piece.transform.localScale = Vector3.one * 0.30f; piece.transform.localPosition = new Vector3(0f, -0.06f, 0.08f); piece.transform.localRotation = Quaternion.Euler(0f, 90f, 0f); }
-                    else if (def.Kind != ItemKind.TwoHanded) piece.transform.localRotation = Quaternion.Euler(0f, 0f, 45f) * Quaternion.Euler(90f, 0f, 0f);
+                    else if (def.Kind != ItemKind.Throw) piece.transform.localRotation = Quaternion.Euler(0f, 0f, 45f) * Quaternion.Euler(90f, 0f, 0f);
                     // Only a non-block model is marked as on the grip, so a held block is never
                     // turned by a move.
                     onGrip = true;
@@ -133,12 +133,12 @@ namespace Vellevan
             {
                 // Only a main weapon that is not two-handed gives its cooldown in seconds, so 500
                 // ms becomes 0.5; otherwise 0 is passed.
-                Main.Strike(defs, state.Attack, clock, mainWeapon != null && mainWeapon.Kind != ItemKind.TwoHanded ? mainWeapon.CooldownMs / 1000f : 0f);
+                Main.Strike(defs, state.Attack, clock, mainWeapon != null && mainWeapon.Kind != ItemKind.Throw ? mainWeapon.CooldownMs / 1000f : 0f);
                 Strikes++;
             }
             attacksSeen = state.Attacks;
             Windup = 0f;
-            if (mainWeapon != null && mainWeapon.Kind == ItemKind.TwoHanded && state.DrawnAt != 0 && tickRate > 0)
+            if (mainWeapon != null && mainWeapon.Kind == ItemKind.Throw && state.DrawnAt != 0 && tickRate > 0)
                 Windup = Mathf.Clamp01((float)((tick - state.DrawnAt) / ItemDef.Ticks(mainWeapon.DrawMs, tickRate)));
             bool onArm = Main.Build(defs, clock, Windup, 0f, 0f, figure, false);
             bool onOff = Off.Build(defs, clock, 0f, 0f, 0f, figure, true);

@@ -1782,7 +1782,7 @@ namespace Vellevan
                     Bar(20, 6, Gold, 15, 31, 45);
                     Bar(6, 12, wood, 10, 36, 45);
                     break;
-                case ItemKind.Pickaxe:
+                case ItemKind.Tool:
                     Bar(6, 40, wood, 23, 25, 45);
                     Bar(30, 8, iron, 31, 15, -45);
                     break;
@@ -2020,7 +2020,7 @@ namespace Vellevan
             var colour = Paper;
             var size = 64f;
 
-            if (view.Phase == MatchPhase.Waiting && !game.Building)
+            if (view.Phase == MatchPhase.Gathering && !game.Building)
             {
                 big = "Waiting for players";
                 size = 48;
@@ -2033,14 +2033,14 @@ namespace Vellevan
             else if (view.Phase == MatchPhase.Over)
             {
                 // A winning team's name in its own colour, as the score bar shows it.
-                if (view.Result == ResultKind.TeamWon)
+                if (view.Result == ResultKind.Team)
                 {
                     big = client.TeamName(view.Winner) + " wins!";
                     if (view.Winner < client.Teams.Count) colour = Rgb(client.Teams[view.Winner].Colour);
                 }
-                else if (view.Result == ResultKind.PlayerWon) { big = client.PlayerName(view.Winner) + " wins!"; colour = Gold; }
+                else if (view.Result == ResultKind.Player) { big = client.PlayerName(view.Winner) + " wins!"; colour = Gold; }
                 else if (view.Result == ResultKind.Everyone) { big = "Everyone wins!"; colour = Gold; }
-                else if (view.Result == ResultKind.NoOne) { big = "Everyone loses!"; colour = Ui.Soft; }
+                else if (view.Result == ResultKind.Lost) { big = "Everyone loses!"; colour = Ui.Soft; }
                 else big = "A draw!";
                 size = 84;
                 small = $"The match is over: back in {Mathf.Max(0, Mathf.CeilToInt((int)(view.ClosesAt - client.ServerTick) / rate))}";

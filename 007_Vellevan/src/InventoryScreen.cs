@@ -251,8 +251,8 @@ namespace Vellevan
 			// which is how the inventory slots are numbered there.
 			if (shift && hud.player.ChestAt >= 0) hud.player.MoveInChest(new ChestMove(InvMove.Shift, 64 + slot));
 			else if (shift && hud.player.CraftAt < 0 && client?.State.Hotbar != null && SlotsPanel.Wearable(client, client.State.Hotbar.Item(slot)))
-				hud.player.Equip(new EquipMove(EquipMoveKind.Worn, slot));
-			else hud.player.Move(new InvAction(shift ? InvMove.Shift : right ? InvMove.Take : InvMove.Swap, slot, 0));
+				hud.player.Equip(new EquipMove(EquipMoveKind.Wear, slot));
+			else hud.player.Move(new InvAction(shift ? InvMove.Shift : right ? InvMove.Half : InvMove.Click, slot, 0));
 			hud.Click();
 		}
 
@@ -401,7 +401,7 @@ namespace Vellevan
 				// Each key pressed in this frame moves the hovered slot into hotbar slot 0 to 8.
 				for (int i = 0; i < 9; i++)
 					if (hud.player.SlotKeyPressed(i))
-						hud.player.Move(new InvAction(InvMove.Put, Hovered, i));
+						hud.player.Move(new InvAction(InvMove.Number, Hovered, i));
 				// Q on a slot drops one of it, and ctrl + Q the whole slot.
 				if (hud.player.DropKeyPressed && defs.World.Drop)
 					hud.player.Move(new InvAction(PlayerView.CtrlHeld ? InvMove.DropAll : InvMove.Drop, Hovered, 0));

@@ -587,7 +587,7 @@ namespace Vellevan
             void Emit(LayeredEffect e, int n, float share)
             {
                 var emit = new ParticleSystem.EmitParams { applyShapeToPosition = false };
-                bool thrown = e.Def.Throw > 0f && L.Thrown && L.From == LayerFrom.Pen;
+                bool thrown = e.Def.Throw > 0f && L.Thrown && L.From == LayerFrom.Middle;
                 // Builds a frame looking along Way. Near-vertical Way uses forward as its up to
                 // avoid a degenerate rotation.
                 var thrownRight = Quaternion.LookRotation(e.Way, Mathf.Abs(e.Way.y) > 0.99f ? Vector3.forward : Vector3.up);

@@ -127,7 +127,7 @@ namespace Vellevan
                 // The same picture on a non-solid shape gets its own key and slice, because
                 // grating and other cut shapes change its pixels (gaps, bleeding) in ways a solid
                 // block's copy must not see.
-                string key = shape == BlockShape.Solid ? name : name + SeeThrough + (int)shape;
+                string key = shape == BlockShape.Cube ? name : name + SeeThrough + (int)shape;
                 if (art.layerOf.TryGetValue(key, out int at)) return at;
                 // A picture that cannot be read is remembered as slice 0, the plain face, so later
                 // faces naming it neither retry the read nor add a slice.
@@ -144,7 +144,7 @@ namespace Vellevan
             for (int i = 1; i < blocks; i++)
             {
                 // A forced shape wears its pictures like a solid block.
-                BlockShape shape = defs.Blocks[i].Shape == BlockShape.Forced ? BlockShape.Solid : defs.Blocks[i].Shape;
+                BlockShape shape = defs.Blocks[i].Shape == BlockShape.Liquid ? BlockShape.Cube : defs.Blocks[i].Shape;
                 art.top[i] = Layer(Pictures.Face(defs.Blocks[i], 4, Has), shape);
                 art.side[i] = Layer(Pictures.Face(defs.Blocks[i], 0, Has), shape);
                 art.bottom[i] = Layer(Pictures.Face(defs.Blocks[i], 5, Has), shape);
@@ -154,7 +154,7 @@ namespace Vellevan
             {
                 BlockDef def = defs.Blocks[i];
                 if (!def.States.Exists(st => st.OwnLook)) continue;
-                BlockShape shape = def.Shape == BlockShape.Forced ? BlockShape.Solid : def.Shape;
+                BlockShape shape = def.Shape == BlockShape.Liquid ? BlockShape.Cube : def.Shape;
                 int[] layers = new int[def.States.Count * 3];
                 for (int z = 0; z < def.States.Count; z++)
                 {
@@ -186,7 +186,7 @@ namespace Vellevan
             {
                 Color32[] level = Fitted(art.pictures[faces[i]], size);
                 art.means[i + 1] = Mean(level);
-                if (kinds[i] == BlockShape.Grating)
+                if (kinds[i] == BlockShape.Leaves)
                 {
                     // Gaps works on a copy of the fitted level, and the copy then becomes the
                     // level used from here on.
@@ -196,10 +196,10 @@ namespace Vellevan
                     if (!gapped) Bleed(level, size);
                     fitted.Add((i + 1, level, true, gapped));
                 }
-                else if (kinds[i] != BlockShape.Solid)
+                else if (kinds[i] != BlockShape.Cube)
                 {
                     Bleed(level, size);
-                    fitted.Add((i + 1, level, kinds[i] == BlockShape.Plants, false));
+                    fitted.Add((i + 1, level, kinds[i] == BlockShape.Plant, false));
                 }
                 else
                 {
@@ -550,7 +550,7 @@ namespace Vellevan
             // gives 8 and a 512 stack gives 256.
             int side = Mathf.Max(8, size / 2);
             for (int i = 0; i < faces.Count; i++)
-                reliefs[i] = kinds[i] == BlockShape.Plants ? null : ReliefOf(faces[i], side);
+                reliefs[i] = kinds[i] == BlockShape.Plant ? null : ReliefOf(faces[i], side);
             HasRelief = Array.Exists(reliefs, r => r != null);
             int layers = HasRelief ? faces.Count + 1 : 1, relief = HasRelief ? side : 4;
             // Relief data is linear, not colour, so it is stored without sRGB conversion.
@@ -908,8 +908,8 @@ namespace Vellevan
             return liquid;
         }
         public Material[] For(BlockDef def, Material shared)
-            => def.Shape == BlockShape.Plants ? new[] { Plants(shared) }
-             : def.Shape == BlockShape.Holds ? Glass(shared)
+            => def.Shape == BlockShape.Plant ? new[] { Plants(shared) }
+             : def.Shape == BlockShape.Glass ? Glass(shared)
              : new[] { Material(shared) };
     }
 }

@@ -209,7 +209,7 @@ namespace Vellevan
                         Colours = new[] { beam.Colour },
                         Brightness = beam.Brightness,
                         Flicker = beam.Flicker,
-                        Shadows = ShadowRule.OnShortRange,
+                        Shadows = ShadowRule.On,
                     };
                 }
                 Vector3 at = SceneOrigin.OfBlocks(beam.At);
@@ -259,7 +259,7 @@ namespace Vellevan
                 // a blink.
                 if (colour < 0) continue;
                 // Round lamps cast only a few shadows; a beam is drawn only to cast one.
-                bool shadow = shadows < shadowMax && w.Light.Shadows != ShadowRule.Never
+                bool shadow = shadows < shadowMax && w.Light.Shadows != ShadowRule.Off
                     && (w.Light.Cone > 0f || maxShadows < MostRoundShadows);
                 // A beam that cannot cast a shadow is skipped, as the field already lights it.
                 if (w.Beam && !shadow) continue;

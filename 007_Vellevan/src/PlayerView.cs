@@ -217,7 +217,7 @@ namespace Vellevan
             {
                 ItemDef held = HeldItem;
                 PlayerState state = game.Client.State;
-                if (held == null || held.Kind != ItemKind.Weapon || state.ReadyAt == 0 || state.ReadyAt <= game.Client.Seq)
+                if (held == null || held.Kind != ItemKind.Sword || state.ReadyAt == 0 || state.ReadyAt <= game.Client.Seq)
                     return 1f;
                 return 1f - Mathf.Clamp01((float)(state.ReadyAt - game.Client.Seq) / ItemDef.Ticks(held.CooldownMs, game.Client.TickRate));
             }
@@ -356,7 +356,7 @@ namespace Vellevan
         }
 
         /// <summary>A reach shortened to the first platform face in the way.</summary>
-        private float PlatformWall(Vector3 from, Vector3 look, float reach, AimStops stops = AimStops.None)
+        private float PlatformWall(Vector3 from, Vector3 look, float reach, AimStops stops = AimStops.Solid)
         {
             if (!platforms || !platforms.Cast(from, look, reach, stops, out float wall)) return reach;
             return Mathf.Min(reach, wall);
@@ -492,7 +492,7 @@ namespace Vellevan
             // An item still held on the pointer is sent back to the inventory so it is not left
             // floating.
             if (c != null && c.State.Hotbar != null && c.State.Hotbar.CursorItem != 0)
-                Move(new InvAction(InvMove.ToCursor, 0, 0));
+                Move(new InvAction(InvMove.PutBack, 0, 0));
         }
 
         private void UseChest(ushort kind, Cell at)
@@ -536,7 +536,7 @@ namespace Vellevan
                     ChestAt = -1;
                     DropChestMoves();
                     if (client.State.Hotbar != null && client.State.Hotbar.CursorItem != 0)
-                        Move(new InvAction(InvMove.ToCursor, 0, 0));
+                        Move(new InvAction(InvMove.PutBack, 0, 0));
                 }
             }
             // The world refuses quietly: a window opened here with no answer is closed after a wait.
@@ -628,7 +628,7 @@ namespace Vellevan
             craftTake = 0;
             GameClient c = game != null ? game.Client : null;
             if (c != null && c.State.Hotbar != null && c.State.Hotbar.CursorItem != 0)
-                Move(new InvAction(InvMove.ToCursor, 0, 0));
+                Move(new InvAction(InvMove.PutBack, 0, 0));
         }
 
         /// <summary>Open a station's crafting window.</summary>
@@ -669,7 +669,7 @@ namespace Vellevan
             // Something still on the pointer goes back where it came from.
             if (game != null && game.Client != null && game.Client.State.Hotbar != null
                 && game.Client.State.Hotbar.CursorItem != 0)
-                Move(new InvAction(InvMove.ToCursor, 0, 0));
+                Move(new InvAction(InvMove.PutBack, 0, 0));
         }
 
         public void CloseShop()
@@ -767,7 +767,7 @@ namespace Vellevan
                     CraftAt = -1;
                     craftTake = 0;
                     if (client.State.Hotbar != null && client.State.Hotbar.CursorItem != 0)
-                        Move(new InvAction(InvMove.ToCursor, 0, 0));
+                        Move(new InvAction(InvMove.PutBack, 0, 0));
                 }
             }
             // Only one window can be on screen: an open shop wins.
@@ -1202,7 +1202,7 @@ namespace Vellevan
             // Q drops one of what is in hand, Ctrl+Q the whole stack.
             if (dropKey.WasPressedThisFrame() && HasItems
                 && game.Client.Defs.World.Drop)
-                Move(new InvAction(CtrlHeld ? InvMove.DropStack : InvMove.Drop, Chosen, 0));
+                Move(new InvAction(CtrlHeld ? InvMove.DropAll : InvMove.Drop, Chosen, 0));
 
             // Any click while the cursor is free locks it back again: that same click still falls
             // through to the actions below.
@@ -1304,9 +1304,9 @@ namespace Vellevan
             ItemDef inHand = HeldItem;
             // Whether a crack shows is checked with the same rule as the server, one tick ahead.
             Breaking = mine.IsPressed() && Aiming && Cursor.lockState == CursorLockMode.Locked
-                && (inHand == null || inHand.Kind != ItemKind.Weapon && inHand.Kind != ItemKind.Bow)
+                && (inHand == null || inHand.Kind != ItemKind.Sword && inHand.Kind != ItemKind.Bow)
                 && Player.CanBreak(ref game.Client.State, game.Client.World, AimedBlock, Chosen,
-                    game.Client.Seq + 1) == EditResult.Accepted;
+                    game.Client.Seq + 1) == EditResult.Ok;
         }
 
         /// <summary>
@@ -1336,7 +1336,7 @@ namespace Vellevan
             }
             List<int> living = new();
             foreach (byte id in c.Others.Keys)
-                if (c.Defs.World.Watch == WatchRule.Everyone || TeamOf(c, id) == c.State.Team) living.Add(id);
+                if (c.Defs.World.Watch == WatchRule.All || TeamOf(c, id) == c.State.Team) living.Add(id);
             if (living.Count == 0) { Watched = -1; return; }
             // Sorting by id keeps the order of the cycle steady from frame to frame.
             living.Sort();
@@ -1382,7 +1382,7 @@ namespace Vellevan
                 {
                     // The stack is moved into the slot in hand, so the picked block is chosen with
                     // no further step.
-                    Move(new InvAction(InvMove.Withdraw, i, Chosen));
+                    Move(new InvAction(InvMove.Number, i, Chosen));
                     return;
                 }
             }
@@ -1509,7 +1509,7 @@ namespace Vellevan
                 && Player.CanEat(client.State.Hotbar, Chosen, client.Defs))
                 drawing = true;
             ItemDef off = client.State.OffHand != 0 ? client.Defs.Item(client.State.OffHand) : null;
-            bool offHandUse = off != null && off.Kind == ItemKind.Quiver && place.IsPressed() && locked && !usingMark
+            bool offHandUse = off != null && off.Kind == ItemKind.Shield && place.IsPressed() && locked && !usingMark
                 && (held == null || !Player.UsesTheUseKey(held.Kind));
 
             // Drawing or using the off hand counts as drawing here, so it blocks or ends a run.
@@ -1542,7 +1542,7 @@ namespace Vellevan
                 // A block in the way ends the cast, so nothing behind a wall is used through it.
                 if (Aim.Cast(client.World, new(eye.x, eye.y, eye.z), new(look.x, look.y, look.z), reach, out _, out _, out float hit))
                     reach = Mathf.Min(reach, hit);
-                reach = PlatformWall(eye, look, reach, AimStops.None);
+                reach = PlatformWall(eye, look, reach, AimStops.Solid);
                 float keeperAt = reach, animalAt = reach;
                 int keeper = keeperClose ? KeepersView.Aimed(client.World, eye, look, reach, out keeperAt) : -1;
                 ushort animal = animalClose ? animals.Aimed(eye, look, reach, out animalAt) : (ushort)0;
@@ -1589,7 +1589,7 @@ namespace Vellevan
             }
 
             // A weapon in hand swings and never builds.
-            if (held != null && held.Kind == ItemKind.Weapon)
+            if (held != null && held.Kind == ItemKind.Sword)
             {
                 placeAsked = false;
                 input.Use = offHandUse;
@@ -1634,7 +1634,7 @@ namespace Vellevan
             if (offHandUse) input.Use = true;
 
             // Items used with the use key are used, not placed.
-            bool usesKey = held != null && (held.Kind == ItemKind.Throwable || held.Kind == ItemKind.Usable || held.Kind == ItemKind.Food);
+            bool usesKey = held != null && (held.Kind == ItemKind.Throw || held.Kind == ItemKind.Use || held.Kind == ItemKind.Food);
             if (usesKey)
             {
                 input.Use = place.IsPressed() && locked;
@@ -1650,7 +1650,7 @@ namespace Vellevan
             // Breaking wins over placing when both buttons are down.
             if (mine.IsPressed() && Aiming)
             {
-                input.Edit = EditKind.Break;
+                input.Edit = EditKind.Mine;
                 input.Target = AimedBlock;
                 input.Slot = (byte)Chosen;
                 if (game.Building && client.World.MarkAt(AimedBlock) != null) MarkHeldAt = Time.unscaledTime;
@@ -1662,7 +1662,7 @@ namespace Vellevan
                 // With nothing aimed at, the block goes under the leading foot.
                 Cell target = Aiming ? AimedSpace : UnderFoot(client.State.Motion);
                 // Placed counts only edits the world would accept, checked one tick ahead.
-                if (Player.CanPlace(ref client.State, client.World, target, Chosen, block, client.Seq + 1, out _) == EditResult.Accepted)
+                if (Player.CanPlace(ref client.State, client.World, target, Chosen, block, client.Seq + 1, out _) == EditResult.Ok)
                 {
                     input.Edit = EditKind.Place;
                     input.Target = target;
@@ -1875,7 +1875,7 @@ namespace Vellevan
                     float room = distance + 0.3f;
                     if (Aim.Cast(client.World, new(eye.x, eye.y + 0.3f, eye.z), new(back.x, back.y, back.z), room, out _, out _, out float hit))
                         room = hit;
-                    room = PlatformWall(eye + Vector3.up * 0.3f, back, room, AimStops.None);
+                    room = PlatformWall(eye + Vector3.up * 0.3f, back, room, AimStops.Solid);
                     // The camera stays 0.3 m in front of a wall, and never nearer than 0.4 m.
                     if (room < distance + 0.3f) distance = Mathf.Max(0.4f, room - 0.3f);
                     transform.SetPositionAndRotation(SceneOrigin.OfBlocks(eye + Vector3.up * 0.3f + back * distance), turn);
@@ -1938,7 +1938,7 @@ namespace Vellevan
                 float room = distance + 0.3f;
                 if (Aim.Cast(client.World, from, new(away.x, away.y, away.z), room, out _, out _, out float hit))
                     room = hit;
-                room = PlatformWall(new Vector3(from.X, from.Y, from.Z), away, room, AimStops.None);
+                room = PlatformWall(new Vector3(from.X, from.Y, from.Z), away, room, AimStops.Solid);
                 if (room < distance + 0.3f) distance = Mathf.Max(0.4f, room - 0.3f);
                 cameraAt = eyeAt + Vector3.up * 0.3f + away * distance;
                 if (viewpoint == Viewpoint.Front)

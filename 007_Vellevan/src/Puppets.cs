@@ -626,7 +626,7 @@ namespace Vellevan
                     bool now;
                     // A condition reads from the player's list of conditions.
                     if (test.Kind == PlayerMeasure.Condition) now = PlayerStates.Value(m.Conditions, test.Word) > 0f;
-                    else if (test.Kind == PlayerMeasure.Wielding)
+                    else if (test.Kind == PlayerMeasure.Holding)
                         now = m.Held != 0 && m.Held == test.Word;
                     else now = PlayerStates.Holds(ref test, m.Of(test.Kind), was);
                     if (now) memory |= (byte)(1 << c); else holds = false;
@@ -780,7 +780,7 @@ namespace Vellevan
         /// <summary>What a body is shown swinging: the item itself, or the fist when the world punches and the item has no grip.</summary>
         private static ItemDef Shown(Definitions defs, ItemDef held)
         {
-            if (held != null && (held.Kind == ItemKind.Weapon || held.Kind == ItemKind.Bow)) return held;
+            if (held != null && (held.Kind == ItemKind.Sword || held.Kind == ItemKind.Bow)) return held;
             // A weapon or bow is always shown as itself; an item with its own grip, or any item
             // where the world does not punch, is shown as held; only then does the fist stand in.
             if (!defs.World.Punch || held != null && held.Grip != null) return held;
@@ -805,8 +805,8 @@ namespace Vellevan
             puppet.OnGrip = false;
             var def = item != 0 ? game.Client.Defs.Item(item) : null;
             if (def == null) return;
-            bool small = def.Kind == ItemKind.Potion || def.Kind == ItemKind.Material
-                || def.Kind == ItemKind.Food || def.Kind == ItemKind.Trinket;
+            bool small = def.Kind == ItemKind.Use || def.Kind == ItemKind.Material
+                || def.Kind == ItemKind.Food || def.Kind == ItemKind.Charm;
             if (def.Grip != null && def.Kind != ItemKind.Block && !small && models)
             {
                 // A gripped item sits in a grip that the hand's pose turns.
@@ -1305,7 +1305,7 @@ namespace Vellevan
             int at = client.Defs.Animals[kind].Figure;
             var figure = at >= 0 && at < client.Defs.Figures.Count ? client.Defs.Figures[at] : null;
             // A seat past the figure's list, or an unknown animal or figure, counts as astride.
-            return figure == null || seat >= figure.Seats.Count || figure.Seats[seat].Pose != SeatPose.Sidesaddle;
+            return figure == null || seat >= figure.Seats.Count || figure.Seats[seat].Pose != SeatPose.Sit;
         }
 
         public void Clear()

@@ -374,7 +374,7 @@ public sealed class ShopScreen
             // dropped.
             if (a.Menu != this.menu || a.Entry >= menu.Entries.Count) continue;
             var e = menu.Entries[a.Entry];
-            if (a.Result == Answer.Agreed)
+            if (a.Result == Answer.Bought)
             {
                 // An entry with Item 0 hands over no item, so it is reported as done rather than
                 // bought.
@@ -383,7 +383,7 @@ public sealed class ShopScreen
                 answer.style.color = Ui.Green;
                 hud.Sound("buy");
             }
-            else if (a.Result == Answer.TooPoor)
+            else if (a.Result == Answer.TooDear)
             {
                 var needed = new List<string>();
                 foreach (var c in a.Missing)
@@ -392,13 +392,13 @@ public sealed class ShopScreen
                 answer.style.color = new Color(1f, 0.5f, 0.42f);
                 hud.Sound("nope");
             }
-            else if (a.Result == Answer.Unbought)
+            else if (a.Result == Answer.HaveBetter)
             {
                 answer.text = "You already wear armour as good as that, or better";
                 answer.style.color = new Color(1f, 0.5f, 0.42f);
                 hud.Sound("nope");
             }
-            else if (a.Result == Answer.NoRoom)
+            else if (a.Result == Answer.Full)
             {
                 answer.text = "No room: your inventory is full";
                 answer.style.color = new Color(1f, 0.5f, 0.42f);

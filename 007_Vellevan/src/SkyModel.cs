@@ -103,7 +103,7 @@ namespace Vellevan
             return Vector3.Scale(cloudU, AirScatter) * scatter + groundU * (HazeScatter * hazePhase) + Vector3.Scale(aheadU, AirScatter) * (Again * (1f + 2.5f * Mathf.Clamp01(0.2f - toSun.y * 6f)));
         }
 
-        public static bool Deck(CloudKind kind) => kind == CloudKind.Overcast || kind == CloudKind.Belt;
+        public static bool Deck(CloudKind kind) => kind == CloudKind.Sheet || kind == CloudKind.Streaks;
 
         /// <summary>An offset into the cloud noise for a seed, from two chance values of it.</summary>
         public static Vector2 Seed(int seed) => new Vector2(MoodView.Chance(seed * 7 + 1) * 64f, MoodView.Chance(seed * 7 + 2) * 64f);

@@ -158,7 +158,7 @@ namespace Vellevan
 
         public void Click(int box, bool shift = false)
         {
-            hud.player.Equip(new EquipMove(shift ? EquipMoveKind.Take : EquipMoveKind.Put, box));
+            hud.player.Equip(new EquipMove(shift ? EquipMoveKind.Shift : EquipMoveKind.Click, box));
             hud.Click();
         }
 

@@ -315,10 +315,10 @@ namespace Vellevan
         {
             switch (at.Where)
             {
-                case SoundWhere.SaidBy: return StagePlace.On(BodyRef.Player((byte)at.Body), BodyPoint.Chest);
-                case SoundWhere.HeardBy: return StagePlace.On(BodyRef.Animal(at.Body), BodyPoint.Chest);
+                case SoundWhere.Player: return StagePlace.On(BodyRef.Player((byte)at.Body), BodyPoint.Middle);
+                case SoundWhere.Animal: return StagePlace.On(BodyRef.Animal(at.Body), BodyPoint.Middle);
                 // Place coordinates arrive scaled by 65536, so 98304 on the wire is 1.5 blocks.
-                case SoundWhere.AtPlace: return StagePlace.At(at.X / 65536.0, at.Y / 65536.0, at.Z / 65536.0);
+                case SoundWhere.Place: return StagePlace.At(at.X / 65536.0, at.Y / 65536.0, at.Z / 65536.0);
                 default: return StagePlace.InEars;
             }
         }
@@ -332,7 +332,7 @@ namespace Vellevan
             var handle = effects.Script(kind, here, Way(in toward, in at, here), seconds, lasting);
             // Only the one that visibly rides is kept: a cast that stays where it was struck is
             // read once and needs nobody to follow.
-            if (handle > 0 && (lasting || seconds > 0) && (at.OnBody || toward.Kind == WayKind.Velocity))
+            if (handle > 0 && (lasting || seconds > 0) && (at.OnBody || toward.Kind == WayKind.Body))
                 riding[handle] = (at, toward);
             return handle;
         }
@@ -543,9 +543,9 @@ namespace Vellevan
             double x = l.X, y = l.Y, z = l.Z;
             switch (at.Point)
             {
-                case BodyPoint.Chest: y += l.Height * 0.5; break;
+                case BodyPoint.Middle: y += l.Height * 0.5; break;
                 case BodyPoint.Head:  y += l.Height * 0.9; break;
-                case BodyPoint.Hand:
+                case BodyPoint.Back:
                     // The body has no modelled hand, so "the hand" is a little up and a little
                     // off the feet, by the way it faces.
                     y += l.Height * 0.55;
@@ -567,20 +567,20 @@ namespace Vellevan
             {
                 case WayKind.Up: return Vector3.up;
                 case WayKind.Down: return Vector3.down;
-                case WayKind.Forward:
-                case WayKind.Back:
+                case WayKind.Ahead:
+                case WayKind.Behind:
                     // Forward and back need a body that can be seen; otherwise they give no
                     // direction.
                     if (!at.OnBody || client == null || !client.LookAt(at.Body, ref l))
                         return Vector3.zero;
                     var a = l.Facing * System.Math.PI / 180.0;
                     var ahead = new Vector3((float)System.Math.Sin(a), 0, (float)System.Math.Cos(a));
-                    return way.Kind == WayKind.Forward ? ahead : -ahead;
-                case WayKind.Towards:
+                    return way.Kind == WayKind.Ahead ? ahead : -ahead;
+                case WayKind.Place:
                     return SceneOrigin.OfBlocks((float)way.X, (float)way.Y, (float)way.Z) - from;
-                case WayKind.Velocity:
+                case WayKind.Body:
                     // The body's own chest, each frame: where it is NOW is what has to be followed.
-                    var there = StagePlace.On(way.Body, BodyPoint.Chest);
+                    var there = StagePlace.On(way.Body, BodyPoint.Middle);
                     // For velocity, the direction is the vector from the effect to the body's
                     // chest now, and zero once the body is lost.
                     return Point(in there, out var at2) ? at2 - from : Vector3.zero;

@@ -467,7 +467,7 @@ namespace Vellevan
                     ground = SceneOrigin.Of(holder.X, holder.Y, holder.Z);
                     return true;
 
-                case MarkerAimKind.Vector:
+                case MarkerAimKind.Place:
                     ground = SceneOrigin.Of(aim.X, aim.Y, aim.Z);
                     spot = ground + Vector3.up * 0.6f;
                     return true;
@@ -601,7 +601,7 @@ namespace Vellevan
             OwnView v = client.Own;
             // Rebuilt when the view changed, or when the rows were taken out of the HUD.
             bool parentLost = ownLines.Count > 0 && ownLines[0].parent != lines
-                || (watchChip != null && watchChip.parent != lines && v.Watch != WatchState.Blank);
+                || (watchChip != null && watchChip.parent != lines && v.Watch != WatchState.None);
             if (v.Version != ownShown || parentLost)
             {
                 ownShown = v.Version;
@@ -624,7 +624,7 @@ namespace Vellevan
                 }
                 // The stopwatch chip, after the lines.
                 watchChip?.RemoveFromHierarchy();
-                if (v.Watch != WatchState.Blank)
+                if (v.Watch != WatchState.None)
                 {
                     if (watchChip == null)
                     {
@@ -647,7 +647,7 @@ namespace Vellevan
                 }
             }
             // The time moves on between changes of the view, so the stopwatch's text is brought up to date every call.
-            if (v.Watch != WatchState.Blank && watchText != null)
+            if (v.Watch != WatchState.None && watchText != null)
             {
                 string sw = WorldWords.Shown(WorldWords.Seconds(v.Watch, v.WatchTick, client.RenderTick + 2.5f, client.TickRate));
                 if (watchText.text != sw) watchText.text = sw;

@@ -422,9 +422,9 @@ public static class GameCheck
 
         // waiting for the match to begin
         stopped = false;
-        while (room.Phase == Vellevan.Core.MatchPhase.Waiting && ticks < 13 * room.TickRate && !stopped) Walk(1);
+        while (room.Phase == Vellevan.Core.MatchPhase.Gathering && ticks < 13 * room.TickRate && !stopped) Walk(1);
         if (stopped) return;
-        bool began = room.Phase != Vellevan.Core.MatchPhase.Waiting;
+        bool began = room.Phase != Vellevan.Core.MatchPhase.Gathering;
         if (!began) pending.Add(new Mistake { Message = $"the match did not begin with {most} players (it needs {room.MinPlayers})" });
         // A quarter second into the match: one already over ended as it began.
         int froze = stopped ? -1 : ticks;

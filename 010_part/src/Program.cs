@@ -457,7 +457,7 @@ public static class Program
                 var input = new PlayerInput { Move = { MoveZ = 127, Yaw = session == one ? (ushort)1024 : (ushort)3072 } }; // east, or west, per player
                 // Place a block, break it, then strike and use items.
                 if (tick % 20 == 5) input = new PlayerInput { Move = { Yaw = session.State.Yaw }, Edit = EditKind.Place, Target = new Cell(Fix.Cell(session.State.Motion.X), 5, 6), Slot = 0 };
-                if (tick % 20 > 5 && tick % 20 < 15) input = new PlayerInput { Move = { Yaw = session.State.Yaw }, Edit = EditKind.Break, Target = new Cell(Fix.Cell(session.State.Motion.X), 5, 6), Slot = 1 };
+                if (tick % 20 > 5 && tick % 20 < 15) input = new PlayerInput { Move = { Yaw = session.State.Yaw }, Edit = EditKind.Mine, Target = new Cell(Fix.Cell(session.State.Motion.X), 5, 6), Slot = 1 };
                 if (tick % 20 >= 15)
                 {
                     input = new PlayerInput { Move = { Yaw = session == one ? (ushort)2048 : (ushort)0 }, Slot = (byte)(tick % 40 < 20 ? 2 : 3), Attack = true, Use = tick % 20 < 19, Seen = room.Tick * 16 };
@@ -465,15 +465,15 @@ public static class Program
                 var prove = session == one ? new Cell(4, 5, 3) : new Cell(5, 5, 20); // the other team's heart
                 // Steps 10 to 23 override the pattern above so that each player breaks the other
                 // team's heart, and step 10 also interacts.
-                if (tick >= 10 && tick < 24) input = new PlayerInput { Move = { Yaw = session.State.Yaw }, Edit = EditKind.Break, Target = prove, Slot = 1, Interact = tick == 10, InteractAt = prove };
+                if (tick >= 10 && tick < 24) input = new PlayerInput { Move = { Yaw = session.State.Yaw }, Edit = EditKind.Mine, Target = prove, Slot = 1, Interact = tick == 10, InteractAt = prove };
                 // Steps 30 to 36 each drive one other path: the keeper, a menu choice, inventory
                 // moves and closing the menu.
                 if (tick == 30) input.Keeper = 1;
                 if (tick == 31) { input.ChooseMenu = 1; input.Choose = 1; }
-                if (tick == 32) input.Inv = new InvAction(InvMove.Pick, 0, 0);
-                if (tick == 33) input.Inv = new InvAction(InvMove.Pick, 9, 0);
-                if (tick == 34) input.Inv = new InvAction(InvMove.Swap, 9, 0);
-                if (tick == 35) input.Inv = new InvAction(InvMove.Crush, 0, 0);
+                if (tick == 32) input.Inv = new InvAction(InvMove.Click, 0, 0);
+                if (tick == 33) input.Inv = new InvAction(InvMove.Click, 9, 0);
+                if (tick == 34) input.Inv = new InvAction(InvMove.Click, 9, 0);
+                if (tick == 35) input.Inv = new InvAction(InvMove.Gather, 0, 0);
                 if (tick == 36) input.CloseMenu = true;
                 // Each input is queued under the sequence number after the last one handled, so
                 // the room takes it on the next step.

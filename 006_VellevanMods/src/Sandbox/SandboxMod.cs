@@ -12,7 +12,7 @@ public sealed class SandboxMod : Mod
         info.Id = "sandbox";
         info.Name = "Sandbox";
         info.Blurb = "Build freely together on a floating island.";
-        info.Play = Play.Cooperative;
+        info.Play = Play.PartyOnly;
         // Values 0 and 1 with index 0, so collapse starts off.
         info.Option("collapse", "Bridges need support", on: new[] { 0, 1 }, index: 0);
         info.ContentLevel = 3;

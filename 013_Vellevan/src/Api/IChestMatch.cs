@@ -7,7 +7,7 @@ namespace Vellevan.Api;
 public interface IChestMatch
 {
     /// <summary>What is stored in a block.</summary>
-    IReadOnlyList<(string item, byte block, int count)> HeldIn(Cell at);
+    IReadOnlyList<(string part, byte item, int count)> HeldIn(Cell at);
 
     /// <summary>Put some of an item into a block, and how many went in.</summary>
     int PutInto(Cell at, byte item, int n, string? part);

@@ -35,7 +35,7 @@ namespace Vellevan.Core
         {
             if (Look.Length > 0) return Look;
             var yielded = defs.Item(Gives);
-            return yielded != null && yielded.Kind != ItemKind.None ? yielded.ShownLook : "";
+            return yielded != null && yielded.Kind != ItemKind.Block ? yielded.ShownLook : "";
         }
 
         public int Ticks(int tickRate) =>

@@ -83,7 +83,7 @@ public static class Edits
         if (!ground.Solid || ground.Boxes == null || ground.Partner != 0) return value;
         int top = 0;
         // Box heights are in sixteenths; the tallest top, capped at 16, is the ground's surface.
-        foreach (var b in ground.Boxes) top = Math.Max(top, Math.Min(16, b.Y1));
+        foreach (var b in ground.Boxes) top = Math.Max(top, Math.Min(16, (int)b.Y1));
         // Empty ground or a full-height top leaves nothing to sink into.
         if (top <= 0 || top >= 16) return value;
         // A ground top of 10 sixteenths gives a sink of 6, so the block rests on that top.

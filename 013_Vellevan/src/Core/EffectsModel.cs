@@ -53,4 +53,14 @@ public enum LayerKind : byte
     Light = 9,
     Shimmer = 10,
     Flash = 11,
+    // the client's names for the same layers
+    Candle = Flame,
+    Sparkle = Glow,
+    Rain = Sparks,
+    Petal = Embers,
+    Debris = Mist,
+    Shard = Shards,
+    Ripple = Ring,
+    Tail = Shimmer,
+    Particles = Flame,
 }

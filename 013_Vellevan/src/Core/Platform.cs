@@ -130,7 +130,7 @@ public sealed class Platform
             Draw(false, to, to, rest);
         }
 
-        if (Loop == PlatformLoop.PingPong)
+        if (Loop == PlatformLoop.Back)
             for (int leg = legs - 1; leg >= 0; leg--)
             {
                 Draw(true, leg + 1, leg, LegTicks(legLength[leg], Speed, rate));

@@ -396,9 +396,9 @@ public static class Player
         if (how is { } reason) { s.Out = true; s.MineTicks = 0; done.Out = reason; return done; }
 
         // One inventory command, applied before any of the fight or mining below reads the slot.
-        if (input.Inv.Move != Inventory.Kind.None && s.Hotbar != null && Grids.Moves(s.Grid, in input.Inv))
+        if (input.Inv.Move != InvMove.None && s.Hotbar != null && Grids.Moves(s.Grid, in input.Inv))
             Grids.Apply(ref s.Hotbar, ref s.Grid, in input.Inv, w.Defs);
-        else if (input.Inv.Move != Inventory.Kind.None && s.Hotbar != null)
+        else if (input.Inv.Move != InvMove.None && s.Hotbar != null)
             s.Hotbar = Inventory.Apply(s.Hotbar, in input.Inv, w.Defs, rules.Drop && !frozen,
                 out done.Dropped, out done.DropItem, out done.DropCount, out done.DropState);
 

@@ -172,7 +172,7 @@ public static class SoundPlaces
     {
         Regions regions = world?.Recipe?.Terrain?.Regions;
         if (regions == null) return false;
-        for (int i = 0; i < regions.All.Length; i++)
+        for (int i = 0; i < regions.All.Count; i++)
             if (regions.All[i].Background != null || regions.All[i].Music != null) return true;
         return false;
     }

@@ -78,7 +78,7 @@ public struct PlayerInput {
 }
 public enum PlayerMeasure : byte {
   None = 0,
-  Word = 1,
+  Condition = 1,
   Speed = 2,
   Ahead = 3,
   Rising = 4,
@@ -87,6 +87,7 @@ public enum PlayerMeasure : byte {
   Altitude = 7,
   Height = 8,
   Holding = 9,
+  Chance = 10,
 }
 public enum PropKind : byte {
   Number = 0,
@@ -213,12 +214,6 @@ public struct Standing {
   public ushort On;
   public bool Roofed;
   public bool Wet;
-}
-public enum TextValueKind : byte {
-  Number = 0,
-  Player = 1,
-  Team = 2,
-  Key = 3,
 }
 public enum WatchRule : byte {
   All = 0,
