@@ -168,7 +168,7 @@ namespace Vellevan.Server
             if (info.SeatsFrom != null) { Sb.Append(",\"seatsFrom\":"); Json.Quote(Sb, info.SeatsFrom); }
             Sb.Append(",\"minPlayers\":").Append(Json.Number(lobby.MinPlayers));
             // Only the Matchmaking flag of Play goes into the card.
-            Sb.Append(",\"matchmaking\":").Append((info.Play & ModPlay.Matchmaking) != 0 ? "true" : "false");
+            Sb.Append(",\"matchmaking\":").Append((info.Play & Play.Matchmaking) != 0 ? "true" : "false");
             Sb.Append(",\"contentLevel\":").Append(Json.Number(info.ContentLevel));
             return Sb.Append('}').ToString();
         }

@@ -297,8 +297,8 @@ public sealed partial class Room
     void SendAtlas( Session s, bool whole, List<(long Region, ulong[] Cells)> regions, List<AtlasMarker>? markers )
     {
         writer.Reset();
-        writer.Byte( (byte) Service.Extension );
-        writer.Byte( (byte) ExtensionCode.Atlas );
+        writer.Byte( (byte) Msg.Event );
+        writer.Byte( (byte) EventKind.Atlas );
         AtlasCodec.WriteEvent( writer, whole, regions, markers );
         s.Peer!.Send( writer.Buffer, 0, writer.Length, 0, DeliveryMethod.ReliableOrdered );
     }

@@ -13,8 +13,8 @@ namespace Vellevan.Server
         void SendAimed(Session s, in EffectNews news)
         {
             writer.Reset();
-            writer.Byte((byte) ServerMsg.MatchGame);
-            writer.Byte((byte) GameMsg.EffectAimed);
+            writer.Byte((byte) Msg.Event);
+            writer.Byte((byte) EventKind.Effect);
             Codec.WriteEffectNews(writer, news);
             s.Peer.Send(writer.Buffer, 0, writer.Length,
                 LiteNetLib.DeliveryMethod.ReliableOrdered);
@@ -25,8 +25,8 @@ namespace Vellevan.Server
         {
             if (!s.Welcomed || s.Peer == null) return;
             writer.Reset();
-            writer.Byte((byte) ServerMsg.MatchGame);
-            writer.Byte((byte) GameMsg.Blast);
+            writer.Byte((byte) Msg.Event);
+            writer.Byte((byte) EventKind.Blast);
             Codec.WriteBlast(writer, b);
             s.Peer.Send(writer.Buffer, 0, writer.Length,
                 LiteNetLib.DeliveryMethod.ReliableOrdered);
@@ -142,7 +142,7 @@ namespace Vellevan.Server
             for (int z = az - n; z <= az + n; z++)
             for (int x = ax - n; x <= ax + n; x++)
             {
-                if (!World.Inside(x, y, z) || World.Get(x, y, z) == Blocks.Air) continue;
+                if (!World.Inside(x, y, z) || World.Get(x, y, z) == 0) continue;
                 double dx = x + 0.5 - cx, dy = y + 0.5 - cy, dz = z + 0.5 - cz;
                 double dist = Math.Sqrt(dx * dx + dy * dy + dz * dz);
                 if (dist > power) continue;
@@ -179,7 +179,7 @@ namespace Vellevan.Server
             // Blocks are cleared only after the whole scan, so the Reaches tests above saw the
             // world as it was before the blast.
             foreach (Cell c in broken)
-                if (this.World.Get(c) != Blocks.Air)
+                if (this.World.Get(c) != 0)
                 {
                     this.World.Clear(c);
                     Record(new BlockOp { Cell = c, By = 255 });
@@ -212,7 +212,7 @@ namespace Vellevan.Server
             if (bombs.Count >= 32) return false;
             var lit = new LitBomb { Cell = c, Block = block, GoesAt = this.Tick + (uint) ItemDef.Ticks(fuseMs, this.TickRate), By = by, Chain = chain };
             bombs.Add(lit);
-            Record(new BlockOp { Kind = OpKind.BlockLit, Cell = c, GoesAt = lit.GoesAt, By = 255 });
+            Record(new BlockOp { Kind = OpKind.Fuse, Cell = c, GoesAt = lit.GoesAt, By = 255 });
             return true;
         }
 
@@ -265,10 +265,10 @@ namespace Vellevan.Server
             // Only 32 flying bombs are allowed. Once there are that many, the first one found is
             // ended to make room.
             if (flying >= 32)
-                End(arrows.Find(x => x.Bow.Kind == ItemKind.Throw), ArrowEnd.Replaced, (Session) null);
+                End(arrows.Find(x => x.Bow.Kind == ItemKind.Throw), ArrowEnd.Gone, (Session) null);
             // The whole arrow list is capped at 64, and the oldest entry is ended first.
             if (arrows.Count >= 64)
-                End(arrows[0], ArrowEnd.Replaced, (Session) null);
+                End(arrows[0], ArrowEnd.Gone, (Session) null);
             // Ids wrap around but skip 0.
             if (++nextArrow == 0) nextArrow = 1;
             var a = new Arrow
@@ -279,7 +279,7 @@ namespace Vellevan.Server
             };
             arrows.Add(a);
             ArrowNews news = default(ArrowNews);
-            news.Kind = ArrowNewsKind.Launched;
+            news.Kind = ArrowNewsKind.Shot;
             news.Id = a.Id;
             news.Shooter = s.Id;
             news.Item = item.Id;
@@ -293,7 +293,7 @@ namespace Vellevan.Server
         void Lay(Arrow a, in Flight from, in Flight to)
         {
             ItemDef kind = a.Bow;
-            if (kind.Trail == Blocks.Air || a.Laid >= kind.TrailLength || this.Phase != MatchPhase.Playing || !Defs.World.Building) return;
+            if (kind.Trail == 0 || a.Laid >= kind.TrailLength || this.Phase != MatchPhase.Playing || !Defs.World.Building) return;
             long dX = to.X - from.X, dY = to.Y - from.Y, dZ = to.Z - from.Z;
             // One step is taken per 16384 fixed units on the longest axis, plus one. For example,
             // a move of 40000 on one axis gives 2 + 1 = 3 steps.
@@ -341,7 +341,7 @@ namespace Vellevan.Server
                     long kx = thrower != null ? hitX - thrower.State.Motion.X : a.Flight.VX;
                     long kz = thrower != null ? hitZ - thrower.State.Motion.Z : a.Flight.VZ;
                     double part = item.Damage * (thrower != null ? StatOf(thrower, Stat.Damage) : 1);
-                    Knock blow = Combat.Hit(kx, kz, item.Knockback, false, Blocks.Air);
+                    Knock blow = Combat.Hit(kx, kz, item.Knockback, false, 0);
                     bool gapped;
                     double dealt = Hit(met, thrower, item, part, blow, out gapped, a.ByAnimal, MostCountedATick, false, 0L, 0L);
                     if (Struck != null)
@@ -350,7 +350,7 @@ namespace Vellevan.Server
             }
             // Trail items never report a landing, and neither do arrows whose thrower has left the
             // match.
-            if (item.Trail != Blocks.Air || thrower == null && a.Shooter != null) return;
+            if (item.Trail != 0 || thrower == null && a.Shooter != null) return;
             var cell = new Cell(Fix.Cell(a.Flight.X), Fix.Cell(a.Flight.Y), Fix.Cell(a.Flight.Z));
             Say(thrower != null ? thrower.Name + "'s " + item.Name + " landed at " + cell
                 : "a " + item.Name + " nobody threw landed at " + cell);

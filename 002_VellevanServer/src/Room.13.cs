@@ -379,7 +379,7 @@ namespace Vellevan.Server
         }
 
         // whether any block keeps what it holds when it is dug.
-        private bool AnyPacks => (anyPacks ??= Defs.Blocks.Exists(b => b.KeepsContents)).Value;
+        private bool AnyPacks => anyPacks ??= Defs.Blocks.Exists(b => b.KeepsContents);
 
         // where the chests' own clocks silence while the world is still: ticks
         // from here are caught up when the world stirs again.

@@ -117,13 +117,13 @@ public sealed partial class Room : IMatch, IToolsMatch, ISiteMatch, IHoldingMatc
         // Whatever is held on the cursor is put away first.
         if (h.CursorItem != 0)
         {
-            var put = new InvAction(InvMove.Drop, 0, 0);
+            var put = new InvAction(InvMove.PutBack, 0, 0);
             var moved = false;
             byte movedItem = 0;
             var movedCount = 0;
             // The cursor stack is put back into the hotbar before the slots are walked, so it
             // follows the same rules as the slot it lands in.
-            h = Inventory.Apply(h, ref put, Defs, false, ref moved, ref movedItem, ref movedCount);
+            h = Inventory.Apply(h, ref put, Defs, false, out moved, out movedItem, out movedCount);
         }
         // Each slot follows its item's rule; a stack left in the world keeps its own state.
         var drops = new List<(byte, int, ItemState)>();
@@ -371,7 +371,7 @@ public sealed partial class Room : IMatch, IToolsMatch, ISiteMatch, IHoldingMatc
         // The blow comes from the direction opposite to the flight, which is why the velocity is
         // negated.
         if (!Blocks(met, -from.VX, -from.VZ)) return false;
-        End(a, ArrowEnd.Hit, met);
+        End(a, ArrowEnd.Player, met);
         // Hurts is raised even though the blocked arrow records an Amount of 0.
         met.Hurts++;
         BlowFrom(met, -from.VX, -from.VZ,

@@ -211,9 +211,9 @@ namespace Vellevan.Server
             for (int i = 0; i < set.Count; i++)
             {
                 var p = set[i];
-                if (!p.ArrivedAt(Tick, out byte stop)) continue;
+                if (!p.ArrivedAt(Tick, out int stop)) continue;
                 PlatformArrivals++;
-                Raise("platform", () => Mod.PlatformArrived(this, p, stop));
+                Raise("platform", () => Mod.PlatformStopped(this, p, stop));
                 Dispatch();
             }
         }

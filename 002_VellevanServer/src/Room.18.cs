@@ -336,7 +336,7 @@ namespace Vellevan.Server {
                 xx + (long)(Math.Sin(yaw) * Math.Cos(pitch) * reach),
                 yy + (long)(Math.Sin(pitch) * reach),
                 zz + (long)(Math.Cos(yaw) * Math.Cos(pitch) * reach));
-            try { PlayAnimal(a, rule.RiderAttack, SpellHandKind.Waving, aim); }
+            try { PlayAnimal(a, rule.RiderAttack, 1, aim); }
             catch (Exception e) when (e is ArgumentException or InvalidOperationException) { return false; }
             return true;
         }
@@ -393,7 +393,7 @@ namespace Vellevan.Server {
         /// <summary>Spaces of the saved world whose blocks the level no longer has, and
         /// the kinds they held.</summary>
         public int LostSpaces => saved?.Lost ?? 0;
-        public IEnumerable<string> LostKinds => saved?.LostKinds ?? Array.Empty<string>();
+        public IEnumerable<string> LostKinds => (IEnumerable<string>)saved?.LostKinds ?? Array.Empty<string>();
 
         /// <summary>Saved pieces still waiting to be laid back.</summary>
         public int PiecesWaiting => saved?.Waiting ?? 0;

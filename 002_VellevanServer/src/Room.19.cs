@@ -322,7 +322,7 @@ namespace Vellevan.Server
             {
                 MapScreen s = World.Screens[i];
                 if (s.Width < 1 || s.Height < 1 || s.Width > 64 || s.Height > 64
-                    || s.Volume < 0 || s.Volume > 10 || s.Facing < ScreenFacing.Horizontal || s.Facing > ScreenFacing.Downward
+                    || s.Volume < 0 || s.Volume > 10 || s.Facing < Facing.North || s.Facing > Facing.West
                     || !World.Inside(s.Min) || !World.Inside(s.Max) || s.Play.Video >= Defs.OwnVideos.Count)
                     throw new InvalidOperationException($"{Info.Id}: screen '{s.Name}' is outside the map, larger than {64} blocks, louder than {10} tenths or shows a video the level has not");
                 // A screen playing at load starts from the first tick, and that is the state a
@@ -510,7 +510,7 @@ namespace Vellevan.Server
                 Born = Tick * 16,
             };
             arrows.Add(shot);
-            Tell(new ArrowNews { Kind = ArrowNewsKind.Loose, Id = shot.Id, Shooter = 255, Item = item.Id, Born = shot.Born, Flight = shot.Flight });
+            Tell(new ArrowNews { Kind = ArrowNewsKind.Shot, Id = shot.Id, Shooter = 255, Item = item.Id, Born = shot.Born, Flight = shot.Flight });
             Say(by != null ? $"animal {by.Id} shot {item.Name}" : $"a place shot {item.Name}");
             Shot?.Invoke(new ShotReport { By = by, Item = item, Arrow = shot.Id, Tick = Tick, Flight = shot.Flight,
                                           AtPlayer = at.Player as Session, AtAnimal = at.Animal as Animal });
@@ -599,7 +599,7 @@ namespace Vellevan.Server
             float stop = 0;
             Cell hit = default, before = default;
             // The view is clear when the cast hits nothing, or hits no nearer than the target.
-            if (Aim.Cast(World, eye, aim, (float)len, ref hit, ref before, ref stop)) return !(stop < len);
+            if (Aim.Cast(World, eye, aim, (float)len, out hit, out before, out stop)) return !(stop < len);
             return true;
         }
 

@@ -64,7 +64,7 @@ namespace Vellevan.Server
 		private readonly Dictionary<string, AtlasSeen> fogs = new Dictionary<string, AtlasSeen>(StringComparer.Ordinal);
 		private readonly AtlasSeen fogForAll = new AtlasSeen();
 		private readonly Dictionary<string, HashSet<long>> fogChanged = new Dictionary<string, HashSet<long>>(StringComparer.Ordinal);
-		private readonly Dictionary<string, List<(AtlasMarker, string)>> partyMarkers = new Dictionary<string, List<(AtlasMarker, string)>>(StringComparer.Ordinal);
+		private readonly Dictionary<string, List<(AtlasMarker Marker, string Owner)>> partyMarkers = new Dictionary<string, List<(AtlasMarker, string)>>(StringComparer.Ordinal);
 		private readonly List<(string, AtlasMarker)> gameMarkers = new List<(string, AtlasMarker)>();
 		private readonly Dictionary<string, List<(string, AtlasMarker)>> playerMarkers = new Dictionary<string, List<(string, AtlasMarker)>>(StringComparer.Ordinal);
 		private readonly HashSet<string> markersChanged = new HashSet<string>(StringComparer.Ordinal);

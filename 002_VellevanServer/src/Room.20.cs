@@ -203,7 +203,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
 		});
 		// A block with a partner also records the cell above, so clients get the updated upper
 		// half.
-		if (World.FormIn(cell).Partner != BlockForm.Kinds.None)
+		if (World.FormIn(cell).Partner != 0)
 		{
 			Cell c2 = cell.Offset(0, 1, 0);
 			Record(new BlockOp
@@ -247,7 +247,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
 			int num2 = Defs.EffectIndex(r.Effect);
 			if (num2 >= 0)
 			{
-				PlayEffect(num2, Fix.MiddleOf(at.X), Fix.MiddleOf(at.Y), Fix.MiddleOf(at.Z));
+				PlayEffect(num2, Fix.MiddleOf(at.X), Fix.MiddleOf(at.Y), Fix.MiddleOf(at.Z), 0);
 			}
 		}
 		if (r.BackAfterMs > 0 && num != state)
@@ -699,7 +699,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
 			{
 				try
 				{
-					SleepAnimal(animal2);
+					SleepAnimal(animal2, 0);
 				}
 				catch (InvalidOperationException)
 				{

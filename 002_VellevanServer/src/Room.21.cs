@@ -367,7 +367,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
         var d = a.Def;
         // In a lazy world with players present, a frozen, uncarried animal is treated as still, so
         // it shows speed 0.
-        var still = d.Still || (World.Lazy && sessions.Count > 0 && a.Carrier == null && LifeOf(a) == Life.Frozen);
+        var still = d.Still || (World.Lazy && sessions.Count > 0 && a.Carrier == null && LifeOf(a) == (int)Life.Asleep);
         var situation = BodyStates.SituationOf(
             onSomeone: a.Carrier != null,
             asleep: a.Asleep,
@@ -1000,6 +1000,15 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
             {
                 Defs.DigTables.Remove(v);
             }
+        }
+
+        // A block's row in the next table: what the change gives, the rest as it stood.
+        void setBlock(ushort block, DigChange ch, DigTable into)
+        {
+            var d = Defs.Block(block);
+            var row = into.Blocks.TryGetValue(block, out var had) ? had : (Seconds: d.BreakMs, d.Tier, d.Material);
+            into.Blocks[block] = (ch.BreakMs >= 0 ? ch.BreakMs : row.Seconds, ch.Tier >= 0 ? (byte)ch.Tier : row.Tier,
+                ch.MaterialOf >= 0 ? (byte)ch.MaterialOf : row.Material);
         }
     }
 

@@ -147,8 +147,8 @@ namespace Vellevan.Server
                     if (!s.State.Out)
                     {
                         var body = s.State.Motion;
-                        Water.Wet(World, ref body, tuning, ref feet);
-                        Water.Below(World, body.X, body.Y + tuning.EyeHeight, body.Z, ref head);
+                        Water.Wet(World, ref body, tuning, out feet);
+                        Water.Below(World, body.X, body.Y + tuning.EyeHeight, body.Z, out head);
                     }
                     // UnderTicks counts consecutive ticks with liquid at eye height. It returns to
                     // 0 on the first tick the head is clear.
@@ -185,8 +185,8 @@ namespace Vellevan.Server
                 if (a.Carrier == null)
                 {
                     var own = a.Def.Tuning;
-                    Water.Wet(World, ref a.Motion, own, ref feet2);
-                    Water.Below(World, a.Motion.X, a.Motion.Y + own.EyeHeight, a.Motion.Z, ref head);
+                    Water.Wet(World, ref a.Motion, own, out feet2);
+                    Water.Below(World, a.Motion.X, a.Motion.Y + own.EyeHeight, a.Motion.Z, out head);
                 }
                 a.InLiquid = feet2;
                 a.UnderTicks = head != 0 ? a.UnderTicks + 1 : 0;
@@ -221,7 +221,7 @@ namespace Vellevan.Server
             }
             // Harm is dealt on the first tick in the liquid and then once every TickRate ticks.
             // With TickRate 20 that is ticks 0, 20, 40 and so on.
-            if (s.LiquidTicks++ % TickRate == 0) Hurt(s, rate, null);
+            if (s.LiquidTicks++ % TickRate == 0) Hurt(s, rate, null, false);
         }
 
         /// <summary>

@@ -300,9 +300,9 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
         }
         Record(new BlockOp
         {
-            Kind = OpKind.ZoneMoved,
+            Kind = OpKind.Zone,
             Zone = index,
-            ZoneChange = ZoneChange.Moved,
+            ZoneChange = ZoneChange.Move,
             ZoneMove = move,
             By = 255
         });
@@ -321,7 +321,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
         zone.Shown = shown;
         Record(new BlockOp
         {
-            Kind = OpKind.ZoneMoved,
+            Kind = OpKind.Zone,
             Zone = index,
             ZoneChange = ZoneChange.Shown,
             Shown = shown,
@@ -342,7 +342,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
         World.PhysicsChanged();
         Record(new BlockOp
         {
-            Kind = OpKind.ZoneMoved,
+            Kind = OpKind.Zone,
             Zone = index,
             ZoneChange = ZoneChange.Physics,
             Physics = zone.Physics,

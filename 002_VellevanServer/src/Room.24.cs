@@ -22,25 +22,6 @@ public sealed partial class Room : IMatch, IBreathMatch, IToolsMatch, IEquipMatc
             if (target != null) At(room.SiteOf(target), "miss", (Mod r) =>
                 r.Missed(m, player, by, item, animal));
         }
-        public override bool Hitting(IMatch m, IMatchPlayer player, IMatchPlayer by, ItemDef item, ref double amount, IMatchAnimal animal)
-        {
-            // The world refuses first; when it does, the site's mod is never asked and the amount
-            // stays as the world left it.
-            if (!World.Hitting(m, player, by, item, ref amount, animal)) return false;
-            // Stays true when At runs no site mod, so a hit with no site is allowed once the world
-            // allows it.
-            var does = true;
-            var so = amount;
-            // The site's mod works on a local copy because a ref parameter cannot be captured by a
-            // lambda; the copy is written back after, so the site may change the world's amount,
-            // e.g. world sets 10, site halves it to 5.
-            At(room.SiteOf(player), "hit", (Mod r) => does = r.Hitting(m, player, by, item, ref so, animal));
-            // Written back even when the site refuses, so the caller sees the site's amount
-            // together with a false answer.
-            amount = so;
-            return does;
-        }
-
         public override void Entered(IMatch m, Zone zone, IMatchPlayer player)
         {
             World.Entered(m, zone, player);

@@ -65,10 +65,6 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
 
     // Wild herds, and the far off pruned away again.
 
-    // The pieces whose animals are yet to come into the world, queued when a player comes close. A piece may be
-    // queued more than once; the pieces already done are passed over when it comes out.
-    private readonly Queue<(int, int)> herdsWaiting = new();
-
     /// <summary>Note a piece whose wild animals should come into the world, for a player who went near it.</summary>
     private void HerdsOf(int pcx, int pcz) => herdsWaiting.Enqueue((pcx, pcz));
 
@@ -332,7 +328,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
         // The welcome goes on the Control channel, reliable and ordered, so it arrives before any
         // snapshot that is sent on that same channel.
         s.Peer.Send(writer.Buffer, 0, writer.Length,
-            (byte)DeliveryChannel.Control, LiteNetLib.DeliveryMethod.ReliableOrdered);
+            1, LiteNetLib.DeliveryMethod.ReliableOrdered);
         // Marked only after the send, so the roster below is also sent to this player and the
         // welcome's world comes first.
         s.Welcomed = true;
@@ -423,20 +419,20 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
         // Only to those already brought in: one still arriving has the list by the welcome.
         foreach (var player in sessions)
         {
-            if (player.Welcomed) { player.Peer.Send(writer.Buffer, 0, writer.Length, (byte)DeliveryChannel.Frames, LiteNetLib.DeliveryMethod.ReliableOrdered); }
+            if (player.Welcomed) { player.Peer.Send(writer.Buffer, 0, writer.Length, 0, LiteNetLib.DeliveryMethod.ReliableOrdered); }
         }
         RosterSent();
     }
 
     private void SendEvent(Session s, EventKind kind, Text? text)
     {
-        if (text is not null) { Heard?.Invoke(s, kind == EventKind.Told ? "told" : kind == EventKind.Said ? "said" : kind.ToString().ToLowerInvariant(), text); }
+        if (text is not null) { Heard?.Invoke(s, kind == EventKind.Tell ? "told" : kind == EventKind.Say ? "said" : kind.ToString().ToLowerInvariant(), text); }
         if (!s.Welcomed || s.Peer is null) { return; }
         writer.Reset();
         writer.Byte((byte)Msg.Event);
         writer.Byte((byte)kind);
         if (text is not null) { Codec.WriteText(writer, text); }
-        s.Peer.Send(writer.Buffer, 0, writer.Length, (byte)DeliveryChannel.Frames, LiteNetLib.DeliveryMethod.ReliableOrdered);
+        s.Peer.Send(writer.Buffer, 0, writer.Length, 0, LiteNetLib.DeliveryMethod.ReliableOrdered);
     }
 
     public void Receive(Session s, BitReader r)
@@ -445,7 +441,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
         // Messages stamped for an earlier welcome of this session are dropped, and so is a header
         // cut short.
         if (r.Byte() != s.Welcomes || r.Overrun) { return; }
-        if (msg == Msg.Rules)
+        if (msg == Msg.AtlasVisibility)
         {
             // Whether the player's atlas is open.
             byte open = r.Byte();
@@ -454,7 +450,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
             if (!r.Overrun && r.BitsLeft == 0 && open <= 1 && s.Welcomed) { SetAtlasOpen(s, open == 1); }
             return;
         }
-        if (msg != Msg.Inputs) { return; }
+        if (msg != Msg.Input) { return; }
         var ackRev = r.UInt();
         var revAck = r.UInt();
         // Acks only move forward and never past what the server has actually issued, so a stale or
@@ -591,7 +587,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
             {
                 // Only players who are welcomed and have not yet acked the last op in this batch
                 // receive it.
-                if (s.Welcomed && s.AckedRev < (uint)((int)firstRev + n - 1)) { s.Peer.Send(writer.Buffer, 0, writer.Length, (byte)DeliveryChannel.Frames, LiteNetLib.DeliveryMethod.ReliableOrdered); }
+                if (s.Welcomed && s.AckedRev < (uint)((int)firstRev + n - 1)) { s.Peer.Send(writer.Buffer, 0, writer.Length, 0, LiteNetLib.DeliveryMethod.ReliableOrdered); }
             }
         }
         // The ops are cleared after the send; only recent keeps them for repeats.
@@ -658,11 +654,11 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
             WriteDigs(s);
             if (OrderSnapshotsWithWelcome)
             {
-                s.Peer.Send(writer.Buffer, 0, writer.Length, (byte)DeliveryChannel.Control, LiteNetLib.DeliveryMethod.ReliableOrdered);
+                s.Peer.Send(writer.Buffer, 0, writer.Length, 1, LiteNetLib.DeliveryMethod.ReliableOrdered);
             }
             else
             {
-                s.Peer.Send(writer.Buffer, 0, writer.Length, (byte)DeliveryChannel.Frames, LiteNetLib.DeliveryMethod.Unreliable);
+                s.Peer.Send(writer.Buffer, 0, writer.Length, 0, LiteNetLib.DeliveryMethod.Unreliable);
             }
         }
         // News items are kept until their tick passes, so each one goes out in the snapshots up to

@@ -266,7 +266,7 @@ namespace Vellevan.Server
             // Pending pieces are flushed first so their ops precede this one.
             if (piecesLaid.Count > 0) FlushPieces();
             WorldRev++;
-            if (op.Kind == OpKind.Cell)
+            if (op.Kind == OpKind.Block)
             {
                 touched.Add(op.Cell);
                 // Marks are only looked at when the map has any.
@@ -280,7 +280,7 @@ namespace Vellevan.Server
             if (recent.Count > 256) recent.RemoveRange(0, recent.Count - 256);
 
             // A plant whose ground is gone goes with it.
-            if (op.Kind == OpKind.Cell && !World.TopFilled(op.Cell))
+            if (op.Kind == OpKind.Block && !World.TopFilled(op.Cell))
             {
                 // This recurses once per plant cleared, crediting the same player and sequence; a
                 // cleared plant's cell then checks the one above it.
@@ -613,7 +613,7 @@ namespace Vellevan.Server
                     if (StoppedByShield(arrow, hit, from, at)) i--;
                     else if (laying)
                     {
-                        End(arrow, ArrowEnd.Hit, hit);
+                        End(arrow, ArrowEnd.Player, hit);
                         i--;
                         Landed(arrow, hit, at);
                     }
@@ -643,13 +643,13 @@ namespace Vellevan.Server
                             By = arrow.Shooter, Target = hit, Seq = arrow.Seq, Tick = Tick, Arrow = true, Amount = dealt,
                             InGap = !landed && !nothing, ShotBy = arrow.ByAnimal, Critical = times > 1, Missed = nothing,
                         });
-                        End(arrow, ArrowEnd.Hit, hit);
+                        End(arrow, ArrowEnd.Player, hit);
                         i--;
                     }
                 }
                 else if (end != FlightEnd.None || arrow.Steps >= ArrowLife * TickRate)
                 {
-                    End(arrow, end == FlightEnd.Block ? ArrowEnd.Stuck : ArrowEnd.Gone, (Session)null);
+                    End(arrow, end == FlightEnd.Block ? ArrowEnd.Block : ArrowEnd.Gone, (Session)null);
                     i--;
                     if (laying && end == FlightEnd.Block) Landed(arrow, (Session)null, at);
                 }

@@ -25,7 +25,7 @@ namespace Vellevan.Server
             Flight f = a.Flight;
             f.VX = f.VY = f.VZ = 0;
             ArrowNews n = default;
-            n.Kind = ArrowNewsKind.Stop;
+            n.Kind = ArrowNewsKind.Stopped;
             n.Id = a.Id;
             n.Steps = a.Steps;
             n.End = how;
@@ -43,7 +43,7 @@ namespace Vellevan.Server
         /// </summary>
         private void StruckAnimal(Arrow a, Animal beast, double at, double drawn, double luck)
         {
-            End(a, ArrowEnd.Hit, null);
+            End(a, ArrowEnd.Animal, null);
             // The shooter counts only while their session is still in the room; a shooter who has
             // left hits as nobody, with no stats and no push from where they stand.
             Session by = a.Shooter != null && sessions.Contains(a.Shooter) ? a.Shooter : null;
@@ -583,7 +583,7 @@ namespace Vellevan.Server
         {
             CheckText(text);
             CountMessage();
-            SendEvent(s, EventKind.Message, text);
+            SendEvent(s, EventKind.Tell, text);
         }
 
         /// <summary>A key outside the texts this world declared is an error.</summary>
@@ -734,7 +734,7 @@ namespace Vellevan.Server
                 s.State.MineTicks = 0;
             }
             StopWatches();
-            while (arrows.Count > 0) End(arrows[0], ArrowEnd.Landed, null);
+            while (arrows.Count > 0) End(arrows[0], ArrowEnd.Gone, null);
             bombs.Clear();          // match.reset_world puts the blocks back on its own
             viewDirty = true;
 

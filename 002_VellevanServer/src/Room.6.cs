@@ -212,7 +212,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
         CheckText(text);
         CountMessage();
         foreach (Session s in sessions) {
-            SendEvent(s, EventKind.Message, text);
+            SendEvent(s, EventKind.Say, text);
         }
     }
 
@@ -899,7 +899,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
         BodyPhysics physics = BodyPhysics.None;
         Felt felt = default;
         // A spot that is not solid and pulls weakly counts as ground where it is.
-        if (World.Feel(x, y, z, ref physics, ref felt) && felt.Gravity < 1024) {
+        if (World.Feel(x, y, z, ref physics, out felt) && felt.Gravity < 1024) {
             groundY = y;
             return true;
         }

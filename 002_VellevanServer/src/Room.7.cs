@@ -393,7 +393,7 @@ namespace Vellevan.Server
             // Earlier lines are cleared, so the ending text is the only line shown.
             lines.Clear();
             lines.Add(("engine", text));
-            foreach (var s in sessions) SendEvent(s, EventKind.Message, text);
+            foreach (var s in sessions) SendEvent(s, EventKind.Say, text);
             End(ResultKind.None, 0);
             log.Info("[" + Id + "] ended by the server: " + Defs.Texts[engineText].Template);
             return true;

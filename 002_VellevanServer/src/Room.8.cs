@@ -46,7 +46,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
 
     /// <summary>Clear everything the animals remember about a player, and stop any of them
     /// following or swooping at that player.</summary>
-    private void ForgetByAnimals(Room.Session s)
+    private void ForgetByAnimals(Session s)
     {
         foreach (var a in animals) {
             a.Touching.Remove(s.Id);
@@ -157,7 +157,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
 
     /// <summary>Wherever an animal was at an instant, worked out from the two recordings one
     /// tick apart around it, or from one of them when there is no other to lean on.</summary>
-    private static bool Where(Room.Animal a, double at, out long x, out long y, out long z)
+    private static bool Where(Animal a, double at, out long x, out long y, out long z)
     {
         x = y = z = 0;
         // Trail holds 64 ticks keyed by Tick % 64; the Tick check on each slot throws out a slot

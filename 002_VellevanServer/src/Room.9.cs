@@ -82,7 +82,7 @@ public sealed partial class Room : IMatch, IBreathMatch, IHoldingMatch, IToolsMa
                     var surface = default(Cell);
                     // The goal is moved to ground the walker can stand on, so following a jumping
                     // or flying target still aims at a reachable cell.
-                    if (how.Ground(goal.X, goal.Y, goal.Z, ref surface)) goal = surface;
+                    if (how.Ground(goal.X, goal.Y, goal.Z, out surface)) goal = surface;
                     // A goal that moved by fewer than two cells in total keeps the old way, so it
                     // doesn't replan for every small shuffle.
                     var movedOn = Math.Abs(goal.X - a.WayGoal.X) + Math.Abs(goal.Z - a.WayGoal.Z)
@@ -197,7 +197,7 @@ public sealed partial class Room : IMatch, IBreathMatch, IHoldingMatch, IToolsMa
                     if (Math.Abs(dx) != r && Math.Abs(dz) != r) continue;
                     // The search starts two cells above the water level so it finds a bank that
                     // rises above it.
-                    if (!walker.Ground(here.X + dx, here.Y + 2, here.Z + dz, ref at)) continue;
+                    if (!walker.Ground(here.X + dx, here.Y + 2, here.Z + dz, out at)) continue;
                     var d = (long)dx * dx + (long)dz * dz;
                     if (d < best) { best = d; bestCell = at; }
                 }
@@ -234,7 +234,7 @@ public sealed partial class Room : IMatch, IBreathMatch, IHoldingMatch, IToolsMa
                 for (var dx = -r; dx <= r; dx++)
                 {
                     if (Math.Abs(dx) != r && Math.Abs(dz) != r) continue;
-                    if (!walker.Ground(here.X + dx, here.Y + 2, here.Z + dz, ref at) || walker.Wet(at))
+                    if (!walker.Ground(here.X + dx, here.Y + 2, here.Z + dz, out at) || walker.Wet(at))
                         continue;
                     var d = (long)dx * dx + (long)dz * dz;
                     if (d < best) { best = d; bestCell = at; }
@@ -291,7 +291,7 @@ public sealed partial class Room : IMatch, IBreathMatch, IHoldingMatch, IToolsMa
             var at = here;
             for (var step = 0; step < length; step++)
             {
-                if (!walker.Step(at, WayX[dir], WayZ[dir], ref to)) break;
+                if (!walker.Step(at, WayX[dir], WayZ[dir], out to)) break;
                 if (homeD > 0)
                 {
                     var hx = a.HomeX - (((long)to.X << 16) + 32768);
@@ -327,7 +327,7 @@ public sealed partial class Room : IMatch, IBreathMatch, IHoldingMatch, IToolsMa
             var steps = 0;
             for (; steps < 3; steps++)
             {
-                if (!walker.Step(at, WayX[dir], WayZ[dir], ref to)) break;
+                if (!walker.Step(at, WayX[dir], WayZ[dir], out to)) break;
                 at = to;
             }
 
@@ -357,7 +357,7 @@ public sealed partial class Room : IMatch, IBreathMatch, IHoldingMatch, IToolsMa
         var last = here;
         for (var step = 0; step < 3; step++)
         {
-            if (!walker.Step(last, WayX[bestDir], WayZ[bestDir], ref to)) break;
+            if (!walker.Step(last, WayX[bestDir], WayZ[bestDir], out to)) break;
             a.Way.Add(to);
             last = to;
         }
@@ -497,7 +497,7 @@ public sealed partial class Room : IMatch, IBreathMatch, IHoldingMatch, IToolsMa
                 && !WetCell(Fix.Cell(a.Motion.X), Fix.Cell(a.Motion.Y), Fix.Cell(a.Motion.Z)))
                 return false;
             // Ground whose cell above hurts on contact counts as no ground.
-            return (World.EffectsAt(new Cell(tx, cz + 1, tz)) & Blocks.Killing) == 0;
+            return (World.EffectsAt(new Cell(tx, cz + 1, tz)) & ZoneEffect.Kill) == 0;
         }
 
         return false;
@@ -692,7 +692,7 @@ public sealed partial class Room : IMatch, IBreathMatch, IHoldingMatch, IToolsMa
         var at = new Cell(Fix.Cell(a.Motion.X), Fix.Cell(a.Motion.Y), Fix.Cell(a.Motion.Z));
         // Falling below the void line removes it before any zone or touch events.
         if (at.Y < Defs.World.VoidY) { PutOut(a, OutReason.Void); return; }
-        if ((World.EffectsAt(a.Motion.X, a.Motion.Y, a.Motion.Z) & Blocks.Killing) != 0)
+        if ((World.EffectsAt(a.Motion.X, a.Motion.Y, a.Motion.Z) & ZoneEffect.Kill) != 0)
         { PutOut(a, OutReason.Block); return; }
         // Zone and touch events are raised only while the match is playing.
         if (Phase != MatchPhase.Playing) return;

@@ -454,7 +454,7 @@ namespace Vellevan.Server
             Mark m = World.Marks.Count > 0 ? World.MarkAt(c) : null;
             if (m != null && m.Team >= 0 && m.Block == id) return false;
             if (Defs.World.KeepMapBlocks && !World.IsPlaced(c)) return false;
-            if ((World.EffectsAt(c) & BlockEffect.CannotBreak) != 0) return false;
+            if ((World.EffectsAt(c) & ZoneEffect.NoBreak) != 0) return false;
             return true;
         }
         /// <summary>

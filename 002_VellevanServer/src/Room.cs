@@ -291,9 +291,5 @@ namespace Vellevan.Server
         public IReadOnlyList<BlockOp> Recent => recent;
         IDictionary<string, int> chosenOptions;
         public const int MakeWorldWithin = 64;
-        /// <summary>
-        /// Created once and never reassigned, since it is readonly. Only its contents change.
-        /// </summary>
-        readonly List<BlockOp> recent = new();
     }
 }

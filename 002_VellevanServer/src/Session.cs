@@ -303,7 +303,7 @@ namespace Vellevan.Server
         int IMatchPlayer.Points => Points;
 
         // What the world at the player's position does to this player's own body.
-        Felt IMatchPlayer.Physics { get { Felt value = default; var p = State.OwnPhysics; Room.World.Feel(State.Motion.X, State.Motion.Y, State.Motion.Z, ref p, ref value); return value; } }
+        Felt IMatchPlayer.Physics { get { Felt value = default; var p = State.OwnPhysics; Room.World.Feel(State.Motion.X, State.Motion.Y, State.Motion.Z, ref p, out value); return value; } }
         void IMatchPlayer.GivePoints(int n) => Room.GivePoints(this, n);
         bool IMatchPlayer.Become(string name) => Room.Become(this, name);
         /// <summary>
@@ -343,7 +343,7 @@ namespace Vellevan.Server
         int IMatchPlayer.Platform => State.Out ? -1 : State.Motion.OnPlatform - 1;
 
         bool IMatchPlayer.Ride(IMatchAnimal animal, int seat) =>
-            animal is Animal made && Room.Mount(this, made, seat, announce: true);
+            animal is Animal made && Room.Mount(this, made, seat, byRules: true);
         void IMatchPlayer.Dismount() => Room.Dismount(this, "rules", 0);
         IMatchAnimal IMatchPlayer.Riding =>
             State.Ride.Riding ? Room.AnimalById(State.Ride.Mount) : null;

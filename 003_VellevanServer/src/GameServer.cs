@@ -248,11 +248,7 @@ public sealed class GameServer : INetEventListener
             SimulationMaxLatency = cfg.SimulateLatency + Math.Max(1, cfg.SimulateLatency / 5),
             SimulatePacketLoss = cfg.SimulateLoss > 0,
             SimulationPacketLossChance = cfg.SimulateLoss,
-            // Driven: the socket is polled from Step, on the calling thread, not on one of its own.
-            DrivenClock = cfg.Driven
         };
-        // A fixed seed makes the simulated loss and latency repeatable.
-        if (cfg.Seed != 0) net.SeedSimulation(cfg.Seed);
 
         bool listening = cfg.Driven
             ? net.StartInManualMode(cfg.Loopback ? IPAddress.Loopback : IPAddress.Any,

@@ -111,7 +111,7 @@ public sealed class ArrowView
 		platform = -1;
 		tick = 0;
 		Platforms? store = world?.Platforms;
-		if (!Stopped || End != ArrowEnd.None || store == null || store.Count == 0 || Heard == 0)
+		if (!Stopped || End != ArrowEnd.Block || store == null || store.Count == 0 || Heard == 0)
 			return false;
 
 		if (!stuckKnown)

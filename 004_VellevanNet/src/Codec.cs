@@ -1888,7 +1888,7 @@ public static class Codec {
         w.VarUInt((uint)v.Round);
         w.UInt(v.ClockEnds);
         w.Write((uint)v.Scoreboard.Count, 4);
-        foreach (var row in v.Scoreboard) { w.Bool(row.IsPlayer); w.Byte(row.Who); w.VarUInt(BitWriter.ZigZag(row.Score)); }
+        foreach (var row in v.Scoreboard) { w.Bool(row.IsPlayer); w.Byte((byte)row.Who); w.VarUInt(BitWriter.ZigZag(row.Score)); }
         w.Write((uint)v.TeamStates.Count, 4);
         foreach (var (team, text) in v.TeamStates) { w.Write((uint)team, 4); WriteText(w, text); }
         w.Write((uint)v.Lines.Count, 3);

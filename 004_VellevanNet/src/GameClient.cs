@@ -250,7 +250,7 @@ namespace Vellevan.Net
             {
                 var a = steps[steps.Count - 2];
                 var b = steps[steps.Count - 1];
-                Speeds(b.X - a.X, b.Y - a.Y, b.Z - a.Z, b.Step - a.Step, out look.Speed, out look.Moving);
+                Speeds(b.X - a.X, b.Y - a.Y, b.Z - a.Z, b.Id - a.Id, out look.Speed, out look.Moving);
             }
             if (State.Ride.Riding && State.Ride.Mount == body.Id && State.Ride.Drives)
                 look.Driver = Id;
@@ -301,7 +301,7 @@ namespace Vellevan.Net
         void Felt(long x, long y, long z, in BodyPhysics own, ref BodyLook look)
         {
             Vellevan.Core.Felt felt = default;
-            World.Feel(x, y, z, in own, ref felt);
+            World.Feel(x, y, z, in own, out felt);
             look.Gravity = felt.Gravity / 65536.0;
             look.Drag = felt.Drag / 65536.0;
             look.Push = felt.Push / 65536.0;
@@ -660,10 +660,7 @@ namespace Vellevan.Net
                 SimulationMaxLatency = latency + Math.Max(1, latency / 5),
                 SimulatePacketLoss = loss > 0,
                 SimulationPacketLossChance = loss,
-                DrivenClock = driven,
             };
-            if (seed != 0)
-                net.SeedSimulation(seed);
             this.driven = driven;
             if (driven)
                 net.StartInManualMode(0);
@@ -1640,7 +1637,7 @@ namespace Vellevan.Net
 
         void Hear(in ArrowNews news)
         {
-            if ((byte)news.Kind == (byte)ArrowKind.Made)
+            if (news.Kind == ArrowNewsKind.Shot)
             {
                 if (Arrows.ContainsKey(news.Id) || Defs.Item(news.Item) == null)
                     return;
@@ -1952,11 +1949,11 @@ namespace Vellevan.Net
             if (steps.Count == 0)
                 return true;
             int after = 0;
-            while (after < steps.Count && steps[after].Step <= tick)
+            while (after < steps.Count && steps[after].Id <= tick)
                 after++;
             var previous = steps[Math.Max(0, after - 1)];
             var next = steps[Math.Min(steps.Count - 1, after)];
-            double from = previous.Step, to = next.Step;
+            double from = previous.Id, to = next.Id;
             double blend = 1;
             if (after > 0 && after < steps.Count && to > from)
             {

@@ -7,6 +7,9 @@ public enum ArrowEnd : byte
     Gone = 1,
     Player = 2,
     Animal = 3,
+    // The client's names: an arrow kept where it stuck, one freed without a mark.
+    Kept = Block,
+    Freed = Gone,
 }
 
 // Whether arrow news tells of a shot or of where it stopped.
@@ -34,6 +37,7 @@ public enum EventKind : byte
     Video = 12,
     Dig = 13,
     SoundAt = 14,
+    Result = 15,
 }
 
 // The message types on the wire.

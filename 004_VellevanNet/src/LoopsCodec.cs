@@ -17,8 +17,8 @@ namespace Vellevan.Net
         public static void Write(BitWriter w, in SoundNews n)
         {
             w.Write((byte)n.Op, 2);
-            if (n.Op != SoundOp.Random) w.VarUInt((uint)Math.Max(0, n.Id));
-            if (n.Op == SoundOp.Random || n.Op == SoundOp.Start)
+            if (n.Op != SoundOp.Once) w.VarUInt((uint)Math.Max(0, n.Id));
+            if (n.Op == SoundOp.Once || n.Op == SoundOp.Start)
             {
                 w.String(n.Name ?? "");
                 w.Write((uint)n.At.Where, 2);
@@ -49,8 +49,8 @@ namespace Vellevan.Net
             // The defaults here stand whenever the op carries no reach, volume or pitch fields,
             // for example on Stop.
             var n = new SoundNews { Op = (SoundOp)(byte)r.Read(2), Volume = 1f, Pitch = 1f, Reach = 28f };
-            if (n.Op != SoundOp.Random) n.Id = (int)Math.Min(int.MaxValue, r.VarUInt());
-            if (n.Op == SoundOp.Random || n.Op == SoundOp.Start)
+            if (n.Op != SoundOp.Once) n.Id = (int)Math.Min(int.MaxValue, r.VarUInt());
+            if (n.Op == SoundOp.Once || n.Op == SoundOp.Start)
             {
                 n.Name = r.String();
                 n.At.Where = (SoundWhere)(byte)r.Read(2);

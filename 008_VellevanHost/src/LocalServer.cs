@@ -34,16 +34,17 @@ namespace Vellevan.Host
             {
                 Port = 0,
                 Name = "This game",
+                Loopback = true,
             }, log);
 
             // A single open room for the game's own client.
             var room = new Room("open", mod, options, server.TickRate, log);
-            server.AddRoom(room, open: true);
+            server.AddRoom(room, asDefault: true);
 
             runner = new ServerRunner(server, log);
             // Start's failure is turned into an exception, so a constructed LocalServer always has
             // a running server and a usable Port.
-            if (!runner.Start(loopback: true))
+            if (!runner.Start())
                 throw new InvalidOperationException("the game's own server could not start");
 
             // Read only after Start succeeds, since Port = 0 in the config asks for a free port

@@ -14,11 +14,11 @@ public sealed class SandboxMod : Mod
         info.Blurb = "Build freely together on a floating island.";
         info.Play = Play.PartyOnly;
         // Values 0 and 1 with index 0, so collapse starts off.
-        info.Option("collapse", "Bridges need support", on: new[] { 0, 1 }, index: 0);
+        info.Option("collapse", "Bridges need support", choices: new[] { 0, 1 }, start: 0);
         info.ContentLevel = 3;
     }
 
-    public override LobbySpec Lobby(Options options) => LobbySpec.NoTeams(limit: 8);
+    public override LobbySpec Lobby(Options options) => LobbySpec.NoTeams(seats: 8);
 
     public override void Define(Definitions defs, Options options)
     {
@@ -56,7 +56,7 @@ public sealed class SandboxMod : Mod
 
         // The island centre (64, 64) is the middle of this 128 by 128 map.
         var map = new GameMap(128, 64, 128, defs);
-        map.Island(cx: 64, cz: 64, rx: 30, rz: 30, ground: 20, top: grass, upper: earth, lower: stone);
+        map.Island(cx: 64, cz: 64, rx: 30, rz: 30, top: 20, surface: grass, under: earth, core: stone);
 
         // a strip of beach, which makes a floating island look like somewhere
         map.Fill(56, 20, 76, 68, 20, 82, sand);

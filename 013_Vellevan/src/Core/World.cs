@@ -28,6 +28,8 @@ public sealed class World
     public const int MostEffects = 128;
 
     public const int NoSkyContentLevel = 73;
+    /// <summary>Face axes, as looks index their textures: x 0, y 1, z 2.</summary>
+    public const int FaceY = 1, FaceZ = 2;
 
     public Platforms Platforms;
     public bool NoSky;
