@@ -529,11 +529,11 @@ public sealed class DrawScript
         api[(LuaValue)"body"] = Do("body", ctx =>
         {
             var known = new List<string>(KitBodies.Names);
-            foreach (var name in Figures.Names)
+            foreach (var named in Figures.Names)
             {
-                if (!known.Contains(name))
+                if (!known.Contains(named))
                 {
-                    known.Add(name);
+                    known.Add(named);
                 }
             }
 

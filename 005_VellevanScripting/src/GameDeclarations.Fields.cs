@@ -22,7 +22,7 @@ namespace Vellevan.Scripting
         /// places, anything else fails. With allowed null every name is let through; with an empty
         /// array none are.
         /// </summary>
-        public Fields(LuaGame game, LuaTable table, string where, string call, int callLine, object[] path, string what, string[] allowed, bool list = false)
+        public Fields(LuaGame game, LuaTable table, string where, string call, int callLine, object[] path, string what = "", string[] allowed = null, bool list = true)
         {
             this.game = game;
             Call = call;
@@ -99,7 +99,7 @@ namespace Vellevan.Scripting
             return value.Read<string>();
         }
 
-        public bool Flag(string field, bool fallback)
+        public bool Flag(string field, bool fallback = false)
         {
             if (!named.TryGetValue(field, out LuaValue value)) return fallback;
             if (value.Type != LuaValueType.Boolean) throw Fail($"{Where}.{field} must be true or false, not {Show(value)}", field);

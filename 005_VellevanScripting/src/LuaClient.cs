@@ -1008,7 +1008,7 @@ namespace Vellevan.Scripting
             if (v.TryRead<LuaBody>(out LuaBody b))
             {
                 if (b.Gone) throw new ScriptFail($"{call}: that {(b.Ref.IsAnimal ? "animal" : "player")} is gone (on.gone told it)");
-                return StagePlace.On(b.Ref);
+                return StagePlace.On(b.Ref, BodyPoint.Feet);
             }
             if (v.TryRead<LuaTable>(out LuaTable t))
             {

@@ -80,7 +80,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
             switch (kind)
             {
                 case "block":
-                    it.Block = fs.Text("block", onAbsent: "block = \"plank\"");
+                    it.Block = fs.Text("block", example: "block = \"plank\"");
                     it.Count = fs.Whole("count", 1, 1, 999);
                     break;
                 case "sword":
@@ -227,7 +227,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
     {
         // The message for a missing look depends on whether the level has a folder: then it names
         // a picture file, otherwise a Core look.
-        var look = f.Text("look", onAbsent: Folder != null ? "look = \"coin\": the name of a picture of this level (the file textures/coin.png)" : example);
+        var look = f.Text("look", example: Folder != null ? "look = \"coin\": the name of a picture of this level (the file textures/coin.png)" : example);
         if (Folder != null) NeedPicture(f, where, "look", look);
         else if (!ThingLooks.Any(look))
             throw f.Fail($"{where}: look \"{look}\" is not one the game has{Words.Suggest(look, ThingLooks.Every())}. Looks: {Words.List(ThingLooks.Every())}", "look");
@@ -317,7 +317,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                 throw f.Fail($"menu \"{name}\": entry {i + 1} must be a table like {{ id = \"wool\", item = \"wool\", price = {{ coin = 4 }} }}", i + 1);
             var e = new Fields(this, f.List[i].Read<LuaTable>(), $"menu \"{name}\" entry {i + 1}", "menu", line, new object[] { i + 1 }, "A menu entry", EntryFields, false);
             var entry = new EntryDecl { Line = e.Line() };
-            entry.Id = e.Text("id", onAbsent: "id = \"wool\"");
+            entry.Id = e.Text("id", example: "id = \"wool\"");
             if (!Words.IsId(entry.Id)) throw e.Fail($"menu \"{name}\" entry {i + 1}: id \"{entry.Id}\" must be a short name of small letters, digits and _, like \"wool\"", "id");
             // Ids must be unique within one menu only. The same id may appear in two menus.
             if (menu.Entries.Exists(x => x.Id == entry.Id)) throw e.Fail($"menu \"{name}\": two entries have the id \"{entry.Id}\"", "id");

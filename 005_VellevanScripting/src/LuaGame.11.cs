@@ -154,6 +154,13 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                         throw new ScriptFail($"{him} costs {Counter(counter, counters, more)}", LineOf("menu", menu.Line, i + 1, "price", counter));
             }
         }
+
+        // What a name is not, the names meant, and whether it is of the other kind.
+        static string Counter(string name, List<string> counters, List<string> items) =>
+            $"\"{name}\", which is not a counter{Words.Suggest(name, counters)}" + (counters.Count > 0 ? $"; the counters are {Words.List(counters)}"
+                : $": the game declares none; declare it like counters {{ {name} = {{ look = \"coin\" }} }}") + (items.Contains(name) ? $" (\"{name}\" is an item)" : "");
+        static string Item(string name, List<string> items, List<string> counters) => UnknownItem(name, (new HashSet<string>(items), items));
+        static string Text(string key, List<string> words) => UnknownText(key, (words, words));
     }
 
     /// <summary>Two lists of names as one.</summary>

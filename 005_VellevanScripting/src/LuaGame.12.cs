@@ -190,7 +190,7 @@ namespace Vellevan.Scripting
 					// and only if their raw table was kept.
 					if (animalDecl.Figure != null && animalDecl.Like == null && kitFigures.Contains(animalDecl.Figure) && WritesBody(animalDecl.Body) && rawKinds.TryGetValue(animalDecl.Name, out var value))
 					{
-						Fields f = new Fields(this, value.Table, "animals." + animalDecl.Name, value.Call, value.CallLine, value.Path, "A kind of animal", AnimalKindFields, depth: false);
+						Fields f = new Fields(this, value.Table, "animals." + animalDecl.Name, value.Call, value.CallLine, value.Path, "A kind of animal", AnimalKindFields, list: false);
 						Declared.Animals[i] = ReadKind(f, animalDecl.Name);
 					}
 				}
@@ -257,6 +257,8 @@ namespace Vellevan.Scripting
 				dictionary[paths[item2.Key]] = string.Join("; ", list);
 			}
 			return dictionary;
+
+			void ud(int line, string kind, string name) => Churned(line, kind, name, byFile);
 		}
 
 		private void InNameOrder()
@@ -283,6 +285,8 @@ namespace Vellevan.Scripting
 			Declared.Shapes.Clear();
 			Declared.Shapes.AddRange(source);
 			Declared.Shapes.AddRange(source2);
+
+			static void ue<T>(List<T> list, Func<T, string> name) => ByName(list, name);
 		}
 
 		private static int ReadLightColour(Fields f, string where)
@@ -498,7 +502,7 @@ namespace Vellevan.Scripting
 					LuaSound luaSound = SoundSelf(ctx, "stop", "s:stop()");
 					Engine("s:stop", delegate
 					{
-						match.StopSound(luaSound.Id);
+						match.StopSound(luaSound.Id, 0f);
 					});
 					return new ValueTask<int>(SoundReturn(ctx));
 				}),
@@ -543,7 +547,7 @@ namespace Vellevan.Scripting
 					}
 					Engine("s:set", delegate
 					{
-						match.SetSound(luaSound.Id, (float)volume, (float)pitch);
+						match.SetSound(luaSound.Id, (float)volume, (float)pitch, 0f);
 					});
 					return new ValueTask<int>(SoundReturn(ctx));
 				})
@@ -560,16 +564,16 @@ namespace Vellevan.Scripting
 				}
 				// A method is returned only when the key also passes Names.Spelled. Other keys
 				// fall through to the fields below or to the error.
-				if (methods.TryGetValue(text, out var value) && Names.Spelled(text))
+				if (methods.TryGetValue(text, out var value) && Words.IsId(text))
 				{
 					SoundReturn(ctx, value);
-					return default(ValueTask<int>);
+					return new ValueTask<int>(1);
 				}
 				switch (text)
 				{
 				case "name":
 					SoundReturn(ctx, luaSound.Name);
-					return default(ValueTask<int>);
+					return new ValueTask<int>(1);
 				case "playing":
 					// Reading playing asks the engine, so the answer is the state at this moment,
 					// not a cached one.
@@ -577,7 +581,7 @@ namespace Vellevan.Scripting
 					{
 						SoundReturn(ctx, match.SoundPlaying(luaSound.Id));
 					});
-					return default(ValueTask<int>);
+					return new ValueTask<int>(1);
 				default:
 					throw new ScriptFail(string.Format("s.{0} is not a sound's['s] name{1}; a sound reads s.name, says s.playing, and takes s:stop() and s:set({{ volume = 1, pitch = 1.5 }})", Fields.Show(ctx.HasArgument(1) ? ctx.GetArgument(1) : LuaValue.Nil), Words.Suggest(text, soundNames)));
 				}

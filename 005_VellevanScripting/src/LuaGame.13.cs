@@ -25,12 +25,11 @@ namespace Vellevan.Scripting {
 		private readonly List<LuaTable> controlMetas = new List<LuaTable>();
 		private readonly Dictionary<string, int> declaredAt = new Dictionary<string, int>();
 		private readonly Dictionary<(int, string), int> declaredInFile = new Dictionary<(int, string), int>();
-		private readonly Dictionary<(string, string), int> declaredNames = new Dictionary<(string, string), int>();
+		private readonly Dictionary<(string Kind, string Name), int> declaredNames = new Dictionary<(string, string), int>();
 		private readonly List<(KitDecl, int)> kits = new List<(KitDecl, int)>();
 		private readonly SortedSet<string> kitBodies = new SortedSet<string>(StringComparer.Ordinal);
 		private readonly HashSet<Figure> kitFigures = new HashSet<Figure>();
 		private readonly List<string> paths = new List<string>();
-		public readonly GameDeclarations Declared = new GameDeclarations();
 		private readonly LuaTable api = new LuaTable();
 		private readonly Dictionary<string, LuaValue> handlers = new Dictionary<string, LuaValue>();
 		private readonly List<ScriptError> errors = new List<ScriptError>();
@@ -82,7 +81,7 @@ namespace Vellevan.Scripting {
 		private readonly Dictionary<MapLabel, LuaLabel> labelValues = new Dictionary<MapLabel, LuaLabel>();
 		private readonly ConditionalWeakTable<LuaTable, object> thingIds = new ConditionalWeakTable<LuaTable, object>();
 
-		public LuaGame(string file, string id, LevelSource source, LevelFolder folder = null) : this(id, file, source, folder, 0) { }
+		public LuaGame(string id, string file, LevelSource source, LevelFolder folder = null) : this(id, file, source, folder, 0) { }
 
 		private LuaGame(string id, string file, LevelSource source, LevelFolder folder, int unused) {
 			Id = id;
@@ -221,6 +220,8 @@ namespace Vellevan.Scripting {
 			}
 			if (error != null) throw new GameScriptException(error);
 		}
+
+		internal int LineOf(string call, int callLine, params object[] path) => LineOf(call, callLine, (IReadOnlyList<object>)path);
 
 		internal int LineOf(string call, int callLine, IReadOnlyList<object> path) {
 			if (path != null && path.Count > 0) {

@@ -101,7 +101,7 @@ public sealed partial class LuaGame: Mod, ISiteMaker, ISiteRules
             }
         }
 
-        if (player.Team >= 0 && match.Map.FindSpawn(Declared.Card.Teams[player.Team].Id + "_spawn", ref s))
+        if (player.Team >= 0 && match.Map.FindSpawn(Declared.Card.Teams[player.Team].Id + "_spawn", out s))
         {
             return s;
         }
@@ -608,70 +608,79 @@ public sealed partial class LuaGame: Mod, ISiteMaker, ISiteRules
         {
             ["spawn"] = Method("spawn", "p:spawn(\"red_spawn\")", (ctx, p) =>
             {
-                var at = SpawnOf(ctx.GetArgument<string>(0));
-                p.Player.Spawn(ref at, 2);
+                var at = SpawnOf(Name(ctx, 1, "p:spawn needs the name of a spawn on the map, like p:spawn(\"red_spawn\")"));
+                double after = OptionalNumber(ctx, 2, "p:spawn(name, after): after is the seconds to wait, like p:spawn(\"red_spawn\", 2)");
+                Engine("p:spawn", () => p.Player.Spawn(at, after));
             }),
-            ["freeze"] =
-                Method("freeze", "p:freeze(3)", (ctx, p) => { p.Player.Freeze = ctx.GetArgument<double>(0) != 0; }),
-            ["speed"] = Method("speed", "p:speed(1.5)", (ctx, p) => { p.Player.SpeedMult = (float)ctx.GetArgument<double>(0); }),
-            ["jump"] = Method("jump", "p:jump(2)", (ctx, p) => { p.Player.JumpMult = (float)ctx.GetArgument<double>(0); }),
-            ["reach"] = Method("reach", "p:reach(1.5)", (ctx, p) => { p.Player.ReachMult = (float)ctx.GetArgument<double>(0); }),
-            ["out"] = Method("out", "p:out()", (ctx, p) => p.Player.Out()),
+            ["freeze"] = Method("freeze", "p:freeze(3)", Calls.Instance.Freeze),
+            ["speed"] = Method("speed", "p:speed(1.5)", Calls.Instance.Speed),
+            ["jump"] = Method("jump", "p:jump(2)", Calls.Instance.Jump),
+            ["reach"] = Method("reach", "p:reach(1.5)", Calls.Instance.Reach),
+            ["out"] = Method("out", "p:out()", Calls.Instance.PutOut),
             ["tell"] = Method("tell", "p:tell(\"hello\")",
-                (ctx, p) => p.Player.Tell(Describe.Say(ctx.GetArgument(0)))),
+                (ctx, p) => { var text = TextFrom(ctx, 1, "p:tell"); Engine("p:tell", () => p.Player.Tell(text)); }),
             ["equip"] = Method("equip", "p:equip(\"fighter\")",
-                (ctx, p) => p.Player.Equip(ctx.GetArgument<string>(0))),
+                (ctx, p) => { var kit = DefOf(Name(ctx, 1, "p:equip needs a kit's name, like p:equip(\"fighter\")"), "p:equip"); Engine("p:equip", () => p.Player.Equip(kit)); }),
             ["give"] = Method("give", "p:give(\"planks\", 16)", (ctx, p) =>
-                p.Player.Give(KindOf(ctx.GetArgument<string>(0)), ctx.HasArgument(1) ? (int)ctx.GetArgument<double>(1) : 1)),
-            ["hurt"] = Method("hurt", "p:hurt(2)", (ctx, p) =>
+                { var item = Item(ctx, "p:give"); int n = HowMany(ctx, "p:give(item, n)", 1); Engine("p:give", () => p.Player.Give(item, n)); }),
+            ["hurt"] = Method("hurt", "p:hurt(2)", Calls.Instance.Hurt),
+            ["heal"] = Method("heal", "p:heal(2)", Calls.Instance.Heal),
+            ["set_max_health"] = Method("set_max_health", "p:set_max_health(30)", Calls.Instance.SetMaxHealth),
+            ["count"] = Method("count", "p:count(\"coin\")", (ctx, p) =>
             {
-                p.Player.Hurt((int)ctx.GetArgument<double>(0));
+                int counter = CounterNamed(Name(ctx, 1, "p:count(name, add) needs a counter's name, like p:count(\"coin\") or p:count(\"coin\", 1)"), "p:count");
+                if (!ctx.HasArgument(2) || ctx.GetArgument(2).Type == LuaValueType.Nil) return (double)p.Player.Count(counter);
+                int add = HowMany(ctx, "p:count(name, add)", 0), now = 0;
+                Engine("p:count", () => now = p.Player.AddCount(counter, add));
+                return (double)now;
             }),
-            ["heal"] = Method("heal", "p:heal(2)", (ctx, p) => p.Player.Heal((int)ctx.GetArgument<double>(0))),
-            ["set_max_health"] = Method("set_max_health", "p:set_max_health(30)",
-                (ctx, p) => p.Player.SetMaxHealth((int)ctx.GetArgument<double>(0))),
-            ["count"] = Method("count", "p:count(\"coin\")",
-                (ctx, p) => (double)p.Player.Inventory[KindOf(ctx.GetArgument<string>(0))]),
             ["menu"] = Method("menu", "p:menu(\"shop\")",
-                (ctx, p) => p.Player.OpenMenu(MenuOf(ctx.GetArgument<string>(0)))),
-            ["carry"] = Method("carry", "p:carry(\"crown\")", (ctx, p) => { p.Player.CarryID = ItemOf(ctx.GetArgument<string>(0)); }),
-            ["wear"] = Method("wear", "p:wear(\"chain\")", (ctx, p) => { p.Player.WearID = ItemOf(ctx.GetArgument<string>(0)); }),
-            ["set"] = Method("set", "p:set(\"damage\", 1.25)", (ctx, p) =>
+                (ctx, p) => { int menu = MenuNamed(Name(ctx, 1, "p:menu(name) needs a menu's name, like p:menu(\"shop\")"), "p:menu"); Engine("p:menu", () => p.Player.OpenMenu(menu)); }),
+            ["carry"] = Method("carry", "p:carry(\"crown\")", (ctx, p) => { int kind = ItemOf(ctx, "p:carry"); Engine("p:carry", () => p.Player.Carry(kind)); }),
+            ["wear"] = Method("wear", "p:wear(\"chain\")", (ctx, p) => { var item = Item(ctx, "p:wear"); Engine("p:wear", () => p.Player.Wear(item)); }),
+            ["set"] = Method("set", "p:set(\"damage\", 1.25)", SetNumber),
+            ["travel"] = Method("travel", "p:travel(\"deep_halls\")", (ctx, p) =>
             {
-                var o = ctx.GetArgument<LuaTable>(0);
-                foreach (var kv in o)
-                {
-                    var k = DefOf(kv.Key.Read<string>()).Id;
-                    p.Player.SetVar(k, kv.Value.Read<double>());
-                }
+                string world = Name(ctx, 1, "p:travel(world) names the world to go into, like p:travel(\"deep_halls\"): a world of the level's own, or \"main\" for game.lua's map");
+                string spawn = ctx.HasArgument(2) && ctx.GetArgument(2).Type == LuaValueType.String ? ctx.GetArgument<string>(2) : null;
+                if (world != "main" && !WorldNames.Contains(world))
+                    throw new ScriptFail($"p:travel(\"{world}\"): the level has no such world: it has \"main\" (game.lua's map){(WorldNames.Count > 0 ? " and " + Words.List(WorldNames) + Words.Suggest(world, WorldNames) : "")}");
+                Engine("p:travel", () => { if (p.Player.Travel(world, spawn) is { } said) throw new ScriptFail($"p:travel(\"{world}\"): {said}"); });
             }),
-            ["travel"] = Method("travel", "p:travel(\"deep_halls\")",
-                (ctx, p) => p.Player.Go(ctx.GetArgument<string>(0))),
             ["move"] = Method("move", "p:move(place)", (ctx, p) =>
             {
-                var cell = ctx.GetArgument<LuaTable>(0); // a destination by cell
-                if (copy is { } sc)
-                {
-                    var c = sc.Scope.ToWorld(Cell.From(cell));
-                    p.Player.Teleport(c.X, c.Y, c.Z);
-                }
-                else
-                {
-                    p.Player.Teleport(Fix.Cell(cell["x"].Read<double>()), Fix.Cell(cell["y"].Read<double>()),
-                        Fix.Cell(cell["z"].Read<double>()));
-                }
+                var (x, y, z) = Place(ctx.HasArgument(1) ? ctx.GetArgument(1) : LuaValue.Nil, "p:move");
+                Within(x, y, z, "p:move");
+                Engine("p:move", () => p.Player.Move(x, y, z));
             }),
-            ["add"] = Method("add", "p:add(\"strength\", 1)",
-                (ctx, p) => p.Player.AddAttr(ctx.GetArgument<string>(0), (int)ctx.GetArgument<double>(1))),
-            ["set_attribute"] = Method("set_attribute", "p:set_attribute(\"strength\", 12)",
-                (ctx, p) => p.Player.SetAttr(ctx.GetArgument<string>(0), (int)ctx.GetArgument<double>(1))),
-            ["attribute"] = Method("attribute", "p:attribute(\"strength\")",
-                (ctx, p) => LuaValue.FromObject(p.Player.GetAttr(ctx.GetArgument<string>(0)))),
-            ["points"] = Method("points", "p:points(5)", (ctx, p) => p.Player.RewardPoints((int)ctx.GetArgument<double>(0))),
-            ["become"] = Method("become", "p:become(\"ninja\")",
-                (ctx, p) => LuaValue.FromObject(p.Player.ChangeKind(DefOf(ctx.GetArgument<string>(0)).Id))),
-            ["refill"] = Method("refill", "p:refill(\"fighter\")", (ctx, p) => p.Player.Refill(DefOf(ctx.GetArgument<string>(0)).Id)),
-            ["pick_up"] = Method("pick_up", "p:pick_up(a)", PickUp),
+            ["add"] = Method("add", "p:add(\"strength\", 1)", (ctx, p) =>
+                { string name = AttributeName(ctx, "p:add"); double x = Number(ctx, 2, "p:add(name, x): x is how much to add, like p:add(\"strength\", 1)"); Engine("p:add", () => p.Player.ChangeAttribute(name, x, false)); }),
+            ["set_attribute"] = Method("set_attribute", "p:set_attribute(\"strength\", 12)", (ctx, p) =>
+                { string name = AttributeName(ctx, "p:set_attribute"); double x = Number(ctx, 2, "p:set_attribute(name, x): x is what it is now, like p:set_attribute(\"strength\", 12)"); Engine("p:set_attribute", () => p.Player.ChangeAttribute(name, x, true)); }),
+            ["attribute"] = Method("attribute", "p:attribute(\"strength\")", (ctx, p) =>
+            {
+                string name = AttributeName(ctx, "p:attribute");
+                if (!ctx.HasArgument(2) || ctx.GetArgument(2).Type == LuaValueType.Nil) return p.Player.Attribute(name);
+                double x = Number(ctx, 2, "p:attribute(name, x, seconds): x is what is added for a time");
+                double seconds = Number(ctx, 3, "p:attribute(name, x, seconds): seconds is how long, like p:attribute(\"strength\", 5, 30)");
+                if (!(seconds > 0) || !(seconds <= 3600)) throw new ScriptFail("p:attribute(name, x, seconds): seconds is more than 0 and at most 3600, not " + Fields.Show(seconds));
+                Engine("p:attribute", () => p.Player.AttributeFor(name, x, seconds));
+                return LuaValue.Nil;
+            }),
+            ["points"] = Method("points", "p:points(5)", (ctx, p) =>
+            {
+                if (!ctx.HasArgument(1) || ctx.GetArgument(1).Type == LuaValueType.Nil) return (double)p.Player.Points;
+                double n = Number(ctx, 1, "p:points(n): n is how many points to give, like p:points(5)");
+                if (n != Math.Floor(n) || Math.Abs(n) > 1000) throw new ScriptFail("p:points(n): n is a whole number of points, at most 1000 either way, like p:points(5); not " + Fields.Show(n));
+                if (!match.Defs.Attributes.Sheet) throw new ScriptFail("p:points gives points to spend on the character sheet, and the level has none: say rules { character_sheet = true } (with attributes { ... })");
+                Engine("p:points", () => p.Player.GivePoints((int)n));
+                return LuaValue.Nil;
+            }),
+            ["become"] = Method("become", "p:become(\"ninja\")", (ctx, p) =>
+                { string name = DefOf(Name(ctx, 1, "p:become needs a character's name, like p:become(\"ninja\")"), "p:become"); bool became = false; Engine("p:become", () => became = p.Player.Become(name)); return became; }),
+            ["refill"] = Method("refill", "p:refill(\"fighter\")",
+                (ctx, p) => { var kit = DefOf(Name(ctx, 1, "p:refill needs a kit's name, like p:refill(\"fighter\")"), "p:refill"); Engine("p:refill", () => p.Player.Refill(kit)); }),
+            ["pick_up"] = Method("pick_up", "p:pick_up(a)", Calls.Instance.PickUp),
             ["put_down"] = Method("put_down", "p:put_down()", PutDown),
             ["push"] = Method("push", "p:push(a, 12)", Push),
             ["take"] = Method("take", "p:take(\"planks\")", Take),

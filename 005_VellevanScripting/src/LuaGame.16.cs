@@ -149,7 +149,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                 p.RX = p.RZ = across;
             else if (radius.Type == LuaValueType.Table)
             {
-                int[] r = f.Numbers("radius", 2, "radius = { 16, 20 }", new[] { 1, 1 }, new[] { 512, 512 }, wholeOnly: true);
+                int[] r = f.Numbers("radius", 2, "radius = { 16, 20 }", new[] { 1, 1 }, new[] { 512, 512 }, required: true);
                 p.RX = r[0]; p.RZ = r[1];
             }
             else
@@ -383,7 +383,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
             }
             else
             {
-                int[] xyz = f.Numbers(end, 3, example, new[] { 0, 0, 0 }, new[] { 65535, 1023, 65535 }, wholeOnly: true);
+                int[] xyz = f.Numbers(end, 3, example, new[] { 0, 0, 0 }, new[] { 65535, 1023, 65535 }, required: true);
                 if (end == "from") { p.X = xyz[0]; p.Y = xyz[1]; p.Z = xyz[2]; }
                 else { p.X2 = xyz[0]; p.Y2 = xyz[1]; p.Z2 = xyz[2]; }
             }
@@ -407,7 +407,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         int[] xyz = f.Numbers("at", p.OnGround ? 2 : 3, say,
             p.OnGround ? new[] { -65536, -65536 } : new[] { -65536, -1024, -65536 },
             p.OnGround ? new[] { 131072, 131072 } : new[] { 131072, 2048, 131072 },
-            wholeOnly: true);
+            required: true);
         p.X = xyz[0];
         p.Y = p.OnGround ? 0 : xyz[1];
         p.Z = xyz[p.OnGround ? 1 : 2];
@@ -463,7 +463,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
     static void At(Fields f, Piece p)
     {
         int[] xz = f.Numbers("at", 2, "at = { 16, 32 }",
-            new[] { -65536, -65536 }, new[] { 131072, 131072 }, wholeOnly: true);
+            new[] { -65536, -65536 }, new[] { 131072, 131072 }, required: true);
         p.X = xz[0];
         p.Z = xz[1];
     }
@@ -472,8 +472,8 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
     {
         var bottom = new[] { -65536, -1024, -65536 };
         var top = new[] { 131072, 2048, 131072 };
-        int[] one = f.Numbers("from", 3, "from = { 10, 20, 10 }", bottom, top, wholeOnly: true);
-        int[] two = f.Numbers("to", 3, "to = { 14, 24, 14 }", bottom, top, wholeOnly: true);
+        int[] one = f.Numbers("from", 3, "from = { 10, 20, 10 }", bottom, top, required: true);
+        int[] two = f.Numbers("to", 3, "to = { 14, 24, 14 }", bottom, top, required: true);
         // The corners are sorted per axis, so from and to may be given in any order. For example,
         // from x 14 and to x 10 give X = 10 and X2 = 14.
         p.X = Math.Min(one[0], two[0]); p.X2 = Math.Max(one[0], two[0]);
@@ -510,7 +510,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         // Each side of the map must be at least 8. Height is at most 1024, and across and along
         // are at most MostSide.
         int[] size = f.Numbers("size", 3, "size = { 112, 64, 64 } (across, up, along)",
-            new[] { 8, 8, 8 }, new[] { MostSide, 1024, MostSide }, wholeOnly: true);
+            new[] { 8, 8, 8 }, new[] { MostSide, 1024, MostSide }, required: true);
         var map = new MapDecl { SizeX = size[0], SizeY = size[1], SizeZ = size[2], Line = line, Sky = f.Flag("sky", true) };
         // The list part holds the pieces played, in the order written; each piece may be
         // entered once.

@@ -77,6 +77,17 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
             "a plant stands on a solid block. Lay scatter and plants after the pieces that shape the ground (islands, fills, keeps), and empty no ground under them";
         throw at != null ? PieceFail(at, at.Kind == "scatter" ? null : "block", group)
                          : new ScriptFail(group, declaredAt["map"]);
+
+        void CheckCell(int x, int y, int z) => CheckPlant(x, y, z, asking.Get(x, y, z), asking.TopFilled(x, y - 1, z));
+        // A plant standing on nothing is counted, all of the first such kind, the first five places kept to show.
+        void CheckPlant(int x, int y, int z, ushort b, bool standing)
+        {
+            if (b == 0 || !asking.IsPlant(b) || first != 0 && b != first || standing) return;
+            first = b;
+            count++;
+            if (cells.Count < 5) cells.Add($"{{ {x}, {y}, {z} }}");
+        }
+        bool PlantPiece(Piece p) => p.Block == name || p.Kinds != null && Array.IndexOf(p.Kinds, name) >= 0;
     }
 
     /// <summary>
@@ -314,6 +325,8 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         CheckPlatformWays(map);
         map.Built();
         return map;
+
+        ushort Block(string name) => Resolve(name, (null, defs));
     }
 
     /// <summary>

@@ -292,6 +292,11 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
       if (m.Outside == false) UsesInside = true;
     }
     return m;
+
+    float? MoodFig(string field, double min, double max, string says = null) => says == null ? Number(field, (f, where), min, max) : Number(field, min, max, says, (f, where));
+    int? MoodColour(string field) => Colour(field, (f, where));
+    string MoodItem(string field) => Picture(field, (f, where));
+    int MoodFrames(string field, string pictureField, string picture) => Frames(field, pictureField, picture, (f, where));
   }
 
   /// <summary>Reads the level's own movements, each under its own name.</summary>
@@ -350,7 +355,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         : f[(LuaValue)"role"].TryRead(out string r) && Words.IsId(r) ? $"{where}.{r}"
         : $"{where}[{i + 1}]";
       var track = new Fields(this, f, die, m.Call, m.CallLine, m.PathTo(i + 1), $"A track", TrackFields, false);
-      TrackDecl td = ReadTrack(track, decl, false);
+      TrackDecl td = ReadTrack(track, decl);
       decl.Tracks.Add(td);
       // Numbers totals the ways of every track, so it grows with each track read.
       decl.Numbers += TrackWays.Sum(td.Ways);

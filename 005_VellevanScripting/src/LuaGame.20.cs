@@ -179,7 +179,7 @@ namespace Vellevan.Scripting
                 if (argument.Type == LuaValueType.Nil)
                 {
                     bool stopped = false;
-                    Engine("a:play", () => stopped = animal.Animal.Play(-1));
+                    Engine("a:play", () => stopped = animal.Animal.Play(-1, 0));
                     return new(ctx.Return(stopped));
                 }
                 var def = match.Defs.Animals[animal.Animal.Kind];

@@ -120,6 +120,15 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
 				Along = state.Along,
 			});
 		}
+
+		// Of is a bit mask: a state says hover when it shares the hover bit.
+		static bool SaysHover(PlayerStateDecl s, int hover) => (s.Of & hover) != 0;
+		static int MoveIndex(Definitions defs, string name) => defs.Moves.FindIndex(m => m.Name == name);
+		static PlayerTest TestOf(Definitions defs, PlayerTestDecl t) => t == null ? default : new PlayerTest
+		{
+			Kind = t.Kind, Lo = (float)t.Lo, Hi = (float)t.Hi,
+			Word = t.Kind == PlayerMeasure.Condition ? defs.PlayerConditions.IndexOf(t.Word) : t.Kind == PlayerMeasure.Holding ? defs.Item(t.Word)?.Id ?? 0 : 0,
+		};
 	}
 
 	private void ConditionMethods(Dictionary<string, LuaValue> methods)

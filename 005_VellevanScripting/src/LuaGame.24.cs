@@ -327,6 +327,8 @@ public sealed partial class LuaGame
             if (!decl.List[i - 1].OwnGrows) continue;
             MakeGrows(defs, terrain, decl.List[i - 1].Grows, i, map);
         }
+
+        ushort How(string block) => KindNamed(block, defs);
     }
     /// <summary>The match's terrain when it has lands; null otherwise.</summary>
     Core.Terrain Lands

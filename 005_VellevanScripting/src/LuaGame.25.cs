@@ -3,7 +3,6 @@ using System.Text.RegularExpressions;
 using Vellevan.Api;
 using Vellevan.Core;
 using Lua;
-using Lua.BaseLibrary;
 using Lua.CodeAnalysis.Syntax;
 using Lua.IO;
 using Lua.Platforms;

@@ -17,7 +17,7 @@ namespace Vellevan.Scripting
 		/// </summary>
 		private void RulesLanguage()
 		{
-		this.api["alive"] = this.Function("alive", ctx =>
+		this.api["alive"] = Function("alive", ctx =>
 		{
 			this.InMatch("alive()");
 
@@ -32,7 +32,7 @@ namespace Vellevan.Scripting
 			return this.List(out_);
 		});
 
-		this.api["team"] = this.Function("team", ctx =>
+		this.api["team"] = Function("team", ctx =>
 		{
 			this.InMatch("team(id)");
 
@@ -63,8 +63,8 @@ namespace Vellevan.Scripting
 				if (! c.HasArgument(0) || c.GetArgument(0).Type != Lua.LuaValueType.Table || this.TeamTable(c.GetArgument<Lua.LuaTable>(0)) != team)
 					throw new ScriptFail("set is a team's: call it with a colon, team(\"red\"):set(\"damage\", 1.25)");
 
-				var (stat, value) = this.StatArguments(c, "team:set");
-				this.Engine("team:set", () => this.match.SetTeamStat(team, stat, value));
+				var (stat, value) = StatArguments(c, "team:set");
+				Engine("team:set", () => this.match.SetTeamStat(team, stat, value));
 				return new ValueTask<int>(c.Return());
 			});
 			t["add"] = new Lua.LuaFunction("add", (c, ct) =>
@@ -73,15 +73,15 @@ namespace Vellevan.Scripting
 					throw new ScriptFail("add is a team's: call it with a colon, team(\"red\"):add(\"strength\", 2)");
 
 				string name = this.AttributeName(c, "team:add");
-				double by = this.Number(c, 2, "team:add(name, x): x is how much to add, like team(\"red\"):add(\"strength\", 2)");
-				this.Engine("team:add", () => this.match.AddTeamAttribute(team, name, by));
+				double by = Number(c, 2, "team:add(name, x): x is how much to add, like team(\"red\"):add(\"strength\", 2)");
+				Engine("team:add", () => this.match.AddTeamAttribute(team, name, by));
 				return new ValueTask<int>(c.Return());
 			});
 			t.Metatable = this.TeamMeta(team);
 			return t;
 		});
 
-		this.api["explode"] = this.Function("explode", ctx =>
+		this.api["explode"] = Function("explode", ctx =>
 		{
 			this.InMatch("explode(place, { power = 3 })");
 			var (ex, ey, ez) = this.Place(ctx.HasArgument(0) ? ctx.GetArgument(0) : Lua.LuaValue.Nil, "explode");
@@ -140,11 +140,11 @@ namespace Vellevan.Scripting
 			// The blast is queued with its height raised by 32768, while Within and SiteBlast took
 			// the script's own height; the engine's vertical coordinate is offset from the one
 			// scripts use, so both steps must keep seeing the unshifted value.
-			this.Engine("explode", () => this.match.Explode(ex, ey + 32768, ez, blast, by));
+			Engine("explode", () => this.match.Explode(ex, ey + 32768, ez, blast, by));
 			return Lua.LuaValue.Nil;
 		});
 
-		this.api["score"] = this.Function("score", ctx =>
+		this.api["score"] = Function("score", ctx =>
 		{
 			this.InMatch("score(who)");
 
@@ -163,18 +163,18 @@ namespace Vellevan.Scripting
 			// as a team.
 			if (who.TryRead(out LuaPlayer player))
 			{
-				if (add) this.Engine("score", () => this.match.AddPlayerScore(player.Player, sum));
+				if (add) Engine("score", () => this.match.AddPlayerScore(player.Player, sum));
 				// The score is read at once while the addition goes through Engine, so the value
 				// returned may not include this call's add.
 				return (Double)this.match.PlayerScore(player.Player);
 			}
 
 			int team = this.TeamOf(who, @"score(who, add): who is a team (""red"", or team(""red"")) or a player, like score(p.team, 1)");
-			if (add) this.Engine("score", () => this.match.AddTeamScore(team, sum));
+			if (add) Engine("score", () => this.match.AddTeamScore(team, sum));
 			return (Double)this.match.TeamScore(team);
 		});
 
-		this.api["win"] = this.Function("win", ctx =>
+		this.api["win"] = Function("win", ctx =>
 		{
 			this.InMatch("win(who)");
 
@@ -208,23 +208,23 @@ namespace Vellevan.Scripting
 			return Lua.LuaValue.Nil;
 		});
 
-		this.api["draw"] = this.Function("draw", ctx =>
+		this.api["draw"] = Function("draw", ctx =>
 		{
 			this.InMatch("draw()");
 			this.match.Draw();
 			return Lua.LuaValue.Nil;
 		});
 
-		this.api["lose"] = this.Function("lose", ctx =>
+		this.api["lose"] = Function("lose", ctx =>
 		{
 			this.InMatch("lose()");
 			this.match.Lose();
 			return Lua.LuaValue.Nil;
 		});
 
-		this.api["round"] = this.Table("round", new Dictionary<string, Lua.LuaValue>
+		this.api["round"] = Table("round", new Dictionary<string, Lua.LuaValue>
 		{
-			["start"] = this.Function("round.start", ctx =>
+			["start"] = Function("round.start", ctx =>
 			{
 				this.InMatch("round.start()");
 				this.match.StartRound();
@@ -232,16 +232,16 @@ namespace Vellevan.Scripting
 			}),
 		});
 
-		this.api["world"] = this.Table("world", this.BlockCalls(new Dictionary<string, Lua.LuaValue>
+		this.api["world"] = Table("world", this.BlockCalls(new Dictionary<string, Lua.LuaValue>
 		{
-			["reset"] = this.Function("world.reset", ctx =>
+			["reset"] = Function("world.reset", ctx =>
 			{
 				this.InMatch("world.reset()");
 				this.match.ResetWorld();
 				return Lua.LuaValue.Nil;
 			}),
 
-			["fill"] = this.Function("world.fill", ctx =>
+			["fill"] = Function("world.fill", ctx =>
 			{
 				this.InMatch("world.fill(zone, block)");
 				Core.Zone zone = this.ZoneArgument(ctx, 0, "world.fill(zone, block) needs a zone, like world.fill(\"wall\", \"rock\")");
@@ -254,11 +254,11 @@ namespace Vellevan.Scripting
 				// changed is assigned inside the queued action, so the count returned is the one
 				// Engine left by the time this returns; if Engine only queues the work, the script
 				// gets 0.
-				this.Engine("world.fill", () => changed = this.match.Fill(zone, what));
+				Engine("world.fill", () => changed = this.match.Fill(zone, what));
 				return (Double)changed;
 			}),
 
-			["clear"] = this.Function("world.clear", ctx =>
+			["clear"] = Function("world.clear", ctx =>
 			{
 				this.InMatch("world.clear(zone)");
 				Core.Zone zone = this.ZoneArgument(ctx, 0, "world.clear(zone) needs a zone, like world.clear(\"gate\")");
@@ -266,7 +266,7 @@ namespace Vellevan.Scripting
 				int changed = 0;
 				// Clearing is filling with block 0, so the count is of blocks set to 0, as
 				// world.fill counts.
-				this.Engine("world.clear", () => changed = this.match.Fill(zone, 0));
+				Engine("world.clear", () => changed = this.match.Fill(zone, 0));
 				return (Double)changed;
 			}),
 		}));
@@ -275,27 +275,27 @@ namespace Vellevan.Scripting
 		this.MarkLanguage();
 		this.HourLanguage();
 
-		this.api["after"] = this.Function("after", ctx =>
+		this.api["after"] = Function("after", ctx =>
 		{
 			this.InMatch("after(s, fn)");
-			double s = this.Number(ctx, 0, "after(s, fn) needs the seconds to wait, then a function: after(3, function() ... end)");
-			Lua.LuaValue fn = this.FunctionArgument(ctx, 1, "after(s, fn) needs a function to call: after(3, function() ... end)");
-			this.Engine("after", () => this.match.After(s, () => this.CallBack(fn, "after")));
+			double s = Number(ctx, 0, "after(s, fn) needs the seconds to wait, then a function: after(3, function() ... end)");
+			Lua.LuaValue fn = FunctionArgument(ctx, 1, "after(s, fn) needs a function to call: after(3, function() ... end)");
+			Engine("after", () => this.match.After(s, () => this.CallBack(fn, "after")));
 			return Lua.LuaValue.Nil;
 		});
 
-		this.api["every"] = this.Function("every", ctx =>
+		this.api["every"] = Function("every", ctx =>
 		{
 			this.InMatch("every(s, fn)");
-			double s = this.Number(ctx, 0, "every(s, fn) needs the seconds between calls, then a function: every(1, function() ... end)");
-			Lua.LuaValue fn = this.FunctionArgument(ctx, 1, "every(s, fn) needs a function to call: every(1, function() ... end)");
-			this.Engine("every", () => this.match.Every(s, () => this.CallBack(fn, "every")));
+			double s = Number(ctx, 0, "every(s, fn) needs the seconds between calls, then a function: every(1, function() ... end)");
+			Lua.LuaValue fn = FunctionArgument(ctx, 1, "every(s, fn) needs a function to call: every(1, function() ... end)");
+			Engine("every", () => this.match.Every(s, () => this.CallBack(fn, "every")));
 			return Lua.LuaValue.Nil;
 		});
 
-		this.api["hud"] = this.Table("hud", new Dictionary<string, Lua.LuaValue>
+		this.api["hud"] = Table("hud", new Dictionary<string, Lua.LuaValue>
 		{
-			["scoreboard"] = this.Function("hud.scoreboard", ctx =>
+			["scoreboard"] = Function("hud.scoreboard", ctx =>
 			{
 				this.InMatch("hud.scoreboard(...)");
 				List<Core.ScoreRow> rows = new();
@@ -307,25 +307,25 @@ namespace Vellevan.Scripting
 					else
 						rows.Add(new Core.ScoreRow { Who = this.TeamOf(a, @"hud.scoreboard(...) lists teams (""red"", ""blue"") or players; with nothing it shows them all") });
 				}
-				this.Engine("hud.scoreboard", () => this.match.Scoreboard(rows));
+				Engine("hud.scoreboard", () => this.match.Scoreboard(rows));
 				return Lua.LuaValue.Nil;
 			}),
 
-			["clock"] = this.Function("hud.clock", ctx =>
+			["clock"] = Function("hud.clock", ctx =>
 			{
 				this.InMatch("hud.clock(s)");
 				// Nil or nothing gives 0 seconds, passed to SetClock like any other count.
 				double s = ctx.HasArgument(0) && ctx.GetArgument(0).Type != Lua.LuaValueType.Nil
-				         ? this.Number(ctx, 0, "hud.clock(s) needs the seconds to count down, like hud.clock(300)")
+				         ? Number(ctx, 0, "hud.clock(s) needs the seconds to count down, like hud.clock(300)")
 				         : 0;
-				this.Engine("hud.clock", () => this.match.SetClock(s));
+				Engine("hud.clock", () => this.match.SetClock(s));
 				return Lua.LuaValue.Nil;
 			}),
 
-			["text"] = this.Function("hud.text", ctx =>
+			["text"] = Function("hud.text", ctx =>
 			{
 				this.InMatch("hud.text(slot, key, ...)");
-				string slot = this.Name(ctx, 0, "hud.text(slot, key, ...) needs a slot's name first, like hud.text(\"lives\", \"lives_left\", 3)");
+				string slot = Name(ctx, 0, "hud.text(slot, key, ...) needs a slot's name first, like hud.text(\"lives\", \"lives_left\", 3)");
 				// Slot names over 24 characters are refused before anything reaches the match; the
 				// same limit holds for hud.bar.
 				if (slot.Length > 24)
@@ -333,14 +333,14 @@ namespace Vellevan.Scripting
 				// A missing or nil key gives a null text, handed to SetLine as is.
 				Core.Text text = ctx.HasArgument(1) && ctx.GetArgument(1).Type != Lua.LuaValueType.Nil
 				               ? this.TextFrom(ctx, 1, "hud.text") : null;
-				this.Engine("hud.text", () => this.match.SetLine(slot, text));
+				Engine("hud.text", () => this.match.SetLine(slot, text));
 				return Lua.LuaValue.Nil;
 			}),
 
-			["bar"] = this.Function("hud.bar", ctx =>
+			["bar"] = Function("hud.bar", ctx =>
 			{
 				this.InMatch("hud.bar(slot, value, most, key, ...)");
-				string slot = this.Name(ctx, 0, "hud.bar(slot, value, most, key, ...) needs a slot's name first, like hud.bar(\"gold\", 30, 100, \"gold_left\")");
+				string slot = Name(ctx, 0, "hud.bar(slot, value, most, key, ...) needs a slot's name first, like hud.bar(\"gold\", 30, 100, \"gold_left\")");
 				if (slot.Length > 24)
 					throw new ScriptFail("hud.bar: a slot's name is at most 24 characters");
 
@@ -348,29 +348,29 @@ namespace Vellevan.Scripting
 				// hud.bar uses when given nothing after the slot.
 				if (! ctx.HasArgument(1) || ctx.GetArgument(1).Type == Lua.LuaValueType.Nil)
 				{
-					this.Engine("hud.bar", () => this.Wording().SetBar(slot, 0, 0, null, -1));
+					Engine("hud.bar", () => this.Wording().SetBar(slot, 0, 0, null, -1));
 					return Lua.LuaValue.Nil;
 				}
 
 				var (value, most, text, colour) = this.BarFrom(ctx, 1, "hud.bar");
-				this.Engine("hud.bar", () => this.Wording().SetBar(slot, value, most, text, colour));
+				Engine("hud.bar", () => this.Wording().SetBar(slot, value, most, text, colour));
 				return Lua.LuaValue.Nil;
 			}),
 
-			["team_state"] = this.Function("hud.team_state", ctx =>
+			["team_state"] = Function("hud.team_state", ctx =>
 			{
 				this.InMatch("hud.team_state(team, key)");
 				int team = this.TeamArgument(ctx, 0, "hud.team_state(team, key) needs a team first, like hud.team_state(\"red\", \"heart_broken\")");
 				Core.Text text = ctx.HasArgument(1) && ctx.GetArgument(1).Type != Lua.LuaValueType.Nil
 				               ? this.TextFrom(ctx, 1, "hud.team_state") : null;
-				this.Engine("hud.team_state", () => this.match.SetTeamState(team, text));
+				Engine("hud.team_state", () => this.match.SetTeamState(team, text));
 				return Lua.LuaValue.Nil;
 			}),
 
-			["counter"] = this.Function("hud.counter", ctx =>
+			["counter"] = Function("hud.counter", ctx =>
 			{
 				this.InMatch("hud.counter(name)");
-				int counter = this.CounterNamed(this.Name(ctx, 0, "hud.counter(name) needs a counter's name, like hud.counter(\"coin\")"), "hud.counter");
+				int counter = this.CounterNamed(Name(ctx, 0, "hud.counter(name) needs a counter's name, like hud.counter(\"coin\")"), "hud.counter");
 				Lua.LuaValue show = ctx.HasArgument(1) ? ctx.GetArgument(1) : Lua.LuaValue.Nil;
 				if (show.Type != Lua.LuaValueType.Nil && show.Type != Lua.LuaValueType.Boolean)
 					throw new ScriptFail($"hud.counter(name, shown): shown is true or false (false takes it away), not {Fields.Show(show)}");
@@ -378,42 +378,42 @@ namespace Vellevan.Scripting
 				// Nil counts as true: hud.counter(name) shows the counter and only false takes it
 				// away.
 				bool on = show.Type != Lua.LuaValueType.Boolean || show.Read<bool>();
-				this.Engine("hud.counter", () => this.match.ShowCounter(counter, on));
+				Engine("hud.counter", () => this.match.ShowCounter(counter, on));
 				return Lua.LuaValue.Nil;
 			}),
 
 			["marker"] = this.HudMarker(),
 		});
 
-		this.api["say"] = this.Function("say", ctx =>
+		this.api["say"] = Function("say", ctx =>
 		{
 			this.InMatch("say(key, ...)");
 			Core.Text text = this.TextFrom(ctx, 0, "say");
-			this.Engine("say", () => this.match.Say(text));
+			Engine("say", () => this.match.Say(text));
 			return Lua.LuaValue.Nil;
 		});
 
-		this.api["music"] = this.Function("music", ctx =>
+		this.api["music"] = Function("music", ctx =>
 		{
 			this.InMatch("music(name)");
 			string name = this.SoundArgument(ctx, Core.SoundKind.Music, "music");
 			Api.IMatchPlayer who = this.SoundFor(ctx, "music");
-			if (who != null) this.Engine("music", () => who.SetSound(Core.SoundKind.Music, name));
-			else             this.Engine("music", () => this.match.SetMusic(name));
+			if (who != null) Engine("music", () => who.SetSound(Core.SoundKind.Music, name));
+			else             Engine("music", () => this.match.SetMusic(name));
 			return Lua.LuaValue.Nil;
 		});
 
-		this.api["background"] = this.Function("background", ctx =>
+		this.api["background"] = Function("background", ctx =>
 		{
 			this.InMatch("background(name)");
 			string name = this.SoundArgument(ctx, Core.SoundKind.Background, "background");
 			Api.IMatchPlayer who = this.SoundFor(ctx, "background");
-			if (who != null) this.Engine("background", () => who.SetSound(Core.SoundKind.Background, name));
-			else             this.Engine("background", () => this.match.SetBackground(name));
+			if (who != null) Engine("background", () => who.SetSound(Core.SoundKind.Background, name));
+			else             Engine("background", () => this.match.SetBackground(name));
 			return Lua.LuaValue.Nil;
 		});
 
-		this.api["play"] = this.Function("play", ctx =>
+		this.api["play"] = Function("play", ctx =>
 		{
 			this.InMatch("play(name)");
 			if (! ctx.HasArgument(0) || ctx.GetArgument(0).Type != Lua.LuaValueType.String)
@@ -448,11 +448,11 @@ namespace Vellevan.Scripting
 				to = hit.Player;
 			}
 
-			this.Engine("play", () => this.match.PlaySound(name, to));
+			Engine("play", () => this.match.PlaySound(name, to));
 			return Lua.LuaValue.Nil;
 		});
 
-		this.api["play_video"] = this.Function("play_video", ctx =>
+		this.api["play_video"] = Function("play_video", ctx =>
 		{
 			this.InMatch("play_video(name)");
 			string name = this.VideoNamed(ctx);
@@ -464,7 +464,7 @@ namespace Vellevan.Scripting
 					throw new ScriptFail(@"play_video(name, p): after the name comes the one player who sees it, like play_video(""" + name + @""", p); leave it out and everyone sees it");
 				to = hit.Player;
 			}
-			this.Engine("play_video", () => this.match.PlayVideo(name, to));
+			Engine("play_video", () => this.match.PlayVideo(name, to));
 			return Lua.LuaValue.Nil;
 		});
 		}

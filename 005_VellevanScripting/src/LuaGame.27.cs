@@ -31,6 +31,8 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
             switch (name)
             {
                 case "name": return new(ctx.Return(ShownPlace(z.Zone.Name)));
+                case "tag": return new(ctx.Return(z.Zone.Tag));
+                case "moving": return new(ctx.Return(match != null && z.Zone.Move != null && match.Tick < z.Zone.Move.End));
                 case "team":
                     var teams = Declared.Card.Teams;
                     // A zone with no team, or a team index outside the declared list, reads as nil
@@ -43,33 +45,16 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                 case "y/to": return new(ctx.Return(z.Zone.Max.Y));
                 case "z/to": return new(ctx.Return(z.Zone.Max.Z));
                 case "x" or "y" or "z" or "width" or "depth" or "height":
-                    var to = z.Zone.Max;
-                    int mirrors = z.Placed.FacingsApplied;
-                    int turns = z.Placed.Turn;
-
-                    int Away(int toAway, int west)
-                    {
-                        int p = name is "x" or "width" ? 1 : name is "y" or "height" ? 2 : 0;
-                        // p selects the row of the compass table: 1 for x and width, 2 for y and
-                        // height, and 0 for z and depth.
-                        int pieceTurn = LookupTable.Compass[p][west];
-                        int right = p == 1 ? 2 : 0;
-                        if (mirrors > 0 && pieceTurn != right)
-                            toAway = (toAway ^ right) - right;
-                        // When the piece's turn and the asked direction differ by one or two
-                        // quarter turns, the offset points the other way and its sign is flipped.
-                        // A difference of 0 or 3 keeps the sign.
-                        return ((pieceTurn - west & 3) is 1 or 2) ? -toAway : toAway;
-                    }
-
+                    // Its middle on its floor, and its size; a turned copy's zone measures along the site's own ways.
+                    var (mx, my, mz) = ZoneFloor(z.Zone);
+                    var (min, max) = (z.Zone.Min, z.Zone.Max);
+                    bool turned = copy != null && OwnZone(z.Zone) && (copy.Scope.Quarters & 1) != 0;
                     return new(ctx.Return(name switch
                     {
-                        "x" => Away(to.X - z.Zone.Min.X - z.Zone.Max.X, turns),
-                        "y" => to.Y - z.Zone.Min.Y - z.Zone.Max.Y,
-                        "z" => Away(to.Z - z.Zone.Min.Z - z.Zone.Max.Z, turns + 1 & 3),
-                        "width" => to.X - z.Zone.Min.X - Away(z.Zone.Max.X, turns) + 1,
-                        "depth" => to.Z - z.Zone.Min.Z - Away(z.Zone.Max.Z, turns + 1 & 3) + 1,
-                        _ => to.Y - z.Zone.Min.Y - z.Zone.Max.Y + 1
+                        "x" => Fix.ToFloat(mx), "y" => Fix.ToFloat(my), "z" => Fix.ToFloat(mz),
+                        "width" => turned ? max.Z - min.Z + 1 : max.X - min.X + 1,
+                        "depth" => turned ? max.X - min.X + 1 : max.Z - min.Z + 1,
+                        _ => max.Y - min.Y + 1
                     }));
                 case "set": return new(ctx.Return(methods["set"]));
             }
@@ -493,7 +478,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
     {
         // Both corners are moved into world space. A turned copy can swap which corner is smaller,
         // so min is taken per axis, and the sizes use the absolute difference plus one.
-        var size = copy.Scope.ToWorld(p.X, p.Y, p.Z), far = copy.Scope.ToWorld(p.X2, p.Y2, p.Z2);
+        Cell size = copy.Scope.ToWorld(p.X, p.Y, p.Z), far = copy.Scope.ToWorld(p.X2, p.Y2, p.Z2);
         // The facing is turned by the copy's scope too, so the axis the screen's width runs along
         // follows the turned facing.
         var facing = (Facing)copy.Scope.FacingToWorld((int)p.Facing);
@@ -520,14 +505,16 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         var play = new LuaFunction("play", (ctx, ct) =>
         {
             var s = ScreenSelf(ctx, "play", "screen:play(\"news\")");
-            string video = Screening().PlayScreen(s.Screen, Declared.Map!.FindVideo(Name(ctx, 1, "the name of the level's video to play")));
-            return new(ctx.Return(video == null ? "the screen waits for a player" : "the screen plays the video to its people (the data is sent once)"));
+            string video = Name(ctx, 1, "the name of the level's video to play");
+            if (Folder == null || !Folder.HasVideo(video)) throw new ScriptFail(NotAVideo("screen:play", video));
+            bool plays = Screening().PlayScreen(s.Screen, video, false);
+            return new(ctx.Return(!plays ? "the screen waits for a player" : "the screen plays the video to its people (the data is sent once)"));
         });
         var stop = new LuaFunction("stop", (ctx, ct) =>
         {
             var s = ScreenSelf(ctx, "stop", "screen:stop()");
-            string gone = Screening().BlankScreen(s.Screen);
-            return new(ctx.Return(gone == null ? "the screen has nothing to stop" : "the screen goes dark (the data is sent once)"));
+            bool gone = Screening().StopScreen(s.Screen);
+            return new(ctx.Return(!gone ? "the screen has nothing to stop" : "the screen goes dark (the data is sent once)"));
         });
 
         screenMeta["__index"] = new LuaFunction("screen", (ctx, ct) =>

@@ -120,7 +120,7 @@ namespace Vellevan.Scripting
             if (fogsaid.Type == LuaValueType.Boolean && !fogsaid.Read<bool>()) decl.Fog = NoWord;
             else if (fogsaid.Type == LuaValueType.String) { decl.Fog = fogsaid.Read<string>();
                 if (decl.Fog != "party" && decl.Fog != "team" && decl.Fog != PlayerWord)
-                    throw f.Fail("atlas.fog says whose the fog is: \"party\" (one map explored together; when not said), \"team\" (each team its own), \"player\" (each player their own), or false (all is known); not \"" + decl.Fog + "\"" + Words.Suggest(decl.Fog, "party", "team", PlayerWord), "fog"); }
+                    throw f.Fail("atlas.fog says whose the fog is: \"party\" (one map explored together; when not said), \"team\" (each team its own), \"player\" (each player their own), or false (all is known); not \"" + decl.Fog + "\"" + Words.Suggest(decl.Fog, new[] { "party", "team", PlayerWord }), "fog"); }
             else if (fogsaid.Type != LuaValueType.Nil) throw f.Fail("atlas.fog is \"party\", \"team\", \"player\" or false, not " + Fields.Show(fogsaid), "fog");
             // Reveal defaults to 48 blocks and must lie between 8 and 512; the radius passed to a
             // call is checked separately, from 1 to 4096.
@@ -440,6 +440,9 @@ namespace Vellevan.Scripting
             return Declared.Bodies.Exists(delegate (BodyDecl b) { return sl(b.Figure); })
                 || Declared.Animals.Exists(delegate (AnimalDecl k)
                     { return k.Pushed || sl(k.Figure) || k.States.Exists(delegate (BodyStateDef s) { return s.Has(BodyMove.Roll); }); });
+
+            // A ball's figure: one with a round part.
+            static bool sl(Figure f) => f != null && f.Parts.Exists(p => p.Round);
         }
     }
 }

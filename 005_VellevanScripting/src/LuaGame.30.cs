@@ -81,7 +81,7 @@ public sealed partial class LuaGame : Vellevan.Api.Mod, Vellevan.Api.ISiteMaker,
     IReadOnlyCollection<string> Vellevan.Api.ISiteRules.Hears => site is null ? Array.Empty<string>() : (IReadOnlyCollection<string>)site.Hears;
 
     // A kept herd is the site's; named, so the warnings speak of ours and not of a stranger's.
-    private void Adopt(Vellevan.Api.IMatchAnimal a, string name)
+    private void Adopt(Vellevan.Api.IMatchAnimal a, string name = null)
     {
         // Nothing is adopted when PutAnimal failed (a is null) or this is the level itself rather
         // than a site's copy.

@@ -6,11 +6,6 @@ using Vellevan.Api;
 using Vellevan.Core;
 using Lua;
 using static Vellevan.Api.Mod;
-using Animal = Vellevan.Core.Animal;
-using Command = Vellevan.Api.Command;
-using Engine = Vellevan.Core.Engine;
-using Level = Vellevan.Core.Level;
-using Story = Vellevan.Core.Story;
 using World = Vellevan.Core.World;
 
 namespace Vellevan.Scripting;

@@ -31,7 +31,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
             // being made
             if (copy != null) return SitePlace(named, what);
             Spawn spawn = default;
-            if (map.FindSpawn(named, ref spawn)) return (spawn.X, spawn.Y, spawn.Z);
+            if (map.FindSpawn(named, out spawn)) return (spawn.X, spawn.Y, spawn.Z);
             if (map.FindZone(named) is { } zone) return ZoneFloor(zone);
             if (map.FindGenerator(named) is { } generator) return (generator.X, generator.Y, generator.Z);
             if (map.FindKeeper(named) is { } keeper) return (keeper.X, keeper.Y, keeper.Z);
@@ -289,7 +289,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                 var raw = i["area"];
                 string what = $"{at}.area is how many blocks a dig breaks: across, up and deep, like area = {{ 3, 3, 1 }} (a hammer), each 1 to 5";
                 if (raw.Type != Lua.LuaValueType.Table) throw i.Fail(what + "; not " + Fields.Show(raw), "area");
-                var args = new Fields(this, raw.Read<Lua.LuaTable>(), at + ".area", i.Call, i.CallLine, i.PathTo("area"), "", [], allowArray: true);
+                var args = new Fields(this, raw.Read<Lua.LuaTable>(), at + ".area", i.Call, i.CallLine, i.PathTo("area"), "", [], list: true);
                 if (args.List.Count != 3) throw i.Fail(what, "area");
                 var n = new int[3];
                 for (int k = 0; k < 3; k++)
@@ -325,7 +325,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                         use.Gives = gives.Read<string>();
                     else if (gives.Type == Lua.LuaValueType.Table)
                     {
-                        var given = new Fields(this, gives.Read<Lua.LuaTable>(), at + ".use_on_animals." + animal + ".gives", e.Call, e.CallLine, e.PathTo("gives"), "", [], allowArray: true);
+                        var given = new Fields(this, gives.Read<Lua.LuaTable>(), at + ".use_on_animals." + animal + ".gives", e.Call, e.CallLine, e.PathTo("gives"), "", [], list: true);
                         string goods = at + ".use_on_animals." + animal + ".gives is an item, or an item and how many: { \"wool\", 1, 3 } (one to three)";
                         // A gives table is { item, least } or { item, least, most }; { "wool", 1,
                         // 3 } gives one to three, and with no most it gives exactly least

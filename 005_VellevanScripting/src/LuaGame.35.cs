@@ -235,7 +235,7 @@ namespace Vellevan.Scripting
                 Engine("item:mend", () => tools.SetItemState(it.Player, it.Slot, it.Item, ItemState.WithUsed(state, def, now)));
                 return new ValueTask<int>(ctx.Return((LuaValue)(double)(before - now)));
             });
-            itemMeta["__index"] = new LuaFunction("item", (ctx, _) =>
+            itemMeta["__index"] = new LuaFunction("item", (ctx, ct) =>
             {
                 LuaItem it = ctx.GetArgument<LuaItem>(0);
                 var word = ctx.GetArgument(1);
@@ -281,7 +281,7 @@ namespace Vellevan.Scripting
             itemMeta["__metatable"] = "locked";
 
             // ---- p.held.props: one of the item's values by its name, and assigning one by it: a flag with a bool, a text with its key, a number within a billion ----
-            propsMeta["__index"] = new LuaFunction("props", (ctx, _) =>
+            propsMeta["__index"] = new LuaFunction("props", (ctx, ct) =>
             {
                 LuaItemProps pr = ctx.GetArgument<LuaItemProps>(0);
                 var what = ctx.GetArgument(1);

@@ -138,6 +138,9 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
             declaredAt.Remove("grips");
         }
         return null;
+
+        // The names a kit's grip file declares: its moves and its grips.
+        static bool yy((string, string) key) => MovesOrGrips(key);
     }
 
     /// <summary>
@@ -536,7 +539,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
             if (f.Has("colour"))
             {
                 string name = f.Text("colour", null, null);
-                if (!Words.Colour(name, out int rgb, text: true))
+                if (!Words.Colour(name, out int rgb, named: true))
                 {
                     throw f.Fail($"label.colour must be written \"#RRGGBB\", like \"#FFD040\", or be a colour's name ({Words.List(Words.ColourNames)}), not \"{name}\"", "colour");
                 }
@@ -676,7 +679,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
             return new LuaFunction(on ? "show" : "hide", (ctx, ct) =>
             {
                 LuaLabel self = LabelSelf(ctx, on ? "show" : "hide", on ? "label:show()" : "label:hide()");
-                Engine("label:" + (on ? "show" : "hide"), () => Wording().SetLabel(self.Label, null, on));
+                Engine("label:" + (on ? "show" : "hide"), () => Wording().ShowLabel(self.Label, on));
                 return new ValueTask<int>(0);
             });
         }
@@ -809,7 +812,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
 
                 LuaValue v = look["colour"];
                 string name = v.Type == LuaValueType.String ? v.Read<string>() : null;
-                if (name == null || !Words.Colour(name, out int c, text: true))
+                if (name == null || !Words.Colour(name, out int c, named: true))
                 {
                     throw new ScriptFail($"{what}: colour is written \"#RRGGBB\", like \"#7FD0FF\", or named: {Words.List(Words.ColourNames)}" +
                         (name != null ? Words.Suggest(name, Words.ColourNames) : "") + $"; not {Fields.Show(v)}", 0);

@@ -101,13 +101,13 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
 			var at = f.Numbers("at", 3, "at = { 64, 40, 20 } (the middle of its mouth's floor, the first cell inside it)",
 				new int[3], new[] { 131072, 131072, 131072 });
 			p.X = at[0]; p.Y = at[1]; p.Z = at[2];
-			p.Facing = FacingOf(f, "facing");
+			p.Facing = FacingOf(f, "facing", true);
 			var size = f.Numbers("size", 3, "size = { 5, 6, 24 } (across, high and long)",
 				new[] { 3, 3, 8 }, new[] { 32, 32, 64 });
 			p.X2 = size[0]; p.Y2 = size[1]; p.Z2 = size[2];
 			p.Block = f.Text("wall", "stone", null);
 		},
-		solid: false);
+		list: false);
 
 	private static Passage PassageOf(Piece p) => new()
 	{
@@ -240,7 +240,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
 					: "zone.colour is the colour of a wall of light: it goes with show = \"wall\", like zone { ..., show = \"wall\", colour = \"#60C8FF\" }",
 					"colour");
 			var c = f.Text("colour", null, null);
-			if (!Words.Colour(c, out int colour, custom: true))
+			if (!Words.Colour(c, out int colour, named: true))
 				throw f.Fail($"zone.colour must be written \"#RRGGBB\", like \"#60C8FF\", or be a colour's name ({Words.List(Words.ColourNames)}), not \"{c}\"", "colour");
 			p.Colour = colour;
 		}
@@ -427,7 +427,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
 		if (colour.Type != LuaValueType.Nil)
 		{
 			var cn = colour.Type == LuaValueType.String ? colour.Read<string>() : null;
-			if (!Words.Colour(cn, out int c, custom: true))
+			if (!Words.Colour(cn, out int c, named: true))
 				throw new ScriptFail(what + "(what, colour): a colour is written \"#RRGGBB\", like \"#FFD040\", or named: " +
 					Words.List(Words.ColourNames) + (cn != null ? Words.Suggest(cn, Words.ColourNames) : "") + "; not " + Fields.Show(colour), 0);
 			// The high bit at 0x1000000 marks that a colour was given, so a black "#000000"

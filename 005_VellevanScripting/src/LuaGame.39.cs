@@ -459,17 +459,4 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
     private static readonly string[] WorldOwnDeclarations = ["map", "terrain", "sound"];
     private static readonly string[] ZoneShows = ["wall", "pool"];
     private static readonly string[] ZoneSides = ["up", "down", "north", "east", "south", "west", "sides"];
-
-    /// <summary>
-    /// An unknown name is handled by env.defs.Block, not here.
-    /// </summary>
-    private static ushort BlockAt(string name, ref Fe env) => env.defs.Block(name).Id;
-    private static TerrainFormula Formula(string text, ref Fe env) =>
-        text is null ? null : TerrainFormula.Parse(text, env.seed, env.sizeX, env.sizeZ, out _, env.caveNames);
-
-    /// <summary>The message for a name that is not a declared counter.</summary>
-    private static string CounterNames(string name, ref Hf env) =>
-        env.counterNames.Count is not 0
-            ? $"\"{name}\" is not a counter{Words.Suggest(name, env.counterNames)}. Counters: {Words.List(env.counterNames)}"
-            : $"\"{name}\" is not a counter: the game declares none; declare it like counters {{ {name} = {{ look = \"coin\" }} }}";
 }

@@ -1,7 +1,5 @@
 using Vellevan.Api;
 using Vellevan.Core;
-using Bits=Vellevan.Core.Bits;
-using Rng=Vellevan.Core.Rng;
 using Lua;
 using Lua.Runtime;
 using System;
@@ -11,7 +9,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
-using Index=Vellevan.Core.Index;
 using Path=System.IO.Path;
 namespace Vellevan.Scripting;
 /// <summary>A level whose rules are a Lua script.</summary>

@@ -30,7 +30,7 @@ namespace Vellevan.Scripting
                 ? ". Texts: " + Words.List(a.textKeys)
                 : $": add it, like texts {{ {key} = \"...\" }}");
 
-        private static void Churned(int place, string call, string name, Dictionary<int, SortedDictionary<string, SortedSet<string>>> byFile)
+        private static void Churned(int place, string call, string name, IDictionary<int, SortedDictionary<string, SortedSet<string>>> byFile)
         {
             var file = Script.FileOf(place);
             // Files and calls are created on first use. The sorted containers keep any listing in
@@ -162,7 +162,7 @@ namespace Vellevan.Scripting
                     "and moves along one of them from the one before, like path = { { 8, 0, 0 }, { 8, 0, 6 } }", "path");
         }
 
-        private int LineOf(object[] path, int recipesLine)
+        private int RecipeLine(int recipesLine, object[] path)
         {
             return LineOf("recipes", recipesLine, path);
         }
@@ -184,7 +184,7 @@ namespace Vellevan.Scripting
             return name == null ? (ushort)0 : a.defs.Block(name).Id;
         }
 
-        private void NeedLiquid(string name, string where, TerrainDecl d)
+        private void CheckLiquid(string name, string where, TerrainDecl d)
         {
             var block = Declared.Blocks.Find(b => b.Name == name);
             if (block == null)

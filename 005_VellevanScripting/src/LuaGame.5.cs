@@ -359,7 +359,7 @@ namespace Vellevan.Scripting
             ended = (default(long), default(long), default(long));
             Engine(name, delegate
             {
-                swept = cone ? Breathing().Cone(from2, aim2, length, spread, who, walls) : Breathing().Line(from2, aim2, length, spread, who, walls, ref ended);
+                swept = cone ? Breathing().Cone(from2, aim2, length, spread, who, walls) : Breathing().Line(from2, aim2, length, spread, who, walls, out ended);
             });
             end = ended;
             foreach (Swept s in swept)

@@ -504,6 +504,6 @@ public sealed partial class LuaGame : Mod, Vellevan.Api.ISiteMaker, ISiteRules
 			parent.PathTo(key), "A " + what, allowed);
 	}
 
-	Fields Top(Lua.LuaTable t, string name, int line, string what, string[] allowed, bool list = false)
+	Fields Top(Lua.LuaTable t, string name, int line, string what = "", string[] allowed = null, bool list = false)
 	    => new( this, t, name, name, line, null, what, allowed, list);
 }

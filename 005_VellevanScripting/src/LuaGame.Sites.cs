@@ -188,7 +188,7 @@ public sealed partial class LuaGame
             x.Look = Visual(x.Look);
             x.Title = Made(words, x.Title);
             x.At = QualBlock(x.At);
-            for (var i = 0; i < x.Needs.Count; i++) x.Needs[i] = (Qual(x.Needs[i].Item), x.Needs[i].Count);
+            for (var i = 0; i < x.Needs.Count; i++) x.Needs[i] = (Qual(x.Needs[i].Block), x.Needs[i].Count);
             for (var i = 0; i < x.Keeps.Count; i++) x.Keeps[i] = Qual(x.Keeps[i]);
             Declared.Recipes.Add(x);
         }
@@ -224,6 +224,18 @@ public sealed partial class LuaGame
         // Sites are re-sorted by ordinal name after each merge, so their order does not depend on
         // the order sites were merged.
         Declared.Sites.Sort((a, b) => string.CompareOrdinal(a.Name, b.Name));
+
+        // The site's own names, as written; each helper below prefixes a name only when it is the site's own.
+        static HashSet<string> Names<T>(List<T> list, Func<T, string> name) => Set(list, name);
+        string Made(HashSet<string> own, string name) => name != null && own.Contains(name) ? pre + name : name;
+        string Qual(string name) => name != null && (items.Contains(name) || blocks.Contains(name)) ? pre + name : name;
+        string QualBlock(string name) => Made(blocks, name);
+        string QualShape(string name) => name != null && name.StartsWith("block:", StringComparison.Ordinal) && blocks.Contains(name.Substring(6))
+            ? "block:" + pre + name.Substring(6) : Made(shapes, name);
+        string Visual(string name) => name != null && s.Folder != null && s.Folder.Own(name) ? pre + name : name;
+        string Sprite(string name) => name != null && s.Folder != null && s.Folder.Own(Skin.PictureOf(name)) ? pre + name : name;
+        string Heard(string name) => name != null && (sounds.Contains(name) || s.Folder != null && s.Folder.OwnSound(name)) ? pre + name : name;
+        string Frame(string name) => name != null && d.Moves.Exists(m => m.Name == name) ? pre + name : name;
     }
 
     /// <summary>A copied thing's own name, qualified by the copy's name.</summary>
@@ -257,11 +269,11 @@ public sealed partial class LuaGame
                 // A single string is accepted as a one-entry list.
                 if (takes.Type == LuaValueType.String) d.Takes.Add(takes.Read<string>()!);
                 else if (takes.Type == LuaValueType.Table)
-                    foreach (var v in new Fields(this, takes.Read<LuaTable>(), what + ".takes", f.Call, f.CallLine, x.PathTo("takes"), "", Array.Empty<string>(), true).List)
+                    foreach (var one in new Fields(this, takes.Read<LuaTable>(), what + ".takes", f.Call, f.CallLine, x.PathTo("takes"), "", Array.Empty<string>(), true).List)
                     {
-                        if (v.Type != LuaValueType.String)
+                        if (one.Type != LuaValueType.String)
                             throw x.Fail(what + ".takes lists kinds of items and items by name, like takes = { \"armour\", \"jetpack\" }", "takes");
-                        d.Takes.Add(v.Read<string>()!);
+                        d.Takes.Add(one.Read<string>()!);
                     }
                 else throw x.Fail(what + ".takes lists kinds of items and items by name, like takes = { \"armour\", \"jetpack\" }; not " + Fields.Show(takes), "takes");
             }

@@ -178,7 +178,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         if (r.Has("needs")) throw r.Fail($"{where} says both pattern and needs: a pattern says what it uses, box by box. Keep one", "needs");
         var value = r["pattern"];
         if (value.Type is not LuaValueType.Table) throw r.Fail($"{where}.pattern is {PatternExample}; not {Fields.Show(value)}", "pattern");
-        var rows = new Fields(this, value.Read<LuaTable>(), where + ".pattern", r.Call, r.CallLine, r.PathTo("pattern"), "", [], allowUnknown: true);
+        var rows = new Fields(this, value.Read<LuaTable>(), where + ".pattern", r.Call, r.CallLine, r.PathTo("pattern"), "", [], list: true);
         // Rows and widths are capped at 5, which matches the largest grid the recipe checks allow
         // without a custom station grid.
         if (rows.List.Count == 0 || rows.List.Count > 5) throw r.Fail($"{where}.pattern has 1 to 5 rows: {PatternExample}", "pattern");
@@ -213,7 +213,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
             if (item.Type is LuaValueType.String) names.Add(item.Read<string>()!);
             else if (item.Type is LuaValueType.Table)
             {
-                foreach (var name in new Fields(this, item.Read<LuaTable>(), where + ".keys." + letter, r.Call, r.CallLine, keys.PathTo(letter), "", [], allowUnknown: true).List)
+                foreach (var name in new Fields(this, item.Read<LuaTable>(), where + ".keys." + letter, r.Call, r.CallLine, keys.PathTo(letter), "", [], list: true).List)
                 {
                     if (name.Type is not LuaValueType.String) throw keys.Fail($"{where}.keys.{letter} is an item, or a group of items by name, like {letter} = {{ \"stick\", \"bamboo\" }}", letter);
                     names.Add(name.Read<string>()!);
@@ -343,7 +343,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         if (!hands.Has(side)) return null;
         var example = side + " = " + HandExample;
         var fields = new Fields(this, hands.Table(side, example), where + ".hands." + side, hands.Call, hands.CallLine, hands.PathTo(side), "A hand", HandFields);
-        var name = fields.Text("part", context: "part = \"arm\" (the part it is on)")!;
+        var name = fields.Text("part", example: "part = \"arm\" (the part it is on)")!;
         // The right hand looks for a part with X > 0 and the left for X < 0. A part at X = 0 only
         // matches as the fallback of the first part with that name.
         var part = PartOnSide(f, name, side == "left");

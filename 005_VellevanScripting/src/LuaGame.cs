@@ -539,7 +539,7 @@ namespace Vellevan.Scripting
 			// With a height given, the walker searches from that height for footing. The animal
 			// stands at the cell it finds.
 			Cell cell = default;
-			if (!walker.Ground(x, p.Y, z, ref cell))
+			if (!walker.Ground(x, p.Y, z, out cell))
 				return false;
 			y = cell.Y;
 			return true;

@@ -19,7 +19,7 @@ namespace Vellevan.Scripting
             if (!b.Has("seats")) return;
 
             var list = b.Table("seats", Example);
-            var seats = new Fields(this, list, where + ".seats", b.Call, b.CallLine, b.PathTo("seats"), "A body's seats", Array.Empty<string>(), wholeList: true);
+            var seats = new Fields(this, list, where + ".seats", b.Call, b.CallLine, b.PathTo("seats"), "A body's seats", Array.Empty<string>(), list: true);
             // An empty list and more than eight seats are both refused, so a body that has seats
             // has between one and eight.
             if (seats.List.Count == 0 || seats.List.Count > 8)

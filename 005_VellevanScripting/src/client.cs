@@ -154,17 +154,14 @@ namespace Vellevan.Scripting
 				steps -= CheckEvery;
 				// The checks run in this order and the first that trips names the stop. A call
 				// that is out of steps and over memory at the same check is reported as "steps".
-				if (steps <= 0) Stop("steps");
+				if (ctx.State.CallStackFrameCount > DepthLimit) Stop("deep");
+				else if (steps <= 0) Stop("steps");
 				else if (Grown() > this.memoryLimit || (!ThreadCounted && LongString())) Stop("memory");
 				else if (callStopAt != 0 && systemDiagnostics.Stopwatch.GetTimestamp() > callStopAt) Stop("call time");
 				else if (outerStopAt != 0 && systemDiagnostics.Stopwatch.GetTimestamp() > outerStopAt) Stop("time");
 				else if (outerMemoryCeiling != 0 && ThreadCounted && GC.GetAllocatedBytesForCurrentThread() > outerMemoryCeiling) Stop("all memory");
 				return new ValueTask<int>(ctx.Return());
 			}), "", CheckEvery);
-
-			// Calls that nest past this depth raise a stack overflow, which ErrorFrom reports as
-			// calls nested too deep.
-			L.MaxCallDepth = DepthLimit;
 		}
 
 		/// <summary>
@@ -452,6 +449,7 @@ namespace Vellevan.Scripting
 					message =
 						stopped == "memory" ? "stopped: it used more than " + memoryLimit / (1024 * 1024) + " MB of memory in one go"
 						: stopped == "call time" ? "stopped: one call took longer than " + (callTicks * 1000.0 / systemDiagnostics.Stopwatch.Frequency).ToString("0.#", CultureInfo.InvariantCulture) + " ms (does each step work on a very long string or a very large table?)"
+						: stopped == "deep" ? "stopped: functions called each other more than " + DepthLimit + " deep (one that calls itself without end?)"
 						: stopped == "time" || stopped == "all memory" ? OuterMessage(stopped)
 						: "stopped: it ran more than " + stepLimit.ToString("N0", CultureInfo.InvariantCulture) + " steps in one go (a loop that never ends?)";
 					break;
@@ -464,7 +462,7 @@ namespace Vellevan.Scripting
 						// traceback's line.
 						if (inner.Line > 0) line = inner.Line;
 					}
-					else if (r.InnerException is LuaStackOverflowException)
+					else if (r.InnerException?.GetType().Name == "LuaStackOverflowException")
 						message = "stopped: functions called each other more than " + DepthLimit + " deep (one that calls itself without end?)";
 					else if (r.InnerException != null)
 						message = "stopped: " + r.InnerException.Message;

@@ -367,7 +367,7 @@ public sealed class AnimalsView : MonoBehaviour
             }
             // The range check uses the reported state, and AnimalNow may then change the state, so
             // its kind is checked again.
-            if (!client.AnimalNow(id, ref state)) continue;
+            if (!client.AnimalNow(id, out state)) continue;
             if (state.Kind < 0 || state.Kind >= defs.Animals.Count) continue;
 
             if (!had || s!.Kind != state.Kind)
@@ -803,7 +803,7 @@ public sealed class AnimalsView : MonoBehaviour
             // A play already under way when the animal is first drawn starts at full weight and
             // counts its sound as fired, so nothing fades in and no late sound plays.
             var eases = s.WrittenFresh && at > 0;
-            for (var i = 0; i < incoming?.Moves.Count; i++)
+            for (var i = 0; i < incoming?.Moves.Length; i++)
             {
                 var use = incoming.Moves[i];
                 if (use.Written <= 0 || use.Written > moves.Count) continue;
@@ -909,7 +909,7 @@ public sealed class AnimalsView : MonoBehaviour
         {
             if (w.Layer != layer || !w.On) continue;
             var still = false;
-            for (var i = 0; state != null && i < state.Moves.Count; i++)
+            for (var i = 0; state != null && i < state.Moves.Length; i++)
             {
                 var use = state.Moves[i];
                 if (use.Written > 0 && use.Written <= moves.Count
@@ -918,7 +918,7 @@ public sealed class AnimalsView : MonoBehaviour
             if (!still) w.On = false;
         }
         if (state == null) return;
-        for (var i = 0; i < state.Moves.Count; i++)
+        for (var i = 0; i < state.Moves.Length; i++)
         {
             var use = state.Moves[i];
             if (use.Written <= 0 || use.Written > moves.Count) continue;

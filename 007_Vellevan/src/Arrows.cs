@@ -102,7 +102,7 @@ namespace Vellevan
                 }
                 // When not live, the arrow is hidden and skips sounds, effects and placement for
                 // this frame.
-                bool live = client.ArrowNow(view, ref f);
+                bool live = client.ArrowNow(view, out f);
                 // A stopped arrow ends once its StopSteps have run; a bow's
                 // arrow kept where it landed stays.
                 bool ended = view.Stopped
@@ -143,8 +143,8 @@ namespace Vellevan
                     if (Effects()
                         && view.Bow != null && (view.Bow.FliesWith >= 0 || view.Bow.Bursts >= 0))
                         effects.Landed(view.Id, pos,
-                            solid: new Vector3((float)f.VX, (float)f.VY, (float)f.VZ).normalized,
-                            kind:  view.End == ArrowEnd.Freed ? -1 : view.Bow.Bursts);
+                            velocity: new Vector3((float)f.VX, (float)f.VY, (float)f.VZ).normalized,
+                            burst: view.End == ArrowEnd.Freed ? -1 : view.Bow.Bursts);
                 }
                 // A hidden or ended arrow still gets its landing above, but is not placed or
                 // counted.

@@ -53,6 +53,23 @@ namespace Vellevan
 
         public Texture2D Land { get; private set; }
 
+        /// Starts the land: the level's own picture where the atlas names
+        /// one, else the blocks read off the main thread.
+        public AtlasMap(GameClient client, LevelArt art)
+        {
+            def = client.Defs.Atlas;
+            var world = client.World;
+            SizeX = world.SizeX; SizeZ = world.SizeZ;
+            Step = System.Math.Max(1, (System.Math.Max(SizeX, SizeZ) + MostSide - 1) / MostSide);
+            width = (SizeX + Step - 1) / Step; height = (SizeZ + Step - 1) / Step;
+            var picture = def.Look == AtlasLook.Picture ? art?.Picture(def.Picture) : null;
+            if (picture != null) { Land = picture; Ready = true; return; }
+            var blocks = client.Defs.Blocks;
+            var colours = new Color[blocks.Count];
+            for (int k = 0; k < colours.Length; k++) colours[k] = art != null ? art.MeanTop(k, blocks[k]) : Color.gray;
+            making = Task.Run(() => disposed ? null : FromBlocks(world, colours));
+        }
+
         /// Takes the land in once its task is done, and redraws the fog
         /// when the client's seen map changed.
         public void Update(GameClient client)

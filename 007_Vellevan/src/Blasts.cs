@@ -396,7 +396,7 @@ public sealed class Blasts : MonoBehaviour
     {
         Vector3 at = SceneOrigin.Of(news.X, news.Y, news.Z);
         // Power below 1 is raised to 1 so sizes, light range and shake never shrink to zero.
-        float power = Mathf.Max(1f, news.Power);
+        float power = Mathf.Max(1f, (float)news.Power);
         Burst b = new() { At = at, Power = power };
         if (glow && smoke)
         {

@@ -551,7 +551,7 @@ namespace Vellevan
                 RecipeDef r = defs.Recipes[recipe];
                 // The recipe the grid already makes counts as ready even if what is left on you
                 // could not make another.
-                bool ready = recipe == Result || Crafting.Times(r, mine, client.State.Worn, own.Count, defs) >= 1;
+                bool ready = recipe == Result || Crafting.Times(r, mine, client.State.Worn, own.Count, defs, 1) >= 1;
                 Picture(tiles[i].Q($"craft-recipe-{recipe}-picture"), r, defs, ready ? 1f : 0.35f);
                 tiles[i].style.opacity = ready ? 1f : 0.6f;
                 Ui.Border(tiles[i], 3, recipe == Hovered ? Ui.Gold
@@ -621,7 +621,7 @@ namespace Vellevan
             // What the grid makes, and how many times over.
             int rounds = 0;
             // Rounds is filled in by the match with how many times the grid can make the recipe.
-            int found = Grids.Match(g, defs, here, ref rounds);
+            int found = Grids.Match(g, defs, here, out rounds);
 
             // One that is not known is nothing, unless the world lets unknown recipes be made.
             if (found >= 0 && !defs.World.CraftUnknown && !own.Knew(found))

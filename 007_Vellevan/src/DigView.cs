@@ -191,7 +191,7 @@ namespace Vellevan
                     continue;
                 // Interpolated like every other body, so the face is read where
                 // the digger is drawn.
-                if (!client.SampleOther(news.Id, ref at, ref yaw, ref pitch, ref ignored, ref crouch))
+                if (!client.SampleOther(news.Id, out at, out yaw, out pitch, out ignored, out crouch))
                     continue;
                 // The eye, lowered a little when crouching.
                 var head = new Vector3(at.X, at.Y, at.Z)

@@ -676,7 +676,7 @@ namespace Vellevan
             long x = Fix.PlaceFrom(at.x), y = Fix.PlaceFrom(at.y), z = Fix.PlaceFrom(at.z);
             Felt felt = default;
             BodyPhysics physics = BodyPhysics.None;
-            w.Feel(x, y, z, ref physics, ref felt);
+            w.Feel(x, y, z, ref physics, out felt);
             return Fix.ToFloat(felt.Gravity);
         }
 
@@ -961,7 +961,7 @@ namespace Vellevan
             System.Numerics.Vector3 feet = default;
             float yaw = 0f, pitch = 0f;
             bool grounded = false, crouching = false;
-            if (!client.SampleOther(id, ref feet, ref yaw, ref pitch, ref grounded, ref crouching)) return false;
+            if (!client.SampleOther(id, out feet, out yaw, out pitch, out grounded, out crouching)) return false;
             look = Quaternion.Euler(-pitch, yaw, 0f) * Vector3.forward;
             // Other players' mouths sit at eye height, OwnBelow lower when crouching, and 0.25
             // along the look.
@@ -991,7 +991,7 @@ namespace Vellevan
                     System.Numerics.Vector3 feet = default;
                     float yaw = 0f, pitch = 0f;
                     bool grounded = false, crouching = false;
-                    if (!client.SampleOther((byte)aim.Id, ref feet, ref yaw, ref pitch, ref grounded, ref crouching))
+                    if (!client.SampleOther((byte)aim.Id, out feet, out yaw, out pitch, out grounded, out crouching))
                         return false;
                     at = new Vector3(feet.X, feet.Y + half, feet.Z);
                     return true;

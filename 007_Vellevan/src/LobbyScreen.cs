@@ -525,8 +525,8 @@ namespace Vellevan
             // further down.
             var overSettings = menu.Tick(); // Whatever Escape closes, it belongs to the settings.
             // The lobby exists only while the game is in the lobby and the online side has moved
-            // past Preparing. Outside that, nothing below the early return runs.
-            bool alive = game.InLobby && online.Now != Online.Step.Preparing;
+            // past Off. Outside that, nothing below the early return runs.
+            bool alive = game.InLobby && online.Now != Online.Step.Off;
             Ui.Show(lobby, alive);
             // The panel closes when the settings menu opens for any reason: Escape, or Settings here.
             if (!alive || menu.IsOpen) quit.Reset();
@@ -613,8 +613,8 @@ namespace Vellevan
             // "Connecting" for as long as this component lives.
             if (Client.Greeted) greetedOnce = true;
             // Before the first greeting it is still connecting; after it, a lost connection is reconnecting.
-            liveLabel.text = Client.Live == LiveState.Connected || Client.Live == LiveState.Playing ? ""
-                : Client.Live == LiveState.Gone ? LobbyWords.Sentence(Client.LiveProblem)
+            liveLabel.text = Client.Live == LiveState.Open || Client.Live == LiveState.Replaced ? ""
+                : Client.Live == LiveState.Closed ? LobbyWords.Sentence(Client.LiveProblem)
                 : greetedOnce ? "Reconnecting to the lobby…" : "Connecting…";
             DrawBanner();
             note.text = online.Note ?? "";
@@ -633,7 +633,7 @@ namespace Vellevan
         void DrawBanner()
         {
             banner.Clear();
-            var wanted = Client.Live == LiveState.Playing;
+            var wanted = Client.Live == LiveState.Replaced;
             Ui.Show(banner, wanted);
             if (!wanted) return;
             var said = Ui.Text("This account is now playing in another copy of the game.", 22f, Ui.Paper,

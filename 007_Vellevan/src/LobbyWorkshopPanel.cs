@@ -531,7 +531,7 @@ public sealed class LobbyWorkshopPanel
                 openingWords = null;
                 missingApp = null;
                 Draw();
-            }, Settings.Agent == name ? Ui.Kind.Choice : Ui.Kind.Quiet, OpeningWordsSeconds);
+            }, Settings.Agent == name ? Ui.Kind.Main : Ui.Kind.Quiet, OpeningWordsSeconds);
             choice.style.marginRight = 8f;
             agentLine.Add(choice);
         }

@@ -144,7 +144,7 @@ namespace Vellevan
             foreach (var kv in client.Others)
             {
                 byte id = kv.Key;
-                if (!client.SampleOther(id, ref pos, ref yaw, ref pitch, ref ignored, ref crouching)) continue;
+                if (!client.SampleOther(id, out pos, out yaw, out pitch, out ignored, out crouching)) continue;
 
                 Vector3 at = new Vector3(pos.X, pos.Y, pos.Z) + Vector3.up * (eye - (crouching ? 0.3f : 0f));
                 Quaternion look = Quaternion.Euler(-pitch, yaw, 0f);
@@ -238,7 +238,7 @@ namespace Vellevan
                                 : x.Far.CompareTo(y.Far));
 
             var (litMax, shadowMax) = Settings.MovingLightsBudget(Settings.MovingLights);
-            if (Settings.Shadows == ShadowQuality.Off || !GraphicsItems.DrawnShadows) shadowMax = 0;
+            if (Settings.Shadows == Settings.ShadowLook.Off || !GraphicsItems.DrawnShadows) shadowMax = 0;
             if (!GraphicsItems.DrawnLights) litMax = 0;
 
             // Simulated seconds from the render tick keep blinking and flicker in step with the

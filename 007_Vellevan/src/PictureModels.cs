@@ -92,7 +92,7 @@ namespace Vellevan
 
         void OnDestroy() => Forget();
 
-        public enum Shape { Flat, Held, Bow, Arrow, Hand, Shield }
+        public enum Shape { Flat, Held, Bow, Arrow, Hand, Shield, Sword, Spear, Blade, Mace, Slice, Small, Potion }
 
         /// <summary>
         /// The picture's model in the given shape: its opaque pixels (at most MostGrid a side)
@@ -166,12 +166,13 @@ namespace Vellevan
                     if (!Solid(cx, cy + 1)) Quad(new Vector3(x0, y1, -thick), new Vector3(x1, y1, -thick), new Vector3(x1, y1, thick), new Vector3(x0, y1, thick), Vector3.up, uv, uv, uv, uv);
                 }
             // Sized, turned and placed for the shape: held ones and the hand from their grip,
-            // the bow and the arrow laid along their diagonal, the shield and the flat one centred.
+            // the bow and the arrow laid along their diagonal, the shield and the flat ones centred.
             Matrix4x4 fit;
             switch (shape)
             {
                 case Shape.Held:
                 case Shape.Hand:
+                case Shape.Sword: case Shape.Spear: case Shape.Blade: case Shape.Mace:
                     // Matrices apply right to left: the grip point is moved to the origin first,
                     // then scaled, then tilted 45 degrees and turned a quarter about y.
                     fit = Matrix4x4.Rotate(Quaternion.Euler(0, 90, 0))

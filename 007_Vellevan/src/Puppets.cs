@@ -1041,7 +1041,7 @@ namespace Vellevan
                     puppet.Flinch = 1f;
                     puppet.FlashUntil = Time.time + FlashSeconds;
                     SparksHere().Burst(at + Vector3.up * 1.15f + into * 0.32f, into, power,
-                        critical ? Sparks.Kind.Critical : Sparks.Kind.Basic);
+                        critical ? Sparks.Kind.Critical : Sparks.Kind.Hit);
                     // When the own hit landed this frame the hit sound was already played once in
                     // LateUpdate.
                     if (sounds && !own && !landedNow) sounds.HitAt(at + Vector3.up * 1.2f, power);
@@ -1093,7 +1093,7 @@ namespace Vellevan
             float speedUp = 0f;
             foreach (byte id in client.Others.Keys)
             {
-                if (!client.SampleOther(id, ref pos, ref yaw, ref pitch, ref grounded, ref sneak)) continue;
+                if (!client.SampleOther(id, out pos, out yaw, out pitch, out grounded, out sneak)) continue;
                 // A new player takes the look assigned to its id, or the plain material when no
                 // skins are given.
                 if (!others.TryGetValue(id, out var puppet)) others[id] = puppet = Make(skins ? skins.LookOf(id) : "", "Player " + (id + 1));
@@ -1101,7 +1101,7 @@ namespace Vellevan
                 var at = SceneOrigin.OfBlocks(pos.X, pos.Y, pos.Z);
                 var speed = puppet.Placed ? at - puppet.Last : Vector3.zero;
                 // A lift carries a body standing on it: its movement is not the body's own.
-                if (client.OtherOnPlatform(id, ref under, ref speedUp))
+                if (client.OtherOnPlatform(id, out under, out speedUp))
                 {
                     var shown = client.PlatformShown(under);
                     var shift = new Vector3(shown.X, shown.Y, shown.Z);
@@ -1199,7 +1199,7 @@ namespace Vellevan
                 client.BlowFrom >= 0 ? client.BlowFrom * 360f / 64f : float.NaN, client.BlowCritical, client.BlowBlocked);
             MotionState seatMotion = default;
             ushort seatYaw = 0;
-            float ownY = kept.Ride.Riding && client.SeatOn(kept.Ride.Mount, kept.Ride.Seat, ref seatMotion, ref seatYaw)
+            float ownY = kept.Ride.Riding && client.SeatOn(kept.Ride.Mount, kept.Ride.Seat, out seatMotion, out seatYaw)
                 ? seatYaw * 360f / 4096f : float.NaN;
             Show(own, player.Feet, player.Yaw, kept.Pitch * 360f / 4096f, ownSpeed,
                 motion.Grounded, kept.Sneaking && motion.Grounded, player.Draw, dt,

@@ -796,7 +796,7 @@ namespace Vellevan
                     continue;
                 }
                 MapScreen heard = world.Screens[decoder.Nearest];
-                heard.Middle(ref middleX, ref middleY, ref middleZ);
+                heard.Middle(out middleX, out middleY, out middleZ);
                 heard.Out(out int outX, out int outZ);
                 // Sound sits half a block out from the screen's middle, on the side it faces.
                 decoder.Root.transform.position = SceneOrigin.OfBlocks((float)middleX + outX * 0.5f, (float)middleY, (float)middleZ + outZ * 0.5f);

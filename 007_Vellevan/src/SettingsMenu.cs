@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Vellevan.Core;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UIElements;

@@ -107,8 +107,8 @@ namespace Vellevan
 
                 // Copied so each callback keeps its own box rather than the loop variable.
                 int box_index = box;
-                // SlotOf advances n, which afterwards gives this box's number within its slot.
-                var slot = Equipment.SlotOf(defs, box, ref n);
+                // SlotOf sets n to this box's number within its slot.
+                var slot = Equipment.SlotOf(defs, box, out n);
 
                 var cell = new VisualElement();
                 cell.style.alignItems = Align.Center;
@@ -205,7 +205,7 @@ namespace Vellevan
             {
                 var def = defs.Item(Equipment.ItemIn(ref client.State, defs, i));
                 hud.ItemPicture(pictures[i], def, defs, 1f);
-                var slot = Equipment.SlotOf(defs, i, ref n);
+                var slot = Equipment.SlotOf(defs, i, out n);
                 // The faint hint appears only while the box is empty.
                 var suggested = def == null ? WhatFits(defs, slot) : null;
                 hud.ItemPicture(ghosts[i], suggested, defs, 0.2f);
@@ -235,7 +235,7 @@ namespace Vellevan
                 dressed = null;
             }
             var worn = client.State.Worn;
-            int map = WornDrawn.Boxes(client.State.Equipped);
+            var map = WornDrawn.Boxes(client.State.Equipped);
             string key = WornDrawn.Key(worn, map);
             // Unchanged worn items and boxes leave the built pieces in place.
             if (dressed == key) return;

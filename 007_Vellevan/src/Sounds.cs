@@ -608,7 +608,7 @@ public sealed class Sounds : MonoBehaviour
         lastFeet = feet;
         stride.y = 0;
         ushort liquid = 0;
-        bool wet = client.World.AnyLiquid && Water.Wet(client.World, ref m, client.Defs.Tuning, ref liquid) > 0;
+        bool wet = client.World.AnyLiquid && Water.Wet(client.World, ref m, client.Defs.Tuning, out liquid) > 0;
 
         if (m.Swimming)
         {

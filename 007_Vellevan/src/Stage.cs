@@ -138,7 +138,7 @@ namespace Vellevan
         public bool Look(BodyRef body, out BodyLook look)
         {
             look = default;
-            return client != null && client.LookAt(body, ref look);
+            return client != null && client.LookAt(body, out look);
         }
 
         /// <summary>The hour now, read between reports the way the host's clock is.</summary>
@@ -276,7 +276,7 @@ namespace Vellevan
             foreach (var stop in client.TakeRulesStopped())
                 if (rulesVoices.TryGetValue(stop.Id, out var gone))
                 {
-                    HearStop(gone.Handle, stop.Fade);
+                    HearStop(gone.Handle, stop.Seconds);
                     rulesVoices.Remove(stop.Id);
                 }
 
@@ -539,7 +539,7 @@ namespace Vellevan
             if (at.Ears) return false;
             if (!at.OnBody) { where = SceneOrigin.OfBlocks((float)at.X, (float)at.Y, (float)at.Z); return true; }
             BodyLook l = default;
-            if (client == null || !client.LookAt(at.Body, ref l)) return false;
+            if (client == null || !client.LookAt(at.Body, out l)) return false;
             double x = l.X, y = l.Y, z = l.Z;
             switch (at.Point)
             {
@@ -571,7 +571,7 @@ namespace Vellevan
                 case WayKind.Behind:
                     // Forward and back need a body that can be seen; otherwise they give no
                     // direction.
-                    if (!at.OnBody || client == null || !client.LookAt(at.Body, ref l))
+                    if (!at.OnBody || client == null || !client.LookAt(at.Body, out l))
                         return Vector3.zero;
                     var a = l.Facing * System.Math.PI / 180.0;
                     var ahead = new Vector3((float)System.Math.Sin(a), 0, (float)System.Math.Cos(a));

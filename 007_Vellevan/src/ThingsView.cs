@@ -159,7 +159,7 @@ public sealed class ThingsView : MonoBehaviour
     Transform Model(Definitions defs, in ThingState thing, string look)
     {
         var holder = new GameObject(look.Length > 0 ? look : "block").transform;
-        var picture = look.Length > 0 && models ? models.Make(look, holder, castShadows: true, PictureModels.Shape.Flat) : null;
+        var picture = look.Length > 0 && models ? models.Make(look, holder, shadows: true, PictureModels.Shape.Flat) : null;
         if (picture)
         {
             var bounds = Bounds(picture);
@@ -176,7 +176,7 @@ public sealed class ThingsView : MonoBehaviour
 
         var item = defs.Item(thing.Item);
         var block = item is { Kind: ItemKind.Block } ? defs.Block(item.Block) : null;
-        if (block != null && BlockModel.Make(block, game, holder, 0.3f, castShadows: true)) return holder;
+        if (block != null && BlockModel.Make(block, game, holder, 0.3f, shadows: true)) return holder;
 
         var cube = GameObject.CreatePrimitive(PrimitiveType.Cube);
         Destroy(cube.GetComponent<Collider>());

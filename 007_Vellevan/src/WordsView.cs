@@ -447,7 +447,7 @@ namespace Vellevan
                     AnimalState an = default;
                     // The kind is range-checked before indexing the animal definitions, so a bad
                     // kind hides the marker instead of throwing.
-                    if (!client.AnimalNow((ushort)aim.Id, ref an) || an.Kind < 0 || an.Kind >= client.Defs.Animals.Count) return false;
+                    if (!client.AnimalNow((ushort)aim.Id, out an) || an.Kind < 0 || an.Kind >= client.Defs.Animals.Count) return false;
                     ground = SceneOrigin.Of(an.X, an.Y, an.Z);
                     spot = ground + Vector3.up * (Fix.ToFloat(client.Defs.Animals[an.Kind].Height) + 0.5f);
                     return true;

@@ -161,13 +161,13 @@ namespace Vellevan {
         /// </summary>
         void LevelOpened() {
             var now = opening.Now;
-            if (now == DevServer.State.Waiting && opening.Waiting && level != null && !handingOver) {
+            if (now == DevServer.State.Starting && opening.Waiting && level != null && !handingOver) {
                 handingOver = true;
                 level.Dispose();
                 level = null;
                 Status = "Keeping the world…";
             }
-            if (now == DevServer.State.Waiting) return;
+            if (now == DevServer.State.Starting) return;
             var server = opening;
             opening = null;
             bool keep = handingOver;

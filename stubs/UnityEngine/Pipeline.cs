@@ -114,6 +114,7 @@ namespace UnityEngine.Rendering
     }
 
     public class VolumeComponent : ScriptableObject { }
+    public class ColorParameter { public Color value; public ColorParameter(Color value) => this.value = value; }
     public class VolumeProfile : ScriptableObject
     {
         public readonly List<VolumeComponent> components = new();
@@ -127,7 +128,7 @@ namespace UnityEngine.Rendering.Universal
     using UnityEngine.Rendering.RenderGraphModule;
 
     public sealed class Bloom : VolumeComponent { }
-    public sealed class ColorAdjustments : VolumeComponent { }
+    public sealed class ColorAdjustments : VolumeComponent { public ColorParameter colorFilter = new(Color.white); }
     public enum RenderPassEvent { BeforeRendering = 0, BeforeRenderingOpaques = 250, AfterRenderingOpaques = 300, BeforeRenderingTransparents = 450, BeforeRenderingPostProcessing = 550, AfterRenderingPostProcessing = 600, AfterRendering = 1000 }
     [Flags] public enum ScriptableRenderPassInput { None = 0, Depth = 1, Normal = 2, Color = 4, Motion = 8 }
 

@@ -84,6 +84,12 @@ namespace UnityEngine
             for (int y = 0; y < h; y++) Array.Copy(top, (h - 1 - y) * w, pixels, y * w, w);
             return true;
         }
+        public byte[] EncodeToPNG()
+        {
+            var top = new Color32[pixels.Length];
+            for (int y = 0; y < height; y++) Array.Copy(pixels, y * width, top, (height - 1 - y) * width, width);
+            return Png.Encode(width, height, top);
+        }
     }
 
     public class Texture2DArray : Texture

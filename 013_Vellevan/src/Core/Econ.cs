@@ -282,6 +282,10 @@ namespace Vellevan.Core {
 		public int RecipeIndex(string name) {
 			return Recipes.FindIndex(r => r.Name == name);
 		}
+		/// <summary>Whether a block of that name is defined.</summary>
+		public bool Has(string name) => Blocks.Exists(b => b.Name == name);
+		/// <summary>A move's index by its name; -1 for none or unknown.</summary>
+		public int MoveOwn(string name) => name == null ? -1 : Moves.FindIndex(m => m.Name == name);
 		public bool IsStation(ushort block) {
 			// Block zero is never a station, since a recipe with At zero is made by hand.
 			return block != 0 && Recipes.Exists(r => r.At == block);
