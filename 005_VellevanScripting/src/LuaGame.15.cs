@@ -717,6 +717,8 @@ public sealed partial class LuaGame: Mod, ISiteMaker, ISiteRules
             {
                 return new ValueTask<int>(ctx.Return(f));
             }
+            // The player's own fields come next: p.team, p.health and the rest of PlayerFields.
+            if (name != null && Array.IndexOf(PlayerFields, name) >= 0) return new ValueTask<int>(ctx.Return(PlayerField(lp, name)));
 
             // Any other key falls through to the player's own Data table, which survives a rejoin
             // by name.

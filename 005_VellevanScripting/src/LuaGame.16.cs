@@ -34,7 +34,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
     /// The two arguments a stat write takes: the name of the stat (a string), then what
     /// it becomes.
     /// </summary>
-    static (Stat, double) StatArguments(LuaFunctionExecutionContext ctx, string what)
+    (Stat, double) StatArguments(LuaFunctionExecutionContext ctx, string what)
     {
         var got = Name(ctx, 1, what + @"(stat, x) names a number first: "
             + Words.List(Stats.Names) + @", like " + what + @"(""damage"", 1.25)");

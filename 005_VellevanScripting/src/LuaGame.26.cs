@@ -17,7 +17,7 @@ namespace Vellevan.Scripting
 		/// </summary>
 		private void RulesLanguage()
 		{
-		this.api["alive"] = Function("alive", ctx =>
+		this.api["alive"] = this.Function("alive", ctx =>
 		{
 			this.InMatch("alive()");
 
@@ -32,7 +32,7 @@ namespace Vellevan.Scripting
 			return this.List(out_);
 		});
 
-		this.api["team"] = Function("team", ctx =>
+		this.api["team"] = this.Function("team", ctx =>
 		{
 			this.InMatch("team(id)");
 
@@ -63,7 +63,7 @@ namespace Vellevan.Scripting
 				if (! c.HasArgument(0) || c.GetArgument(0).Type != Lua.LuaValueType.Table || this.TeamTable(c.GetArgument<Lua.LuaTable>(0)) != team)
 					throw new ScriptFail("set is a team's: call it with a colon, team(\"red\"):set(\"damage\", 1.25)");
 
-				var (stat, value) = StatArguments(c, "team:set");
+				var (stat, value) = this.StatArguments(c, "team:set");
 				Engine("team:set", () => this.match.SetTeamStat(team, stat, value));
 				return new ValueTask<int>(c.Return());
 			});
@@ -81,7 +81,7 @@ namespace Vellevan.Scripting
 			return t;
 		});
 
-		this.api["explode"] = Function("explode", ctx =>
+		this.api["explode"] = this.Function("explode", ctx =>
 		{
 			this.InMatch("explode(place, { power = 3 })");
 			var (ex, ey, ez) = this.Place(ctx.HasArgument(0) ? ctx.GetArgument(0) : Lua.LuaValue.Nil, "explode");
@@ -144,7 +144,7 @@ namespace Vellevan.Scripting
 			return Lua.LuaValue.Nil;
 		});
 
-		this.api["score"] = Function("score", ctx =>
+		this.api["score"] = this.Function("score", ctx =>
 		{
 			this.InMatch("score(who)");
 
@@ -174,7 +174,7 @@ namespace Vellevan.Scripting
 			return (Double)this.match.TeamScore(team);
 		});
 
-		this.api["win"] = Function("win", ctx =>
+		this.api["win"] = this.Function("win", ctx =>
 		{
 			this.InMatch("win(who)");
 
@@ -208,23 +208,23 @@ namespace Vellevan.Scripting
 			return Lua.LuaValue.Nil;
 		});
 
-		this.api["draw"] = Function("draw", ctx =>
+		this.api["draw"] = this.Function("draw", ctx =>
 		{
 			this.InMatch("draw()");
 			this.match.Draw();
 			return Lua.LuaValue.Nil;
 		});
 
-		this.api["lose"] = Function("lose", ctx =>
+		this.api["lose"] = this.Function("lose", ctx =>
 		{
 			this.InMatch("lose()");
 			this.match.Lose();
 			return Lua.LuaValue.Nil;
 		});
 
-		this.api["round"] = Table("round", new Dictionary<string, Lua.LuaValue>
+		this.api["round"] = this.Table("round", new Dictionary<string, Lua.LuaValue>
 		{
-			["start"] = Function("round.start", ctx =>
+			["start"] = this.Function("round.start", ctx =>
 			{
 				this.InMatch("round.start()");
 				this.match.StartRound();
@@ -232,16 +232,16 @@ namespace Vellevan.Scripting
 			}),
 		});
 
-		this.api["world"] = Table("world", this.BlockCalls(new Dictionary<string, Lua.LuaValue>
+		this.api["world"] = this.Table("world", this.BlockCalls(new Dictionary<string, Lua.LuaValue>
 		{
-			["reset"] = Function("world.reset", ctx =>
+			["reset"] = this.Function("world.reset", ctx =>
 			{
 				this.InMatch("world.reset()");
 				this.match.ResetWorld();
 				return Lua.LuaValue.Nil;
 			}),
 
-			["fill"] = Function("world.fill", ctx =>
+			["fill"] = this.Function("world.fill", ctx =>
 			{
 				this.InMatch("world.fill(zone, block)");
 				Core.Zone zone = this.ZoneArgument(ctx, 0, "world.fill(zone, block) needs a zone, like world.fill(\"wall\", \"rock\")");
@@ -258,7 +258,7 @@ namespace Vellevan.Scripting
 				return (Double)changed;
 			}),
 
-			["clear"] = Function("world.clear", ctx =>
+			["clear"] = this.Function("world.clear", ctx =>
 			{
 				this.InMatch("world.clear(zone)");
 				Core.Zone zone = this.ZoneArgument(ctx, 0, "world.clear(zone) needs a zone, like world.clear(\"gate\")");
@@ -275,27 +275,27 @@ namespace Vellevan.Scripting
 		this.MarkLanguage();
 		this.HourLanguage();
 
-		this.api["after"] = Function("after", ctx =>
+		this.api["after"] = this.Function("after", ctx =>
 		{
 			this.InMatch("after(s, fn)");
 			double s = Number(ctx, 0, "after(s, fn) needs the seconds to wait, then a function: after(3, function() ... end)");
-			Lua.LuaValue fn = FunctionArgument(ctx, 1, "after(s, fn) needs a function to call: after(3, function() ... end)");
+			Lua.LuaValue fn = this.FunctionArgument(ctx, 1, "after(s, fn) needs a function to call: after(3, function() ... end)");
 			Engine("after", () => this.match.After(s, () => this.CallBack(fn, "after")));
 			return Lua.LuaValue.Nil;
 		});
 
-		this.api["every"] = Function("every", ctx =>
+		this.api["every"] = this.Function("every", ctx =>
 		{
 			this.InMatch("every(s, fn)");
 			double s = Number(ctx, 0, "every(s, fn) needs the seconds between calls, then a function: every(1, function() ... end)");
-			Lua.LuaValue fn = FunctionArgument(ctx, 1, "every(s, fn) needs a function to call: every(1, function() ... end)");
+			Lua.LuaValue fn = this.FunctionArgument(ctx, 1, "every(s, fn) needs a function to call: every(1, function() ... end)");
 			Engine("every", () => this.match.Every(s, () => this.CallBack(fn, "every")));
 			return Lua.LuaValue.Nil;
 		});
 
-		this.api["hud"] = Table("hud", new Dictionary<string, Lua.LuaValue>
+		this.api["hud"] = this.Table("hud", new Dictionary<string, Lua.LuaValue>
 		{
-			["scoreboard"] = Function("hud.scoreboard", ctx =>
+			["scoreboard"] = this.Function("hud.scoreboard", ctx =>
 			{
 				this.InMatch("hud.scoreboard(...)");
 				List<Core.ScoreRow> rows = new();
@@ -311,7 +311,7 @@ namespace Vellevan.Scripting
 				return Lua.LuaValue.Nil;
 			}),
 
-			["clock"] = Function("hud.clock", ctx =>
+			["clock"] = this.Function("hud.clock", ctx =>
 			{
 				this.InMatch("hud.clock(s)");
 				// Nil or nothing gives 0 seconds, passed to SetClock like any other count.
@@ -322,7 +322,7 @@ namespace Vellevan.Scripting
 				return Lua.LuaValue.Nil;
 			}),
 
-			["text"] = Function("hud.text", ctx =>
+			["text"] = this.Function("hud.text", ctx =>
 			{
 				this.InMatch("hud.text(slot, key, ...)");
 				string slot = Name(ctx, 0, "hud.text(slot, key, ...) needs a slot's name first, like hud.text(\"lives\", \"lives_left\", 3)");
@@ -337,7 +337,7 @@ namespace Vellevan.Scripting
 				return Lua.LuaValue.Nil;
 			}),
 
-			["bar"] = Function("hud.bar", ctx =>
+			["bar"] = this.Function("hud.bar", ctx =>
 			{
 				this.InMatch("hud.bar(slot, value, most, key, ...)");
 				string slot = Name(ctx, 0, "hud.bar(slot, value, most, key, ...) needs a slot's name first, like hud.bar(\"gold\", 30, 100, \"gold_left\")");
@@ -357,7 +357,7 @@ namespace Vellevan.Scripting
 				return Lua.LuaValue.Nil;
 			}),
 
-			["team_state"] = Function("hud.team_state", ctx =>
+			["team_state"] = this.Function("hud.team_state", ctx =>
 			{
 				this.InMatch("hud.team_state(team, key)");
 				int team = this.TeamArgument(ctx, 0, "hud.team_state(team, key) needs a team first, like hud.team_state(\"red\", \"heart_broken\")");
@@ -367,7 +367,7 @@ namespace Vellevan.Scripting
 				return Lua.LuaValue.Nil;
 			}),
 
-			["counter"] = Function("hud.counter", ctx =>
+			["counter"] = this.Function("hud.counter", ctx =>
 			{
 				this.InMatch("hud.counter(name)");
 				int counter = this.CounterNamed(Name(ctx, 0, "hud.counter(name) needs a counter's name, like hud.counter(\"coin\")"), "hud.counter");
@@ -385,7 +385,7 @@ namespace Vellevan.Scripting
 			["marker"] = this.HudMarker(),
 		});
 
-		this.api["say"] = Function("say", ctx =>
+		this.api["say"] = this.Function("say", ctx =>
 		{
 			this.InMatch("say(key, ...)");
 			Core.Text text = this.TextFrom(ctx, 0, "say");
@@ -393,7 +393,7 @@ namespace Vellevan.Scripting
 			return Lua.LuaValue.Nil;
 		});
 
-		this.api["music"] = Function("music", ctx =>
+		this.api["music"] = this.Function("music", ctx =>
 		{
 			this.InMatch("music(name)");
 			string name = this.SoundArgument(ctx, Core.SoundKind.Music, "music");
@@ -403,7 +403,7 @@ namespace Vellevan.Scripting
 			return Lua.LuaValue.Nil;
 		});
 
-		this.api["background"] = Function("background", ctx =>
+		this.api["background"] = this.Function("background", ctx =>
 		{
 			this.InMatch("background(name)");
 			string name = this.SoundArgument(ctx, Core.SoundKind.Background, "background");
@@ -413,7 +413,7 @@ namespace Vellevan.Scripting
 			return Lua.LuaValue.Nil;
 		});
 
-		this.api["play"] = Function("play", ctx =>
+		this.api["play"] = this.Function("play", ctx =>
 		{
 			this.InMatch("play(name)");
 			if (! ctx.HasArgument(0) || ctx.GetArgument(0).Type != Lua.LuaValueType.String)
@@ -452,7 +452,7 @@ namespace Vellevan.Scripting
 			return Lua.LuaValue.Nil;
 		});
 
-		this.api["play_video"] = Function("play_video", ctx =>
+		this.api["play_video"] = this.Function("play_video", ctx =>
 		{
 			this.InMatch("play_video(name)");
 			string name = this.VideoNamed(ctx);

@@ -276,11 +276,11 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
     /// <summary>
     /// Wraps a body that returns one value into the asynchronous function form Lua-CSharp expects.
     /// </summary>
-    static LuaFunction Function(string name, Func<LuaFunctionExecutionContext, LuaValue> body) =>
+    LuaFunction Function(string name, Func<LuaFunctionExecutionContext, LuaValue> body) =>
         new(name, (ctx, ct) => new(ctx.Return(body(ctx))));
 
     /// <summary>A namespace of the game's own: locked, and naming what it has when asked for what it lacks.</summary>
-    static LuaTable Table(string name, Dictionary<string, LuaValue> members)
+    LuaTable Table(string name, Dictionary<string, LuaValue> members)
     {
         var table = new LuaTable();
         foreach (var member in members)
@@ -347,7 +347,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
     }
 
     /// <summary>A function, which the game's callbacks are.</summary>
-    static LuaValue FunctionArgument(LuaFunctionExecutionContext ctx, int i, string how)
+    LuaValue FunctionArgument(LuaFunctionExecutionContext ctx, int i, string how)
     {
         if (!ctx.HasArgument(i) || ctx.GetArgument(i).Type != LuaValueType.Function)
             throw new ScriptFail(how, 0);

@@ -441,8 +441,8 @@ namespace Vellevan.Scripting
                 || Declared.Animals.Exists(delegate (AnimalDecl k)
                     { return k.Pushed || sl(k.Figure) || k.States.Exists(delegate (BodyStateDef s) { return s.Has(BodyMove.Roll); }); });
 
-            // A ball's figure: one with a round part.
-            static bool sl(Figure f) => f != null && f.Parts.Exists(p => p.Round);
+            // A ball's figure: one with a round or a rolling part.
+            static bool sl(Figure f) => Swings(f);
         }
     }
 }

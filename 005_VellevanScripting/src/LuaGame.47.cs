@@ -7,7 +7,7 @@ namespace Vellevan.Scripting;
 public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
 {
     /// <summary>The zone methods ZoneMoveMethods adds.</summary>
-    private static readonly string[] ZoneMoveNames = ZoneMethods[2..];
+    private static readonly string[] ZoneMoveNames = ["move", "grow", "has"];
 
     LuaValue PickupPut(LuaFunctionExecutionContext ctx) => new ApiScope { game = this }.PutPickup(ctx);
 
