@@ -292,9 +292,9 @@ public static class GameCheck
                     r.Mistake(0, $"site {name} tried alone: {w}");
             if (!woke || !wokeAgain)
                 r.Mistake(0, $"the site \"{name}\" did not wake for a test player walking into it{(woke ? " the second time" : "")}");
-            // probe is carried from name to name through ref. A note is given only when the
+            // probe is given the site's text. A note is given only when the
             // forgetting site also has rules that change things.
-            if (game.SiteForgets(name, ref probe) && ChangesThings(probe))
+            if (game.SiteForgets(name, out probe) && ChangesThings(probe))
                 r.Notes.Add($"the site \"{name}\" has rules that change things and remembers nothing: what it changes is forgotten when it sleeps (its variables and timers end). Keep what must last in site {{ remembers = {{ ... }} }}, and each player's in player_remembers");
         }
         // Sites skipped because time ran out are counted, so the report says how many went
@@ -917,7 +917,7 @@ public static class GameCheck
         {
             string site = null;
             // A sound that belongs to a site is looked for only in that site's file.
-            if (Vellevan.Core.Pictures.SiteOf(c.Name, ref site, ref sound))
+            if (Vellevan.Core.Pictures.SiteOf(c.Name, out site, out sound))
             {
                 var file = game.Source.Sites.Find(f => f.Site == site);
                 if (file != null && !Blank(file.Text, false).Contains("\"" + sound + "\""))
@@ -1089,9 +1089,9 @@ public static class GameCheck
         }
         string ZoneTraits(Vellevan.Core.Zone zn)
             => (zn.Tag.Length > 0 ? ", tag " + zn.Tag : "") + (TeamName(zn.Team) != null ? ", team " + TeamName(zn.Team) : "")
-               + ((zn.Effects & Vellevan.Core.ZoneEffects.Kill) != 0 ? ", kill" : "")
-               + ((zn.Effects & Vellevan.Core.ZoneEffects.NoBuild) != 0 ? ", no_build" : "")
-               + ((zn.Effects & Vellevan.Core.ZoneEffects.NoBreak) != 0 ? ", no_break" : "");
+               + ((zn.Effects & Vellevan.Core.ZoneEffect.Kill) != 0 ? ", kill" : "")
+               + ((zn.Effects & Vellevan.Core.ZoneEffect.NoBuild) != 0 ? ", no_build" : "")
+               + ((zn.Effects & Vellevan.Core.ZoneEffect.NoBreak) != 0 ? ", no_break" : "");
         string Heights(int ax, int az, int bx, int bz)
         {
             bool cut = false;

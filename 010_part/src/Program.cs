@@ -15,7 +15,7 @@ using Vellevan.Server;
 using LiteNetLib;
 
 /// <summary>The headless server. <c>--mod &lt;id&gt;</c> names one mode of one game, sandbox by default; <c>--game &lt;path&gt;</c>
-/// opens a game file instead. <c>--dev</c> plays one level being made, on loopback only. <c>--max</c> seats that many clients.
+/// opens a game file instead. <c>--dev</c> plays one level being made, on loopback only; <c>--loopback</c> serves on loopback only too. <c>--max</c> seats that many clients.
 /// <c>--opt</c> chooses one of the open room's options. <c>--new-world</c> and <c>--no-world</c> choose whether a kept world opens again,
 /// and <c>--gather</c> how long the room waits for its players. <c>--site</c> opens one site of the level alone.
 /// <c>--secrets</c> serves a lobby of the modes found in the games folders.</summary>
@@ -166,6 +166,7 @@ public static class Program
                     case "--min-players": minPlayers = NextInt(); if (minPlayers < 1) throw new ArgumentException("--min-players is 1 or more"); break;
                     case "--gather": gather = NextInt(); if (gather < 0 || gather > 600) throw new ArgumentException("--gather is 0 to 600 seconds"); break;
                     case "--port": cfg.Port = NextInt(); portGiven = true; break;
+                    case "--loopback": cfg.Loopback = true; break;
                     case "--name": cfg.Name = NextValue(); break;
                     case "--ticks": cfg.TickRate = NextInt(); break;
                     case "--latency": cfg.SimulateLatency = NextInt(); break;

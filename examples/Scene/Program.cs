@@ -4,6 +4,7 @@
 //   --seconds n          how long to run (10)
 //   --press key@t[-t2]   press a key (Key name: E, Escape, W...) or mouse button (leftButton...) at t seconds, held until t2
 //   --look dx,dy@t       move the mouse by dx, dy pixels at t seconds
+//   --type text@t        type text into the first shown text field, at t seconds
 //   --click text@t       click the shown button whose text starts with text, at t seconds
 //   --prefs file         where PlayerPrefs are kept (in memory without it)
 // It prints what the client did: its status, the lobby's step, joining, the world's size and the screen's texts.
@@ -47,6 +48,7 @@ static class Program
                 acts.Add((to, key.Release, false));
             }
             else if (a == "--click") acts.Add((Seconds(v[(at + 1)..]), () => Click(v[..at]), true));
+            else if (a == "--type") acts.Add((Seconds(v[(at + 1)..]), () => Type(v[..at]), true));
             else if (a == "--look")
             {
                 var d = v[..at].Split(',').Select(Seconds).ToArray();
@@ -61,7 +63,7 @@ static class Program
         bool joined = false;
         int next = 0;
         float lookAt = -1;
-        while (clock.Elapsed.TotalSeconds < seconds)
+        while (!Engine.Quitting && clock.Elapsed.TotalSeconds < seconds)
         {
             float now = (float)clock.Elapsed.TotalSeconds;
             for (; next < acts.Count && acts[next].At <= now; next++) { acts[next].Do(); if (acts[next].Show) lookAt = now + 0.5f; }
@@ -89,7 +91,7 @@ static class Program
         Say("screen", ref shownScreen, Texts());
         PlayerPrefs.Save();
         Application.Quit(Engine.ExitCode);
-        UnityEngine.Object.DestroyImmediate(game.gameObject);
+        if (game) UnityEngine.Object.DestroyImmediate(game.gameObject);
         Console.WriteLine($"[Scene] ran {clock.Elapsed.TotalSeconds:0.0} s, {UnityEngine.Time.frameCount} frames, exit {Engine.ExitCode}");
         return Engine.ExitCode;
     }
@@ -103,7 +105,7 @@ static class Program
     {
         if (now == was) return;
         was = now;
-        if (now != null) Console.WriteLine($"[Scene] {what}: {now}");
+        if (!string.IsNullOrEmpty(now)) Console.WriteLine($"[Scene] {what}: {now}");
     }
 
     /// <summary>The shown elements of both documents, depth first.</summary>
@@ -122,6 +124,13 @@ static class Program
         var b = Panels().OfType<Button>().FirstOrDefault(x => x.text != null && x.text.Trim().StartsWith(text, StringComparison.OrdinalIgnoreCase));
         Console.WriteLine($"[Scene] click {text}" + (b == null ? ": no such button shown" : ""));
         b?.SendEvent(new ClickEvent());
+    }
+
+    static void Type(string text)
+    {
+        var f = Panels().OfType<TextField>().FirstOrDefault();
+        Console.WriteLine($"[Scene] type {text}" + (f == null ? ": no text field shown" : ""));
+        if (f != null) f.value = text;
     }
 
     static T Make<T>(string name, Transform parent = null) where T : Component

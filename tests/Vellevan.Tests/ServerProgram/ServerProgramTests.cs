@@ -112,10 +112,9 @@ public class ServerProgramTests
     [Fact]
     public void ModSandboxAnswersAGameClientWithTheIsland()
     {
-        // The flags as Main reads them; only the loopback, which no flag but --dev sets, is the test's own.
-        var server = ServerMain.Prepare(new[] { "--mod", "sandbox", "--port", "0" }, new Quiet(), out _, out var error);
+        // The flags as Main reads them.
+        var server = ServerMain.Prepare(new[] { "--mod", "sandbox", "--port", "0", "--loopback" }, new Quiet(), out _, out var error);
         Assert.True(server != null, error);
-        server.Config.Loopback = true;
         var runner = new ServerRunner(server, new Quiet());
         Assert.True(runner.Start());
         try
