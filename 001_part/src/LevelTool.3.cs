@@ -67,9 +67,9 @@ public static partial class LevelTool
             o.Append("\n    faces:");
             for (var side = 0; side < 6; side++)
             {
-                // FaceSize fills a1 and a2 through ref, and the same two variables are reused for
+                // FaceSize fills a1 and a2 through out, and the same two variables are reused for
                 // every side.
-                f.FaceSize(i, side, ref a1, ref a2);
+                f.FaceSize(i, side, out a1, out a2);
                 o.Append($" {Skin.Faces[side]} {a1} x {a2}{(side < 5 ? "," : "")}");
             }
             o.Append('\n');
@@ -438,7 +438,7 @@ public static partial class LevelTool
         var standing = new MotionState { X = Fix.MiddleOf(x), Y = Fix.Of(head), Z = Fix.MiddleOf(z), Grounded = true };
         hear.standing = SoundPlaces.At(hear.world, ref standing, hear.defs.Tuning);
         int background = 0, music = 0;
-        var (backgroundLine, musicLine) = SoundPlaces.Choose(hear.defs.SoundPlaces, hear.world, ref hear.standing, ref background, ref music);
+        var (backgroundLine, musicLine) = SoundPlaces.Choose(hear.defs.SoundPlaces, hear.world, ref hear.standing, out background, out music);
 
         Console.WriteLine($"{hear.id}: standing at {x}, {head}, {z}" + (hear.standing.Roofed ? ", under a roof" : "") + (hear.standing.Wet ? ", the head under water" : "")
                        + (hear.standing.On > 0 && hear.standing.On < hear.defs.Blocks.Count ? ", on " + hear.defs.Blocks[hear.standing.On].Name : ""));

@@ -179,7 +179,7 @@ public static partial class LevelTool
         foreach (string name in spawns)
         {
             // As with zones, starts without names are left out of the suggestions and of the list.
-            if (!map.FindSpawn(name, ref found))
+            if (!map.FindSpawn(name, out found))
                 throw new Problem(
                     map.Spawns.Select(x => x.Name).Where(x => !string.IsNullOrEmpty(x)).ToList() is var names && names.Count > 0
                         ? $"{id} has no start '{name}'{Suggest(name, names)}. Its starts: {string.Join(", ", names)}"
@@ -288,7 +288,7 @@ public static partial class LevelTool
         int kind = KindOf(l, args[0]);
         AnimalDef animal = l.Defs.Animals[kind];
         float scale = Fix.ToFloat(animal.Size);
-        Shot shot = new("body", Path.Combine(LookDir(id), "body-" + FilePart(animal.Name) + ".png"),
+        Shot shot = new Shot("body", Path.Combine(LookDir(id), "body-" + FilePart(animal.Name) + ".png"),
             $"the {animal.Name}'s body (the body {l.Defs.Figures[animal.Figure].Name}, at size {Num(scale)}) in its skin, beside a character {Num(1.75)} blocks tall: " +
             "top left from the front and a little to its left, top right from its right side, bottom left from behind and a little to its right, bottom right from above (its front at the top)" + (grid ? ", standing on a floor of one-block squares" : ""))
             .With("kind=" + animal.Name).With("size=" + Size(width, height));
@@ -365,7 +365,7 @@ public static partial class LevelTool
         // span and the moves' names.
         string written = WrittenSaid(l.Defs, point, frames, ref round);
         string lead = move ? "move" : "pose";
-        Shot shown_ = new("pose", Path.Combine(LookDir(id), $"{lead}-{FilePart(animal.Name)}-{state}{(ridden ? "-ridden" : "")}.png"),
+        Shot shown_ = new Shot("pose", Path.Combine(LookDir(id), $"{lead}-{FilePart(animal.Name)}-{state}{(ridden ? "-ridden" : "")}.png"),
             $"the {animal.Name} {said}: {frames.ToString(CultureInfo.InvariantCulture)} frames across {round}, from its right side and a little in front, numbered 1 to {frames.ToString(CultureInfo.InvariantCulture)} from left to right (the frame after the last is the first again)" + (lift > 0 ? ", " + Num(lift) + " blocks above the floor" : "") + written + ate)
             .With("kind=" + animal.Name).With("state=" + state).With("frames=" + frames.ToString(CultureInfo.InvariantCulture)).With("speed=" + Num(moving)).With("lift=" + Num(lift));
         if (ridden) shown_ = shown_.With("riders=1");
@@ -393,7 +393,7 @@ public static partial class LevelTool
                 // span: a cue at 50 in a move 100 long, over a span of 80, lands at 40. Times are
                 // in hundredths of a second.
                 float at = def.Stride != 0
-                    ? cue.At * 1f / Math.Max(1, def.Length) * span
+                    ? cue.At * 1f / Math.Max(1, (int)def.Length) * span
                     : cue.At;
                 // Cues after the span's end fall outside the strip and are not listed.
                 if (at > span) continue;

@@ -148,16 +148,16 @@ public static partial class LevelTool
 		if (args.Count > 1) return Usage("vellevan built [level], vellevan built move dx dy dz [level], or vellevan built clear [level]");
 		var id = Level(args.Count == 1 ? args[0] : null);
 		var runs = ReadBuilt(id);
-		var cells = runs == null ? new Dictionary<Cell, (string Kind, int State)>() : BuiltFile.Cells(runs);
+		var cells = runs == null ? new Dictionary<Cell, (string Block, int Line)>() : BuiltFile.Cells(runs);
 		if (cells.Count == 0) {
 			Console.WriteLine(id + ": nothing is built by hand (" + (runs == null ? "built.txt is not there" : "built.txt holds no cells") + "). The player builds in the game: My games, the level, Build.");
 			return 0;
 		}
 		// Cells of kind air are ones the player took away; they count in the total but not as
 		// placed, so 10 cells with 3 of air reads as 7 placed, 3 taken away.
-		var takenAway = cells.Count(kv => kv.Value.Kind == "air");
+		var takenAway = cells.Count(kv => kv.Value.Block == "air");
 		Console.WriteLine($"{id}: built by hand ({BuiltPath(id)}): {cells.Count - takenAway} {((cells.Count - takenAway) == 1 ? "cell" : "cells")} placed, {takenAway} taken away");
-		var tally = cells.Values.Where(v => v.Kind != "air").GroupBy(v => v.Kind)
+		var tally = cells.Values.Where(v => v.Block != "air").GroupBy(v => v.Block)
 			.Select(g => (Kind: g.Key, Count: g.Count())).OrderByDescending(k => k.Count).ThenBy(k => k.Kind, StringComparer.Ordinal).ToList();
 		// At most eight kinds are listed, most common first and then by name; the rest are only
 		// counted.
@@ -194,9 +194,9 @@ public static partial class LevelTool
 		// player builds and would overwrite the move.
 		NotWhileBuilding(id, "move it");
 		var runs = ReadBuilt(id);
-		var cells = runs == null ? new Dictionary<Cell, (string Kind, int State)>() : BuiltFile.Cells(runs);
+		var cells = runs == null ? new Dictionary<Cell, (string Block, int Line)>() : BuiltFile.Cells(runs);
 		if (cells.Count == 0) { Console.WriteLine(id + ": nothing is built by hand, so nothing was moved."); return 0; }
-		// Moved cells keep only their kind; the state read with each cell is dropped when the file
+		// Moved cells keep only their kind; the line read with each cell is dropped when the file
 		// is written again.
 		var moved = new Dictionary<Cell, string>();
 		foreach (var (cell, (kind, _)) in cells) {

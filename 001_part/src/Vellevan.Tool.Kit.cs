@@ -6,10 +6,8 @@ using System.Linq;
 using System.Threading;
 using Vellevan.Core;
 using Vellevan.Scripting;
-using Vellevan.Engine;
 using Vellevan.Drawing;
 using Vellevan.Server;
-using Vellevan.Lua;
 
 /// <summary>A level tool's picture commands: kit, and the kit's pictures dealt out to every level.</summary>
 public static partial class LevelTool

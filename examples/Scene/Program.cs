@@ -80,7 +80,6 @@ static class Program
                 game.Client.BlockChanged += c => Console.WriteLine($"[Scene] block {c.X} {c.Y} {c.Z} is now {game.Client.Defs.Block(game.Client.World.Get(c.X, c.Y, c.Z))?.Name}");
             }
             if (lookAt >= 0 && now >= lookAt) { lookAt = -1; Say("screen", ref shownScreen, Texts()); }
-            if (Environment.GetEnvironmentVariable("SCENE_DEBUG") != null && UnityEngine.Time.frameCount % 30 == 0 && game.Playing) { var pv = game.player; Console.WriteLine($"DBG menu={game.MenuOpen} set={game.SettingsOpen} screen={pv.ScreenOpen} video={VideoScreen.Showing} move={pv.Map.FindAction("Move").ReadValue<Vector2>()} W={Keyboard.current[Key.W].isPressed} lock={Cursor.lockState} vx={game.Client.State.Motion.VX} z={game.Client.State.Motion.Z}"); }
             Thread.Sleep(15);
         }
         if (game && game.Playing)
@@ -119,10 +118,11 @@ static class Program
         .Where(b => b && b.isActiveAndEnabled).SelectMany(b => Shown(b.GetComponent<UIDocument>().rootVisualElement));
     static string Texts() => string.Join(" | ", Panels().OfType<TextElement>().Select(t => t.text?.Trim()).Where(t => !string.IsNullOrEmpty(t)));
 
+    /// <summary>Clicks the shown text (a button's own, or a text on a card): the click goes up from it, as a pointer's does.</summary>
     static void Click(string text)
     {
-        var b = Panels().OfType<Button>().FirstOrDefault(x => x.text != null && x.text.Trim().StartsWith(text, StringComparison.OrdinalIgnoreCase));
-        Console.WriteLine($"[Scene] click {text}" + (b == null ? ": no such button shown" : ""));
+        var b = Panels().OfType<TextElement>().FirstOrDefault(x => x.text != null && x.text.Trim().StartsWith(text, StringComparison.OrdinalIgnoreCase));
+        Console.WriteLine($"[Scene] click {text}" + (b == null ? ": no such text shown" : ""));
         b?.SendEvent(new ClickEvent());
     }
 

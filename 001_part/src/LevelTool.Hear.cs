@@ -1,0 +1,77 @@
+using System;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Runtime.InteropServices;
+using Vellevan.Core;
+using Vellevan.Scripting;
+
+/// <summary>Sounds heard on this computer, and what plays where.</summary>
+public static partial class LevelTool
+{
+    /// <summary>A sound file of the level (sounds/name.wav, .ogg or .mp3; a site's own by site.name), or null.</summary>
+    static string SoundFileOf(string id, string name)
+    {
+        if (!Pictures.IsAnyName(name)) return null;
+        foreach (var ending in SoundEndings)
+        {
+            var file = Path.Combine(LevelDir(id), Pictures.SoundPathOf(name, ending));
+            if (File.Exists(file)) return file;
+        }
+        return null;
+    }
+
+    /// <summary>Plays a sound file of the level as it is, through this computer's player of sound files.</summary>
+    static int HearFile(string file, string name)
+    {
+        var info = new ProcessStartInfo { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true };
+        if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX)) info.FileName = "/usr/bin/afplay";
+        else if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
+        {
+            info.FileName = "powershell";
+            info.ArgumentList.Add("-NoProfile");
+            info.ArgumentList.Add("-Command");
+            info.ArgumentList.Add("(New-Object Media.SoundPlayer '" + file.Replace("'", "''") + "').PlaySync()");
+        }
+        else { info.FileName = "aplay"; info.ArgumentList.Add("-q"); }
+        if (info.FileName != "powershell") info.ArgumentList.Add(file);
+        // A sound file is at most 8 MB: ten minutes is longer than any of them plays.
+        try
+        {
+            using var player = Process.Start(info) ?? throw new InvalidOperationException("it did not start");
+            if (!player.WaitForExit(600000)) { try { player.Kill(); } catch (InvalidOperationException) { } }
+            else if (player.ExitCode != 0) throw new InvalidOperationException("the player of sound files answered " + player.ExitCode + ": " + player.StandardError.ReadToEnd().Trim());
+        }
+        catch (Exception error) when (error is Win32Exception || error is InvalidOperationException)
+        {
+            Console.WriteLine($"{name} could not be played on this computer ({error.Message}). The player can open the file: {file}");
+            return 1;
+        }
+        Console.WriteLine("Played on this computer: the sound file " + file);
+        Console.WriteLine("You cannot hear it: ask the player how it sounded.");
+        return 0;
+    }
+
+    /// <summary>What hear x z reads of a level: its map and definitions, and where one stands.</summary>
+    private sealed class HearState
+    {
+        public string id, why;
+        public LevelSource source;
+        public Definitions defs;
+        public GameMap map;
+        public World world;
+        public Standing standing;
+
+        public void Load() => why = Tried(() => map = MapOf(new LuaGame("game", GameFile, source, LevelFolder.Anything(LevelDir(id))), out defs));
+
+        /// <summary>One line: which background or music plays there, and why: a place of sound, the land, or the level's own.</summary>
+        public string DescribeSound(string what, string line, int from, string level)
+        {
+            static string Heard(string sound) => sound == "off" ? "silence" : sound;
+            if (from >= 0) return $"  {what}: {Heard(line)}, from the place of sound #{from + 1}" + (defs.SoundPlaces[from].Where != null ? " (where " + defs.SoundPlaces[from].Where + ")" : "");
+            if (from == SoundPlaces.FromLand) return $"  {what}: {Heard(line)}, from the land there (terrain {{ regions = {{ ... }} }})";
+            return !string.IsNullOrEmpty(level) ? $"  {what}: {Heard(level)}, the level's own (sound {{ {what} = ... }}): no place of sound or land names one there" : $"  {what}: none: the level names none";
+        }
+    }
+}

@@ -1,0 +1,157 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Vellevan.Core;
+using Vellevan.Drawing;
+using Vellevan.Server;
+
+namespace Vellevan.Tests.Tool;
+
+// The tool writes to the console, which is captured: nothing else runs beside these.
+[CollectionDefinition("Tool", DisableParallelization = true)]
+public class ToolCollection { }
+
+/// <summary>The `vellevan` command through LevelTool.Main, on a home made here: the guide beside the tests
+/// (001_part/guide) as the game installs it, and a level made with `new` from the starter.</summary>
+[Collection("Tool")]
+public class ToolTests : IDisposable
+{
+    readonly string home = Path.Combine(Path.GetTempPath(), "vellevan-tool-" + Guid.NewGuid().ToString("N"));
+    string Level => Path.Combine(home, "levels", "bridge-test");
+    string Game => Path.Combine(Level, "game.lua");
+
+    public ToolTests()
+    {
+        Copy(Path.Combine(AppContext.BaseDirectory, "guide"), Path.Combine(home, "guide"));
+        var made = Run("new", "Bridge Test");
+        Assert.True(made.Code == 0, made.Out + made.Error);
+    }
+
+    public void Dispose() => Directory.Delete(home, true);
+
+    static void Copy(string from, string to)
+    {
+        Directory.CreateDirectory(to);
+        foreach (var file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+        foreach (var dir in Directory.GetDirectories(from)) Copy(dir, Path.Combine(to, Path.GetFileName(dir)));
+    }
+
+    (int Code, string Out, string Error) Run(params string[] args)
+    {
+        var (output, error) = (Console.Out, Console.Error);
+        var (said, wrong) = (new StringWriter(), new StringWriter());
+        Console.SetOut(said);
+        Console.SetError(wrong);
+        try { return (LevelTool.Main(new[] { "--home", home }.Concat(args).ToArray()), said.ToString(), wrong.ToString()); }
+        finally { Console.SetOut(output); Console.SetError(error); }
+    }
+
+    [Fact]
+    public void NewCheckSaveChangesRestore()
+    {
+        var started = File.ReadAllText(Game);
+        Assert.Contains("name = \"Bridge Test\"", started);
+        Assert.Contains("bridge-test: ok", Run("check").Out);
+        File.AppendAllText(Game, "-- a wider bridge\n");
+        Assert.Contains("edited since #1", Run("changes").Out);
+        Assert.Contains("saved #2 Wider bridge", Run("save", "Wider bridge").Out);
+        Assert.Contains("nothing has changed since #2", Run("save", "Again").Out);
+        File.AppendAllText(Game, "win(\n");
+        var broken = Run("save", "Broken");
+        Assert.Equal(1, broken.Code);
+        Assert.Contains("not saved", broken.Out);
+        Assert.Contains("Save it first", Run("restore", "1").Error);
+        File.WriteAllText(Game, started + "-- a wider bridge\n");
+        Assert.Contains("saved #3 Back to #1: Started from bridge-rush", Run("restore", "1").Out);
+        Assert.Equal(started, File.ReadAllText(Game));
+    }
+
+    [Fact]
+    public void SoundWritesAWavAndItsLoudness()
+    {
+        File.AppendAllText(Game, "sounds { coin = { wave = \"square\", notes = \"B5 E6\", time = 0.08 } }\n");
+        var sound = Run("sound", "coin");
+        Assert.Equal(0, sound.Code);
+        Assert.Matches(@"coin: 0\.\d\d s, 1 voice, loudness -\d+ dB", sound.Out);
+        Assert.Equal("RIFF", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(Path.Combine(Level, ".look", "coin.wav")), 0, 4));
+        Assert.Contains("\"bell\" is not a sound the level makes", Run("sound", "bell").Error);
+    }
+
+    [Fact]
+    public void DrawWritesAPngStampedWithItsScript()
+    {
+        File.WriteAllText(Path.Combine(Level, "textures", "wall.lua"), "size(32)\nramp(noise { scale = 2 }, { '#402010', '#C08040' })\n");
+        Assert.Equal(0, Run("draw", "wall").Code);
+        var png = File.ReadAllBytes(Path.Combine(Level, "textures", "wall.png"));
+        Assert.True(Png.Header(png, out int w, out int h, out _) && w == 32 && h == 32);
+        Assert.NotNull(Png.DrawnFrom(png));
+        File.AppendAllText(Path.Combine(Level, "textures", "wall.lua"), "fill('#FF0000')\n");
+        Assert.Contains("textures/wall.lua was changed after its picture was drawn", Run("check").Out);
+    }
+
+    [Fact]
+    public void BuiltReportMoveAndClear()
+    {
+        var built = Path.Combine(Level, "built.txt");
+        File.WriteAllText(built, "12 8 11 planks *3\n12 8 12 air\n");
+        var report = Run("built").Out;
+        Assert.Contains("3 cells placed, 1 taken away", report);
+        Assert.Contains("all of them lie inside the map", report);
+        Assert.Equal(0, Run("built", "move", "1", "0", "0").Code);
+        Assert.Contains("13 8 11 planks *3", File.ReadAllText(built));
+        Assert.Equal(1, Run("built", "clear").Code);
+        Assert.True(File.Exists(built));
+        Run("save", "Built a wall");
+        Assert.Contains("restore 2 brings it back", Run("built", "clear").Out);
+        Assert.False(File.Exists(built));
+    }
+
+    [Fact]
+    public void WorldShowNewAndList()
+    {
+        // A world that stays has no end: the far end sends a player back to their start instead of winning.
+        File.WriteAllText(Game, File.ReadAllText(Game).Replace("max_players = 8 }", "max_players = 8, stays = true }").Replace("win(p.team)", "p:spawn(p.team .. \"_spawn\")"));
+        Assert.Contains("no world yet", Run("world").Out);
+        var store = new FolderStore(Path.Combine(home, "worlds"), "bridge-test");
+        Assert.True(store.TryLock());
+        using (var kept = new ManualResetEventSlim())
+        {
+            store.Write(1, new List<SavePart> { new SavePart { Key = "meta", Data = new byte[] { 1 } } }, new List<string>(), _ => kept.Set());
+            Assert.True(kept.Wait(10000));
+        }
+        Assert.Contains("open in the game now", Run("world", "new").Error);
+        store.Close();
+        Assert.Contains("a world that stays", Run("world").Out);
+        Assert.Contains("put aside as worlds/bridge-test.old-", Run("world", "new").Out);
+        Assert.Contains("1 world put aside", Run("world", "list").Out);
+    }
+
+    [Fact]
+    public void KitAddAndFill()
+    {
+        Assert.Equal(0, Run("kit", "add", "dog", "grass").Code);
+        Assert.True(File.Exists(Path.Combine(Level, "animals", "dog.lua")));
+        Assert.True(File.Exists(Path.Combine(Level, "textures", "skin_dog.png")));
+        Assert.True(File.Exists(Path.Combine(Level, "textures", "grass.png")));
+        // The level now names a picture it lacks and a kind of animal only the kit's chicken declares.
+        File.Delete(Path.Combine(Level, "textures", "planks.png"));
+        File.WriteAllText(Game, File.ReadAllText(Game).Replace("  spawn { name = \"red_spawn\"", "  animal { kind = \"chicken\", at = { 8, 12 } },\n  spawn { name = \"red_spawn\""));
+        Assert.Equal(1, Run("check").Code);
+        var filled = Run("kit", "fill").Out;
+        Assert.Contains("copied from the kit: planks", filled);
+        Assert.Contains("animals copied into animals/, with their skins: chicken", filled);
+        Assert.Equal(0, Run("check").Code);
+        Assert.Contains("the kit has no picture or animal 'chickn' (did you mean chicken?)", Run("kit", "add", "chickn").Error);
+    }
+
+    [Fact]
+    public void AnUnknownCommandExitsTwoWithTheUsage()
+    {
+        var run = Run("frobnicate");
+        Assert.Equal(2, run.Code);
+        Assert.Contains("there is no command 'frobnicate'", run.Error);
+        Assert.Contains("vellevan help shows the commands", run.Error);
+    }
+}
