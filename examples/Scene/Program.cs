@@ -1,12 +1,14 @@
 // The engine's part for the game client (007): builds in code the objects the game's scene holds, wires the fields the
 // scene sets, then runs the engine's frames for the seconds asked. The game reads the command line itself (-alone,
 // -server host:port, -backend url, -script-trial, -benchmark file, -shots file, ...). The Scene's own flags:
-//   --seconds n          how long to run (10)
-//   --press key@t[-t2]   press a key (Key name: E, Escape, W...) or mouse button (leftButton...) at t seconds, held until t2
-//   --look dx,dy@t       move the mouse by dx, dy pixels at t seconds
-//   --type text@t        type text into the first shown text field, at t seconds
-//   --click text@t       click the shown button whose text starts with text, at t seconds
+//   --seconds n          how long to run at most (10); with steps, the run ends a second after the last is done
 //   --prefs file         where PlayerPrefs are kept (in memory without it)
+// and the steps, run in the order given, each t seconds after the one before it is done (the first, after the start):
+//   --press key@t[+h]    press a key (Key name: E, Escape, W...) or a mouse button (leftButton...), held h seconds (0.1)
+//   --look dx,dy@t       move the mouse by dx, dy pixels
+//   --type text@t        type text into the first shown text field, once one is shown
+//   --click text@t       click the shown text that starts with text (a button, a card), once it is shown
+//   --wait text@t        wait until a text that starts with text is shown
 // It prints what the client did: its status, the lobby's step, joining, the world's size and the screen's texts.
 using System;
 using System.Collections.Generic;
@@ -32,41 +34,48 @@ static class Program
     static int Main(string[] args)
     {
         float seconds = 10;
-        var acts = new List<(float At, Action Do, bool Show)>();
+        var acts = new List<(float After, string What, Func<bool> Do)>();
         for (int i = 0; i + 1 < args.Length; i++)
         {
             string a = args[i], v = args[i + 1];
             int at = v.LastIndexOf('@');
-            if (a == "--seconds") seconds = float.Parse(v, CultureInfo.InvariantCulture);
+            string what = at < 0 ? v : v[..at];
+            string[] times = v[(at + 1)..].Split('+');
+            float After() => Seconds(times[0]);
+            if (a == "--seconds") seconds = Seconds(v);
             else if (a == "--prefs") PlayerPrefs.File = v;
             else if (a == "--press")
             {
-                var key = Control(v[..at]);
-                var times = v[(at + 1)..].Split('-');
-                float from = Seconds(times[0]), to = times.Length > 1 ? Seconds(times[1]) : from + 0.1f;
-                acts.Add((from, () => { Console.WriteLine($"[Scene] press {v[..at]}"); key.Press(); }, true));
-                acts.Add((to, key.Release, false));
+                var key = Control(what);
+                acts.Add((After(), "press " + what, () => { key.Press(); return true; }));
+                acts.Add((times.Length > 1 ? Seconds(times[1]) : 0.1f, null, () => { key.Release(); return true; }));
             }
-            else if (a == "--click") acts.Add((Seconds(v[(at + 1)..]), () => Click(v[..at]), true));
-            else if (a == "--type") acts.Add((Seconds(v[(at + 1)..]), () => Type(v[..at]), true));
             else if (a == "--look")
             {
-                var d = v[..at].Split(',').Select(Seconds).ToArray();
-                acts.Add((Seconds(v[(at + 1)..]), () => Mouse.current.delta.Set(new Vector2(d[0], d[1])), false));
+                var d = what.Split(',').Select(Seconds).ToArray();
+                acts.Add((After(), null, () => { Mouse.current.delta.Set(new Vector2(d[0], d[1])); return true; }));
             }
+            else if (a == "--click") acts.Add((After(), "click " + what, () => Click(what)));
+            else if (a == "--type") acts.Add((After(), "type " + what, () => Type(what)));
+            else if (a == "--wait") acts.Add((After(), "saw " + what, () => Find(what) != null));
         }
-        acts.Sort((x, y) => x.At.CompareTo(y.At));
 
         Engine.Scene(typeof(Game).Assembly, Build);
         var clock = Stopwatch.StartNew();
         string status = null, step = null, note = null, shownScreen = null;
         bool joined = false;
         int next = 0;
-        float lookAt = -1;
-        while (!Engine.Quitting && clock.Elapsed.TotalSeconds < seconds)
+        float showAt = -1, done = 0;
+        while (!Engine.Quitting)
         {
             float now = (float)clock.Elapsed.TotalSeconds;
-            for (; next < acts.Count && acts[next].At <= now; next++) { acts[next].Do(); if (acts[next].Show) lookAt = now + 0.5f; }
+            if (now >= seconds || acts.Count > 0 && next == acts.Count && now >= done + 1) break;
+            // One step a frame, so a key pressed is down for a frame at least.
+            if (next < acts.Count && now >= done + acts[next].After && acts[next].Do())
+            {
+                done = now;
+                if (acts[next++].What is { } what) { Console.WriteLine("[Scene] " + what); showAt = now + 0.5f; }
+            }
             if (!Engine.Frame()) break;
             Say("status", ref status, game.Status);
             Say("lobby", ref step, online.Now + (online.Problem != null ? ": " + online.Problem : ""));
@@ -76,10 +85,10 @@ static class Program
                 var w = game.Client.World;
                 var m = game.Client.State.Motion;
                 Console.WriteLine($"[Scene] joined {game.Client.ModId}: world {w.SizeX} x {w.SizeY} x {w.SizeZ}, player at {m.X / 65536.0:0.0} {m.Y / 65536.0:0.0} {m.Z / 65536.0:0.0}");
-                lookAt = now + 1;
+                showAt = now + 1;
                 game.Client.BlockChanged += c => Console.WriteLine($"[Scene] block {c.X} {c.Y} {c.Z} is now {game.Client.Defs.Block(game.Client.World.Get(c.X, c.Y, c.Z))?.Name}");
             }
-            if (lookAt >= 0 && now >= lookAt) { lookAt = -1; Say("screen", ref shownScreen, Texts()); }
+            if (showAt >= 0 && now >= showAt) { showAt = -1; Say("screen", ref shownScreen, Texts()); }
             Thread.Sleep(15);
         }
         if (game && game.Playing)
@@ -88,6 +97,7 @@ static class Program
             Console.WriteLine($"[Scene] player at {s.X / 65536.0:0.0} {s.Y / 65536.0:0.0} {s.Z / 65536.0:0.0}; {game.worldView.ChunkCount} cubes shown");
         }
         Say("screen", ref shownScreen, Texts());
+        if (next < acts.Count) Console.WriteLine($"[Scene] not done: {acts[next].What}");
         PlayerPrefs.Save();
         Application.Quit(Engine.ExitCode);
         if (game) UnityEngine.Object.DestroyImmediate(game.gameObject);
@@ -118,19 +128,22 @@ static class Program
         .Where(b => b && b.isActiveAndEnabled).SelectMany(b => Shown(b.GetComponent<UIDocument>().rootVisualElement));
     static string Texts() => string.Join(" | ", Panels().OfType<TextElement>().Select(t => t.text?.Trim()).Where(t => !string.IsNullOrEmpty(t)));
 
+    static TextElement Find(string text) => Panels().OfType<TextElement>()
+        .FirstOrDefault(x => x.text != null && x.text.Trim().StartsWith(text, StringComparison.OrdinalIgnoreCase));
+
     /// <summary>Clicks the shown text (a button's own, or a text on a card): the click goes up from it, as a pointer's does.</summary>
-    static void Click(string text)
+    static bool Click(string text)
     {
-        var b = Panels().OfType<TextElement>().FirstOrDefault(x => x.text != null && x.text.Trim().StartsWith(text, StringComparison.OrdinalIgnoreCase));
-        Console.WriteLine($"[Scene] click {text}" + (b == null ? ": no such text shown" : ""));
-        b?.SendEvent(new ClickEvent());
+        var e = Find(text);
+        e?.SendEvent(new ClickEvent());
+        return e != null;
     }
 
-    static void Type(string text)
+    static bool Type(string text)
     {
         var f = Panels().OfType<TextField>().FirstOrDefault();
-        Console.WriteLine($"[Scene] type {text}" + (f == null ? ": no text field shown" : ""));
         if (f != null) f.value = text;
+        return f != null;
     }
 
     static T Make<T>(string name, Transform parent = null) where T : Component

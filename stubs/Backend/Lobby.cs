@@ -18,11 +18,11 @@ sealed class Lobby
     readonly Dictionary<string, Account> accounts = new();
     readonly Dictionary<string, (string Acc, long Until)> tokens = new(), liveTokens = new();
     readonly Dictionary<string, Server> servers = new();
-    readonly Dictionary<string, Made> levels = new(), games = new();
+    readonly Dictionary<string, Made> levels = new();
     readonly Dictionary<string, Upload> uploads = new();
     readonly Dictionary<string, byte[]> files = new();
     readonly Dictionary<string, World> worlds = new();
-    readonly Dictionary<string, (Made Made, Version Version)> checks = new();
+    readonly Dictionary<string, Version> checks = new();
     readonly Dictionary<string, TaskCompletionSource<JsonObject>> opening = new();
     readonly Timer sweep;
 
@@ -147,14 +147,14 @@ sealed class Lobby
 
     public JsonObject Wallet(Account me) => new()
     {
-        ["microcents"] = me.Microcents, ["freeMicrocents"] = me.Microcents, ["heldMicrocents"] = 0, ["more"] = false, ["lines"] = me.Lines.DeepClone()
+        ["microcents"] = 0, ["freeMicrocents"] = 0, ["heldMicrocents"] = 0, ["more"] = false, ["lines"] = new JsonArray()
     };
 
     public JsonObject WalletLines(Account me) => new() { ["lines"] = new JsonArray(), ["more"] = false };
 
     /// <summary>Making a sound, music, song, picture or video is paid from the wallet, and nothing ever fills it.</summary>
     public JsonObject Make(Account me, string kind) =>
-        throw new No(402, "not_enough_money", $"the wallet has {me.Microcents / 1e8:0.00} dollars free to spend: making a {kind} costs more");
+        throw new No(402, "not_enough_money", $"the wallet has 0.00 dollars free to spend: making a {kind} costs more");
 
     // ------------------------------------------------------------------ friends and presence
 
@@ -548,11 +548,6 @@ sealed class Lobby
             x.Version = Standing(levels[id[6..]])!.Number;
             fits = s => s.Folders && s.Hub != null;
         }
-        else if (id.StartsWith("w:", StringComparison.Ordinal))
-        {
-            x.Version = Standing(games[id[2..]])!.Number;
-            fits = s => s.Packages;
-        }
         else fits = s => s.Modes.OfType<JsonObject>().Any(m => Str(m, "id") == id);
         var live = Live(p.Leader).ToList();
         x.Server = live.Where(fits).OrderBy(s => (double)s.Players / Math.Max(1, s.Max)).FirstOrDefault()
@@ -645,12 +640,10 @@ sealed class Lobby
         return testing.Count > 0 ? testing : live.Where(s => s.TestsFor.Count == 0);
     }
 
-    public JsonObject Modes(Account me, HttpContext c) => new()
-    {
-        ["modes"] = Array(ModeList(me, c.Request.Query["levels"] == "1")),
-    };
+    /// <summary>The modes the live servers offer, and the account's own levels that stand.</summary>
+    public JsonObject Modes(Account me) => new() { ["modes"] = Array(ModeList(me)) };
 
-    List<JsonObject> ModeList(Account me, bool own)
+    List<JsonObject> ModeList(Account me)
     {
         var live = Live(me.Id).ToList();
         var list = live.SelectMany(s => s.Modes.OfType<JsonObject>()).GroupBy(m => Str(m, "id")).Where(g => g.Key != null).Select(g =>
@@ -659,15 +652,14 @@ sealed class Lobby
             card["servers"] = g.Count();
             return card;
         }).ToList();
-        if (!own) return list;
-        foreach (var made in levels.Values.Concat(games.Values).Where(m => m.Owner == me.Id))
+        foreach (var made in levels.Values.Where(m => m.Owner == me.Id))
         {
             var v = Standing(made);
             if (v?.Card == null) continue;
             var card = (JsonObject)v.Card.DeepClone();
-            card["id"] = (made.Level ? "level:" : "w:") + made.Id;
-            card["servers"] = live.Count(s => made.Level ? s.Folders : s.Packages);
-            if (made.Level) card["level"] = new JsonObject { ["gameId"] = made.Id, ["version"] = v.Number, ["stays"] = v.Stays };
+            card["id"] = "level:" + made.Id;
+            card["servers"] = live.Count(s => s.Folders);
+            card["level"] = new JsonObject { ["gameId"] = made.Id, ["version"] = v.Number, ["stays"] = v.Stays };
             list.Add(card);
         }
         return list;
@@ -675,7 +667,7 @@ sealed class Lobby
 
     JsonObject? Card(Account me, string? id)
     {
-        if (id == null || !id.StartsWith("world:", StringComparison.Ordinal)) return ModeList(me, true).Find(m => Str(m, "id") == id);
+        if (id == null || !id.StartsWith("world:", StringComparison.Ordinal)) return ModeList(me).Find(m => Str(m, "id") == id);
         if (!worlds.TryGetValue(id[6..], out var w) || !w.Members.Contains(me.Id)) return null;
         var v = Standing(levels[w.GameId]);
         var card = (JsonObject)v!.Card!.DeepClone();
@@ -702,7 +694,7 @@ sealed class Lobby
         s.Players = (int)Long(b, "players");
         s.Max = (int)Long(b, "maxPlayers", 1);
         s.Modes = b["modes"]?.DeepClone() as JsonArray ?? new JsonArray();
-        (s.Folders, s.Worlds, s.Packages, s.TestsFor) = (Bool(b, "folders"), Bool(b, "worlds"), Bool(b, "packages"), Strings(b, "testsFor"));
+        (s.Folders, s.Worlds, s.TestsFor) = (Bool(b, "folders"), Bool(b, "worlds"), Strings(b, "testsFor"));
         s.Seen = Now;
         return new JsonObject();
     }
@@ -755,7 +747,6 @@ sealed class Lobby
             case "opened":
                 if (opening.Remove(Str(m, "id") ?? "", out var waiting)) waiting.TrySetResult(m!);
                 break;
-            case "checked":
             case "levelChecked":
                 Checked(m!);
                 break;
@@ -766,61 +757,36 @@ sealed class Lobby
     void Sweep()
     {
         foreach (var s in servers.Values.Where(s => s.Seen > 0 && s.Seen <= Now - ServerSeconds).ToList()) Gone(s);
-        foreach (var made in levels.Values.Concat(games.Values))
+        foreach (var made in levels.Values)
             foreach (var v in made.Versions.Where(v => v.State == "checking" && (v.CheckId == null || v.SentAt < Now - 90)))
             {
-                var hubs = servers.Values.Where(s => s.Hub != null && (s.Folders || !made.Level)).ToList();
+                var hubs = servers.Values.Where(s => s.Hub != null && s.Folders).ToList();
                 var testing = hubs.Where(s => s.TestsFor.Contains(made.Owner)).ToList();
                 var hub = (testing.Count > 0 ? testing : hubs.Where(s => s.TestsFor.Count == 0)).FirstOrDefault();
                 if (hub == null) break;
                 v.CheckId = Random("chk_", 12);
                 v.SentAt = Now;
-                checks[v.CheckId] = (made, v);
-                hub.Hub!.Send(made.Level
-                    ? new JsonObject { ["type"] = "checkLevel", ["id"] = v.CheckId, ["game"] = made.Id, ["number"] = v.Number }
-                    : new JsonObject { ["type"] = "check", ["id"] = v.CheckId, ["name"] = made.Name, ["lua"] = v.Lua });
+                checks[v.CheckId] = v;
+                hub.Hub!.Send(new JsonObject { ["type"] = "checkLevel", ["id"] = v.CheckId, ["game"] = made.Id, ["number"] = v.Number });
             }
     }
 
     /// <summary>A hub's verdict on a version: busy sends it again at the next sweep.</summary>
     void Checked(JsonObject m)
     {
-        if (!checks.Remove(Str(m, "id") ?? "", out var w) || w.Version.CheckId != Str(m, "id")) return;
-        var (made, v) = w;
+        if (!checks.Remove(Str(m, "id") ?? "", out var v) || v.CheckId != Str(m, "id")) return;
         v.CheckId = null;
         if (Bool(m, "busy")) return;
         v.State = Bool(m, "ok") ? "stands" : "fails";
         v.Card = m["card"]?.DeepClone() as JsonObject;
         v.Stays = Bool(m, "stays");
         v.Mistakes = m["mistakes"]?.DeepClone() as JsonArray ?? new JsonArray();
-        if (v.State == "stands" && !made.Level)
-            foreach (var s in servers.Values.Where(s => s.Hub != null))
-                s.Hub!.Send(new JsonObject { ["type"] = "version", ["game"] = made.Id, ["number"] = v.Number });
     }
-
-    // ------------------------------------------------------------------ workshop games
-
-    /// <summary>A new version of a workshop game: its Lua, checked by a hub, then played as mode "w:&lt;id&gt;".</summary>
-    public JsonObject PutGame(Account me, JsonObject b)
-    {
-        string lua = Str(b, "lua") ?? throw new No(400, "no_lua", "a game is its \"lua\"");
-        string? id = Str(b, "gameId");
-        var g = id == null ? games[id = NewGameId()] = new Made { Id = id, Owner = me.Id }
-            : games.TryGetValue(id, out var had) && had.Owner == me.Id ? had : throw new No(404, "no_such_game", "there is no such game of yours");
-        g.Name = Str(b, "name") ?? g.Name;
-        g.Versions.Add(new Version { Number = g.Versions.Count + 1, Lua = lua });
-        return new JsonObject { ["gameId"] = g.Id, ["version"] = g.Versions.Count };
-    }
-
-    public JsonObject GameVersion(string? g, int n) =>
-        games.TryGetValue(g ?? "", out var game) && n >= 1 && n <= game.Versions.Count
-            ? new JsonObject { ["lua"] = game.Versions[n - 1].Lua }
-            : throw new No(404, "no_such_version", "there is no such version of the game");
 
     string NewGameId()
     {
         string id;
-        do id = Random("g_", 12); while (levels.ContainsKey(id) || games.ContainsKey(id));
+        do id = Random("g_", 12); while (levels.ContainsKey(id));
         return id;
     }
 
@@ -875,7 +841,7 @@ sealed class Lobby
         if (missing.Count > 0)
             throw new No(409, "missing_files", missing[0].Path + " has not been sent", new JsonObject { ["path"] = missing[0].Path, ["missing"] = Array(missing.Select(f => (JsonNode)f.Sha)) });
         uploads.Remove(up.Id);
-        if (!levels.TryGetValue(up.GameId, out var lv)) levels[up.GameId] = lv = new Made { Id = up.GameId, Owner = me.Id, Level = true };
+        if (!levels.TryGetValue(up.GameId, out var lv)) levels[up.GameId] = lv = new Made { Id = up.GameId, Owner = me.Id };
         lv.Name = up.Name;
         lv.Versions.Add(new Version { Number = lv.Versions.Count + 1, Files = up.Files });
         return new JsonObject { ["gameId"] = lv.Id, ["version"] = lv.Versions.Count };

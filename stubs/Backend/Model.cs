@@ -15,8 +15,6 @@ sealed class Account
     public Party Party = null!;
     public Conn? Live;
     public string? Shown;          // the presence last told to friends
-    public long Microcents;        // the wallet: nothing adds to it
-    public readonly JsonArray Lines = new();
 }
 
 sealed class Member { public Account Acc = null!; public bool Accepted, InMatch; public string? Team; }
@@ -38,19 +36,19 @@ sealed class Server
     public int Port, Players, Max = 1;
     public long Seen;
     public JsonArray Modes = new();
-    public bool Folders, Worlds, Packages;
+    public bool Folders, Worlds;
     public List<string> TestsFor = new();
     public Conn? Hub;
 }
 
-/// <summary>A level (files) or a workshop game (one Lua text), with its versions.</summary>
-sealed class Made { public string Id = "", Owner = "", Name = ""; public bool Level; public readonly List<Version> Versions = new(); }
+/// <summary>A level put on the servers, with its versions.</summary>
+sealed class Made { public string Id = "", Owner = "", Name = ""; public readonly List<Version> Versions = new(); }
 
 sealed class Version
 {
     public int Number;
     public List<(string Path, string Sha, long Bytes)> Files = new();
-    public string? Lua, CheckId;
+    public string? CheckId;
     public string State = "checking";
     public long SentAt;
     public JsonObject? Card;

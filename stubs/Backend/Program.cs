@@ -1,7 +1,8 @@
 // A stand-in of the Vellevan lobby backend, in memory. It is outside code, not the real service: a plain fake for tests
 // and local runs that serves, doing the real work, the routes its callers use: the lobby client (011), the game servers in
-// lobby mode (002/003/010: heartbeat, goodbye, hub socket, worlds, levels, workshop games), the level tool (001) and the game (007).
-// Nothing is kept on disk: everything is lost when it stops.
+// lobby mode (002/003/010: heartbeat, goodbye, hub socket, worlds, levels), the level tool (001) and the game (007).
+// Nothing is kept on disk: everything is lost when it stops. It holds no workshop games ("w:" modes, one Lua text each): the
+// backend's own maker page makes those, and nothing in the tree calls it.
 //
 //   dotnet run --project stubs/Backend -- --urls http://127.0.0.1:5080 --secrets secrets.json [--tokenSeconds 3600]
 //
@@ -59,7 +60,7 @@ app.MapDelete("/friends/{id}", s.Player((me, b, c) => s.RemoveFriend(me, Arg(c, 
 app.MapPost("/live-token", s.Player((me, b, c) => s.LiveToken(me)));
 app.Map("/live", (RequestDelegate)s.Live);
 // modes and the party
-app.MapGet("/modes", s.Player((me, b, c) => s.Modes(me, c)));
+app.MapGet("/modes", s.Player((me, b, c) => s.Modes(me)));
 app.MapGet("/party", s.Player((me, b, c) => s.GetParty(me)));
 app.MapPost("/party/invite", s.Player((me, b, c) => s.Invite(me, b)));
 app.MapDelete("/party/invites/{id}", s.Player((me, b, c) => s.DeclineInvite(me, Arg(c, "id"))));
@@ -88,8 +89,6 @@ app.MapGet("/levels/{g}/versions/{n:int}/all", s.Server((b, c) => s.LevelFiles(A
 app.MapPost("/servers/heartbeat", s.Server((b, c) => s.Heartbeat(b)));
 app.MapDelete("/servers/{id}", s.Server((b, c) => s.Goodbye(Arg(c, "id"))));
 app.Map("/workshop/hub", (RequestDelegate)s.Hub);
-app.MapPost("/workshop/games", s.Player((me, b, c) => s.PutGame(me, b)));
-app.MapGet("/workshop/games/{g}/versions/{n:int}", s.Server((b, c) => s.GameVersion(Arg(c, "g"), Number(c))));
 
 app.Start();
 Console.WriteLine("READY " + string.Join(" ", app.Urls));

@@ -1,0 +1,98 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Vellevan.Tests.Lobby;
+
+namespace Vellevan.Tests.Client;
+
+/// <summary>The game client from its start (examples/Scene, Scene.dll in its own build folder), run as a child process.</summary>
+public class SceneTests
+{
+    static string Root()
+    {
+        var dir = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(dir, "Vellevan.slnx"))) dir = Path.GetDirectoryName(dir)!;
+        return dir;
+    }
+
+    static Process Start(string dll, string folder, params string[] args)
+    {
+        var start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardOutput = true, RedirectStandardError = true };
+        start.ArgumentList.Add(dll);
+        foreach (var a in args) start.ArgumentList.Add(a);
+        return Process.Start(start)!;
+    }
+
+    /// <summary>The Scene's exit code and all it printed.</summary>
+    static (int Code, string Said) Scene(params string[] args)
+    {
+        var folder = Path.Combine(Path.GetTempPath(), "vellevan-scene-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        var built = Path.GetRelativePath(Path.Combine(Root(), "tests", "Vellevan.Tests"), AppContext.BaseDirectory);
+        using var scene = Start(Path.Combine(Root(), "examples", "Scene", built, "Scene.dll"), folder, args);
+        var said = scene.StandardOutput.ReadToEndAsync();
+        var errors = scene.StandardError.ReadToEndAsync();
+        try { Assert.True(scene.WaitForExit(90000), "the scene did not end"); }
+        finally { if (!scene.HasExited) scene.Kill(); Directory.Delete(folder, true); }
+        scene.WaitForExit();
+        return (scene.ExitCode, said.Result + errors.Result);
+    }
+
+    [Fact]
+    public void AloneJoinsTheSandboxTheHudShowsTheHotbarAndABlockIsPlaced()
+    {
+        var (code, said) = Scene("-alone", "--seconds", "8", "--wait", "1  grass@0", "--press", "W@0+0.5",
+            "--look", "0,-300@0.2", "--press", "rightButton@0.3");
+        Assert.Equal(0, code);
+        Assert.Contains("[Scene] joined sandbox: world 128 x 64 x 128", said);
+        Assert.Contains("[Scene] saw 1  grass", said);
+        Assert.Matches(@"\[Scene\] block \d+ \d+ \d+ is now grass", said);
+    }
+
+    [Fact]
+    public void ScriptTrialPasses()
+    {
+        var (code, said) = Scene("-script-trial");
+        Assert.Equal(0, code);
+        Assert.Contains("[ScriptTrial] passed", said);
+    }
+
+    [Fact]
+    public void TheMatchMenuOpensByItsKeyAndTheSettingsKeepAChangeInPlayerPrefs()
+    {
+        var prefs = Path.GetTempFileName();
+        try
+        {
+            var (code, said) = Scene("-alone", "--seconds", "20", "--prefs", prefs, "--wait", "1  grass@0", "--press", "Escape@0",
+                "--wait", "MENU@0", "--click", "Settings@0", "--click", "Off@0", "--wait", "On@0");
+            Assert.Equal(0, code);
+            Assert.Contains("[Scene] saw MENU", said);
+            Assert.Contains("[Scene] saw On", said);
+            Assert.Contains("i mouse-invert 1", File.ReadAllLines(prefs));
+        }
+        finally { File.Delete(prefs); }
+    }
+
+    [Fact]
+    public void TheLobbyJoinsAMatchThroughTheStandIn()
+    {
+        using var backend = StandIn.Start();
+        var folder = Path.Combine(Path.GetTempPath(), "vellevan-lobby-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "secrets.json"),
+            $"{{\"backend\":\"{backend.Url}/api/game\",\"serverKey\":\"{StandIn.ServerKey}\",\"ticketKey\":\"{StandIn.TicketKey}\"}}");
+        using var server = Start(Path.Combine(AppContext.BaseDirectory, "VellevanServer.dll"), folder,
+            "--secrets", "secrets.json", "--loopback", "--port", "0", "--id", "test-1", "--address", "127.0.0.1", "--cold");
+        try
+        {
+            for (string line; (line = server.StandardOutput.ReadLine()) != null && !line.Contains("heartbeat accepted");) { }
+            var (code, said) = Scene("-backend", backend.Url + "/api/game", "--seconds", "30", "--wait", "Pick a nickname@0", "--type", "tester@0", "--click", "Let's go@0",
+                "--click", "Choose@0", "--click", "SANDBOX@0", "--click", "Select@0", "--wait", "Everyone is ready@0", "--click", "START@0",
+                "--wait", "1  grass@0");
+            Assert.Equal(0, code);
+            Assert.Contains("[Scene] lobby: Lobby", said);
+            Assert.Contains("[Scene] joined sandbox", said);
+        }
+        finally { server.Kill(); server.WaitForExit(); Directory.Delete(folder, true); }
+    }
+}
