@@ -671,11 +671,11 @@ namespace Vellevan
         }
 
         /// <summary>The level's .lua files besides game.lua: those in its piece
-        /// folders and in its sites, sorted.</summary>
+        /// folders, its drawing scripts (textures/) and in its sites, sorted.</summary>
         private static List<string> LuaFiles(string dir)
         {
             List<string> files = new List<string>();
-            foreach (string folder in LevelPaths.PieceFolders)
+            foreach (string folder in new List<string>(LevelPaths.PieceFolders) { "textures" })
             {
                 string found = Path.Combine(dir, folder);
                 if (!Directory.Exists(found)) continue;

@@ -3,6 +3,7 @@
 // -server host:port, -backend url, -script-trial, -benchmark file, -shots file, ...). The Scene's own flags:
 //   --seconds n          how long to run at most (10); with steps, the run ends a second after the last is done
 //   --prefs file         where PlayerPrefs are kept (in memory without it)
+//   --workshop folder    the level workshop (-level, My games) in folder, laid out as a Mac's, in place of ~/Vellevan
 // and the steps, run in the order given, each t seconds after the one before it is done (the first, after the start):
 //   --press key@t[+h]    press a key (Key name: E, Escape, W...) or a mouse button (leftButton...), held h seconds (0.1)
 //   --look dx,dy@t       move the mouse by dx, dy pixels
@@ -44,6 +45,7 @@ static class Program
             float After() => Seconds(times[0]);
             if (a == "--seconds") seconds = Seconds(v);
             else if (a == "--prefs") PlayerPrefs.File = v;
+            else if (a == "--workshop") (Workshop.HomeOverride, Workshop.OsOverride) = (System.IO.Path.GetFullPath(v), Workshop.Os.Mac);
             else if (a == "--press")
             {
                 var key = Control(what);

@@ -15,7 +15,7 @@ public class SceneTests
         return dir;
     }
 
-    static Process Start(string dll, string folder, params string[] args)
+    internal static Process Start(string dll, string folder, params string[] args)
     {
         var start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardOutput = true, RedirectStandardError = true };
         start.ArgumentList.Add(dll);
@@ -24,7 +24,7 @@ public class SceneTests
     }
 
     /// <summary>The Scene's exit code and all it printed.</summary>
-    static (int Code, string Said) Scene(params string[] args)
+    internal static (int Code, string Said) Scene(params string[] args)
     {
         var folder = Path.Combine(Path.GetTempPath(), "vellevan-scene-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(folder);

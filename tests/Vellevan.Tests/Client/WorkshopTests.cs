@@ -1,0 +1,49 @@
+using System;
+using System.IO;
+using Vellevan.Tests.Lobby;
+
+namespace Vellevan.Tests.Client;
+
+/// <summary>The level workshop from the game's start (examples/Scene --workshop home): a level made by the level tool played
+/// through the workshop's install and its dev server, and the lobby's "My games" panel.</summary>
+public class WorkshopTests : IDisposable
+{
+    readonly string home = Path.Combine(Path.GetTempPath(), "vellevan-workshop-" + Guid.NewGuid().ToString("N"));
+
+    public void Dispose() => Directory.Delete(home, true);
+
+    static void Copy(string from, string to)
+    {
+        Directory.CreateDirectory(to);
+        foreach (var file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+        foreach (var dir in Directory.GetDirectories(from)) Copy(dir, Path.Combine(to, Path.GetFileName(dir)));
+    }
+
+    [Fact]
+    public void ALevelMadeByTheToolIsPlayedThroughTheWorkshop()
+    {
+        Copy(Path.Combine(AppContext.BaseDirectory, "guide"), Path.Combine(home, "guide"));
+        using (var tool = SceneTests.Start(Path.Combine(AppContext.BaseDirectory, "VellevanTool.dll"), home, "--home", home, "new", "Castle Siege"))
+        {
+            Assert.True(tool.WaitForExit(30000));
+            Assert.Equal(0, tool.ExitCode);
+        }
+        var (code, said) = SceneTests.Scene("--workshop", home, "-level", "castle-siege", "--seconds", "40", "--wait", "1  planks@0");
+        Assert.Equal(0, code);
+        Assert.Contains("[Scene] joined castle-siege: world 48 x 24 x 24", said);
+        Assert.Contains("[Scene] saw 1  planks", said);
+    }
+
+    [Fact]
+    public void MyGamesMakesANewLevelPutsItOnTheServersAndBuildsInIt()
+    {
+        using var backend = StandIn.Start();
+        var (code, said) = SceneTests.Scene("--workshop", home, "-backend", backend.Url + "/api/game", "--seconds", "60",
+            "--wait", "Pick a nickname@0", "--type", "maker@0", "--click", "Let's go@0", "--click", "My games@0", "--click", "Bridge Rush@0",
+            "--click", "Put on our servers@0", "--wait", "Being checked on our servers@0", "--click", "Build@0", "--wait", "Building@0");
+        Assert.Equal(0, code);
+        Assert.True(File.Exists(Path.Combine(home, "levels", "my-level", "game.lua")), said);
+        Assert.Contains("[Scene] saw Being checked on our servers", said);
+        Assert.Contains("[Scene] joined my-level", said);
+    }
+}
