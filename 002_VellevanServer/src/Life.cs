@@ -2,7 +2,5 @@ namespace Vellevan.Server;
 
 /// How much of life an animal has, by how near the nearest player is (Room.LifeOf).
 public enum Life {
-  Near = 0,
-  Idle = 1,
   Asleep = 2,
 }

@@ -189,10 +189,10 @@ namespace UnityEngine
         }
     }
 
-    public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
-    public enum FindObjectsSortMode { None, InstanceID }
+    public enum HideFlags { HideAndDontSave = 61 }
+    public enum FindObjectsSortMode { None }
     public enum Space { World, Self }
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Sphere, Cube }
 
     public class Object
     {
@@ -214,13 +214,10 @@ namespace UnityEngine
 
         /// <summary>Destroyed at the end of the frame (after LateUpdate).</summary>
         public static void Destroy(Object o) => Engine.Doom(o);
-        public static void Destroy(Object o, float t) => Engine.Doom(o);
         public static void DestroyImmediate(Object o) => Engine.Kill(o);
-        public static void DestroyImmediate(Object o, bool allowDestroyingAssets) => Engine.Kill(o);
         public static void DontDestroyOnLoad(Object o) { }
         static IEnumerable<Component> Found() => Engine.live.Where(c => !c.dead && c.gameObject.activeInHierarchy);
         public static T FindFirstObjectByType<T>() where T : Object => Found().OfType<T>().FirstOrDefault();
-        public static Object FindFirstObjectByType(Type t) => Found().FirstOrDefault(t.IsInstanceOfType);
         public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object => Found().OfType<T>().ToArray();
     }
@@ -234,7 +231,6 @@ namespace UnityEngine
         public Transform transform { get; }
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -242,7 +238,6 @@ namespace UnityEngine
             Attach(transform);
             foreach (var t in components) AddComponent(t);
         }
-        public GameObject gameObject => this;
         public bool activeSelf => active;
         public bool activeInHierarchy => !dead && active && (transform.p is not { } p || p.gameObject.activeInHierarchy);
         public void SetActive(bool value) { if (active == value) return; active = value; Engine.Wake(this); }
@@ -287,7 +282,6 @@ namespace UnityEngine
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public Component GetComponent(Type t) => gameObject.GetComponent(t);
         public bool TryGetComponent<T>(out T c) => gameObject.TryGetComponent(out c);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> result) => gameObject.GetComponentsInChildren(includeInactive, result);
@@ -303,14 +297,10 @@ namespace UnityEngine
         public Vector3 localPosition { get => lp; set => lp = value; }
         public Quaternion localRotation { get => lr; set => lr = value; }
         public Vector3 localScale { get => ls; set => ls = value; }
-        public Vector3 localEulerAngles { get => lr.eulerAngles; set => lr = Quaternion.Euler(value); }
-        public Transform parent { get => p; set => SetParent(value, true); }
-        public Transform root => p ? p.root : this;
         public int childCount => kids.Count;
         public Transform GetChild(int i) => kids[i];
         public IEnumerator GetEnumerator() => kids.ToArray().GetEnumerator();
         public bool IsChildOf(Transform t) => this == t || (p && p.IsChildOf(t));
-        public void SetParent(Transform parent) => SetParent(parent, true);
         public void SetParent(Transform parent, bool worldPositionStays)
         {
             if (parent == p || (parent && parent.IsChildOf(this))) return;
@@ -341,7 +331,6 @@ namespace UnityEngine
         public Vector3 TransformDirection(Vector3 v) => rotation * v;
         public Vector3 InverseTransformDirection(Vector3 v) => Quaternion.Inverse(rotation) * v;
         public void Rotate(Vector3 eulers, Space relativeTo = Space.Self) => Turn(Quaternion.Euler(eulers), relativeTo);
-        public void Rotate(float x, float y, float z, Space relativeTo = Space.Self) => Rotate(new Vector3(x, y, z), relativeTo);
         public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self) => Turn(Quaternion.AngleAxis(angle, axis), relativeTo);
         void Turn(Quaternion q, Space s) { if (s == Space.Self) lr *= q; else rotation = q * rotation; }
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation) { this.position = position; this.rotation = rotation; }
@@ -368,23 +357,21 @@ namespace UnityEngine
             if (c.done) routines.Remove(c);
             return c;
         }
-        public void StopCoroutine(Coroutine c) { if (c == null) return; c.done = true; routines.Remove(c); }
         public void StopAllCoroutines() { foreach (var c in routines) c.done = true; routines.Clear(); }
     }
 
     public class YieldInstruction { }
-    public sealed class WaitForSeconds : YieldInstruction { internal readonly float seconds; public WaitForSeconds(float seconds) { this.seconds = seconds; } }
     public class AsyncOperation : YieldInstruction { public bool isDone { get; internal set; } = true; }
 
-    /// <summary>A running IEnumerator: yield null waits a frame, WaitForSeconds the scaled time, a Coroutine or an
+    /// <summary>A running IEnumerator: yield null waits a frame, a Coroutine or an
     /// AsyncOperation until done; a yielded IEnumerator runs nested.</summary>
     public sealed class Coroutine : YieldInstruction
     {
         readonly Stack<IEnumerator> stack = new();
-        object waiting; float until;
+        object waiting;
         internal bool done;
         internal Coroutine(IEnumerator e) { stack.Push(e); }
-        bool Ready() => waiting switch { WaitForSeconds => Time.time >= until, Coroutine c => c.done, AsyncOperation a => a.isDone, _ => true };
+        bool Ready() => waiting switch { Coroutine c => c.done, AsyncOperation a => a.isDone, _ => true };
         internal void Step()
         {
             while (!done && stack.Count > 0)
@@ -393,11 +380,7 @@ namespace UnityEngine
                 waiting = null;
                 var top = stack.Peek();
                 if (!top.MoveNext()) { stack.Pop(); continue; }
-                switch (top.Current)
-                {
-                    case IEnumerator inner: stack.Push(inner); continue;
-                    case WaitForSeconds w: until = Time.time + w.seconds; break;
-                }
+                if (top.Current is IEnumerator inner) { stack.Push(inner); continue; }
                 waiting = top.Current;
                 return;
             }
@@ -412,20 +395,18 @@ namespace UnityEngine
     {
         public Type m_Type0, m_Type1, m_Type2;
         public RequireComponent(Type t) { m_Type0 = t; }
-        public RequireComponent(Type t, Type t2) : this(t) { m_Type1 = t2; }
     }
     [AttributeUsage(AttributeTargets.Field)] public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string tooltip) { } }
     [AttributeUsage(AttributeTargets.Field)] public sealed class RangeAttribute : Attribute { public RangeAttribute(float min, float max) { } }
-    public enum RuntimeInitializeLoadType { AfterSceneLoad, BeforeSceneLoad, AfterAssembliesLoaded, BeforeSplashScreen, SubsystemRegistration }
+    public enum RuntimeInitializeLoadType { AfterSceneLoad, BeforeSceneLoad }
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute
     {
         public RuntimeInitializeLoadType loadType { get; }
-        public RuntimeInitializeOnLoadMethodAttribute() { }
         public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) { this.loadType = loadType; }
     }
 
-    public class UnityException : Exception { public UnityException(string message) : base(message) { } }
+    public class UnityException : Exception { }
 
     /// <summary>Advanced by Engine.Frame; the runner may also set the values.</summary>
     public static class Time
@@ -476,7 +457,7 @@ namespace UnityEngine
         }
     }
 
-    public enum LogType { Error, Assert, Warning, Log, Exception }
+    public enum LogType { Warning, Log, Exception }
     public static class Debug
     {
         static void Say(LogType type, object message, string trace = "")
@@ -525,11 +506,9 @@ namespace UnityEngine
         }
     }
 
-    public enum FullScreenMode { ExclusiveFullScreen, FullScreenWindow, MaximizedWindow, Windowed }
-    public struct Resolution { public int width, height; public RefreshRate refreshRateRatio; }
-    public struct RefreshRate { public uint numerator, denominator; public double value => denominator == 0 ? 0 : (double)numerator / denominator; }
-    public struct DisplayInfo { public int width, height; public string name; public RectInt workArea; }
-    public struct RectInt { public int x, y, width, height; }
+    public enum FullScreenMode { FullScreenWindow, Windowed }
+    public struct Resolution { public int width, height; }
+    public struct DisplayInfo { public int width, height; public string name; }
 
     /// <summary>A window that isn't there: the size is whatever the runner sets (1920 x 1080 at first).</summary>
     public static class Screen
@@ -546,8 +525,8 @@ namespace UnityEngine
         public static void SetResolution(int width, int height, FullScreenMode mode) { Screen.width = width; Screen.height = height; fullScreenMode = mode; }
     }
 
-    public enum KeyCode { None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32, KeypadEnter = 271 }
-    public enum CursorLockMode { None, Locked, Confined }
+    public enum KeyCode { Return = 13, KeypadEnter = 271 }
+    public enum CursorLockMode { None, Locked }
     public static class Cursor { public static CursorLockMode lockState { get; set; } }
 
     public static class QualitySettings { public static int vSyncCount { get; set; } = 1; }
@@ -562,11 +541,11 @@ namespace UnityEngine
     }
 
     // IMGUI: styles keep their values; nothing is drawn (the engine's OnGUI isn't called).
-    public enum EventType { MouseDown = 0, MouseUp = 1, MouseMove = 2, MouseDrag = 3, KeyDown = 4, KeyUp = 5, ScrollWheel = 6, Repaint = 7, Layout = 8 }
+    public enum EventType { Repaint = 7, Layout = 8 }
     public sealed class Event { public static Event current { get; set; } = new(); public EventType type { get; set; } = EventType.Repaint; }
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
+    public enum TextAnchor { UpperLeft, UpperRight, MiddleLeft, MiddleCenter, MiddleRight }
+    public enum FontStyle { Bold }
+    public enum ScaleMode { ScaleToFit }
     public class RectOffset { public int left, right, top, bottom; public RectOffset() { } public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; } }
     public class GUIStyleState { public Color textColor = Color.black; }
     public class GUIStyle

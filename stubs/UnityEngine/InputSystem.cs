@@ -108,7 +108,7 @@ namespace UnityEngine.InputSystem
         }
     }
 
-    public enum InputActionType { Value, Button, PassThrough }
+    public enum InputActionType { Value, Button }
 
     public struct InputBinding
     {

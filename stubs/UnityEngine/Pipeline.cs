@@ -6,15 +6,15 @@ using UnityEngine.Rendering.RenderGraphModule;
 
 namespace UnityEngine.Rendering
 {
-    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
-    public enum CullMode { Off, Front, Back }
-    public enum CameraType { Game = 1, SceneView = 2, Preview = 4, VR = 256, Reflection = 512 }
+    public enum BlendMode { One, DstColor, SrcAlpha, OneMinusSrcAlpha }
+    public enum CullMode { Off, Back }
+    public enum CameraType { Game = 1, SceneView = 2 }
     public enum IndexFormat { UInt16, UInt32 }
-    [Flags] public enum MeshUpdateFlags { Default = 0, DontValidateIndices = 1, DontResetBoneBounds = 2, DontNotifyMeshUsers = 4, DontRecalculateBounds = 8 }
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum GraphicsDeviceType { Null = 4, Direct3D11 = 2, Metal = 16, OpenGLCore = 17, Direct3D12 = 18, Vulkan = 21 }
-    public enum VertexAttribute { Position, Normal, Tangent, Color, TexCoord0, TexCoord1, TexCoord2, TexCoord3, TexCoord4, TexCoord5, TexCoord6, TexCoord7, BlendWeight, BlendIndices }
-    public enum VertexAttributeFormat { Float32, Float16, UNorm8, SNorm8, UNorm16, SNorm16, UInt8, SInt8, UInt16, SInt16, UInt32, SInt32 }
+    [Flags] public enum MeshUpdateFlags { Default = 0, DontValidateIndices = 1, DontRecalculateBounds = 8 }
+    public enum ShadowCastingMode { Off, On, ShadowsOnly }
+    public enum GraphicsDeviceType { Null = 4 }
+    public enum VertexAttribute { Position, Normal, Color, TexCoord0, TexCoord1, TexCoord2, TexCoord3 }
+    public enum VertexAttributeFormat { Float32, Float16, SNorm8 }
     public static class RenderQueue { public const int Geometry = 2000, Transparent = 3000; }
 
     public struct VertexAttributeDescriptor
@@ -26,7 +26,7 @@ namespace UnityEngine.Rendering
 
     public struct SubMeshDescriptor
     {
-        public int indexStart, indexCount, baseVertex, firstVertex, vertexCount; public MeshTopology topology; public Bounds bounds;
+        public int indexStart, indexCount, firstVertex, vertexCount; public MeshTopology topology; public Bounds bounds;
         public SubMeshDescriptor(int indexStart, int indexCount, MeshTopology topology = MeshTopology.Triangles) : this() { this.indexStart = indexStart; this.indexCount = indexCount; this.topology = topology; }
     }
 
@@ -98,7 +98,6 @@ namespace UnityEngine.Rendering
                 for (int k = 0; k < 3; k++) this[k, i] += color[k] * intensity * y[i] * band;
             }
         }
-        public void AddAmbientLight(Color color) { for (int k = 0; k < 3; k++) this[k, 0] += color[k] / 0.282095f; }
         public void Evaluate(Vector3[] directions, Color[] results)
         {
             Span<float> y = stackalloc float[9];
@@ -110,7 +109,6 @@ namespace UnityEngine.Rendering
             }
         }
         public static SphericalHarmonicsL2 operator *(SphericalHarmonicsL2 a, float f) { for (int i = 0; i < 27; i++) a.c[i] *= f; return a; }
-        public static SphericalHarmonicsL2 operator +(SphericalHarmonicsL2 a, SphericalHarmonicsL2 b) { for (int i = 0; i < 27; i++) a.c[i] += b.c[i]; return a; }
     }
 
     public class VolumeComponent : ScriptableObject { }
@@ -129,8 +127,8 @@ namespace UnityEngine.Rendering.Universal
 
     public sealed class Bloom : VolumeComponent { }
     public sealed class ColorAdjustments : VolumeComponent { public ColorParameter colorFilter = new(Color.white); }
-    public enum RenderPassEvent { BeforeRendering = 0, BeforeRenderingOpaques = 250, AfterRenderingOpaques = 300, BeforeRenderingTransparents = 450, BeforeRenderingPostProcessing = 550, AfterRenderingPostProcessing = 600, AfterRendering = 1000 }
-    [Flags] public enum ScriptableRenderPassInput { None = 0, Depth = 1, Normal = 2, Color = 4, Motion = 8 }
+    public enum RenderPassEvent { BeforeRenderingPostProcessing = 550 }
+    [Flags] public enum ScriptableRenderPassInput { Depth = 1 }
 
     public abstract class ScriptableRenderPass
     {
@@ -187,7 +185,7 @@ namespace UnityEngine.Rendering.RenderGraphModule
 {
     using UnityEngine.Experimental.Rendering;
 
-    [Flags] public enum AccessFlags { None = 0, Read = 1, Write = 2, ReadWrite = 3, Discard = 4, WriteAll = 6 }
+    [Flags] public enum AccessFlags { Read = 1, Write = 2, ReadWrite = 3 }
     public struct TextureHandle { internal int id; public bool IsValid() => id != 0; }
     public struct TextureDesc
     {
@@ -222,14 +220,14 @@ namespace UnityEngine.Rendering.RenderGraphModule
 
 namespace UnityEngine.Experimental.Rendering
 {
-    public enum GraphicsFormat { None = 0, R8G8B8A8_UNorm = 8, R16_SFloat = 45, R16G16B16A16_SFloat = 48 }
+    public enum GraphicsFormat { R16_SFloat = 45 }
 }
 
 namespace UnityEngine.Video
 {
-    public enum VideoSource { VideoClip, Url }
-    public enum VideoRenderMode { CameraFarPlane, CameraNearPlane, RenderTexture, MaterialOverride, APIOnly }
-    public enum VideoAudioOutputMode { None, AudioSource, Direct, APIOnly }
+    public enum VideoSource { Url }
+    public enum VideoRenderMode { RenderTexture }
+    public enum VideoAudioOutputMode { AudioSource }
 
     /// <summary>Shows no picture. Prepare reads the file's length and size from its MP4 header; playing then runs on
     /// Time until the length is reached (checked by Engine.Frame).</summary>
@@ -239,7 +237,7 @@ namespace UnityEngine.Video
         public delegate void ErrorEventHandler(VideoPlayer source, string message);
         public event EventHandler prepareCompleted, started, loopPointReached;
         public event ErrorEventHandler errorReceived;
-        double startedAt = -1, pausedAt;
+        double startedAt = double.NaN, pausedAt;
         public string url { get; set; }
         public VideoSource source { get; set; }
         public VideoRenderMode renderMode { get; set; }
@@ -252,7 +250,7 @@ namespace UnityEngine.Video
         public ushort controlledAudioTrackCount { get; set; }
         public bool canSetTime => isPrepared;
         public bool isPrepared { get; private set; }
-        public bool isPlaying => startedAt >= 0;
+        public bool isPlaying => !double.IsNaN(startedAt);
         public double length { get; private set; }
         public uint width { get; private set; }
         public uint height { get; private set; }
@@ -278,7 +276,7 @@ namespace UnityEngine.Video
                 }
                 else if (file[i] == 't' && file[i + 1] == 'k' && file[i + 2] == 'h' && file[i + 3] == 'd' && width == 0)
                 {
-                    int at = i + (file[i + 4] == 1 ? 88 : 76);
+                    int at = i + (file[i + 4] == 1 ? 92 : 80);
                     width = (uint)(At(file, at, 4) >> 16); height = (uint)(At(file, at + 4, 4) >> 16);
                 }
             }
@@ -292,11 +290,11 @@ namespace UnityEngine.Video
             startedAt = Time.timeAsDouble - pausedAt;
             started?.Invoke(this);
         }
-        public void Stop() { startedAt = -1; pausedAt = 0; isPrepared = false; }
+        public void Stop() { startedAt = double.NaN; pausedAt = 0; isPrepared = false; }
         internal void Tick()
         {
             if (!isPlaying || time < length) return;
-            if (isLooping) startedAt = Time.timeAsDouble; else { startedAt = -1; pausedAt = 0; }
+            if (isLooping) startedAt = Time.timeAsDouble; else { startedAt = double.NaN; pausedAt = 0; }
             loopPointReached?.Invoke(this);
         }
     }
@@ -310,7 +308,7 @@ namespace UnityEngine.Networking
     /// <summary>Reads file:// addresses only; anything else fails as a connection error.</summary>
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { Success, ConnectionError }
         public string url { get; set; }
         public Result result { get; private set; }
         public string error { get; private set; }

@@ -6,17 +6,16 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGBAHalf = 17, RGBAFloat = 20 }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, RGBAFloat = 20 }
+    public enum TextureWrapMode { Repeat, Clamp }
     public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7, DefaultHDR = 9 }
+    public enum RenderTextureFormat { ARGB32 = 0, ARGBHalf = 2, Default = 7, DefaultHDR = 9 }
     public enum RenderTextureReadWrite { Default, Linear, sRGB }
-    public enum MeshTopology { Triangles = 0, Quads = 2, Lines = 3, LineStrip = 4, Points = 5 }
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
+    public enum MeshTopology { Triangles = 0, Lines = 3 }
+    public enum CameraClearFlags { Skybox = 1, SolidColor = 2 }
     public enum LightType { Spot, Directional, Point }
     public enum LightShadows { None, Hard, Soft }
-    public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
-    public enum ShadowQuality { Disable, HardOnly, All, Off = Disable }
+    public enum LightRenderMode { ForcePixel }
 
     public class Texture : Object
     {
@@ -47,7 +46,6 @@ namespace UnityEngine
         Color32[] pixels;
         readonly bool mipChain;
         readonly TextureFormat format;
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain, bool linear = false)
         {
             this.width = width; this.height = height; this.format = format; this.mipChain = mipChain;
@@ -247,9 +245,7 @@ namespace UnityEngine
         public void SetTexture(string name, Texture v) => SetTexture(Shader.PropertyToID(name), v);
         public void SetBuffer(int id, GraphicsBuffer v) => values[id] = v;
         public float GetFloat(int id) => Get<float>(id);
-        public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public Vector4 GetVector(int id) => Get<Vector4>(id);
-        public Vector4 GetVector(string name) => GetVector(Shader.PropertyToID(name));
         public Texture GetTexture(int id) => Get<Texture>(id);
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         internal void Clear() => values.Clear();
@@ -275,24 +271,19 @@ namespace UnityEngine
         }
         public void SetFloat(int id, float v) => values.SetFloat(id, v);
         public void SetFloat(string name, float v) => values.SetFloat(name, v);
-        public void SetColor(int id, Color v) => values.SetColor(id, v);
         public void SetColor(string name, Color v) => values.SetColor(name, v);
         public void SetVector(int id, Vector4 v) => values.SetVector(id, v);
         public void SetVector(string name, Vector4 v) => values.SetVector(name, v);
         public void SetTexture(int id, Texture v) => values.SetTexture(id, v);
         public void SetTexture(string name, Texture v) => values.SetTexture(name, v);
         public float GetFloat(int id) => values.GetFloat(id);
-        public float GetFloat(string name) => values.GetFloat(name);
         public Vector4 GetVector(int id) => values.GetVector(id);
-        public Vector4 GetVector(string name) => values.GetVector(name);
-        public Texture GetTexture(int id) => values.GetTexture(id);
         public Texture GetTexture(string name) => values.GetTexture(name);
         public void EnableKeyword(string k) => keywords.Add(k);
         public void SetOverrideTag(string tag, string value) => tags[tag] = value;
         public void SetShaderPassEnabled(string pass, bool on) => passes[pass] = on;
     }
 
-    public struct SubMesh { public int start, count; public MeshTopology topology; }
 
     /// <summary>Keeps what is set; bounds are worked out from the vertices.</summary>
     public class Mesh : Object
@@ -313,7 +304,6 @@ namespace UnityEngine
         public Vector3[] vertices { get => verts.ToArray(); set { verts.Clear(); verts.AddRange(value); } }
         public Vector3[] normals { get => norms.ToArray(); set { norms.Clear(); norms.AddRange(value); } }
         public Color[] colors { get => cols.ToArray(); set { cols.Clear(); cols.AddRange(value); } }
-        public int[] triangles { get => parts.SelectMany(p => p).ToArray(); set { parts.Clear(); parts.Add(value.ToArray()); } }
         public void Clear(bool keepVertexLayout = true)
         {
             verts.Clear(); norms.Clear(); cols.Clear(); uvs.Clear(); parts.Clear(); descriptors.Clear(); streams.Clear();
@@ -329,10 +319,8 @@ namespace UnityEngine
         }
         public void GetVertices(List<Vector3> into) { into.Clear(); into.AddRange(verts); }
         public void SetVertices(IList<Vector3> v) { verts.Clear(); verts.AddRange(v); }
-        public void SetVertices(IList<Vector3> v, int start, int length) { verts.Clear(); verts.AddRange(v.Skip(start).Take(length)); }
         public void SetNormals(IList<Vector3> v) { norms.Clear(); norms.AddRange(v); }
         public void SetColors(IList<Color> v) { cols.Clear(); cols.AddRange(v); }
-        public void SetColors(IList<Color32> v) { cols.Clear(); cols.AddRange(v.Select(c => (Color)c)); }
         public void SetUVs(int channel, IList<Vector2> v) => uvs[channel] = v.Select(x => (Vector4)x).ToList();
         public void SetUVs(int channel, IList<Vector3> v) => uvs[channel] = v.Select(x => (Vector4)x).ToList();
         public void SetUVs(int channel, IList<Vector4> v) => uvs[channel] = v.ToList();
@@ -365,7 +353,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh ??= new Mesh(); set => sharedMesh = value; }
     }
 
     public class Renderer : Component
@@ -400,7 +387,7 @@ namespace UnityEngine
     }
     public class MeshRenderer : Renderer { }
 
-    public class Collider : Component { public bool enabled { get; set; } = true; }
+    public class Collider : Component { }
     public class SphereCollider : Collider { }
     public class BoxCollider : Collider { }
 
@@ -464,13 +451,13 @@ namespace UnityEngine
     public struct RenderParams
     {
         public Material material; public Camera camera; public MaterialPropertyBlock matProps; public bool receiveShadows;
-        public ShadowCastingMode shadowCastingMode; public Bounds worldBounds; public int layer;
+        public ShadowCastingMode shadowCastingMode; public Bounds worldBounds;
         public RenderParams(Material mat) : this() { material = mat; receiveShadows = true; }
     }
 
     public sealed class GraphicsBuffer
     {
-        public enum Target { Vertex = 1, Index = 2, Structured = 16, Raw = 32 }
+        public enum Target { Structured = 16 }
         public int count { get; }
         public GraphicsBuffer(Target target, int count, int stride) { this.count = count; }
         public void SetData<T>(T[] data, int managedBufferStartIndex, int graphicsBufferStartIndex, int count) where T : struct { }
@@ -494,21 +481,21 @@ namespace UnityEngine
     }
 
     // Particles: they keep their settings; emitted particles stay where they were put and count until their lifetime ends.
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Circle = 10, Edge = 12 }
+    public enum ParticleSystemSimulationSpace { Local, World }
+    public enum ParticleSystemScalingMode { Hierarchy }
+    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemAnimationMode { Grid, Sprites }
-    public enum ParticleSystemAnimationTimeMode { Lifetime, Speed, FPS }
-    public enum ParticleSystemAnimationType { WholeSheet, SingleRow }
-    public enum ParticleSystemNoiseQuality { Low, Medium, High }
-    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
-    public enum ParticleSystemRenderSpace { View, World, Local, Facing, Velocity }
-    public enum ParticleSystemSortMode { None, Distance, OldestInFront, YoungestInFront }
-    public enum ParticleSystemSubEmitterType { Birth, Collision, Death, Trigger, Manual }
-    [Flags] public enum ParticleSystemSubEmitterProperties { InheritNothing = 0, InheritEverything = 31, InheritColor = 1, InheritSize = 2, InheritRotation = 4, InheritLifetime = 8, InheritDuration = 16 }
-    public enum ParticleSystemVertexStream { Position, Normal, Tangent, Color, UV, UV2, UV3, UV4, AnimBlend, AnimFrame, Center, VertexID, SizeX, SizeXY, SizeXYZ, Rotation, Rotation3D }
-    public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
+    public enum ParticleSystemAnimationMode { Grid }
+    public enum ParticleSystemAnimationTimeMode { Lifetime }
+    public enum ParticleSystemAnimationType { WholeSheet }
+    public enum ParticleSystemNoiseQuality { Medium }
+    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, Mesh }
+    public enum ParticleSystemRenderSpace { View, Local }
+    public enum ParticleSystemSortMode { None, Distance }
+    public enum ParticleSystemSubEmitterType { Death }
+    [Flags] public enum ParticleSystemSubEmitterProperties { InheritNothing = 0 }
+    public enum ParticleSystemVertexStream { Position, Normal, Color, UV, UV2, AnimBlend }
+    public enum ParticleSystemCurveMode { Constant, Curve, TwoConstants }
 
     [RequireComponent(typeof(ParticleSystemRenderer))]
     public class ParticleSystem : Component
@@ -519,7 +506,6 @@ namespace UnityEngine
             public MinMaxCurve(float constant) : this() { constantMin = constantMax = constant; }
             public MinMaxCurve(float min, float max) : this() { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
             public MinMaxCurve(float multiplier, AnimationCurve curve) : this() { mode = ParticleSystemCurveMode.Curve; curveMultiplier = multiplier; this.curve = curve; }
-            public float constant { get => constantMax; set => constantMin = constantMax = value; }
             internal float Typical => mode == ParticleSystemCurveMode.Curve ? curveMultiplier * (curve?.Evaluate(0) ?? 1) : (constantMin + constantMax) / 2;
             public static implicit operator MinMaxCurve(float v) => new(v);
         }
@@ -527,7 +513,6 @@ namespace UnityEngine
         {
             public Color colorMin, colorMax; public Gradient gradient;
             public MinMaxGradient(Color c) : this() { colorMin = colorMax = c; }
-            public MinMaxGradient(Color min, Color max) : this() { colorMin = min; colorMax = max; }
             public MinMaxGradient(Gradient g) : this() { gradient = g; colorMin = colorMax = Color.white; }
             public Color color { get => colorMax; set => colorMin = colorMax = value; }
             public static implicit operator MinMaxGradient(Color c) => new(c);
@@ -545,7 +530,7 @@ namespace UnityEngine
         }
         public class MainModule
         {
-            public float duration = 5, gravityModifierMultiplier = 1; public bool loop = true, playOnAwake = true, startSize3D, startRotation3D; public int maxParticles = 1000;
+            public float duration = 5; public bool loop = true, playOnAwake = true, startSize3D, startRotation3D; public int maxParticles = 1000;
             public ParticleSystemScalingMode scalingMode; public ParticleSystemSimulationSpace simulationSpace;
             public MinMaxGradient startColor = Color.white; public MinMaxCurve startLifetime = 5, startSize = 1, startSpeed = 5, startRotation, gravityModifier;
         }
@@ -583,7 +568,6 @@ namespace UnityEngine
 
         readonly List<(Particle p, float born)> alive = new();
         bool playing;
-        public bool isPlaying => playing;
         void Age() => alive.RemoveAll(a => Time.time - a.born >= a.p.startLifetime);
         public int particleCount { get { Age(); return alive.Count; } }
         public void Emit(int count)
@@ -626,8 +610,8 @@ namespace UnityEngine
         public void SetActiveVertexStreams(List<ParticleSystemVertexStream> s) { streams.Clear(); streams.AddRange(s); }
     }
 
-    public enum LineAlignment { View, TransformZ }
-    public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
+    public enum LineAlignment { View }
+    public enum LineTextureMode { Stretch }
     public class TrailRenderer : Renderer
     {
         public LineAlignment alignment { get; set; }
@@ -642,8 +626,8 @@ namespace UnityEngine
     }
 
     // Sound: clips keep their samples; a source counts as playing for its clip's length, and nothing is heard.
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
-    public enum AudioType { UNKNOWN = 0, MPEG = 13, OGGVORBIS = 14, WAV = 20 }
+    public enum AudioRolloffMode { Linear }
+    public enum AudioType { MPEG = 13, OGGVORBIS = 14, WAV = 20 }
     public class AudioClip : Object
     {
         float[] data;

@@ -6,30 +6,30 @@ using System.Runtime.CompilerServices;
 
 namespace UnityEngine.UIElements
 {
-    public enum StyleKeyword { Undefined, Null, Auto, None, Initial }
+    public enum StyleKeyword { Undefined, Null, None }
     public enum LengthUnit { Pixel, Percent }
-    public enum AngleUnit { Degree, Gradian, Radian, Turn }
-    public enum Align { Auto, FlexStart, Center, FlexEnd, Stretch }
-    public enum Justify { FlexStart, Center, FlexEnd, SpaceBetween, SpaceAround, SpaceEvenly }
-    public enum FlexDirection { Column, ColumnReverse, Row, RowReverse }
-    public enum Wrap { NoWrap, Wrap, WrapReverse }
+    public enum AngleUnit { Degree }
+    public enum Align { FlexStart, Center, FlexEnd, Stretch }
+    public enum Justify { FlexStart, Center, FlexEnd }
+    public enum FlexDirection { Column, Row, RowReverse }
+    public enum Wrap { Wrap }
     public enum Position { Relative, Absolute }
     public enum DisplayStyle { Flex, None }
     public enum Visibility { Visible, Hidden }
-    public enum Overflow { Visible, Hidden }
-    public enum WhiteSpace { Normal, NoWrap, Pre, PreWrap }
-    public enum TextOverflow { Clip, Ellipsis }
+    public enum Overflow { Hidden }
+    public enum WhiteSpace { Normal, NoWrap }
+    public enum TextOverflow { Ellipsis }
     public enum PickingMode { Position, Ignore }
-    public enum ScrollViewMode { Vertical, Horizontal, VerticalAndHorizontal }
-    public enum ScrollerVisibility { Auto, AlwaysVisible, Hidden }
-    public enum SliderDirection { Horizontal, Vertical }
+    public enum ScrollViewMode { Vertical, Horizontal }
+    public enum ScrollerVisibility { Hidden }
+    public enum SliderDirection { Horizontal }
     public enum TrickleDown { NoTrickleDown, TrickleDown }
-    public enum ArcDirection { Clockwise, CounterClockwise }
-    public enum FillRule { NonZero, OddEven }
-    public enum LineCap { Butt, Round }
-    public enum LineJoin { Miter, Bevel, Round }
-    public enum Repeat { NoRepeat, Space, Round, Repeat }
-    public enum BackgroundPositionKeyword { Center, Top, Bottom, Left, Right }
+    public enum ArcDirection { Clockwise }
+    public enum FillRule { NonZero }
+    public enum LineCap { Round }
+    public enum LineJoin { Round }
+    public enum Repeat { NoRepeat }
+    public enum BackgroundPositionKeyword { Top, Left }
 
     public struct Length
     {
@@ -49,7 +49,7 @@ namespace UnityEngine.UIElements
     }
     public struct Translate { public Length x, y; public float z; public Translate(Length x, Length y, float z = 0) { this.x = x; this.y = y; this.z = z; } }
     public struct Rotate { public Angle angle; public Vector3 axis; public Rotate(Angle angle) { this.angle = angle; axis = Vector3.forward; } }
-    public struct Scale { public Vector3 value; public Scale(Vector2 scale) { value = new(scale.x, scale.y, 1); } public Scale(Vector3 scale) { value = scale; } }
+    public struct Scale { public Vector3 value; public Scale(Vector2 scale) { value = new(scale.x, scale.y, 1); } }
     public struct TransformOrigin { public Length x, y; public float z; public TransformOrigin(Length x, Length y, float z = 0) { this.x = x; this.y = y; this.z = z; } }
     public struct TextShadow { public Vector2 offset; public float blurRadius; public Color color; }
     public struct Background
@@ -57,100 +57,97 @@ namespace UnityEngine.UIElements
         public Texture2D texture; public RenderTexture renderTexture;
         internal static Background FromTexture2D(Texture2D t) => new() { texture = t };
         public static Background FromRenderTexture(RenderTexture t) => new() { renderTexture = t };
-        public static implicit operator Background(Texture2D t) => FromTexture2D(t);
     }
     public struct BackgroundPosition { public BackgroundPositionKeyword keyword; public Length offset; public BackgroundPosition(BackgroundPositionKeyword keyword, Length offset) { this.keyword = keyword; this.offset = offset; } }
     public struct BackgroundRepeat { public Repeat x, y; public BackgroundRepeat(Repeat x, Repeat y) { this.x = x; this.y = y; } }
     public struct BackgroundSize { public Length x, y; public BackgroundSize(Length x, Length y) { this.x = x; this.y = y; } }
 
-    public interface IStyleValue<T> { T value { get; set; } StyleKeyword keyword { get; set; } }
-    public struct StyleLength : IStyleValue<Length>
+    public struct StyleLength
     {
         public Length value { get; set; } public StyleKeyword keyword { get; set; }
-        public StyleLength(Length v) : this() { value = v; } public StyleLength(StyleKeyword k) : this() { keyword = k; }
-        public static implicit operator StyleLength(Length v) => new(v); public static implicit operator StyleLength(float v) => new(v); public static implicit operator StyleLength(StyleKeyword k) => new(k);
+        public StyleLength(Length v) : this() { value = v; }
+        public static implicit operator StyleLength(Length v) => new(v); public static implicit operator StyleLength(float v) => new(v);
     }
-    public struct StyleFloat : IStyleValue<float>
+    public struct StyleFloat
     {
         public float value { get; set; } public StyleKeyword keyword { get; set; }
-        public StyleFloat(float v) : this() { value = v; } public StyleFloat(StyleKeyword k) : this() { keyword = k; }
-        public static implicit operator StyleFloat(float v) => new(v); public static implicit operator StyleFloat(StyleKeyword k) => new(k);
+        public StyleFloat(float v) : this() { value = v; }
+        public static implicit operator StyleFloat(float v) => new(v);
     }
-    public struct StyleInt : IStyleValue<int>
+    public struct StyleInt
     {
         public int value { get; set; } public StyleKeyword keyword { get; set; }
-        public StyleInt(int v) : this() { value = v; } public StyleInt(StyleKeyword k) : this() { keyword = k; }
-        public static implicit operator StyleInt(int v) => new(v); public static implicit operator StyleInt(StyleKeyword k) => new(k);
+        public StyleInt(int v) : this() { value = v; }
+        public static implicit operator StyleInt(int v) => new(v);
     }
-    public struct StyleColor : IStyleValue<Color>
+    public struct StyleColor
     {
         public Color value { get; set; } public StyleKeyword keyword { get; set; }
-        public StyleColor(Color v) : this() { value = v; } public StyleColor(StyleKeyword k) : this() { keyword = k; }
-        public static implicit operator StyleColor(Color v) => new(v); public static implicit operator StyleColor(StyleKeyword k) => new(k);
+        public StyleColor(Color v) : this() { value = v; }
+        public static implicit operator StyleColor(Color v) => new(v);
     }
-    public struct StyleEnum<T> : IStyleValue<T> where T : struct, Enum
+    public struct StyleEnum<T> where T : struct, Enum
     {
         public T value { get; set; } public StyleKeyword keyword { get; set; }
-        public StyleEnum(T v) : this() { value = v; } public StyleEnum(StyleKeyword k) : this() { keyword = k; }
-        public static implicit operator StyleEnum<T>(T v) => new(v); public static implicit operator StyleEnum<T>(StyleKeyword k) => new(k);
+        public StyleEnum(T v) : this() { value = v; }
+        public static implicit operator StyleEnum<T>(T v) => new(v);
         public static bool operator ==(StyleEnum<T> a, StyleEnum<T> b) => a.keyword == b.keyword && EqualityComparer<T>.Default.Equals(a.value, b.value);
         public static bool operator !=(StyleEnum<T> a, StyleEnum<T> b) => !(a == b);
         public override bool Equals(object o) => o is StyleEnum<T> e && this == e;
         public override int GetHashCode() => HashCode.Combine(value, keyword);
     }
-    public struct StyleTranslate : IStyleValue<Translate>
+    public struct StyleTranslate
     {
         public Translate value { get; set; } public StyleKeyword keyword { get; set; }
-        public StyleTranslate(Translate v) : this() { value = v; } public StyleTranslate(StyleKeyword k) : this() { keyword = k; }
-        public static implicit operator StyleTranslate(Translate v) => new(v); public static implicit operator StyleTranslate(StyleKeyword k) => new(k);
+        public StyleTranslate(Translate v) : this() { value = v; }
+        public static implicit operator StyleTranslate(Translate v) => new(v);
     }
-    public struct StyleRotate : IStyleValue<Rotate>
+    public struct StyleRotate
     {
         public Rotate value { get; set; } public StyleKeyword keyword { get; set; }
-        public StyleRotate(Rotate v) : this() { value = v; } public StyleRotate(StyleKeyword k) : this() { keyword = k; }
-        public static implicit operator StyleRotate(Rotate v) => new(v); public static implicit operator StyleRotate(StyleKeyword k) => new(k);
+        public StyleRotate(Rotate v) : this() { value = v; }
+        public static implicit operator StyleRotate(Rotate v) => new(v);
     }
-    public struct StyleScale : IStyleValue<Scale>
+    public struct StyleScale
     {
         public Scale value { get; set; } public StyleKeyword keyword { get; set; }
-        public StyleScale(Scale v) : this() { value = v; } public StyleScale(StyleKeyword k) : this() { keyword = k; }
-        public static implicit operator StyleScale(Scale v) => new(v); public static implicit operator StyleScale(StyleKeyword k) => new(k);
+        public StyleScale(Scale v) : this() { value = v; }
+        public static implicit operator StyleScale(Scale v) => new(v);
     }
-    public struct StyleTransformOrigin : IStyleValue<TransformOrigin>
+    public struct StyleTransformOrigin
     {
         public TransformOrigin value { get; set; } public StyleKeyword keyword { get; set; }
-        public StyleTransformOrigin(TransformOrigin v) : this() { value = v; } public StyleTransformOrigin(StyleKeyword k) : this() { keyword = k; }
-        public static implicit operator StyleTransformOrigin(TransformOrigin v) => new(v); public static implicit operator StyleTransformOrigin(StyleKeyword k) => new(k);
+        public StyleTransformOrigin(TransformOrigin v) : this() { value = v; }
+        public static implicit operator StyleTransformOrigin(TransformOrigin v) => new(v);
     }
-    public struct StyleTextShadow : IStyleValue<TextShadow>
+    public struct StyleTextShadow
     {
         public TextShadow value { get; set; } public StyleKeyword keyword { get; set; }
-        public StyleTextShadow(TextShadow v) : this() { value = v; } public StyleTextShadow(StyleKeyword k) : this() { keyword = k; }
-        public static implicit operator StyleTextShadow(TextShadow v) => new(v); public static implicit operator StyleTextShadow(StyleKeyword k) => new(k);
+        public StyleTextShadow(TextShadow v) : this() { value = v; }
+        public static implicit operator StyleTextShadow(TextShadow v) => new(v);
     }
-    public struct StyleBackground : IStyleValue<Background>
+    public struct StyleBackground
     {
         public Background value { get; set; } public StyleKeyword keyword { get; set; }
         public StyleBackground(Background v) : this() { value = v; } public StyleBackground(Texture2D v) : this() { value = Background.FromTexture2D(v); } public StyleBackground(StyleKeyword k) : this() { keyword = k; }
         public static implicit operator StyleBackground(Background v) => new(v); public static implicit operator StyleBackground(StyleKeyword k) => new(k);
     }
-    public struct StyleBackgroundPosition : IStyleValue<BackgroundPosition>
+    public struct StyleBackgroundPosition
     {
         public BackgroundPosition value { get; set; } public StyleKeyword keyword { get; set; }
-        public StyleBackgroundPosition(BackgroundPosition v) : this() { value = v; } public StyleBackgroundPosition(StyleKeyword k) : this() { keyword = k; }
-        public static implicit operator StyleBackgroundPosition(BackgroundPosition v) => new(v); public static implicit operator StyleBackgroundPosition(StyleKeyword k) => new(k);
+        public StyleBackgroundPosition(BackgroundPosition v) : this() { value = v; }
     }
-    public struct StyleBackgroundRepeat : IStyleValue<BackgroundRepeat>
+    public struct StyleBackgroundRepeat
     {
         public BackgroundRepeat value { get; set; } public StyleKeyword keyword { get; set; }
-        public StyleBackgroundRepeat(BackgroundRepeat v) : this() { value = v; } public StyleBackgroundRepeat(StyleKeyword k) : this() { keyword = k; }
-        public static implicit operator StyleBackgroundRepeat(BackgroundRepeat v) => new(v); public static implicit operator StyleBackgroundRepeat(StyleKeyword k) => new(k);
+        public StyleBackgroundRepeat(BackgroundRepeat v) : this() { value = v; }
+        public static implicit operator StyleBackgroundRepeat(BackgroundRepeat v) => new(v);
     }
-    public struct StyleBackgroundSize : IStyleValue<BackgroundSize>
+    public struct StyleBackgroundSize
     {
         public BackgroundSize value { get; set; } public StyleKeyword keyword { get; set; }
-        public StyleBackgroundSize(BackgroundSize v) : this() { value = v; } public StyleBackgroundSize(StyleKeyword k) : this() { keyword = k; }
-        public static implicit operator StyleBackgroundSize(BackgroundSize v) => new(v); public static implicit operator StyleBackgroundSize(StyleKeyword k) => new(k);
+        public StyleBackgroundSize(BackgroundSize v) : this() { value = v; }
+        public static implicit operator StyleBackgroundSize(BackgroundSize v) => new(v);
     }
 
     /// <summary>The inline style (an interface in the engine). A value never set reads with keyword Null.</summary>
@@ -244,7 +241,7 @@ namespace UnityEngine.UIElements
         public float top => e.layout.y;
     }
 
-    public interface IEventHandler { void SendEvent(EventBase e); }
+    public interface IEventHandler { }
 
     public abstract class EventBase : IDisposable
     {
@@ -255,16 +252,10 @@ namespace UnityEngine.UIElements
         public void StopPropagation() => isPropagationStopped = true;
         public void Dispose() { }
     }
-    public abstract class EventBase<T> : EventBase where T : EventBase<T>, new()
-    {
-        public static T GetPooled() => new();
-    }
+    public abstract class EventBase<T> : EventBase where T : EventBase<T>, new() { }
     public delegate void EventCallback<in TEventType>(TEventType evt);
 
-    public interface IPointerEvent
-    {
-        int pointerId { get; } int button { get; } int pressedButtons { get; } Vector3 position { get; } Vector3 localPosition { get; } bool shiftKey { get; }
-    }
+    public interface IPointerEvent { int pressedButtons { get; } }
     /// <summary>position is in panel space; localPosition is worked out for the element handling the event.</summary>
     public abstract class PointerEventBase<T> : EventBase<T>, IPointerEvent where T : PointerEventBase<T>, new()
     {
@@ -468,7 +459,6 @@ namespace UnityEngine.UIElements
     public class Button : TextElement
     {
         public event Action clicked;
-        public Button() : this(null) { }
         public Button(Action clickEvent)
         {
             clicked += clickEvent;
@@ -483,7 +473,6 @@ namespace UnityEngine.UIElements
     public class ScrollView : VisualElement
     {
         readonly VisualElement content = new() { name = "unity-content-container" };
-        public ScrollView() : this(ScrollViewMode.Vertical) { }
         public ScrollView(ScrollViewMode mode) { this.mode = mode; hierarchy.Add(content); }
         public ScrollViewMode mode { get; set; }
         public override VisualElement contentContainer => content;
