@@ -31,15 +31,15 @@ public static partial class LevelTool
             {
                 case "--from":
                 case "--at":
-                    string at = value();
+                    string flag = args[i], at = value();
                     // A place that does not read as x,y,z is refused at once, naming the flag and
                     // the text given.
                     BlockPlace? place = Place(at);
                     // The hint after the colon is cut from the shared --from/--at message,
                     // starting at its word "like", so both errors give the same example.
-                    if (place is null) return Usage(args[i] + " takes a place as x,y,z in blocks, not '" + at + "': " +
+                    if (place is null) return Usage(flag + " takes a place as x,y,z in blocks, not '" + at + "': " +
                         "--from needs an --at for each: the place the picture is taken from and the place it looks at, each x,y,z in blocks, like: vellevan view --from 40,23,31 --at 40,22,40"[("--from needs an --at for each: the place the picture is taken from and the place it looks at, each x,y,z in blocks, like: vellevan view --from 40,23,31 --at 40,22,40".IndexOf("like", StringComparison.Ordinal))..]);
-                    (args[i] == "--from" ? taken : aimed).Add(place.Value);
+                    (flag == "--from" ? taken : aimed).Add(place.Value);
                     break;
                 case "--zone": { string name = value(); if (name is null) return Usage("--zone takes a zone's name: vellevan view --zone red_goal"); zones.Add(name); break; }
                 case "--spawn": { string name = value(); if (name is null) return Usage("--spawn takes a start's name: vellevan view --spawn red_spawn"); spawns.Add(name); break; }

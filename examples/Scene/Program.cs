@@ -8,8 +8,8 @@
 //   --press key@t[+h]    press a key (Key name: E, Escape, W...) or a mouse button (leftButton...), held h seconds (0.1)
 //   --look dx,dy@t       move the mouse by dx, dy pixels
 //   --type text@t        type text into the first shown text field, once one is shown
-//   --click text@t       click the shown text that starts with text (a button, a card), once it is shown
-//   --wait text@t        wait until a text that starts with text is shown
+//   --click text@t       click the shown text that is text, or else starts with it (a button, a card), once it is shown
+//   --wait text@t        wait until a text that is text, or else starts with it, is shown
 // It prints what the client did: its status, the lobby's step, joining, the world's size and the screen's texts.
 using System;
 using System.Collections.Generic;
@@ -131,7 +131,8 @@ static class Program
     static string Texts() => string.Join(" | ", Panels().OfType<TextElement>().Select(t => t.text?.Trim()).Where(t => !string.IsNullOrEmpty(t)));
 
     static TextElement Find(string text) => Panels().OfType<TextElement>()
-        .FirstOrDefault(x => x.text != null && x.text.Trim().StartsWith(text, StringComparison.OrdinalIgnoreCase));
+        .Where(x => x.text != null && x.text.Trim().StartsWith(text, StringComparison.OrdinalIgnoreCase))
+        .OrderBy(x => x.text.Trim().Length != text.Length).FirstOrDefault();
 
     /// <summary>Clicks the shown text (a button's own, or a text on a card): the click goes up from it, as a pointer's does.</summary>
     static bool Click(string text)

@@ -147,6 +147,18 @@ public class ToolTests : IDisposable
     }
 
     [Fact]
+    public void ViewPairsEachFromWithItsAtAndNamesTheLands()
+    {
+        var asked = Run("view", "--from", "1,10,1", "--at", "20,8,12", "--from", "5,10,5", "--at", "6,8,6", "--list");
+        Assert.Equal(0, asked.Code);
+        Assert.Contains("view-from-2.png\teye=5,10,5\tat=6,8,6", asked.Out);
+        File.WriteAllText(Game, "card { name = \"Lands\" }\nblocks { grass = { look = \"planks\" } }\n" +
+            "terrain { height = \"10\", ground = { \"grass\" }, regions = { dark_wood = { around = { 8, 8 }, radius = 6 } } }\n" +
+            "map { size = { 32, 32, 32 }, spawn { name = \"s\", at = { 16, 16 } } }\n");
+        Assert.Equal(0, Run("view", "--regions").Code);
+    }
+
+    [Fact]
     public void AnUnknownCommandExitsTwoWithTheUsage()
     {
         var run = Run("frobnicate");
