@@ -79,6 +79,8 @@ public static partial class LevelTool
         double budget = LookBudget();
         Directory.CreateDirectory(ShotsDir(id));
         string file = Path.Combine(ShotsDir(id), kind + ".txt");
+        // The game reads the pictures asked for from the file, a Shot.Line each, and writes there what it took.
+        File.WriteAllLines(file, shots.Select(s => s.Line));
         try
         {
             string port = null;

@@ -1,15 +1,20 @@
 using System;
 using System.Collections;
+using System.Globalization;
 using System.IO;
+using System.Linq;
+using Vellevan.Core;
 using UnityEngine;
 
 namespace Vellevan
 {
     /// <summary>
-    /// The -shots run: once the level is joined and its world drawn round the player, pictures
-    /// from the player's place looking north, east, south and west, and one from above, taken by
-    /// the player's camera with the map's labels. Each goes beside the file as a PNG, and the file
-    /// says what was taken, then "done" or "failed" and why. The game quits after.
+    /// The -shots run: the file lists the pictures the level tool asks for, one a line (its kind, the
+    /// picture's file, then its fields, tab-separated). Once the level is joined and its world drawn
+    /// round the player, each is taken by the player's camera with the map's labels and written as a
+    /// PNG to its file: a "view" from its eye= looking at its at=, with its fov=; a "body", "pose" or
+    /// "effect" from the side of an animal of its kind= where one stands, else of the player's place.
+    /// The file then says what was taken, then "done" or "failed" and why. The game quits after.
     /// </summary>
     public sealed class Shots : MonoBehaviour
     {
@@ -19,14 +24,9 @@ namespace Vellevan
         /// <summary>How long, at the most, it waits for the world round the player to be drawn.</summary>
         const float MostWaitForWorld = 120f;
 
-        static readonly (string Name, float Yaw, float Pitch, float Up)[] Views =
-        {
-            ("north", 0f, 10f, 0f), ("east", 90f, 10f, 0f), ("south", 180f, 10f, 0f), ("west", 270f, 10f, 0f),
-            ("above", 0f, 60f, Benchmark.Clearance),
-        };
-
         Game game;
         string file;
+        string[] asked;
 
         public bool Finished { get; private set; }
 
@@ -36,13 +36,13 @@ namespace Vellevan
             try
             {
                 file = Path.GetFullPath(output);
+                asked = File.ReadAllLines(file);
                 File.WriteAllText(file, "vellevan shots 1\n");
             }
             catch (Exception why) when (why is IOException || why is UnauthorizedAccessException
                                         || why is ArgumentException || why is NotSupportedException)
             {
-                file = null;
-                Finish(output + " cannot be written: " + why.Message);
+                Finish(output + " cannot be read and written: " + why.Message);
                 return;
             }
             Application.runInBackground = true;
@@ -68,11 +68,26 @@ namespace Vellevan
                 Finish("no camera on the player");
                 yield break;
             }
-            var at = SceneOrigin.ToWorld(camera.transform.position);
-            int w = Mathf.Max(1, Screen.width), h = Mathf.Max(1, Screen.height);
-            foreach (var (name, yaw, pitch, up) in Views)
+            var player = SceneOrigin.ToWorld(camera.transform.position);
+            foreach (var line in asked)
             {
-                game.player.HeldAt = new Pose(at + Vector3.up * up, Quaternion.Euler(pitch, yaw, 0f));
+                var parts = line.Split('\t');
+                var fields = parts.Skip(2).Select(f => f.Split('=')).ToDictionary(f => f[0], f => f.Length > 1 ? f[1] : "");
+                int w = Mathf.Max(1, Screen.width), h = Mathf.Max(1, Screen.height);
+                if (fields.TryGetValue("size", out var size))
+                {
+                    var sides = size.Split('x');
+                    (w, h) = (int.Parse(sides[0], CultureInfo.InvariantCulture), int.Parse(sides[1], CultureInfo.InvariantCulture));
+                }
+                Vector3 eye, at;
+                if (parts[0] == "view") (eye, at) = (Point(fields["eye"]), Point(fields["at"]));
+                else
+                {
+                    at = Subject(fields.TryGetValue("kind", out var kind) ? kind : null, player) + Vector3.up;
+                    eye = at + new Vector3(3f, 1f, 1f);
+                }
+                camera.fieldOfView = fields.TryGetValue("fov", out var fov) ? float.Parse(fov, CultureInfo.InvariantCulture) : 50f;
+                game.player.HeldAt = new Pose(eye, Quaternion.LookRotation(at - eye));
                 // The camera is put there in the frame's LateUpdate; the far view follows it the next.
                 yield return null;
                 yield return null;
@@ -84,20 +99,35 @@ namespace Vellevan
                     labels?.Over(pixels);
                     picture.SetPixels32(pixels);
                     picture.Apply();
-                    var path = Path.Combine(Path.GetDirectoryName(file), Path.GetFileNameWithoutExtension(file) + " " + name + ".png");
                     try
                     {
-                        File.WriteAllBytes(path, picture.EncodeToPNG());
-                        Say(string.Format("shot\t{0}\t{1} x {2}\t{3}", name, w, h, path));
+                        File.WriteAllBytes(parts[1], picture.EncodeToPNG());
+                        Say(string.Format("shot\t{0}\t{1} x {2}\t{3}", parts[0], w, h, parts[1]));
                     }
                     catch (Exception why) when (why is IOException || why is UnauthorizedAccessException)
                     {
-                        Say(string.Format("not taken\t{0}\t{1}", name, why.Message));
+                        Say(string.Format("not taken\t{0}\t{1}", parts[1], why.Message));
                     }
                     Destroy(picture);
                 }
             }
             Finish(null);
+        }
+
+        static Vector3 Point(string text)
+        {
+            var n = text.Split(',').Select(s => float.Parse(s, CultureInfo.InvariantCulture)).ToArray();
+            return new Vector3(n[0], n[1], n[2]);
+        }
+
+        /// <summary>Where an animal of the kind stands, in blocks; the player's place when none does.</summary>
+        Vector3 Subject(string kind, Vector3 player)
+        {
+            int index = kind != null ? game.Client.Defs.AnimalIndex(kind) : -1;
+            foreach (var animal in game.Client.Animals.Values)
+                if (index >= 0 && animal.State.Kind == index)
+                    return new Vector3(Fix.ToFloat(animal.State.X), Fix.ToFloat(animal.State.Y), Fix.ToFloat(animal.State.Z));
+            return player;
         }
 
         void Finish(string failure)

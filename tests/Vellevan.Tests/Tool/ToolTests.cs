@@ -135,6 +135,8 @@ public class ToolTests : IDisposable
         Assert.True(File.Exists(Path.Combine(Level, "animals", "dog.lua")));
         Assert.True(File.Exists(Path.Combine(Level, "textures", "skin_dog.png")));
         Assert.True(File.Exists(Path.Combine(Level, "textures", "grass.png")));
+        Assert.Equal(0, Run("kit", "add", "grip", "sword").Code);
+        Assert.True(File.Exists(Path.Combine(Level, "items", "sword_grip.lua")));
         // The level now names a picture it lacks and a kind of animal only the kit's chicken declares.
         File.Delete(Path.Combine(Level, "textures", "planks.png"));
         File.WriteAllText(Game, File.ReadAllText(Game).Replace("  spawn { name = \"red_spawn\"", "  animal { kind = \"chicken\", at = { 8, 12 } },\n  spawn { name = \"red_spawn\""));
@@ -156,6 +158,18 @@ public class ToolTests : IDisposable
             "terrain { height = \"10\", ground = { \"grass\" }, regions = { dark_wood = { around = { 8, 8 }, radius = 6 } } }\n" +
             "map { size = { 32, 32, 32 }, spawn { name = \"s\", at = { 16, 16 } } }\n");
         Assert.Equal(0, Run("view", "--regions").Code);
+    }
+
+    [Fact]
+    public void ViewHasTheHomesGameTakeThePictureItNames()
+    {
+        // The home's game is the client's start, built beside the tests' own build folder.
+        Directory.CreateDirectory(Path.Combine(home, ".tool"));
+        File.WriteAllText(Path.Combine(home, ".tool", "game.txt"), Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "Vellevan.Tests"), Path.Combine("examples", "Scene")), "Scene.dll"));
+        var view = Run("view", "--from", "1,10,1", "--at", "20,8,12", "--size", "640x360");
+        Assert.True(view.Code == 0, view.Out + view.Error);
+        Assert.Contains("view-from-1.png (view, 640 x 360)", view.Out);
+        Assert.True(File.Exists(Path.Combine(Level, ".look", "view-from-1.png")));
     }
 
     [Fact]
