@@ -554,15 +554,10 @@ public static partial class LevelTool
         return 0;
     }
 
-    // The letters Words draws, those a land's name is made of: five columns each, a column's lowest bit its top pixel.
-    static readonly byte[] GlyphColumns =
-    {
-        0x20, 0x54, 0x54, 0x54, 0x78, 0x7F, 0x48, 0x44, 0x44, 0x38, 0x38, 0x44, 0x44, 0x44, 0x20, 0x38, 0x44, 0x44, 0x48, 0x7F, 0x38, 0x54, 0x54, 0x54, 0x18, 0x08, 0x7E, 0x09, 0x01, 0x02, 0x0C, 0x52, 0x52, 0x52, 0x3E, 0x7F, 0x08, 0x04, 0x04, 0x78,
-        0x00, 0x44, 0x7D, 0x40, 0x00, 0x20, 0x40, 0x44, 0x3D, 0x00, 0x7F, 0x10, 0x28, 0x44, 0x00, 0x00, 0x41, 0x7F, 0x40, 0x00, 0x7C, 0x04, 0x18, 0x04, 0x78, 0x7C, 0x08, 0x04, 0x04, 0x78, 0x38, 0x44, 0x44, 0x44, 0x38, 0x7C, 0x14, 0x14, 0x14, 0x08,
-        0x08, 0x14, 0x14, 0x18, 0x7C, 0x7C, 0x08, 0x04, 0x04, 0x08, 0x48, 0x54, 0x54, 0x54, 0x20, 0x04, 0x3F, 0x44, 0x40, 0x20, 0x3C, 0x40, 0x40, 0x20, 0x7C, 0x1C, 0x20, 0x40, 0x20, 0x1C, 0x3C, 0x40, 0x30, 0x40, 0x3C, 0x44, 0x28, 0x10, 0x28, 0x44,
-        0x0C, 0x50, 0x50, 0x50, 0x3C, 0x44, 0x64, 0x54, 0x4C, 0x44, 0x3E, 0x51, 0x49, 0x45, 0x3E, 0x00, 0x42, 0x7F, 0x40, 0x00, 0x42, 0x61, 0x51, 0x49, 0x46, 0x21, 0x41, 0x45, 0x4B, 0x31, 0x18, 0x14, 0x12, 0x7F, 0x10, 0x27, 0x45, 0x45, 0x45, 0x39,
-        0x3C, 0x4A, 0x49, 0x49, 0x30, 0x01, 0x71, 0x09, 0x05, 0x03, 0x36, 0x49, 0x49, 0x49, 0x36, 0x06, 0x49, 0x49, 0x29, 0x1E, 0x40, 0x40, 0x40, 0x40, 0x40,
-    };
+    // The letters Words draws, those a land's name is made of: five columns each, a byte in two hex digits, its lowest bit the top pixel.
+    static readonly byte[] GlyphColumns = Convert.FromHexString(
+        "20545454787F484444383844444420384444487F3854545418087E0901020C5252523E7F0804047800447D40002040443D007F1028440000417F40007C041804787C0804047838444444387C14141408081414187C7C080404084854545420043F444020"
+        + "3C4040207C1C2040201C3C4030403C44281028440C5050503C4464544C443E5149453E00427F400042615149462141454B311814127F1027454545393C4A49493001710905033649494936064949291E4040404040");
     // Each letter as Words reads it: seven rows of five, top first, 1 where a pixel is lit.
     static readonly Dictionary<char, string> Glyphs = Enumerable.Range(0, 37).ToDictionary(i => "abcdefghijklmnopqrstuvwxyz0123456789_"[i], i => string.Join(",",
         Enumerable.Range(0, 7).Select(y => string.Concat(Enumerable.Range(0, 5).Select(x => (GlyphColumns[i * 5 + x] >> y & 1) == 1 ? '1' : '0')))));
@@ -689,15 +684,15 @@ public static partial class LevelTool
         return value;
     }
 
-    /// <summary>A GET on the backend as the signed-in account, the token in the Authorization
+    /// <summary>A GET on the backend as the signed-in account (a POST of a JSON body, given one), the token in the Authorization
     /// header: the status and the JSON document it answered, or 0 and nothing where the backend
     /// could not be reached.</summary>
-    static (int code, Dictionary<string, object> document) AsPlayer(SignIn s, string path)
+    static (int code, Dictionary<string, object> document) AsPlayer(SignIn s, string path, string body = null)
     {
         try
         {
-            using var client = new HttpClient { Timeout = WalletWait };
-            using var request = new HttpRequestMessage(HttpMethod.Get, s.Backend + path);
+            using var client = new HttpClient { Timeout = body == null ? WalletWait : MakeWait };
+            using var request = new HttpRequestMessage(body == null ? HttpMethod.Get : HttpMethod.Post, s.Backend + path) { Content = body == null ? null : new StringContent(body, System.Text.Encoding.UTF8, "application/json") };
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", s.Token);
             // The request is synchronous. Any failure, a timeout included, falls to the outer
             // catch and gives status 0.

@@ -1,12 +1,5 @@
-using System;
-using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
-using System.Linq;
-using System.Net.Http;
-using System.Net.Http.Headers;
 using System.Text;
-using System.Threading.Tasks;
 using Vellevan.Core;
 
 /// <summary>The workshop's account on the backend: who it is, its wallet, and things made paid from it.</summary>
@@ -99,7 +92,7 @@ public static partial class LevelTool
             return Usage($"--seconds takes {Num(least)} to {Num(most)} for a {kind}, not '{text}'");
         string lyrics = given.TryGetValue("--lyrics", out var words) ? words : given.TryGetValue("--lyrics-file", out var from) ? File.ReadAllText(from) : null;
         if (kind == "song" && string.IsNullOrWhiteSpace(lyrics)) return Usage("a song needs its words: --lyrics \"...\" or --lyrics-file words.txt");
-        if (given.ContainsKey("--tall") && (given.ContainsKey("--wide") || given.ContainsKey("--square")) || given.ContainsKey("--wide") && given.ContainsKey("--square"))
+        if (new[] { "--wide", "--tall", "--square" }.Count(given.ContainsKey) > 1)
             return Usage("a picture is one shape: --wide, --tall or --square");
         string id = Level(level);
         string folder = Path.Combine(LevelDir(id), kind == "picture" ? "textures" : video ? "videos" : "sounds");
@@ -116,7 +109,7 @@ public static partial class LevelTool
         foreach (var flag in given.Keys.Where(f => f is not "--seconds" and not "--lyrics" and not "--lyrics-file"))
             body.Append(',').Append(Json.Quote(flag.Substring(2))).Append(":true");
         Console.WriteLine($"asking the backend to make the {kind} {name} (this may take some minutes) ...");
-        var (status, made) = Posted(s, "/make/" + kind, body.Append('}').ToString());
+        var (status, made) = AsPlayer(s, "/make/" + kind, body.Append('}').ToString());
         if (status != 200) return Refused(s, status, made);
         var ending = JsonText(made, "ending");
         if (!(video ? ending == ".mp4" : kind == "picture" ? ending == ".png" : SoundEndings.Contains(ending)))
@@ -128,22 +121,5 @@ public static partial class LevelTool
         File.WriteAllBytes(file, bytes);
         Console.WriteLine($"{id}: made {file} ({Math.Max(1, bytes.Length / 1024)} KB); it cost {Money(JsonMicro(made, "costMicrocents", "costCents"))} dollars from the wallet");
         return 0;
-    }
-
-    /// <summary>A POST of a JSON body on the backend as the signed-in account: the status and the JSON document it answered, or 0 and nothing.</summary>
-    static (int code, Dictionary<string, object> document) Posted(SignIn s, string path, string body)
-    {
-        try
-        {
-            using var client = new HttpClient { Timeout = MakeWait };
-            using var request = new HttpRequestMessage(HttpMethod.Post, s.Backend + path) { Content = new StringContent(body, Encoding.UTF8, "application/json") };
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", s.Token);
-            using var response = client.Send(request);
-            string text = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
-            Dictionary<string, object> document = null;
-            try { document = Json.Parse(text) as Dictionary<string, object>; } catch (FormatException) { }
-            return ((int)response.StatusCode, document);
-        }
-        catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException) { return (0, null); }
     }
 }

@@ -1,7 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using Vellevan.Scripting;
 
 /// <summary>The guide: its subjects (guide/subjects.txt, one page each), and which of them explains a name.</summary>

@@ -1,9 +1,4 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Text.RegularExpressions;
-using System.Threading;
 using Vellevan.Core;
 using Vellevan.Drawing;
 using Vellevan.Scripting;
@@ -25,10 +20,7 @@ public static partial class LevelTool
         string text = File.ReadAllText(file), trial = KitPieces.Trial(name, PieceKinds(name, text, LevelDir(id)));
         var source = LevelSource.Of(trial);
         source.Pieces.Add(new LevelSource.File { Path = "animals/" + name + ".lua", Text = text });
-        GameCheck.Result result = null;
-        var thread = new Thread(() => result = GameCheck.Check("piece-" + name, trial, LevelFolder.Anything(LevelDir(id)), source), 16 * 1024 * 1024);
-        thread.Start();
-        thread.Join();
+        var result = RunCheck("piece-" + name, trial, LevelFolder.Anything(LevelDir(id)), source);
         Report("animals/" + name + ".lua", result, false);
         return result.Ok ? 0 : 1;
     }

@@ -1,10 +1,5 @@
-using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
-using System.IO;
-using System.Linq;
-using System.Threading;
 using Vellevan.Core;
 
 /// <summary>Pictures the game takes: a dev server with the level opened to be looked at, and the game joining it in its -shots run.</summary>

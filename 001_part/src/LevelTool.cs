@@ -748,10 +748,10 @@ public static partial class LevelTool
     /// The check runs on its own thread with a 16 MiB stack, and this call blocks until it ends.
     /// Its result is returned as it was left by that thread.
     /// </summary>
-    static GameCheck.Result RunCheck(string id, string text, LevelFolder folder)
+    static GameCheck.Result RunCheck(string id, string text, LevelFolder folder, LevelSource source = null)
     {
         GameCheck.Result result = null;
-        var thread = new Thread(() => result = GameCheck.Check(id, text, folder, (LevelSource)null), 16 * 1024 * 1024);
+        var thread = new Thread(() => result = GameCheck.Check(id, text, folder, source), 16 * 1024 * 1024);
         thread.Start();
         thread.Join();
         return result;

@@ -1,6 +1,4 @@
-using System;
 using System.Net.WebSockets;
-using System.Threading;
 
 namespace Vellevan.Server
 {
@@ -27,8 +25,7 @@ namespace Vellevan.Server
             lock (sendLock) socket = ws;
             problem = null;
             log.Info($"hub: connected to {uri.Host}");
-            string why = stopping ? "stopping" : null;
-            if (why == null && !Send(Hello())) why = "the hello could not be sent";
+            string why = stopping ? "stopping" : !Send(Hello()) ? "the hello could not be sent" : null;
             if (why == null)
                 using (new Timer(_ => Ping(ws), null, PingEvery, PingEvery))
                     why = Read(ws);

@@ -367,7 +367,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
         var d = a.Def;
         // In a lazy world with players present, a frozen, uncarried animal is treated as still, so
         // it shows speed 0.
-        var still = d.Still || (World.Lazy && sessions.Count > 0 && a.Carrier == null && LifeOf(a) == (int)Life.Asleep);
+        var still = d.Still || (World.Lazy && sessions.Count > 0 && a.Carrier == null && LifeOf(a) == 2);
         var situation = BodyStates.SituationOf(
             onSomeone: a.Carrier != null,
             asleep: a.Asleep,

@@ -277,7 +277,7 @@ namespace Vellevan.Server
             // A bow scales its draw time by attack speed, but a sling passes 0 instead. The 15L
             // product is done in long to avoid overflow. For example, Drawn 10 of 20 ticks shows
             // 15*10/20 = 7, and past full draw it stays at 15.
-            if (held != null && (held.Kind == ItemKind.Bow || held.Kind == ItemKind.Bow) && st.Drawn > 0)
+            if (held != null && held.Kind == ItemKind.Bow && st.Drawn > 0)
                 return (int)Math.Min(15, 15L * st.Drawn / Weapons.Ticks(held.DrawMs, TickRate,
                     held.Kind == ItemKind.Bow ? st.AttackSpeed : 0));
             // A melee windup shows only for a weapon that draws. Otherwise it is 0.

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using Vellevan.Core;
 using Vellevan.Net;
 

@@ -617,8 +617,8 @@ namespace Vellevan.Server
             var already = a.Told && a.Move == move && a.ToPlayer == who && a.ToAnimal == other;
             // Repeating the same order does not reset the path. For Goto, Y is ignored when
             // comparing.
-            if (already && nothing && (move == AnimalMove.Go || move == AnimalMove.Go))
-                already = a.ToX == aim.X && a.ToZ == aim.Z && (move == AnimalMove.Go || a.ToY == aim.Y);
+            if (already && nothing && move == AnimalMove.Go)
+                already = a.ToX == aim.X && a.ToZ == aim.Z;
             if (already && move == AnimalMove.Wander)
                 already = a.HomeRadius == amount && (amount == 0 || a.HomeX == aim.X && a.HomeZ == aim.Z);
             // any move but stop wakes the animal first

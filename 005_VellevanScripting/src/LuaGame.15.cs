@@ -604,86 +604,49 @@ public sealed partial class LuaGame: Mod, ISiteMaker, ISiteRules
     private void PlayerLanguage()
         // The player's methods: what a script does to the player it points at.
     {
+        var pc = new PlayerCalls { game = this };
         var m = new Dictionary<string, LuaValue>
         {
-            ["spawn"] = Method("spawn", "p:spawn(\"red_spawn\")", (ctx, p) =>
-            {
-                var at = SpawnOf(Name(ctx, 1, "p:spawn needs the name of a spawn on the map, like p:spawn(\"red_spawn\")"));
-                double after = OptionalNumber(ctx, 2, "p:spawn(name, after): after is the seconds to wait, like p:spawn(\"red_spawn\", 2)");
-                Engine("p:spawn", () => p.Player.Spawn(at, after));
-            }),
-            ["freeze"] = Method("freeze", "p:freeze(3)", Calls.Instance.Freeze),
+            ["spawn"] = Method("spawn", "p:spawn(\"red_spawn\")", pc.Spawn),
+            ["freeze"] =
+                Method("freeze", "p:freeze(3)", Calls.Instance.Freeze),
             ["speed"] = Method("speed", "p:speed(1.5)", Calls.Instance.Speed),
             ["jump"] = Method("jump", "p:jump(2)", Calls.Instance.Jump),
             ["reach"] = Method("reach", "p:reach(1.5)", Calls.Instance.Reach),
             ["out"] = Method("out", "p:out()", Calls.Instance.PutOut),
             ["tell"] = Method("tell", "p:tell(\"hello\")",
-                (ctx, p) => { var text = TextFrom(ctx, 1, "p:tell"); Engine("p:tell", () => p.Player.Tell(text)); }),
+                pc.Tell),
             ["equip"] = Method("equip", "p:equip(\"fighter\")",
-                (ctx, p) => { var kit = DefOf(Name(ctx, 1, "p:equip needs a kit's name, like p:equip(\"fighter\")"), "p:equip"); Engine("p:equip", () => p.Player.Equip(kit)); }),
-            ["give"] = Method("give", "p:give(\"planks\", 16)", (ctx, p) =>
-                { var item = Item(ctx, "p:give"); int n = HowMany(ctx, "p:give(item, n)", 1); Engine("p:give", () => p.Player.Give(item, n)); }),
+                pc.Equip),
+            ["give"] = Method("give", "p:give(\"planks\", 16)", pc.Give),
             ["hurt"] = Method("hurt", "p:hurt(2)", Calls.Instance.Hurt),
             ["heal"] = Method("heal", "p:heal(2)", Calls.Instance.Heal),
-            ["set_max_health"] = Method("set_max_health", "p:set_max_health(30)", Calls.Instance.SetMaxHealth),
-            ["count"] = Method("count", "p:count(\"coin\")", (ctx, p) =>
-            {
-                int counter = CounterNamed(Name(ctx, 1, "p:count(name, add) needs a counter's name, like p:count(\"coin\") or p:count(\"coin\", 1)"), "p:count");
-                if (!ctx.HasArgument(2) || ctx.GetArgument(2).Type == LuaValueType.Nil) return (double)p.Player.Count(counter);
-                int add = HowMany(ctx, "p:count(name, add)", 0), now = 0;
-                Engine("p:count", () => now = p.Player.AddCount(counter, add));
-                return (double)now;
-            }),
+            ["set_max_health"] = Method("set_max_health", "p:set_max_health(30)",
+                Calls.Instance.SetMaxHealth),
+            ["count"] = Method("count", "p:count(\"coin\")",
+                pc.Count),
             ["menu"] = Method("menu", "p:menu(\"shop\")",
-                (ctx, p) => { int menu = MenuNamed(Name(ctx, 1, "p:menu(name) needs a menu's name, like p:menu(\"shop\")"), "p:menu"); Engine("p:menu", () => p.Player.OpenMenu(menu)); }),
-            ["carry"] = Method("carry", "p:carry(\"crown\")", (ctx, p) => { int kind = ItemOf(ctx, "p:carry"); Engine("p:carry", () => p.Player.Carry(kind)); }),
-            ["wear"] = Method("wear", "p:wear(\"chain\")", (ctx, p) => { var item = Item(ctx, "p:wear"); Engine("p:wear", () => p.Player.Wear(item)); }),
+                pc.Menu),
+            ["carry"] = Method("carry", "p:carry(\"crown\")", pc.Carry),
+            ["wear"] = Method("wear", "p:wear(\"chain\")", pc.Wear),
             ["set"] = Method("set", "p:set(\"damage\", 1.25)", SetNumber),
-            ["travel"] = Method("travel", "p:travel(\"deep_halls\")", (ctx, p) =>
-            {
-                string world = Name(ctx, 1, "p:travel(world) names the world to go into, like p:travel(\"deep_halls\"): a world of the level's own, or \"main\" for game.lua's map");
-                string spawn = ctx.HasArgument(2) && ctx.GetArgument(2).Type == LuaValueType.String ? ctx.GetArgument<string>(2) : null;
-                if (world != "main" && !WorldNames.Contains(world))
-                    throw new ScriptFail($"p:travel(\"{world}\"): the level has no such world: it has \"main\" (game.lua's map){(WorldNames.Count > 0 ? " and " + Words.List(WorldNames) + Words.Suggest(world, WorldNames) : "")}");
-                Engine("p:travel", () => { if (p.Player.Travel(world, spawn) is { } said) throw new ScriptFail($"p:travel(\"{world}\"): {said}"); });
-            }),
-            ["move"] = Method("move", "p:move(place)", (ctx, p) =>
-            {
-                var (x, y, z) = Place(ctx.HasArgument(1) ? ctx.GetArgument(1) : LuaValue.Nil, "p:move");
-                Within(x, y, z, "p:move");
-                Engine("p:move", () => p.Player.Move(x, y, z));
-            }),
-            ["add"] = Method("add", "p:add(\"strength\", 1)", (ctx, p) =>
-                { string name = AttributeName(ctx, "p:add"); double x = Number(ctx, 2, "p:add(name, x): x is how much to add, like p:add(\"strength\", 1)"); Engine("p:add", () => p.Player.ChangeAttribute(name, x, false)); }),
-            ["set_attribute"] = Method("set_attribute", "p:set_attribute(\"strength\", 12)", (ctx, p) =>
-                { string name = AttributeName(ctx, "p:set_attribute"); double x = Number(ctx, 2, "p:set_attribute(name, x): x is what it is now, like p:set_attribute(\"strength\", 12)"); Engine("p:set_attribute", () => p.Player.ChangeAttribute(name, x, true)); }),
-            ["attribute"] = Method("attribute", "p:attribute(\"strength\")", (ctx, p) =>
-            {
-                string name = AttributeName(ctx, "p:attribute");
-                if (!ctx.HasArgument(2) || ctx.GetArgument(2).Type == LuaValueType.Nil) return p.Player.Attribute(name);
-                double x = Number(ctx, 2, "p:attribute(name, x, seconds): x is what is added for a time");
-                double seconds = Number(ctx, 3, "p:attribute(name, x, seconds): seconds is how long, like p:attribute(\"strength\", 5, 30)");
-                if (!(seconds > 0) || !(seconds <= 3600)) throw new ScriptFail("p:attribute(name, x, seconds): seconds is more than 0 and at most 3600, not " + Fields.Show(seconds));
-                Engine("p:attribute", () => p.Player.AttributeFor(name, x, seconds));
-                return LuaValue.Nil;
-            }),
-            ["points"] = Method("points", "p:points(5)", (ctx, p) =>
-            {
-                if (!ctx.HasArgument(1) || ctx.GetArgument(1).Type == LuaValueType.Nil) return (double)p.Player.Points;
-                double n = Number(ctx, 1, "p:points(n): n is how many points to give, like p:points(5)");
-                if (n != Math.Floor(n) || Math.Abs(n) > 1000) throw new ScriptFail("p:points(n): n is a whole number of points, at most 1000 either way, like p:points(5); not " + Fields.Show(n));
-                if (!match.Defs.Attributes.Sheet) throw new ScriptFail("p:points gives points to spend on the character sheet, and the level has none: say rules { character_sheet = true } (with attributes { ... })");
-                Engine("p:points", () => p.Player.GivePoints((int)n));
-                return LuaValue.Nil;
-            }),
-            ["become"] = Method("become", "p:become(\"ninja\")", (ctx, p) =>
-                { string name = DefOf(Name(ctx, 1, "p:become needs a character's name, like p:become(\"ninja\")"), "p:become"); bool became = false; Engine("p:become", () => became = p.Player.Become(name)); return became; }),
-            ["refill"] = Method("refill", "p:refill(\"fighter\")",
-                (ctx, p) => { var kit = DefOf(Name(ctx, 1, "p:refill needs a kit's name, like p:refill(\"fighter\")"), "p:refill"); Engine("p:refill", () => p.Player.Refill(kit)); }),
+            ["travel"] = Method("travel", "p:travel(\"deep_halls\")",
+                pc.Travel),
+            ["move"] = Method("move", "p:move(place)", pc.Move),
+            ["add"] = Method("add", "p:add(\"strength\", 1)",
+                pc.Add),
+            ["set_attribute"] = Method("set_attribute", "p:set_attribute(\"strength\", 12)",
+                pc.SetAttribute),
+            ["attribute"] = Method("attribute", "p:attribute(\"strength\")",
+                pc.Attribute),
+            ["points"] = Method("points", "p:points(5)", pc.Points),
+            ["become"] = Method("become", "p:become(\"ninja\")",
+                pc.Become),
+            ["refill"] = Method("refill", "p:refill(\"fighter\")", pc.Refill),
             ["pick_up"] = Method("pick_up", "p:pick_up(a)", Calls.Instance.PickUp),
-            ["put_down"] = Method("put_down", "p:put_down()", PutDown),
-            ["push"] = Method("push", "p:push(a, 12)", Push),
-            ["take"] = Method("take", "p:take(\"planks\")", Take),
+            ["put_down"] = Method("put_down", "p:put_down()", pc.PutDown),
+            ["push"] = Method("push", "p:push(a, 12)", pc.Push),
+            ["take"] = Method("take", "p:take(\"planks\")", pc.Take),
         };
 
         CraftMethods(m);
@@ -718,7 +681,7 @@ public sealed partial class LuaGame: Mod, ISiteMaker, ISiteRules
                 return new ValueTask<int>(ctx.Return(f));
             }
             // The player's own fields come next: p.team, p.health and the rest of PlayerFields.
-            if (name != null && Array.IndexOf(PlayerFields, name) >= 0) return new ValueTask<int>(ctx.Return(PlayerField(lp, name)));
+            if (name != null && Array.IndexOf(PlayerFields, name) >= 0) return new PlayerIndex { brk = this }.Index(ctx, default);
 
             // Any other key falls through to the player's own Data table, which survives a rejoin
             // by name.

@@ -121,7 +121,7 @@ namespace Vellevan.Scripting
 
         private void PlatformPiece()
         {
-            api[new LuaValue("platform")] = PieceMaker("platform", PlatformPieceFields, ReadPlatformPath, false);
+            api[new LuaValue("platform")] = PieceMaker("platform", PlatformPieceFields, ReadPlatform, false);
         }
 
         // The path is 1 to 7 places, each { dx, dy, dz } in whole blocks from

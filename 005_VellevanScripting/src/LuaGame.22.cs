@@ -113,7 +113,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
 			{
 				Name = state.Name,
 				Of = !saysHover && (state.Of & lifted) != 0 ? state.Of | hover : state.Of,
-				Moves = Array.ConvertAll(state.Moves, name => MoveIndex(defs, name)),
+				Moves = Array.ConvertAll(state.Moves, defs.MoveOwn),
 				When = state.When.ConvertAll(t => TestOf(defs, t)).ToArray(),
 				Strength = TestOf(defs, state.Strength),
 				Priority = state.Priority,
@@ -123,12 +123,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
 
 		// Of is a bit mask: a state says hover when it shares the hover bit.
 		static bool SaysHover(PlayerStateDecl s, int hover) => (s.Of & hover) != 0;
-		static int MoveIndex(Definitions defs, string name) => defs.Moves.FindIndex(m => m.Name == name);
-		static PlayerTest TestOf(Definitions defs, PlayerTestDecl t) => t == null ? default : new PlayerTest
-		{
-			Kind = t.Kind, Lo = (float)t.Lo, Hi = (float)t.Hi,
-			Word = t.Kind == PlayerMeasure.Condition ? defs.PlayerConditions.IndexOf(t.Word) : t.Kind == PlayerMeasure.Holding ? defs.Item(t.Word)?.Id ?? 0 : 0,
-		};
+		static PlayerTest TestOf(Definitions defs, PlayerTestDecl t) => new PlayerStateReader { defs = defs }.Test(t);
 	}
 
 	private void ConditionMethods(Dictionary<string, LuaValue> methods)

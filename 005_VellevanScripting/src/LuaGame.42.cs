@@ -92,7 +92,7 @@ public sealed partial class LuaGame : Vellevan.Api.Mod, Vellevan.Api.ISiteMaker,
         public ItemDecl item;
 
         internal bool IsCurveBlock(BlockDecl b) {
-            return b.Name == item.Block && b.Shape == BlockShape.Curve;
+            return b.Name == item.Block && b.Shape == BlockShape.Cube;
         }
 
         internal bool IsAmmo(ItemDecl x) {
@@ -211,7 +211,7 @@ public sealed partial class LuaGame : Vellevan.Api.Mod, Vellevan.Api.ISiteMaker,
 
     // ---- players and what they are doing ---------------------------------
 
-    sealed partial class PlayerMethods {
+    sealed partial class PlayerCalls {
         public LuaGame game;
         public Dictionary<string, LuaValue> methods;
         public Func<string, bool> isKit, isRefillKit;
@@ -227,9 +227,8 @@ public sealed partial class LuaGame : Vellevan.Api.Mod, Vellevan.Api.ISiteMaker,
             // when after is also wrong.
             double after = LuaGame.OptionalNumber(ctx, 2,
                 "p:spawn(name, after): after is the seconds to wait, like p:spawn(\"red_spawn\", 2)");
-            // FindSpawn fills spawn by ref; the default value is what it starts from, and it is
-            // passed on by ref to Player.Spawn.
-            if (!game.match.Map.FindSpawn(name, ref spawn)) {
+            // FindSpawn fills spawn, which is passed on to Player.Spawn.
+            if (!game.match.Map.FindSpawn(name, out spawn)) {
                 var names = new List<string>();
                 // Spawns with no name are left out of the suggestions, since they cannot be asked
                 // for by name.
@@ -239,7 +238,7 @@ public sealed partial class LuaGame : Vellevan.Api.Mod, Vellevan.Api.ISiteMaker,
                 throw new ScriptFail("p:spawn: the map has no spawn named \"" + name + "\"" +
                     Words.Suggest(name, names) + "; its spawns are " + Words.List(names), 0);
             }
-            LuaGame.Engine("p:spawn", () => p.Player.Spawn(ref spawn, after));
+            LuaGame.Engine("p:spawn", () => p.Player.Spawn(in spawn, after));
         }
 
         internal void Tell(LuaFunctionExecutionContext ctx, LuaPlayer p) {

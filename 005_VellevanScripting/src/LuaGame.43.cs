@@ -540,7 +540,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         }
     }
 
-    private sealed class BlockNamed
+    private sealed class BlockCalled
     {
         public string name;
 
@@ -610,7 +610,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         }
     }
 
-    private sealed class PartMoves
+    private sealed class PartMovesOf
     {
         public MoveTrack t;
 
@@ -714,7 +714,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
             PlayerTest test = new() { Kind = t.Kind, Lo = (float)t.Lo, Hi = double.IsPositiveInfinity(t.Hi) ? float.PositiveInfinity : (float)t.Hi };
             if (t.Kind == PlayerMeasure.Condition)
                 test.Word = defs.PlayerConditions.IndexOf(t.Word);
-            else if (t.Kind == PlayerMeasure.Item)
+            else if (t.Kind == PlayerMeasure.Holding)
                 test.Word = defs.Item(t.Word)?.Id ?? 0;
             return test;
         }

@@ -157,53 +157,11 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
     /// <summary>A platform value's methods and fields, built the first time a script sees a platform.</summary>
     void PlatformLanguage()
     {
-        var methods = new Dictionary<string, LuaValue>
-        {
-            ["stop"] = new LuaFunction("stop", (ctx, ct) =>
-            {
-                var h = PlatformSelf(ctx, "stop", "platform(\"lift\"):stop()");
-                Engine("platform:stop", () => match.StopPlatform(h.Platform));
-                return new(ctx.Return());
-            }),
-            ["start"] = new LuaFunction("start", (ctx, ct) =>
-            {
-                var h = PlatformSelf(ctx, "start", "platform(\"lift\"):start()");
-                Engine("platform:start", () => match.StartPlatform(h.Platform));
-                return new(ctx.Return());
-            }),
-            ["send"] = new LuaFunction("send", (ctx, ct) =>
-            {
-                var h = PlatformSelf(ctx, "send", "platform(\"lift\"):send(1)");
-                int stops = h.Platform.Stops;
-                var given = Argument(ctx, 1);
-                if (!Fields.Whole(given, out int stop) || stop < 0 || stop >= stops)
-                    throw new ScriptFail($"platform:send(stop): stop is 0 (where it was built) to {stops - 1} (the last place of its path), like platform(\"{h.Platform.Name}\"):send(1); not {Fields.Show(given)}", 0);
-                Engine("platform:send", () => match.SendPlatform(h.Platform, stop));
-                return new(ctx.Return());
-            }),
-        };
-        platformMeta["__index"] = new LuaFunction("platform", (ctx, ct) =>
-        {
-            var platform = ctx.GetArgument<LuaMovingPlatform>(0).Platform;
-            var key = Argument(ctx, 1);
-            string name = key.Type == LuaValueType.String ? key.Read<string>() : Fields.Show(key);
-            if (name is "at" or "moving" or "resting") InMatch("platform." + name);
-            switch (name)
-            {
-                case "name": return new(ctx.Return(ShownPlace(platform.Name)));
-                case "at":
-                    var (x, y, z) = platform.BlocksAt(match.Tick);
-                    var at = new LuaTable(0, 3);
-                    at["x"] = Math.Round(x, 4); at["y"] = Math.Round(y, 4); at["z"] = Math.Round(z, 4);
-                    return new(ctx.Return(at));
-                case "moving": return new(ctx.Return(platform.MovingAt(match.Tick)));
-                case "resting":
-                    int resting = platform.StopAt(match.Tick);
-                    return new(ctx.Return(resting < 0 ? LuaValue.Nil : (LuaValue)(double)resting));
-            }
-            if (methods.TryGetValue(name, out var method)) return new(ctx.Return(method));
-            throw new ScriptFail($"a platform has no '{name}'{Words.Suggest(name, Join(PlatformFields, PlatformMethods))}. A platform has {Words.List(PlatformFields)}, and platform:{string.Join(", platform:", PlatformMethods)}", 0);
-        });
+        var calls = new PlatformCalls { game = this, methods = new() };
+        calls.methods["stop"] = new LuaFunction("stop", calls.Stop);
+        calls.methods["start"] = new LuaFunction("start", calls.Start);
+        calls.methods["send"] = new LuaFunction("send", calls.Send);
+        platformMeta["__index"] = new LuaFunction("platform", calls.Index);
         platformMeta["__newindex"] = new LuaFunction("platform=", (ctx, ct) =>
             throw new ScriptFail("a platform's fields cannot be set: move it with platform:send(stop), platform:stop() and platform:start()", 0));
         platformMeta["__metatable"] = "locked";

@@ -277,38 +277,14 @@ namespace Vellevan.Scripting
                 x.Air = ReadMood(new Fields(this, air, "terrain.underground.air", "terrain", line, ug.PathTo("air"), "The underground's air", RegionAirFields, false), "terrain.underground.air");
             return x;
 
-            // Each entry of a list, at most 16: its own fields, where it is, and the block it names first.
-            IEnumerable<(Fields, string, string)> Items(string field, string[] allowed, string like)
-            {
-                var list = ug.Table(field);
-                if (list == null) yield break;
-                var fs = new Fields(this, list, "terrain.underground." + field, "terrain", line, ug.PathTo(field), "", new string[0], true);
-                if (fs.List.Count > 16) throw ug.Fail("terrain.underground." + field + ": at most 16", field);
-                for (int i = 0; i < fs.List.Count; i++)
-                {
-                    string at = "terrain.underground." + field + "[" + (i + 1) + "]";
-                    if (fs.List[i].Type != LuaValueType.Table) throw fs.Fail(at + " must be like " + like + "; not " + Fields.Show(fs.List[i]), i + 1);
-                    var e = new Fields(this, fs.List[i].Read<Lua.LuaTable>(), at, "terrain", line, fs.PathTo(i + 1), "", allowed, true);
-                    if (e.List.Count != 1 || e.List[0].Type != LuaValueType.String) throw e.Fail(at + " names one block first, like " + like);
-                    yield return (e, at, e.List[0].Read<string>());
-                }
-            }
+            IEnumerable<(Fields, string, string)> Items(string field, string[] allowed, string like) => new UndergroundReader { f = ug, game = this, line = line }.Entries(field, allowed, like);
             CaveFace Face(Fields e, string at, string fallback)
             {
                 string on = e.Text("on", fallback);
                 if (on != "floor" && on != "ceiling") throw e.Fail($"{at}.on is \"floor\" or \"ceiling\", not \"{on}\"", "on");
                 return on == "floor" ? CaveFace.Floor : CaveFace.Ceiling;
             }
-            // A where formula is checked here and kept as its text.
-            string WhereText(Fields e, string at)
-            {
-                string where = e.Text("where");
-                if (where == null) return null;
-                var formula = TerrainFormula.Parse(where, d.Seed, MostSide, MostSide, out string said, withWhere);
-                if (formula == null) throw e.Fail(at + ".where: " + said, "where");
-                if (System.Array.IndexOf(formula.PartsUsed, partNames.Count + 4) >= 0) throw e.Fail(at + ".where cannot read shade: the shade comes from what grows on the surface", "where");
-                return where;
-            }
+            string WhereText(Fields e, string at) => new UndergroundReader { d = d, caveNames = withWhere, partNames = partNames }.Where(e, at);
         }
 
         // Everything the underground names is a kind of the level's blocks, and its shape rules hold: what sets a hollow's floor and roof is a solid block, what is in a vein is in the rock, what fills a part of the caves is a liquid, and what grows in a chamber is a plant.
@@ -327,9 +303,8 @@ namespace Vellevan.Scripting
             foreach (var ore in u.Ores)
             {
                 var b = Of(ore.Block, "terrain.underground.ores");
-                // An ore's block has to be solid and shaped as a layer or a plain block; && binds
-                // tighter than ||, so either shape passes when solid.
-                if (b != null && (!b.Solid || b.Shape != BlockShape.Cube && b.Shape != BlockShape.Cube))
+                // An ore's block has to be solid and shaped as a plain block.
+                if (b != null && (!b.Solid || b.Shape != BlockShape.Cube))
                     throw new ScriptFail($"terrain.underground.ores: an ore lies in the rock, a solid block, and \"{ore.Block}\" is not one", d.Line);
             }
             foreach (var fill in u.Fills)

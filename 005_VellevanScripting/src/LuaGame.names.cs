@@ -37,6 +37,7 @@ public sealed unsafe partial class LuaGame:Mod,ISiteMaker,ISiteRules
 		// Each keep counts as two zones, because it names a goal zone and a keep zone for its
 		// team.
 		int zonesInAll=map.Pieces.FindAll(p=>p.Kind=="zone").Count+2*map.Pieces.FindAll(p=>p.Kind=="keep").Count;
+		var checks=new PieceChecks{game=this,zonesInAll=zonesInAll,map=map,teamIds=teamIds,zoneNames=zoneNames,markNames=markNames,keeperNames=keeperNames,labelNames=labelNames,screenNames=screenNames,generatorNames=generatorNames};
 		// Structures and sites are checked before the pieces that place them.
 		CheckStructures(Inside,Shaped);
 		CheckSites(Inside,Shaped);
@@ -257,47 +258,13 @@ public sealed unsafe partial class LuaGame:Mod,ISiteMaker,ISiteRules
 				throw new ScriptFail("map: its pieces cover more than "+MostMapCells.ToString("N0",CultureInfo.InvariantCulture)+" cells in all, which is four times the largest map; this "+p.Kind+" goes past it (is a big fill or island repeated in a loop?)",p.Line);
 		}
 
-		// Names are unique within one kind of piece; a game is told at most 255 zones.
-		void Named(Dictionary<string,Piece> seen,string name,Piece p,string what)
-		{
-			if(seen.TryGetValue(name,out Piece? other))
-				throw PieceFail(p,"name",$"two {what}s are named \"{name}\" (the other on {PlaceWords(other.Line)}{(other.Kind=="keep"?", made by its keep":"")})");
-			seen[name]=p;
-			if(what=="zone"&&seen.Count>255)
-				throw PieceFail(p,null,$"the map has {zonesInAll} zones (a keep makes two); a game can be told at most 255, and this {p.Kind} goes past it. Join zones that do the same into one bigger zone, or keep fewer");
-		}
+		void Named(Dictionary<string,Piece> seen,string name,Piece p,string what)=>checks.UniqueName(seen,name,p,what);
 		// A copy's names, "in site's name", take their places among the map's own.
-		void CopyOut(Piece p,string shown,string what)=>Named(what switch{"zone"=>zoneNames,"mark"=>markNames,"keeper"=>keeperNames,"label"=>labelNames,"screen"=>screenNames,_=>generatorNames},
-			shown.Substring(p.Structure!.Length+6),p,what);
-		void PointOut(Piece p,string field,int x,int y,int z)
-		{
-			if(x<0||x>=map.SizeX||z<0||z>=map.SizeZ||y<0||y>=map.SizeY)
-				throw PieceFail(p,field,$"{p.Kind}.{field} {{ {x}, {(p.Kind is "fill" or "zone" or "stairs" or "screen"?y+", ":"")}{z} }} is outside the map, which is {map.SizeX} across, {map.SizeY} up and {map.SizeZ} along (counting from 0)");
-		}
-		void Occupy(Piece p)
-		{
-			if(p.Team is not null&&!teamIds.Contains(p.Team))
-				throw PieceFail(p,"team",teamIds.Count==0?$"{p.Kind}.team \"{p.Team}\": the card declares no teams"
-					:$"{p.Kind}.team \"{p.Team}\" is not a team{Words.Suggest(p.Team,teamIds)}; the card's teams are {Words.List(teamIds)}");
-		}
-		// A piece's block is one the level has: its own, a built-in, a team's cloth, or air for a fill.
-		void Inside(Piece p)
-		{
-			if(p.Block=="air"&&p.Kind=="fill"||Declared.Blocks.Exists(b=>b.Name==p.Block)||Array.IndexOf(BuiltInNames,p.Block)>=0
-				||p.Block!.EndsWith(" cloth",StringComparison.Ordinal)&&teamIds.Contains(p.Block[..^" cloth".Length]))
-				return;
-			List<string> names=Declared.Blocks.ConvertAll(b=>b.Name);
-			names.AddRange(BuiltInNames);
-			foreach(string team in teamIds)
-				names.Add(team+" cloth");
-			throw PieceFail(p,"block",$"{p.Kind}.block \"{p.Block}\" is not a kind of block{Words.Suggest(p.Block,names)}; there are {Words.List(names)}{(p.Kind=="fill"?" and \"air\"":"")}");
-		}
-		void Shaped(Piece p,ShapeWords words)
-		{
-			string refusal=ShapeRefusal(p.Kind,words,Declared.Blocks.Find(b=>b.Name==p.Block),out string field);
-			if(refusal is not null)
-				throw PieceFail(p,field=="cut"&&words.Cut is null?"block":field,refusal);
-		}
+		void CopyOut(Piece p,string shown,string what)=>new PieceCopy{p=p,checks=checks}.CopyName(shown.Substring(p.Structure!.Length+6),what);
+		void PointOut(Piece p,string field,int x,int y,int z)=>checks.InsideMap(p,field,x,y,z);
+		void Occupy(Piece p)=>checks.KnownTeam(p);
+		void Inside(Piece p)=>checks.KnownBlock(p);
+		void Shaped(Piece p,ShapeWords words)=>checks.ShapeAllowed(p,words);
 	}
 	void CheckScatter(Piece p,List<string> teamIds)
 	{

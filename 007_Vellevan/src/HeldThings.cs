@@ -97,7 +97,7 @@ namespace Vellevan
             else
             {
                 // blades and clubs point down the grip, a shield sits on the arm
-                bool downsword = def.Kind == ItemKind.Sword || def.Kind == ItemKind.Sword || def.Kind == ItemKind.Sword || def.Kind == ItemKind.Sword || def.Kind == ItemKind.Sword;
+                bool downsword = def.Kind == ItemKind.Sword;
                 var shape = def.Kind == ItemKind.Shield ? PictureModels.Shape.Shield : def.Kind == ItemKind.Throw ? PictureModels.Shape.Spear
                     : downsword ? PictureModels.Shape.Sword : PictureModels.Shape.Mace;
                 piece = models ? models.Make(def.ShownLook, grip, true, shape) : null;

@@ -101,22 +101,20 @@ namespace Vellevan
             stale = true;
         }
 
-        /// <summary>Takes in the lamps of a column once; true if it held any.</summary>
-        public bool Take(int cx, int cz)
+        /// <summary>Takes in the lamps of a column once.</summary>
+        public void Take(int cx, int cz)
         {
             if (!anyLamps || cx < 0 || cz < 0 || cx << 4 >= world.SizeX || cz << 4 >= world.SizeZ
-                || !taken.Add(ColumnKey(cx, cz))) return false;
+                || !taken.Add(ColumnKey(cx, cz))) return;
             world.MakeColumn(cx, cz);
-            bool found = false;
             for (int py = 0; py << 4 < world.SizeY; py++)
             {
                 if (world.PieceEmpty(cx, py, cz)) continue;
                 for (int y = py << 4; y < (py + 1) << 4 && y < world.SizeY; y++)
                 for (int z = cz << 4; z < (cz + 1) << 4 && z < world.SizeZ; z++)
                 for (int x = cx << 4; x < (cx + 1) << 4 && x < world.SizeX; x++)
-                    found |= Found(x, y, z, true);
+                    Found(x, y, z, true);
             }
-            return found;
         }
 
         /// <summary>A block changed: true if the light round it changes too.</summary>

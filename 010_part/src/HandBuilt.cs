@@ -59,7 +59,7 @@ public sealed class HandBuilt
                 // A model block from built.txt that the level no longer shows there was written
                 // over. Such cells, cells outside the world and marked cells stay in the file as
                 // their text says, since the world cannot be compared with them.
-                var overwritten = there is { Shape: BlockShape.Cube } && now.Get(kv.Key) != there.Id;
+                var overwritten = there is { OwnShape: > 0 } && now.Get(kv.Key) != there.Id;
                 if (!now.Inside(kv.Key) || marked.Contains(kv.Key) || overwritten) kept[kv.Key] = kv.Value.Block;
                 else { watched.Add(kv.Key); atStart[kv.Key] = now.Get(kv.Key); }
             }

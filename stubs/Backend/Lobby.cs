@@ -49,14 +49,14 @@ sealed class Lobby
         await Answer(c, () => f(body ?? throw new No(400, "bad_json", "the body is not a JSON object"), c));
     };
 
-    /// <summary>Runs a call under the lock and writes its answer, or its refusal with the refusal's status.</summary>
-    async Task Answer(HttpContext c, Func<JsonObject> f)
+    /// <summary>Runs a call under the lock and writes its answer (none when it gives null), or its refusal with the refusal's status.</summary>
+    async Task Answer(HttpContext c, Func<JsonObject?> f)
     {
-        JsonObject answer;
+        JsonObject? answer;
         int status = 200;
         try { lock (this) answer = f(); }
         catch (No no) { status = no.Status; answer = no.Answer(); }
-        await Write(c, status, answer);
+        if (answer != null) await Write(c, status, answer);
     }
 
     static Task Write(HttpContext c, int status, JsonObject answer)
@@ -82,7 +82,7 @@ sealed class Lobby
         return ok;
     }
 
-    string Token(Account a, int seconds) { string t = Random("", 40); tokens[t] = (a.Id, Now + seconds); return t; }
+    string Token(Account a, int seconds, Dictionary<string, (string Acc, long Until)>? into = null) { string t = Random("", 40); (into ?? tokens)[t] = (a.Id, Now + seconds); return t; }
 
     Account Acc(string? id) => id != null && accounts.TryGetValue(id, out var a) ? a : throw new No(404, "no_such_player", "there is no such player");
 
@@ -162,9 +162,9 @@ sealed class Lobby
 
     public JsonObject Friends(Account me) => new()
     {
-        ["friends"] = Array(me.Friends.Select(id => { var f = Who(accounts[id]); f["presence"] = Presence(accounts[id]); return (JsonNode)f; })),
-        ["incoming"] = Array(me.Incoming.Select(id => (JsonNode)Who(accounts[id]))),
-        ["outgoing"] = Array(me.Outgoing.Select(id => (JsonNode)Who(accounts[id]))),
+        ["friends"] = Array(me.Friends.Select(id => { var f = Who(accounts[id]); f["presence"] = Presence(accounts[id]); return f; })),
+        ["incoming"] = Array(me.Incoming.Select(id => Who(accounts[id]))),
+        ["outgoing"] = Array(me.Outgoing.Select(id => Who(accounts[id]))),
     };
 
     public JsonObject AskFriend(Account me, JsonObject b)
@@ -234,12 +234,7 @@ sealed class Lobby
 
     // ------------------------------------------------------------------ the live link
 
-    public JsonObject LiveToken(Account me)
-    {
-        string t = Random("", 40);
-        liveTokens[t] = (me.Id, Now + 60);
-        return new JsonObject { ["token"] = t };
-    }
+    public JsonObject LiveToken(Account me) => new() { ["token"] = Token(me, 60, liveTokens) };
 
     public async Task Live(HttpContext c)
     {
@@ -301,7 +296,7 @@ sealed class Lobby
     static JsonObject PartyJson(Party p) => new()
     {
         ["id"] = p.Id, ["rev"] = p.Rev, ["max"] = PartyMax, ["leaderId"] = p.Leader,
-        ["members"] = Array(p.Members.Select(m => (JsonNode)new JsonObject
+        ["members"] = Array(p.Members.Select(m => new JsonObject
         {
             ["accountId"] = m.Acc.Id, ["nickname"] = m.Acc.Nick, ["leader"] = m.Acc.Id == p.Leader,
             ["accepted"] = m.Accepted, ["team"] = m.Team, ["inMatch"] = m.InMatch,
@@ -310,12 +305,12 @@ sealed class Lobby
         {
             ["card"] = p.Card.DeepClone(), ["options"] = p.Options!.DeepClone(), ["pick"] = p.Pick, ["seats"] = p.Seats,
         },
-        ["waitingFor"] = Array(WaitingFor(p).Select(w => (JsonNode)w)),
+        ["waitingFor"] = Array(WaitingFor(p)),
         ["match"] = p.Match == null ? null : new JsonObject { ["matchId"] = p.Match.Id },
     };
 
     JsonArray Invites(Account a) => Array(a.Invites.Where(i => i.Until > Now && accounts.ContainsKey(i.From))
-        .Select(i => (JsonNode)new JsonObject { ["from"] = Who(accounts[i.From]), ["expiresAt"] = i.Until }));
+        .Select(i => new JsonObject { ["from"] = Who(accounts[i.From]), ["expiresAt"] = i.Until }));
 
     /// <summary>The party moved: a new revision, pushed to everyone in it.</summary>
     void Changed(Party p)
@@ -526,7 +521,7 @@ sealed class Lobby
     static void Ready(Party p)
     {
         var w = WaitingFor(p);
-        if (w.Count > 0) throw new No(409, "not_ready", "the party is not ready to start", new JsonObject { ["waitingFor"] = Array(w.Select(s => (JsonNode)s)) });
+        if (w.Count > 0) throw new No(409, "not_ready", "the party is not ready to start", new JsonObject { ["waitingFor"] = Array(w) });
     }
 
     static No NotOpened(string kind, string error) => new(409, "not_opened", error, new JsonObject { ["kind"] = kind });
@@ -632,12 +627,14 @@ sealed class Lobby
 
     // ------------------------------------------------------------------ modes
 
-    /// <summary>The live servers for a party led by this account: those testing its levels, else the ordinary ones.</summary>
-    IEnumerable<Server> Live(string account)
+    /// <summary>The live servers for a party led by this account.</summary>
+    IEnumerable<Server> Live(string account) => For(servers.Values.Where(s => s.Seen > Now - ServerSeconds), account);
+
+    /// <summary>Of these servers, those testing the account's levels, else the ordinary ones.</summary>
+    static IEnumerable<Server> For(IEnumerable<Server> among, string account)
     {
-        var live = servers.Values.Where(s => s.Seen > Now - ServerSeconds).ToList();
-        var testing = live.Where(s => s.TestsFor.Contains(account)).ToList();
-        return testing.Count > 0 ? testing : live.Where(s => s.TestsFor.Count == 0);
+        var testing = among.Where(s => s.TestsFor.Contains(account)).ToList();
+        return testing.Count > 0 ? testing : among.Where(s => s.TestsFor.Count == 0);
     }
 
     /// <summary>The modes the live servers offer, and the account's own levels that stand.</summary>
@@ -760,9 +757,7 @@ sealed class Lobby
         foreach (var made in levels.Values)
             foreach (var v in made.Versions.Where(v => v.State == "checking" && (v.CheckId == null || v.SentAt < Now - 90)))
             {
-                var hubs = servers.Values.Where(s => s.Hub != null && s.Folders).ToList();
-                var testing = hubs.Where(s => s.TestsFor.Contains(made.Owner)).ToList();
-                var hub = (testing.Count > 0 ? testing : hubs.Where(s => s.TestsFor.Count == 0)).FirstOrDefault();
+                var hub = For(servers.Values.Where(s => s.Hub != null && s.Folders), made.Owner).FirstOrDefault();
                 if (hub == null) break;
                 v.CheckId = Random("chk_", 12);
                 v.SentAt = Now;
@@ -811,7 +806,7 @@ sealed class Lobby
         return new JsonObject
         {
             ["gameId"] = up.GameId, ["upload"] = up.Id,
-            ["missing"] = Array(list.Select(f => f.Item2).Distinct().Where(s => !files.ContainsKey(s)).Select(s => (JsonNode)s)),
+            ["missing"] = Array(list.Select(f => f.Item2).Distinct().Where(s => !files.ContainsKey(s))),
         };
     }
 
@@ -823,7 +818,7 @@ sealed class Lobby
         {
             var me = Me(c);
             string sha = (string)c.Request.RouteValues["sha"]!;
-            if (!uploads.TryGetValue(c.Request.Query["upload"].ToString(), out var up) || up.Owner != me.Id) throw new No(404, "no_such_upload", "there is no such upload");
+            var up = Upload(c.Request.Query["upload"], me);
             var f = up.Files.FirstOrDefault(f => f.Sha == sha);
             if (f.Path == null) throw new No(409, "not_in_upload", "the upload names no such file");
             var data = bytes.ToArray();
@@ -836,16 +831,19 @@ sealed class Lobby
 
     public JsonObject CommitLevel(Account me, JsonObject b)
     {
-        if (!uploads.TryGetValue(Str(b, "upload") ?? "", out var up) || up.Owner != me.Id) throw new No(404, "no_such_upload", "there is no such upload");
+        var up = Upload(Str(b, "upload"), me);
         var missing = up.Files.Where(f => !files.ContainsKey(f.Sha)).ToList();
         if (missing.Count > 0)
-            throw new No(409, "missing_files", missing[0].Path + " has not been sent", new JsonObject { ["path"] = missing[0].Path, ["missing"] = Array(missing.Select(f => (JsonNode)f.Sha)) });
+            throw new No(409, "missing_files", missing[0].Path + " has not been sent", new JsonObject { ["path"] = missing[0].Path, ["missing"] = Array(missing.Select(f => f.Sha)) });
         uploads.Remove(up.Id);
         if (!levels.TryGetValue(up.GameId, out var lv)) levels[up.GameId] = lv = new Made { Id = up.GameId, Owner = me.Id };
         lv.Name = up.Name;
         lv.Versions.Add(new Version { Number = lv.Versions.Count + 1, Files = up.Files });
         return new JsonObject { ["gameId"] = lv.Id, ["version"] = lv.Versions.Count };
     }
+
+    Upload Upload(string? id, Account me) =>
+        uploads.TryGetValue(id ?? "", out var up) && up.Owner == me.Id ? up : throw new No(404, "no_such_upload", "there is no such upload");
 
     Made Level(string? id, Account? owner = null) =>
         levels.TryGetValue(id ?? "", out var lv) && (owner == null || lv.Owner == owner.Id) ? lv : throw new No(404, "no_such_level", "there is no such level");
@@ -859,8 +857,8 @@ sealed class Lobby
         {
             ["gameId"] = lv.Id, ["name"] = lv.Name, ["version"] = v.Number, ["state"] = v.State,
             ["standing"] = standing == null ? null : new JsonObject { ["version"] = standing.Number },
-            ["reasons"] = Array(v.Mistakes.OfType<JsonObject>().Select(m => { var r = (JsonObject)m.DeepClone(); r["kind"] = "mistake"; return (JsonNode)r; })),
-            ["files"] = Array(v.Files.Select(f => (JsonNode)new JsonObject { ["path"] = f.Path, ["fingerprint"] = f.Sha })),
+            ["reasons"] = Array(v.Mistakes.OfType<JsonObject>().Select(m => { var r = (JsonObject)m.DeepClone(); r["kind"] = "mistake"; return r; })),
+            ["files"] = Array(v.Files.Select(f => new JsonObject { ["path"] = f.Path, ["fingerprint"] = f.Sha })),
         };
     }
 
@@ -873,7 +871,7 @@ sealed class Lobby
         return new JsonObject
         {
             ["files"] = Array(lv.Versions[n - 1].Files.Where(f => all || Media(f.Path, video))
-                .Select(f => (JsonNode)new JsonObject { ["path"] = f.Path, ["fingerprint"] = f.Sha, ["bytes"] = f.Bytes })),
+                .Select(f => new JsonObject { ["path"] = f.Path, ["fingerprint"] = f.Sha, ["bytes"] = f.Bytes })),
         };
     }
 
@@ -882,17 +880,13 @@ sealed class Lobby
     public async Task GetFile(HttpContext c)
     {
         byte[]? data = null;
-        No? no = null;
-        lock (this)
+        await Answer(c, () =>
         {
-            try
-            {
-                if (!IsServer(c, false)) Me(c);
-                data = files.GetValueOrDefault((string)c.Request.RouteValues["sha"]!) ?? throw new No(404, "no_such_file", "there is no such file");
-            }
-            catch (No refused) { no = refused; }
-        }
-        if (no != null) { await Write(c, no.Status, no.Answer()); return; }
+            if (!IsServer(c, false)) Me(c);
+            data = files.GetValueOrDefault((string)c.Request.RouteValues["sha"]!) ?? throw new No(404, "no_such_file", "there is no such file");
+            return null;
+        });
+        if (data == null) return;
         c.Response.ContentType = "application/octet-stream";
         await c.Response.Body.WriteAsync(data);
     }
@@ -902,11 +896,11 @@ sealed class Lobby
     JsonObject WorldJson(World w) => new()
     {
         ["worldId"] = w.Id, ["gameId"] = w.GameId, ["name"] = w.Name, ["owner"] = Who(accounts.GetValueOrDefault(w.Owner) ?? new Account { Id = w.Owner }),
-        ["members"] = Array(w.Members.Where(accounts.ContainsKey).Select(id => (JsonNode)Who(accounts[id]))),
+        ["members"] = Array(w.Members.Where(accounts.ContainsKey).Select(id => Who(accounts[id]))),
         ["createdAt"] = w.Created, ["lastPlayedAt"] = w.LastPlayed,
     };
 
-    public JsonObject Worlds(Account me) => new() { ["worlds"] = Array(worlds.Values.Where(w => w.Members.Contains(me.Id)).Select(w => (JsonNode)WorldJson(w))) };
+    public JsonObject Worlds(Account me) => new() { ["worlds"] = Array(worlds.Values.Where(w => w.Members.Contains(me.Id)).Select(w => WorldJson(w))) };
 
     public JsonObject NewWorld(Account me, JsonObject b)
     {
@@ -932,7 +926,7 @@ sealed class Lobby
             return new JsonObject
             {
                 ["lease"] = new JsonObject { ["token"] = w.Lease, ["expiresAt"] = w.LeaseUntil }, ["seq"] = w.Seq,
-                ["index"] = Array(w.Parts.Select(p => (JsonNode)new JsonObject { ["key"] = p.Key, ["seq"] = p.Value.Seq, ["bytes"] = p.Value.Data.Length, ["sha256"] = p.Value.Sha })),
+                ["index"] = Array(w.Parts.Select(p => new JsonObject { ["key"] = p.Key, ["seq"] = p.Value.Seq, ["bytes"] = p.Value.Data.Length, ["sha256"] = p.Value.Sha })),
                 ["world"] = new JsonObject { ["worldId"] = w.Id, ["gameId"] = w.GameId, ["name"] = w.Name },
             };
         }

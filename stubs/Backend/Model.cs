@@ -151,6 +151,7 @@ static class J
     public static IEnumerable<JsonObject> Objects(JsonObject? o, string k) => (o?[k] as JsonArray)?.OfType<JsonObject>() ?? [];
 
     public static JsonArray Array(IEnumerable<JsonNode?> items) => new(items.ToArray());
+    public static JsonArray Array(IEnumerable<string> items) => new(items.Select(s => (JsonNode)s).ToArray());
 
     public static string Random(string prefix, int n) => prefix + RandomNumberGenerator.GetString("abcdefghijklmnopqrstuvwxyz0123456789", n);
 

@@ -231,7 +231,7 @@ namespace UnityEngine
     }
 
     /// <summary>Property values by id, for materials and property blocks.</summary>
-    public class PropertyValues
+    public class PropertyValues : Object
     {
         internal readonly Dictionary<int, object> values = new();
         T Get<T>(int id) => values.TryGetValue(id, out var v) && v is T t ? t : default;
@@ -253,9 +253,8 @@ namespace UnityEngine
 
     public sealed class MaterialPropertyBlock : PropertyValues { }
 
-    public class Material : Object
+    public class Material : PropertyValues
     {
-        readonly PropertyValues values = new();
         readonly HashSet<string> keywords = new();
         readonly Dictionary<string, string> tags = new();
         readonly Dictionary<string, bool> passes = new();
@@ -265,20 +264,10 @@ namespace UnityEngine
         public Material(Material source)
         {
             shader = source.shader; name = source.name; renderQueue = source.renderQueue;
-            foreach (var kv in source.values.values) values.values[kv.Key] = kv.Value;
+            foreach (var kv in source.values) values[kv.Key] = kv.Value;
             keywords.UnionWith(source.keywords);
             foreach (var kv in source.tags) tags[kv.Key] = kv.Value;
         }
-        public void SetFloat(int id, float v) => values.SetFloat(id, v);
-        public void SetFloat(string name, float v) => values.SetFloat(name, v);
-        public void SetColor(string name, Color v) => values.SetColor(name, v);
-        public void SetVector(int id, Vector4 v) => values.SetVector(id, v);
-        public void SetVector(string name, Vector4 v) => values.SetVector(name, v);
-        public void SetTexture(int id, Texture v) => values.SetTexture(id, v);
-        public void SetTexture(string name, Texture v) => values.SetTexture(name, v);
-        public float GetFloat(int id) => values.GetFloat(id);
-        public Vector4 GetVector(int id) => values.GetVector(id);
-        public Texture GetTexture(string name) => values.GetTexture(name);
         public void EnableKeyword(string k) => keywords.Add(k);
         public void SetOverrideTag(string tag, string value) => tags[tag] = value;
         public void SetShaderPassEnabled(string pass, bool on) => passes[pass] = on;
@@ -567,7 +556,6 @@ namespace UnityEngine
         public TextureSheetAnimationModule textureSheetAnimation { get; } = new();
 
         readonly List<(Particle p, float born)> alive = new();
-        bool playing;
         void Age() => alive.RemoveAll(a => Time.time - a.born >= a.p.startLifetime);
         public int particleCount { get { Age(); return alive.Count; } }
         public void Emit(int count)
@@ -592,9 +580,9 @@ namespace UnityEngine
             alive.Clear();
             for (int i = 0; i < size; i++) if (from[i].remainingLifetime > 0) alive.Add((from[i], Time.time - (from[i].startLifetime - from[i].remainingLifetime)));
         }
-        public void Play(bool withChildren = true) => playing = true;
-        public void Pause(bool withChildren = true) => playing = false;
-        public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting) { playing = false; if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) alive.Clear(); }
+        public void Play(bool withChildren = true) { }
+        public void Pause(bool withChildren = true) { }
+        public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting) { if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) alive.Clear(); }
         public void Clear(bool withChildren = true) => alive.Clear();
         public void Simulate(float t, bool withChildren = true, bool restart = true, bool fixedTimeStep = true) { if (restart) alive.Clear(); }
     }

@@ -6,6 +6,15 @@ using System.Runtime.CompilerServices;
 
 namespace UnityEngine.UIElements
 {
+    using StyleFloat = Style<float>;
+    using StyleInt = Style<int>;
+    using StyleColor = Style<Color>;
+    using StyleTranslate = Style<Translate>;
+    using StyleRotate = Style<Rotate>;
+    using StyleScale = Style<Scale>;
+    using StyleTransformOrigin = Style<TransformOrigin>;
+    using StyleTextShadow = Style<TextShadow>;
+
     public enum StyleKeyword { Undefined, Null, None }
     public enum LengthUnit { Pixel, Percent }
     public enum AngleUnit { Degree }
@@ -68,24 +77,6 @@ namespace UnityEngine.UIElements
         public StyleLength(Length v) : this() { value = v; }
         public static implicit operator StyleLength(Length v) => new(v); public static implicit operator StyleLength(float v) => new(v);
     }
-    public struct StyleFloat
-    {
-        public float value { get; set; } public StyleKeyword keyword { get; set; }
-        public StyleFloat(float v) : this() { value = v; }
-        public static implicit operator StyleFloat(float v) => new(v);
-    }
-    public struct StyleInt
-    {
-        public int value { get; set; } public StyleKeyword keyword { get; set; }
-        public StyleInt(int v) : this() { value = v; }
-        public static implicit operator StyleInt(int v) => new(v);
-    }
-    public struct StyleColor
-    {
-        public Color value { get; set; } public StyleKeyword keyword { get; set; }
-        public StyleColor(Color v) : this() { value = v; }
-        public static implicit operator StyleColor(Color v) => new(v);
-    }
     public struct StyleEnum<T> where T : struct, Enum
     {
         public T value { get; set; } public StyleKeyword keyword { get; set; }
@@ -96,35 +87,12 @@ namespace UnityEngine.UIElements
         public override bool Equals(object o) => o is StyleEnum<T> e && this == e;
         public override int GetHashCode() => HashCode.Combine(value, keyword);
     }
-    public struct StyleTranslate
+    /// <summary>The style values 007 never names, as one generic (the engine has a struct for each).</summary>
+    public struct Style<T>
     {
-        public Translate value { get; set; } public StyleKeyword keyword { get; set; }
-        public StyleTranslate(Translate v) : this() { value = v; }
-        public static implicit operator StyleTranslate(Translate v) => new(v);
-    }
-    public struct StyleRotate
-    {
-        public Rotate value { get; set; } public StyleKeyword keyword { get; set; }
-        public StyleRotate(Rotate v) : this() { value = v; }
-        public static implicit operator StyleRotate(Rotate v) => new(v);
-    }
-    public struct StyleScale
-    {
-        public Scale value { get; set; } public StyleKeyword keyword { get; set; }
-        public StyleScale(Scale v) : this() { value = v; }
-        public static implicit operator StyleScale(Scale v) => new(v);
-    }
-    public struct StyleTransformOrigin
-    {
-        public TransformOrigin value { get; set; } public StyleKeyword keyword { get; set; }
-        public StyleTransformOrigin(TransformOrigin v) : this() { value = v; }
-        public static implicit operator StyleTransformOrigin(TransformOrigin v) => new(v);
-    }
-    public struct StyleTextShadow
-    {
-        public TextShadow value { get; set; } public StyleKeyword keyword { get; set; }
-        public StyleTextShadow(TextShadow v) : this() { value = v; }
-        public static implicit operator StyleTextShadow(TextShadow v) => new(v);
+        public T value { get; set; } public StyleKeyword keyword { get; set; }
+        public Style(T v) : this() { value = v; }
+        public static implicit operator Style<T>(T v) => new(v);
     }
     public struct StyleBackground
     {

@@ -12,8 +12,8 @@ public static class Breath
     /// <summary>The way a heading and a pitch (up is positive) look, one block long.</summary>
     public static (double x, double y, double z) Look(int yaw, int pitch)
     {
-        double a = yaw * 2 * Math.PI / Fix.Turn, p = pitch * 2 * Math.PI / Fix.Turn;
-        return (Math.Sin(a) * Math.Cos(p), Math.Sin(p), Math.Cos(a) * Math.Cos(p));
+        Combat.Look((ushort)yaw, (short)pitch, out double x, out double y, out double z);
+        return (x, y, z);
     }
 
     /// <summary>An offset from a body, turned with the body to its heading.</summary>

@@ -1,5 +1,4 @@
 using System;
-using System.Text;
 
 namespace Vellevan.Core;
 
@@ -101,12 +100,7 @@ public static class LevelPaths
     }
 
     /// <summary>Bytes as lowercase hex, two characters a byte.</summary>
-    public static string Hex(byte[] bytes)
-    {
-        var sb = new StringBuilder(bytes.Length * 2);
-        foreach (byte b in bytes) sb.Append("0123456789abcdef"[b >> 4]).Append("0123456789abcdef"[b & 15]);
-        return sb.ToString();
-    }
+    public static string Hex(byte[] bytes) => Convert.ToHexStringLower(bytes);
 
     /// <summary>Whether a name is a file's fingerprint: 64 lowercase hex characters.</summary>
     public static bool IsFingerprint(string s)

@@ -25,15 +25,13 @@ public sealed class SkyLight
     public SkyLight(World world)
     {
         this.world = world;
-        world.ColumnDropped += (cx, cz) => { lock (columns) columns.Remove(Key(cx, cz)); };
+        world.ColumnDropped += (cx, cz) => { lock (columns) columns.Remove(Worlds.ColumnKey(cx, cz)); };
     }
-
-    private static long Key(int cx, int cz) => (long)cz << 32 | (uint)cx;
 
     public bool Inside(int x, int y, int z) => world.Inside(x, y, z);
 
     /// <summary>Whether a column's light is worked out already.</summary>
-    public bool Has(int cx, int cz) { lock (columns) return columns.ContainsKey(Key(cx, cz)); }
+    public bool Has(int cx, int cz) { lock (columns) return columns.ContainsKey(Worlds.ColumnKey(cx, cz)); }
 
     /// <summary>The level at a cell: air outside the world and above it is open sky, below it dark.</summary>
     public int Level(int x, int y, int z)
@@ -47,12 +45,12 @@ public sealed class SkyLight
     /// (reading the world, so on the thread that owns it).</summary>
     public Column For(int cx, int cz)
     {
-        lock (columns) if (columns.TryGetValue(Key(cx, cz), out var had)) return had;
+        lock (columns) if (columns.TryGetValue(Worlds.ColumnKey(cx, cz), out var had)) return had;
         var stamp = Stopwatch.GetTimestamp();
         var made = new Column(world, cx, cz);
         lock (columns)
         {
-            columns[Key(cx, cz)] = made;
+            columns[Worlds.ColumnKey(cx, cz)] = made;
             Worked++;
             WorkedMs += (Stopwatch.GetTimestamp() - stamp) * 1000.0 / Stopwatch.Frequency;
         }
@@ -65,7 +63,7 @@ public sealed class SkyLight
         lock (columns)
             for (var cz = (z - Reach - 17) >> 4; cz <= (z + Reach + 1) >> 4; cz++)
             for (var cx = (x - Reach - 17) >> 4; cx <= (x + Reach + 1) >> 4; cx++)
-                columns.Remove(Key(cx, cz));
+                columns.Remove(Worlds.ColumnKey(cx, cz));
     }
 
     /// <summary>

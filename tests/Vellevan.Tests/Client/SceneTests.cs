@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using Vellevan.Tests.Lobby;
 
@@ -8,32 +7,15 @@ namespace Vellevan.Tests.Client;
 /// <summary>The game client from its start (examples/Scene, Scene.dll in its own build folder), run as a child process.</summary>
 public class SceneTests
 {
-    static string Root()
-    {
-        var dir = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(dir, "Vellevan.slnx"))) dir = Path.GetDirectoryName(dir)!;
-        return dir;
-    }
-
-    internal static Process Start(string dll, string folder, params string[] args)
-    {
-        var start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardOutput = true, RedirectStandardError = true };
-        start.ArgumentList.Add(dll);
-        foreach (var a in args) start.ArgumentList.Add(a);
-        return Process.Start(start)!;
-    }
-
     /// <summary>The Scene's exit code and all it printed.</summary>
     internal static (int Code, string Said) Scene(params string[] args)
     {
-        var folder = Path.Combine(Path.GetTempPath(), "vellevan-scene-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        var built = Path.GetRelativePath(Path.Combine(Root(), "tests", "Vellevan.Tests"), AppContext.BaseDirectory);
-        using var scene = Start(Path.Combine(Root(), "examples", "Scene", built, "Scene.dll"), folder, args);
+        using var folder = new Scratch("scene");
+        using var scene = Dotnet(SceneDll, folder, args);
         var said = scene.StandardOutput.ReadToEndAsync();
         var errors = scene.StandardError.ReadToEndAsync();
         try { Assert.True(scene.WaitForExit(90000), "the scene did not end"); }
-        finally { if (!scene.HasExited) scene.Kill(); Directory.Delete(folder, true); }
+        finally { if (!scene.HasExited) scene.Kill(); }
         scene.WaitForExit();
         return (scene.ExitCode, said.Result + errors.Result);
     }
@@ -77,11 +59,9 @@ public class SceneTests
     public void TheLobbyJoinsAMatchThroughTheStandIn()
     {
         using var backend = StandIn.Start();
-        var folder = Path.Combine(Path.GetTempPath(), "vellevan-lobby-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(folder);
-        File.WriteAllText(Path.Combine(folder, "secrets.json"),
-            $"{{\"backend\":\"{backend.Url}/api/game\",\"serverKey\":\"{StandIn.ServerKey}\",\"ticketKey\":\"{StandIn.TicketKey}\"}}");
-        using var server = Start(Path.Combine(AppContext.BaseDirectory, "VellevanServer.dll"), folder,
+        using var folder = new Scratch("lobby");
+        backend.Secrets(folder);
+        using var server = Dotnet(Path.Combine(AppContext.BaseDirectory, "VellevanServer.dll"), folder,
             "--secrets", "secrets.json", "--loopback", "--port", "0", "--id", "test-1", "--address", "127.0.0.1", "--cold");
         try
         {
@@ -93,6 +73,6 @@ public class SceneTests
             Assert.Contains("[Scene] lobby: Lobby", said);
             Assert.Contains("[Scene] joined sandbox", said);
         }
-        finally { server.Kill(); server.WaitForExit(); Directory.Delete(folder, true); }
+        finally { server.Kill(); server.WaitForExit(); }
     }
 }

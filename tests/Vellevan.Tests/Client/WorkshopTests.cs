@@ -8,22 +8,15 @@ namespace Vellevan.Tests.Client;
 /// through the workshop's install and its dev server, and the lobby's "My games" panel.</summary>
 public class WorkshopTests : IDisposable
 {
-    readonly string home = Path.Combine(Path.GetTempPath(), "vellevan-workshop-" + Guid.NewGuid().ToString("N"));
+    readonly Scratch home = new("workshop");
 
-    public void Dispose() => Directory.Delete(home, true);
-
-    static void Copy(string from, string to)
-    {
-        Directory.CreateDirectory(to);
-        foreach (var file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
-        foreach (var dir in Directory.GetDirectories(from)) Copy(dir, Path.Combine(to, Path.GetFileName(dir)));
-    }
+    public void Dispose() => home.Dispose();
 
     [Fact]
     public void ALevelMadeByTheToolIsPlayedThroughTheWorkshop()
     {
         Copy(Path.Combine(AppContext.BaseDirectory, "guide"), Path.Combine(home, "guide"));
-        using (var tool = SceneTests.Start(Path.Combine(AppContext.BaseDirectory, "VellevanTool.dll"), home, "--home", home, "new", "Castle Siege"))
+        using (var tool = Dotnet(Path.Combine(AppContext.BaseDirectory, "VellevanTool.dll"), home, "--home", home, "new", "Castle Siege"))
         {
             Assert.True(tool.WaitForExit(30000));
             Assert.Equal(0, tool.ExitCode);

@@ -6,17 +6,6 @@ namespace Vellevan.Tests.Lobby;
 
 public class LobbyClientTests
 {
-    /// <summary>A call's answer is handed over in Poll, as the game's Update does it.</summary>
-    private static async Task<Reply> Done(LobbyClient client, Task<Reply> call)
-    {
-        while (!call.IsCompleted)
-        {
-            client.Poll();
-            await Task.Delay(10);
-        }
-        return await call;
-    }
-
     [Fact]
     public async Task MakesAnAccountSignsInAgainFromItsKeepAndMakesAParty()
     {

@@ -3,10 +3,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using Vellevan.Lobby;
-using Vellevan.Net;
 using Vellevan.Server;
 using ServerMain = VellevanServer::Program;
 
@@ -14,15 +12,6 @@ namespace Vellevan.Tests.Lobby;
 
 public class LobbyMatchTests
 {
-    sealed class Quiet : ILog { public void Info(string line) { } public void Warn(string line) { } }
-
-    static async Task<Reply> Done(LobbyClient client, Task<Reply> call)
-    {
-        while (!call.IsCompleted) { client.Poll(); await Task.Delay(10); }
-        client.Poll();
-        return await call;
-    }
-
     /// <summary>The server program's lobby mode as its flags make it, in this process, on 127.0.0.1 and a free port.</summary>
     static (GameServer Server, ServerRunner Runner) Lobbied(string scratch, string id)
     {
@@ -34,21 +23,12 @@ public class LobbyMatchTests
         return (server, runner);
     }
 
-    static GameClient Join(int port, string ticket)
-    {
-        var client = new GameClient();
-        client.Connect("127.0.0.1", port, "ada", ticket);
-        for (var clock = Stopwatch.StartNew(); clock.Elapsed.TotalSeconds < 10 && !client.Joined && client.Problem == null; Thread.Sleep(16)) client.Poll();
-        return client;
-    }
-
     [Fact]
     public async Task APartyStartsTheSandboxOfASecretsServerAndJoinsItOnceWithItsTicketOnlyThere()
     {
         using var backend = StandIn.Start();
-        var scratch = Directory.CreateTempSubdirectory("vellevan-lobby-").FullName;
-        File.WriteAllText(Path.Combine(scratch, "secrets.json"),
-            $"{{\"backend\":\"{backend.Url}/api/game\",\"serverKey\":\"{StandIn.ServerKey}\",\"ticketKey\":\"{StandIn.TicketKey}\"}}");
+        using var scratch = new Scratch("lobby");
+        backend.Secrets(scratch);
         var one = Lobbied(scratch, "one");
         (GameServer Server, ServerRunner Runner)? two = null;
         try
@@ -64,22 +44,21 @@ public class LobbyMatchTests
             var ticket = ada.TakeTicket();
             Assert.Equal(("one", "127.0.0.1", one.Server.Port), (ticket.ServerId, ticket.Address, ticket.Port));
 
-            var game = Join(ticket.Port, ticket.Ticket);
+            var game = Join(ticket.Port, "ada", ticket.Ticket);
             Assert.True(game.Joined, game.Problem);
             Assert.Equal("sandbox", game.ModId);
-            Assert.Contains("used already", Join(ticket.Port, ticket.Ticket).Problem);
+            Assert.Contains("used already", Join(ticket.Port, "ada", ticket.Ticket).Problem);
 
             // A fresh ticket into the same match, taken to another server that shares the ticket key.
             Assert.True((await Done(ada, ada.NewTicket())).Ok);
             two = Lobbied(scratch, "two");
-            Assert.Contains("another server", Join(two.Value.Server.Port, ada.TakeTicket().Ticket).Problem);
+            Assert.Contains("another server", Join(two.Value.Server.Port, "ada", ada.TakeTicket().Ticket).Problem);
             game.Disconnect();
         }
         finally
         {
             one.Runner.Stop();
             two?.Runner.Stop();
-            Directory.Delete(scratch, true);
         }
     }
 }

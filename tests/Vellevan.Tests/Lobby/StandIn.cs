@@ -17,11 +17,8 @@ public sealed class StandIn : IDisposable
 
     public static StandIn Start(params string[] more)
     {
-        var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
-        foreach (string a in new[] { Path.Combine(AppContext.BaseDirectory, "BackendStandIn.dll"), "--urls", "http://127.0.0.1:0",
-                     "--serverKey", ServerKey, "--ticketKey", TicketKey }.Concat(more))
-            start.ArgumentList.Add(a);
-        var process = Process.Start(start)!;
+        var process = Dotnet(Path.Combine(AppContext.BaseDirectory, "BackendStandIn.dll"), Environment.CurrentDirectory,
+            new[] { "--urls", "http://127.0.0.1:0", "--serverKey", ServerKey, "--ticketKey", TicketKey }.Concat(more).ToArray());
         var ready = new TaskCompletionSource<string>();
         process.OutputDataReceived += (_, e) => { if (e.Data?.StartsWith("READY ") == true) ready.TrySetResult(e.Data[6..].Split(' ')[0]); };
         process.BeginOutputReadLine();
@@ -29,6 +26,10 @@ public sealed class StandIn : IDisposable
         process.Kill();
         throw new TimeoutException("the backend stand-in did not say READY");
     }
+
+    /// <summary>Writes the folder's secrets.json, as a game server in lobby mode reads it with --secrets.</summary>
+    public void Secrets(string folder) => File.WriteAllText(Path.Combine(folder, "secrets.json"),
+        $"{{\"backend\":\"{Url}/api/game\",\"serverKey\":\"{ServerKey}\",\"ticketKey\":\"{TicketKey}\"}}");
 
     public void Dispose()
     {

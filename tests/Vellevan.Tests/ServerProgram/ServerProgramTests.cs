@@ -4,7 +4,6 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Threading;
 using Vellevan.Core;
 using Vellevan.Net;
 using Vellevan.Server;
@@ -15,17 +14,8 @@ namespace Vellevan.Tests.ServerProgram;
 
 public class ServerProgramTests
 {
-    sealed class Quiet : ILog { public void Info(string line) { } public void Warn(string line) { } }
-
     // The repository's starter level, as the level tool's `new` copies it from a home's guide/starters.
     static readonly string Starter = Path.Combine(Root(), "001_part", "guide", "starters", "bridge-rush");
-
-    static string Root()
-    {
-        var dir = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(dir, "Vellevan.slnx"))) dir = Path.GetDirectoryName(dir)!;
-        return dir;
-    }
 
     /// <summary>VellevanServer.dll run with `dotnet` in a folder of its own, its standard output read line by line.</summary>
     sealed class Served : IDisposable
@@ -36,11 +26,7 @@ public class ServerProgramTests
 
         public Served(string folder, params string[] args)
         {
-            var start = new ProcessStartInfo("dotnet") { WorkingDirectory = folder, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
-            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "VellevanServer.dll"));
-            foreach (var a in args) start.ArgumentList.Add(a);
-            start.ArgumentList.Add("--cold");
-            Process = Process.Start(start)!;
+            Process = Dotnet(Path.Combine(AppContext.BaseDirectory, "VellevanServer.dll"), folder, [.. args, "--cold"]);
             Process.OutputDataReceived += (_, e) => { if (e.Data != null) lines.Add(e.Data); else lines.CompleteAdding(); };
             Process.BeginOutputReadLine();
         }
@@ -70,13 +56,6 @@ public class ServerProgramTests
         public void Dispose() { if (!Process.HasExited) Process.Kill(); Process.Dispose(); }
     }
 
-    static string Scratch()
-    {
-        var dir = Path.Combine(Path.GetTempPath(), "vellevan-server-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        return dir;
-    }
-
     // A copy of the starter (its textures) under the scratch folder, with the given game.lua or the starter's own.
     static string Level(string scratch, string name, string? text = null)
     {
@@ -85,28 +64,6 @@ public class ServerProgramTests
         foreach (var file in Directory.GetFiles(Path.Combine(Starter, "textures"))) File.Copy(file, Path.Combine(dir, "textures", Path.GetFileName(file)));
         File.WriteAllText(Path.Combine(dir, "game.lua"), text ?? File.ReadAllText(Path.Combine(Starter, "game.lua")));
         return Path.Combine(dir, "game.lua");
-    }
-
-    static bool Until(Func<bool> done, GameClient client)
-    {
-        var clock = Stopwatch.StartNew();
-        while (clock.Elapsed.TotalSeconds < 10)
-        {
-            client.Poll();
-            if (client.Joined) client.Step(default);
-            if (done()) return true;
-            Thread.Sleep(16);
-        }
-        return false;
-    }
-
-    static GameClient Join(int port)
-    {
-        var client = new GameClient();
-        client.Connect("127.0.0.1", port, "Ann");
-        Assert.True(Until(() => client.Joined || client.Problem != null, client), "no welcome");
-        Assert.True(client.Joined, client.Problem);
-        return client;
     }
 
     [Fact]
@@ -119,7 +76,8 @@ public class ServerProgramTests
         Assert.True(runner.Start());
         try
         {
-            var ann = Join(server.Port);
+            var ann = Join(server.Port, "Ann");
+            Assert.True(ann.Joined, ann.Problem);
             Assert.Equal("sandbox", ann.ModId);
             Assert.Equal((128, 64, 128), (ann.World.SizeX, ann.World.SizeY, ann.World.SizeZ));
             Assert.Equal("grass", ann.Defs.Block(ann.World.Get(new Cell(64, 20, 64))).Name);   // the island's top at its middle
@@ -131,67 +89,57 @@ public class ServerProgramTests
     [Fact]
     public void GameServesTheStarterLevel()
     {
-        var scratch = Scratch();
-        try
-        {
-            using var served = new Served(scratch, "--dev", "--game", Path.Combine(Starter, "game.lua"));
-            var ann = Join(served.Port);
-            Assert.Equal((48, 24, 24), (ann.World.SizeX, ann.World.SizeY, ann.World.SizeZ));
-            Assert.Equal("planks", ann.Defs.Block(ann.World.Get(new Cell(20, 7, 11))).Name);
-            ann.Disconnect();
-            Assert.Equal(0, served.End());
-        }
-        finally { Directory.Delete(scratch, true); }
+        using var scratch = new Scratch("server");
+        using var served = new Served(scratch, "--dev", "--game", Path.Combine(Starter, "game.lua"));
+        var ann = Join(served.Port, "Ann");
+        Assert.True(ann.Joined, ann.Problem);
+        Assert.Equal((48, 24, 24), (ann.World.SizeX, ann.World.SizeY, ann.World.SizeZ));
+        Assert.Equal("planks", ann.Defs.Block(ann.World.Get(new Cell(20, 7, 11))).Name);
+        ann.Disconnect();
+        Assert.Equal(0, served.End());
     }
 
     [Fact]
     public void DevSaysWorldBeforeReadyAndKeepsTheWorldToOpenItAgain()
     {
-        var scratch = Scratch();
-        try
+        using var scratch = new Scratch("server");
+        var game = Level(scratch, "kept", "card { name = \"Kept\", stays = true }\nblocks { stone = { look = \"stone\" } }\n" +
+            "map { size = { 16, 16, 16 }, fill { from = { 0, 0, 0 }, to = { 15, 3, 15 }, block = \"stone\" }, spawn { name = \"start\", at = { 8, 8 } } }\n");
+        string kept;
+        using (var first = new Served(scratch, "--dev", "--game", game))
         {
-            var game = Level(scratch, "kept", "card { name = \"Kept\", stays = true }\nblocks { stone = { look = \"stone\" } }\n" +
-                "map { size = { 16, 16, 16 }, fill { from = { 0, 0, 0 }, to = { 15, 3, 15 }, block = \"stone\" }, spawn { name = \"start\", at = { 8, 8 } } }\n");
-            string kept;
-            using (var first = new Served(scratch, "--dev", "--game", game))
-            {
-                Assert.Equal("WORLD 0", first.Next("WORLD"));
-                first.Next("READY");
-                Assert.Equal(0, first.End());
-                kept = first.Next("KEPT").Split(' ')[1];
-            }
-            using var again = new Served(scratch, "--dev", "--game", game);
-            Assert.Equal("WORLD " + kept, again.Next("WORLD"));
-            again.Next("READY");
-            Assert.Equal(0, again.End());
+            Assert.Equal("WORLD 0", first.Next("WORLD"));
+            first.Next("READY");
+            Assert.Equal(0, first.End());
+            kept = first.Next("KEPT").Split(' ')[1];
         }
-        finally { Directory.Delete(scratch, true); }
+        using var again = new Served(scratch, "--dev", "--game", game);
+        Assert.Equal("WORLD " + kept, again.Next("WORLD"));
+        again.Next("READY");
+        Assert.Equal(0, again.End());
     }
 
     [Fact]
     public void DevBuildWritesBuiltTxtAfterABlockIsPlacedAndAnswersWrite()
     {
-        var scratch = Scratch();
-        try
-        {
-            var game = Level(scratch, "rush");
-            var built = Path.Combine(Path.GetDirectoryName(game)!, "built.txt");
-            using var served = new Served(scratch, "--dev", "--build", "--game", game);
-            var ann = Join(served.Port);
-            var m = ann.State.Motion;
-            var cell = new Cell(Fix.Cell(m.X), Fix.Cell(m.Y), Fix.Cell(m.Z) + 2);
-            ushort planks = ann.Defs.Block("planks").Id;
-            ann.Step(new PlayerInput { Edit = EditKind.Place, Target = cell, Block = planks });
-            Assert.True(Until(() => File.Exists(built), ann), "no built.txt");
-            Assert.Contains("planks", File.ReadAllText(built));
-            served.Process.StandardInput.WriteLine("write");
-            served.Process.StandardInput.Flush();
-            Assert.Equal("WRITTEN", served.Next("WRITTEN"));
-            ann.Disconnect();
-            Assert.Equal(0, served.End());
-            Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(game)!, ".building")));
-        }
-        finally { Directory.Delete(scratch, true); }
+        using var scratch = new Scratch("server");
+        var game = Level(scratch, "rush");
+        var built = Path.Combine(Path.GetDirectoryName(game)!, "built.txt");
+        using var served = new Served(scratch, "--dev", "--build", "--game", game);
+        var ann = Join(served.Port, "Ann");
+        Assert.True(ann.Joined, ann.Problem);
+        var m = ann.State.Motion;
+        var cell = new Cell(Fix.Cell(m.X), Fix.Cell(m.Y), Fix.Cell(m.Z) + 2);
+        ushort planks = ann.Defs.Block("planks").Id;
+        ann.Step(new PlayerInput { Edit = EditKind.Place, Target = cell, Block = planks });
+        Assert.True(Until(() => File.Exists(built), ann), "no built.txt");
+        Assert.Contains("planks", File.ReadAllText(built));
+        served.Process.StandardInput.WriteLine("write");
+        served.Process.StandardInput.Flush();
+        Assert.Equal("WRITTEN", served.Next("WRITTEN"));
+        ann.Disconnect();
+        Assert.Equal(0, served.End());
+        Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(game)!, ".building")));
     }
 
     [Theory]
@@ -213,17 +161,13 @@ public class ServerProgramTests
         var starter = GameCheck.CheckFolder("bridge-rush", Starter);
         Assert.True(starter.Ok, string.Join("; ", starter.Mistakes.ConvertAll(m => m.Line + ": " + m.Message)));
 
-        var scratch = Scratch();
-        try
-        {
-            var broken = File.ReadAllText(Path.Combine(Starter, "game.lua")).Replace("look = \"planks\"", "look = \"plank\"");
-            var game = Level(scratch, "broken", broken);
-            var check = GameCheck.CheckFolder("broken", Path.GetDirectoryName(game)!);
-            Assert.False(check.Ok);
-            var mistake = Assert.Single(check.Mistakes);
-            Assert.Contains("plank", mistake.Message);
-            Assert.Equal(8, mistake.Line);
-        }
-        finally { Directory.Delete(scratch, true); }
+        using var scratch = new Scratch("server");
+        var broken = File.ReadAllText(Path.Combine(Starter, "game.lua")).Replace("look = \"planks\"", "look = \"plank\"");
+        var game = Level(scratch, "broken", broken);
+        var check = GameCheck.CheckFolder("broken", Path.GetDirectoryName(game)!);
+        Assert.False(check.Ok);
+        var mistake = Assert.Single(check.Mistakes);
+        Assert.Contains("plank", mistake.Message);
+        Assert.Equal(8, mistake.Line);
     }
 }

@@ -18,7 +18,7 @@ public class ToolCollection { }
 [Collection("Tool")]
 public class ToolTests : IDisposable
 {
-    readonly string home = Path.Combine(Path.GetTempPath(), "vellevan-tool-" + Guid.NewGuid().ToString("N"));
+    readonly Scratch home = new("tool");
     string Level => Path.Combine(home, "levels", "bridge-test");
     string Game => Path.Combine(Level, "game.lua");
 
@@ -29,14 +29,7 @@ public class ToolTests : IDisposable
         Assert.True(made.Code == 0, made.Out + made.Error);
     }
 
-    public void Dispose() => Directory.Delete(home, true);
-
-    static void Copy(string from, string to)
-    {
-        Directory.CreateDirectory(to);
-        foreach (var file in Directory.GetFiles(from)) File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
-        foreach (var dir in Directory.GetDirectories(from)) Copy(dir, Path.Combine(to, Path.GetFileName(dir)));
-    }
+    public void Dispose() => home.Dispose();
 
     (int Code, string Out, string Error) Run(params string[] args)
     {
@@ -165,7 +158,7 @@ public class ToolTests : IDisposable
     {
         // The home's game is the client's start, built beside the tests' own build folder.
         Directory.CreateDirectory(Path.Combine(home, ".tool"));
-        File.WriteAllText(Path.Combine(home, ".tool", "game.txt"), Path.Combine(AppContext.BaseDirectory.Replace(Path.Combine("tests", "Vellevan.Tests"), Path.Combine("examples", "Scene")), "Scene.dll"));
+        File.WriteAllText(Path.Combine(home, ".tool", "game.txt"), SceneDll);
         var view = Run("view", "--from", "1,10,1", "--at", "20,8,12", "--size", "640x360");
         Assert.True(view.Code == 0, view.Out + view.Error);
         Assert.Contains("view-from-1.png (view, 640 x 360)", view.Out);
