@@ -11,18 +11,13 @@
 // or give them on the command line: --serverKey K --ticketKey T. serverKey is what the servers send as X-Server-Key (on every
 // HTTP call and on the hub socket); ticketKey signs the join tickets (HS256, as 002 TicketReader.cs checks them).
 // --tokenSeconds: how long a session token lasts; after it calls get 401 token_expired and the client renews it.
-// It listens on 127.0.0.1 only (port 0 picks a free one), serves its routes both at / and under /api/game, and prints
+// It listens at --urls (port 0 picks a free one), serves its routes both at / and under /api/game, and prints
 // "READY <url>" once it listens. The wallet is read only: it starts empty and nothing adds to it.
 using LobbyStandIn;
 
 var builder = WebApplication.CreateBuilder(args);
 if (builder.Configuration["secrets"] is string secrets) builder.Configuration.AddJsonFile(Path.GetFullPath(secrets), optional: false);
 string urls = builder.Configuration["urls"] ?? "http://127.0.0.1:5080";
-if (urls.Split(';').Any(u => new Uri(u).Host != "127.0.0.1"))
-{
-    Console.Error.WriteLine("the stand-in listens on 127.0.0.1 only: --urls http://127.0.0.1:<port>");
-    return 2;
-}
 string? serverKey = builder.Configuration["serverKey"], ticketKey = builder.Configuration["ticketKey"];
 if (string.IsNullOrEmpty(serverKey) || string.IsNullOrEmpty(ticketKey))
 {

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Vellevan.Host;
 using Vellevan.Tests.Lobby;
 
 namespace Vellevan.Tests.Client;
@@ -29,6 +30,20 @@ public class SceneTests
         Assert.Contains("[Scene] joined sandbox: world 128 x 64 x 128", said);
         Assert.Contains("[Scene] saw 1  grass", said);
         Assert.Matches(@"\[Scene\] block \d+ \d+ \d+ is now grass", said);
+    }
+
+    [Fact]
+    public void BenchmarkFliesOverTheServersLevelAndWritesWhatItMeasured()
+    {
+        using var host = new LocalServer("sandbox");
+        using var folder = new Scratch("bench");
+        var bench = Path.Combine(folder, "bench.txt");
+        var (code, said) = Scene("-server", $"127.0.0.1:{host.Port}", "-benchmark", bench, "-benchmark-seconds", "10", "--seconds", "60");
+        Assert.True(code == 0, said);
+        var lines = File.ReadAllLines(bench);
+        Assert.Contains("level\tsandbox", lines);
+        Assert.Contains(lines, l => l.StartsWith("frame ms\tmedian "));
+        Assert.Equal("done", lines[^1]);
     }
 
     [Fact]

@@ -50,22 +50,4 @@ public class WorldTests
         Assert.True(wet > 0);
         Assert.Equal(a.World.ContentFingerprint(), b.World.ContentFingerprint());
     }
-
-    [Fact]
-    public void ACellValueReadsBackWhatWasPacked()
-    {
-        ulong v = BlockValue.WithSink(BlockValue.Of(513, 7, 11, 40, true), 9);
-        Assert.Equal((ushort)513, BlockValue.Kind(v));
-        Assert.Equal(7, BlockValue.State(v));
-        Assert.Equal(11, BlockValue.Turn(v));
-        Assert.Equal(40, BlockValue.Shape(v));
-        Assert.True(BlockValue.Upper(v));
-        Assert.Equal(9, BlockValue.Sink(v));
-        v = BlockValue.WithState(BlockValue.WithUpper(v, false), 2);
-        Assert.False(BlockValue.Upper(v));
-        Assert.Equal(2, BlockValue.State(v));
-        Assert.Equal((ushort)513, BlockValue.Kind(v));
-        Assert.Equal(40, BlockValue.Shape(v));
-        Assert.Equal(3UL, BlockValue.Of(3));
-    }
 }

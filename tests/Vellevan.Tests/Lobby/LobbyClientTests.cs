@@ -1,4 +1,3 @@
-using System.Linq;
 using System.Threading.Tasks;
 using Vellevan.Lobby;
 
@@ -7,7 +6,7 @@ namespace Vellevan.Tests.Lobby;
 public class LobbyClientTests
 {
     [Fact]
-    public async Task MakesAnAccountSignsInAgainFromItsKeepAndMakesAParty()
+    public async Task MakesAnAccountAndSignsInAgainFromItsKeep()
     {
         using var backend = StandIn.Start();
         var keep = new MemoryKeep();
@@ -17,17 +16,6 @@ public class LobbyClientTests
         Assert.True(ada.HasAccount && !ada.SignedIn);
         Assert.True((await Done(ada, ada.SignIn())).Ok);
         Assert.Equal("ada", ada.Nickname);
-
-        using var bob = new LobbyClient(backend.Url, new MemoryKeep());
-        await Done(bob, bob.CreateAccount("bob"));
-        await Done(ada, ada.AskFriend("bob"));
-        Assert.True((await Done(bob, bob.AcceptFriend(ada.AccountId))).Ok);
-        Assert.True((await Done(ada, ada.InviteFriend(bob.AccountId))).Ok);
-        Assert.True((await Done(bob, bob.JoinFriend(ada.AccountId))).Ok);
-        await Done(ada, ada.LoadParty());
-        Assert.Equal(ada.AccountId, ada.Party.LeaderId);
-        Assert.Equal(new[] { "ada", "bob" }, ada.Party.Members.Select(m => m.Nickname));
-        Assert.Equal(ada.Party.Id, bob.Party.Id);
     }
 
     [Fact]

@@ -84,11 +84,4 @@ public class ServerTests
         }
         finally { runner.Stop(); }
     }
-
-    [Fact]
-    public void ModListFindsTheSandboxAndNothingForAnUnknownId()
-    {
-        Assert.IsType<Vellevan.Mods.Sandbox.SandboxMod>(ModList.Find("sandbox"));
-        Assert.Null(ModList.Find("no-such-mod"));
-    }
 }

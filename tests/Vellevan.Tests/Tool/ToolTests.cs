@@ -6,6 +6,8 @@ using System.Threading;
 using Vellevan.Core;
 using Vellevan.Drawing;
 using Vellevan.Server;
+using Vellevan.Tests.Client;
+using Vellevan.Tests.Lobby;
 
 namespace Vellevan.Tests.Tool;
 
@@ -150,7 +152,24 @@ public class ToolTests : IDisposable
         File.WriteAllText(Game, "card { name = \"Lands\" }\nblocks { grass = { look = \"planks\" } }\n" +
             "terrain { height = \"10\", ground = { \"grass\" }, regions = { dark_wood = { around = { 8, 8 }, radius = 6 } } }\n" +
             "map { size = { 32, 32, 32 }, spawn { name = \"s\", at = { 16, 16 } } }\n");
-        Assert.Equal(0, Run("view", "--regions").Code);
+        Assert.Matches("blended at their borders: the level's own #[0-9A-F]{6}, dark_wood #[0-9A-F]{6}", Run("view", "--regions").Out);
+    }
+
+    [Fact]
+    public void TheGamesSignInShowsAnEmptyWalletAndMakeIsRefusedUnpaid()
+    {
+        // The game signs the workshop in: it writes the home's .account.json once its lobby is signed in.
+        using var backend = StandIn.Start();
+        var (code, said) = SceneTests.Scene("--workshop", home, "-backend", backend.Url + "/api/game", "--seconds", "30",
+            "--wait", "Pick a nickname@0", "--type", "ada@0", "--click", "Let's go@0", "--wait", "Wallet 0.00@0");
+        Assert.True(code == 0 && File.Exists(Path.Combine(home, ".account.json")), said);
+        var account = Run("account").Out;
+        Assert.Contains("This workshop is signed in as ada", account);
+        Assert.Contains("the wallet has 0.00 dollars free to spend.", account);
+        Assert.Contains("no lines yet", Run("wallet").Out);
+        var make = Run("make", "sound", "coin", "a coin");
+        Assert.Equal(1, make.Code);
+        Assert.Contains("The backend said no (402, not_enough_money)", make.Out);
     }
 
     [Fact]
