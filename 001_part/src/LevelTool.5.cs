@@ -349,7 +349,7 @@ public static partial class LevelTool
         // falls back to a moment in the air or a breath.
         bool stride = point.Has(BodyMove.Stride) && moving > 0, flutter = point.Has(BodyMove.Flap) && wings;
         string round = stride && lift == 0 ? "one stride" : flutter ? "one beat of its wings"
-            : lift > 0 ? "a moment in the air" : point.Has(BodyMove.Breathe) ? "one breath, asleep"
+            : lift > 0 ? "a moment in the air" : point.Has(BodyMove.Lie) ? "one breath, asleep"
             : situation == "hurt" ? "a blow, as it flinches and comes back" : situation == "stand" ? "one breath, standing" : "one breath";
         string said = situation == "stand" ? "standing" : situation == "walk" ? "walking" : situation == "run" ? "running" : situation == "air" ? "in the air" : situation == "fly" ? "flying" : situation == "sleep" ? "asleep" : situation == "carried" ? "carried (on nothing here: on a player's head in play)" : "hurt, standing";
         if (point.Variant) said = "in its state " + state + " (" + said + ", while it is " + BodyStates.Words(point.When).Replace(", ", " and ") + ")";

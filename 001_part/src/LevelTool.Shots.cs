@@ -74,8 +74,11 @@ public static partial class LevelTool
         double budget = LookBudget();
         Directory.CreateDirectory(ShotsDir(id));
         string file = Path.Combine(ShotsDir(id), kind + ".txt");
-        // The game reads the pictures asked for from the file, a Shot.Line each, and writes there what it took.
-        File.WriteAllLines(file, shots.Select(s => s.Line));
+        // The game reads the pictures asked for from the file, a Shot.Line each, and the zones to draw, and writes
+        // there what it took.
+        File.WriteAllLines(file, shots.Select(s => s.Line).Concat(zoned));
+        // What the game says of each picture, as it takes it.
+        var told = new List<string>();
         try
         {
             string port = null;
@@ -89,7 +92,10 @@ public static partial class LevelTool
             });
             ready.Wait(TimeSpan.FromSeconds(budget));
             if (port == null) lock (heard) throw new Problem($"{id}: the game's server did not open the level: {string.Join(" ", heard.TakeLast(3))}", 1);
-            var player = Begin(game, new[] { "-shots", file, "-server", "127.0.0.1:" + port }, _ => { });
+            var player = Begin(game, new[] { "-shots", file, "-server", "127.0.0.1:" + port }, line =>
+            {
+                if (line != null && line.StartsWith("[Shots] ", StringComparison.Ordinal)) lock (told) told.Add(line);
+            });
             if (!player.WaitForExit((int)Math.Max(1000, budget * 1000 - stopwatch.ElapsedMilliseconds)))
                 Console.WriteLine($"the game was still taking pictures after {Num(budget)} s (VELLEVAN_LOOK_SECONDS), so it was stopped");
             host.StandardInput.Close();
@@ -108,6 +114,7 @@ public static partial class LevelTool
         Console.WriteLine($"the game took {took.Count} {(took.Count == 1 ? "picture" : "pictures")} ({stopwatch.Elapsed.TotalSeconds.ToString("0.0", CultureInfo.InvariantCulture)} s):");
         foreach (var t in took) Console.WriteLine($"  {(t.Length > 3 ? t[3] : "")} ({(t.Length > 2 ? t[1] + ", " + t[2] : t[1])})");
         foreach (var s in said.Where(s => s.StartsWith("not taken\t", StringComparison.Ordinal))) Console.WriteLine("  not taken: " + s.Substring(10).Replace('\t', ' '));
+        lock (told) if (told.Count > 0) Console.WriteLine("the game said:\n  " + string.Join("\n  ", told));
         var failed = said.Find(s => s.StartsWith("failed", StringComparison.Ordinal));
         if (said.Contains("done")) return 0;
         Console.WriteLine("the game did not finish its pictures" + (failed != null ? ": " + failed.Substring(6).Trim() : " (it wrote nothing to " + file + ")"));

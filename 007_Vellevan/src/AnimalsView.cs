@@ -27,7 +27,7 @@ public sealed class AnimalsView : MonoBehaviour
     /// How far a voice carries, and how long a new animal waits before it speaks.
     public const float HeardWithin = 24, VoiceWait = 2;
     /// How long a flinch takes to fade after a blow.
-    const float OwnBlowSeconds = 0.3f;
+    public const float OwnBlowSeconds = 0.3f;
     public const float AmountSeconds = 0.4f, SleepSeconds = 1f / 3;
 
     public Game? game;
@@ -458,7 +458,9 @@ public sealed class AnimalsView : MonoBehaviour
         }
     }
 
-    Shown? Make(ushort id, int kind, Definitions defs)
+    /// A body for an animal of the kind, dressed and in its skin, with its own dice; null for a
+    /// kind without a figure.
+    public Shown? Make(ushort id, int kind, Definitions defs)
     {
         var def = defs.Animals[kind];
         if (def.Figure < 0 || def.Figure >= defs.Figures.Count) return null;
