@@ -403,6 +403,30 @@ public static partial class LevelTool
     static (int x, int z) Place(int col, int row, double step, int ph, int sizeX, int sizeZ) =>
         (Math.Min(sizeX - 1, (int)(col * step + step / 2)), Math.Min(sizeZ - 1, (int)((ph - 1 - row) * step + step / 2)));
 
+    // The starts as white dots on a picture of the level seen from above, a square of it step blocks wide.
+    static void StartDots(Picture shaded, GameMap map, double step)
+    {
+        int pw = shaded.Width, ph = shaded.Height;
+        foreach (var spawn in map.Spawns)
+        {
+            // Starts go through the same north-up flip as Place. Dots are radius √5 disks, and any
+            // parts off the picture are dropped.
+            int tx = (int)(Fix.ToFloat(spawn.X) / step), ty = ph - 1 - (int)(Fix.ToFloat(spawn.Z) / step);
+            for (int dy = -2; dy <= 2; dy++)
+            {
+                for (int dx = -2; dx <= 2; dx++)
+                {
+                    int x = tx + dx, z = ty + dy;
+                    if (x >= 0 && z >= 0 && x < pw && z < ph && dx * dx + dy * dy <= 5)
+                    {
+                        int p = (z * pw + x) * 4;
+                        shaded.Rgba[p] = shaded.Rgba[p + 1] = shaded.Rgba[p + 2] = 255;
+                    }
+                }
+            }
+        }
+    }
+
     /// <summary>
     /// vellevan regions view &lt;level&gt;: the whole map from above in the lands' colours, blended
     /// at their borders and shaded by the ground's height, each land named where it is the
@@ -521,24 +545,7 @@ public static partial class LevelTool
             }
             Words(shaded, regions[r].Name, tx, ty, lit);
         }
-        foreach (var spawn in map.Spawns)
-        {
-            // Starts go through the same north-up flip as Place. Dots are radius √5 disks, and any
-            // parts off the picture are dropped.
-            int tx = (int)(Fix.ToFloat(spawn.X) / step), ty = ph - 1 - (int)(Fix.ToFloat(spawn.Z) / step);
-            for (int dy = -2; dy <= 2; dy++)
-            {
-                for (int dx = -2; dx <= 2; dx++)
-                {
-                    int x = tx + dx, z = ty + dy;
-                    if (x >= 0 && z >= 0 && x < pw && z < ph && dx * dx + dy * dy <= 5)
-                    {
-                        int p = (z * pw + x) * 4;
-                        shaded.Rgba[p] = shaded.Rgba[p + 1] = shaded.Rgba[p + 2] = 255;
-                    }
-                }
-            }
-        }
+        StartDots(shaded, map, step);
         string from = LookDir(id);
         Directory.CreateDirectory(from);
         string output = Path.Combine(from, "view-regions.png");

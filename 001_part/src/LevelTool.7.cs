@@ -328,7 +328,7 @@ public static partial class LevelTool
 				BlockDef? block = placed == 0 ? null : defs.Blocks[scratch.Form(placed).Kind];
 				if (block?.Shape == BlockShape.Liquid)
 				{ spread++; Paint(col, row, block.Tint >> 16 & 255, block.Tint >> 8 & 255, block.Tint & 255); continue; }
-				// A cell block counts as hollow as well as empty air, but only empty air is shaded
+				// A plant-shaped block counts as hollow as well as empty air, but only empty air is shaded
 				// by its depth.
 				if (placed == 0 || block?.Shape == BlockShape.Plant)
 				{

@@ -127,14 +127,7 @@ public static partial class LevelTool
             var (r, g, b) = nought ? (20.0, 20.0, 20.0) : Ramp(most > least ? (values[p] - least) / (most - least) : 0.5);
             (picture.Rgba[p * 4], picture.Rgba[p * 4 + 1], picture.Rgba[p * 4 + 2], picture.Rgba[p * 4 + 3]) = ((byte)r, (byte)g, (byte)b, (byte)255);
         }
-        foreach (var spawn in map.Spawns)
-        {
-            int tx = (int)(Fix.ToFloat(spawn.X) / step), ty = ph - 1 - (int)(Fix.ToFloat(spawn.Z) / step);
-            for (int dy = -2; dy <= 2; dy++)
-                for (int dx = -2; dx <= 2; dx++)
-                    if (tx + dx >= 0 && ty + dy >= 0 && tx + dx < pw && ty + dy < ph && dx * dx + dy * dy <= 5)
-                        for (int c = 0; c < 3; c++) picture.Rgba[((ty + dy) * pw + tx + dx) * 4 + c] = 255;
-        }
+        StartDots(picture, map, step);
         Directory.CreateDirectory(LookDir(id));
         string output = Path.Combine(LookDir(id), "view-field-" + FilePart(name) + ".png");
         File.WriteAllBytes(output, Png.Encode(picture));

@@ -1,6 +1,3 @@
-using System.ComponentModel;
-using System.Diagnostics;
-using System.Runtime.InteropServices;
 using Vellevan.Core;
 using Vellevan.Scripting;
 
@@ -22,29 +19,8 @@ public static partial class LevelTool
     /// <summary>Plays a sound file of the level as it is, through this computer's player of sound files.</summary>
     static int HearFile(string file, string name)
     {
-        var info = new ProcessStartInfo { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true };
-        if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX)) info.FileName = "/usr/bin/afplay";
-        else if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
-        {
-            info.FileName = "powershell";
-            info.ArgumentList.Add("-NoProfile");
-            info.ArgumentList.Add("-Command");
-            info.ArgumentList.Add("(New-Object Media.SoundPlayer '" + file.Replace("'", "''") + "').PlaySync()");
-        }
-        else { info.FileName = "aplay"; info.ArgumentList.Add("-q"); }
-        if (info.FileName != "powershell") info.ArgumentList.Add(file);
         // A sound file is at most 8 MB: ten minutes is longer than any of them plays.
-        try
-        {
-            using var player = Process.Start(info) ?? throw new InvalidOperationException("it did not start");
-            if (!player.WaitForExit(600000)) { try { player.Kill(); } catch (InvalidOperationException) { } }
-            else if (player.ExitCode != 0) throw new InvalidOperationException("the player of sound files answered " + player.ExitCode + ": " + player.StandardError.ReadToEnd().Trim());
-        }
-        catch (Exception error) when (error is Win32Exception || error is InvalidOperationException)
-        {
-            Console.WriteLine($"{name} could not be played on this computer ({error.Message}). The player can open the file: {file}");
-            return 1;
-        }
+        if (!Play(file, name, 600)) return 1;
         Console.WriteLine("Played on this computer: the sound file " + file);
         Console.WriteLine("You cannot hear it: ask the player how it sounded.");
         return 0;

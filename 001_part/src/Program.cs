@@ -72,6 +72,18 @@ public static partial class LevelTool
 		var def = MadeSound(levelId, args[0]);
 		var samples = Synth.Render(def, out var peak);
 		var file = WriteSoundFile(levelId, def, samples);
+		// A looping sound that is written twice over plays for twice its rendered length, so the
+		// wait allows for that; 32000 is the sample rate used throughout this file.
+		double seconds = samples.Length / 32000.0 * (TwiceOver(def, samples) ? 2 : 1);
+		if (!Play(file, def.Name, seconds)) return 1;
+		Console.WriteLine("Played on this computer: " + SoundLine(def, samples, peak) + (TwiceOver(def, samples) ? " (twice over, so its seam is heard)" : ""));
+		Console.WriteLine("You cannot hear it: ask the player how it sounded, and change it by what they say.");
+		return 0;
+	}
+
+	// Plays a sound file through this computer's player of sound files for its length in seconds; false, said, when
+	// it cannot be played.
+	private static bool Play(string file, string name, double seconds) {
 		var info = new ProcessInfo { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true };
 		if (RuntimeInformation.IsOSPlatform(OSPlatform.OSX)) {
 			info.FileName = "/usr/bin/afplay";
@@ -88,9 +100,6 @@ public static partial class LevelTool
 		} else {
 			info.FileName = "aplay"; info.ArgumentList.Add("-q"); info.ArgumentList.Add(file);
 		}
-		// A looping sound that is written twice over plays for twice its rendered length, so the
-		// wait allows for that; 32000 is the sample rate used throughout this file.
-		double seconds = samples.Length / 32000.0 * (TwiceOver(def, samples) ? 2 : 1);
 		try {
 			using var player = Process.Start(info) ?? throw new InvalidOperationException("it did not start");
 			// The wait is the sound's own length plus 15 seconds of slack for the player to start
@@ -99,15 +108,13 @@ public static partial class LevelTool
 			if (!player.WaitForExit((int)(seconds * 1000) + 15000)) { try { player.Kill(); } catch (InvalidOperationException) { } }
 			else if (player.ExitCode != 0) throw new InvalidOperationException("the player of sound files answered " + player.ExitCode);
 		} catch (Win32Exception error) {
-			Console.WriteLine($"{def.Name} could not be played on this computer ({error.Message}). The player can open the file: {file}");
-			return 1;
+			Console.WriteLine($"{name} could not be played on this computer ({error.Message}). The player can open the file: {file}");
+			return false;
 		} catch (InvalidOperationException error) {
-			Console.WriteLine($"{def.Name} could not be played on this computer ({error.Message}). The player can open the file: {file}");
-			return 1;
+			Console.WriteLine($"{name} could not be played on this computer ({error.Message}). The player can open the file: {file}");
+			return false;
 		}
-		Console.WriteLine("Played on this computer: " + SoundLine(def, samples, peak) + (TwiceOver(def, samples) ? " (twice over, so its seam is heard)" : ""));
-		Console.WriteLine("You cannot hear it: ask the player how it sounded, and change it by what they say.");
-		return 0;
+		return true;
 	}
 
 	private static string BuiltPath(string id) => Path.Combine(LevelDir(id), "built.txt");

@@ -1235,15 +1235,7 @@ public sealed class GameServer : INetEventListener
     /// <summary>
     /// Accepts "g_" followed by exactly 12 lowercase letters or digits, 14 characters in all.
     /// </summary>
-    public static bool IsGameId(string s)
-    {
-        if (s == null || s.Length != 14 || !s.StartsWith("g_", StringComparison.Ordinal))
-            return false;
-        for (int i = 2; i < s.Length; i++)
-            if ((s[i] < 'a' || s[i] > 'z') && (s[i] < '0' || s[i] > '9'))
-                return false;
-        return true;
-    }
+    public static bool IsGameId(string s) => LevelPaths.IsGameId(s);
 
     private void StartWorkshop()
     {

@@ -131,6 +131,8 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                 if (n > 0 || tries > 0) Scatter(herd, n, tries, out x, out z);
                 stands = StandsIn(in walker, map, herd, x, z, out y);
             }
+            // As the map's herds do, it falls back to the herd's own cell.
+            if (!stands) stands = StandsIn(in walker, map, herd, x = herd.X, z = herd.Z, out y);
             if (stands) yield return (Fix.MiddleOf(x), Fix.Of(y), Fix.MiddleOf(z));
         }
     }

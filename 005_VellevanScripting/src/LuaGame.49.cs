@@ -115,7 +115,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
             {
                 Id = defs.Recipes.Count, Name = r.Name, Count = r.Count, Gives = r.GivesNothing ? (byte)0 : defs.Item(r.Gives)!.Id,
                 At = r.At == null ? (ushort)0 : defs.Block(r.At).Id, Look = r.Look ?? "", Title = r.Title == null ? -1 : defs.TextIndex(r.Title),
-                Needs = r.Needs.ConvertAll(n => new RecipePart { Item = defs.Item(n.Block)!.Id, Count = n.Count }).ToArray(),
+                Needs = r.Needs.ConvertAll(new RecipeConverters { defs = defs }.MakePart).ToArray(),
                 Keeps = r.Keeps.ConvertAll(k => defs.Item(k)!.Id).ToArray(),
                 Pays = r.Pays.ConvertAll(p => new Cost { Counter = defs.CounterIndex(p.Item), Amount = p.Count }).ToArray(),
                 TakesMs = (int)Math.Round(r.Takes * 1000), Known = r.Known, Alone = r.Alone,

@@ -11,7 +11,9 @@ namespace Vellevan
     /// </summary>
     public sealed class FigureBody
     {
-        const float S = 0.0625f;
+        const float S = BoxBody.S;
+        /// <summary>How fast a breath, a sway and a wingbeat turn, a turn being two pi.</summary>
+        public const float BreatheRate = 2.5f, SwayRate = 1.3f, FlapRate = 14f;
         public readonly Transform Root;
         public readonly Figure Figure;
         /// <summary>How tall it is drawn, in world units: the top of its highest box or block.</summary>
@@ -210,9 +212,9 @@ namespace Vellevan
             var c = m.Clock;
             var air = Mathf.Clamp01(p.Air);
             var stride = Mathf.Sin(p.Stride) * 40f * Mathf.Clamp01(p.Swing) * l[(int)BodyMove.Stride] * (1f - 0.5f * air);
-            var sway = Mathf.Sin(c[(int)BodyMove.Sway] * 1.3f) * l[(int)BodyMove.Sway];
-            var breathe = Mathf.Sin(c[(int)BodyMove.Breathe] * 2.5f) * l[(int)BodyMove.Breathe];
-            var flap = Mathf.Sin(c[(int)BodyMove.Flap] * 14f) * Mathf.Clamp01(p.Flap) * l[(int)BodyMove.Flap];
+            var sway = Mathf.Sin(c[(int)BodyMove.Sway] * SwayRate) * l[(int)BodyMove.Sway];
+            var breathe = Mathf.Sin(c[(int)BodyMove.Breathe] * BreatheRate) * l[(int)BodyMove.Breathe];
+            var flap = Mathf.Sin(c[(int)BodyMove.Flap] * FlapRate) * Mathf.Clamp01(p.Flap) * l[(int)BodyMove.Flap];
             var hang = l[(int)BodyMove.Hang];
             var flinch = Mathf.Clamp01(p.Flinch) * l[(int)BodyMove.Flinch];
             var asleep = Mathf.Clamp01(p.Asleep);

@@ -42,7 +42,7 @@ namespace Vellevan
             // A column the world lets go is taken in again when it is drawn again.
             world.ColumnDropped += (cx, cz) =>
             {
-                if (!taken.Remove(ColumnKey(cx, cz))) return;
+                if (!taken.Remove(Worlds.ColumnKey(cx, cz))) return;
                 foreach (var k in new List<long>(lamps.Keys)) if (In(k, cx, cz)) lamps.Remove(k);
                 foreach (var k in new List<long>(blockBeams.Keys)) if (In(k, cx, cz)) blockBeams.Remove(k);
                 stale = true;
@@ -105,7 +105,7 @@ namespace Vellevan
         public void Take(int cx, int cz)
         {
             if (!anyLamps || cx < 0 || cz < 0 || cx << 4 >= world.SizeX || cz << 4 >= world.SizeZ
-                || !taken.Add(ColumnKey(cx, cz))) return;
+                || !taken.Add(Worlds.ColumnKey(cx, cz))) return;
             world.MakeColumn(cx, cz);
             for (int py = 0; py << 4 < world.SizeY; py++)
             {
@@ -120,7 +120,7 @@ namespace Vellevan
         /// <summary>A block changed: true if the light round it changes too.</summary>
         public bool Changed(int x, int y, int z)
         {
-            if (!taken.Contains(ColumnKey(x >> 4, z >> 4))) return false;
+            if (!taken.Contains(Worlds.ColumnKey(x >> 4, z >> 4))) return false;
             long k = Key(x, y, z);
             bool was = lamps.Remove(k) | blockBeams.Remove(k);
             bool near = Found(x, y, z, false) || was || lit.ContainsKey(k);
@@ -234,7 +234,6 @@ namespace Vellevan
         };
 
         static long Key(int x, int y, int z) => (long)y << 42 | (long)(z & 0x1FFFFF) << 21 | (long)(x & 0x1FFFFF);
-        static long ColumnKey(int cx, int cz) => (long)cz << 32 | (uint)cx;
         static bool In(long k, int cx, int cz) => (int)(k & 0x1FFFFF) >> 4 == cx && (int)(k >> 21 & 0x1FFFFF) >> 4 == cz;
         static Color ColourOf(int rgb) => new Color((rgb >> 16 & 255) / 255f, (rgb >> 8 & 255) / 255f, (rgb & 255) / 255f);
         static Vector3 Linear(int rgb)

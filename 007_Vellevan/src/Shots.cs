@@ -33,9 +33,6 @@ namespace Vellevan
         /// <summary>How long a body is played before its first frame, so it has settled in its state.</summary>
         const float Settle = 1f;
 
-        /// <summary>How fast <see cref="FigureBody.Pose"/> turns a breath, a sway and a wingbeat, a turn being two pi.</summary>
-        const float BreatheRate = 2.5f, SwayRate = 1.3f, FlapRate = 14f;
-
         /// <summary>The hours an effect is seen at: a dark night and a pale day.</summary>
         const float Night = 0f, Day = 12f;
 
@@ -298,9 +295,9 @@ namespace Vellevan
             }
             float Turns(BodyMove move, float rate) => s.Moving.Clock[(int)move] * rate / (2f * Mathf.PI);
             Add("stride", s.Swing, s.Stride / (2f * Mathf.PI));
-            Add("breath", s.Moving.Level[(int)BodyMove.Breathe], Turns(BodyMove.Breathe, BreatheRate));
-            Add("sway", s.Moving.Level[(int)BodyMove.Sway], Turns(BodyMove.Sway, SwayRate));
-            Add("wings", s.Flap * s.Moving.Level[(int)BodyMove.Flap], Turns(BodyMove.Flap, FlapRate));
+            Add("breath", s.Moving.Level[(int)BodyMove.Breathe], Turns(BodyMove.Breathe, FigureBody.BreatheRate));
+            Add("sway", s.Moving.Level[(int)BodyMove.Sway], Turns(BodyMove.Sway, FigureBody.SwayRate));
+            Add("wings", s.Flap * s.Moving.Level[(int)BodyMove.Flap], Turns(BodyMove.Flap, FigureBody.FlapRate));
             Add("in the air", s.Air);
             Add("asleep", s.Sleep);
             Add("flinching", s.Flinch);
@@ -321,10 +318,12 @@ namespace Vellevan
             if (span > 0) return (span / 100f, "its moves");
             if (point.Has(BodyMove.Stride) && speed > 0 && lift <= 0)
                 return (2f * s.Step / (speed * Mathf.Max(0.01f, s.Speed[(int)BodyMove.Stride])), "one stride");
-            if (point.Has(BodyMove.Flap) && figure.Parts.Exists(p => p.Moves == PartMoves.Wing)) return (Turn(BodyMove.Flap, FlapRate), "one beat of its wings");
-            if (lift > 0) return (Turn(BodyMove.Sway, SwayRate), "a moment in the air");
+            if (point.Has(BodyMove.Flap) && figure.Parts.Exists(p => p.Moves == PartMoves.Wing)) return (Turn(BodyMove.Flap, FigureBody.FlapRate), "one beat of its wings");
+            if (lift > 0) return (Turn(BodyMove.Sway, FigureBody.SwayRate), "a moment in the air");
+            var breath = Turn(BodyMove.Breathe, FigureBody.BreatheRate);
+            if (point.Has(BodyMove.Lie)) return (breath, "one breath, asleep");
             if (situation == Situation.Hurt) return (AnimalsView.OwnBlowSeconds, "a blow");
-            return (Turn(BodyMove.Breathe, BreatheRate), point.Has(BodyMove.Lie) ? "one breath, asleep" : "one breath");
+            return (breath, situation == Situation.Stand ? "one breath, standing" : "one breath");
         }
 
         /// <summary>An effect over its life from the side: the top row by night, the bottom by day, each frame's time under it.</summary>

@@ -546,10 +546,9 @@ namespace Vellevan
                 case BodyPoint.Middle: y += l.Height * 0.5; break;
                 case BodyPoint.Head:  y += l.Height * 0.9; break;
                 case BodyPoint.Back:
-                    // The body has no modelled hand, so "the hand" is a little up and a little
-                    // off the feet, by the way it faces.
+                    // The back is a little up and a little off the feet, behind the way it faces.
                     y += l.Height * 0.55;
-                    // Facing is in degrees. The hand sits 0.4 blocks from the body's centre, on
+                    // Facing is in degrees. The back sits 0.4 blocks from the body's centre, on
                     // the side opposite the facing vector Way uses.
                     var ahead = l.Facing * System.Math.PI / 180.0;
                     x -= System.Math.Sin(ahead) * 0.4;

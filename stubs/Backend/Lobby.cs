@@ -137,12 +137,6 @@ sealed class Lobby
         ["token"] = Token(me, ToolSeconds), ["accountId"] = me.Id, ["nickname"] = me.Nick, ["expiresAt"] = Now + ToolSeconds
     };
 
-    public JsonObject MakerCode(Account me, HttpContext c)
-    {
-        string code = Random("", 8).ToUpperInvariant(), page = $"{c.Request.Scheme}://{c.Request.Host}{c.Request.PathBase}/maker";
-        return new JsonObject { ["code"] = code, ["expiresAt"] = Now + 900, ["page"] = page, ["link"] = page + "?code=" + code };
-    }
-
     // ------------------------------------------------------------------ wallet (read only) and making
 
     public JsonObject Wallet(Account me) => new()

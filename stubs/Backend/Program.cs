@@ -41,7 +41,6 @@ app.MapPost("/sessions", s.Call((b, c) => s.SignIn(b)));
 app.MapGet("/accounts/me", s.Player((me, b, c) => s.AboutMe(me)));
 app.MapDelete("/accounts/me", s.Player((me, b, c) => s.DeleteMe(me)));
 app.MapPost("/tool-token", s.Player((me, b, c) => s.ToolToken(me)));
-app.MapPost("/maker-code", s.Player((me, b, c) => s.MakerCode(me, c)));
 app.MapGet("/wallet", s.Player((me, b, c) => s.Wallet(me)));
 app.MapGet("/wallet/lines", s.Player((me, b, c) => s.WalletLines(me)));
 app.MapPost("/make/{kind}", s.Player((me, b, c) => s.Make(me, Arg(c, "kind")!)));

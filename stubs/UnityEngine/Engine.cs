@@ -247,8 +247,7 @@ namespace UnityEngine
         public Component AddComponent(Type type)
         {
             foreach (RequireComponent r in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var need in new[] { r.m_Type0, r.m_Type1, r.m_Type2 })
-                    if (need != null && !GetComponent(need)) AddComponent(need);
+                if (!GetComponent(r.m_Type0)) AddComponent(r.m_Type0);
             var c = (Component)Activator.CreateInstance(type, true);
             Attach(c);
             Engine.Wake(c);
@@ -393,7 +392,7 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {
-        public Type m_Type0, m_Type1, m_Type2;
+        public Type m_Type0;
         public RequireComponent(Type t) { m_Type0 = t; }
     }
     [AttributeUsage(AttributeTargets.Field)] public sealed class TooltipAttribute : Attribute { public TooltipAttribute(string tooltip) { } }
@@ -445,9 +444,6 @@ namespace UnityEngine
         public static int targetFrameRate { get; set; } = -1;
         public static RuntimePlatform platform { get; set; } = OperatingSystem.IsWindows() ? RuntimePlatform.WindowsPlayer : OperatingSystem.IsMacOS() ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
         public static event Action quitting;
-        public delegate void LogCallback(string condition, string stackTrace, LogType type);
-        public static event LogCallback logMessageReceived;
-        internal static void Logged(string message, string trace, LogType type) => logMessageReceived?.Invoke(message, trace, type);
         /// <summary>Raises quitting; Engine.Frame returns false from then on.</summary>
         public static void Quit(int exitCode = 0)
         {
@@ -460,14 +456,10 @@ namespace UnityEngine
     public enum LogType { Warning, Log, Exception }
     public static class Debug
     {
-        static void Say(LogType type, object message, string trace = "")
-        {
-            (type == LogType.Log ? Console.Out : Console.Error).WriteLine(message);
-            Application.Logged(message?.ToString(), trace, type);
-        }
+        static void Say(LogType type, object message) => (type == LogType.Log ? Console.Out : Console.Error).WriteLine(message);
         public static void Log(object message) => Say(LogType.Log, message);
         public static void LogWarning(object message) => Say(LogType.Warning, message);
-        internal static void LogException(Exception e) => Say(LogType.Exception, e.GetType().Name + ": " + e.Message, e.StackTrace ?? "");
+        internal static void LogException(Exception e) => Say(LogType.Exception, e.GetType().Name + ": " + e.Message);
     }
 
     public static class PlayerPrefs

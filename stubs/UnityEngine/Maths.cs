@@ -219,17 +219,15 @@ namespace UnityEngine
         }
         public Vector3 MultiplyPoint3x4(Vector3 p) => new(m00 * p.x + m01 * p.y + m02 * p.z + m03, m10 * p.x + m11 * p.y + m12 * p.z + m13, m20 * p.x + m21 * p.y + m22 * p.z + m23);
         public Vector3 MultiplyVector(Vector3 p) => new(m00 * p.x + m01 * p.y + m02 * p.z, m10 * p.x + m11 * p.y + m12 * p.z, m20 * p.x + m21 * p.y + m22 * p.z);
-        Matrix4x4 transpose { get { var m = new Matrix4x4(); for (int r = 0; r < 4; r++) for (int c = 0; c < 4; c++) m[r, c] = this[c, r]; return m; } }
         internal Matrix4x4 inverse
         {
             get
-            {   // System.Numerics is row-vector, so the transpose goes in and comes out.
-                var t = transpose; var n = new N.Matrix4x4(t[0], t[1], t[2], t[3], t[4], t[5], t[6], t[7], t[8], t[9], t[10], t[11], t[12], t[13], t[14], t[15]);
+            {   // Read in this one's column-major order, System.Numerics's row-major matrix is the transpose, and so is its inverse.
+                var n = new N.Matrix4x4(v[0], v[1], v[2], v[3], v[4], v[5], v[6], v[7], v[8], v[9], v[10], v[11], v[12], v[13], v[14], v[15]);
                 if (!N.Matrix4x4.Invert(n, out var i)) return default;
                 var m = new Matrix4x4();
-                m.SetColumn(0, new(i.M11, i.M12, i.M13, i.M14)); m.SetColumn(1, new(i.M21, i.M22, i.M23, i.M24));
-                m.SetColumn(2, new(i.M31, i.M32, i.M33, i.M34)); m.SetColumn(3, new(i.M41, i.M42, i.M43, i.M44));
-                return m.transpose;
+                for (int k = 0; k < 16; k++) m[k] = i[k / 4, k % 4];
+                return m;
             }
         }
         public bool Equals(Matrix4x4 o) { for (int i = 0; i < 16; i++) if (v[i] != o.v[i]) return false; return true; }

@@ -25,6 +25,19 @@ public static class Helpers
     public static string SceneDll => Path.Combine(Root(), "examples", "Scene",
         Path.GetRelativePath(Path.Combine(Root(), "tests", "Vellevan.Tests"), AppContext.BaseDirectory), "Scene.dll");
 
+    /// <summary>The game client's start run with the arguments: its exit code and all it printed.</summary>
+    public static (int Code, string Said) Scene(params string[] args)
+    {
+        using var folder = new Scratch("scene");
+        using var scene = Dotnet(SceneDll, folder, args);
+        var said = scene.StandardOutput.ReadToEndAsync();
+        var errors = scene.StandardError.ReadToEndAsync();
+        try { Assert.True(scene.WaitForExit(90000), "the scene did not end"); }
+        finally { if (!scene.HasExited) scene.Kill(); }
+        scene.WaitForExit();
+        return (scene.ExitCode, said.Result + errors.Result);
+    }
+
     public static void Copy(string from, string to)
     {
         Directory.CreateDirectory(to);

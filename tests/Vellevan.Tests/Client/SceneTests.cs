@@ -8,19 +8,6 @@ namespace Vellevan.Tests.Client;
 /// <summary>The game client from its start (examples/Scene, Scene.dll in its own build folder), run as a child process.</summary>
 public class SceneTests
 {
-    /// <summary>The Scene's exit code and all it printed.</summary>
-    internal static (int Code, string Said) Scene(params string[] args)
-    {
-        using var folder = new Scratch("scene");
-        using var scene = Dotnet(SceneDll, folder, args);
-        var said = scene.StandardOutput.ReadToEndAsync();
-        var errors = scene.StandardError.ReadToEndAsync();
-        try { Assert.True(scene.WaitForExit(90000), "the scene did not end"); }
-        finally { if (!scene.HasExited) scene.Kill(); }
-        scene.WaitForExit();
-        return (scene.ExitCode, said.Result + errors.Result);
-    }
-
     [Fact]
     public void AloneJoinsTheSandboxTheHudShowsTheHotbarAndABlockIsPlaced()
     {

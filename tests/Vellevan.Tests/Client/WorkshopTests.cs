@@ -21,7 +21,7 @@ public class WorkshopTests : IDisposable
             Assert.True(tool.WaitForExit(30000));
             Assert.Equal(0, tool.ExitCode);
         }
-        var (code, said) = SceneTests.Scene("--workshop", home, "-level", "castle-siege", "--seconds", "40", "--wait", "1  planks@0");
+        var (code, said) = Scene("--workshop", home, "-level", "castle-siege", "--seconds", "40", "--wait", "1  planks@0");
         Assert.Equal(0, code);
         Assert.Contains("[Scene] joined castle-siege: world 48 x 24 x 24", said);
         Assert.Contains("[Scene] saw 1  planks", said);
@@ -31,7 +31,7 @@ public class WorkshopTests : IDisposable
     public void MyGamesMakesANewLevelPutsItOnTheServersAndBuildsInIt()
     {
         using var backend = StandIn.Start();
-        var (code, said) = SceneTests.Scene("--workshop", home, "-backend", backend.Url + "/api/game", "--seconds", "60",
+        var (code, said) = Scene("--workshop", home, "-backend", backend.Url + "/api/game", "--seconds", "60",
             "--wait", "Pick a nickname@0", "--type", "maker@0", "--click", "Let's go@0", "--click", "My games@0", "--click", "Bridge Rush@0",
             "--click", "Put on our servers@0", "--wait", "Being checked on our servers@0", "--click", "Build@0", "--wait", "Building@0");
         Assert.Equal(0, code);

@@ -60,8 +60,7 @@ public class ServerProgramTests
     static string Level(string scratch, string name, string? text = null)
     {
         var dir = Path.Combine(scratch, name);
-        Directory.CreateDirectory(Path.Combine(dir, "textures"));
-        foreach (var file in Directory.GetFiles(Path.Combine(Starter, "textures"))) File.Copy(file, Path.Combine(dir, "textures", Path.GetFileName(file)));
+        Copy(Path.Combine(Starter, "textures"), Path.Combine(dir, "textures"));
         File.WriteAllText(Path.Combine(dir, "game.lua"), text ?? File.ReadAllText(Path.Combine(Starter, "game.lua")));
         return Path.Combine(dir, "game.lua");
     }

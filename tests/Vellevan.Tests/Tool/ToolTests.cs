@@ -1,12 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Vellevan.Core;
 using Vellevan.Drawing;
 using Vellevan.Server;
-using Vellevan.Tests.Client;
 using Vellevan.Tests.Lobby;
 
 namespace Vellevan.Tests.Tool;
@@ -160,7 +161,7 @@ public class ToolTests : IDisposable
     {
         // The game signs the workshop in: it writes the home's .account.json once its lobby is signed in.
         using var backend = StandIn.Start();
-        var (code, said) = SceneTests.Scene("--workshop", home, "-backend", backend.Url + "/api/game", "--seconds", "30",
+        var (code, said) = Scene("--workshop", home, "-backend", backend.Url + "/api/game", "--seconds", "30",
             "--wait", "Pick a nickname@0", "--type", "ada@0", "--click", "Let's go@0", "--wait", "Wallet 0.00@0");
         Assert.True(code == 0 && File.Exists(Path.Combine(home, ".account.json")), said);
         var account = Run("account").Out;
@@ -173,15 +174,47 @@ public class ToolTests : IDisposable
     }
 
     [Fact]
-    public void ViewHasTheHomesGameTakeThePictureItNames()
+    public void EachStarterMakesALevelThatChecks()
     {
-        // The home's game is the client's start, built beside the tests' own build folder.
+        // The four the game's workshop installs and its "My games" panel offers.
+        foreach (var starter in new[] { "bridge-rush", "keepfall", "lantern-night", "chicken-chase" })
+        {
+            var made = Run("new", starter + " test", "--from", starter);
+            Assert.True(made.Code == 0, made.Out + made.Error);
+            Assert.Contains(starter + "-test: ok", Run("check", starter + "-test").Out);
+        }
+    }
+
+    // The home's game is the client's start, built beside the tests' own build folder.
+    void TheClientTakesThePictures()
+    {
         Directory.CreateDirectory(Path.Combine(home, ".tool"));
         File.WriteAllText(Path.Combine(home, ".tool", "game.txt"), SceneDll);
+    }
+
+    [Fact]
+    public void ViewHasTheHomesGameTakeThePictureItNames()
+    {
+        TheClientTakesThePictures();
         var view = Run("view", "--from", "1,10,1", "--at", "20,8,12", "--size", "640x360");
         Assert.True(view.Code == 0, view.Out + view.Error);
         Assert.Contains("view-from-1.png (view, 640 x 360)", view.Out);
         Assert.True(File.Exists(Path.Combine(Level, ".look", "view-from-1.png")));
+    }
+
+    [Fact]
+    public void APoseIsTakenFrameByFrameAcrossTheRoundTheToolNames()
+    {
+        TheClientTakesThePictures();
+        Run("kit", "add", "dog");
+        var pose = Run("pose", "dog", "walk", "--frames", "4");
+        Assert.True(pose.Code == 0, pose.Out + pose.Error);
+        Assert.Contains("the dog walking: 4 frames across one stride", pose.Out);
+        // Each frame the walk played on, a quarter of a stride further on.
+        var strides = Regex.Matches(pose.Out, @"\[Shots\]   frame (\d) at [\d.]+ s: state walk, stride 1\.00 at ([\d.]+) of a turn").ToList();
+        Assert.Equal(new[] { "1", "2", "3", "4" }, strides.Select(m => m.Groups[1].Value));
+        var turns = strides.Select(m => double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture)).ToList();
+        for (int i = 1; i < turns.Count; i++) Assert.InRange((turns[i] - turns[i - 1] + 1) % 1, 0.24, 0.26);
     }
 
     [Fact]
