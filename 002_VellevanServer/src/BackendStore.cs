@@ -380,7 +380,7 @@ namespace Vellevan.Server
             long number;
             lock (gate)
             {
-                if (lost != null || lease == null || closed)
+                if (lost != null || lease == null)
                     return false;
                 leaseToken = lease;
                 // The number sent is the caller's at, or one past the last number sent when at is
