@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Net.Http;
+using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
@@ -572,7 +573,14 @@ namespace Vellevan.Server
 						}
 					}
 				});
-			Task.WaitAll(workers);
+			try
+			{
+				Task.WaitAll(workers);
+			}
+			catch (AggregateException all)
+			{
+				ExceptionDispatchInfo.Capture(all.Flatten().InnerExceptions[0]).Throw();
+			}
 			return problem;
 		}
 
