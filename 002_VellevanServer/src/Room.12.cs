@@ -467,8 +467,8 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
                 {
                     aimed = true;
                     // Cue seconds are in hundredths, so they are measured against the rounded
-                    // ChoicesASecond and MostMaxHealth as the bounds.
-                    if (cue.Seconds < Math.Round(ChoicesASecond) || cue.Seconds > Math.Round(MostMaxHealth))
+                    // ShortestEvery and ChoicesASecond, each in hundredths, as the bounds.
+                    if (cue.Seconds < Math.Round(ShortestEvery * Moves.Hundredths) || cue.Seconds > Math.Round(ChoicesASecond * Moves.Hundredths))
                         throw new InvalidOperationException($"{Info.Id}: the movement '{move.Name}' has an aimed cue lasting {cue.Seconds / 100.0:0.##} seconds; one lasts {Words(ShortestEvery)} to {Words(ChoicesASecond)}");
                 }
         foreach (var effect in Defs.Effects)
