@@ -206,8 +206,8 @@ namespace Vellevan.Server
             ChestState chest = ChestAt(at, true);
             Settle(chest);            // up to now, before what is put in starts cooking
             int left = Chests.Put(chest, def, item, Math.Min(n, 53946), start, end, Defs, false);
-            int went = n - left;
-            if (n - left > 0) ChestChanged(chest);
+            int went = Math.Min(n, 53946) - left;
+            if (went > 0) ChestChanged(chest);
             return went;
         }
 
