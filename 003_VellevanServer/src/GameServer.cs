@@ -386,7 +386,7 @@ public sealed class GameServer : INetEventListener
 
         Room room = string.IsNullOrEmpty(roomId)
             ? DefaultRoom
-            : rooms.TryGetValue(roomId, out Room named) && !matches.ContainsKey(roomId) ? named : null;
+            : rooms.TryGetValue(roomId, out Room named) && !matches.ContainsKey(roomId) && !worlds.ContainsKey(roomId) ? named : null;
         if (room == null)
         {
             Refuse(request, DefaultRoom == null && tickets != null
