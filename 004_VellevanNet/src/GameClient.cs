@@ -904,7 +904,7 @@ namespace Vellevan.Net
                     ushort above = World.Get(stem);
                     guesses.Add(new Guess
                     {
-                        Seq = Seq, Cell = stem, Before = above,
+                        Seq = Seq, Cell = stem, Before = World.Value(stem),
                         BeforePlaced = World.IsPlaced(stem), Placed = false,
                     });
                     World.Clear(stem);
@@ -1297,6 +1297,7 @@ namespace Vellevan.Net
                     Turns = r.Byte(), X = r.Int(), Y = r.Int(), Z = r.Int(),
                 };
             Seq = 0;
+            guesses.Clear();
             predicted[0] = State;
             Joined = !r.Overrun;
             if (!Joined)
