@@ -25,11 +25,11 @@ namespace Vellevan.Net
             if (!any) return;
             w.Bool(d.World.CraftUnknown);
             int changed = 0;
-            foreach (var r in d.Recipes) if (r.Patterned) changed++;
+            foreach (var r in d.Recipes) if (r.Patterned && r.Id < 256) changed++;
             w.VarUInt((uint)changed);
             foreach (var r in d.Recipes)
             {
-                if (!r.Patterned) continue;
+                if (!r.Patterned || r.Id >= 256) continue;
                 w.Write((uint)r.Id, 8);
                 w.Write((uint)r.Pattern.Length, 3);
                 foreach (var row in r.Pattern) w.String(row);
