@@ -70,7 +70,7 @@ namespace Vellevan.Net
             {
                 int f = (int)r.VarUInt();
                 // Refusing returns at once, leaving the rest of the tables unread.
-                if (f >= d.Figures.Count) { r.Refuse("Saddle for a figure that is not there."); return; }
+                if (f < 0 || f >= d.Figures.Count) { r.Refuse("Saddle for a figure that is not there."); return; }
                 var fg = d.Figures[f];
                 int n = (int)r.Read(3) + 1;
                 for (int j = 0; j < n; j++)
@@ -98,7 +98,7 @@ namespace Vellevan.Net
             for (int k = 0; k < riders && !r.Overrun; k++)
             {
                 int i = (int)r.VarUInt();
-                if (i >= d.Animals.Count) { r.Refuse("Rule for an animal that is not there."); return; }
+                if (i < 0 || i >= d.Animals.Count) { r.Refuse("Rule for an animal that is not there."); return; }
                 d.Animals[i].Ride = ReadRule(r);
                 d.Animals[i].Meters = ReadMeters(r);
                 uint n = r.VarUInt();
