@@ -49,7 +49,7 @@ public static class SoundPlacesCodec
             var place = new SoundPlace { Background = Name(r), Music = Name(r), Where = Name(r) };
             int on = (int)r.VarUInt();
             // A place naming more blocks than the game has is refused before its array is made.
-            if (on > d.Blocks.Count) { r.Refuse(); return; }
+            if (on < 0 || on > d.Blocks.Count) { r.Refuse(); return; }
             place.On = new ushort[on];
             for (int j = 0; j < on; j++)
             {
@@ -109,7 +109,7 @@ public static class SoundPlacesCodec
     {
         int count = (int)r.VarUInt();
         // A count above 255 is refused; each place number is clipped to 255.
-        if (count > 255) { r.Refuse(); return []; }
+        if (count < 0 || count > 255) { r.Refuse(); return []; }
         var places = new int[count];
         for (int i = 0; i < count; i++) places[i] = (int)Math.Min(255u, r.VarUInt());
         return places;
