@@ -283,7 +283,7 @@ public sealed class LevelFolder
             return ForSite(site).Problem(own);
         if (!pictures.Contains(picture)) return null;
         // The verdict, null included, is cached; a file changed later is not seen again.
-        if (problems.TryGetValue(picture, out var verdict)) return verdict;
+        lock (problems) if (problems.TryGetValue(picture, out var verdict)) return verdict;
         string? uncertain = null;
         try
         {
@@ -314,7 +314,7 @@ public sealed class LevelFolder
         }
         catch (Exception error) when (error is IOException || error is UnauthorizedAccessException)
         { uncertain = "its file cannot be read"; }
-        problems[picture] = uncertain;
+        lock (problems) problems[picture] = uncertain;
         return uncertain;
     }
     // A relief is held to its own file size limit and must be its picture's size or half of it.
