@@ -58,6 +58,8 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                     }));
                 case "set": return new(ctx.Return(methods["set"]));
             }
+            if (methods.TryGetValue(name, out var method))
+                return new(ctx.Return(method));
             var suggest = new List<string> { "name", "team", "x", "y", "z", "width", "depth", "height", "x/from", "x/to", "y/from", "y/to", "z/from", "z/to", "set" };
             suggest.AddRange(ZoneMoveNames);
             throw new ScriptFail($"a zone has no '{name}'{Words.Suggest(name, suggest)}. A zone has name, team, x, y, z, width, depth, height, x/from, x/to, y/from, y/to, z/from, z/to, set and " +
@@ -530,17 +532,17 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                 case "y/from":
                 case "z/from":
                 {
-                    var center = ScreenCenter(s.Screen);
-                    return new(ctx.Return(name == "x/from" ? center.X : name == "y/from" ? center.Y : center.Z));
+                    var min = s.Screen.Min;
+                    return new(ctx.Return(name == "x/from" ? min.X : name == "y/from" ? min.Y : min.Z));
                 }
 
                 case "x/to":
                 case "y/to":
                 case "z/to":
                 {
-                    var far = new Cell(s.Screen.Min.X + s.Screen.Width - 1,
+                    var far = new Cell(s.Screen.Min.X + (s.Screen.Facing is Facing.North or Facing.South ? s.Screen.Width : 1) - 1,
                                        s.Screen.Min.Y + s.Screen.Height - 1,
-                                       s.Screen.Min.Z + (s.Screen.Facing is Facing.East or Facing.West ? s.Screen.Width : 0) - 1);
+                                       s.Screen.Min.Z + (s.Screen.Facing is Facing.East or Facing.West ? s.Screen.Width : 1) - 1);
                     return new(ctx.Return(name == "x/to" ? far.X : name == "y/to" ? far.Y : far.Z));
                 }
 

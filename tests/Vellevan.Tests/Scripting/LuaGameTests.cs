@@ -1,6 +1,8 @@
+extern alias VellevanServer;
 using Vellevan.Api;
 using Vellevan.Core;
 using Vellevan.Scripting;
+using GameCheck = VellevanServer::GameCheck;
 
 namespace Vellevan.Tests.Scripting;
 
@@ -46,5 +48,27 @@ public class LuaGameTests
         var e = Assert.Throws<GameScriptException>(() => new LuaGame("bad", "bad/game.lua", text));
         Assert.Equal(line, e.Error.Line);
         Assert.Contains(says, e.Error.Message);
+    }
+
+    [Fact]
+    public void RulesReachAZonesPlayersAndAScreensCorners()
+    {
+        var check = GameCheck.Check("corners", """
+            card { name = "Corners" }
+            map {
+              size = { 32, 16, 32 },
+              fill { from = { 0, 4, 0 }, to = { 31, 4, 31 }, block = "stone" },
+              zone { name = "hill", from = { 24, 5, 24 }, to = { 26, 6, 26 } },
+              screen { name = "wall", from = { 8, 5, 10 }, to = { 11, 7, 10 }, facing = "south" },
+              screen { name = "side", from = { 20, 5, 8 }, to = { 20, 7, 12 }, facing = "east" },
+              spawn { name = "start", at = { 4, 4 } },
+            }
+            function on.start()
+              local wall, side = screen("wall"), screen("side")
+              local got = { #zone("hill"):players(), wall["x/from"], wall["x/to"], wall["z/to"], side["x/from"], side["x/to"], side["z/to"] }
+              if table.concat(got, " ") ~= "0 8 11 10 20 20 12" then error("got " .. table.concat(got, " ")) end
+            end
+            """);
+        Assert.True(check.Ok, string.Join("; ", check.Mistakes.ConvertAll(m => m.ToString())));
     }
 }
