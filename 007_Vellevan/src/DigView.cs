@@ -598,7 +598,7 @@ namespace Vellevan
             else
             {
                 var models = FindFirstObjectByType<PictureModels>();
-                var shape = models ? models.Make(def.ShownLook, transform, false, PictureModels.Shape.Flat) : null;
+                var shape = models ? models.Make(def.ShownLook, Root, false, PictureModels.Shape.Flat) : null;
                 if (!shape) return;
                 // This chip has no MeshFilter or renderer of its own. Give checks for that and
                 // destroys the model instead of putting it back for reuse.
@@ -641,8 +641,8 @@ namespace Vellevan
             chip.F.sharedMesh = MeshOf(def, variant);
             // Cube blocks share the world's main material. Other shapes take the first material
             // drawn for that block.
-            chip.R.sharedMaterial = def.Shape == BlockShape.Cube || !game.worldView
-                ? game.worldView.Drawn : game.worldView.DrawnFor(def)[0];
+            chip.R.sharedMaterial = !game.worldView ? null
+                : def.Shape == BlockShape.Cube ? game.worldView.Drawn : game.worldView.DrawnFor(def)[0];
             chip.T.gameObject.SetActive(true);
             chip.Age = 0f;
             chip.Bounced = false;
