@@ -70,6 +70,7 @@ namespace Vellevan
             var bigBoxes = big;
             var countsOf = counts;
             first = recipe == null ? null : Task.Run(() => Replay(recipe, sx, sy, sz, countsOf, bigBoxes));
+            if (first == null) cells = new Dictionary<long, ushort>();
         }
 
         /// <summary>
