@@ -534,6 +534,12 @@ namespace Vellevan
             {
                 // A saved key wins over the level's default.
                 var wanted = saved.TryGetValue(control.Name, out var kept) ? kept : Core.Controls.Path(control.Key);
+                // A default gives way to a key saved for another of the level's controls, since a
+                // control swapped to keyless has no saved entry.
+                if (!saved.ContainsKey(control.Name) && defs.Controls.Exists(c => saved.TryGetValue(c.Name, out var s) && Same(s, wanted)))
+                {
+                    wanted = null;
+                }
                 // A taken key is dropped and the control listed as keyless; the saved entry stays
                 // in place.
                 if (wanted != null && taken.Exists(t => Same(t, wanted)))

@@ -39,4 +39,26 @@ public class WorkshopTests : IDisposable
         Assert.Contains("[Scene] saw Being checked on our servers", said);
         Assert.Contains("[Scene] joined my-level", said);
     }
+
+    [Fact]
+    public void ALevelKeySwappedWithAKeylessOneStaysSwappedWhenTheLevelIsOpenedAgain()
+    {
+        var level = Directory.CreateDirectory(Path.Combine(home, "levels", "two-keys")).FullName;
+        File.WriteAllText(Path.Combine(level, "game.lua"), """
+            card { name = "Two keys", blurb = "Two controls." }
+            blocks { planks = { look = "planks" } }
+            items { planks = { kind = "block", block = "planks", count = 16 } }
+            kit "builder" { "planks" }
+            controls { dash = { key = "f" }, fire = {} }
+            map { size = { 16, 8, 16 }, fill { from = { 0, 0, 0 }, to = { 15, 2, 15 }, block = "planks" }, spawn { name = "start", at = { 8, 4 } } }
+            function on.join(p) p:spawn("start"); p:equip("builder") end
+            """);
+        var prefs = Path.Combine(home, "prefs");
+        var open = new[] { "--workshop", home, "-level", "two-keys", "--prefs", prefs, "--seconds", "40", "--wait", "1  planks@0", "--press", "Escape@0", "--click", "Settings@0" };
+        var (code, said) = Scene([.. open, "--click", "None@0", "--press", "F@0.3", "--wait", "F was the key@0"]);
+        Assert.True(code == 0 && said.Contains("[Scene] saw F was the key"), said);
+        (code, said) = Scene([.. open, "--wait", "THIS LEVEL'S KEYS@0"]);
+        Assert.Equal(0, code);
+        Assert.Contains("THIS LEVEL'S KEYS | dash | None | fire | F |", said);
+    }
 }
