@@ -104,7 +104,7 @@ namespace Vellevan
             if (!moved && where == pressedWhere && at == pressedAt) return;
             // A release that happened outside any slot is only seen here, so the hold ends without
             // dropping an item.
-            if ((pressedButtons & 1) == 0) { Released(); return; }
+            if ((pressedButtons & 1) == 0) { holding = false; return; }
             if (!moved)
             {
                 moved = true;
