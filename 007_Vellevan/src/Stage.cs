@@ -298,7 +298,7 @@ namespace Vellevan
                 }
 
             // Loops the host no longer lists are stopped here.
-            if (rulesVoices.Count > client.RulesLoops.Count)
+            if (rulesVoices.Count > 0)
             {
                 rulesGone.Clear();
                 foreach (var pair in rulesVoices)
