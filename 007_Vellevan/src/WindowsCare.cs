@@ -106,9 +106,10 @@ namespace Vellevan
                 {
                     try
                     {
-                        // Only copies with no main window count; this copy and any copy showing a
-                        // window are never ended.
-                        if (other.Id == self.Id || other.MainWindowHandle != IntPtr.Zero) continue;
+                        // Only copies with no main window count; this copy and any copy with a
+                        // window, shown or hidden, are never ended.
+                        if (other.Id == self.Id || other.MainWindowHandle != IntPtr.Zero ||
+                            OwnWindow(other.Id) != IntPtr.Zero) continue;
                         // A copy started 30 seconds ago or less may still be opening its window,
                         // so it is left alone.
                         if ((DateTime.Now - other.StartTime).TotalSeconds <= 30) continue;
@@ -147,18 +148,18 @@ namespace Vellevan
         }
 
         /// <summary>
-        /// This process's own Unity window, found among the top-level windows by the
-        /// process's id and the window's class name.
+        /// The given process's own Unity window, shown or hidden, found among the top-level
+        /// windows by the process's id and the window's class name.
         /// </summary>
-        static IntPtr OwnWindow()
+        static IntPtr OwnWindow(int process)
         {
-            var own = (uint)Process.GetCurrentProcess().Id;
+            var own = (uint)process;
             var found = IntPtr.Zero;
             var className = new StringBuilder(64);
             EnumWindows((window, _) =>
             {
-                GetWindowThreadProcessId(window, out var process);
-                if (process != own) return true;
+                GetWindowThreadProcessId(window, out var owner);
+                if (owner != own) return true;
                 className.Clear();
                 // The buffer's capacity is passed as the most characters to write, so a longer
                 // class name is cut short and does not match.
@@ -176,7 +177,7 @@ namespace Vellevan
         {
             try
             {
-                var window = OwnWindow();
+                var window = OwnWindow(Process.GetCurrentProcess().Id);
                 if (window == IntPtr.Zero) return;            // no window yet
                 bool hidden = !IsWindowVisible(window), minimized = IsIconic(window);
                 if (!hidden && !minimized) return;            // already there
