@@ -999,6 +999,7 @@ public static class GameCheck
             LuaGame world;
             try { world = game.WorldGame(name); }
             catch (GameScriptException ex) { r.Mistake(ex.Error.Line, ex.Error.Message, ex.Error.File); continue; }
+            catch (Exception ex) { r.Mistake(0, "world \"" + name + "\" could not be made: " + ex.Message); continue; }
             Vellevan.Server.Room made;
             try { made = new Vellevan.Server.Room("check/" + name, world, null, 60, new Quiet(), null); }
             catch (Exception ex) { r.Mistake(0, "no match could be made of world \"" + name + "\": " + ex.Message); continue; }
