@@ -435,7 +435,8 @@ namespace Vellevan.Core
             {
                 return h;
             }
-            c.Set(slot, item, scount + 1);
+            c.Set(slot, item, scount + 1, scount <= 0 && !Stacks(defs, item)
+                ? h.CursorState : c.State(slot));
             return cc <= 1 ? h.WithCursor(0, 0) : h.WithCursor(item, cc - 1);
         }
 

@@ -69,4 +69,17 @@ public class InventoryTests
         Assert.Equal(1, count);
         Assert.Equal(6, h.Count(2));
     }
+
+    [Fact]
+    public void ARightClickSetsALonePieceIntoAChestWithItsState()
+    {
+        var defs = Defs();
+        var chest = new BlockDef { Name = "chest" };
+        chest.Holds.Add(new HoldPart { Size = 3 });
+        var c = new ChestState(default, chest);
+        var worn = ItemState.Of(defs.Item(2), 4, null);
+        var h = Chests.Apply(c, chest, Hotbar.Empty.WithCursor(2, 1, worn), new ChestMove(InvMove.Half, 1), defs, new());
+        Assert.Equal(0, h.CursorItem);
+        Assert.Same(worn, c.State(1));
+    }
 }
