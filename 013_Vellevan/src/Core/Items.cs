@@ -141,7 +141,7 @@ namespace Vellevan.Core {
 		/// </summary>
 		public bool Counted {
 			get {
-				return Kind == ItemKind.Sword || Kind == ItemKind.Ammo
+				return Kind == ItemKind.Ammo
 				 || (Kind == ItemKind.Bow && Ammo == 0)
 				 || Kind == ItemKind.Throw || Kind == ItemKind.Food
 				 || (Kind == ItemKind.Use && UsedUp) || Kind == ItemKind.Material;

@@ -36,6 +36,15 @@ public class InventoryTests
     }
 
     [Fact]
+    public void SwordsStayOneToASlot()
+    {
+        var defs = Defs();
+        byte sword = defs.Add(new ItemDef { Name = "sword", Kind = ItemKind.Sword }).Id;
+        var h = Inventory.Add(Hotbar.Empty, sword, 2, defs, false, out _);
+        Assert.Equal((1, 1), (h.Count(0), h.Count(1)));
+    }
+
+    [Fact]
     public void MovesAndSplitsStacksWithTheCursor()
     {
         var defs = Defs();
