@@ -526,7 +526,7 @@ public sealed class MovePose
             sum[Moves.TurnX][i] += weight * x;
             // Left parts mirror: y turn and z turn swap sign between sides, and so does x shift
             // below.
-            sum[Moves.TurnY][i] += weight * (left ? y : -y);
+            sum[Moves.TurnY][i] += weight * (left ? -y : y);
             sum[Moves.TurnZ][i] += weight * (left ? -z : z);
         }
 
