@@ -196,7 +196,7 @@ namespace Vellevan.Core {
       // Looks are folded only when any differs from its default (100, 60, 50, 60); e.g. LookUp 70
       // alone brings in all four.
       if (LookSide != 100 || LookUp != 60 || LookDown != 50 || AimCone != 60) {
-        h = Fix.Hash(h, 26560 | LookSide);
+        h = Fix.Hash(Fix.Hash(h, 26560), LookSide);
         h = Fix.Hash(h, LookUp); h = Fix.Hash(h, LookDown); h = Fix.Hash(h, AimCone);
       }
       // Adding keeps attack 0 distinct from "none": -1 folds nothing, 0 folds the marker itself.
