@@ -1,4 +1,4 @@
-// The engine's part for the game client (007): builds in code the objects the game's scene holds, wires the fields the
+// The engine's part for the game client (Vellevan): builds in code the objects the game's scene holds, wires the fields the
 // scene sets, then runs the engine's frames for the seconds asked. The game reads the command line itself (-alone,
 // -server host:port, -backend url, -script-trial, -benchmark file, -shots file, ...). The Scene's own flags:
 //   --seconds n          how long to run at most (10); with steps, the run ends a second after the last is done

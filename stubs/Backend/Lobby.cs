@@ -567,7 +567,7 @@ sealed class Lobby
     }
 
     /// <summary>
-    /// A join ticket as 002 TicketReader reads it: base64url(JSON claims) "." base64url(HMAC-SHA256(ticketKey, the first part)).
+    /// A join ticket as Vellevan.Server TicketReader reads it: base64url(JSON claims) "." base64url(HMAC-SHA256(ticketKey, the first part)).
     /// </summary>
     JsonObject Ticket(Match x, Member m)
     {

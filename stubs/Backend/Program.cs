@@ -1,15 +1,15 @@
 // A stand-in of the Vellevan lobby backend, in memory. It is outside code, not the real service: a plain fake for tests
-// and local runs that serves, doing the real work, the routes its callers use: the lobby client (011), the game servers in
-// lobby mode (002/003/010: heartbeat, goodbye, hub socket, worlds, levels), the level tool (001) and the game (007).
+// and local runs that serves, doing the real work, the routes its callers use: the lobby client (Vellevan.Lobby), the game servers in
+// lobby mode (Vellevan.Server, VellevanServer: heartbeat, goodbye, hub socket, worlds, levels), the level tool (VellevanTool) and the game (Vellevan).
 // Nothing is kept on disk: everything is lost when it stops. It holds no workshop games ("w:" modes, one Lua text each): the
 // backend's own maker page makes those, and nothing in the tree calls it.
 //
 //   dotnet run --project stubs/Backend -- --urls http://127.0.0.1:5080 --secrets secrets.json [--tokenSeconds 3600]
 //
-// The keys: secrets.json is the same file the game servers get with --secrets (010 Program.cs ReadSecrets):
+// The keys: secrets.json is the same file the game servers get with --secrets (VellevanServer Program.cs ReadSecrets):
 //   {"backend": "http://127.0.0.1:5080", "serverKey": "…", "ticketKey": "…"}
 // or give them on the command line: --serverKey K --ticketKey T. serverKey is what the servers send as X-Server-Key (on every
-// HTTP call and on the hub socket); ticketKey signs the join tickets (HS256, as 002 TicketReader.cs checks them).
+// HTTP call and on the hub socket); ticketKey signs the join tickets (HS256, as Vellevan.Server TicketReader.cs checks them).
 // --tokenSeconds: how long a session token lasts; after it calls get 401 token_expired and the client renews it.
 // It listens at --urls (port 0 picks a free one), serves its routes both at / and under /api/game, and prints
 // "READY <url>" once it listens. The wallet is read only: it starts empty and nothing adds to it.

@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine (Unity can't run here and is not rebuilt): only the members 007_Vellevan/src calls.
+// Stand-in for the Unity engine (Unity can't run here and is not rebuilt): only the members Vellevan/src calls.
 // This file: objects, GameObject/Transform, MonoBehaviour messages and coroutines, the frame driver (Engine), Time,
 // Application, Screen, PlayerPrefs, Debug, IMGUI, the player loop, GC and profiler. Nothing is drawn anywhere.
 using System.Collections;

@@ -87,7 +87,7 @@ namespace UnityEngine.UIElements
         public override bool Equals(object o) => o is StyleEnum<T> e && this == e;
         public override int GetHashCode() => HashCode.Combine(value, keyword);
     }
-    /// <summary>The style values 007 never names, as one generic (the engine has a struct for each).</summary>
+    /// <summary>The style values the client never names, as one generic (the engine has a struct for each).</summary>
     public struct Style<T>
     {
         public T value { get; set; } public StyleKeyword keyword { get; set; }

@@ -15,7 +15,7 @@ namespace Vellevan.Tests.ServerProgram;
 public class ServerProgramTests
 {
     // The repository's starter level, as the level tool's `new` copies it from a home's guide/starters.
-    static readonly string Starter = Path.Combine(Root(), "001_part", "guide", "starters", "bridge-rush");
+    static readonly string Starter = Path.Combine(Root(), "VellevanTool", "guide", "starters", "bridge-rush");
 
     /// <summary>VellevanServer.dll run with `dotnet` in a folder of its own, its standard output read line by line.</summary>
     sealed class Served : IDisposable

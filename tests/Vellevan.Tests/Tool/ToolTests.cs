@@ -17,7 +17,7 @@ namespace Vellevan.Tests.Tool;
 public class ToolCollection { }
 
 /// <summary>The `vellevan` command through LevelTool.Main, on a home made here: the guide beside the tests
-/// (001_part/guide) as the game installs it, and a level made with `new` from the starter.</summary>
+/// (VellevanTool/guide) as the game installs it, and a level made with `new` from the starter.</summary>
 [Collection("Tool")]
 public class ToolTests : IDisposable
 {
