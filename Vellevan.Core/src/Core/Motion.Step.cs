@@ -630,8 +630,9 @@ public static class Motion
 
     private static int Move(ref MotionState s, in MoveInput input, PlayerTuning t, World w, int part, int tickRate)
     {
-        // One tick is 20 * tickRate parts, so each partial move covers U * part / whole. With
-        // tickRate 3 and part 20, whole is 60 and the move is a third of the tick's velocity.
+        // One tick is tickRate parts and one second 20 ticks, so whole, 20 * tickRate parts, is a
+        // second and each partial move covers U * part / whole. With tickRate 3 and part 1, whole
+        // is 60 and the move is a third of the tick's.
         long whole = 20L * tickRate;
         int dy = (int)((long)s.UY * part / whole);
         bool wasGrounded = s.Grounded;
