@@ -28,7 +28,7 @@ public sealed class AnimalDef
 
     /// <summary>What the creature does.</summary>
     public AnimalMove Does;
-    public int Whom = -1;
+    public int Whom = Fauna.Everyone;
     public int Within = Fix.From(6d);
 
     /// <summary>What the creature has of itself before it is hurt. Harms is what it takes off a
@@ -59,7 +59,7 @@ public sealed class AnimalDef
 
     public int FlySpeed;
 
-    public int FlyHeight = Fix.From(6d);
+    public int FlyHeight = Fix.From(Fauna.FlyHeight);
 
     /// <summary>How a kind takes to water: swims in it, or wades.</summary>
     public bool Swims;
@@ -147,7 +147,7 @@ public sealed class AnimalDef
         => FlySpeed > 0 ? FlySpeed : System.Math.Max(Run, Fix.From(0.5));
 
     /// <summary>Whether this kind is more than three blocks wide.</summary>
-    public bool Big => HalfWidth > Fix.From(1.5d);
+    public bool Big => HalfWidth > Fix.From(Fauna.BigHalf);
 
     /// <summary>The blocks the kind fills: its width times its width times its height, each
     /// rounded up with a sixty-fourth of a block to spare and at least one.</summary>
@@ -168,38 +168,38 @@ public sealed class AnimalDef
     public string Problem()
     {
         // HalfWidth is checked, so the message doubles it to show the full width of 0.2 to 256.
-        if (HalfWidth < Fix.From(0.1d) || HalfWidth > Fix.From(256d / 2))
-            return $"it is {Fix.ToFloat(HalfWidth) * 2f:0.##} wide; an animal is {0.1d * 2} to {256d}"
+        if (HalfWidth < Fix.From(Fauna.NarrowestHalf) || HalfWidth > Fix.From(Fauna.WidestHalf))
+            return $"it is {Fix.ToFloat(HalfWidth) * 2f:0.##} wide; an animal is {Fauna.NarrowestHalf * 2} to {Fauna.WidestHalf * 2}"
                 + " blocks wide";
-        if (Height < Fix.From(0.2d) || Height > Fix.From(128d))
-            return $"it is {Fix.ToFloat(Height):0.##} tall; an animal is {0.2d} to {128d} blocks tall";
+        if (Height < Fix.From(Fauna.Lowest) || Height > Fix.From(Fauna.Tallest))
+            return $"it is {Fix.ToFloat(Height):0.##} tall; an animal is {Fauna.Lowest} to {Fauna.Tallest} blocks tall";
         if (Steps < 0 || Steps > Height / 2)
             return $"it steps up {Fix.ToFloat(Steps):0.##} blocks; an animal steps up 0 to half its"
                 + $" height ({Fix.ToFloat(Height / 2):0.##})";
-        if (Speed < 0 || Speed > Fix.From(12d) || Run < 0 || Run > Fix.From(12d))
-            return $"an animal moves at 0 to {12d} blocks a second";
-        if (Within < 0 || Within > Fix.From(64d))
-            return $"an animal notices someone within 0 to {64d} blocks";
-        if (double.IsNaN(Health) || Health < 0 || Health > 1000d)
-            return $"an animal's health is 0 to {1000d}";
-        if (double.IsNaN(Harms) || Harms < 0 || Harms > 100d)
-            return $"an animal harms a player it touches by 0 to {100d}";
+        if (Speed < 0 || Speed > Fix.From(Fauna.Fastest) || Run < 0 || Run > Fix.From(Fauna.Fastest))
+            return $"an animal moves at 0 to {Fauna.Fastest} blocks a second";
+        if (Within < 0 || Within > Fix.From(Fauna.Furthest))
+            return $"an animal notices someone within 0 to {Fauna.Furthest} blocks";
+        if (double.IsNaN(Health) || Health < 0 || Health > Fauna.MostHealth)
+            return $"an animal's health is 0 to {Fauna.MostHealth}";
+        if (double.IsNaN(Harms) || Harms < 0 || Harms > Fauna.MostHarms)
+            return $"an animal harms a player it touches by 0 to {Fauna.MostHarms}";
         // The call interval is only checked when there is a voice; a silent kind may keep any
         // value.
-        if (Voice.Length > 0 && (VoiceEvery < 2 || VoiceEvery > 120))
-            return $"an animal calls every {2} to {120} seconds";
+        if (Voice.Length > 0 && (VoiceEvery < Fauna.ShortestVoice || VoiceEvery > Fauna.LongestVoice))
+            return $"an animal calls every {Fauna.ShortestVoice} to {Fauna.LongestVoice} seconds";
         if (FliesAlways && !Flies) return "an animal that always flies is one that flies";
         if (Flies && FlySpeed != 0
-         && (FlySpeed < Fix.From(0.5d) || FlySpeed > Fix.From(20d)))
-            return $"an animal flies at {0.5d} to {20d} blocks a second";
+         && (FlySpeed < Fix.From(Fauna.SlowestFlight) || FlySpeed > Fix.From(Fauna.FastestFlight)))
+            return $"an animal flies at {Fauna.SlowestFlight} to {Fauna.FastestFlight} blocks a second";
         // A kind marked Water may fly as low as a quarter block, though the message gives the
         // limit for other kinds.
-        if (Flies && (FlyHeight < Fix.From(Water ? 0.25 : 1d) || FlyHeight > Fix.From(64d)))
-            return $"an animal keeps {1d} to {64d} blocks above the ground as it flies";
+        if (Flies && (FlyHeight < Fix.From(Water ? 0.25 : Fauna.LowestFlight) || FlyHeight > Fix.From(Fauna.HighestFlight)))
+            return $"an animal keeps {Fauna.LowestFlight} to {Fauna.HighestFlight} blocks above the ground as it flies";
         if (Rolls < 0 || Rolls > 65536) return $"an animal rolls 0 to 1";
-        if (Bounce < 0 || Bounce > Fix.From(0.95d))
-            return $"an animal bounces 0 to " + 0.95d.ToString(System.Globalization.CultureInfo.InvariantCulture);
-        if (Kicked < 0 || Kicked > Fix.From(3d)) return $"an animal is kicked 0 to {3d}";
+        if (Bounce < 0 || Bounce > Fix.From(Rolling.MostBounce))
+            return $"an animal bounces 0 to " + Rolling.MostBounce.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        if (Kicked < 0 || Kicked > Fix.From(Rolling.MostKicked)) return $"an animal is kicked 0 to {Rolling.MostKicked}";
         // Rolling, bouncing and kicking are driven by hits alone and do not mix with behaviour,
         // flight or being a prop.
         if (Pushed && (Does != 0 || Flies || Still))
