@@ -218,10 +218,10 @@ public sealed class Figure
             return $"its boxes' faces do not fit on a skin of {Sides[^1]} squares a side: make the boxes smaller or fewer";
         // HalfWidth is compared in fixed point. A half width of 128 blocks shows as 256 blocks
         // wide.
-        if (HalfWidth < Fix.From(0.1) || HalfWidth > Fix.From(128))
-            return $"it is {Fix.ToFloat(HalfWidth) * 2:0.##} blocks wide among the blocks; an animal is {0.2} to {256}";
-        if (Height < Fix.From(0.2) || Height > Fix.From(128))
-            return $"it is {Fix.ToFloat(Height):0.##} blocks tall among the blocks; an animal is {0.2} to {128}";
+        if (HalfWidth < Fix.From(Fauna.NarrowestHalf) || HalfWidth > Fix.From(Fauna.WidestHalf))
+            return $"it is {Fix.ToFloat(HalfWidth) * 2:0.##} blocks wide among the blocks; an animal is {Fauna.NarrowestHalf * 2} to {Fauna.WidestHalf * 2}";
+        if (Height < Fix.From(Fauna.Lowest) || Height > Fix.From(Fauna.Tallest))
+            return $"it is {Fix.ToFloat(Height):0.##} blocks tall among the blocks; an animal is {Fauna.Lowest} to {Fauna.Tallest}";
         return Holding.HandProblem(this, RightHand, "right") ?? Holding.HandProblem(this, LeftHand, "left");
     }
 
