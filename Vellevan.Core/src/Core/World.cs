@@ -148,7 +148,7 @@ public sealed class World
             if (d.Id != 0 && d.Shape == BlockShape.Liquid)
             {
                 kLiquid[d.Id] = AnyLiquid = true;
-                kSwim[d.Id] = Hundredths(Math.Max(10, Math.Min(100, d.Swim)));
+                kSwim[d.Id] = Hundredths(Math.Max(BlockDef.LeastSwim, Math.Min(BlockDef.MostSwim, d.Swim)));
             }
             // A block that does not move keeps a plain 1.0 in fixed point for grip, speed and
             // jump, so the getters return no change for it.
@@ -157,12 +157,12 @@ public sealed class World
             {
                 kMoves[d.Id] = true;
                 Acting(d, out friction[d.Id], out grip[d.Id]);
-                speedOn[d.Id] = Hundredths(Math.Max(20, Math.Min(300, d.SpeedOn)));
-                jumpOn[d.Id] = Hundredths(Math.Max(0, Math.Min(400, d.JumpOn)));
-                bounce[d.Id] = Hundredths(Math.Max(0, Math.Min(100, d.Bounce)));
+                speedOn[d.Id] = Hundredths(Math.Max(BlockDef.LeastSpeedOn, Math.Min(BlockDef.MostSpeedOn, d.SpeedOn)));
+                jumpOn[d.Id] = Hundredths(Math.Max(0, Math.Min(BlockDef.MostJumpOn, d.JumpOn)));
+                bounce[d.Id] = Hundredths(Math.Max(0, Math.Min(BlockDef.MostBounce, d.Bounce)));
                 // Launch is read in tenths, not hundredths: 15 gives (15 × 65536 + 5) / 10 =
                 // 98304, that is 1.5.
-                launch[d.Id] = (int)((Math.Max(0, Math.Min(400, d.Launch)) * 65536L + 5) / 10);
+                launch[d.Id] = (int)((Math.Max(0, Math.Min(BlockDef.MostLaunch, d.Launch)) * 65536L + 5) / 10);
             }
         }
         // Form 0 is claimed first so that the value 0 is always form number 0; the air checks on
@@ -176,7 +176,7 @@ public sealed class World
     // How much of its speed a body keeps each tick on a slippery block, and how hard it may push.
     private static void Acting(BlockDef b, out int kept, out int push)
     {
-        var slide = Math.Max(0, Math.Min(100, b.Slide));
+        var slide = Math.Max(0, Math.Min(BlockDef.MostSlide, b.Slide));
         kept = 0;
         push = 65536;
         if (slide == 0) return;
