@@ -37,9 +37,9 @@ public sealed class Mood
 
     /// <summary>Where the sun sets, in degrees, or below zero for the usual.</summary>
     public float Sunset = -1f;
-    public float SunHeight = 46f;
+    public float SunHeight = UsualSunHeight;
     public float Moon = 1f;
-    public float Haze = 0.3f;
+    public float Haze = UsualHaze;
 
     public const int MostCloudSeed = 999999;
 
@@ -90,7 +90,7 @@ public sealed class Mood
     /// <summary>The chance of a flash.</summary>
     public float Lightning;
 
-    public float Indoors = 0.2f;
+    public float Indoors = UsualIndoors;
 
     public float Wet;
 
