@@ -43,7 +43,7 @@ namespace Vellevan.Core {
 		public int DrawMs = 1000;
 		public double Spread;
 		public const double DefaultArrowSpeed = 60;
-		public int Speed = Fix.From(60d);
+		public int Speed = Fix.From(DefaultArrowSpeed);
 
 		/// <summary>The ammunition item a bow fires, or zero.</summary>
 		public byte Ammo;
