@@ -81,9 +81,10 @@ public sealed class Platform
 
     public Platform() { }
 
-    // Never fewer than one tick, so a leg is never gone over in no time at all.
+    // Never fewer than one tick, so a leg is never gone over in no time at all. Speed counts
+    // sixteenths of a block a second.
     public static long LegTicks(long blocks, int speed, int tickRate) =>
-        System.Math.Max(1, (blocks * MostSide * tickRate + speed - 1) / speed);
+        System.Math.Max(1, (blocks * 16 * tickRate + speed - 1) / speed);
 
     public static long RestTicks(int rest, int tickRate) => (long)rest * tickRate / 10;
 
@@ -106,7 +107,7 @@ public sealed class Platform
             legLength[i] = System.Math.Abs(StopX[to] - StopX[from])
                 + System.Math.Abs(StopY[to] - StopY[from])
                 + System.Math.Abs(StopZ[to] - StopZ[from]);
-            length += (long)legLength[i] << MostSide;
+            length += (long)legLength[i] << Fix.Shift;
         }
 
         pathLength = length;
@@ -181,8 +182,8 @@ public sealed class Platform
         OffsetAt(tick, out long x, out long y, out long z);
 
         for (int i = 0; i < Stops; i++)
-            if (x == (long)StopX[i] << MostSide && y == (long)StopY[i] << MostSide
-                && z == (long)StopZ[i] << MostSide)
+            if (x == (long)StopX[i] << Fix.Shift && y == (long)StopY[i] << Fix.Shift
+                && z == (long)StopZ[i] << Fix.Shift)
                 return i;
         return -1;
     }
@@ -248,7 +249,7 @@ public sealed class Platform
         long gone = System.Math.Abs(x - fx) + System.Math.Abs(y - fy) + System.Math.Abs(z - fz);
         along = pathLeg == seg.From
             ? legBegin[pathLeg] + gone
-            : legBegin[pathLeg] + ((long)legLength[pathLeg] << MostSide) - gone;
+            : legBegin[pathLeg] + ((long)legLength[pathLeg] << Fix.Shift) - gone;
     }
 
     Segment SegmentAt(long t)
@@ -261,16 +262,16 @@ public sealed class Platform
 
     void StopPlace(int stop, out long x, out long y, out long z)
     {
-        x = (long)StopX[stop] << MostSide;
-        y = (long)StopY[stop] << MostSide;
-        z = (long)StopZ[stop] << MostSide;
+        x = (long)StopX[stop] << Fix.Shift;
+        y = (long)StopY[stop] << Fix.Shift;
+        z = (long)StopZ[stop] << Fix.Shift;
     }
 
     long StopAlong(int stop)
     {
         if (stop == 0) return 0;
         int leg = System.Math.Min(legs - 1, stop - 1);
-        return legBegin[leg] + ((long)legLength[leg] << MostSide);
+        return legBegin[leg] + ((long)legLength[leg] << Fix.Shift);
     }
 
     void PathPoint(long along, out long x, out long y, out long z)
@@ -285,7 +286,7 @@ public sealed class Platform
 
         int leg = legs - 1;
         for (int i = 0; i < legs; i++)
-            if (along <= legBegin[i] + ((long)legLength[i] << MostSide))
+            if (along <= legBegin[i] + ((long)legLength[i] << Fix.Shift))
             {
                 leg = i;
                 break;
@@ -315,8 +316,9 @@ public sealed class Platform
     {
         long way = System.Math.Abs(SentWay(r));
         if (way == 0) return 0;
-        long speed = (long)Speed << MostSide;
-        return System.Math.Max(1, (way * MostSide * rate + speed - 1) / speed);
+        // Speed counts sixteenths of a block a second.
+        long speed = (long)Speed << Fix.Shift;
+        return System.Math.Max(1, (way * 16 * rate + speed - 1) / speed);
     }
 
     long SentAlong(in PlatformRun r, long elapsed)
