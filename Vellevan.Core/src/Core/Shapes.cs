@@ -196,7 +196,7 @@ public static class Shapes
             for (int a = 0; a < 6; a++)
             {
                 // Only the heights, y0 and y1, may reach 32.
-                int most = a == 1 || a == 4 ? MostBoxes : Sixteen;
+                int most = a == 1 || a == 4 ? 32 : Sixteen;
                 if (b[a] < 0 || b[a] > most)
                     return $"box {i + 1}: {b[a]} is not from 0 to {most} (sixteenths of a block{(most > Sixteen ? "; up to 32 reaches into the space above" : "")})";
             }
