@@ -378,8 +378,7 @@ namespace Vellevan.Core
             int ahead=r.Speed; ushort heading=r.Heading;
             r.AcrossSpeed=0;
 
-            Limit l=lim;
-            int want=l.Of(move.Sprint ? g.Run : g.Speed);
+            int want=lim.Of(move.Sprint ? g.Run : g.Speed);
             int speed=r.Speed;
             if(glides && move.Jump && r.Body.Grounded)
             {
@@ -397,7 +396,7 @@ namespace Vellevan.Core
             else if(move.MoveZ<0)
             {
                 if(speed>0) speed=System.Math.Max(0, speed-PerStep(g.Brake,tickRate));
-                else speed=g.Reverse>0 ? System.Math.Max(-l.Of(g.Reverse),speed-PerStep(g.Accel,tickRate)) : 0;
+                else speed=g.Reverse>0 ? System.Math.Max(-lim.Of(g.Reverse),speed-PerStep(g.Accel,tickRate)) : 0;
             }
             else
             {
@@ -558,8 +557,7 @@ namespace Vellevan.Core
 
             r.DriftZ=r.DriftY=r.DriftX=0;
             if(!lim.NoWalk) r.Heading=Towards(r.Heading, Fine(move.Yaw), Turns(rule.Ground.Turn/System.Math.Max(1,tickRate)));
-            Limit l=lim;
-            Strafing(ref r,move,l.Of(move.Sprint ? rule.Ground.Run : rule.Ground.Speed),rule.Ground.Accel, KeepPerStep(rule.Ground,tickRate),tickRate);
+            Strafing(ref r,move,lim.Of(move.Sprint ? rule.Ground.Run : rule.Ground.Speed),rule.Ground.Accel, KeepPerStep(rule.Ground,tickRate),tickRate);
 
             Across(r,out int vx,out int vz);
             // An animal that does not swim is kept out of deep water, as in Steer.
@@ -608,13 +606,11 @@ namespace Vellevan.Core
             var keys=move;
             if(lim.NoWalk) { keys.MoveX=0; keys.MoveZ=0; }
             else r.Heading=Towards(r.Heading, Fine(move.Yaw), Turns(g.Turn/System.Math.Max(1,tickRate)));
-            Limit l=lim;
-            Strafing(ref r,keys,l.Of(g.Speed),g.Accel, KeepPerStep(g.Coast,tickRate,ref g.Keep),tickRate);
+            Strafing(ref r,keys,lim.Of(g.Speed),g.Accel, KeepPerStep(g.Coast,tickRate,ref g.Keep),tickRate);
             Across(r,out int vx,out int vz);
             r.Body.UX=r.Body.VX=vx;
             r.Body.UZ=r.Body.VZ=vz;
-            l=lim;
-            int vertical=l.Of(g.Rise);
+            int vertical=lim.Of(g.Rise);
             // Under NoFly the animal sinks at half its rise speed, or at full rise speed with
             // sneak held.
             r.Body.UY=r.Body.VY=lim.NoFly ? -(move.Sneak ? vertical : vertical/2) : (move.Jump ? vertical : 0)-(move.Sneak ? vertical : 0);
@@ -660,15 +656,14 @@ namespace Vellevan.Core
             r.Nose=(short)(System.Math.Abs(turned)<=turnStep ? targetPitch : r.Nose+(turned>0 ? turnStep : -turnStep));
 
             long px=0, py=0, pz=0;
-            Limit l=lim;
             if(!lim.NoFly)
             {
                 int s=Fix.Sin(Coarse(r.Heading)), c=Fix.Cos(Coarse(r.Heading));
                 int ns=Fix.Sin(Coarse(r.Nose)), nc=Fix.Cos(Coarse(r.Nose));
                 // The forward thrust is taken along the nose, so a climb is thrust upward too.
-                int forward=move.MoveZ>0 ? l.Of(g.Accel) : move.MoveZ<0 ? -l.Of(g.Reverse) : 0;
-                int side=move.MoveX>0 ? l.Of(g.Side) : move.MoveX<0 ? -l.Of(g.Side) : 0;
-                int lift=(move.Jump ? l.Of(g.Lift) : 0)-(move.Sneak ? l.Of(g.Lift) : 0);
+                int forward=move.MoveZ>0 ? lim.Of(g.Accel) : move.MoveZ<0 ? -lim.Of(g.Reverse) : 0;
+                int side=move.MoveX>0 ? lim.Of(g.Side) : move.MoveX<0 ? -lim.Of(g.Side) : 0;
+                int lift=(move.Jump ? lim.Of(g.Lift) : 0)-(move.Sneak ? lim.Of(g.Lift) : 0);
                 long level=(long)forward*nc>>16;
                 px=(level*s>>16)+((long)side*c>>16);
                 pz=(level*c>>16)-((long)side*s>>16);
@@ -692,8 +687,7 @@ namespace Vellevan.Core
             long ny=((long)r.DriftY*keep>>16)+(py-gravity)/per;
             long nz=((long)r.DriftZ*keep>>16)+pz/per;
             long spent=Fix.Sqrt(nx*nx+ny*ny+nz*nz);
-            l=lim;
-            long cap=l.Of(g.MaxSpeed);
+            long cap=lim.Of(g.MaxSpeed);
             // Over the cap, all three axes are scaled by the same factor, so the direction stays
             // while the speed drops to the cap.
             if(spent>cap && spent>0) { nx=nx*cap/spent; ny=ny*cap/spent; nz=nz*cap/spent; spent=cap; }
@@ -742,8 +736,7 @@ namespace Vellevan.Core
             var g=rule.Water;
             r.AcrossSpeed=0;
             int speed=r.Speed;
-            Limit l=lim;
-            int want=l.Of(g.Speed);
+            int want=lim.Of(g.Speed);
             // Backing up in water is limited to a third of the forward speed.
             if(move.MoveZ>0) speed=System.Math.Min(want, speed+PerStep(g.Accel,tickRate));
             else if(move.MoveZ<0) speed=System.Math.Max(-want/3, speed-PerStep(g.Accel,tickRate));
