@@ -38,10 +38,10 @@ public struct MotionState
         hash = Fix.Hash(hash, TickGrounded ? 1 : 0);
         hash = Fix.Hash(hash, Grounded ? 1 : 0);
         // the rarer fields add to the hash only when set
-        if (TickBlock != 0) hash = Fix.Hash(hash, (int)(0x100 | TickBlock));
+        if (TickBlock != 0) hash = Fix.Hash(hash, 0x100 | TickBlock);
         if (Swimming) hash = Fix.Hash(hash, 0x200);
-        if (Rebound != 0) hash = Fix.Hash(hash, (int)(0x400 | Rebound));
-        if (OnPlatform != 0) hash = Fix.Hash(hash, (int)(0x2100 | OnPlatform));
+        if (Rebound != 0) hash = Fix.Hash(hash, 0x400 | Rebound);
+        if (OnPlatform != 0) hash = Fix.Hash(hash, 0x2100 | OnPlatform);
         return Flying ? Fix.Hash(hash, 0x01) : hash;
     }
 

@@ -157,7 +157,7 @@ public sealed class Platform
 
         if (r.Sent) { PathPoint(SentAlong(r, elapsed), out x, out y, out z); return; }
 
-        RoundPoint((long)(r.Going ? r.Into + elapsed : r.Into), out x, out y, out z, out _, out _);
+        RoundPoint(r.Going ? r.Into + elapsed : r.Into, out x, out y, out z, out _, out _);
     }
 
     public (double X, double Y, double Z) BlocksAt(uint tick)
@@ -346,7 +346,7 @@ public sealed class Platform
                 Start = now + 1, Sent = true, Going = false,
                 From = SentAlong(r, elapsed), To = r.To
             };
-        return new PlatformRun { Start = now + 1, Going = false, Into = Into((long)(r.Going ? r.Into + elapsed : r.Into)) };
+        return new PlatformRun { Start = now + 1, Going = false, Into = Into(r.Going ? r.Into + elapsed : r.Into) };
     }
 
     public PlatformRun Started(uint now)
@@ -367,7 +367,7 @@ public sealed class Platform
             };
         }
 
-        return new PlatformRun { Start = now + 1, Going = true, Into = Into((long)(r.Going ? r.Into + elapsed : r.Into)) };
+        return new PlatformRun { Start = now + 1, Going = true, Into = Into(r.Going ? r.Into + elapsed : r.Into) };
     }
 
     public PlatformRun SentTo(uint now, int stop)
@@ -376,7 +376,7 @@ public sealed class Platform
         long elapsed = now >= r.Start ? now - r.Start : 0;
         long along;
         if (r.Sent) along = SentAlong(r, elapsed);
-        else RoundPoint((long)(r.Going ? r.Into + elapsed : r.Into), out _, out _, out _, out along, out _);
+        else RoundPoint(r.Going ? r.Into + elapsed : r.Into, out _, out _, out _, out along, out _);
         return new PlatformRun { Start = now + 1, Sent = true, Going = true, From = along, To = stop };
     }
 

@@ -129,7 +129,7 @@ namespace Vellevan.Core
             // returned, since those lands cannot be located by distance.
             if (Count > Most || FirstFormula < Count) return ulong.MaxValue;
             // With no map, only the world (bit 0) lies beneath.
-            ulong lands = (ulong)(Map != null ? Map.CellsNear(this, x0, z0, x1, z1) : 1);
+            ulong lands = Map != null ? Map.CellsNear(this, x0, z0, x1, z1) : 1;
             for (int i = 1; i < Count; i++) {
                 var r = All[i];
                 if (!r.Shaped) continue;
