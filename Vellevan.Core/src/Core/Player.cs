@@ -273,7 +273,7 @@ public static class Player
     public static bool Drawing(in PlayerState s, in PlayerInput input, Definitions defs)
     {
         if (!input.Use || s.Hotbar == null) return false;
-        int slot = input.Slot < 9 ? (int)input.Slot : 0;
+        int slot = input.Slot < Hotbar.Bar ? (int)input.Slot : 0;
         var item = defs.Item(s.Hotbar.Item(slot));
         if (item == null) return false;
         if (item.Kind == ItemKind.Food) return CanEat(s.Hotbar, slot, defs);
@@ -403,7 +403,7 @@ public static class Player
                 out done.Dropped, out done.DropItem, out done.DropCount, out done.DropState);
 
         // An out-of-range slot falls back to slot 0.
-        int slot = input.Slot < 9 ? (int)input.Slot : 0;
+        int slot = input.Slot < Hotbar.Bar ? (int)input.Slot : 0;
 
         if (input.Edit == EditKind.Mine && CanBreak(in s, w, input.Target, slot, seq) == EditResult.Ok)
         {
@@ -460,7 +460,7 @@ public static class Player
         bool pressed = input.Attack && !s.AttackDown;
         s.AttackDown = input.Attack;
 
-        byte slot = input.Slot < 9 ? input.Slot : (byte)0;
+        byte slot = input.Slot < Hotbar.Bar ? input.Slot : (byte)0;
         if (slot != s.Held)   // a new item in hand: what the old one was doing is over
         {
             s.Held = slot; s.Drawn = 0; s.Windup = 0;
@@ -651,7 +651,7 @@ public static class Player
     private static void Reload(ref PlayerState s, uint seq, Definitions defs, int tickRate)
     {
         // Only the first bow that is short of arrows is served; the rest wait their turn.
-        for (int i = 0; i < 9; i++)
+        for (int i = 0; i < Hotbar.Bar; i++)
         {
             var bow = defs.Item(s.Hotbar.Item(i));
             if (bow == null || bow.Kind != ItemKind.Bow || bow.Ammo != 0 || bow.ArrowBackMs <= 0 || s.Hotbar.Count(i) >= bow.Count) continue;
@@ -683,7 +683,7 @@ public static class Player
         if (defs.Item(s.OffHand) is not { Kind: ItemKind.Shield }) return false;
         // With no hotbar, nothing competes for the Use key.
         if (s.Hotbar == null) return true;
-        int slot = input.Slot < 9 ? (int)input.Slot : 0;
+        int slot = input.Slot < Hotbar.Bar ? (int)input.Slot : 0;
         var hand = defs.Item(s.Hotbar.Item(slot));
         return hand is null || !UsesTheUseKey(hand.Kind);
     }
@@ -734,7 +734,7 @@ public static class Player
     public static void TakeOne(ref PlayerState s, int slot)
     {
         // Slots outside 0–8 are ignored.
-        if (s.Hotbar == null || slot < 0 || slot >= 9) return;
+        if (s.Hotbar == null || slot < 0 || slot >= Hotbar.Bar) return;
         s.Hotbar = Inventory.Spend(s.Hotbar, slot, 1);
     }
 

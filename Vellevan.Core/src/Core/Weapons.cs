@@ -70,7 +70,7 @@ namespace Vellevan.Core {
 
     public static ItemDef MeleeOf(in PlayerState s, in PlayerInput input, Definitions defs) {
       // Slots 9 and up fall back to slot 0.
-      int slot = input.Slot >= 9 ? 0 : input.Slot;
+      int slot = input.Slot >= Hotbar.Bar ? 0 : input.Slot;
       var wielded = s.Hotbar != null ? defs.Item(s.Hotbar.Item(slot)) : null;
       if (wielded != null && wielded.Kind == ItemKind.Sword) return wielded;
       // No fist while drawing, or where the world turns punching off.
