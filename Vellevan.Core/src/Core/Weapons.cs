@@ -61,7 +61,7 @@ namespace Vellevan.Core {
       if (kept != null && kept.Damage == w.PunchDamage && kept.Knockback == w.PunchKnockback) return kept;
       return kept = new ItemDef {
         Name = "fist", Kind = ItemKind.Sword, Damage = w.PunchDamage, Knockback = w.PunchKnockback,
-        Reach = WorldRules.PunchReach, CooldownMs = 250,
+        Reach = WorldRules.PunchReach, CooldownMs = WorldRules.PunchCooldownMs,
       };
     }
 
