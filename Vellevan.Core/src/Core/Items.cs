@@ -114,7 +114,7 @@ namespace Vellevan.Core {
 		/// <summary>The items a string of hits builds to, and the window a
 		/// string holds open between blows (spec/threat.md).</summary>
 		public int[] Combo = Array.Empty<int>();
-		public int ComboGapMs = 1000;
+		public int ComboGapMs = Weapons.DefaultComboGapMs;
 		public int FliesWith = -1;
 
 		public int Bursts = -1;
