@@ -6,7 +6,7 @@ namespace Vellevan.Api;
 public interface IToolsMatch
 {
     /// <summary>
-    /// Item ids in slots are bytes, so they run 0 to 255.
+    /// A number a caller can compare against an earlier read to see whether digging has changed.
     /// </summary>
     int DigVersion { get; }
 
