@@ -43,8 +43,7 @@ namespace Vellevan.Core {
 		/// <summary>Whether a name is a SITE name: one SITE DOT one OWN NAME, both
 		/// names (spec/sandbox.md).</summary>
 		public static bool IsSiteName(string name) {
-			string site, own;
-			return SiteOf(name, out site, out own);
+			return SiteOf(name, out _, out _);
 		}
 
 		/// <summary>Whether a name is either this map's own picture or a site's.</summary>

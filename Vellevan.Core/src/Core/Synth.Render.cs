@@ -131,7 +131,7 @@ namespace Vellevan.Core
         }
 
         /// <summary>The sound a made sound describes, as signed samples from -1 to 1. Mono, at <see cref="Rate"/>.</summary>
-        public static float[] Render(MadeSoundDef def) { float l; return Render(def, out l); }
+        public static float[] Render(MadeSoundDef def) { return Render(def, out _); }
 
         /// <summary>
         /// The same, and how loud it RENDERED - the LOUDEST sample leaving the
