@@ -6,7 +6,8 @@ namespace Vellevan.Net;
 // Holding and fighting on the wire: the weapon tables, the fist and a player's swing.
 public static class WeaponsCodec
 {
-    // How many fractional bits a combo factor carries; the wire sends only its whole part.
+    // How many low bits of a combo factor the wire drops: a factor holds 16 fractional bits
+    // (65536 is a factor of one), and goes out in 1/256 units.
     public const int FactorShift = 8;
 
     // The most milliseconds any encoded timing may say—ten minutes.
@@ -72,8 +73,8 @@ public static class WeaponsCodec
         // The count field holds four bits, and both sides cap it at eight combo steps.
         var visits = Math.Min(8, t.Combo.Length);
         w.Write((uint)visits, 4);
-        // Only the whole part of each factor goes out. For example, 1.5×256 = 384 is shifted right
-        // to 1, and the reader turns it back into 256, a factor of exactly one.
+        // Each factor goes out in 1/256 units, losing nothing as the script readers leave its low
+        // eight bits zero. For example, 1.5 is 98304, goes out as 384, and is read back as 98304.
         for (var i = 0; i < visits; i++) w.VarUInt((uint)Math.Max(0, t.Combo[i] >> FactorShift));
         w.VarUInt((uint)Math.Max(0, t.ComboGapMs));
         w.Bool(t.Draws);
