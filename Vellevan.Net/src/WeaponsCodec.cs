@@ -64,14 +64,14 @@ public static class WeaponsCodec
     }
 
     // whether a kind's timing differs from the default at all.
-    static bool Says(ItemDef t) => t.ChargeMs > 0 || t.Auto || t.Combo.Length > 0 || t.ComboGapMs != 1000 || t.Draws;
+    static bool Says(ItemDef t) => t.ChargeMs > 0 || t.Auto || t.Combo.Length > 0 || t.ComboGapMs != Weapons.DefaultComboGapMs || t.Draws;
 
     static void WriteTiming(BitWriter w, ItemDef t)
     {
         w.VarUInt((uint)Math.Max(0, t.ChargeMs));
         w.Bool(t.Auto);
         // The count field holds four bits, and both sides cap it at eight combo steps.
-        var visits = Math.Min(8, t.Combo.Length);
+        var visits = Math.Min(Weapons.MostCombo, t.Combo.Length);
         w.Write((uint)visits, 4);
         // Each factor goes out in 1/256 units, losing nothing as the script readers leave its low
         // eight bits zero. For example, 1.5 is 98304, goes out as 384, and is read back as 98304.
@@ -85,10 +85,10 @@ public static class WeaponsCodec
         t.ChargeMs = (int)Math.Min(MostMs, r.VarUInt());
         t.Auto = r.Bool();
         var visits = (int)r.Read(4);
-        if (visits > 8) { r.Refuse(); return; }
+        if (visits > Weapons.MostCombo) { r.Refuse(); return; }
         t.Combo = new int[visits];
         // 5 × 256 = 1280 is the largest raw value allowed, and zero is refused as well.
-        var most = (int)Math.Round(5d * (1 << FactorShift)); // no combo factor above five times the baseline
+        var most = (int)Math.Round(Weapons.MostFactor * (1 << FactorShift)); // no combo factor above five times the baseline
         for (var i = 0; i < visits; i++)
         {
             var v = r.VarUInt();
