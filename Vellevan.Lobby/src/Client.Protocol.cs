@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Vellevan.Core;
-using DatumType = System.Collections.Generic.Dictionary<string, object>;
 
 namespace Vellevan.Lobby
 {
@@ -22,7 +21,7 @@ namespace Vellevan.Lobby
         /// Status 0 stands for no HTTP reply at all, as opposed to an error status.
         /// </summary>
         public bool Unreachable => Status == 0;
-        public DatumType Body = new DatumType();
+        public Dictionary<string, object> Body = new Dictionary<string, object>();
         public List<string> WaitingFor = new List<string>();
 
         public override string ToString() => Ok ? $"{Status} ok" : $"{Status} {Reason}: {Error}";

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
 using Vellevan.Core;
-using DatumType = System.Collections.Generic.Dictionary<string, object>;
 
 namespace Vellevan.Lobby
 {
@@ -31,7 +30,7 @@ namespace Vellevan.Lobby
             return (microcents < 0 ? "-" : "") + (whole / Dollar).ToString(CultureInfo.InvariantCulture) + "." + frac;
         }
 
-        public static WalletView Wallet(DatumType d)
+        public static WalletView Wallet(Dictionary<string, object> d)
         {
             if (d is null) return null;
             var w = new WalletView
@@ -46,18 +45,18 @@ namespace Vellevan.Lobby
         }
 
         // Older lobbies sent whole cents only; current ones add microcents.
-        private static long Micro(DatumType d, string microKey, string centsKey)
+        private static long Micro(Dictionary<string, object> d, string microKey, string centsKey)
             => d is null || !d.ContainsKey(microKey) ? Long(d, centsKey) * Cent : Long(d, microKey);
 
         /// <summary>Updates the balances only; the lines stay as they were.</summary>
-        public static void TakeWallet(WalletView w, DatumType m)
+        public static void TakeWallet(WalletView w, Dictionary<string, object> m)
         {
             w.Microcents = Micro(m, "microcents", "cents");
             w.Free = Micro(m, "freeMicrocents", "free");
             w.Held = Micro(m, "heldMicrocents", "held");
         }
 
-        public static WalletLine WalletLine(DatumType d) => new WalletLine
+        public static WalletLine WalletLine(Dictionary<string, object> d) => new WalletLine
         {
             Seq = Long(d, "seq"), Kind = Str(d, "kind") ?? "",
             Microcents = Micro(d, "microcents", "cents"),
@@ -66,51 +65,51 @@ namespace Vellevan.Lobby
             Words = Str(Obj(d, "item"), "words") ?? "",
             At = Long(d, "at")
         };
-        public static string Str(DatumType d, string key)
+        public static string Str(Dictionary<string, object> d, string key)
             => d != null && d.TryGetValue(key, out object v) ? v as string : null;
 
         /// <summary>
         /// Anything Json.Whole rejects, such as text or a bool, falls back to otherwise.
         /// </summary>
-        public static long Long(DatumType d, string key, long otherwise = 0)
+        public static long Long(Dictionary<string, object> d, string key, long otherwise = 0)
             => d != null && d.TryGetValue(key, out object v) && Json.Whole(v, out long n) ? n : otherwise;
 
         /// <summary>
         /// Clamps to the int range rather than wrapping, so 3000000000 becomes int.MaxValue.
         /// </summary>
-        public static int Int(DatumType d, string key, int otherwise = 0)
+        public static int Int(Dictionary<string, object> d, string key, int otherwise = 0)
             => (int)Math.Max(int.MinValue, Math.Min(int.MaxValue, Long(d, key, otherwise)));
 
         /// <summary>
         /// Only a real true counts; the string "true" or the number 1 gives false.
         /// </summary>
-        public static bool Bool(DatumType d, string key)
+        public static bool Bool(Dictionary<string, object> d, string key)
             => d != null && d.TryGetValue(key, out object v) && v is bool flag && flag;
 
-        public static DatumType Obj(DatumType d, string key)
-            => d != null && d.TryGetValue(key, out object v) ? v as DatumType : null;
+        public static Dictionary<string, object> Obj(Dictionary<string, object> d, string key)
+            => d != null && d.TryGetValue(key, out object v) ? v as Dictionary<string, object> : null;
 
         /// <summary>
         /// A missing or non-list value gives a fresh empty list, so callers can iterate without a
         /// null check.
         /// </summary>
-        public static List<object> List(DatumType d, string key)
+        public static List<object> List(Dictionary<string, object> d, string key)
             => d != null && d.TryGetValue(key, out object v) && v is List<object> l ? l : new List<object>();
 
-        public static IEnumerable<DatumType> Objects(DatumType d, string key)
+        public static IEnumerable<Dictionary<string, object>> Objects(Dictionary<string, object> d, string key)
         {
             // Non-object elements are skipped silently.
-            foreach (object e in List(d, key)) if (e is DatumType o) yield return o;
+            foreach (object e in List(d, key)) if (e is Dictionary<string, object> o) yield return o;
         }
 
-        public static Who Who(DatumType d) => d is null ? null : new Who
+        public static Who Who(Dictionary<string, object> d) => d is null ? null : new Who
         {
             AccountId = Str(d, "accountId") ?? "",
             Nickname = Str(d, "nickname") ?? ""
         };
 
         // Options and teams are objects (id+name+start+choices / id+name+color).
-        public static ModeCard Card(DatumType d)
+        public static ModeCard Card(Dictionary<string, object> d)
         {
             if (d is null) return null;
             var card = new ModeCard
@@ -152,7 +151,7 @@ namespace Vellevan.Lobby
         }
 
         /// <summary>Null for anything without a world id — some other mode's record doesn't count.</summary>
-        public static WorldEntry World(DatumType d)
+        public static WorldEntry World(Dictionary<string, object> d)
         {
             string id = Str(d, "worldId");
             // A missing or empty worldId yields null rather than an entry.
@@ -169,7 +168,7 @@ namespace Vellevan.Lobby
             return w;
         }
 
-        public static PartyView Party(DatumType d)
+        public static PartyView Party(Dictionary<string, object> d)
         {
             if (d is null) return null;
             string id = Str(d, "id");
@@ -199,13 +198,13 @@ namespace Vellevan.Lobby
             return p;
         }
 
-        public static MatchTicket Ticket(DatumType d)
+        public static MatchTicket Ticket(Dictionary<string, object> d)
         {
             // A reply without a ticket string is no ticket at all; the other fields are not read.
             if (d is null || Str(d, "ticket") is null) return null;
             // A missing server object leaves s null; the Str and Int helpers accept null, so the
             // server fields fall back to "" and 0.
-            DatumType s = Obj(d, "server");
+            Dictionary<string, object> s = Obj(d, "server");
             var m = new MatchTicket
             {
                 MatchId = Str(d, "matchId") ?? "", ModeId = Str(d, "modeId") ?? "",
@@ -245,10 +244,10 @@ namespace Vellevan.Lobby
             // Pads to a multiple of four. A length of 6 gets two '=' and a length of 8 gets none;
             // the outer % 4 stops a full group of four being added.
             b64 += new string('=', (4 - b64.Length % 4) % 4);  // FromBase64String wants the padding back
-            DatumType body;
+            Dictionary<string, object> body;
             // If the text parses to anything other than an object, body is null. Str then yields
             // null and the mode check below rejects it.
-            try { body = Json.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(b64))) as DatumType; }
+            try { body = Json.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(b64))) as Dictionary<string, object>; }
             catch (Exception x) when (x is FormatException or ArgumentException) { return false; }
             string mode = Str(body, "mode");
             // Only "level:"-prefixed modes carry level claims; any other mode leaves the ticket
@@ -264,7 +263,7 @@ namespace Vellevan.Lobby
             return true;
         }
 
-        public static MakerCode MakerCode(DatumType d)
+        public static MakerCode MakerCode(Dictionary<string, object> d)
         {
             string code = Str(d, "code");
             long expires = Long(d, "expiresAt");
@@ -273,12 +272,12 @@ namespace Vellevan.Lobby
             return new MakerCode { Code = code, ExpiresAt = expires, Page = Str(d, "page") ?? "", Link = Str(d, "link") ?? "" };
         }
 
-        public static Invite Invite(DatumType d) => d is null ? null : new Invite
+        public static Invite Invite(Dictionary<string, object> d) => d is null ? null : new Invite
             { From = Who(Obj(d, "from")) ?? new Who(), ExpiresAt = Long(d, "expiresAt") };
 
-        public static Friend Friend(DatumType d)
+        public static Friend Friend(Dictionary<string, object> d)
         {
-            DatumType p = Obj(d, "presence");
+            Dictionary<string, object> p = Obj(d, "presence");
             return new Friend
             {
                 AccountId = Str(d, "accountId") ?? "", Nickname = Str(d, "nickname") ?? "",

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Vellevan.Core;
-using DatumType = System.Collections.Generic.Dictionary<string, object>;
 
 namespace Vellevan.Lobby
 {
