@@ -235,12 +235,12 @@ namespace Vellevan.Lobby
             if (string.IsNullOrEmpty(ticket) || ticket.Length > 4096) return false;
             // Only the part before the first '.' is read as the claims body. Whatever follows it
             // is never looked at here.
-            int tilde = ticket.IndexOf('.');
+            int dot = ticket.IndexOf('.');
             // A dot at index 0 means an empty body, and no dot at all returns -1; both are
             // refused.
-            if (tilde <= 0) return false;                      // a ticket always carries both parts
+            if (dot <= 0) return false;                      // a ticket always carries both parts
             // Maps the URL-safe base64 alphabet back to the standard one before padding.
-            string b64 = ticket.Substring(0, tilde).Replace('-', '+').Replace('_', '/');
+            string b64 = ticket.Substring(0, dot).Replace('-', '+').Replace('_', '/');
             // Pads to a multiple of four. A length of 6 gets two '=' and a length of 8 gets none;
             // the outer % 4 stops a full group of four being added.
             b64 += new string('=', (4 - b64.Length % 4) % 4);  // FromBase64String wants the padding back
