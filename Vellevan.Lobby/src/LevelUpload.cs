@@ -76,10 +76,10 @@ public sealed class LevelUpload
                 // The file is read whole once: the same bytes are checked and hashed, so the
                 // fingerprint matches what was checked.
                 byte[] content = File.ReadAllBytes(file);
-                string woven = LevelPaths.FirstBytesWrong(kind, path, content, content.Length);
-                if (woven != null)
+                string wrong = LevelPaths.FirstBytesWrong(kind, path, content, content.Length);
+                if (wrong != null)
                 {
-                    problem = woven;
+                    problem = wrong;
 
                     return null;
                 }
