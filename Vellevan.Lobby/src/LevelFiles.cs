@@ -73,10 +73,9 @@ public sealed class LevelFiles
             return d.ToString(all >= 10485760 ? "0" : "0.0", CultureInfo.InvariantCulture);
         }
 
-        var b = Got;
         // Until the list has been read, or when nothing needs fetching, Of is 0 and no byte count
         // is shown.
-        return all <= 0 ? "Getting the level…" : "Getting the level: " + Mb(b) + " of " + Mb(all) + " MB";
+        return all <= 0 ? "Getting the level…" : "Getting the level: " + Mb(Got) + " of " + Mb(all) + " MB";
     }
 
     /// <summary>
