@@ -67,9 +67,9 @@ public sealed class LevelFiles
         long all = Of;
         // From 10 MB of total upward, whole megabytes are shown; below that, one decimal is. For
         // example, 5242880 of 8388608 reads "5.0 of 8.0 MB".
-        string Mb(long e)
+        string Mb(long bytes)
         {
-            double d = e / 1048576d;
+            double d = bytes / 1048576d;
             return d.ToString(all >= 10485760 ? "0" : "0.0", CultureInfo.InvariantCulture);
         }
 
@@ -398,18 +398,18 @@ public sealed class LevelFiles
             // rather than links. For example, one 100 MB version weighs 200 MB.
             long Weight()
             {
-                long e = 0;
+                long sum = 0;
                 foreach (var b in files.Values)
                 {
-                    e += b;
+                    sum += b;
                 }
 
                 foreach (var v in versions)
                 {
-                    e += v.bytes;
+                    sum += v.bytes;
                 }
 
-                return e;
+                return sum;
             }
 
             // Oldest stamp first. A reused version had its stamp touched in LayOut, so it moves to
