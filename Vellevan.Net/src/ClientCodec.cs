@@ -25,9 +25,9 @@ public static class ClientCodec
 		if (!r.Bool()) return;
 		uint length = r.VarUInt();
 		// The length is checked before any bytes are taken, so a large claim never allocates.
-		if (length > 262144u)
+		if (length > ClientScripts.MostBytes)
 		{
-			r.Refuse($"a client script of {length} bytes; a level's file holds at most {262144}");
+			r.Refuse($"a client script of {length} bytes; a level's file holds at most {ClientScripts.MostBytes}");
 			return;
 		}
 		r.Align();
