@@ -12,7 +12,7 @@ public static class BarsCodec
     public static void Write(BitWriter w, List<ScreenBar> bars)
     {
         // At most 4 bars are sent. The count takes 3 bits and the reader refuses anything above 4.
-        int count = System.Math.Min(4, bars.Count);
+        int count = System.Math.Min(ScreenBar.Most, bars.Count);
         w.Bool(count > 0);
         if (count == 0) return;
         w.Write((uint)count, 3);
@@ -36,12 +36,12 @@ public static class BarsCodec
     {
         if (!r.Bool()) return;
         int count = (int)r.Read(3);
-        if (count > 4) { r.Refuse(); return; }
+        if (count > ScreenBar.Most) { r.Refuse(); return; }
         for (int i = 0; i < count && !r.Overrun; i++)
         {
             // Colour starts at -1 so that a bar sent without a colour reads back the same way.
             ScreenBar bar = new() { Slot = r.String(), Colour = -1 };
-            if (bar.Slot.Length > 24) { r.Refuse(); return; }
+            if (bar.Slot.Length > ScreenBar.MostSlot) { r.Refuse(); return; }
             // Ten bits can carry up to 1023, so 1001 to 1023 read as a full bar.
             bar.Fill = System.Math.Min(1000u, r.Read(10)) / 1000f;
             if (r.Bool()) bar.Text = texts is null ? Codec.ReadText(r) : WordsCodec.ReadText(r, texts);
