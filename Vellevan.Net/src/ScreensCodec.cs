@@ -34,7 +34,7 @@ public static class ScreensCodec
     public static void WriteWorld(BitWriter w, World world)
     {
         // At most 4096 screens go; the reader refuses any count above that.
-        int sent = Math.Min(4096, world.Screens.Count);
+        int sent = Math.Min(Screens.MostScreens, world.Screens.Count);
         w.VarUInt((uint)sent);
         for (int i = 0; i < sent; i++)
         {
@@ -42,10 +42,10 @@ public static class ScreensCodec
             Codec.WriteCell(w, s.Min);
             // Clipped to 1..64, then less one to fit six bits: a width of 64 goes as 63, a width
             // of 0 goes as 0 and reads back as 1.
-            w.Write((uint)(Math.Max(1, Math.Min(64, s.Width)) - 1), SideBits);
-            w.Write((uint)(Math.Max(1, Math.Min(64, s.Height)) - 1), SideBits);
+            w.Write((uint)(Math.Max(1, Math.Min(Screens.MostSide, s.Width)) - 1), SideBits);
+            w.Write((uint)(Math.Max(1, Math.Min(Screens.MostSide, s.Height)) - 1), SideBits);
             w.Write((uint)s.Facing, 2);
-            w.Write((uint)Math.Max(0, Math.Min(10, s.Volume)), 4);
+            w.Write((uint)Math.Max(0, Math.Min(Screens.Loudest, s.Volume)), 4);
             WritePlay(w, s.Play);
         }
     }
@@ -54,7 +54,7 @@ public static class ScreensCodec
     {
         uint count = r.VarUInt();
         // Refused before the loop, so a huge count costs no allocation.
-        if (count > 4096) { r.Refuse(); return; }
+        if (count > Screens.MostScreens) { r.Refuse(); return; }
         int videoCount = world.Defs?.OwnVideos.Count ?? 0;
         for (long i = 0; i < count && !r.Overrun; i++)
         {
@@ -71,7 +71,7 @@ public static class ScreensCodec
             if (r.Overrun) return;
             // A screen whose video lies outside the world's own videos, or whose corners lie
             // outside the world, refuses the whole stream.
-            if (s.Volume > 10 || s.Play.Video >= videoCount || !world.Inside(s.Min) || !world.Inside(s.Max)) { r.Refuse(); return; }
+            if (s.Volume > Screens.Loudest || s.Play.Video >= videoCount || !world.Inside(s.Min) || !world.Inside(s.Max)) { r.Refuse(); return; }
             world.Screens.Add(s);
         }
     }
@@ -88,7 +88,7 @@ public static class ScreensCodec
     {
         uint n = r.VarUInt();
         // The change is still built after a refusal; the caller must look at the reader's state.
-        if (n >= 4096) r.Refuse();
+        if (n >= Screens.MostScreens) r.Refuse();
         ScreenPlay play = ReadPlay(r);
         return new() { Kind = OpKind.Screen, Screen = (int)Math.Min(int.MaxValue, n), Play = play, By = 255 };
     }
