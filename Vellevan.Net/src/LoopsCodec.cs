@@ -32,13 +32,13 @@ namespace Vellevan.Net
                 }
                 else if (n.At.OnBody) w.VarUInt(n.At.Body);
                 // Reach is rounded to whole units in 8 to 96, which fits in 7 bits.
-                w.Write((uint)Math.Round(Clamp(n.Reach, 8, 96)), 7);
+                w.Write((uint)Math.Round(Clamp(n.Reach, RulesSounds.LeastReach, RulesSounds.MostReach)), 7);
             }
             if (n.Op != SoundOp.Stop)
             {
                 w.Write((uint)Math.Round(Clamp(n.Volume, 0, 1f) * 127), 7);
                 // Pitch is stored in 64ths: 0.25 to 4 becomes 16 to 256 in 9 bits.
-                w.Write((uint)Math.Round(Clamp(n.Pitch, 0.25f, 4f) * 64), 9);
+                w.Write((uint)Math.Round(Clamp(n.Pitch, RulesSounds.LeastPitch, RulesSounds.MostPitch) * 64), 9);
             }
             // Seconds are stored in twentieths: 0 to 12.75 becomes 0 to 255 in 8 bits.
             if (n.Op == SoundOp.Stop || n.Op == SoundOp.Set) w.Write((uint)Math.Round(Clamp(n.Seconds, 0, 12.75f) * 20), 8);
@@ -48,7 +48,7 @@ namespace Vellevan.Net
         {
             // The defaults here stand whenever the op carries no reach, volume or pitch fields,
             // for example on Stop.
-            var n = new SoundNews { Op = (SoundOp)(byte)r.Read(2), Volume = 1f, Pitch = 1f, Reach = 28f };
+            var n = new SoundNews { Op = (SoundOp)(byte)r.Read(2), Volume = 1f, Pitch = 1f, Reach = RulesSounds.Reach };
             if (n.Op != SoundOp.Once) n.Id = (int)Math.Min(int.MaxValue, r.VarUInt());
             if (n.Op == SoundOp.Once || n.Op == SoundOp.Start)
             {
@@ -61,12 +61,12 @@ namespace Vellevan.Net
                     n.At.Z = (long)BitReader.UnZigZag(r.VarUInt()) << 8;
                 }
                 else if (n.At.OnBody) n.At.Body = (ushort)Math.Min(ushort.MaxValue, r.VarUInt());
-                n.Reach = Clamp(r.Read(7), 8, 96);
+                n.Reach = Clamp(r.Read(7), RulesSounds.LeastReach, RulesSounds.MostReach);
             }
             if (n.Op != SoundOp.Stop)
             {
                 n.Volume = Clamp(r.Read(7) / 127.0f, 0, 1f);
-                n.Pitch = Clamp(r.Read(9) / 64.0f, 0.25f, 4f);
+                n.Pitch = Clamp(r.Read(9) / 64.0f, RulesSounds.LeastPitch, RulesSounds.MostPitch);
             }
             if (n.Op == SoundOp.Stop || n.Op == SoundOp.Set) n.Seconds = r.Read(8) / 20.0f;
             return n;
