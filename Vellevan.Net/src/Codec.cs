@@ -313,7 +313,7 @@ public static class Codec {
         => WriteRemote(w, id, in s, item, swings, hurts, draw, attack, strength, hurtFrom, hurtStrength, 0, false, false);
     public static void WriteRemote(BitWriter w, byte id, in PlayerState s, byte item, int swings, int hurts, int draw,
         int attack, int strength, int hurtFrom, int hurtStrength, int healthBar, bool critical, bool blocked,
-        int platformLess = 0, int controls = 0, int told = 9) {
+        int platformLess = 0, int controls = 0, int told = Controls.Count) {
         w.Byte(id);
         // The low eight bits are dropped before sending, and ReadRemote shifts them back as zeros.
         // Y uses 20 bits, while X and Z use AcrossBits.
@@ -339,7 +339,7 @@ public static class Codec {
         Vellevan.Net.ControlsCodec.WriteRemote(w, controls, s.Motion.Flying, told);
     }
 
-    public static RemoteState ReadRemote(BitReader r, int told = 9) {
+    public static RemoteState ReadRemote(BitReader r, int told = Controls.Count) {
         var p = new RemoteState { Id = r.Byte(),
             X = (long)r.Signed(AcrossBits) << 8, Y = (long)r.Signed(20) << 8, Z = (long)r.Signed(AcrossBits) << 8,
             Yaw = (ushort)r.Read(12), Pitch = (short)r.Signed(12), Grounded = r.Bool(), Sneaking = r.Bool(),

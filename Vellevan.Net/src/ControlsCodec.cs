@@ -9,7 +9,7 @@ public static class ControlsCodec
 	/// The mask keeps only the low told bits, so a value with higher bits set is written as its low
 	/// part; zero after masking costs one flag bit and no payload.
 	/// </summary>
-	public static void WriteRemote(BitWriter w, int controls, bool flying, int told = 9)
+	public static void WriteRemote(BitWriter w, int controls, bool flying, int told = Controls.Count)
 	{
 		w.Bool(flying);
 		controls &= (1 << told) - 1;
@@ -17,7 +17,7 @@ public static class ControlsCodec
 		if (controls != 0) w.Write((uint)controls, told);
 	}
 
-	public static void ReadRemote(BitReader r, ref RemoteState s, int told = 9)
+	public static void ReadRemote(BitReader r, ref RemoteState s, int told = Controls.Count)
 	{
 		s.Flying = r.Bool();
 		// The reader must use the same told as the writer, since the width is not on the wire.
@@ -64,7 +64,7 @@ public static class ControlsCodec
 	public static void ReadTables(BitReader r, Definitions d)
 	{
 		int count = (int)r.Read(5);
-		if (count > 16)
+		if (count > Controls.MostOwn)
 		{
 			r.Refuse($"{count} controls of the level's own; a level names at most 16");
 			return;
