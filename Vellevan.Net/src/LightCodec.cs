@@ -23,7 +23,7 @@ namespace Vellevan.Net
             }
             // At most 32 effects are counted and sent. The writer and reader both stop at 32, so
             // the two stay consistent.
-            for (int e = 0; e < d.Effects.Count && e < 32; e++) if (d.Effects[e].LightColour >= 0) effects++;
+            for (int e = 0; e < d.Effects.Count && e < Definitions.MostEffects; e++) if (d.Effects[e].LightColour >= 0) effects++;
 
             w.VarUInt((uint)blocks);
             for (int b = 1; b < d.Blocks.Count; b++)
@@ -42,7 +42,7 @@ namespace Vellevan.Net
                 }
             }
             w.VarUInt((uint)effects);
-            for (int e = 0; e < d.Effects.Count && e < 32; e++)
+            for (int e = 0; e < d.Effects.Count && e < Definitions.MostEffects; e++)
             {
                 if (d.Effects[e].LightColour < 0) continue;
                 w.VarUInt((uint)e); w.Write((uint)(d.Effects[e].LightColour & 0xFFFFFF), 24);
@@ -71,7 +71,7 @@ namespace Vellevan.Net
                 if (b == 0 || b >= d.Blocks.Count || s >= d.Blocks[(int)b].States.Count) { r.Refuse(); continue; }
                 d.Blocks[(int)b].States[(int)s].LightColour = c;
             }
-            int effects = (int)Math.Min(32, r.VarUInt());
+            int effects = (int)Math.Min(Definitions.MostEffects, r.VarUInt());
             for (int i = 0; i < effects && !r.Overrun; i++)
             {
                 uint e = r.VarUInt(); int c = (int)r.Read(24);
