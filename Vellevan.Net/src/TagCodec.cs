@@ -22,7 +22,7 @@ public static class TagCodec
         if (d.World.Punch) w.VarUInt((uint)Math.Round(Math.Max(0, Math.Min(40, d.World.PunchKnockback)) * KnockbackUnit));
         // Looks and skins share 32 places, the skins counted up to 16; with 10 skins at most 22
         // given looks go.
-        int sent = Math.Min(Math.Max(0, 32 - Math.Min(16, d.Skins.Count)),
+        int sent = Math.Min(Math.Max(0, Definitions.MostLooks - Math.Min(Definitions.MostSkins, d.Skins.Count)),
             d.GivenLooks.Count);
         w.Write((uint)sent, LookBits);
         for (int i = 0; i < sent; i++) w.String(d.GivenLooks[i]);
@@ -37,7 +37,7 @@ public static class TagCodec
             string look = r.String();
             // Looks past the 32 places are read but dropped; an invalid look is kept as an empty
             // string so later indices stay put.
-            if (!r.Overrun && d.Skins.Count + d.GivenLooks.Count < 32)
+            if (!r.Overrun && d.Skins.Count + d.GivenLooks.Count < Definitions.MostLooks)
                 d.GivenLooks.Add(Skin.IsLook(look) ? look : "");
         }
     }
