@@ -69,9 +69,9 @@ namespace Vellevan.Net
                 int rows = (int)r.Read(3);
                 // Three bits allow up to 7 rows, but anything past 5 is refused, so a grid is at
                 // most 5 by 5.
-                if (rows > 5) { r.Refuse(); return; }
+                if (rows > CraftGrid.MostSide) { r.Refuse(); return; }
                 rec.Pattern = new string[rows];
-                for (int row = 0; row < rows; row++) { rec.Pattern[row] = r.String() ?? ""; if (rec.Pattern[row].Length > 5) { r.Refuse(); return; } }
+                for (int row = 0; row < rows; row++) { rec.Pattern[row] = r.String() ?? ""; if (rec.Pattern[row].Length > CraftGrid.MostSide) { r.Refuse(); return; } }
                 int keys = (int)r.Read(5);
                 // The old keys are cleared before the new ones are read, so a refusal partway
                 // through leaves the recipe with only the keys read so far.
@@ -100,7 +100,7 @@ namespace Vellevan.Net
                 byte grid = (byte)r.Read(3);
                 // Block 0 is never given a grid, and only sizes 2 to 5 are accepted from the 3
                 // bits.
-                if (id == 0 || id >= d.Blocks.Count || grid < 2 || grid > 5) { r.Refuse(); return; }
+                if (id == 0 || id >= d.Blocks.Count || grid < CraftGrid.LeastSide || grid > CraftGrid.MostSide) { r.Refuse(); return; }
                 d.Blocks[(int)id].Grid = grid;
             }
         }
