@@ -58,16 +58,16 @@ public static class PlayerStatesCodec
         d.PlayerStates.Clear();
         // sixteen conditions, thirty-two players' states, eight movements and eight tests in each
         int conditions = (int)r.Read(5);
-        if (conditions > 16) { r.Refuse($"{conditions} conditions of the players' states; a level names at most {16}"); return; }
+        if (conditions > PlayerStates.MostConditions) { r.Refuse($"{conditions} conditions of the players' states; a level names at most {PlayerStates.MostConditions}"); return; }
         // An overrun stops the loop early, leaving fewer conditions than the count said.
         for (int i = 0; i < conditions && !r.Overrun; i++) d.PlayerConditions.Add(r.String()!);
         int count = (int)r.Read(6);
-        if (count > 32) { r.Refuse($"{count} players' states; a level says at most {32}"); return; }
+        if (count > PlayerStates.MostStates) { r.Refuse($"{count} players' states; a level says at most {PlayerStates.MostStates}"); return; }
         for (int i = 0; i < count && !r.Overrun; i++)
         {
             var state = new PlayerStateDef { Name = r.String()!, Of = (int)r.Read(9) };
             int wanted = (int)r.Read(4);
-            if (wanted > 8) { r.Refuse($"a player's state of {wanted} movements; one lists at most {8}"); return; }
+            if (wanted > PlayerStates.MostMoves) { r.Refuse($"a player's state of {wanted} movements; one lists at most {PlayerStates.MostMoves}"); return; }
             state.Moves = new int[wanted];
             for (int j = 0; j < wanted; j++)
             {
@@ -76,7 +76,7 @@ public static class PlayerStatesCodec
                 state.Moves[j] = (int)move;
             }
             int count2 = (int)r.Read(4);
-            if (count2 > 8) { r.Refuse($"a player's state of {count2} tests; one says at most {8}"); return; }
+            if (count2 > PlayerStates.MostTests) { r.Refuse($"a player's state of {count2} tests; one says at most {PlayerStates.MostTests}"); return; }
             state.When = new PlayerTest[count2];
             // A refused test is still stored; the reader's refusal stands for the whole section.
             for (int j = 0; j < count2 && !r.Overrun; j++) state.When[j] = ReadTest(r, d);
