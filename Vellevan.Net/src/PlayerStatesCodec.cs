@@ -75,11 +75,11 @@ public static class PlayerStatesCodec
                 if (move >= d.Moves.Count) { r.Refuse($"a player's state names movement {move}, past the tables' {d.Moves.Count}"); return; }
                 state.Moves[j] = (int)move;
             }
-            int count2 = (int)r.Read(4);
-            if (count2 > PlayerStates.MostTests) { r.Refuse($"a player's state of {count2} tests; one says at most {PlayerStates.MostTests}"); return; }
-            state.When = new PlayerTest[count2];
+            int tests = (int)r.Read(4);
+            if (tests > PlayerStates.MostTests) { r.Refuse($"a player's state of {tests} tests; one says at most {PlayerStates.MostTests}"); return; }
+            state.When = new PlayerTest[tests];
             // A refused test is still stored; the reader's refusal stands for the whole section.
-            for (int j = 0; j < count2 && !r.Overrun; j++) state.When[j] = ReadTest(r, d);
+            for (int j = 0; j < tests && !r.Overrun; j++) state.When[j] = ReadTest(r, d);
             state.Strength = ReadTest(r, d);
             state.Priority = r.Signed(8);
             state.Along = (sbyte)(r.Read(2) - 1);
