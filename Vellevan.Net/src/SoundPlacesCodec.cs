@@ -43,7 +43,7 @@ public static class SoundPlacesCodec
         if (!r.Bool()) return;
         int places = (int)r.VarUInt();
         // At most 256 places are accepted.
-        if (places > 256) { r.Refuse(); return; }
+        if (places > SoundPlaces.Most) { r.Refuse(); return; }
         for (int i = 0; i < places && !r.Overrun; i++)
         {
             var place = new SoundPlace { Background = Name(r), Music = Name(r), Where = Name(r) };
