@@ -11,7 +11,7 @@ public static class PlatformsCodec
     {
         Platforms? platforms = world.Platforms;
         // A level holds at most eight; clamping here keeps the count inside the wire's 4-bit nibble.
-        int count = platforms == null ? 0 : Math.Min(8, platforms.Count);
+        int count = platforms == null ? 0 : Math.Min(Platforms.Most, platforms.Count);
         w.Write((uint)count, 4);
         for (int p = 0; p < count; p++)
         {
@@ -46,7 +46,7 @@ public static class PlatformsCodec
     public static void ReadWorld(BitReader r, World world)
     {
         int count = (int)r.Read(4);            // a level holds at most eight, so a larger count is a corrupt world
-        if (count > 8) { r.Refuse(); return; }
+        if (count > Platforms.Most) { r.Refuse(); return; }
         if (count == 0) return;
         var list = new Platforms();
         // A refusal partway returns before world.Platforms is set, so the world keeps its old
@@ -73,7 +73,7 @@ public static class PlatformsCodec
             }
             // A platform needs at least two stops to travel between.
             int stops = (int)r.Read(4);
-            if (stops < 2 || stops > 8) { r.Refuse(); return; }
+            if (stops < 2 || stops > Platform.MostStops) { r.Refuse(); return; }
             pl.StopX = new int[stops]; pl.StopY = new int[stops]; pl.StopZ = new int[stops];
             for (int s = 0; s < stops; s++)
             {
@@ -84,7 +84,7 @@ public static class PlatformsCodec
             pl.Speed = (int)r.Read(8);
             pl.Rest = (int)r.Read(10);
             uint loop = r.Read(2);
-            if (r.Overrun || loop > 2 || pl.Speed < 8 || pl.Speed > 128 || pl.Rest > 600) { r.Refuse(); return; }
+            if (r.Overrun || loop > 2 || pl.Speed < Platform.LeastSpeed || pl.Speed > Platform.MostSpeed || pl.Rest > Platform.MostRest) { r.Refuse(); return; }
             pl.Loop = (PlatformLoop)loop;
             // Its stops meet the path rules and the whole platform fits inside the world.
             if (Platform.PathRefusal(pl.StopX, pl.StopY, pl.StopZ, pl.Loop) != null || !Inside(world, pl)) { r.Refuse(); return; }
@@ -176,7 +176,7 @@ public static class PlatformsCodec
     public static void WriteRemote(BitWriter w, byte onPlatform, int tickLess)
     {
         // Ids count from one: an absent ride writes nothing past its nibble.
-        w.Write((uint)Math.Min(8, (int)onPlatform), 4);
+        w.Write((uint)Math.Min(Platforms.Most, (int)onPlatform), 4);
         // The lag is clamped to one signed byte, and a missing ride writes no lag.
         if (onPlatform != 0) w.Signed(Math.Max(-128, Math.Min(127, tickLess)), 8);
     }
@@ -184,7 +184,7 @@ public static class PlatformsCodec
     public static void ReadRemote(BitReader r, ref RemoteState s)
     {
         s.OnPlatform = (byte)r.Read(4);
-        if (s.OnPlatform > 8) { r.Refuse(); return; }
+        if (s.OnPlatform > Platforms.Most) { r.Refuse(); return; }
         s.PlatformLess = s.OnPlatform != 0 ? (sbyte)r.Signed(8) : (sbyte)0;
     }
 }
