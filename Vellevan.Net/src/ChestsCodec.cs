@@ -25,11 +25,11 @@ public static class ChestsCodec
         {
             BlockDef b = d.Blocks[i];
             // At most 54 parts, and each size is sent as 1 to 54.
-            w.Write((uint)Math.Min(54, b.Holds.Count), 6);
-            for (int k = 0; k < b.Holds.Count && k < 54; k++)
+            w.Write((uint)Math.Min(Chests.MostSlots, b.Holds.Count), 6);
+            for (int k = 0; k < b.Holds.Count && k < Chests.MostSlots; k++)
             {
                 w.String(b.Holds[k].Name);
-                w.Write((uint)Math.Max(1, Math.Min(54, b.Holds[k].Size)), 6);
+                w.Write((uint)Math.Max(1, Math.Min(Chests.MostSlots, b.Holds[k].Size)), 6);
             }
             foreach (BlockStateDef s in b.States)
             {
@@ -59,7 +59,7 @@ public static class ChestsCodec
                 sizes += h.Size;
                 // A part of size 0, a total above 54, or an unknown picture name rejects the
                 // message; parts added before that stay.
-                if (h.Size < 1 || sizes > 54
+                if (h.Size < 1 || sizes > Chests.MostSlots
                     || (h.Name.Length > 0 && !Pictures.IsName(h.Name))) { r.Refuse(); return; }
                 b.Holds.Add(h);
             }
@@ -137,7 +137,7 @@ public static class ChestsCodec
         w.VarUInt((uint)Math.Max(0, o.ChestSerial));
         if (o.Chest < 0) return;
         Codec.WriteCell(w, o.ChestCell);
-        int slots = Math.Min(54, o.ChestItems.Length);
+        int slots = Math.Min(Chests.MostSlots, o.ChestItems.Length);
         w.Write((uint)slots, 6);
         for (int i = 0; i < slots; i++)
         {
@@ -169,7 +169,7 @@ public static class ChestsCodec
         o.ChestCell = Codec.ReadCell(r);
         int slots = (int)r.Read(6);
         // Six bits can hold 63, so a count above 54 rejects the message.
-        if (slots > 54) { r.Refuse(); return; }
+        if (slots > Chests.MostSlots) { r.Refuse(); return; }
         o.ChestItems = new byte[slots];
         o.ChestCounts = new int[slots];
         for (int i = 0; i < slots && !r.Overrun; i++)
