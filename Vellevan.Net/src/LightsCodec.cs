@@ -15,22 +15,22 @@ namespace Vellevan.Net
         {
             // The cone is stored in half degrees: 0 to 89 becomes 0 to 178 in 8 bits. For example,
             // 30.25 degrees goes out as 61 and comes back as 30.5.
-            w.Write((uint)Math.Round(Math.Max(0f, Math.Min(89f, l.Cone)) * 2), 8);
+            w.Write((uint)Math.Round(Math.Max(0f, Math.Min(MovingLight.MostCone, l.Cone)) * 2), 8);
             // Reach is stored in quarter units: 1 to 64 becomes 4 to 256, which fits in 9 bits.
-            w.Write((uint)Math.Round(Math.Max(1f, Math.Min(64f, l.Reach)) * 4), 9);
+            w.Write((uint)Math.Round(Math.Max(MovingLight.LeastReach, Math.Min(MovingLight.MostReach, l.Reach)) * 4), 9);
             // At least one colour is always sent. Missing colours are filled with 0xFFF1D6, and
             // anything past 8 is dropped.
-            int n = Math.Max(1, Math.Min(8, l.Colours.Length));
+            int n = Math.Max(1, Math.Min(MovingLight.MostColours, l.Colours.Length));
             w.Write((uint)(n - 1), 3);
-            for (int i = 0; i < n; i++) w.Write((uint)((i < l.Colours.Length ? l.Colours[i] : 0xFFF1D6) & 0xFFFFFF), 24);
+            for (int i = 0; i < n; i++) w.Write((uint)((i < l.Colours.Length ? l.Colours[i] : MovingLight.WarmWhite) & 0xFFFFFF), 24);
             // Brightness is stored in hundredths: 0.1 to 3 becomes 10 to 300 in 9 bits. The reader
             // clamps it to the same range.
-            w.Write((uint)Math.Round(Math.Max(0.1f, Math.Min(3f, l.Brightness)) * 100), 9);
+            w.Write((uint)Math.Round(Math.Max(MovingLight.LeastBrightness, Math.Min(MovingLight.MostBrightness, l.Brightness)) * 100), 9);
             w.Write((uint)Math.Round(Math.Max(0f, Math.Min(1f, l.Flicker)) * 100), 7);
             w.Bool(l.Blink > 0f);
             // Blink is stored in hundredths of 0.05 to 10, that is 5 to 1000 in 10 bits. A value
             // of 0 or less sends only the flag.
-            if (l.Blink > 0f) w.Write((uint)Math.Round(Math.Max(0.05f, Math.Min(10f, l.Blink)) * 100), 10);
+            if (l.Blink > 0f) w.Write((uint)Math.Round(Math.Max(MovingLight.LeastBlink, Math.Min(MovingLight.MostBlink, l.Blink)) * 100), 10);
             w.Write((uint)l.Shadows, 2);
         }
 
@@ -39,16 +39,16 @@ namespace Vellevan.Net
             var l = new MovingLight
             {
                 Cone = r.Read(8) / 2f,
-                Reach = Math.Max(1f, Math.Min(64f, r.Read(9) / 4f))
+                Reach = Math.Max(MovingLight.LeastReach, Math.Min(MovingLight.MostReach, r.Read(9) / 4f))
             };
             // Eight bits can hold up to 127.5 degrees, so the reader caps the cone at 89 again.
-            l.Cone = Math.Min(89, l.Cone);
+            l.Cone = Math.Min(MovingLight.MostCone, l.Cone);
             int n = (int)(r.Read(3) + 1);
             l.Colours = new int[n];
             for (int i = 0; i < n; i++) l.Colours[i] = (int)r.Read(24) & 0xFFFFFF;
-            l.Brightness = Math.Max(0.1f, Math.Min(3f, r.Read(9) / 100f));
+            l.Brightness = Math.Max(MovingLight.LeastBrightness, Math.Min(MovingLight.MostBrightness, r.Read(9) / 100f));
             l.Flicker = Math.Min(1f, r.Read(7) / 100f);
-            if (r.Bool()) l.Blink = Math.Max(0.05f, Math.Min(10f, r.Read(10) / 100f));
+            if (r.Bool()) l.Blink = Math.Max(MovingLight.LeastBlink, Math.Min(MovingLight.MostBlink, r.Read(10) / 100f));
             // Two bits can carry 3, which is capped to 2 before the cast.
             l.Shadows = (ShadowRule)(byte)Math.Min(2, r.Read(2));
             return l;
