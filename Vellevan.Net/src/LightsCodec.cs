@@ -75,7 +75,7 @@ namespace Vellevan.Net
                 var fig = d.Figures[f];
                 if (fig.Lights.Count == 0) continue;
                 w.VarUInt((uint)f);
-                int n = Math.Min(8, fig.Lights.Count);
+                int n = Math.Min(BodyLight.Most, fig.Lights.Count);
                 // The count travels in 4 bits. At most 8 body lights are kept per figure on both
                 // sides.
                 w.Write((uint)n, 4);
@@ -88,8 +88,8 @@ namespace Vellevan.Net
                     w.Signed((int)Math.Round(b.X * 4), 10);
                     w.Signed((int)Math.Round(b.Y * 4), 10);
                     w.Signed((int)Math.Round(b.Z * 4), 10);
-                    w.Signed((int)Math.Round(Math.Max(-89f, Math.Min(89f, b.Tilt))), 8);
-                    w.Signed((int)Math.Round(Math.Max(-180f, Math.Min(180f, b.Turn))), 9);
+                    w.Signed((int)Math.Round(Math.Max(-BodyLight.MostTilt, Math.Min(BodyLight.MostTilt, b.Tilt))), 8);
+                    w.Signed((int)Math.Round(Math.Max(-BodyLight.MostTurn, Math.Min(BodyLight.MostTurn, b.Turn))), 9);
                     WriteLight(w, b.Light);
                 }
             }
@@ -135,8 +135,8 @@ namespace Vellevan.Net
                         Y = r.Signed(10) / 4f,
                         Z = r.Signed(10) / 4f
                     };
-                    b.Tilt = Math.Max(-89f, Math.Min(89f, r.Signed(8)));
-                    b.Turn = Math.Max(-180f, Math.Min(180f, r.Signed(9)));
+                    b.Tilt = Math.Max(-BodyLight.MostTilt, Math.Min(BodyLight.MostTilt, r.Signed(8)));
+                    b.Turn = Math.Max(-BodyLight.MostTurn, Math.Min(BodyLight.MostTurn, r.Signed(9)));
                     b.Light = ReadLight(r);
                     // These checks come after every field has been read, for the same reason:
                     // skipping an entry must not desync the stream.
@@ -146,7 +146,7 @@ namespace Vellevan.Net
                     if (b.Part >= fig.Parts.Count) continue;
                     // Received lights are added to any the figure already has, and the cap of 8
                     // holds across repeated tables.
-                    if (fig.Lights.Count < 8) fig.Lights.Add(b);
+                    if (fig.Lights.Count < BodyLight.Most) fig.Lights.Add(b);
                 }
             }
 
