@@ -90,7 +90,7 @@ public static class WordsCodec
     {
         // No more than 65,536 labels are written, which matches the limit the reader refuses
         // above.
-        var n = Math.Min(65_536, labels.Count);
+        var n = Math.Min(WorldWords.MostLabels, labels.Count);
         w.VarUInt((uint)n);
         for (var i = 0; i < n; i++)
         {
@@ -101,7 +101,7 @@ public static class WordsCodec
             Codec.WriteText(w, l.Text);
             // The size is clamped to 5..30 to fit in five bits and to pass the reader's range
             // check.
-            w.Write((uint)Math.Max(5, Math.Min(30, l.Size)), 5);
+            w.Write((uint)Math.Max(WorldWords.LeastSize, Math.Min(WorldWords.MostSize, l.Size)), 5);
             var coloured = l.Colour != 0;
             w.Bool(coloured);
             if (coloured) w.Write(l.Colour & 0xFFFFFF, 24);
@@ -113,13 +113,13 @@ public static class WordsCodec
     public static void ReadLabels(BitReader r, List<MapLabel> into, IReadOnlyList<TextDef>? texts)
     {
         var n = r.VarUInt();
-        if (n > 65_536) { r.Refuse(); return; }
+        if (n > WorldWords.MostLabels) { r.Refuse(); return; }
         for (var i = 0u; i < n && !r.Overrun; i++)
         {
             var l = new MapLabel { X = r.Signed(26) << PosShift, Y = r.Signed(UpBits) << PosShift, Z = r.Signed(26) << PosShift };
             l.Text = ReadText(r, texts);
             l.Size = (int)r.Read(5);
-            if (l.Size < 5 || l.Size > 30) { r.Refuse(); return; }
+            if (l.Size < WorldWords.LeastSize || l.Size > WorldWords.MostSize) { r.Refuse(); return; }
             if (r.Bool()) l.Colour = 0x1000000 | r.Read(24);
             l.Shown = r.Bool();
             // A label whose read ran past the end is dropped instead of being half-added.
