@@ -1869,7 +1869,7 @@ public static class Codec {
         int values = (int)r.Read(4);
         // Up to 15 values may be announced, but only the first 8 are kept; the rest are read and
         // dropped.
-        var vs = new TextValue[Math.Min(values, 8)];
+        var vs = new TextValue[Math.Min(values, Text.MostValues)];
         for (int i = 0; i < values && !r.Overrun; i++) {
             var v = new TextValue { Kind = (TextValueKind)r.Read(2), Value = BitReader.UnZigZag(r.VarUInt()) };
             if (i < vs.Length) vs[i] = v;

@@ -21,7 +21,7 @@ public static class WordsCodec
         // The table index is capped at int.MaxValue so it doesn't go negative when cast.
         var with = (int)Math.Min(int.MaxValue, r.VarUInt());
         var n = (int)r.Read(4);
-        if (n > 8) { r.Refuse(); return new(0, Array.Empty<TextValue>()); }
+        if (n > Text.MostValues) { r.Refuse(); return new(0, Array.Empty<TextValue>()); }
         var va = new TextValue[n];
         // Each value's kind takes two bits, and the value is zigzag-decoded so negative numbers
         // stay short on the wire.
