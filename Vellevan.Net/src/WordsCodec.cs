@@ -19,15 +19,15 @@ public static class WordsCodec
     public static Text ReadText(BitReader r, IReadOnlyList<TextDef>? texts)
     {
         // The table index is capped at int.MaxValue so it doesn't go negative when cast.
-        var with = (int)Math.Min(int.MaxValue, r.VarUInt());
+        var key = (int)Math.Min(int.MaxValue, r.VarUInt());
         var n = (int)r.Read(4);
         if (n > Text.MostValues) { r.Refuse(); return new(0, Array.Empty<TextValue>()); }
-        var va = new TextValue[n];
+        var values = new TextValue[n];
         // Each value's kind takes two bits, and the value is zigzag-decoded so negative numbers
         // stay short on the wire.
-        for (var i = 0; i < n && !r.Overrun; i++) va[i] = new TextValue { Kind = (TextValueKind)r.Read(2), Value = BitReader.UnZigZag(r.VarUInt()) };
+        for (var i = 0; i < n && !r.Overrun; i++) values[i] = new TextValue { Kind = (TextValueKind)r.Read(2), Value = BitReader.UnZigZag(r.VarUInt()) };
 
-        var t = new Text(with, va);
+        var t = new Text(key, values);
         // The text is only checked against a table when one is given and the read finished;
         // without a table any shape is accepted.
         if (texts is not null && !r.Overrun && !WorldWords.Fits(t, texts)) r.Refuse();
