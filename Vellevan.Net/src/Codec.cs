@@ -28,8 +28,8 @@ public static class Codec {
 
     public static void WriteConnect(BitWriter w, string name, string ticket, string room) {
         w.UInt(Magic);
-        w.Write(84u, 16);
-        w.Write(76u, 16);
+        w.Write(Build.Protocol, 16);
+        w.Write(Build.ContentLevel, 16);
         w.String(name);
         w.String(ticket);
         w.String(room);
