@@ -89,7 +89,7 @@ public static class Codec {
         w.Bool(input.CraftTake != 0); if (input.CraftTake != 0) w.Bool(input.CraftTake == 2);
         w.Bool(input.Craft != 0);
         // The craft count is clamped to 1..10 on both ends.
-        if (input.Craft != 0) { w.Write(input.Craft, 8); w.Write((uint)Math.Max(1, Math.Min(10, (int)input.CraftCount)), 4); }
+        if (input.Craft != 0) { w.Write(input.Craft, 8); w.Write((uint)Math.Max(1, Math.Min(RecipeDef.MostAtOnce, (int)input.CraftCount)), 4); }
         w.Bool(input.Pick != 0); if (input.Pick != 0) w.Write(input.Pick, 6);
         w.Bool(input.Spend != 0); if (input.Spend != 0) w.Write(input.Spend, 6);
         Vellevan.Net.ChestsCodec.WriteInput(w, in input);
@@ -130,7 +130,7 @@ public static class Codec {
         i.CloseMenu = r.Bool();
         i.CraftOpen = r.Bool(); i.CraftClose = r.Bool();
         if (r.Bool()) i.CraftTake = r.Bool() ? (byte)2 : (byte)1;
-        if (r.Bool()) { i.Craft = (byte)r.Read(8); i.CraftCount = (byte)Math.Max(1, Math.Min(10, (int)r.Read(4))); }
+        if (r.Bool()) { i.Craft = (byte)r.Read(8); i.CraftCount = (byte)Math.Max(1, Math.Min(RecipeDef.MostAtOnce, (int)r.Read(4))); }
         if (r.Bool()) i.Pick = (byte)Math.Min(32u, r.Read(6));
         if (r.Bool()) i.Spend = (byte)Math.Min(32u, r.Read(6));
         Vellevan.Net.ChestsCodec.ReadInput(r, ref i);
