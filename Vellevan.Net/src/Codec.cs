@@ -220,7 +220,7 @@ public static class Codec {
         int side = (int)r.Read(3);
         // The side takes 3 bits, but only grids of 2..5 are accepted; anything else is refused and
         // yields no grid.
-        if (side < 2 || side > 5) { r.Refuse(); return null; }
+        if (side < CraftGrid.LeastSide || side > CraftGrid.MostSide) { r.Refuse(); return null; }
         var grid = CraftGrid.Of(side);
         var items = new byte[grid.Size]; var counts = new int[grid.Size];
         for (int s = 0; s < grid.Size && !r.Overrun; s++)
