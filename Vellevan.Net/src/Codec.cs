@@ -263,7 +263,7 @@ public static class Codec {
         s.Motion.Phase = (int)Math.Min(255u, r.VarUInt()); s.Motion.JumpWait = (int)r.Read(7);
         s.Motion.Grounded = r.Bool(); s.Motion.TickGrounded = r.Bool();
         // OnPlatform takes 4 bits, but anything above 8 is refused.
-        s.Motion.OnPlatform = (byte)r.Read(4); if (s.Motion.OnPlatform > 8) r.Refuse();
+        s.Motion.OnPlatform = (byte)r.Read(4); if (s.Motion.OnPlatform > Platforms.Most) r.Refuse();
         s.Motion.TickBlock = (ushort)Math.Min(65535u, r.VarUInt());
         s.Motion.Flying = r.Bool(); s.Motion.Swimming = r.Bool();
         s.Yaw = (ushort)r.Read(12); s.Pitch = (short)r.Signed(12);
