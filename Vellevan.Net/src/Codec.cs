@@ -113,7 +113,7 @@ public static class Codec {
         i.Attack = r.Bool();
         if (i.Attack) i.Met = r.Bool();
         i.Use = r.Bool();
-        // This undoes line 68 against the reader's own newest. The Max(1) keeps Seen nonzero,
+        // This undoes WriteInput against the reader's own newest. The Max(1) keeps Seen nonzero,
         // because zero means "nothing seen" and only the flag bit told us a value was sent.
         if (r.Bool()) i.Seen = (uint)Math.Max(1L, newest * 16L - BitReader.UnZigZag(r.VarUInt()));
         i.Interact = r.Bool();
