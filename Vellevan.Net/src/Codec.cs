@@ -515,7 +515,7 @@ public static class Codec {
         a.X = (long)r.Signed(AcrossBits) << 8; a.Y = (long)r.Signed(20) << 8; a.Z = (long)r.Signed(AcrossBits) << 8;
         a.Yaw = (ushort)r.Read(12); a.Grounded = r.Bool(); a.Carrier = r.Byte();
         // The reader sets bit 24 so that a sent tint of 0 (black) stays nonzero. Zero means "no
-        // tint", and the writer at line 460 sends the colour only when the tint is nonzero.
+        // tint", and WriteAnimal sends the colour only when the tint is nonzero.
         if (r.Bool()) a.Tint = 0x1000000u | r.Read(24);
         a.Flinches = (byte)r.Read(3); a.Calls = (byte)r.Read(3);
         a.Asleep = r.Bool();
@@ -1161,7 +1161,7 @@ public static class Codec {
             t.Trees.Add(k);
         }
         // The tree reference and where-formula of each grow rule follow the trees and are read in
-        // the same order as t.Grows, matching writer line 789.
+        // the same order as t.Grows, matching WriteTerrain.
         foreach (var g in t.Grows) {
             int tree = (int)r.VarUInt();
             // The tree index is one-based, so 0 means no tree; an index past the end is ignored. A
@@ -1430,8 +1430,8 @@ public static class Codec {
             }
         }
         var t = d.Tuning;
-        // The tuning values are written in this exact order, which the reader at lines 1400-1404
-        // repeats field by field.
+        // The tuning values are written in this exact order, which ReadDefs repeats field by
+        // field.
         foreach (int v in new[] { t.HalfWidth, t.Height, t.EyeHeight, t.GroundAccel, t.SprintFactor, t.AirAccel, t.AirSprintAccel,
             t.GroundFriction, t.AirFriction, t.Gravity, t.Drag, t.JumpSpeed, t.SprintJump, t.InputShare, t.SneakShare, t.UseShare, t.Rest,
             t.JumpWaitTicks, t.FlyAccel, t.FlySprintAccel, t.FlyLift, t.FlyDrag }) w.Int(v);
@@ -1970,7 +1970,7 @@ public static class Codec {
             if (r.Bool()) ch.Price = ReadPrice(r);
             o.Changes.Add(ch);
         }
-        // This branch must read the same trailing codecs in the same order as writer line 1749.
+        // This branch must read the same trailing codecs in the same order as WriteOwn's.
         if (!r.Bool()) { WordsCodec.ReadOwn(r, o, texts); if (!r.Overrun) BarsCodec.Read(r, o.Bars, texts); if (!r.Overrun) CharactersCodec.ReadSheet(r, o); if (!r.Overrun) SoundPlacesCodec.ReadOwn(r, o); if (!r.Overrun) ChestsCodec.ReadOwn(r, o); return o; }
         // This undoes the + 1; a sent 0 comes back as -1, meaning none.
         o.Craft = (int)Math.Min(65536u, r.VarUInt()) - 1;
