@@ -1929,8 +1929,8 @@ public static class Codec {
     // What only this player sees: craft, menu and counters. The craft part rides only where it has something to say; the chosen recipe is offset by one so "none" is zero.
     public static void WriteOwn(BitWriter w, OwnView o) {
         w.VarUInt(o.Version);
-        w.Write((uint)Math.Min(8, o.Counters.Length), 4);
-        for (int i = 0; i < o.Counters.Length && i < 8; i++) w.VarUInt((uint)Math.Max(0, o.Counters[i]));
+        w.Write((uint)Math.Min(Definitions.MostCounters, o.Counters.Length), 4);
+        for (int i = 0; i < o.Counters.Length && i < Definitions.MostCounters; i++) w.VarUInt((uint)Math.Max(0, o.Counters[i]));
         w.Signed(o.Menu, 5);
         w.Signed(o.Keeper, 6);
         w.VarUInt((uint)o.MenuSerial);
