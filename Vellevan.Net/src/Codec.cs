@@ -1944,7 +1944,7 @@ public static class Codec {
         // The chosen recipe is sent + 1, so -1 (none) goes out as 0.
         w.VarUInt((uint)(Math.Max(-1, o.Craft) + 1));
         w.VarUInt((uint)Math.Max(0, o.CraftSerial));
-        int taught = Math.Min(250, o.Knows?.Length ?? 0);
+        int taught = Math.Min(Definitions.MostRecipes, o.Knows?.Length ?? 0);
         w.VarUInt((uint)taught);
         for (int i = 0; i < taught; i++) w.Bool(o.Knows![i]);
         w.Bool(o.Making >= 0);
@@ -1977,7 +1977,7 @@ public static class Codec {
         o.CraftSerial = (int)Math.Min(int.MaxValue, r.VarUInt());
         uint taught = r.VarUInt();
         // More than 250 known flags is refused before the array is made.
-        if (taught > 250) { r.Refuse(); return o; }
+        if (taught > Definitions.MostRecipes) { r.Refuse(); return o; }
         o.Knows = new bool[(int)taught];
         for (int i = 0; i < (int)taught && !r.Overrun; i++) o.Knows[i] = r.Bool();
         if (r.Bool()) { o.Making = (int)r.Read(8); o.MakingEnds = r.UInt(); o.MakingLeft = (int)r.Read(4); }
