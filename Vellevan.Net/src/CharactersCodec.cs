@@ -68,7 +68,7 @@ public static class CharactersCodec
         d.World.Gravity = r.Bool()
             ? Math.Max(Fix.From(-4.0), Math.Min(Fix.From(8.0), r.Int()))
             : 65536;
-        d.CharacterRule = (CharacterRule)(byte)r.Read(2);
+        d.CharacterRule = (CharacterRule)r.Read(2);
         d.PickAgain = r.Bool();
         int n = (int)r.Read(6);
         ReadAttributes(r, d.Attributes);

@@ -117,7 +117,7 @@ public static class ChestsCodec
         if (r.Bool())
         {
             // An out-of-range or unsent move code is read to stay aligned, then dropped.
-            var m = (InvMove)(byte)Math.Min(12u, r.Read(4));
+            var m = (InvMove)Math.Min(12u, r.Read(4));
             byte slot = (byte)r.Read(7);
             if (Sent(m)) input.Chest = new ChestMove(m, slot);
         }

@@ -50,7 +50,7 @@ namespace Vellevan.Net
             l.Flicker = Math.Min(1f, r.Read(7) / 100f);
             if (r.Bool()) l.Blink = Math.Max(MovingLight.LeastBlink, Math.Min(MovingLight.MostBlink, r.Read(10) / 100f));
             // Two bits can carry 3, which is capped to 2 before the cast.
-            l.Shadows = (ShadowRule)(byte)Math.Min(2, r.Read(2));
+            l.Shadows = (ShadowRule)Math.Min(2, r.Read(2));
             return l;
         }
 

@@ -48,12 +48,12 @@ namespace Vellevan.Net
         {
             // The defaults here stand whenever the op carries no reach, volume or pitch fields,
             // for example on Stop.
-            var n = new SoundNews { Op = (SoundOp)(byte)r.Read(2), Volume = 1f, Pitch = 1f, Reach = RulesSounds.Reach };
+            var n = new SoundNews { Op = (SoundOp)r.Read(2), Volume = 1f, Pitch = 1f, Reach = RulesSounds.Reach };
             if (n.Op != SoundOp.Once) n.Id = (int)Math.Min(int.MaxValue, r.VarUInt());
             if (n.Op == SoundOp.Once || n.Op == SoundOp.Start)
             {
                 n.Name = r.String();
-                n.At.Where = (SoundWhere)(byte)r.Read(2);
+                n.At.Where = (SoundWhere)r.Read(2);
                 if (n.At.Where == SoundWhere.Place)
                 {
                     n.At.X = (long)BitReader.UnZigZag(r.VarUInt()) << 8;

@@ -63,7 +63,7 @@ public static class ScreensCodec
                 Min = Codec.ReadCell(r),
                 Width = (int)r.Read(SideBits) + 1,
                 Height = (int)r.Read(SideBits) + 1,
-                Facing = (Facing)(int)r.Read(2),
+                Facing = (Facing)r.Read(2),
                 Volume = (int)r.Read(4),
                 Play = ReadPlay(r),
             };

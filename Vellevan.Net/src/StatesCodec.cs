@@ -72,7 +72,7 @@ public static class StatesCodec
                     // refused.
                     if (number >= BodyStates.MoveNames.Length + d.Moves.Count) { r.Refuse(); return; }
                     moves[j] = number < BodyStates.MoveNames.Length
-                        ? new((BodyMove)(byte)number, r.Byte(), r.Byte())
+                        ? new((BodyMove)number, r.Byte(), r.Byte())
                         : new((BodyMove)0, r.Byte(), r.Byte()) { Written = (int)number - BodyStates.MoveNames.Length + 1 };
                 }
                 s.Moves = moves;

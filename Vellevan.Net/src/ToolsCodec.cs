@@ -115,7 +115,7 @@ public static class ToolsCodec
             item.Props = new PropDef[props];
             for (int n = 0; n < props; n++)
             {
-                var p = new PropDef { Name = r.String() ?? "", Kind = (PropKind)(byte)Math.Min(2, r.Read(2)) };
+                var p = new PropDef { Name = r.String() ?? "", Kind = (PropKind)Math.Min(2, r.Read(2)) };
                 p.Default = ReadValue(r);
                 // A text property's default must name an existing text.
                 if (p.Kind == PropKind.Text && (p.Default < 0 || p.Default >= d.Texts.Count)) { r.Refuse(); return; }

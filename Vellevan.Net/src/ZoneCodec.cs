@@ -162,7 +162,7 @@ public static class ZoneCodec
         var op = new BlockOp { Kind = OpKind.Zone, Zone = zone, By = 255 };
         var c = r.Read(2);
         // All four two-bit values are real changes, so there is nothing to refuse.
-        op.ZoneChange = (ZoneChange)(byte)c;
+        op.ZoneChange = (ZoneChange)c;
         if (op.ZoneChange == ZoneChange.Move) op.ZoneMove = ReadMove(r);
         else if (op.ZoneChange == ZoneChange.Shown) op.Shown = r.Bool();
         else if (op.ZoneChange == ZoneChange.Physics) op.Physics = ReadPhysics(r);
