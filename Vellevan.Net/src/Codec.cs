@@ -1660,19 +1660,19 @@ public static class Codec {
     static void WriteRecipes(BitWriter w, Definitions defs) {
         w.Bool(defs.World.HandsBreak);
         w.Bool(defs.World.Crafting);
-        int count = Math.Min(250, defs.Recipes.Count);
+        int count = Math.Min(Definitions.MostRecipes, defs.Recipes.Count);
         w.Write((uint)count, 8);
         for (int i = 0; i < count; i++) {
             var rc = defs.Recipes[i];
             w.Write(rc.Gives, 8);
             w.VarUInt((uint)Math.Max(0, rc.Count));
             w.String(rc.Look); w.Signed(rc.Title, 12);
-            w.Write((uint)Math.Min(6, rc.Needs.Length), 3);
-            for (int s = 0; s < rc.Needs.Length && s < 6; s++) { w.Write(rc.Needs[s].Item, 8); w.VarUInt((uint)Math.Max(0, rc.Needs[s].Count)); }
-            w.Write((uint)Math.Min(4, rc.Keeps.Length), 3);
-            for (int s = 0; s < rc.Keeps.Length && s < 4; s++) w.Write(rc.Keeps[s], 8);
+            w.Write((uint)Math.Min(RecipeDef.MostNeeds, rc.Needs.Length), 3);
+            for (int s = 0; s < rc.Needs.Length && s < RecipeDef.MostNeeds; s++) { w.Write(rc.Needs[s].Item, 8); w.VarUInt((uint)Math.Max(0, rc.Needs[s].Count)); }
+            w.Write((uint)Math.Min(RecipeDef.MostKeeps, rc.Keeps.Length), 3);
+            for (int s = 0; s < rc.Keeps.Length && s < RecipeDef.MostKeeps; s++) w.Write(rc.Keeps[s], 8);
             WritePrice(w, rc.Pays);
-            w.VarUInt(rc.At); w.VarUInt((uint)Math.Max(0, Math.Min(600000, rc.TakesMs)));
+            w.VarUInt(rc.At); w.VarUInt((uint)Math.Max(0, Math.Min(RecipeDef.MostTakesMs, rc.TakesMs)));
             w.Bool(rc.Known);
         }
     }
@@ -1682,24 +1682,24 @@ public static class Codec {
         defs.World.Crafting = r.Bool();
         int count = (int)r.Read(8);
         // 8 bits can carry up to 255 recipes, but more than 250 is refused.
-        if (count > 250) { r.Refuse(); return; }
+        if (count > Definitions.MostRecipes) { r.Refuse(); return; }
         for (int i = 0; i < count && !r.Overrun; i++) {
             var rc = new RecipeDef { Id = i, Name = "recipe" + i, Gives = (byte)r.Read(8), Count = (int)Math.Min(999u, r.VarUInt()) };
             rc.Look = PictureName(r);
             rc.Title = r.Signed(12);
             int needs = (int)r.Read(3);
             // Every need is still read past the limit so the stream stays in step; the recipe is refused.
-            if (needs > 6) r.Refuse();
-            rc.Needs = new RecipePart[Math.Min(needs, 6)];
+            if (needs > RecipeDef.MostNeeds) r.Refuse();
+            rc.Needs = new RecipePart[Math.Min(needs, RecipeDef.MostNeeds)];
             for (int s = 0; s < needs && !r.Overrun; s++) { var part = new RecipePart { Item = (byte)r.Read(8), Count = (int)Math.Min(999u, r.VarUInt()) }; if (s < rc.Needs.Length) rc.Needs[s] = part; }
             int keeps = (int)r.Read(3);
             // As with the needs, extra keeps are read and dropped so the stream stays in step.
-            if (keeps > 4) r.Refuse();
-            rc.Keeps = new byte[Math.Min(keeps, 4)];
+            if (keeps > RecipeDef.MostKeeps) r.Refuse();
+            rc.Keeps = new byte[Math.Min(keeps, RecipeDef.MostKeeps)];
             for (int s = 0; s < keeps && !r.Overrun; s++) { byte item = (byte)r.Read(8); if (s < rc.Keeps.Length) rc.Keeps[s] = item; }
             rc.Pays = ReadPrice(r);
             rc.At = (ushort)Math.Min(65535u, r.VarUInt());
-            rc.TakesMs = (int)Math.Min(600000u, r.VarUInt());
+            rc.TakesMs = (int)Math.Min(RecipeDef.MostTakesMs, r.VarUInt());
             rc.Known = r.Bool();
             // A recipe must give a known item (0 allowed), sit at a known block, use a title of -1
             // or a known text, need and keep only items 1..Items.Count, and pay only known
