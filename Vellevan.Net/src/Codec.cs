@@ -1474,15 +1474,15 @@ public static class Codec {
             foreach (var e in m.Entries) { w.String(e.Id); w.Write(e.Item, 8); w.VarUInt((uint)Math.Max(0, e.Count)); w.Signed(e.Text, 12); w.String(e.Look); WritePrice(w, e.Price); }
         }
         w.String(d.FilesAt); w.String(d.FilesName);
-        w.Write((uint)Math.Min(32, d.OwnSounds.Count), 6);
-        for (int i = 0; i < d.OwnSounds.Count && i < 32; i++) w.String(d.OwnSounds[i]);
+        w.Write((uint)Math.Min(Definitions.MostOwnSounds, d.OwnSounds.Count), 6);
+        for (int i = 0; i < d.OwnSounds.Count && i < Definitions.MostOwnSounds; i++) w.String(d.OwnSounds[i]);
         WriteMood(w, d.Mood);
-        w.Write((uint)Math.Min(32, d.Effects.Count), 6);
-        for (int i = 0; i < d.Effects.Count && i < 32; i++) WriteEffect(w, d.Effects[i]);
-        w.Write((uint)Math.Min(32, d.Sounds.Count), 6);
-        for (int i = 0; i < d.Sounds.Count && i < 32; i++) WriteSound(w, d.Sounds[i]);
-        w.Write((uint)Math.Min(16, d.Skins.Count), 5);
-        for (int i = 0; i < d.Skins.Count && i < 16; i++) w.String(d.Skins[i]);
+        w.Write((uint)Math.Min(Definitions.MostEffects, d.Effects.Count), 6);
+        for (int i = 0; i < d.Effects.Count && i < Definitions.MostEffects; i++) WriteEffect(w, d.Effects[i]);
+        w.Write((uint)Math.Min(Definitions.MostMadeSounds, d.Sounds.Count), 6);
+        for (int i = 0; i < d.Sounds.Count && i < Definitions.MostMadeSounds; i++) WriteSound(w, d.Sounds[i]);
+        w.Write((uint)Math.Min(Definitions.MostSkins, d.Skins.Count), 5);
+        for (int i = 0; i < d.Skins.Count && i < Definitions.MostSkins; i++) w.String(d.Skins[i]);
         TagCodec.WriteRules(w, d);
         WriteFauna(w, d);
         WriteRecipes(w, d);
@@ -1606,20 +1606,20 @@ public static class Codec {
         }
         defs.FilesAt = r.String(); defs.FilesName = r.String();
         int sounds = (int)r.Read(6);
-        for (int i = 0; i < sounds && i < 32 && !r.Overrun; i++) { var s = PictureName(r); if (s.Length > 0) defs.OwnSounds.Add(s); }
+        for (int i = 0; i < sounds && i < Definitions.MostOwnSounds && !r.Overrun; i++) { var s = PictureName(r); if (s.Length > 0) defs.OwnSounds.Add(s); }
         defs.Mood = ReadMood(r);
         int effects = (int)r.Read(6);
-        for (int i = 0; i < effects && i < 32 && !r.Overrun; i++) defs.Effects.Add(ReadEffect(r));
+        for (int i = 0; i < effects && i < Definitions.MostEffects && !r.Overrun; i++) defs.Effects.Add(ReadEffect(r));
         int made = (int)r.Read(6);
         double seconds = 0;
         for (int i = 0; i < made && !r.Overrun; i++) { var s = ReadSound(r);
             // A made sound is kept only while there are fewer than 32, it has no problem, its name
             // is new, and the total length stays within 240 seconds. Every sound is still read so
             // the stream stays in step.
-            if (!r.Overrun && defs.Sounds.Count < 32 && s.Problem() == null && defs.MadeSound(s.Name) == null
+            if (!r.Overrun && defs.Sounds.Count < Definitions.MostMadeSounds && s.Problem() == null && defs.MadeSound(s.Name) == null
                 && seconds + Synth.Seconds(s) <= 240) { seconds += Synth.Seconds(s); defs.Sounds.Add(s); } }
         int skins = (int)r.Read(5);
-        for (int i = 0; i < skins && !r.Overrun; i++) { var name = r.String(); if (!r.Overrun && defs.Skins.Count < 16 && Skin.IsLook(name)) defs.Skins.Add(name); }
+        for (int i = 0; i < skins && !r.Overrun; i++) { var name = r.String(); if (!r.Overrun && defs.Skins.Count < Definitions.MostSkins && Skin.IsLook(name)) defs.Skins.Add(name); }
         TagCodec.ReadRules(r, defs);
         ReadFauna(r, defs);
         ReadRecipes(r, defs);
