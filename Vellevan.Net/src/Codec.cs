@@ -1572,7 +1572,7 @@ public static class Codec {
         defs.World.Backpack = (int)Math.Min(27u, r.Read(5));
         defs.World.Drop = r.Bool();
         int items = r.Byte();
-        for (int i = 0; i < items && i < 250 && !r.Overrun; i++) {
+        for (int i = 0; i < items && i < Definitions.MostItems && !r.Overrun; i++) {
             var it = new ItemDef { Name = r.String(), Kind = (ItemKind)Math.Min(11u, r.Read(4)),
                 Block = (ushort)Math.Min(65535u, r.VarUInt()),
                 Count = (int)r.VarUInt() };
@@ -1592,14 +1592,14 @@ public static class Codec {
         defs.Background = SoundName(r);
         defs.Music = SoundName(r);
         int counters = (int)r.Read(4);
-        for (int i = 0; i < counters && i < 8 && !r.Overrun; i++) defs.Counters.Add(new CounterDef { Name = r.String(), Look = r.String() });
+        for (int i = 0; i < counters && i < Definitions.MostCounters && !r.Overrun; i++) defs.Counters.Add(new CounterDef { Name = r.String(), Look = r.String() });
         int things = (int)r.Read(6);
-        for (int i = 0; i < things && i < 32 && !r.Overrun; i++) defs.Things.Add(new ThingDef { Name = r.String(), Look = r.String(), Carry = r.Bool() });
+        for (int i = 0; i < things && i < Definitions.MostThings && !r.Overrun; i++) defs.Things.Add(new ThingDef { Name = r.String(), Look = r.String(), Carry = r.Bool() });
         int menus = (int)r.Read(4);
-        for (int i = 0; i < menus && i < 8 && !r.Overrun; i++) {
+        for (int i = 0; i < menus && i < Definitions.MostMenus && !r.Overrun; i++) {
             var m = new MenuDef { Name = r.String(), Title = r.Signed(12) };
             int entries = (int)r.Read(5);
-            for (int j = 0; j < entries && j < 24 && !r.Overrun; j++) m.Entries.Add(new MenuEntry { Id = r.String(), Item = (byte)r.Read(8),
+            for (int j = 0; j < entries && j < Definitions.MostEntries && !r.Overrun; j++) m.Entries.Add(new MenuEntry { Id = r.String(), Item = (byte)r.Read(8),
                 Count = (int)Math.Min(999u, r.VarUInt()), Text = r.Signed(12),
                 Look = r.String(), Price = ReadPrice(r) });
             defs.Menus.Add(m);
