@@ -342,10 +342,10 @@ namespace Vellevan.Server
                     long kz = thrower != null ? hitZ - thrower.State.Motion.Z : a.Flight.VZ;
                     double part = item.Damage * (thrower != null ? StatOf(thrower, Stat.Damage) : 1);
                     Knock blow = Combat.Hit(kx, kz, item.Knockback, false, 0);
-                    bool gapped;
-                    double dealt = Hit(met, thrower, item, part, blow, out gapped, a.ByAnimal, MostCountedATick, false, 0L, 0L);
+                    bool landed;
+                    double dealt = Hit(met, thrower, item, part, blow, out landed, a.ByAnimal, MostCountedATick, false, 0L, 0L);
                     if (Struck != null)
-                        Struck(new Strike { By = a.Shooter, Target = met, Seq = a.Seq, Tick = this.Tick, Arrow = true, Amount = dealt, InGap = !gapped, ShotBy = a.ByAnimal });
+                        Struck(new Strike { By = a.Shooter, Target = met, Seq = a.Seq, Tick = this.Tick, Arrow = true, Amount = dealt, InGap = !landed, ShotBy = a.ByAnimal });
                 }
             }
             // Trail items never report a landing, and neither do arrows whose thrower has left the
