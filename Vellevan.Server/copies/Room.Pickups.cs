@@ -96,8 +96,8 @@ public sealed partial class Room : IMatch
         if (i < 0) throw new ArgumentException("no such generator");
         // A generator makes one every quarter of a second at the shortest, and every ten minutes at
         // the longest.
-        if (everyMs < MostItems || everyMs > 600000)
-            throw new ArgumentException($"a generator makes one every {MostItems / 1000.0} to {600000 / 1000} seconds");
+        if (everyMs < 250 || everyMs > 600000)
+            throw new ArgumentException($"a generator makes one every {250 / 1000.0} to {600000 / 1000} seconds");
         if (holds < 1 || holds > 64) throw new ArgumentException($"a generator holds 1 to {64}");
         // The next-make tick is only pulled earlier, never pushed later. For example, at 20 ticks
         // a second, going from 10 s to 1 s with 150 ticks left makes the next one come in 20

@@ -520,9 +520,10 @@ namespace Vellevan.Server {
                 if (gi < 0) continue;
                 var g = Map.Generators[gi];
                 // A saved rate of 0 or less leaves the generator's settings as the map has them.
+                // Otherwise it is kept to 250 ms to 10 minutes, as SetGenerator takes it.
                 if (sg.EveryMs > 0) {
                     g.Running = sg.Running;
-                    g.EveryMs = Math.Max(MostItems, Math.Min(600000, sg.EveryMs));
+                    g.EveryMs = Math.Max(250, Math.Min(600000, sg.EveryMs));
                     g.Holds = Math.Max(1, Math.Min(64, sg.Holds));
                 }
                 // A negative time to next means no run is set; otherwise the next run is at least
