@@ -332,10 +332,10 @@ namespace Vellevan.Server
                         {
                             var (height, _) = terrain.TopAt(tx, tz, false);
                             // The terrain height is in sixteenths of a cell, so dividing by 16
-                            // gives cells. For example, a height of 160 with ArrowLife 0 gives
+                            // gives cells, rounded up. For example, a height of 160 gives
                             // floor 9. The result is clamped so that floor + 1 stays inside the
                             // world.
-                            int floor = Math.Max(0, Math.Min(World.SizeY - 2, (height + ArrowLife) / 16 - 1));
+                            int floor = Math.Max(0, Math.Min(World.SizeY - 2, (height + 15) / 16 - 1));
                             while (floor > 0 && !World.Solid(tx, floor, tz)) floor--;
                             // Something solid sits right above the terrain's ground, so the ground
                             // is covered and nothing is placed in this cell.
