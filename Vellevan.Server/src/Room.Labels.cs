@@ -315,8 +315,8 @@ namespace Vellevan.Server
             // The counter has 3 bits and wraps after 7. The screen can still tell a new blow from
             // the last one as long as fewer than 8 arrive between writes.
             writer.Write((uint)(s.Blows & 7), 3);
-            // Strength is clamped to 0..ArrowLife before being written in 4 bits.
-            writer.Write((uint)Math.Max(0, Math.Min(ArrowLife, s.BlowStrength)), 4);
+            // Strength is clamped to 0..15 before being written in 4 bits.
+            writer.Write((uint)Math.Max(0, Math.Min(15, s.BlowStrength)), 4);
             writer.Bool(s.BlowFrom >= 0);
             // The 6-bit direction is written only when it is known. The flag before it tells the
             // reader whether to read it.

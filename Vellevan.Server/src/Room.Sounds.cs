@@ -966,7 +966,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
                 next.Items[c.Item] = (c.Speeds != null
                     ? (int[])c.Speeds.Clone()
                     : (int[])Tools.SpeedsOf(Defs, digVersion, item).Clone(),
-                    c.Tier >= 0 ? (byte)Math.Max(1, Math.Min(ArrowLife, c.Tier)) : (byte)Tools.TierOf(Defs, digVersion, item));
+                    c.Tier >= 0 ? (byte)Math.Max(1, Math.Min(15, c.Tier)) : (byte)Tools.TierOf(Defs, digVersion, item));
             }
         }
 
@@ -1076,9 +1076,9 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
             var b = Defs.Blocks.Find(x => x.Name == block);
             if (b != null && b.Id != 0)
             {
-                // A block's time is at least 1 second and its tier at most ArrowLife; unknown
+                // A block's time is at least 1 second and its tier at most 15; unknown
                 // blocks and block 0 are skipped.
-                table.Blocks[b.Id] = (Math.Max(1, seconds), (byte)Math.Min(ArrowLife, tier), Defs.MaterialIndex(material));
+                table.Blocks[b.Id] = (Math.Max(1, seconds), (byte)Math.Min(15, tier), Defs.MaterialIndex(material));
             }
         }
 
@@ -1100,7 +1100,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
                 }
             }
 
-            table.Items[def.Id] = (sp, (byte)Math.Max(1, Math.Min(ArrowLife, tier)));
+            table.Items[def.Id] = (sp, (byte)Math.Max(1, Math.Min(15, tier)));
         }
 
         Defs.DigTables[table.Version] = table;

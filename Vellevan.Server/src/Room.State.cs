@@ -264,8 +264,8 @@ namespace Vellevan.Server
             // At most 16 conditions fit into the packed number.
             for (int slot = 0; slot < names.Count && slot < 16; slot++) {
                 string name = names[slot];
-                // A condition named like the player's character or team always shows as ArrowLife.
-                int counter = name == character || name == team ? ArrowLife
+                // A condition named like the player's character or team always shows full.
+                int counter = name == character || name == team ? PlayerStates.ValueSteps
                     : s.Conditions.TryGetValue(name, out double v) ? PlayerStates.Steps(v) : 0;
                 bits = PlayerStates.With(bits, slot, counter);
             }
