@@ -262,7 +262,7 @@ namespace Vellevan.Server
             string team = s.Team >= 0 && s.Team < Lobby.TeamIds.Length ? Lobby.TeamIds[s.Team] : null;
             ulong bits = 0;
             // At most 16 conditions fit into the packed number.
-            for (int slot = 0; slot < names.Count && slot < 16; slot++) {
+            for (int slot = 0; slot < names.Count && slot < PlayerStates.MostConditions; slot++) {
                 string name = names[slot];
                 // A condition named like the player's character or team always shows full.
                 int counter = name == character || name == team ? PlayerStates.ValueSteps
