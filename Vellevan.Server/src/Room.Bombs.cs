@@ -433,10 +433,10 @@ namespace Vellevan.Server
         {
             if (kind < 0 || kind >= this.Defs.Effects.Count)
                 throw new ArgumentException(this.Defs.Effects.Count == 0 ? "this game defines no effects" : "there is no effect " + kind);
-            // The duration is checked before anything is stored, so bad input leaves the match
-            // unchanged.
-            if (double.IsNaN(seconds) || seconds < ShortestEvery || seconds > ChoicesASecond)
-                throw new ArgumentException("an aimed effect lasts " + Words(ShortestEvery) + " to " + Words(ChoicesASecond)
+            // The duration, 0.1 to 10 seconds, is checked before anything is stored, so bad input
+            // leaves the match unchanged.
+            if (double.IsNaN(seconds) || seconds < 0.1 || seconds > 10)
+                throw new ArgumentException("an aimed effect lasts " + Words(0.1) + " to " + Words(10)
                     + " seconds, not " + Words(seconds));
             var a = new AimedLasting { Kind = kind };
             if (from.Ahead)
@@ -505,7 +505,7 @@ namespace Vellevan.Server
         /// <summary>What <paramref name="viewer"/> is told of <paramref name="a"/>: nothing when it rides on a player they cannot see, and aimed at a place when it is aimed at a player they cannot see.</summary>
         bool NewsFor(Session viewer, AimedLasting a, double seconds, out EffectNews news)
         {
-            news = new EffectNews { Kind = a.Kind, Seconds = (float) Math.Max(ShortestEvery, seconds), Aimed = true,
+            news = new EffectNews { Kind = a.Kind, Seconds = (float) Math.Max(0.1, seconds), Aimed = true,
                 Serial = a.Serial };
             if (a.FromPlayer != null)
             {

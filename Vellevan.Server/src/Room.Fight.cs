@@ -466,10 +466,10 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
                 if (cue.Kind == CueKind.Aimed)
                 {
                     aimed = true;
-                    // Cue seconds are in hundredths, so they are measured against the rounded
-                    // ShortestEvery and ChoicesASecond, each in hundredths, as the bounds.
-                    if (cue.Seconds < Math.Round(ShortestEvery * Moves.Hundredths) || cue.Seconds > Math.Round(ChoicesASecond * Moves.Hundredths))
-                        throw new InvalidOperationException($"{Info.Id}: the movement '{move.Name}' has an aimed cue lasting {cue.Seconds / (double)Moves.Hundredths:0.##} seconds; one lasts {Words(ShortestEvery)} to {Words(ChoicesASecond)}");
+                    // Cue seconds are in hundredths, so they are measured against an aimed
+                    // effect's 0.1 to 10 seconds, each in hundredths, as the bounds.
+                    if (cue.Seconds < Math.Round(0.1 * Moves.Hundredths) || cue.Seconds > Math.Round(10.0 * Moves.Hundredths))
+                        throw new InvalidOperationException($"{Info.Id}: the movement '{move.Name}' has an aimed cue lasting {cue.Seconds / (double)Moves.Hundredths:0.##} seconds; one lasts {Words(0.1)} to {Words(10)}");
                 }
         foreach (var effect in Defs.Effects)
             if (float.IsNaN(effect.Throw) || effect.Throw < 0 || effect.Throw > StrongestPush || float.IsNaN(effect.Cone) || effect.Cone < 0 || effect.Cone > 60)
