@@ -193,8 +193,8 @@ namespace Vellevan.Server
             // welcomed players who have one.
             if (!s.Welcomed || s.Peer == null) return;
             writer.Reset();
-            writer.Byte(14);
-            writer.Byte(9);
+            writer.Byte((byte)Msg.Event);
+            writer.Byte((byte)EventKind.Pick);
             writer.Bool(s.Picking);
             writer.UInt(grey);
             s.Peer.Send(writer.Buffer, 0, writer.Length, 0, DeliveryMethod.ReliableOrdered);

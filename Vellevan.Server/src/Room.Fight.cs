@@ -205,8 +205,8 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
             if (!s.Welcomed || s.Peer is null) continue;
             if (only is not null && s != only) continue;
             writer.Reset();
-            writer.Byte(14);
-            writer.Byte(10);
+            writer.Byte((byte)Msg.Event);
+            writer.Byte((byte)EventKind.Blow);
             ChanceCodec.WriteBlowNews(writer, in news);
             s.Peer.Send(writer.Buffer, 0, writer.Length, 0, DeliveryMethod.ReliableOrdered);
         }

@@ -334,8 +334,8 @@ namespace Vellevan.Server
             // as local or test sessions.
             if (!s.Welcomed || s.Peer == null) return;
             writer.Reset();
-            writer.Byte(14);
-            writer.Byte(3);
+            writer.Byte((byte)Msg.Event);
+            writer.Byte((byte)EventKind.Answer);
             Codec.WriteAnswer(writer, in answer);
             s.Peer.Send(writer.Buffer, 0, writer.Length, 0, DeliveryMethod.ReliableOrdered);
         }

@@ -308,8 +308,8 @@ namespace Vellevan.Server
 			CraftAnswered?.Invoke(s, answer);
 			if (!s.Welcomed || s.Peer == null) return;
 			writer.Reset();
-			writer.Byte(14);
-			writer.Byte(8);
+			writer.Byte((byte)Msg.Event);
+			writer.Byte((byte)EventKind.Craft);
 			Codec.WriteCraftAnswer(writer, in answer);
 			// Answers share the room's writer, so it is reset first and sent at once.
 			s.Peer.Send(writer.Buffer, 0, writer.Length, 0, DeliveryMethod.ReliableOrdered);

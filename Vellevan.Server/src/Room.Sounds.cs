@@ -260,8 +260,8 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
         writer.Reset();
         // The two leading bytes pick the message type on the receiving side; digging tables use
         // 14,13.
-        writer.Byte(14);
-        writer.Byte(14);
+        writer.Byte((byte)Msg.Event);
+        writer.Byte((byte)EventKind.SoundAt);
         LoopsCodec.Write(writer, in news);
         s.Peer.Send(writer.Buffer, 0, writer.Length, 0, DeliveryMethod.ReliableOrdered);
     }
@@ -1020,8 +1020,8 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
         }
 
         writer.Reset();
-        writer.Byte(14);
-        writer.Byte(13);
+        writer.Byte((byte)Msg.Event);
+        writer.Byte((byte)EventKind.Dig);
         ToolsCodec.WriteDigTable(writer, t);
         s.Peer.Send(writer.Buffer, 0, writer.Length, 0, DeliveryMethod.ReliableOrdered);
     }

@@ -272,8 +272,8 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
         foreach (Session s in sessions) {
             if (s.Welcomed && s.Peer != null) {
                 writer.Reset();
-                writer.Byte(14);
-                writer.Byte(6);
+                writer.Byte((byte)Msg.Event);
+                writer.Byte((byte)EventKind.Mood);
                 Codec.WriteMood(writer, mood);
                 writer.UInt(moodTick);
                 writer.VarUInt((uint)Math.Round(moodNextSeconds * ChoicesASecond));
@@ -371,8 +371,8 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
         foreach (Session s in sessions) {
             if (s.Welcomed && s.Peer != null) {
                 writer.Reset();
-                writer.Byte(14);
-                writer.Byte(7);
+                writer.Byte((byte)Msg.Event);
+                writer.Byte((byte)EventKind.Effect);
                 Codec.WriteEffectNews(writer, ref news);
                 s.Peer.Send(writer.Buffer, 0, writer.Length, 0, DeliveryMethod.ReliableOrdered);
             }
@@ -417,8 +417,8 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
         foreach (Session s in sessions) {
             if (s.Welcomed && s.Peer != null && (only == null || s == only)) {
                 writer.Reset();
-                writer.Byte(14);
-                writer.Byte(5);
+                writer.Byte((byte)Msg.Event);
+                writer.Byte((byte)EventKind.Sound);
                 writer.String(name);
                 s.Peer.Send(writer.Buffer, 0, writer.Length, 0, DeliveryMethod.ReliableOrdered);
             }
@@ -466,8 +466,8 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
 
     private void SendVideo(Session s, string name) {
         writer.Reset();
-        writer.Byte(14);
-        writer.Byte(12);
+        writer.Byte((byte)Msg.Event);
+        writer.Byte((byte)EventKind.Video);
         writer.String(name);
         s.Peer.Send(writer.Buffer, 0, writer.Length, 0, DeliveryMethod.ReliableOrdered);
     }
