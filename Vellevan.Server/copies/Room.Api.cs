@@ -499,9 +499,9 @@ namespace Vellevan.Server
                 writer.Byte((byte)Frame.Server); writer.Byte((byte)ServerMsg.Mood);
                 Codec.WriteMood(writer, mood);    // the world as it is now
                 writer.UInt(moodTick);            // and the hours that pass since then turn it
-                // The fade is sent in steps of 1 / ChoicesASecond; for example, 1.5 seconds at
-                // ChoicesASecond 10 is sent as 15.
-                writer.VarUInt((uint)Math.Round(moodNextSeconds * ChoicesASecond));
+                // The fade is sent in tenths of a second; for example, 1.5 seconds is sent as
+                // 15.
+                writer.VarUInt((uint)Math.Round(moodNextSeconds * 10));
                 session.Peer.Send(writer.Buffer, 0, writer.Length, 0, DeliveryMethod.ReliableOrdered);
             }
         }

@@ -193,8 +193,8 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
         long x, y, z;
         if (player is not null) Chest(player, out x, out y, out z);
         else Chest(animal!, out x, out y, out z);
-        // The amount goes out as a whole number scaled by ChoicesASecond and rounded.
-        TellBlow(new BlowNews { Tenths = (int)Math.Round(amount * ChoicesASecond), Critical = critical, X = x, Y = y, Z = z }, striker);
+        // The amount goes out as a whole number of tenths, rounded.
+        TellBlow(new BlowNews { Tenths = (int)Math.Round(amount * 10), Critical = critical, X = x, Y = y, Z = z }, striker);
     }
     void TellBlow(in BlowNews news, Session? only)
     {

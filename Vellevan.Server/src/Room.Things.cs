@@ -276,7 +276,8 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
                 writer.Byte((byte)EventKind.Mood);
                 Codec.WriteMood(writer, mood);
                 writer.UInt(moodTick);
-                writer.VarUInt((uint)Math.Round(moodNextSeconds * ChoicesASecond));
+                // The fade goes out in tenths of a second.
+                writer.VarUInt((uint)Math.Round(moodNextSeconds * 10));
                 s.Peer.Send(writer.Buffer, 0, writer.Length, 0, DeliveryMethod.ReliableOrdered);
             }
         }
