@@ -62,7 +62,7 @@ namespace Vellevan.Server
                 int reaching = 0, total = 0;
                 foreach (double dx in new[] { -pr, pr })
                 foreach (double dz in new[] { -pr, pr })
-                foreach (double dy in new[] { ShortestEvery, ph / 2, ph - ShortestEvery })
+                foreach (double dy in new[] { 0.1, ph / 2, ph - 0.1 })
                 {
                     total++;
                     if (Reaches(cx, cy, cz, tx + dx, ty + dy, tz + dz, true)) reaching++;
@@ -116,7 +116,7 @@ namespace Vellevan.Server
                 int rx2 = 0, total = 0;
                 foreach (double dx in new[] { -hr, hr })
                 foreach (double dz in new[] { -hr, hr })
-                foreach (double dy in new[] { Math.Min(ShortestEvery, hh / 4), hh / 2, Math.Max(hh / 2, hh - ShortestEvery) })
+                foreach (double dy in new[] { Math.Min(0.1, hh / 4), hh / 2, Math.Max(hh / 2, hh - 0.1) })
                 {
                     total++;
                     if (Reaches(cx, cy, cz, px + dx, py + dy, pz + dz, true)) rx2++;

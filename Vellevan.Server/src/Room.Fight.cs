@@ -332,7 +332,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
         {
             if (double.IsNaN(spread) || spread < 1 || spread > 90) throw new ArgumentException($"a cone opens {Words(1)} to {Words(90)} degrees to each side, not {Words(spread)}");
         }
-        else if (double.IsNaN(spread) || spread < ShortestEvery || spread > 8) throw new ArgumentException($"a line is {Words(ShortestEvery)} to {Words(8)} blocks thick, not {Words(spread)}");
+        else if (double.IsNaN(spread) || spread < 0.1 || spread > 8) throw new ArgumentException($"a line is {Words(0.1)} to {Words(8)} blocks thick, not {Words(spread)}");
     }
     /// <summary>The would-be targets: players that are in and are not the asker, and animals that are here and are not it.</summary>
     IEnumerable<(Session? player, Animal? animal, (double x, double y, double z) at, double width, double low, double high)> Candidates(SweepWho who, in BreathAim from)
