@@ -126,7 +126,7 @@ public sealed partial class Room {
         var t = a.Def.Tuning;
         // The number of lift steps grows with the body's height in cells, plus 3, so a tall body
         // may rise further. If every step overlaps, the position is left raised.
-        int steps = System.Math.Max(1, (a.Def.Height + MostCountedATick - 1) >> 16) + 3;
+        int steps = System.Math.Max(1, (a.Def.Height + Fix.One - 1) >> 16) + 3;
         for (int i = 0; i <= steps; i++) {
             if (!Motion.Overlaps(World, ref a.Motion, t))
                 return true;

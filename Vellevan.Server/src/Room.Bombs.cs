@@ -273,8 +273,8 @@ namespace Vellevan.Server
             if (++nextArrow == 0) nextArrow = 1;
             var a = new Arrow
             {
-                Id = nextArrow, Shooter = s, Bow = item, Power = MostCountedATick, Seq = seq,
-                Flight = Spread(Combat.Launch(ref s.State.Motion, input.Move.Yaw, input.Pitch, item.Speed, MostCountedATick, Defs.Tuning), item, MostCountedATick, seq, s),
+                Id = nextArrow, Shooter = s, Bow = item, Power = Fix.One, Seq = seq,
+                Flight = Spread(Combat.Launch(ref s.State.Motion, input.Move.Yaw, input.Pitch, item.Speed, Fix.One, Defs.Tuning), item, Fix.One, seq, s),
                 Born = (uint) Math.Round(SeenAt(in input) * 16)
             };
             arrows.Add(a);
@@ -343,7 +343,7 @@ namespace Vellevan.Server
                     double part = item.Damage * (thrower != null ? StatOf(thrower, Stat.Damage) : 1);
                     Knock blow = Combat.Hit(kx, kz, item.Knockback, false, 0);
                     bool landed;
-                    double dealt = Hit(met, thrower, item, part, blow, out landed, a.ByAnimal, MostCountedATick, false, 0L, 0L);
+                    double dealt = Hit(met, thrower, item, part, blow, out landed, a.ByAnimal, Fix.One, false, 0L, 0L);
                     if (Struck != null)
                         Struck(new Strike { By = a.Shooter, Target = met, Seq = a.Seq, Tick = this.Tick, Arrow = true, Amount = dealt, InGap = !landed, ShotBy = a.ByAnimal });
                 }
@@ -383,7 +383,7 @@ namespace Vellevan.Server
             {
                 foreach (var off in new (int, int)[] { (0, 0), (1, 0), (-1, 0), (0, 1), (0, -1) })
                 {
-                    long tx = x + off.Item1 * MostCountedATick, ty = y + up * MostCountedATick, tz = z + off.Item2 * MostCountedATick;
+                    long tx = x + off.Item1 * Fix.One, ty = y + up * Fix.One, tz = z + off.Item2 * Fix.One;
                     if (tx < side || tz < side || tx > Fix.Of(this.World.SizeX) - side || tz > Fix.Of(this.World.SizeZ) - side) continue;
                     if (!Player.Fits(this.World, tx, ty, tz)) continue;
                     bx = tx; by = ty; bz = tz; found = true;

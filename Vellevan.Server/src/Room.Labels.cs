@@ -352,7 +352,7 @@ namespace Vellevan.Server
             // pass both bounds.
             if (double.IsNaN(factor) || factor < StopsWithin || factor > 5)
                 throw new ArgumentException(FormattableString.Invariant($"an attack speed is {StopsWithin} to 5 times, not {factor}"));
-            s.State.AttackSpeed = Fix.From(factor) - MostCountedATick;
+            s.State.AttackSpeed = Fix.From(factor) - Fix.One;
         }
 
         /// <summary>Give one player their own bare hands, or null for the default ones; only where punching is allowed.</summary>

@@ -568,7 +568,7 @@ namespace Vellevan.Server
             var t = a.Def.Tuning;
             // The number of tries covers the animal's height in whole blocks plus 3. Each try
             // lifts the animal to the base of the next cell up.
-            var tries = Math.Max(1, (a.Def.Height + MostCountedATick - 1) >> 16) + 3;
+            var tries = Math.Max(1, (a.Def.Height + Fix.One - 1) >> 16) + 3;
             for (var tried = 0; tried <= tries; tried++)
             {
                 if (!Motion.Overlaps(World, ref a.Motion, t)) return true;

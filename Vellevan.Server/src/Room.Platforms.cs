@@ -63,13 +63,13 @@ namespace Vellevan.Server
         {
             var (pace, limits) = Vellevan.Core.Meters.Limits(a.Def.Meters, a.TunedMeters, a.Meter);
             // A full pace with no limit bits means the meters change nothing.
-            if (pace == MostCountedATick && limits == 0) return;
+            if (pace == Fix.One && limits == 0) return;
             // Bit 1 caps speed at walking speed and bit 8 stops ground movement, both only while
             // not flying. Bit 4 blocks jumping. Bit 2 forces a flyer to land, and only when there
             // is ground under it.
             if ((limits & 1) != 0 && !a.Flying)
                 speed = Math.Min(speed, a.Walk != 0 ? a.Walk : a.Def.Speed);
-            if (pace != MostCountedATick)
+            if (pace != Fix.One)
                 speed = (int)((long)speed * pace >> 16);
             if ((limits & 8) != 0 && !a.Flying)
             {

@@ -504,7 +504,7 @@ namespace Vellevan.Server
             ++nextArrow; if (nextArrow == 0) nextArrow = 1;
             var shot = new Arrow
             {
-                Id = nextArrow, Bow = item, Power = MostCountedATick, ByAnimal = by, ShooterKind = by != null ? by.Kind : -1,
+                Id = nextArrow, Bow = item, Power = Fix.One, ByAnimal = by, ShooterKind = by != null ? by.Kind : -1,
                 AimedAt = at.Animal as Animal,
                 Flight = Combat.Rounded(new Flight { X = ox, Y = oy, Z = oz, VX = Fix.From(dirx * kmh), VY = Fix.From(diry * kmh), VZ = Fix.From(dirz * kmh) }),
                 Born = Tick * 16,

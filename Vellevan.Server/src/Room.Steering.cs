@@ -95,7 +95,7 @@ public sealed partial class Room : IMatch, IBreathMatch, IHoldingMatch, IToolsMa
                     else if (grounded && a.WayAt >= a.Way.Count && !a.WayThere && Tick >= a.PlanAt + (uint)(2 * TickRate))
                         Plan(a, in how, from, goal, 1);
                     //close by with no way left: straight at it
-                    if (a.Distance < MostCountedATick && a.WayAt >= a.Way.Count
+                    if (a.Distance < Fix.One && a.WayAt >= a.Way.Count
                         && d <= (long)CloseIn * CloseIn && Math.Abs(dy) <= 65536)
                     { a.Yaw = input.Yaw = Fauna.Heading(dx, dz); input.MoveZ = 127; }
                 }
@@ -221,7 +221,7 @@ public sealed partial class Room : IMatch, IBreathMatch, IHoldingMatch, IToolsMa
     /// <summary>Is a cell wet — in water, or over it?</summary>
     private bool WetCell(int x, int y, int z)
         => World.AnyLiquid && (Water.Wet(World, ((long)x << 16) + 32768, (long)y << 16,
-            ((long)z << 16) + 32768, MostCountedATick, out _) > 0 || World.Liquid(x, y - 1, z));
+            ((long)z << 16) + 32768, Fix.One, out _) > 0 || World.Liquid(x, y - 1, z));
 
     /// <summary>Plans it a way to the nearest dry ground in rings out from it, so a wet wanderer
     /// comes back out; <c>false</c> when there is none near.</summary>
@@ -657,7 +657,7 @@ public sealed partial class Room : IMatch, IBreathMatch, IHoldingMatch, IToolsMa
         if (a.Flying) a.Motion.Flying = true;
         var adjust = a.Flying ? Fauna.FlySpeedFactor(t, speed) : Fauna.SpeedFactor(t, speed);
         var hit = Motion.Step(ref a.Motion, in input, t, World, TickRate,
-            adjust, MostCountedATick, false, ref a.Knock, a.Flying);
+            adjust, Fix.One, false, ref a.Knock, a.Flying);
         //a body with a figure of its own keeps its whole footprint clear of the blocks
         var figure = a.Def.Figure >= 0 && a.Def.Figure < Defs.Figures.Count ? Defs.Figures[a.Def.Figure] : null;
         if (figure?.Blocks != null)
