@@ -612,8 +612,8 @@ namespace Vellevan.Server
         /// <summary>Check the map's labels and remember their words and visibility at the start.</summary>
         private void LabelsAtStart()
         {
-            if (World.Labels.Count > MostCountedATick)
-                throw new InvalidOperationException($"{Info.Id}: a map has at most {MostCountedATick} labels, its sites' copies' too, and this one has {World.Labels.Count}");
+            if (World.Labels.Count > WorldWords.MostLabels)
+                throw new InvalidOperationException($"{Info.Id}: a map has at most {WorldWords.MostLabels} labels, its sites' copies' too, and this one has {World.Labels.Count}");
             // Labels are refused below content level 35.
             if (World.Labels.Count > 0 && Info.ContentLevel < 35)
                 throw new InvalidOperationException($"{Info.Id}: a map with labels needs content level 35, and says {Info.ContentLevel}");
