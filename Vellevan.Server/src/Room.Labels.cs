@@ -501,7 +501,7 @@ namespace Vellevan.Server
             var s = SessionOf(player);
             // Heard sees the request before it is validated, including one that then throws.
             Heard?.Invoke(s, "a line on their screen, " + slot, text);
-            if (string.IsNullOrEmpty(slot) || slot.Length > RepeatedAtMost) throw new ArgumentException($"a slot's name is 1 to {RepeatedAtMost} characters");
+            if (string.IsNullOrEmpty(slot) || slot.Length > WorldWords.MostSlot) throw new ArgumentException($"a slot's name is 1 to {WorldWords.MostSlot} characters");
             int i = s.OwnLines.FindIndex(l => l.Item1 == slot);
             if (text == null)
             {
