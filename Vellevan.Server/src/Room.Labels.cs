@@ -513,7 +513,7 @@ namespace Vellevan.Server
             if (i >= 0) { if (s.OwnLines[i].Item2.Same(text)) return; s.OwnLines[i] = (slot, text); }
             else
             {
-                if (s.OwnLines.Count >= 4) throw new InvalidOperationException($"a player's own screen has at most 4 lines; take one away first, like p:text(\"{s.OwnLines[0].Item1}\")");
+                if (s.OwnLines.Count >= WorldWords.MostOwnLines) throw new InvalidOperationException($"a player's own screen has at most {WorldWords.MostOwnLines} lines; take one away first, like p:text(\"{s.OwnLines[0].Item1}\")");
                 s.OwnLines.Add((slot, text));
             }
             s.OwnDirty = true;
