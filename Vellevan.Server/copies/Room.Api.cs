@@ -540,9 +540,9 @@ namespace Vellevan.Server
             // A short day crosses several hours between ticks: at most a day's worth of them is told.
             for (long h = Math.Max(hoursBegun + 1, full - 23); h <= full; h++)
             {
-                // The hour is wrapped into 0..23 even for negative h, then folded by
-                // RepeatedAtMost; for example h = -1 gives (-1 + 24) % 24 = 23 before the fold.
-                int hour = (int)(h % 24 + 24) % RepeatedAtMost;
+                // The hour is wrapped into 0..23 even for negative h; for example h = -1 gives
+                // (-1 + 24) % 24 = 23.
+                int hour = (int)(h % 24 + 24) % 24;
                 HoursTold++;
                 Raise("hour", () => Mod.HourBegan(this, hour));
             }
@@ -558,13 +558,13 @@ namespace Vellevan.Server
             // all start the count anew rather than carrying it over.
             if (change.Time.HasValue || told == NotCounting || mood.DayMinutes <= 0) { hoursBegun = NotCounting; return; }
             var full = (long)Math.Floor(HoursRun());
-            var was = (int)(told % 24 + 24) % RepeatedAtMost;
-            var now = (int)(full % 24 + 24) % RepeatedAtMost;
+            var was = (int)(told % 24 + 24) % 24;
+            var now = (int)(full % 24 + 24) % 24;
             // The count is set back by however many folded hours the turn moved the clock, so the
             // hours that follow keep being told in the same step as before the turn. For example,
-            // with RepeatedAtMost 24, told at 5 and full at 7 after the turn, hoursBegun becomes 5
-            // and hours 6 and 7 are told next.
-            hoursBegun = full - ((now - was + RepeatedAtMost) % RepeatedAtMost);
+            // told at 5 and full at 7 after the turn, hoursBegun becomes 5 and hours 6 and 7 are
+            // told next.
+            hoursBegun = full - ((now - was + 24) % 24);
         }
 
         /// <summary>How many effects the match has played.</summary>
