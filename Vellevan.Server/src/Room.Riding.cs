@@ -531,8 +531,8 @@ namespace Vellevan.Server {
                 generatorAt[gi] = sg.NextIn < 0 ? 0 : Tick + (uint)Math.Max(1, sg.NextIn);
             }
             foreach (var st in head.Things) {
-                // Things stop coming back once as many lie about as the room remembers.
-                if (Lying() >= Remembered) break;
+                // Things stop coming back once as many lie about as a match allows.
+                if (Lying() >= MostThingsLying) break;
                 int kind = st.Kind.Length > 0 ? Defs.ThingIndex(st.Kind) : -1;
                 // A saved thing names either a thing kind or an item, and the kind is used when
                 // both are given.
