@@ -476,7 +476,7 @@ public sealed partial class Room {
         // At most one pickup drops, and only while fewer than 256 lie about. It is placed on the
         // ground found below the animal.
         if (a.Def.Drops >= 0 && a.Def.Drops < Defs.Things.Count && Phase != MatchPhase.Win
-            && Lying() < 256 && Ground(a.Motion.X, a.Motion.Y + 32768, a.Motion.Z, out long gy))
+            && Lying() < MostThingsLying && Ground(a.Motion.X, a.Motion.Y + 32768, a.Motion.Z, out long gy))
             PutThing(a.Def.Drops, a.Motion.X, gy, a.Motion.Z, 1);
         var who = a;
         var beater = by;

@@ -80,9 +80,9 @@ public sealed partial class Room : IMatch
         if (Phase == MatchPhase.Ending) return default;
         // This throws where Generate only skips, because a mode calling this directly should learn
         // that the cap stops it.
-        if (Lying() >= 256)
+        if (Lying() >= MostThingsLying)
             throw new InvalidOperationException(
-                $"at most {256} things may lie in a match at once: some must be taken first");
+                $"at most {MostThingsLying} things may lie in a match at once: some must be taken first");
         var t = NewThing(kind, 0, count, x, y, z);
         Say($"put {Defs.Things[kind].Name} {t.State.Id}");
         return t.State;
@@ -134,7 +134,7 @@ public sealed partial class Room : IMatch
             {
                 if (t.State.Count < g.Holds) { t.State.Count++; Changed(t); }
             }
-            else if (Lying() < 256)
+            else if (Lying() < MostThingsLying)
                 NewThing(g.Thing, 0, 1, g.X, g.Y, g.Z).From = g;
         }
     }
@@ -360,7 +360,7 @@ public sealed partial class Room : IMatch
         // Whether it lies: at the cap a dropped thing makes room for it; with nothing below it falls
         // into the void.
         bool stands = Ground(nx, ny, nz, out long ground);
-        if (stands && Lying() >= 256)
+        if (stands && Lying() >= MostThingsLying)
         {
             // At the cap, the first thing with an expiry that lies about is evicted. Generator
             // piles and placed things have no GoesAt, so they are never evicted. If there is

@@ -239,7 +239,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
         // paused, fewer than 256 things lie about, and ground is found under it.
         if (a.Def.Drops >= 0 && a.Def.Drops < Defs.Things.Count
             && Phase != MatchPhase.Gathering
-            && Lying() < 256
+            && Lying() < MostThingsLying
             && Ground(a.Motion.X, a.Motion.Y + 32768, a.Motion.Z, out long dy)) {
             PutThing(a.Def.Drops, a.Motion.X, dy, a.Motion.Z, 1);
         }

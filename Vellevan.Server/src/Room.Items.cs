@@ -207,7 +207,7 @@ public sealed partial class Room : IMatch, IToolsMatch, ISiteMatch, IHoldingMatc
         foreach (var (id, count, state) in drops)
         {
             // When too many things lie about, the first one that would vanish anyway makes room.
-            if (Lying() >= 256)
+            if (Lying() >= MostThingsLying)
             {
                 var settled = things.Find(t => t.GoesAt != 0 && !t.State.Carried);
                 if (settled == null) break;

@@ -24,7 +24,7 @@ namespace Vellevan.Server
             // At most 256 pickups lie on the ground at once. The first lying pickup with an expiry
             // is removed to make space; if none qualifies, the new item is not placed and only the
             // drop event fires.
-            if (lies && Lying() >= 256)
+            if (lies && Lying() >= MostThingsLying)
             {
                 // Carried pickups, and those whose GoesAt is zero, are never removed to make
                 // space.

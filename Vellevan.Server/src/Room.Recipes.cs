@@ -397,7 +397,7 @@ namespace Vellevan.Server
 			{
 				// Past 256 lying things, the oldest one that expires and is not carried is
 				// removed; if none can go, laying stops.
-				if (Lying() >= 256)
+				if (Lying() >= MostThingsLying)
 				{
 					Thing lying = things.Find(t => t.GoesAt != 0u && !t.State.Carried);
 					if (lying == null) return;

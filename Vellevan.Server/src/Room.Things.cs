@@ -670,8 +670,8 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
         if (Phase == MatchPhase.Over) {
             return default;
         }
-        if (Lying() >= 256) {
-            throw new InvalidOperationException(string.Format("at most {0} things may lie in a match at once: some must be taken first", 256));
+        if (Lying() >= MostThingsLying) {
+            throw new InvalidOperationException(string.Format("at most {0} things may lie in a match at once: some must be taken first", MostThingsLying));
         }
         Thing thing = NewThing(kind, 0, count, x, y, z);
         Say(string.Format("put {0} {1}", Defs.Things[kind].Name, thing.State.Id));
@@ -727,7 +727,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
                     pile.State.Count++;
                     Changed(pile);
                 }
-            } else if (Lying() < 256) {
+            } else if (Lying() < MostThingsLying) {
                 NewThing(g.Thing, 0, 1, g.X, g.Y, g.Z).From = g;
             }
         }
