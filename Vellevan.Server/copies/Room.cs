@@ -450,8 +450,8 @@ namespace Vellevan.Server
                 // Animals that are carried, ridden or Told are never taken back, even when no one
                 // is near.
                 if (!a.Wild || a.Gone || a.Carrier is not null || a.Ridden || a.Told) continue;
-                // Water creatures get a fixed range of 96 cells, and all others use WildGone.
-                int far = a.Def.Water ? 96 : WildGone;
+                // Water creatures use WildGoneWater, and all others use WildGone.
+                int far = a.Def.Water ? WildGoneWater : WildGone;
                 if (Nearest(Fix.Cell(a.Motion.X), Fix.Cell(a.Motion.Z)) <= far) continue;
                 int cx = (int)(a.WildPiece >> 32), cz = (int)a.WildPiece;
                 // When its home piece is far from everyone too, the piece may grow its herd again.

@@ -251,7 +251,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
             // Animals that are carried, ridden, or told, and animals that are not wild, are never
             // pruned.
             if (!one.Wild || one.Gone || one.Carrier is not null || one.Ridden || one.Told) { continue; }
-            int far = one.Def.Water ? 96 : WildGone;
+            int far = one.Def.Water ? WildGoneWater : WildGone;
             // Distance is counted in cells as the larger of the x and z gaps. With no sessions it
             // would be int.MaxValue, but the method returns before this point when sessions are
             // empty.
