@@ -369,9 +369,9 @@ public sealed partial class Room {
             int d = System.Math.Max(System.Math.Abs(Fix.Cell(s.State.Motion.X) - ax), System.Math.Abs(Fix.Cell(s.State.Motion.Z) - az));
             if (d < best) best = d;
         }
-        // The distance is in cells along the larger of X or Z, ignoring height. Within 96 the
+        // The distance is in cells along the larger of X or Z, ignoring height. Within NearLife the
         // animal is near. Beyond FarLife it sleeps, and between the two it idles.
-        if (best > 96) return best > FarLife ? (int)Life.Asleep : (int)Life.Idle;
+        if (best > NearLife) return best > FarLife ? (int)Life.Asleep : (int)Life.Idle;
         return (int)Life.Near;
     }
 

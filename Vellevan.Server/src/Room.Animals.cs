@@ -132,7 +132,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
         Plays();
     }
 
-    /// <summary>How far an animal is from the nearest player: 0 within 96 blocks, 1 beyond
+    /// <summary>How far an animal is from the nearest player: 0 within <see cref="NearLife"/> blocks, 1 beyond
     /// that, and 2 beyond <see cref="FarLife"/>.</summary>
     private int LifeOf(Animal a)
     {
@@ -142,7 +142,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
             int d = Math.Max(Math.Abs(Fix.Cell(s.State.Motion.X) - x), Math.Abs(Fix.Cell(s.State.Motion.Z) - z));
             if (d < nearest) nearest = d;
         }
-        if (nearest > 96) return nearest > FarLife ? 2 : 1;
+        if (nearest > NearLife) return nearest > FarLife ? 2 : 1;
         return 0;
     }
 
