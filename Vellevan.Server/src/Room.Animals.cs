@@ -199,8 +199,8 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
         // StruckAt is 0 for never struck, which is why it is stored as at least 1 below.
         if (gap > 0 && a.StruckAt != 0 && Tick - a.StruckAt < (uint)gap) return 0d;
         //no more than this many hits in one tick; said once
-        if (++hitsThisTick > 32) {
-            if (!warnedHits) log.Warn($"[{Id}] {Info.Id}: more than {32} hits in one tick; the rest of this tick's are let go");
+        if (++hitsThisTick > MostHitsATick) {
+            if (!warnedHits) log.Warn($"[{Id}] {Info.Id}: more than {MostHitsATick} hits in one tick; the rest of this tick's are let go");
             warnedHits = true;
             return 0d;
         }

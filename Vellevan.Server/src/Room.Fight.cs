@@ -319,7 +319,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
         // reset until the next one is.
         if (sweepsTick != Tick) { sweepsTick = Tick; sweepsThisTick = 0; }
         // The seventeenth sweep in one tick throws, and that ends the run that asked.
-        if (sweepsThisTick >= 16) throw new InvalidOperationException("at most 16 cones and lines are asked for in one tick, and this is one more: ask for fewer at once (keep a breath's list, or ask every half second)");
+        if (sweepsThisTick >= MostSweepsATick) throw new InvalidOperationException("at most 16 cones and lines are asked for in one tick, and this is one more: ask for fewer at once (keep a breath's list, or ask every half second)");
         sweepsThisTick++; Sweeps++;
     }
     /// <summary>The numbers a sweep must be agreed on: a cone or a line reaches 0.5 to 48 blocks.</summary>

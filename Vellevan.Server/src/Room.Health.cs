@@ -107,7 +107,7 @@ namespace Vellevan.Server
             // The counter goes up before the check, so the 33rd hit in a tick and every one after
             // it are dropped. The warning is written once, because warnedHits is never cleared in
             // the code shown.
-            if (++hitsThisTick > 32)
+            if (++hitsThisTick > MostHitsATick)
             {
                 if (!warnedHits) log.Warn($"[{Id}] {Info.Id}: more than 32 hits in one tick; the rest of this tick's are let go");
                 warnedHits = true;
@@ -573,7 +573,7 @@ namespace Vellevan.Server
         /// </summary>
         private void CountMessage()
         {
-            if (++messagesThisTick > 16)
+            if (++messagesThisTick > MostMessagesATick)
                 throw new InvalidOperationException(
                     "at most 16 messages (say and tell) in one tick");
         }
@@ -884,7 +884,7 @@ namespace Vellevan.Server
                 throw new ArgumentException($"there is no block {BlockValue.Kind(value)}");
             // The per-tick budgets are spent before SetCell runs, so a set that changes nothing
             // still uses them.
-            if (setThisTick >= 512)
+            if (setThisTick >= MostSetATick)
                 throw new InvalidOperationException(
                     "at most 512 single blocks may be set in one tick: fill or replace a zone instead");
             if (filledThisTick >= MostFilledATick)

@@ -363,7 +363,7 @@ namespace Vellevan.Server
 					if (Phase == MatchPhase.Over) { pending.Clear(); return; }
 					// This caps events per tick at 256 so an event that keeps raising itself
 					// cannot stall the tick. The warning is logged once, not once per tick.
-					if (++eventsThisTick > 256)
+					if (++eventsThisTick > MostEventsATick)
 					{
 						if (!warnedEvents) { log.Warn("[" + Id + "] " + Info.Id + ": more than 256 events in one tick; the rest of this tick's are dropped (does an event start itself again?)"); }
 						warnedEvents = true;

@@ -480,7 +480,7 @@ namespace Vellevan.Server
             if (shotsTick != Tick) { shotsTick = Tick; shotsThisTick = 0; }
             // The sixteenth shot in one tick is the last; later ones that tick fail with no wait
             // spent.
-            if (shotsThisTick >= 16) return false;
+            if (shotsThisTick >= MostShotsATick) return false;
             shotsThisTick++;
 
             double dx = (tx - ox) / 65536.0, dy = (ty - oy) / 65536.0, dz = (tz - oz) / 65536.0;
