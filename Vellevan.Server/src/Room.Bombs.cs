@@ -160,7 +160,7 @@ namespace Vellevan.Server
             {
                 Cell c = hit.cell;
                 // At most 1024 blocks break per blast, nearest first.
-                if (broken.Count >= 1024) break;
+                if (broken.Count >= MostBrokenABlast) break;
                 if (!Breaks(c) || !Reaches(cx, cy, cz, c.X + .5, c.Y + .5, c.Z + .5, false)) continue;
                 BlockDef bd = Defs.Block(this.World.Get(c));
                 // A bomb block is lit rather than broken, and each relight adds one to the chain.
@@ -209,7 +209,7 @@ namespace Vellevan.Server
         bool Light(Cell c, ushort block, Session by, int chain, int fuseMs)
         {
             // No more than 32 bombs burn at once in a match.
-            if (bombs.Count >= 32) return false;
+            if (bombs.Count >= MostLitBombs) return false;
             var lit = new LitBomb { Cell = c, Block = block, GoesAt = this.Tick + (uint) ItemDef.Ticks(fuseMs, this.TickRate), By = by, Chain = chain };
             bombs.Add(lit);
             Record(new BlockOp { Kind = OpKind.Fuse, Cell = c, GoesAt = lit.GoesAt, By = 255 });
@@ -267,7 +267,7 @@ namespace Vellevan.Server
             if (flying >= 32)
                 End(arrows.Find(x => x.Bow.Kind == ItemKind.Throw), ArrowEnd.Gone, (Session) null);
             // The whole arrow list is capped at 64, and the oldest entry is ended first.
-            if (arrows.Count >= 64)
+            if (arrows.Count >= MostArrows)
                 End(arrows[0], ArrowEnd.Gone, (Session) null);
             // Ids wrap around but skip 0.
             if (++nextArrow == 0) nextArrow = 1;
@@ -454,7 +454,7 @@ namespace Vellevan.Server
             else { a.TowardX = toward.X; a.TowardY = toward.Y; a.TowardZ = toward.Z; }
             // The cap is checked before the per-second count, so a full match throws instead of
             // dropping silently.
-            if (this.aimedEffects.Count >= 16)
+            if (this.aimedEffects.Count >= MostAimedEffects)
                 throw new InvalidOperationException("at most 16 aimed effects last at once in a match, and " + this.aimedEffects.Count + " do: let one end first (fire shorter ones, or fewer)");
             // The per-second window starts again once a full second of ticks has passed since it
             // began.

@@ -541,7 +541,7 @@ namespace Vellevan.Server
             var bow = bowItem != 0 ? Defs.Item(bowItem) : Held(s);
             if (bow == null || Phase == MatchPhase.Over) return;
             // At 64 live arrows the oldest is ended to make room.
-            if (arrows.Count >= 64) End(arrows[0], ArrowEnd.Gone, (Session)null);
+            if (arrows.Count >= MostArrows) End(arrows[0], ArrowEnd.Gone, (Session)null);
             // Arrow ids wrap past zero, which is never used as an id.
             if (++nextArrow == 0) nextArrow = 1;
             var yaw = RiderYaw(s, input.Move.Yaw, input.Pitch, out short pitch);

@@ -498,7 +498,7 @@ namespace Vellevan.Server
                 // the oldest arrow of all.
                 if (thrown >= 32) End(arrows.Find(x => x.Bow.Kind == ItemKind.Throw), ArrowEnd.Gone, null);
             }
-            if (arrows.Count >= 64) End(arrows[0], ArrowEnd.Gone, null);
+            if (arrows.Count >= MostArrows) End(arrows[0], ArrowEnd.Gone, null);
 
             // Ids wrap around and skip 0.
             ++nextArrow; if (nextArrow == 0) nextArrow = 1;
