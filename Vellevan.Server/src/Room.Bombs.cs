@@ -301,7 +301,7 @@ namespace Vellevan.Server
             int team = a.Shooter != null && sessions.Contains(a.Shooter) ? a.Shooter.Team : -1;
             // trailThisTick caps trail blocks across all arrows in the room this tick, on top of
             // each item's own TrailLength.
-            for (int i = 1; i <= steps && a.Laid < kind.TrailLength && trailThisTick < Vellevan.Server.Room.TrailLength; i++)
+            for (int i = 1; i <= steps && a.Laid < kind.TrailLength && trailThisTick < MostTrailATick; i++)
             {
                 // A block below where the arrow was, so what it leaves is a floor to walk on rather than a wall at shoulder height.
                 var c = new Cell(Fix.Cell((int) (from.X + dX * i / steps)), Fix.Cell((int) (from.Y + dY * i / steps)) - 2, Fix.Cell((int) (from.Z + dZ * i / steps)));
