@@ -427,7 +427,7 @@ public sealed partial class Room {
         if (gap > 0 && a.StruckAt != 0 && Tick - a.StruckAt < (uint)gap)
             return 0;
         // The cap counts every hit in the tick, across all animals.
-        if (++hitsThisTick > 32) {      // more than 32 hits in one tick: the rest are let go
+        if (++hitsThisTick > MostHitsATick) {      // more than 32 hits in one tick: the rest are let go
             if (!warnedHits)
                 log.Warn($"[{Id}] {Info.Id}: more than 32 hits in one tick; the rest of this tick's are let go");
             warnedHits = true;

@@ -181,7 +181,7 @@ namespace Vellevan.Server
             if (BlockValue.Kind(value) >= Defs.Blocks.Count)
                 throw new ArgumentException($"there is no block {BlockValue.Kind(value)}");
             // One block is one cell, so the cell budget is shared with filling, clearing and replacing.
-            if (setThisTick >= 512)
+            if (setThisTick >= MostSetATick)
                 throw new InvalidOperationException("at most 512 single blocks may be set in one tick: fill or replace a zone instead");
             if (filledThisTick >= MostFilledATick)
                 throw new InvalidOperationException($"at most {MostFilledATick} cells may be filled, cleared or set in one tick");
