@@ -344,7 +344,7 @@ namespace Vellevan.Server
             if (Phase == MatchPhase.Over) return new Timer { Cancelled = true };
             // Cancelled timers are dropped first, so they do not count towards the limit of 64.
             timers.RemoveAll(t => t.Cancelled);                       // cancels leave husks; make room
-            if (timers.Count >= 64)
+            if (timers.Count >= MostTimers)
                 throw new InvalidOperationException("at most 64 timers (after and every) can wait at once");
             // A timer always waits at least one tick, so it never fires on the tick it was made.
             var timer = new Timer { At = Tick + (uint)Math.Max(1, ticks), Every = (uint)Math.Max(0, every), Call = call };

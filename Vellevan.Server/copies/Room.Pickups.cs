@@ -592,9 +592,9 @@ public sealed partial class Room : IMatch
         {
             // The cap counts rules of all three tables together and applies only when adding a new
             // rule. Updating an existing one always works.
-            if (entryForAll.Count + entryForTeam.Count + entryForPlayer.Count >= 512)
+            if (entryForAll.Count + entryForTeam.Count + entryForPlayer.Count >= MostEntryRules)
                 throw new InvalidOperationException(
-                    $"at most {512} menu entries can be changed at once (for everyone, teams and players together)");
+                    $"at most {MostEntryRules} menu entries can be changed at once (for everyone, teams and players together)");
             rule = new EntryRule();
             if (who != null) entryForPlayer[(who.Id, menu, entry)] = rule;
             else if (team >= 0) entryForTeam[(team, menu, entry)] = rule;

@@ -251,8 +251,8 @@ namespace Vellevan.Server
             {
                 // At most 512 overrides may exist across all three tables. Updating an existing
                 // rule never counts against this cap.
-                if (entryForAll.Count + entryForTeam.Count + entryForPlayer.Count >= 512)
-                    throw new InvalidOperationException(string.Format("at most {0} menu entries can be changed at once (for everyone, teams and players together)", 512));
+                if (entryForAll.Count + entryForTeam.Count + entryForPlayer.Count >= MostEntryRules)
+                    throw new InvalidOperationException(string.Format("at most {0} menu entries can be changed at once (for everyone, teams and players together)", MostEntryRules));
                 rule = new EntryRule();
                 if (who != null) entryForPlayer[(who.Id, menu, entry)] = rule;
                 else if (team >= 0) entryForTeam[(team, menu, entry)] = rule;

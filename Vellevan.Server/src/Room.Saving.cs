@@ -319,7 +319,7 @@ namespace Vellevan.Server
             if (worldMemory != null) head.Memory.AddRange(worldMemory.All());
             var names = new List<string>(rulesAmounts.Keys); names.Sort(StringComparer.Ordinal);
             foreach (string name in names)
-                if (rulesAmounts[name] != 0 && head.Signals.Count < 1024) head.Signals.Add((name, rulesAmounts[name]));  // a count at zero is not kept
+                if (rulesAmounts[name] != 0 && head.Signals.Count < MostSavedSignals) head.Signals.Add((name, rulesAmounts[name]));  // a count at zero is not kept
             for (int z = 0; z < World.Zones.Count && z < zonesAtStart.Length; z++)
             {
                 var zone = World.Zones[z];

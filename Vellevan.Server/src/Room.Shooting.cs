@@ -425,7 +425,7 @@ namespace Vellevan.Server
             if (!Loose(x, y + 1 * 65536L, z, tx, ty, tz, item, spread, null, at)) return false;
             // Past 256 cells, those whose wait has passed are dropped; cells still waiting stay,
             // so the map can exceed 256.
-            if (placesReady.Count >= 256)
+            if (placesReady.Count >= PlacesKept)
             {
                 var free2 = new List<Cell>();
                 foreach (var kv in placesReady) if (kv.Value <= Tick) free2.Add(kv.Key);

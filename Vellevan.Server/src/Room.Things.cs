@@ -109,8 +109,8 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
         }
         // Cancelled timers are cleared first, so they do not count against the limit of 64.
         timers.RemoveAll(t => t.Cancelled);
-        if (timers.Count >= 64) {
-            throw new InvalidOperationException(string.Format("at most {0} timers (after and every) can wait at once", 64));
+        if (timers.Count >= MostTimers) {
+            throw new InvalidOperationException(string.Format("at most {0} timers (after and every) can wait at once", MostTimers));
         }
         // A wait always ends at least one tick ahead, so a timer never runs on the tick it was
         // made.
