@@ -162,13 +162,13 @@ namespace Vellevan.Server
             Drain();
             if (piecesLaid.Count > 0) FlushPieces();
             // Saved every thirty seconds, or at once when asked for.
-            if (store != null) { if (checkpointSoon || worldSteps - lastCheckpoint >= 30L * TickRate) if (Checkpoint()) { checkpointSoon = false; lastCheckpoint = worldSteps; } }
+            if (store != null) { if (checkpointSoon || worldSteps - lastCheckpoint >= CheckpointSeconds * TickRate) if (Checkpoint()) { checkpointSoon = false; lastCheckpoint = worldSteps; } }
             // A level played by hand counts as busy even with no session in it, so it never goes
             // idle.
             if (sessions.Count > 0 || ByHand) busySince = worldSteps;
             // Ten seconds without a player, counted in steps: at 20 steps a second that is 200
             // steps.
-            Idle = worldSteps - busySince > 10L * TickRate;
+            Idle = worldSteps - busySince > IdleSeconds * TickRate;
             if (Idle) { ChestsStill(worldSteps); return false; }   // no player for ten seconds: sleep until one comes
             ChestsWake(worldSteps);
             playedTicks++;
