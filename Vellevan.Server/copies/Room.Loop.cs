@@ -497,7 +497,7 @@ namespace Vellevan.Server
             recent.Add(op);
             // recent is capped at the newest 256 ops, which limits how far back catch-up can
             // reach.
-            if (recent.Count > 256) recent.RemoveRange(0, recent.Count - 256);
+            if (recent.Count > Remembered) recent.RemoveRange(0, recent.Count - Remembered);
             // A plant on a cell whose support was removed is cleared too, credited to the same
             // player and input. The clearing recurses up a stack of plants.
             if (op.Kind == OpKind.Cell && !World.TopFilled(op.Cell))

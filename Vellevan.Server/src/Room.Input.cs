@@ -277,7 +277,7 @@ namespace Vellevan.Server
             }
             ops.Add(op);
             recent.Add(op);
-            if (recent.Count > 256) recent.RemoveRange(0, recent.Count - 256);
+            if (recent.Count > Remembered) recent.RemoveRange(0, recent.Count - Remembered);
 
             // A plant whose ground is gone goes with it.
             if (op.Kind == OpKind.Block && !World.TopFilled(op.Cell))
