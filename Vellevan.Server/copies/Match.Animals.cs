@@ -92,9 +92,9 @@ public sealed partial class Room {
         a.Motion.Z = z;
         if (!MakeRoom(a))
             throw new System.ArgumentException($"there is no room for the animal '{d.Name}' there: the place is inside blocks");
-        // Ids wrap below MostFilledATick and skip 0 and any id still held by a live animal. The
+        // Ids wrap below Fauna.MostIds and skip 0 and any id still held by a live animal. The
         // loop assumes a free id exists, which the 4000 cap is there to keep true.
-        do { nextAnimal = (ushort)(nextAnimal + 1); if (nextAnimal >= MostFilledATick) nextAnimal = 1; }
+        do { nextAnimal = (ushort)(nextAnimal + 1); if (nextAnimal >= Fauna.MostIds) nextAnimal = 1; }
         while (FindAnimal(nextAnimal) != null);
         a.Id = nextAnimal;
         a.Born = Tick;

@@ -39,7 +39,7 @@ public sealed partial class Room
         RemoveAnimal( a );
     }
 
-    AnimalSent[] SentTo( Session s ) => s.AnimalsSent ??= new AnimalSent[ MostFilledATick ];
+    AnimalSent[] SentTo( Session s ) => s.AnimalsSent ??= new AnimalSent[ Fauna.MostIds ];
 
     // An animal's place as it goes on the wire.
     static void OnWire( Animal a, out int x, out int y, out int z, out byte yaw, out bool grounded )

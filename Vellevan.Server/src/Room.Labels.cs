@@ -467,7 +467,7 @@ namespace Vellevan.Server
             if (aim.Kind == MarkerAimKind.Player && sessions.Find(x => x.Id == aim.Id) == null) aim = default;
             // The id is range-checked before the ushort cast, so an out-of-range id cannot wrap
             // onto another animal or thing.
-            if (aim.Kind == MarkerAimKind.Animal && (aim.Id <= 0 || aim.Id >= MostFilledATick || FindAnimal((ushort)aim.Id) == null)) aim = default;
+            if (aim.Kind == MarkerAimKind.Animal && (aim.Id <= 0 || aim.Id >= Fauna.MostIds || FindAnimal((ushort)aim.Id) == null)) aim = default;
             if (aim.Kind == MarkerAimKind.Thing && (aim.Id <= 0 || aim.Id > ushort.MaxValue || Find((ushort)aim.Id) == null)) aim = default;
             if (aim.Kind == MarkerAimKind.Place)
             {

@@ -534,9 +534,9 @@ namespace Vellevan.Server
             a.Motion.X = x; a.Motion.Y = y; a.Motion.Z = z;
             // The position is adjusted before an id is taken, so a failed placement uses no id.
             if (!MakeRoom(a)) throw new ArgumentException("there is no room for the animal '" + def.Name + "' there: the place is inside blocks");
-            // Ids wrap before MostFilledATick and skip 0 and any id in use. If every id were taken
+            // Ids wrap before Fauna.MostIds and skip 0 and any id in use. If every id were taken
             // this loop would not end, but the 4000-animal cap is what keeps that from happening.
-            do nextAnimal = (ushort)(nextAnimal + 1 >= MostFilledATick ? 1 : nextAnimal + 1); while (FindAnimal(nextAnimal) != null);
+            do nextAnimal = (ushort)(nextAnimal + 1 >= Fauna.MostIds ? 1 : nextAnimal + 1); while (FindAnimal(nextAnimal) != null);
             a.Id = nextAnimal;
             a.Born = Tick;
             // Thinking is spread across ticks by id, so that not every animal thinks on the same
