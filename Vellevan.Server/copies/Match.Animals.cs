@@ -12,7 +12,7 @@ public sealed partial class Room {
     /// <summary>The state the animals start a match with: the map's, or none.</summary>
     void PlaceAnimals() {
         // These caps bound the kind and figure indexes sent to clients.
-        if (Defs.Animals.Count > 1000)
+        if (Defs.Animals.Count > Fauna.MostKinds)
             throw new System.InvalidOperationException($"{Info.Id}: a game declares at most 1000 kinds of animal");
         if (Defs.Figures.Count > 1000)
             throw new System.InvalidOperationException($"{Info.Id}: a game's animals are of at most 1000 figures");
@@ -47,7 +47,7 @@ public sealed partial class Room {
                 throw new System.InvalidOperationException(
                     $"{Info.Id}: the animal '{d.Name}' calls with \"{d.Voice}\", which is not one of the mode's sounds");
         }
-        if (Map.Animals.Count > 4000)
+        if (Map.Animals.Count > Fauna.Most)
             throw new System.InvalidOperationException($"{Info.Id}: a map starts with at most 4000 animals");
         foreach (var a in Map.Animals) {
             if (a.Kind < 0 || a.Kind >= Defs.Animals.Count)
@@ -72,7 +72,7 @@ public sealed partial class Room {
                 ? "this mode declares no animals" : $"there is no kind of animal {kind}");
         if (Phase == MatchPhase.Win)
             return null;
-        if (animals.Count >= 4000)
+        if (animals.Count >= Fauna.Most)
             throw new System.InvalidOperationException("at most 4000 animals may be in a match at once: some must go first");
         AnimalDef d = Defs.Animals[kind];
         string size = Fauna.LargerThanTheMap(d, World.SizeX, World.SizeY, World.SizeZ);

@@ -460,8 +460,8 @@ namespace Vellevan.Server
         /// <summary>checks the mode's animals and figures, then places the map's animals</summary>
         private void PlaceAnimals()
         {
-            if (Defs.Animals.Count > 1000)
-                throw new InvalidOperationException(string.Format("{0}: a game declares at most {1} kinds of animal", Info.Id, 1000));
+            if (Defs.Animals.Count > Fauna.MostKinds)
+                throw new InvalidOperationException(string.Format("{0}: a game declares at most {1} kinds of animal", Info.Id, Fauna.MostKinds));
             if (Defs.Figures.Count > 1000)
                 throw new InvalidOperationException(string.Format("{0}: a game's animals are of at most {1} figures", Info.Id, 1000));
             if (Defs.Animals.Count > 0 && Info.ContentLevel < 6)
@@ -490,8 +490,8 @@ namespace Vellevan.Server
                 if (!string.IsNullOrEmpty(def.Voice) && !Defs.HasSound(def.Voice))
                     throw new InvalidOperationException(Info.Id + ": the animal '" + def.Name + "' calls with \"" + def.Voice + "\", which is not one of the mode's sounds");
             }
-            if (Map.Animals.Count > 4000)
-                throw new InvalidOperationException(string.Format("{0}: a map starts with at most {1} animals", Info.Id, 4000));
+            if (Map.Animals.Count > Fauna.Most)
+                throw new InvalidOperationException(string.Format("{0}: a map starts with at most {1} animals", Info.Id, Fauna.Most));
             foreach (var p in Map.Animals)
             {
                 if (p.Kind < 0 || p.Kind >= Defs.Animals.Count)
@@ -516,8 +516,8 @@ namespace Vellevan.Server
             // When the match is over the call returns null without throwing, so callers must
             // handle null.
             if (Phase == MatchPhase.Over) return null;    // the match is over: quietly refused
-            if (animals.Count >= 4000)
-                throw new InvalidOperationException(string.Format("at most {0} animals may be in a match at once: some must go first", 4000));
+            if (animals.Count >= Fauna.Most)
+                throw new InvalidOperationException(string.Format("at most {0} animals may be in a match at once: some must go first", Fauna.Most));
             var def = Defs.Animals[kind];
             var too = Fauna.LargerThanTheMap(def, World.SizeX, World.SizeY, World.SizeZ);
             if (too != null) throw new ArgumentException(too);
