@@ -560,7 +560,7 @@ public sealed partial class Room : IMatch, IToolsMatch, ISiteMatch, IHoldingMatc
         }
         // The content level check comes last, after the item and hand checks, so a broken mode
         // fails on its first real fault.
-        if (any && Info.ContentLevel < 42)
+        if (any && Info.ContentLevel < Holding.ContentLevel)
             throw new InvalidOperationException(Info.Id + ": a mode with shields, things held by " +
                 "animals or keepers, hands of its own or health bars needs content level 42, and says " +
                 Info.ContentLevel);

@@ -212,7 +212,7 @@ namespace Vellevan.Server
 				World.ForEachMadeColumn(HerdsOf);
 				World.ColumnMadeNow += HerdsOf;
 			}
-			if (World.AnyShaped && Info.ContentLevel < 14)
+			if (World.AnyShaped && Info.ContentLevel < Shapes.ContentLevel)
 			{
 				throw new InvalidOperationException(Info.Id + ": a map with blocks cut to shapes, or of a shape of their own, needs content level 14, and says " + Info.ContentLevel);
 			}
@@ -269,7 +269,7 @@ namespace Vellevan.Server
 			{
 				throw new InvalidOperationException(Info.Id + ": the sounds a level makes last at most 240 seconds together, and this one's last " + seconds.ToString("0"));
 			}
-			if ((Defs.Background.Length > 0 || Defs.Music.Length > 0) && Info.ContentLevel < 3)
+			if ((Defs.Background.Length > 0 || Defs.Music.Length > 0) && Info.ContentLevel < SoundLibrary.ContentLevel)
 			{
 				throw new InvalidOperationException(Info.Id + ": a mode that names a sound needs content level 3, and says " + Info.ContentLevel);
 			}

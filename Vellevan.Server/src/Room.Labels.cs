@@ -615,7 +615,7 @@ namespace Vellevan.Server
             if (World.Labels.Count > WorldWords.MostLabels)
                 throw new InvalidOperationException($"{Info.Id}: a map has at most {WorldWords.MostLabels} labels, its sites' copies' too, and this one has {World.Labels.Count}");
             // Labels are refused below content level 35.
-            if (World.Labels.Count > 0 && Info.ContentLevel < 35)
+            if (World.Labels.Count > 0 && Info.ContentLevel < WorldWords.ContentLevel)
                 throw new InvalidOperationException($"{Info.Id}: a map with labels needs content level 35, and says {Info.ContentLevel}");
             labelsAtStart = new (Text, bool)[World.Labels.Count];
             for (int i = 0; i < labelsAtStart.Length; i++)

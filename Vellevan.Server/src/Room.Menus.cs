@@ -464,10 +464,10 @@ namespace Vellevan.Server
                 throw new InvalidOperationException(string.Format("{0}: a game declares at most {1} kinds of animal", Info.Id, Fauna.MostKinds));
             if (Defs.Figures.Count > 1000)
                 throw new InvalidOperationException(string.Format("{0}: a game's animals are of at most {1} figures", Info.Id, 1000));
-            if (Defs.Animals.Count > 0 && Info.ContentLevel < 6)
-                throw new InvalidOperationException(string.Format("{0}: a mode with animals needs content level {1}, and says {2}", Info.Id, 6, Info.ContentLevel));
-            if (Defs.Animals.Exists(k => k.Flies) && Info.ContentLevel < 12)
-                throw new InvalidOperationException(string.Format("{0}: a mode with animals that fly needs content level {1}, and says {2}", Info.Id, 12, Info.ContentLevel));
+            if (Defs.Animals.Count > 0 && Info.ContentLevel < Fauna.ContentLevel)
+                throw new InvalidOperationException(string.Format("{0}: a mode with animals needs content level {1}, and says {2}", Info.Id, Fauna.ContentLevel, Info.ContentLevel));
+            if (Defs.Animals.Exists(k => k.Flies) && Info.ContentLevel < Fauna.FlightContentLevel)
+                throw new InvalidOperationException(string.Format("{0}: a mode with animals that fly needs content level {1}, and says {2}", Info.Id, Fauna.FlightContentLevel, Info.ContentLevel));
             CheckBodyStates();
             CheckMoves();
             foreach (var figure in Defs.Figures)

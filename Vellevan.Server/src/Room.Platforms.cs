@@ -279,7 +279,7 @@ namespace Vellevan.Server
             if (numbers > 60000)
                 throw new InvalidOperationException($"{Info.Id}: the movements hold {numbers} numbers; a game's hold at most 60000 together");
             // Written movements and rule-played states both require content level 29 or higher.
-            if (Defs.Animals.Exists(k => k.States.Exists(s => s.SaysPlay || Vellevan.Core.Moves.Writes(s))) && Info.ContentLevel < 29)
+            if (Defs.Animals.Exists(k => k.States.Exists(s => s.SaysPlay || Vellevan.Core.Moves.Writes(s))) && Info.ContentLevel < Vellevan.Core.Moves.ContentLevel)
                 throw new InvalidOperationException($"{Info.Id}: a mode with written movements or states the rules play needs content level 29, and says {Info.ContentLevel}");
             situationTells = new bool[Defs.Animals.Count];
             for (int i = 0; i < Defs.Animals.Count; i++)

@@ -315,8 +315,8 @@ namespace Vellevan.Server
             // TouchReach bounds how many screens a map may have, copies in its sites included.
             if (World.Screens.Count > TouchReach)
                 throw new InvalidOperationException($"{Info.Id}: a map has at most {TouchReach} screens, its sites' copies' too, and this one has {World.Screens.Count}");
-            if (World.Screens.Count > 0 && Info.ContentLevel < 67)
-                throw new InvalidOperationException($"{Info.Id}: a map with screens needs content level {67}, and says {Info.ContentLevel}");
+            if (World.Screens.Count > 0 && Info.ContentLevel < Screens.ContentLevel)
+                throw new InvalidOperationException($"{Info.Id}: a map with screens needs content level {Screens.ContentLevel}, and says {Info.ContentLevel}");
             screensAtStart = new ScreenPlay[World.Screens.Count];
             for (int i = 0; i < screensAtStart.Length; i++)
             {
@@ -622,8 +622,8 @@ namespace Vellevan.Server
                 if (sh.Targets != -1 && (sh.Targets < 0 || sh.Targets >= Lobby.Teams.Length))
                     throw new InvalidOperationException($"{Info.Id}: the animal '{k.Name}' shoots at a team the mode does not have");
             }
-            if (any && Info.ContentLevel < 28)
-                throw new InvalidOperationException($"{Info.Id}: a mode with animals that shoot needs content level {28}, and says {Info.ContentLevel}");
+            if (any && Info.ContentLevel < Shots.ContentLevel)
+                throw new InvalidOperationException($"{Info.Id}: a mode with animals that shoot needs content level {Shots.ContentLevel}, and says {Info.ContentLevel}");
         }
 
         /// <summary>The direction to loose at so the arrow crosses the target.

@@ -486,8 +486,8 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
         // longer chose a sound.
         bool places = name == "places";
         string sound = places ? channel.Default : CheckedSound(channel.Kind, name);
-        if (Info.ContentLevel < 3) {
-            throw new InvalidOperationException(string.Format("a mode that plays sounds needs content level {0}", 3));
+        if (Info.ContentLevel < SoundLibrary.ContentLevel) {
+            throw new InvalidOperationException(string.Format("a mode that plays sounds needs content level {0}", SoundLibrary.ContentLevel));
         }
         channel.Next = sound;
         channel.NextSet = !places;
