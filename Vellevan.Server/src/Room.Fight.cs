@@ -56,7 +56,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
         foreach (var zone in Map.Zones) { zone.Effects = ZoneEffect.None; zone.Team = -1; zone.Hurt = zone.Heal = 0; }
         // The zone count stays under 255; marks beyond that get no build zone.
         foreach (var mark in Map.Marks)
-            if (Map.Zones.Count < 255)
+            if (Map.Zones.Count < World.MostZones)
                 Map.Zones.Add(new Zone { Name = "mark " + mark.Name, Min = mark.Cell, Max = mark.Cell, Effects = ZoneEffect.NoBuild | ZoneEffect.NoBreak });
         StandStill();
     }

@@ -156,8 +156,8 @@ namespace Vellevan.Server
 			}
 			teamScores = new int[Lobby.Teams.Length];
 			teamStates = new Text[Lobby.Teams.Length];
-			if (Map.Marks.Count > 64) { throw new InvalidOperationException(Info.Id + ": a map has at most 64 marks"); }
-			if (Map.Zones.Count > 255)
+			if (Map.Marks.Count > World.MostMarks) { throw new InvalidOperationException(Info.Id + ": a map has at most 64 marks"); }
+			if (Map.Zones.Count > World.MostZones)
 			{
 				throw new InvalidOperationException(Info.Id + ": a map has at most 255 zones, and this one has " + Map.Zones.Count);
 			}
@@ -173,8 +173,8 @@ namespace Vellevan.Server
 				}
 				marksStanding[i] = World.Standing(mark);
 			}
-			if (Map.Generators.Count > 32) { throw new InvalidOperationException(Info.Id + ": a map has at most 32 generators"); }
-			if (Map.Keepers.Count > 16) { throw new InvalidOperationException(Info.Id + ": a map has at most 16 keepers"); }
+			if (Map.Generators.Count > GameMap.MostGenerators) { throw new InvalidOperationException(Info.Id + ": a map has at most 32 generators"); }
+			if (Map.Keepers.Count > World.MostKeepers) { throw new InvalidOperationException(Info.Id + ": a map has at most 16 keepers"); }
 			foreach (Keeper keeper in Map.Keepers)
 			{
 				if (keeper.Menu < 0 || keeper.Menu >= Defs.Menus.Count)
@@ -229,8 +229,8 @@ namespace Vellevan.Server
 			}
 			mood = Defs.Mood.Clone();
 			Weathering.Settle(mood);
-			if (Defs.Effects.Count > 32) { throw new InvalidOperationException(Info.Id + ": a game defines at most 32 effects"); }
-			if (World.Effects.Count > 128) { throw new InvalidOperationException(Info.Id + ": a map has at most 128 effects at places"); }
+			if (Defs.Effects.Count > Definitions.MostEffects) { throw new InvalidOperationException(Info.Id + ": a game defines at most 32 effects"); }
+			if (World.Effects.Count > World.MostEffects) { throw new InvalidOperationException(Info.Id + ": a map has at most 128 effects at places"); }
 			foreach (PlacedEffect placed in World.Effects)
 			{
 				if (placed.Kind < 0 || placed.Kind >= Defs.Effects.Count)
@@ -245,11 +245,11 @@ namespace Vellevan.Server
 					throw new InvalidOperationException(Info.Id + ": block '" + block.Name + "' shows the effect '" + block.Effect + "', which the game does not define");
 				}
 			}
-			if (Defs.OwnSounds.Count > 32)
+			if (Defs.OwnSounds.Count > Definitions.MostOwnSounds)
 			{
 				throw new InvalidOperationException(Info.Id + ": a level has at most 32 sounds of its own, and this one has " + Defs.OwnSounds.Count);
 			}
-			if (Defs.Sounds.Count > 32)
+			if (Defs.Sounds.Count > Definitions.MostMadeSounds)
 			{
 				throw new InvalidOperationException(Info.Id + ": a level makes at most 32 sounds, and this one has " + Defs.Sounds.Count);
 			}
@@ -265,7 +265,7 @@ namespace Vellevan.Server
 			}
 			// The limit is on the sum over all made sounds: for example, 30 sounds of 9 seconds
 			// each make 270 seconds and are refused.
-			if (seconds > 240)
+			if (seconds > Definitions.MostMadeSeconds)
 			{
 				throw new InvalidOperationException(Info.Id + ": the sounds a level makes last at most 240 seconds together, and this one's last " + seconds.ToString("0"));
 			}
