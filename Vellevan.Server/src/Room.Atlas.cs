@@ -390,8 +390,8 @@ public sealed partial class Room
     public int RevealAtlas( IMatchPlayer? who, int x, int z, int radius, bool hide )
     {
         if( AtlasHere().Fog == AtlasFog.None ) return 0;
-        // The radius is held between 1 and TouchReach.
-        radius = Math.Max( 1, Math.Min( TouchReach, radius ) );
+        // The radius is held between 1 and 4096.
+        radius = Math.Max( 1, Math.Min( 4096, radius ) );
         var changed = 0;
         var parties = PartiesOf( who );
         // Fogs are made before fogForAll changes, or a party new here would copy the changed

@@ -224,7 +224,7 @@ namespace Vellevan.Server
                 if (whole == null)
                 {
                     defaults ??= World.FormValues();
-                    var forms = new ushort[TouchReach];
+                    var forms = new ushort[4096]; // a piece's 16 × 16 × 16 cells
                     World.PieceForms(one.X, one.Y, one.Z, forms);
                     whole = SaveCodec.PackPiece(forms, defaults);
                     all ??= World.PlacedByPiece();

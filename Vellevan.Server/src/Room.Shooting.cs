@@ -312,9 +312,9 @@ namespace Vellevan.Server
         /// the first tick, so that a save keeps only what changed since.</summary>
         private void ScreensAtStart()
         {
-            // TouchReach bounds how many screens a map may have, copies in its sites included.
-            if (World.Screens.Count > TouchReach)
-                throw new InvalidOperationException($"{Info.Id}: a map has at most {TouchReach} screens, its sites' copies' too, and this one has {World.Screens.Count}");
+            // Screens.MostScreens bounds how many screens a map may have, copies in its sites included.
+            if (World.Screens.Count > Screens.MostScreens)
+                throw new InvalidOperationException($"{Info.Id}: a map has at most {Screens.MostScreens} screens, its sites' copies' too, and this one has {World.Screens.Count}");
             if (World.Screens.Count > 0 && Info.ContentLevel < Screens.ContentLevel)
                 throw new InvalidOperationException($"{Info.Id}: a map with screens needs content level {Screens.ContentLevel}, and says {Info.ContentLevel}");
             screensAtStart = new ScreenPlay[World.Screens.Count];
