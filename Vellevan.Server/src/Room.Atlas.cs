@@ -28,8 +28,8 @@ public sealed partial class Room
         // A player put out by this blow is not knocked back.
         if( s.State.Out ) return;
         var m = s.State.Motion;
-        // A blocked blow pushes only within StopsWithin instead of the full push.
-        var knock = Combat.Hit( m.X - a.Motion.X, m.Z - a.Motion.Z, blocked ? StopsWithin : 1, false, 0 );
+        // A blocked blow pushes only 0.2 of the full push.
+        var knock = Combat.Hit( m.X - a.Motion.X, m.Z - a.Motion.Z, blocked ? 0.2 : 1, false, 0 );
         Push( s, in knock );
     }
 

@@ -288,7 +288,7 @@ namespace Vellevan.Server
 
         /// <summary>
         /// A kick needs the player to move faster than 1 across and to be closing on the animal.
-        /// The same player cannot kick the same animal again within StopsWithin seconds, at least
+        /// The same player cannot kick the same animal again within 0.2 seconds, at least
         /// one tick.
         /// </summary>
         private void Kick(Animal a, Session s)
@@ -297,7 +297,7 @@ namespace Vellevan.Server
             double speed = m.Across;
             if (speed <= 1d) return;
             uint last;
-            if (a.KickedAt.TryGetValue(s.Id, out last) && Tick - last < (uint)Math.Max(1, (int)Math.Round(StopsWithin * TickRate))) return;
+            if (a.KickedAt.TryGetValue(s.Id, out last) && Tick - last < (uint)Math.Max(1, (int)Math.Round(0.2 * TickRate))) return;
             double dx = (double)a.Motion.X - m.X, dz = (double)a.Motion.Z - m.Z;
             double dist = Math.Sqrt(dx * dx + dz * dz);
             // Too close to tell direction, so the kick follows the player's own motion; this is

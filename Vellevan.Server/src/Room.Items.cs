@@ -359,9 +359,9 @@ public sealed partial class Room : IMatch, IToolsMatch, ISiteMatch, IHoldingMatc
     private static Knock ShieldShove(in Knock k)
     {
         if (!k.Any) return k;
-        // Only the sideways push gets through a shield, scaled by StopsWithin; the upward part is
+        // Only the sideways push gets through a shield, scaled by 0.2; the upward part is
         // dropped.
-        return Knock.Adding((int)(k.AddX * StopsWithin), 0, (int)(k.AddZ * StopsWithin));
+        return Knock.Adding((int)(k.AddX * 0.2), 0, (int)(k.AddZ * 0.2));
     }
 
     // An arrow that lands on a shield is stopped there and does no harm; a thrown thing

@@ -350,8 +350,8 @@ namespace Vellevan.Server
         {
             // The NaN check is separate because NaN fails every comparison and would otherwise
             // pass both bounds.
-            if (double.IsNaN(factor) || factor < StopsWithin || factor > 5)
-                throw new ArgumentException(FormattableString.Invariant($"an attack speed is {StopsWithin} to 5 times, not {factor}"));
+            if (double.IsNaN(factor) || factor < 0.2 || factor > 5)
+                throw new ArgumentException(FormattableString.Invariant($"an attack speed is 0.2 to 5 times, not {factor}"));
             s.State.AttackSpeed = Fix.From(factor) - Fix.One;
         }
 

@@ -134,7 +134,7 @@ namespace Vellevan.Server {
                 // The first two places step out across the animal's sides, one player width past
                 // its own half width plus a margin; the last two step ahead and behind it, one
                 // full animal width out.
-                long clear = a.Def.HalfWidth + Defs.Tuning.HalfWidth + Fix.From(StopsWithin);
+                long clear = a.Def.HalfWidth + Defs.Tuning.HalfWidth + Fix.From(0.2);
                 long lay = a.Def.HalfWidth * 2 + Defs.Tuning.HalfWidth;
                 // Sin and Cos are fixed-point, so each product is shifted right by 16 to bring it
                 // back to the scale of the positions.
