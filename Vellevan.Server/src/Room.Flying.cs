@@ -22,8 +22,8 @@ namespace Vellevan.Server
             double health;
             if (answer != null)
             {
-                // The mod gives amounts as shares, and these are scaled by MostMaxHealth.
-                foreach (var (name, amount) in answer.Gives) Add(MeterIndex(a, name), (long)Math.Round(amount * MostMaxHealth));
+                // The mod gives amounts as shares, and these are scaled to a meter's thousandths.
+                foreach (var (name, amount) in answer.Gives) Add(MeterIndex(a, name), (long)Math.Round(amount * 1000.0));
                 health = answer.Health;
             }
             else

@@ -661,8 +661,8 @@ public sealed partial class Room : IMatch, IToolsMatch, ISiteMatch, IHoldingMatc
         return i;
     }
 
-    // What a meter holds, in the rule's units.
-    public double MeterOf(Animal a, string name) => a.Meter[MeterAt(a, name)] / MostMaxHealth;
+    // What a meter holds, in the rule's units; it keeps thousandths of them.
+    public double MeterOf(Animal a, string name) => a.Meter[MeterAt(a, name)] / 1000.0;
 
     public MeterRule MeterRuleOf(Animal a, string name) =>
         Meters.RuleOf(a.Def.Meters, a.TunedMeters, MeterAt(a, name));
