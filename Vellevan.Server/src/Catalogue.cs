@@ -186,7 +186,7 @@ namespace Vellevan.Server
             var Names = new HashSet<string>();
             foreach (var O in info.Options)
             {
-                if (!Id(O.Id, MostModes, optionId: true)) return "option '" + O.Id + "': an option's id must be a letter then up to 31 letters, digits or _";
+                if (!Id(O.Id, 32, optionId: true)) return "option '" + O.Id + "': an option's id must be a letter then up to 31 letters, digits or _";
                 // Names is reused below for team ids, which is why it is cleared before the team
                 // loop.
                 if (!Names.Add(O.Id)) return "option '" + O.Id + "' is there twice";
@@ -215,9 +215,8 @@ namespace Vellevan.Server
             Names.Clear();
             for (var I = 0; I < Groups; I++)
             {
-                // Team ids may start with a digit, like mode ids. The length limit is MostChoices
-                // (16).
-                if (!Id(lobby.TeamIds[I], MostChoices, optionId: false, dash: true))
+                // Team ids may start with a digit, like mode ids. The length limit is 16.
+                if (!Id(lobby.TeamIds[I], 16, optionId: false, dash: true))
                     return "team '" + lobby.TeamIds[I] + "': a team's id must be 1 to 16 small letters, digits, _ or -";
                 if (!Names.Add(lobby.TeamIds[I])) return "team '" + lobby.TeamIds[I] + "' is there twice";
                 if (!Text(lobby.Teams[I], 1, 24)) return "team '" + lobby.TeamIds[I] + "': its name must be 1 to 24 characters";
