@@ -174,7 +174,7 @@ namespace Vellevan.Server
             playedTicks++;
             // Once a second, counted by the tick, waiting saved columns are looked at for every
             // player.
-            if (saved != null && World.Lazy && saved.Waiting > 0 && (long)Tick % TickRate == 0) MakeSavedNear(null);  // the saved columns, where a player's reach has come to
+            if (saved != null && World.Lazy && saved.Waiting > 0 && Tick % TickRate == 0) MakeSavedNear(null);  // the saved columns, where a player's reach has come to
             return true;
         }
 

@@ -298,7 +298,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
 
 	public double Signal(string name)
 	{
-		return (double)SignalValue(Key("", name)) / 100.0;
+		return SignalValue(Key("", name)) / 100.0;
 	}
 
 	public void SetSignal(string name, double amount)
@@ -656,7 +656,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
 
 	public double CopySignal(string copy, string name)
 	{
-		return (double)SignalValue(copy + "/" + name) / 100.0;
+		return SignalValue(copy + "/" + name) / 100.0;
 	}
 
 	public void SetCopySignal(string copy, string name, double amount)

@@ -466,7 +466,7 @@ namespace Vellevan.Server
             var answer = new CraftAnswer { Recipe = Math.Max(0, recipe), Result = CraftResult.Busy, Reason = -1 };
             // Choices come too soon after the last one, or a recipe that does not exist, are
             // answered Busy without counting as a choice.
-            if ((s.CraftChoseAt != 0 && Tick - s.CraftChoseAt < Math.Max(1, Math.Round(TickRate / (double)ChoicesASecond)))
+            if ((s.CraftChoseAt != 0 && Tick - s.CraftChoseAt < Math.Max(1, Math.Round(TickRate / ChoicesASecond)))
                 || recipe < 0 || recipe >= Defs.Recipes.Count) { SendCraftAnswer(s, answer); return; }
             s.CraftChoseAt = Tick;
             RecipeDef r = Defs.Recipes[recipe];
@@ -503,7 +503,7 @@ namespace Vellevan.Server
         {
             // A take that comes too soon is remembered, 2 for all and 1 for one, rather than
             // answered. Closing the screen clears it.
-            if (s.CraftChoseAt != 0 && Tick - s.CraftChoseAt < Math.Max(1, Math.Round(TickRate / (double)ChoicesASecond))) { s.TakeWaiting = (byte)(all ? 2 : 1); return; }
+            if (s.CraftChoseAt != 0 && Tick - s.CraftChoseAt < Math.Max(1, Math.Round(TickRate / ChoicesASecond))) { s.TakeWaiting = (byte)(all ? 2 : 1); return; }
             s.TakeWaiting = 0;
             CraftGrid g = s.State.Grid;
             // Without a grid or an open screen nothing matches, and the answer is Busy.
