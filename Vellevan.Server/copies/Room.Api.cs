@@ -765,7 +765,7 @@ namespace Vellevan.Server
             CheckCounter(counter);
             // The result is clamped to the range 0 to 1,000,000; the long stops the sum of a large
             // add overflowing.
-            int now = (int)System.Math.Max(0, System.Math.Min(1000000L, (long)s.Counters[counter] + add));
+            int now = (int)System.Math.Max(0, System.Math.Min(Definitions.MostCount, (long)s.Counters[counter] + add));
             if (now != s.Counters[counter]) { s.Counters[counter] = now; s.OwnDirty = true; }
             return now;
         }
@@ -793,7 +793,7 @@ namespace Vellevan.Server
                 // the room, and it is capped at 1,000,000. In every other case it is simply lost.
                 if (on == OnOut.GoesToWhomKilled && by != null && by != s && sessions.Contains(by))
                 {
-                    by.Counters[i] = (int)System.Math.Min(1000000L, (long)by.Counters[i] + s.Counters[i]);
+                    by.Counters[i] = (int)System.Math.Min(Definitions.MostCount, (long)by.Counters[i] + s.Counters[i]);
                     by.OwnDirty = true;
                 }
                 s.Counters[i] = 0;

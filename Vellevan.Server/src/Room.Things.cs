@@ -564,7 +564,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
         CheckCounter(counter);
         // The counter is held between 0 and 1,000,000; adding in long keeps a large add from
         // overflowing int first.
-        long count = Math.Max(0L, Math.Min(1000000L, (long)s.Counters[counter] + add));
+        long count = Math.Max(0L, Math.Min(Definitions.MostCount, (long)s.Counters[counter] + add));
         if (count != s.Counters[counter]) {
             s.Counters[counter] = (int)count;
             s.OwnDirty = true;
@@ -596,7 +596,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
                 // A Pass counter goes to the player who put s out, only when that is another
                 // player still in the room; otherwise it is lost.
                 if (onOut == OnOut.Drop && by != null && by != s && sessions.Contains(by)) {
-                    by.Counters[i] = (int)Math.Min(1000000L, (long)by.Counters[i] + s.Counters[i]);
+                    by.Counters[i] = (int)Math.Min(Definitions.MostCount, (long)by.Counters[i] + s.Counters[i]);
                     by.OwnDirty = true;
                 }
                 s.Counters[i] = 0;
