@@ -80,9 +80,9 @@ namespace Vellevan.Server
             foreach (var (name, value) in p.Counters)
             {
                 int which = Defs.CounterIndex(name);
-                // A counter is held between 0 and the most a score can be; names the level no
+                // A counter is held between 0 and the most a counter can be; names the level no
                 // longer has are skipped.
-                if (which >= 0) s.Counters[which] = Math.Max(0, Math.Min(MostScore, value));
+                if (which >= 0) s.Counters[which] = Math.Max(0, Math.Min(Definitions.MostCount, value));
             }
             if (s.Remembered != null)
                 foreach (var (name, value) in p.Memory) s.Remembered.Take(name, value, remembers.Words);
