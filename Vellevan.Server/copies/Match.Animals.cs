@@ -78,7 +78,7 @@ public sealed partial class Room {
         string size = Fauna.LargerThanTheMap(d, World.SizeX, World.SizeY, World.SizeZ);
         if (size != null)
             throw new System.ArgumentException(size);
-        if (volume + d.Volume > 1000000L)
+        if (volume + d.Volume > Fauna.MostVolume)
             throw new System.InvalidOperationException(Fauna.TooMuchVolume(volume + d.Volume, "this one"));
         // Yaw is masked to 12 bits, a range of 0 to 4095.
         var a = new Animal {
@@ -659,7 +659,7 @@ public sealed partial class Room {
         // The volume limit is checked before anything changes, so a refused change leaves the
         // state as it was.
         long v = volume - first.Volume + second.Volume;
-        if (v > 1000000L)
+        if (v > Fauna.MostVolume)
             throw new System.InvalidOperationException(Fauna.TooMuchVolume(v, "this one"));
         a.Def = second;
         // A carried animal skips the room check, since it rides at the carrier's position.

@@ -407,7 +407,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
         // The total animal volume across the match stays at no more than 1000000, counting the new
         // kind in place of the old.
         long again = volume - old.Volume + now.Volume;
-        if (again > 1000000L) throw new InvalidOperationException(Fauna.TooMuchVolume(again, "this one"));
+        if (again > Fauna.MostVolume) throw new InvalidOperationException(Fauna.TooMuchVolume(again, "this one"));
         a.Def = now;
         // A carried animal sits on its carrier, so there is no room check for it.
         if (a.Carrier == null && !MakeRoom(a)) {

@@ -522,7 +522,7 @@ namespace Vellevan.Server
             var too = Fauna.LargerThanTheMap(def, World.SizeX, World.SizeY, World.SizeZ);
             if (too != null) throw new ArgumentException(too);
             // The summed volume of all animals is capped at 1,000,000.
-            if (volume + def.Volume > 1000000L)
+            if (volume + def.Volume > Fauna.MostVolume)
                 throw new InvalidOperationException(Fauna.TooMuchVolume(volume + def.Volume, "this one"));
             var a = new Animal
             {
