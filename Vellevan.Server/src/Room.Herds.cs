@@ -136,8 +136,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
                     if (!wildDef.FliesAlways)
                     {
                         // Keep to the ground the terrain made, not to a roof built over it.
-                        int ceilingBlocks = Math.Max(0, Math.Min(World.SizeY - 2, (terrain.TopAt(ai, aj, false).Item1 + 15) / 16 - 1));
-                        int ceiling = ceilingBlocks;
+                        int ceiling = Math.Max(0, Math.Min(World.SizeY - 2, (terrain.TopAt(ai, aj, false).Item1 + 15) / 16 - 1));
                         while (ceiling > 0 && !World.Solid(ai, ceiling, aj)) { ceiling--; }
                         // If the terrain's top is covered by something solid while a higher floor
                         // exists, the spot is under a roof and is skipped.
