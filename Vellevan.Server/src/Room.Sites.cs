@@ -122,12 +122,12 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
 	/// <summary>
 	/// Processes queued keys until no more change. Changes made by SetStateAt during a pass go back
 	/// into signalsChanged and are handled in the next round. The step counter caps state changes
-	/// at 256 across all rounds, so a loop of blocks that keep toggling each other stops.
+	/// at MostSignalTurnsAStep across all rounds, so a loop of blocks that keep toggling each other stops.
 	/// </summary>
 	private void HearSignals()
 	{
 		int num = 0;
-		while (signalsChanged.Count > 0 && num < 256)
+		while (signalsChanged.Count > 0 && num < MostSignalTurnsAStep)
 		{
 			List<KeyValuePair<string, int>> list = new List<KeyValuePair<string, int>>(signalsChanged);
 			signalsChanged.Clear();
@@ -388,7 +388,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
 			c.Index = i;
 			// Wake distance plus a 32-cell margin, spread over 64-cell grid squares. Key is the
 			// square's X in the high 32 bits and Z in the low 32 bits.
-			int num = c.Wakes + 32;
+			int num = c.Wakes + SiteSleepMargin;
 			Cell min = c.Min;
 			Cell max = c.Max;
 			for (int j = (min.X - num) >> 6; j <= (max.X + num) >> 6; j++)
@@ -444,7 +444,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
 				// Nearness is counted with the 32-cell margin, but waking needs the plain wake
 				// distance. The gap keeps a player at the edge from waking and sleeping the site
 				// again and again.
-				if (num <= siteCopy.Wakes + 32)
+				if (num <= siteCopy.Wakes + SiteSleepMargin)
 				{
 					siteNear[item] = Tick;
 				}
@@ -457,16 +457,16 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
 		foreach (int item2 in awakeSites.ToArray())
 		{
 			// A site sleeps once no player has been near it for 20 seconds.
-			if (Tick - siteNear[item2] > (uint)(20.0 * (double)TickRate))
+			if (Tick - siteNear[item2] > (uint)(SiteSleepAfter * TickRate))
 			{
 				SleepSite(item2, keepAnimals: false);
 				continue;
 			}
 			// siteMs adds up one second of rule time; dividing by TickRate gives ms per step. It
 			// is reset every second.
-			if (siteMs[item2] / (double)TickRate > 2.0)
+			if (siteMs[item2] / (double)TickRate > SiteHeavyMs)
 			{
-				log.Warn($"[{Id}] site {Map.Sites[item2].Name}: its rules took {siteMs[item2] / (double)TickRate:0.00} ms a step this second (more than {2.0} ms)");
+				log.Warn($"[{Id}] site {Map.Sites[item2].Name}: its rules took {siteMs[item2] / (double)TickRate:0.00} ms a step this second (more than {SiteHeavyMs} ms)");
 			}
 			siteMs[item2] = 0.0;
 		}
