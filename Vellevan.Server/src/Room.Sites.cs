@@ -18,27 +18,27 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
 	{
 		// Captured before the old registration is removed, so it is true only for a cell that was
 		// not hearing anything yet.
-		bool flag = !heardBy.ContainsKey(c);
-		if (sending.TryGetValue(c, out List<(string, int)> value))
+		bool newlyHearing = !heardBy.ContainsKey(c);
+		if (sending.TryGetValue(c, out List<(string, int)> sent))
 		{
-			foreach (var item in value)
+			foreach (var item in sent)
 			{
-				string item2 = item.Item1;
-				int item3 = item.Item2;
+				string key = item.Item1;
+				int amount = item.Item2;
 				// Subtracting the old amounts first keeps each sum equal to the total of what
 				// every cell sends now; skipping it would count a cell's output twice after a
 				// state change.
-				AddTo(item2, -item3);
+				AddTo(key, -amount);
 			}
 			sending.Remove(c);
 		}
-		if (heardBy.TryGetValue(c, out List<string> value2))
+		if (heardBy.TryGetValue(c, out List<string> heard))
 		{
-			foreach (string item4 in value2)
+			foreach (string key in heard)
 			{
-				if (hearing.TryGetValue(item4, out HashSet<Cell> value3))
+				if (hearing.TryGetValue(key, out HashSet<Cell> cells))
 				{
-					value3.Remove(c);
+					cells.Remove(c);
 				}
 			}
 			heardBy.Remove(c);
@@ -54,42 +54,42 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
 		{
 			return;
 		}
-		string text = ScopeOf(c);
+		string scope = ScopeOf(c);
 		// A state index past the defined states sends nothing instead of throwing.
 		if (form.State < def.States.Count && def.States[form.State].Sends.Count > 0)
 		{
-			List<(string, int)> list = new List<(string, int)>();
+			List<(string, int)> sends = new List<(string, int)>();
 			foreach (var (signal, amount) in def.States[form.State].Sends)
 			{
-				string text2 = Key(text, signal);
-				list.Add((text2, amount));
-				AddTo(text2, amount);
+				string key = Key(scope, signal);
+				sends.Add((key, amount));
+				AddTo(key, amount);
 			}
-			sending[c] = list;
+			sending[c] = sends;
 		}
 		if (def.Hears.Count <= 0)
 		{
 			return;
 		}
-		List<string> list2 = new List<string>();
+		List<string> heardKeys = new List<string>();
 		foreach (BlockHear hear in def.Hears)
 		{
-			string text3 = Key(text, hear.Signal);
-			if (!hearing.TryGetValue(text3, out HashSet<Cell> value4))
+			string key = Key(scope, hear.Signal);
+			if (!hearing.TryGetValue(key, out HashSet<Cell> cells))
 			{
-				hearing[text3] = value4 = new HashSet<Cell>();
+				hearing[key] = cells = new HashSet<Cell>();
 			}
-			value4.Add(c);
-			list2.Add(text3);
+			cells.Add(c);
+			heardKeys.Add(key);
 			// A newly hearing cell gets its keys queued with int.MinValue, so HearSignals sets its
 			// state from the current sum without raising a change event for a value that did not
 			// change.
-			if (flag && !signalsChanged.ContainsKey(text3))
+			if (newlyHearing && !signalsChanged.ContainsKey(key))
 			{
-				signalsChanged[text3] = int.MinValue;
+				signalsChanged[key] = int.MinValue;
 			}
 		}
-		heardBy[c] = list2;
+		heardBy[c] = heardKeys;
 	}
 
 	/// <summary>
@@ -126,54 +126,54 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
 	/// </summary>
 	private void HearSignals()
 	{
-		int num = 0;
-		while (signalsChanged.Count > 0 && num < MostSignalTurnsAStep)
+		int turns = 0;
+		while (signalsChanged.Count > 0 && turns < MostSignalTurnsAStep)
 		{
-			List<KeyValuePair<string, int>> list = new List<KeyValuePair<string, int>>(signalsChanged);
+			List<KeyValuePair<string, int>> queued = new List<KeyValuePair<string, int>>(signalsChanged);
 			signalsChanged.Clear();
-			foreach (var (key, num2) in list)
+			foreach (var (key, before) in queued)
 			{
-				int num3 = SignalValue(key);
+				int sum = SignalValue(key);
 				// Keys that start with "/" belong to the world scope (Key("", name)) and go to the
 				// world rules. Other keys with a prefix go to the site copy named by that prefix.
-				if (num2 != int.MinValue && key.StartsWith("/", StringComparison.Ordinal) && num2 != num3)
+				if (before != int.MinValue && key.StartsWith("/", StringComparison.Ordinal) && before != sum)
 				{
 					string name = key.Substring(1);
 					// Sums are stored in hundredths, so 150 reaches the rules as 1.5.
-					double now = (double)num3 / 100.0;
+					double now = (double)sum / 100.0;
 					Raise("signal", delegate
 					{
 						Mod.SignalChanged(this, name, now);
 					});
 				}
-				else if (num2 != int.MinValue && num2 != num3)
+				else if (before != int.MinValue && before != sum)
 				{
-					CopySignalChanged(key, num3);
+					CopySignalChanged(key, sum);
 				}
-				if (!hearing.TryGetValue(key, out HashSet<Cell> value))
+				if (!hearing.TryGetValue(key, out HashSet<Cell> cells))
 				{
 					continue;
 				}
 				// Strips the scope prefix so the key can be matched against the block's own signal
 				// names. "/door" gives "door".
-				string text = key.Substring(key.IndexOf('/') + 1);
+				string signal = key.Substring(key.IndexOf('/') + 1);
 				// A copy of the set is used because SetStateAt can call back into Watch, which
 				// edits these sets.
-				foreach (Cell item in new List<Cell>(value))
+				foreach (Cell cell in new List<Cell>(cells))
 				{
-					Form form = World.FormIn(item);
+					Form form = World.FormIn(cell);
 					foreach (BlockHear hear in form.Def.Hears)
 					{
-						if (!(hear.Signal != text))
+						if (!(hear.Signal != signal))
 						{
 							// With AtLeast set, the signal switches to On at or above that sum.
 							// Otherwise any sum above zero means On. A negative target state means
 							// no change.
-							int num4 = ((hear.AtLeast > 0) ? ((num3 >= hear.AtLeast) ? hear.On : hear.Off) : ((num3 <= 0) ? hear.Off : hear.On));
-							if (num4 >= 0 && num4 != form.State)
+							int to = ((hear.AtLeast > 0) ? ((sum >= hear.AtLeast) ? hear.On : hear.Off) : ((sum <= 0) ? hear.Off : hear.On));
+							if (to >= 0 && to != form.State)
 							{
-								SetStateAt(item, num4);
-								num++;
+								SetStateAt(cell, to);
+								turns++;
 							}
 						}
 					}
@@ -193,8 +193,8 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
 		// A change to an upper cell is written on its lower cell, and the upper flag is cleared
 		// there.
 		Cell cell = (form.Upper ? c.Offset(0, -1, 0) : c);
-		ulong num = BlockValue.WithUpper(BlockValue.WithState(World.Value(cell), state), upper: false);
-		World.SetMap(cell.X, cell.Y, cell.Z, num);
+		ulong packed = BlockValue.WithUpper(BlockValue.WithState(World.Value(cell), state), upper: false);
+		World.SetMap(cell.X, cell.Y, cell.Z, packed);
 		Record(new BlockOp
 		{
 			Cell = cell,
@@ -227,10 +227,10 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
 		int state = World.FormIn(at).State;
 		// With no fixed target, a block with more than one state cycles to the next one, for
 		// example 2 of 3 states becomes 0. A block with one state stays as it is.
-		int num = ((r.To >= 0) ? r.To : ((form.Def.StateCount > 1) ? ((state + 1) % form.Def.StateCount) : state));
-		if (num != state)
+		int to = ((r.To >= 0) ? r.To : ((form.Def.StateCount > 1) ? ((state + 1) % form.Def.StateCount) : state));
+		if (to != state)
 		{
-			SetStateAt(at, num);
+			SetStateAt(at, to);
 		}
 		if (r.Sound.Length > 0 && Defs.HasSound(r.Sound))
 		{
@@ -244,13 +244,13 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
 		}
 		if (r.Effect.Length > 0)
 		{
-			int num2 = Defs.EffectIndex(r.Effect);
-			if (num2 >= 0)
+			int effect = Defs.EffectIndex(r.Effect);
+			if (effect >= 0)
 			{
-				PlayEffect(num2, Fix.MiddleOf(at.X), Fix.MiddleOf(at.Y), Fix.MiddleOf(at.Z), 0);
+				PlayEffect(effect, Fix.MiddleOf(at.X), Fix.MiddleOf(at.Y), Fix.MiddleOf(at.Z), 0);
 			}
 		}
-		if (r.BackAfterMs > 0 && num != state)
+		if (r.BackAfterMs > 0 && to != state)
 		{
 			// Only one timed revert is kept per cell; a new reaction replaces the earlier timer.
 			comingBack.RemoveAll(((uint At, Cell C, ushort Value, int State) b) => b.C == at);
@@ -267,22 +267,22 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
 		{
 			return;
 		}
-		bool flag = false;
+		bool changed = false;
 		// Iterates from the end so RemoveAt keeps the remaining indexes valid.
-		for (int num = comingBack.Count - 1; num >= 0; num--)
+		for (int i = comingBack.Count - 1; i >= 0; i--)
 		{
-			var (num2, c, value, state) = comingBack[num];
-			if (Tick >= num2)
+			var (at, c, value, state) = comingBack[i];
+			if (Tick >= at)
 			{
-				comingBack.RemoveAt(num);
+				comingBack.RemoveAt(i);
 				// Reverts only if the cell still holds the same block kind.
 				if (World.Get(c) == value)
 				{
-					flag |= SetStateAt(c, state);
+					changed |= SetStateAt(c, state);
 				}
 			}
 		}
-		if (flag)
+		if (changed)
 		{
 			HearSignals();
 		}
@@ -306,12 +306,12 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
 		string key = Key("", name);
 		// Stored in hundredths, so 0.256 rounds to 26. Only the difference from the amount the
 		// rules set last is added, which leaves what blocks send on the same key untouched.
-		int num = (int)Math.Round(amount * 100.0);
-		rulesAmounts.TryGetValue(key, out var value);
-		if (num != value)
+		int hundredths = (int)Math.Round(amount * 100.0);
+		rulesAmounts.TryGetValue(key, out var before);
+		if (hundredths != before)
 		{
-			rulesAmounts[key] = num;
-			AddTo(key, num - value);
+			rulesAmounts[key] = hundredths;
+			AddTo(key, hundredths - before);
 			HearSignals();
 		}
 	}
@@ -333,17 +333,17 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
 		{
 			return false;
 		}
-		int num = form.Def.StateIndex(state);
-		if (num < 0)
+		int index = form.Def.StateIndex(state);
+		if (index < 0)
 		{
 			throw new ArgumentException((form.Def.States.Count == 0) ? $"the block \"{form.Def.Name}\" at {c} has no states" : ("\"" + state + "\" is not a state of \"" + form.Def.Name + "\" (" + string.Join(", ", form.Def.States.ConvertAll((BlockStateDef s) => s.Name)) + ")"));
 		}
-		bool num2 = SetStateAt(c, num);
-		if (num2)
+		bool changed = SetStateAt(c, index);
+		if (changed)
 		{
 			HearSignals();
 		}
-		return num2;
+		return changed;
 	}
 
 	public int SitesAwake { get; private set; }
@@ -631,20 +631,20 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
 		{
 			return;
 		}
-		int num = key.IndexOf('/');
-		if (num <= 0)
+		int slash = key.IndexOf('/');
+		if (slash <= 0)
 		{
 			return;
 		}
-		string copy = key.Substring(0, num);
-		string name = key.Substring(num + 1);
-		int num2 = Map.Sites.FindIndex((SiteCopy c) => c.Name == copy);
-		if (num2 >= 0 && siteRules[num2] != null)
+		string copy = key.Substring(0, slash);
+		string name = key.Substring(slash + 1);
+		int site = Map.Sites.FindIndex((SiteCopy c) => c.Name == copy);
+		if (site >= 0 && siteRules[site] != null)
 		{
 			double now = (double)value / 100.0;
 			Raise("signal", delegate
 			{
-				Site(num2, "signal", delegate(Mod r)
+				Site(site, "signal", delegate(Mod r)
 				{
 					r.SignalChanged(this, name, now);
 				});
@@ -662,12 +662,12 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
 	public void SetCopySignal(string copy, string name, double amount)
 	{
 		string key = copy + "/" + name;
-		int num = (int)Math.Round(amount * 100.0);
-		rulesAmounts.TryGetValue(key, out var value);
-		if (num != value)
+		int hundredths = (int)Math.Round(amount * 100.0);
+		rulesAmounts.TryGetValue(key, out var before);
+		if (hundredths != before)
 		{
-			rulesAmounts[key] = num;
-			AddTo(key, num - value);
+			rulesAmounts[key] = hundredths;
+			AddTo(key, hundredths - before);
 			HearSignals();
 		}
 	}
