@@ -140,7 +140,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
 				{
 					string name = key.Substring(1);
 					// Sums are stored in hundredths, so 150 reaches the rules as 1.5.
-					double now = (double)sum / 100.0;
+					double now = sum / 100.0;
 					Raise("signal", delegate
 					{
 						Mod.SignalChanged(this, name, now);
@@ -464,9 +464,9 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
 			}
 			// siteMs adds up one second of rule time; dividing by TickRate gives ms per step. It
 			// is reset every second.
-			if (siteMs[item2] / (double)TickRate > SiteHeavyMs)
+			if (siteMs[item2] / TickRate > SiteHeavyMs)
 			{
-				log.Warn($"[{Id}] site {Map.Sites[item2].Name}: its rules took {siteMs[item2] / (double)TickRate:0.00} ms a step this second (more than {SiteHeavyMs} ms)");
+				log.Warn($"[{Id}] site {Map.Sites[item2].Name}: its rules took {siteMs[item2] / TickRate:0.00} ms a step this second (more than {SiteHeavyMs} ms)");
 			}
 			siteMs[item2] = 0.0;
 		}
@@ -560,7 +560,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
 		{
 			log.Warn("[" + Id + "] site " + Map.Sites[i].Name + ": " + what + " failed: " + ex.Message);
 		}
-		siteMs[i] += (double)(Stopwatch.GetTimestamp() - timestamp) * 1000.0 / (double)Stopwatch.Frequency;
+		siteMs[i] += (Stopwatch.GetTimestamp() - timestamp) * 1000.0 / Stopwatch.Frequency;
 	}
 
 	private int SiteAt(Cell c)
@@ -641,7 +641,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
 		int site = Map.Sites.FindIndex((SiteCopy c) => c.Name == copy);
 		if (site >= 0 && siteRules[site] != null)
 		{
-			double now = (double)value / 100.0;
+			double now = value / 100.0;
 			Raise("signal", delegate
 			{
 				Site(site, "signal", delegate(Mod r)
@@ -652,7 +652,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
 		}
 	}
 
-	public double Played => (double)Tick / (double)TickRate;
+	public double Played => (double)Tick / TickRate;
 
 	public double CopySignal(string copy, string name)
 	{
