@@ -164,10 +164,10 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
         // overwritten by a later lap.
         uint before = (uint)Math.Max(0d, Math.Floor(at));
         uint after = before + 1;
-        var we = a.Trail[before % 64];
-        var after2 = a.Trail[after % 64];
-        bool hadBefore = we is { Kept: true } && we.Tick == before;
-        bool hadAfter = after2 is { Kept: true } && after2.Tick == after;
+        var early = a.Trail[before % 64];
+        var late = a.Trail[after % 64];
+        bool hadBefore = early is { Kept: true } && early.Tick == before;
+        bool hadAfter = late is { Kept: true } && late.Tick == after;
         if (!hadBefore && !hadAfter) {
             //nothing this much in the past: where it is now is all there is to lean on (one
             //that is out, or that has gone, says nothing about somewhere for a mod to stand)
@@ -176,15 +176,15 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
         }
         // With only one side recorded, both ends are that one and the position is taken as it
         // stands.
-        if (!hadBefore) we = after2;
-        if (!hadAfter) after2 = we;
-        if (we.Out || after2.Out) return false;
+        if (!hadBefore) early = late;
+        if (!hadAfter) late = early;
+        if (early.Out || late.Out) return false;
         // Example: at = 10.25 gives before = 10 and f = 0.25, a quarter of the way from tick 10's
         // spot to tick 11's.
         double f = Math.Max(0d, Math.Min(1d, at - before));
-        x = we.X + (int)Math.Round((after2.X - we.X) * f);
-        y = we.Y + (int)Math.Round((after2.Y - we.Y) * f);
-        z = we.Z + (int)Math.Round((after2.Z - we.Z) * f);
+        x = early.X + (int)Math.Round((late.X - early.X) * f);
+        y = early.Y + (int)Math.Round((late.Y - early.Y) * f);
+        z = early.Z + (int)Math.Round((late.Z - early.Z) * f);
         return true;
     }
 

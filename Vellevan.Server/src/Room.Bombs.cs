@@ -79,9 +79,9 @@ namespace Vellevan.Server
                     : blast.Damage * (exposure * exposure + exposure) / 2 * (1 - Shield(t));
                 // HitGap is in milliseconds and is turned into ticks, rounded up, with at least 1.
                 // For example, 500 ms at 20 ticks a second gives (10000 + 999) / 1000 = 10 ticks.
-                int gap0 = Defs.World.HitGap <= 0 ? 0 : Math.Max(1, (Defs.World.HitGap * this.TickRate + 999) / 1000);
+                int gap = Defs.World.HitGap <= 0 ? 0 : Math.Max(1, (Defs.World.HitGap * this.TickRate + 999) / 1000);
                 // StruckAt 0 means never struck, so a fresh player is never inside the gap.
-                bool gapped = gap0 > 0 && t.StruckAt != 0 && this.Tick - t.StruckAt < (uint)gap0;
+                bool gapped = gap > 0 && t.StruckAt != 0 && this.Tick - t.StruckAt < (uint)gap;
                 if (dealt > 0 && !gapped)
                 {
                     t.StruckAt = this.Tick; t.Hurts++;
@@ -113,15 +113,15 @@ namespace Vellevan.Server
                 double rng = 2 * power;
                 if (dist >= rng) continue;
                 double hr = Fix.ToFloat(a.Def.HalfWidth), hh = Fix.ToFloat(a.Def.Height);
-                int rx2 = 0, total = 0;
+                int reaching = 0, total = 0;
                 foreach (double dx in new[] { -hr, hr })
                 foreach (double dz in new[] { -hr, hr })
                 foreach (double dy in new[] { Math.Min(0.1, hh / 4), hh / 2, Math.Max(hh / 2, hh - 0.1) })
                 {
                     total++;
-                    if (Reaches(cx, cy, cz, px + dx, py + dy, pz + dz, true)) rx2++;
+                    if (Reaches(cx, cy, cz, px + dx, py + dy, pz + dz, true)) reaching++;
                 }
-                double frac = (1 - dist / rng) * rx2 / total;
+                double frac = (1 - dist / rng) * reaching / total;
                 if (frac <= 0) continue;
                 double curDmg = blast.Damage * (frac * frac + frac) / 2;
                 // The animal is pushed from a point 7/8 of its height up, much like the eye point

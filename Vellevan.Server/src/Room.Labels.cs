@@ -179,21 +179,21 @@ namespace Vellevan.Server
             foreach (var a in touchingAnimals)
             {
                 if (a.Gone) continue;
-                ushort feet2 = 0;
+                ushort feet = 0;
                 ushort head = 0;
                 // A carried animal is weighed as dry and not under.
                 if (a.Carrier == null)
                 {
                     var own = a.Def.Tuning;
-                    Water.Wet(World, ref a.Motion, own, out feet2);
+                    Water.Wet(World, ref a.Motion, own, out feet);
                     Water.Below(World, a.Motion.X, a.Motion.Y + own.EyeHeight, a.Motion.Z, out head);
                 }
-                a.InLiquid = feet2;
+                a.InLiquid = feet;
                 a.UnderTicks = head != 0 ? a.UnderTicks + 1 : 0;
                 if (!fighting) continue;
                 // Animals only drown from liquid that kills. Liquid that only hurts does not harm
                 // them.
-                if (Defs.Block(feet2).Kills || Defs.Block(head).Kills) PutOut(a, OutReason.Block);
+                if (Defs.Block(feet).Kills || Defs.Block(head).Kills) PutOut(a, OutReason.Block);
             }
             Dispatch();
         }

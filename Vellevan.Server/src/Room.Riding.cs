@@ -130,7 +130,7 @@ namespace Vellevan.Server {
             // position the ride left them at.
             if (a != null && !a.Gone && why != "out") {
                 // Stepped sideways off the animal, to whichever side is clear.
-                int s_ = Fix.Sin(a.Yaw), c = Fix.Cos(a.Yaw);
+                int sin = Fix.Sin(a.Yaw), cos = Fix.Cos(a.Yaw);
                 // The first two places step out across the animal's sides, one player width past
                 // its own half width plus a margin; the last two step ahead and behind it, one
                 // full animal width out.
@@ -139,8 +139,8 @@ namespace Vellevan.Server {
                 // Sin and Cos are fixed-point, so each product is shifted right by 16 to bring it
                 // back to the scale of the positions.
                 var sides = new (long x, long z)[] {
-                    (-c * clear >> 16, s_ * clear >> 16), (c * clear >> 16, -s_ * clear >> 16),
-                    (-s_ * lay >> 16, -c * lay >> 16), (s_ * lay >> 16, c * lay >> 16),
+                    (-cos * clear >> 16, sin * clear >> 16), (cos * clear >> 16, -sin * clear >> 16),
+                    (-sin * lay >> 16, -cos * lay >> 16), (sin * lay >> 16, cos * lay >> 16),
                 };
                 foreach (var (dx, dz) in sides) {
                     long x = a.Motion.X + dx, z = a.Motion.Z + dz, y = a.Motion.Y;

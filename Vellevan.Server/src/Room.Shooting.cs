@@ -427,9 +427,9 @@ namespace Vellevan.Server
             // so the map can exceed 256.
             if (placesReady.Count >= PlacesKept)
             {
-                var free2 = new List<Cell>();
-                foreach (var kv in placesReady) if (kv.Value <= Tick) free2.Add(kv.Key);
-                foreach (Cell k in free2) placesReady.Remove(k);
+                var passed = new List<Cell>();
+                foreach (var kv in placesReady) if (kv.Value <= Tick) passed.Add(kv.Key);
+                foreach (Cell k in passed) placesReady.Remove(k);
             }
             placesReady[place] = Tick + (uint)Wait(item);
             return true;
