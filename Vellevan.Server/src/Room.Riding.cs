@@ -160,15 +160,14 @@ namespace Vellevan.Server {
                 // The length is kept at least 1 so a rider standing right over the animal's middle
                 // divides by 1, not 0.
                 long tlen = Math.Max(1, Fix.Sqrt(tx * tx + tz * tz));
-                int th = throwSpeed;
-                stood.UX = (int)(tx * th / tlen);
-                stood.VX = (int)(tx * th / tlen);
-                stood.UZ = (int)(tz * th / tlen);
-                stood.VZ = (int)(tz * th / tlen);
+                stood.UX = (int)(tx * throwSpeed / tlen);
+                stood.VX = (int)(tx * throwSpeed / tlen);
+                stood.UZ = (int)(tz * throwSpeed / tlen);
+                stood.VZ = (int)(tz * throwSpeed / tlen);
                 // The upward share is half the throw speed; with throwSpeed 8 the rider rises at 4
                 // while the sideways speed totals 8.
-                stood.UY = th / 2;
-                stood.VY = th / 2;
+                stood.UY = throwSpeed / 2;
+                stood.VY = throwSpeed / 2;
                 // Grounded is forced off after the ground test so a thrown rider starts in the air
                 // even on flat ground.
                 stood.Grounded = stood.TickGrounded = false;
