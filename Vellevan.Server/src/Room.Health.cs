@@ -105,8 +105,7 @@ namespace Vellevan.Server
             // by the gap.
             if (gap > 0 && target.StruckAt != 0 && Tick - target.StruckAt < gap) return 0;
             // The counter goes up before the check, so the 33rd hit in a tick and every one after
-            // it are dropped. The warning is written once, because warnedHits is never cleared in
-            // the code shown.
+            // it are dropped. The warning is written once, because warnedHits is never cleared.
             if (++hitsThisTick > MostHitsATick)
             {
                 if (!warnedHits) log.Warn($"[{Id}] {Info.Id}: more than 32 hits in one tick; the rest of this tick's are let go");
