@@ -139,8 +139,8 @@ namespace Vellevan.Server
         public void SleepAnimal(Animal a, double seconds)
         {
             CheckAnimal(a);
-            if (double.IsNaN(seconds) || seconds < 0 || seconds > LongestTimer)
-                throw new ArgumentException($"an animal sleeps 0 to {LongestTimer} seconds (0: until it is woken or told to move), not {seconds}");
+            if (double.IsNaN(seconds) || seconds < 0 || seconds > Fauna.MostSleepSeconds)
+                throw new ArgumentException($"an animal sleeps 0 to {Fauna.MostSleepSeconds} seconds (0: until it is woken or told to move), not {seconds}");
             if (a.Flying) throw new InvalidOperationException(
                 $"a {a.Def.Name} in the air cannot sleep: land it first (a:land()), then put it asleep once it stands");
             if (a.Carrier != null) throw new InvalidOperationException(

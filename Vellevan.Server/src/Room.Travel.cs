@@ -277,8 +277,8 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
     {
         int index = zone == null ? -1 : World.Zones.IndexOf(zone);
         if (index < 0) throw new ArgumentException("no such zone");
-        if (double.IsNaN(seconds) || seconds < 0 || seconds > LongestTimer)
-            throw new ArgumentException("a zone moves over 0 to " + LongestTimer + " seconds, not " + seconds);
+        if (double.IsNaN(seconds) || seconds < 0 || seconds > ZoneMove.MostSeconds)
+            throw new ArgumentException("a zone moves over 0 to " + ZoneMove.MostSeconds + " seconds, not " + seconds);
 
         ZoneBox worldInside = ZoneBox.Whole(World);
         to = to.HeldWithin(ref worldInside);
@@ -384,8 +384,8 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
         }
         if (saved.Moving && saved.MsLeft > 0)
         {
-            // At least a tick, at most what a timer allows.
-            long ticks = Math.Max(1, Math.Min((long)(LongestTimer * TickRate),
+            // At least a tick, at most the longest a zone move may last.
+            long ticks = Math.Max(1, Math.Min((long)(ZoneMove.MostSeconds * TickRate),
                 (saved.MsLeft * TickRate + 500) / 1000));
             zone.Move = new ZoneMove
             {
