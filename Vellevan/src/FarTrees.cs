@@ -321,19 +321,19 @@ namespace Vellevan
                 if (min.y <= ground) lo.y -= 2f;
 
                 Color colour = tintOf(kind);
-                float side = layerOf(kind, 4);
-                float pole = layerOf(kind, 0);
+                float top = layerOf(kind, 4);
+                float side = layerOf(kind, 0);
                 // uv carries (layer, crown), not texture coordinates. Crown is 1 only for the kind
                 // with the most cells.
                 float crown = kind == wood ? 1f : 0f;
 
                 // Top, north, south, east, west: an open box, because nothing
                 // looks at any of these from the underside.
-                Quad(v, n, c, u, t, new Vector3(lo.x, hi.y, lo.z), new Vector3(lo.x, hi.y, hi.z), new Vector3(hi.x, hi.y, hi.z), new Vector3(hi.x, hi.y, lo.z), Vector3.up, colour, side, crown);
-                Quad(v, n, c, u, t, new Vector3(lo.x, lo.y, hi.z), new Vector3(hi.x, lo.y, hi.z), new Vector3(hi.x, hi.y, hi.z), new Vector3(lo.x, hi.y, hi.z), Vector3.forward, colour, pole, crown);
-                Quad(v, n, c, u, t, new Vector3(hi.x, lo.y, lo.z), new Vector3(lo.x, lo.y, lo.z), new Vector3(lo.x, hi.y, lo.z), new Vector3(hi.x, hi.y, lo.z), Vector3.back, colour, pole, crown);
-                Quad(v, n, c, u, t, new Vector3(hi.x, lo.y, hi.z), new Vector3(hi.x, lo.y, lo.z), new Vector3(hi.x, hi.y, lo.z), new Vector3(hi.x, hi.y, hi.z), Vector3.right, colour, pole, crown);
-                Quad(v, n, c, u, t, new Vector3(lo.x, lo.y, lo.z), new Vector3(lo.x, lo.y, hi.z), new Vector3(lo.x, hi.y, hi.z), new Vector3(lo.x, hi.y, lo.z), Vector3.left, colour, pole, crown);
+                Quad(v, n, c, u, t, new Vector3(lo.x, hi.y, lo.z), new Vector3(lo.x, hi.y, hi.z), new Vector3(hi.x, hi.y, hi.z), new Vector3(hi.x, hi.y, lo.z), Vector3.up, colour, top, crown);
+                Quad(v, n, c, u, t, new Vector3(lo.x, lo.y, hi.z), new Vector3(hi.x, lo.y, hi.z), new Vector3(hi.x, hi.y, hi.z), new Vector3(lo.x, hi.y, hi.z), Vector3.forward, colour, side, crown);
+                Quad(v, n, c, u, t, new Vector3(hi.x, lo.y, lo.z), new Vector3(lo.x, lo.y, lo.z), new Vector3(lo.x, hi.y, lo.z), new Vector3(hi.x, hi.y, lo.z), Vector3.back, colour, side, crown);
+                Quad(v, n, c, u, t, new Vector3(hi.x, lo.y, hi.z), new Vector3(hi.x, lo.y, lo.z), new Vector3(hi.x, hi.y, lo.z), new Vector3(hi.x, hi.y, hi.z), Vector3.right, colour, side, crown);
+                Quad(v, n, c, u, t, new Vector3(lo.x, lo.y, lo.z), new Vector3(lo.x, lo.y, hi.z), new Vector3(lo.x, hi.y, hi.z), new Vector3(lo.x, hi.y, lo.z), Vector3.left, colour, side, crown);
             }
 
             // With the default 16-bit indices and 20 vertices a box, one mesh holds at most 3,276
