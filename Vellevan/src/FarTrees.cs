@@ -420,7 +420,7 @@ namespace Vellevan
                         // even for patterns with no tree shape (the zero vector below). BySlice,
                         // Upload and all counts halve vector counts on that rule, so any other
                         // number of vectors per tree would misalign every later tree.
-                        sets[i].Add(new Vector4(x, root / Slices, z, size));
+                        sets[i].Add(new Vector4(x, root >> 4, z, size));
 
                         // The tree's own shape, scaled against the model the
                         // mesh was built from.
