@@ -385,7 +385,7 @@ namespace Vellevan
                     var dest = into != null ? into.Positions : positions;
                     var center = new Vector3(bx + 0.5f, by + 0.5f, bz + 0.5f) + 0.5f * (Vector3)normal;
                     int start = dest.Count;
-                    float texture = (Art != null ? Art.Layer((int)kind, form.Turn == 0 ? f : OwnFace(form.Turn, f), form.State) : 0)
+                    float texture = (Art != null ? Art.Layer(kind, form.Turn == 0 ? f : OwnFace(form.Turn, f), form.State) : 0)
                         + (fillIn ? Whole : 0);
                     int nudge = varied ? Variation.Turn(bx, by, bz, f) : 0;
                     int cx = bx + normal.x, cy = by + normal.y, cz = bz + normal.z;
@@ -545,7 +545,7 @@ namespace Vellevan
             var def = form.Def;
             bool split = lit && Light.AnyColour && !def.Glow;
             bool painted = Art != null && Vellevan.Core.Shapes.AttitudeOf(form.Turn) == 0
-                && Art.Layer((int)form.Kind, 4) != Art.Layer((int)form.Kind, 0);
+                && Art.Layer(form.Kind, 4) != Art.Layer(form.Kind, 0);
             foreach (var box in form.Boxes)
             {
                 (float, float) BetweenOf(Vector3Int dir) => dir.x != 0 ? (box.X0 / 16f, box.X1 / 16f)
@@ -580,7 +580,7 @@ namespace Vellevan
                     }
                     var dest = part != null ? part.Positions : positions;
                     int start = dest.Count;
-                    int texture = Art != null ? Art.Layer((int)form.Kind,
+                    int texture = Art != null ? Art.Layer(form.Kind,
                         form.Turn == 0 ? f : OwnFace(form.Turn, f), form.State) : 0;
                     float pR = p / 16f;
                     var (aMin, aMax) = BetweenOf(u);
@@ -680,7 +680,7 @@ namespace Vellevan
                 var spriteTint = LevelArt.Tint(def);
                 // Sprite alpha 0 carries no corner shade.
                 spriteTint.a = 0f;
-                int spriteLayer = art != null ? art.Layer((int)def.Id, 0) : 0;
+                int spriteLayer = art != null ? art.Layer(def.Id, 0) : 0;
                 for (int k = 0; k < 4; k++)
                 {
                     int a = k == 1 || k == 2 ? 1 : 0, b = k < 2 ? 0 : 1;
@@ -712,7 +712,7 @@ namespace Vellevan
                     int a = k == 1 || k == 2 ? 1 : 0, b = k < 2 ? 0 : 1;
                     corners.Add((Vector3)normal * 0.5f + (Vector3)u * (a - 0.5f) + (Vector3)v * (b - 0.5f));
                     ways.Add(normal);
-                    pictures.Add(new Vector3(a, b, art != null ? art.Layer((int)def.Id, f) : 0));
+                    pictures.Add(new Vector3(a, b, art != null ? art.Layer(def.Id, f) : 0));
                     colours.Add(tint);
                     lights.Add(def.Glow ? OwnGlow : Vector2.zero);
                 }
@@ -766,7 +766,7 @@ namespace Vellevan
                         Vellevan.Core.Shapes.Span(box, ShapeFace[d], out int sA0, out int sA1, out int sB0, out int sB1);
                         if (p != 0 && p != Size && Vellevan.Core.Shapes.LayerFills(voxels, axis, high ? p : p - 1,
                                 sA0, sA1, sB0, sB1)) continue;
-                        int layer = art != null ? art.Layer((int)def.Id, d) : 0;
+                        int layer = art != null ? art.Layer(def.Id, d) : 0;
                         var (aMin, aMax) = BetweenOf(u);
                         var (bMin, bMax) = BetweenOf(v);
                         bool uHigh = u.x + u.y + u.z > 0, vHigh = v.x + v.y + v.z > 0;
@@ -810,7 +810,7 @@ namespace Vellevan
             var tint = LevelArt.Tint(def);
             if (tintKinds.Length != 0) tint = LandTint(kind, x, z, tint);
             tint.a = 1f;
-            int layer = Art != null ? Art.Layer((int)kind, 4) : 0;
+            int layer = Art != null ? Art.Layer(kind, 4) : 0;
             // Lamps holds the see-through depth and glow flag for the shader. The real lamp and
             // sky value go into Extra instead.
             var see = new Vector2(Mathf.Clamp01(def.See / 4f / 64f), def.Glow ? 1f : 0f);
@@ -892,7 +892,7 @@ namespace Vellevan
             float varies = Mathf.Clamp01(def.Varies / 10f);
             // In a stack, the top uses layer 4, the bottom uses layer 5, and the middle uses layer
             // 0.
-            int layer = Art != null ? Art.Layer((int)def.Id, !cluster ? 0 : above == 0 ? 4 : below == 0 ? 5 : 0) : 0;
+            int layer = Art != null ? Art.Layer(def.Id, !cluster ? 0 : above == 0 ? 4 : below == 0 ? 5 : 0) : 0;
             var open = def.Glow ? OwnGlow : lit ? Light.At(x, y, z) : Vector2.zero;
             if (def.Glow) GlowingPlants = true;
             float reachSky = 0f; var reachColour = Vector3.zero; var reached = Vector3.zero;
