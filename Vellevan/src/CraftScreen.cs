@@ -63,7 +63,7 @@ namespace Vellevan
             Root.RegisterCallback<PointerUpEvent>(_ => EndDrag());
             // Pointer leave also fires when the pointer moves onto a child box, so the drag only
             // ends when the position is truly outside the screen's bounds.
-            Root.RegisterCallback<PointerLeaveEvent>(_ => { if (dragging && !Root.worldBound.Contains(((PointerEventBase<PointerLeaveEvent>)_).position)) EndDrag(); });
+            Root.RegisterCallback<PointerLeaveEvent>(e => { if (dragging && !Root.worldBound.Contains(((PointerEventBase<PointerLeaveEvent>)e).position)) EndDrag(); });
 
             var header = Ui.Row();
             header.style.alignItems = Align.Center;
@@ -136,7 +136,7 @@ namespace Vellevan
             resultBox.Add(resultCount);
             // Stopping propagation keeps the press from reaching the screen's own handlers and
             // from being taken as a click elsewhere.
-            resultBox.RegisterCallback<PointerDownEvent>(_ => { _.StopPropagation(); TakeResult(_.shiftKey); });
+            resultBox.RegisterCallback<PointerDownEvent>(e => { e.StopPropagation(); TakeResult(e.shiftKey); });
             body.Add(resultBox);
             Root.Add(body);
 
@@ -308,22 +308,22 @@ namespace Vellevan
                 worn.style.left = worn.style.right = 10; worn.style.bottom = 7;
                 slot.Add(worn);
 
-                slot.RegisterCallback<PointerEnterEvent>(_ =>
+                slot.RegisterCallback<PointerEnterEvent>(e =>
                 {
                     HoveredBox = box2;
                     // Held and dragged: each box passed over is one more down.
                     if (dragging)
                         dragMask |= 1u << box2;
-                    hud.Inventory.Pointer.Entered(SlotPointer.Where.Grid, box2, SlotPointer.Buttons(_));
+                    hud.Inventory.Pointer.Entered(SlotPointer.Where.Grid, box2, SlotPointer.Buttons(e));
                 });
                 slot.RegisterCallback<PointerLeaveEvent>(_ => { if (HoveredBox == box2) HoveredBox = -1; });
-                slot.RegisterCallback<PointerDownEvent>(_ =>
+                slot.RegisterCallback<PointerDownEvent>(e =>
                 {
-                    _.StopPropagation();
+                    e.StopPropagation();
                     Hotbar mine = hud.game?.Client?.State.Hotbar;
                     // Only a plain right press with something in hand begins a drag; any other
                     // press, shift included, is handed to the shared inventory pointer.
-                    if (_.button == 1 && mine != null && mine.CursorItem != 0 && !_.shiftKey)
+                    if (e.button == 1 && mine != null && mine.CursorItem != 0 && !e.shiftKey)
                     {
                         // A right click with something in hand starts a drag that puts one down in each
                         // box passed over.
@@ -331,11 +331,11 @@ namespace Vellevan
                         dragMask = 1u << box2;
                     }
                     else
-                        hud.Inventory.Pointer.Pressed(SlotPointer.Where.Grid, box2, _.button, _.shiftKey);
+                        hud.Inventory.Pointer.Pressed(SlotPointer.Where.Grid, box2, e.button, e.shiftKey);
                 });
                 // Letting go over a box ends the drag here, before the screen's own pointer up
                 // handler sees it.
-                slot.RegisterCallback<PointerUpEvent>(_ => { if (dragging) { _.StopPropagation(); EndDrag(); } });
+                slot.RegisterCallback<PointerUpEvent>(e => { if (dragging) { e.StopPropagation(); EndDrag(); } });
                 gridBox.Add(slot);
 
                 boxes.Add(slot);
