@@ -63,7 +63,7 @@ namespace Vellevan
             Root.RegisterCallback<PointerUpEvent>(_ => EndDrag());
             // Pointer leave also fires when the pointer moves onto a child box, so the drag only
             // ends when the position is truly outside the screen's bounds.
-            Root.RegisterCallback<PointerLeaveEvent>(e => { if (dragging && !Root.worldBound.Contains(((PointerEventBase<PointerLeaveEvent>)e).position)) EndDrag(); });
+            Root.RegisterCallback<PointerLeaveEvent>(e => { if (dragging && !Root.worldBound.Contains(e.position)) EndDrag(); });
 
             var header = Ui.Row();
             header.style.alignItems = Align.Center;
@@ -570,7 +570,7 @@ namespace Vellevan
                 if (detailName.text != name) detailName.text = name;
                 var stays = new List<string>();
                 if (r.At > 0)
-                    stays.Add("Made at " + Article(defs.Block((int)r.At).Name));
+                    stays.Add("Made at " + Article(defs.Block(r.At).Name));
                 if (r.TakesMs > 0)
                     stays.Add("Takes " + Seconds(r.TakesMs));
                 if (r.Patterned)
