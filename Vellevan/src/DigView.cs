@@ -137,7 +137,7 @@ namespace Vellevan
             // Capped at 0.1 s, so a hitch or a return from the background moves chips at most one
             // tenth of a second's worth instead of launching them through walls.
             var dt = Mathf.Clamp(Time.unscaledDeltaTime, 0f, 0.1f);
-            var eye = game.player ? SceneOrigin.ToWorld((Vector3)game.player.transform.position) : Vector3.zero;
+            var eye = game.player ? SceneOrigin.ToWorld(game.player.transform.position) : Vector3.zero;
             var own = client.State;
 
             // Your own first, from your own state: it shows the instant you hold.
@@ -499,7 +499,7 @@ namespace Vellevan
             if (game == null || game.Client == null) return;
             var def = game.Client.Defs.Block(before);
             var at = new Vector3(cell.X + 0.5f, cell.Y + 0.5f, cell.Z + 0.5f);
-            var eye = game.player ? SceneOrigin.ToWorld((Vector3)game.player.transform.position) : at;
+            var eye = game.player ? SceneOrigin.ToWorld(game.player.transform.position) : at;
             // Removed before the distance test, so a far break still clears its entry and cannot
             // fire a second burst if the cell is refilled and emptied.
             dug.Remove(cell);

@@ -314,7 +314,7 @@ namespace Vellevan
                 // straight away.
                 if (t.Status != TaskStatus.RanToCompletion || line.GameId != asked) return;
                 Reply reply = t.Result;
-                if (reply.Ok) line.State = LevelState.Of((Dictionary<string, object>)reply.Body);
+                if (reply.Ok) line.State = LevelState.Of(reply.Body);
                 else if (reply.Reason == "no_such_level")
                 {
                     // The non-null assertion relies on line 282. An account change clears GameId,

@@ -1142,7 +1142,7 @@ namespace Vellevan
                     speed / dt, grounded, onGrip, puppet.ShownDraw, dt,
                     rival.Swimming, puppet.Windup, mounted, Astride(client, rival.Mount, rival.Seat),
                     rival.Flying, new Vector3(pos.X, pos.Y, pos.Z), rival.Item,
-                    (ulong)(PlayerLooks.Entry(client, id)?.Conditions ?? 0),
+                    PlayerLooks.Entry(client, id)?.Conditions ?? 0,
                     mounted ? yaw : float.NaN);
                 // After posing, so the seat's placement is laid over where Show put the root.
                 if (rival.Mount != 0) OnPosedSeat(puppet, rival.Mount, rival.Seat);
@@ -1206,7 +1206,7 @@ namespace Vellevan
                 motion.Swimming, own.Windup, kept.Ride.Riding,
                 Astride(client, kept.Ride.Mount, kept.Ride.Seat), motion.Flying,
                 new Vector3(Fix.ToFloat(motion.X), Fix.ToFloat(motion.Y), Fix.ToFloat(motion.Z)), active,
-                (ulong)(PlayerLooks.Entry(client, client.Id)?.Conditions ?? 0), ownY);
+                PlayerLooks.Entry(client, client.Id)?.Conditions ?? 0, ownY);
             if (kept.Ride.Riding) OnPosedSeat(own, kept.Ride.Mount, kept.Ride.Seat);
             Wear(own, kept.Worn, WornDrawn.Boxes(kept.Equipped));
             Scarf(own, TeamOf(client, client.Id));

@@ -75,13 +75,13 @@ namespace Vellevan
             {
                 Reply reply = await client.AskToolToken();
                 if (!reply.Ok) return;
-                string token = LobbyJson.Str((System.Collections.Generic.Dictionary<string, object>)reply.Body, "token");
-                string account = LobbyJson.Str((System.Collections.Generic.Dictionary<string, object>)reply.Body, "accountId");
+                string token = LobbyJson.Str(reply.Body, "token");
+                string account = LobbyJson.Str(reply.Body, "accountId");
                 // An answer for some other account than the one signed in now is dropped, so the
                 // file never holds a token under a mismatched account id.
                 if (string.IsNullOrEmpty(token) || account != client.AccountId) return;
-                Write(client.Url, account, LobbyJson.Str((System.Collections.Generic.Dictionary<string, object>)reply.Body, "nickname") ?? client.Nickname ?? "",
-                    token, LobbyJson.Long((System.Collections.Generic.Dictionary<string, object>)reply.Body, "expiresAt", 0));
+                Write(client.Url, account, LobbyJson.Str(reply.Body, "nickname") ?? client.Nickname ?? "",
+                    token, LobbyJson.Long(reply.Body, "expiresAt", 0));
             }
             catch (Exception error)
             {
