@@ -143,7 +143,7 @@ namespace Vellevan
                     if (Effects()
                         && view.Bow != null && (view.Bow.FliesWith >= 0 || view.Bow.Bursts >= 0))
                         effects.Landed(view.Id, pos,
-                            velocity: new Vector3((float)f.VX, (float)f.VY, (float)f.VZ).normalized,
+                            velocity: new Vector3(f.VX, f.VY, f.VZ).normalized,
                             burst: view.End == ArrowEnd.Freed ? -1 : view.Bow.Bursts);
                 }
                 // A hidden or ended arrow still gets its landing above, but is not placed or
@@ -153,7 +153,7 @@ namespace Vellevan
                 Shown++;
                 // A shot with an effect of its own carries it along.
                 if (view.Bow != null && view.Bow.FliesWith >= 0 && Effects())
-                    effects.Carry(view.Id, view.Bow.FliesWith, pos, new Vector3((float)f.VX, (float)f.VY, (float)f.VZ));
+                    effects.Carry(view.Id, view.Bow.FliesWith, pos, new Vector3(f.VX, f.VY, f.VZ));
                 if (d.Thrown)
                 {
                     // A thrown thing: where it is, spun end over end (client
@@ -176,7 +176,7 @@ namespace Vellevan
                 }
                 else
                 {
-                    var vel = new Vector3((float)f.VX, (float)f.VY, (float)f.VZ);
+                    var vel = new Vector3(f.VX, f.VY, f.VZ);
                     // Any non-zero arrow velocity has a non-zero square magnitude; preserve the previous rotation for zero velocity.
                     d.Model.SetPositionAndRotation(pos, vel.sqrMagnitude > 0f ? Quaternion.LookRotation(vel) : d.Model.rotation);
                 }

@@ -482,7 +482,7 @@ namespace Vellevan
 
             // 13 tiles each way (ceil(1500 / 128) + 1) make a 27 × 27 window, which Distance then
             // trims to Reach.
-            int mid = Mathf.CeilToInt(Reach / (float)Tile) + 1;
+            int mid = Mathf.CeilToInt(Reach / Tile) + 1;
             pendingNear = 0;
 
             // Only a few tiles in flight at once, nearest first, so the queue

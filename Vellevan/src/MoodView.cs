@@ -404,7 +404,7 @@ namespace Vellevan
 		{
 			underKind = 0;
 			underSee = -1f;
-			if (world != null && world.AnyLiquid && Vellevan.Core.Water.Below(world, (long)Vellevan.Core.Fix.From(at.x), (long)Vellevan.Core.Fix.From(at.y), (long)Vellevan.Core.Fix.From(at.z), out ushort kind))
+			if (world != null && world.AnyLiquid && Vellevan.Core.Water.Below(world, Vellevan.Core.Fix.From(at.x), Vellevan.Core.Fix.From(at.y), Vellevan.Core.Fix.From(at.z), out ushort kind))
 			{
 				underKind = kind;
 				Vellevan.Core.BlockDef def = world.Defs.Block(kind);

@@ -801,7 +801,7 @@ namespace Vellevan
                 // Sound sits half a block out from the screen's middle, on the side it faces.
                 decoder.Root.transform.position = SceneOrigin.OfBlocks((float)middleX + outX * 0.5f, (float)middleY, (float)middleZ + outZ * 0.5f);
                 decoder.Sound.minDistance = Mathf.Max(2f, Mathf.Max(heard.Width, heard.Height) / 2f);
-                decoder.Sound.maxDistance = (float)heard.Reach;
+                decoder.Sound.maxDistance = heard.Reach;
                 // Screen volume is out of ten, so a 10 gives the full sound setting.
                 decoder.Sound.volume = volume * heard.Volume / 10f;
             }

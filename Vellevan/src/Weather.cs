@@ -278,7 +278,7 @@ namespace Vellevan
             var boxes = world != null && world.ColumnMade(x >> 4, z >> 4) ? world.BoxesAt(x, y, z) : null;
             if (boxes == null) return 1f;
             int top = 0;
-            foreach (var b in boxes) top = Mathf.Max(top, (int)b.Y1);
+            foreach (var b in boxes) top = Mathf.Max(top, b.Y1);
             // Box heights are in sixteenths of a cell and capped at 16: a box up to 8 gives 0.5.
             return Mathf.Min(16, top) / 16f;
         }
@@ -444,7 +444,7 @@ namespace Vellevan
                 Vector3 at = camera + Random.insideUnitSphere * 12f;
                 // Spots inside something filled are skipped so motes do not show inside blocks;
                 // the debt is paid off anyway.
-                if (world == null || !world.FilledAt((long)Fix.From(at.x), (long)Fix.From(at.y), (long)Fix.From(at.z)))
+                if (world == null || !world.FilledAt(Fix.From(at.x), Fix.From(at.y), Fix.From(at.z)))
                     floating.Emit(new ParticleSystem.EmitParams
                     {
                         position = at,
