@@ -594,7 +594,7 @@ namespace Vellevan
                 Choices(distanceChoices.ToArray())));
             part.Add(Row("settings-shadows", "Shadows", "Simple or off is faster", 430f,
                 Choices(
-                    ("settings-shadows-off", "Off", (Func<bool>)(() => Settings.Shadows == Settings.ShadowLook.Off), (Action)(() => Settings.Shadows = Settings.ShadowLook.Off)),
+                    ("settings-shadows-off", "Off", () => Settings.Shadows == Settings.ShadowLook.Off, () => Settings.Shadows = Settings.ShadowLook.Off),
                     ("settings-shadows-simple", "Simple", () => Settings.Shadows == Settings.ShadowLook.Simple, () => Settings.Shadows = Settings.ShadowLook.Simple),
                     ("settings-shadows-best", "Best", () => Settings.Shadows == Settings.ShadowLook.Best, () => Settings.Shadows = Settings.ShadowLook.Best))));
             part.Add(Row("settings-glow", "Glow", "Soft light round the sun, lamps and fire", 430f,
@@ -603,7 +603,7 @@ namespace Vellevan
                 SwitchRowControl("settings-shafts", () => Settings.LightShafts, v => Settings.LightShafts = v)));
             part.Add(Row("settings-moving-lights", "Lights that move", "Flashlights, lanterns and headlights drawn at once", 430f,
                 Choices(
-                    ("settings-moving-lights-few", "Few", (Func<bool>)(() => Settings.MovingLights == Settings.LightsLook.Few), (Action)(() => Settings.MovingLights = Settings.LightsLook.Few)),
+                    ("settings-moving-lights-few", "Few", () => Settings.MovingLights == Settings.LightsLook.Few, () => Settings.MovingLights = Settings.LightsLook.Few),
                     ("settings-moving-lights-some", "Some", () => Settings.MovingLights == Settings.LightsLook.Some, () => Settings.MovingLights = Settings.LightsLook.Some),
                     ("settings-moving-lights-many", "Many", () => Settings.MovingLights == Settings.LightsLook.Many, () => Settings.MovingLights = Settings.LightsLook.Many))));
             part.Add(Row("settings-cloud-shadows", "Shadows of clouds", "Clouds darken the ground as they pass", 430f,
@@ -617,7 +617,7 @@ namespace Vellevan
                     () => Settings.SurfaceDetail, v => Settings.SurfaceDetail = v)));
             part.Add(Row("settings-detail", "Effects", "Fire, smoke and sparks. Fewer pieces is faster.", 430f,
                 Choices(
-                    ("settings-detail-low", "Low", (Func<bool>)(() => Settings.EffectsDetail == Settings.EffectDetail.Low), (Action)(() => Settings.EffectsDetail = Settings.EffectDetail.Low)),
+                    ("settings-detail-low", "Low", () => Settings.EffectsDetail == Settings.EffectDetail.Low, () => Settings.EffectsDetail = Settings.EffectDetail.Low),
                     ("settings-detail-medium", "Medium", () => Settings.EffectsDetail == Settings.EffectDetail.Medium, () => Settings.EffectsDetail = Settings.EffectDetail.Medium),
                     ("settings-detail-high", "High", () => Settings.EffectsDetail == Settings.EffectDetail.High, () => Settings.EffectsDetail = Settings.EffectDetail.High))));
             part.Add(Row("settings-vsync", "Match the screen's speed", "Smooth, with no torn pictures", 430f,
