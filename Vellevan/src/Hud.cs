@@ -1303,10 +1303,9 @@ namespace Vellevan
                     var ny = (y + 0.5f) / 64 * 2 - 1;
                     // r is the distance from the centre, scaled so a corner (√2) reads about 1.13.
                     var r = Mathf.Sqrt(nx * nx + ny * ny) / 1.25f;
-                    // The alpha ramps between r = 0.45 and r = 1.1, the values of FlashSeconds and
-                    // BlowSeconds. The middle stays nearly clear (alpha 0.03) and the edges reach
-                    // 0.85.
-                    var edge = Mathf.InverseLerp(FlashSeconds, BlowSeconds, r);
+                    // The alpha ramps between r = 0.45 and r = 1.1. The middle stays nearly clear
+                    // (alpha 0.03) and the edges reach 0.85.
+                    var edge = Mathf.InverseLerp(0.45f, 1.1f, r);
                     var alpha = Mathf.Lerp(0.03f, 0.85f, Mathf.SmoothStep(0, 1, edge));
                     pixels[y * 64 + x] = new Color32(255, 255, 255, (byte)(255 * alpha));
                 }
