@@ -1293,8 +1293,7 @@ namespace Vellevan
         static Texture2D Vignette()
         {
             if (vignette) return vignette;
-            var tex = new Texture2D(64, 64, TextureFormat.RGBA32, false) { name = "Hurt vignette", wrapMode = TextureWrapMode.Clamp };
-            vignette = tex;
+            vignette = new Texture2D(64, 64, TextureFormat.RGBA32, false) { name = "Hurt vignette", wrapMode = TextureWrapMode.Clamp };
             var pixels = new Color32[64 * 64];
             for (var y = 0; y < 64; y++)
                 for (var x = 0; x < 64; x++)
