@@ -14,8 +14,7 @@ namespace Vellevan
     public sealed class LevelArt : IDisposable
     {
         /// <summary>
-        /// Together these set the range of the stack's side. LeastSize also serves as the number of
-        /// halvings in Holding and as the unit in MeanBand.
+        /// Together these set the range of the stack's side.
         /// </summary>
         public const int LeastSize = 16;
         public const int MostSize = 512;
@@ -523,10 +522,9 @@ namespace Vellevan
         static Color32[] Holding(Color32[] level, float covered)
         {
             float weak = 0.25f, strong = 8f;
-            // The loop runs 16 halvings of the range 0.25 to 8, and the count happens to equal
-            // LeastSize. The upper bound is the one used, so the level covers at least the full
-            // picture's share where the range allows it.
-            for (int i = 0; i < LeastSize; i++)
+            // The loop runs 16 halvings of the range 0.25 to 8. The upper bound is the one used, so
+            // the level covers at least the full picture's share where the range allows it.
+            for (int i = 0; i < 16; i++)
             {
                 float mid = (weak + strong) / 2;
                 if (Covered(level, mid) < covered) weak = mid; else strong = mid;
@@ -706,7 +704,7 @@ namespace Vellevan
                 int small = 0, huge = Blocks.width;
                 // This takes the first level whose side is 64 or less. For example, 512 gives
                 // level 3 at side 64, and a 16 stack stays at level 0.
-                while (huge > LeastSize * 4 && small < Blocks.mipmapCount - 1) { huge /= 2; small++; }
+                while (huge > 64 && small < Blocks.mipmapCount - 1) { huge /= 2; small++; }
                 try
                 {
                     var level = Blocks.GetPixels32(layer, small);
