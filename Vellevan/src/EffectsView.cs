@@ -149,7 +149,7 @@ namespace Vellevan
 
         private void Awake()
         {
-            dot = MadeSounds.Dot(EffectsView.MostScripted);
+            dot = MadeSounds.Dot(32);
             Dig = gameObject.AddComponent<DigView>();
             Dig.effects = this;
         }
