@@ -22,7 +22,7 @@ namespace Vellevan
 
         /// <summary>Labels are kept in 32 m patches (one shift by <see cref="PatchShift"/>), so a frame only looks
         /// at the patches around the eye.</summary>
-        private const int Patch = 32, PatchShift = 5;
+        private const int PatchShift = 5;
 
         /// <summary>How far in from the screen's sides, top and bottom a marker is pinned when its point is off screen.</summary>
         public const float EdgeSide = 56f, EdgeTop = 128f, EdgeBottom = 178f;
@@ -341,7 +341,7 @@ namespace Vellevan
         /// negative z does not sign-extend over x. For example, (1, -1) gives 0x1_FFFFFFFF, and
         /// that is distinct from (0, -1).
         /// </summary>
-        private static long PatchKey(int px, int pz) => ((long)px << Patch) | (uint)pz;
+        private static long PatchKey(int px, int pz) => ((long)px << 32) | (uint)pz;
 
         private void NewLabel()
         {
