@@ -7,12 +7,12 @@ using System.Threading.Tasks;
 namespace Vellevan
 {
     /// <summary>
-    /// A level being tried out: a bhost `--dev` serving it, on the port it names
+    /// A level being tried out: a VellevanServer `--dev` serving it, on the port it names
     /// in its READY line.
     /// </summary>
     public sealed class DevServer : System.IDisposable
     {
-        /// <summary>How long to wait for bhost to start serving.</summary>
+        /// <summary>How long to wait for VellevanServer to start serving.</summary>
         private const double Patience = 20;
 
         /// <summary>How long to wait for it to stop when asked.</summary>
