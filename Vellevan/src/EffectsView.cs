@@ -1360,7 +1360,7 @@ namespace Vellevan
                 return still;
             }
 
-            // One without picture pieces keeps the old way of showing: the garnet proof has none.
+            // One without picture pieces keeps the old way of showing.
             GameObject child = new("Effect " + def.Name);
             child.transform.SetParent(parent, false);
             ParticleSystem ps2 = child.AddComponent<ParticleSystem>();
