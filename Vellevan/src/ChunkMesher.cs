@@ -397,7 +397,7 @@ namespace Vellevan
                     // Solid faces that touch leaves are darkened by InsideShade so they read as
                     // covered.
                     bool roundFace = leafWorld && !leaf && world.Leaves(cx, cy, cz);
-                    var tint2 = roundFace
+                    var faceTint = roundFace
                         ? new Color(tint.r * InsideShade, tint.g * InsideShade, tint.b * InsideShade, tint.a)
                         : tint;
                     for (int k = 0; k < 4; k++)
@@ -423,8 +423,8 @@ namespace Vellevan
                         int blockers = ai && bi ? 0 : 3 - ((ai ? 1 : 0) + (bi ? 1 : 0) + (ci ? 1 : 0));
                         shade[k] = 0.45f + 0.55f * (blockers / 3f);
                         (into != null ? into.Colors : colors).Add(varied
-                            ? Coloured(tint2, own, position, shade[k])
-                            : new Color(tint2.r, tint2.g, tint2.b, shade[k]));
+                            ? Coloured(faceTint, own, position, shade[k])
+                            : new Color(faceTint.r, faceTint.g, faceTint.b, shade[k]));
                         Vector2 lamp;
                         if (def.Glow) lamp = OwnGlow;
                         else if (!lit) lamp = Vector2.zero;
@@ -1059,8 +1059,8 @@ namespace Vellevan
                 }
                 tintMade[column] = making;
             }
-            var column2 = tintColumns[column * MostLandTints + i];
-            return new Color(column2.r, column2.g, column2.b, tint.a);
+            var land = tintColumns[column * MostLandTints + i];
+            return new Color(land.r, land.g, land.b, tint.a);
         }
 
         /// <summary>

@@ -283,7 +283,7 @@ namespace Vellevan
             for (int i = 0; i < side * side; i++)
             {
                 // A copy of the loop index for the callbacks below.
-                int box2 = i;
+                int index = i;
                 var slot = InventoryScreen.SlotBox($"craft-box-{i}");
                 slot.RemoveFromClassList("inventory-slot");
                 slot.AddToClassList("craft-box");
@@ -310,13 +310,13 @@ namespace Vellevan
 
                 slot.RegisterCallback<PointerEnterEvent>(e =>
                 {
-                    HoveredBox = box2;
+                    HoveredBox = index;
                     // Held and dragged: each box passed over is one more down.
                     if (dragging)
-                        dragMask |= 1u << box2;
-                    hud.Inventory.Pointer.Entered(SlotPointer.Where.Grid, box2, SlotPointer.Buttons(e));
+                        dragMask |= 1u << index;
+                    hud.Inventory.Pointer.Entered(SlotPointer.Where.Grid, index, SlotPointer.Buttons(e));
                 });
-                slot.RegisterCallback<PointerLeaveEvent>(_ => { if (HoveredBox == box2) HoveredBox = -1; });
+                slot.RegisterCallback<PointerLeaveEvent>(_ => { if (HoveredBox == index) HoveredBox = -1; });
                 slot.RegisterCallback<PointerDownEvent>(e =>
                 {
                     e.StopPropagation();
@@ -328,10 +328,10 @@ namespace Vellevan
                         // A right click with something in hand starts a drag that puts one down in each
                         // box passed over.
                         dragging = true;
-                        dragMask = 1u << box2;
+                        dragMask = 1u << index;
                     }
                     else
-                        hud.Inventory.Pointer.Pressed(SlotPointer.Where.Grid, box2, e.button, e.shiftKey);
+                        hud.Inventory.Pointer.Pressed(SlotPointer.Where.Grid, index, e.button, e.shiftKey);
                 });
                 // Letting go over a box ends the drag here, before the screen's own pointer up
                 // handler sees it.

@@ -1363,23 +1363,23 @@ namespace Vellevan
             // One without picture pieces keeps the old way of showing.
             GameObject child = new("Effect " + def.Name);
             child.transform.SetParent(parent, false);
-            ParticleSystem ps2 = child.AddComponent<ParticleSystem>();
+            ParticleSystem system = child.AddComponent<ParticleSystem>();
             ParticleSystemRenderer pr = child.GetComponent<ParticleSystemRenderer>();
             pr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             pr.receiveShadows = false;
             child.transform.position = at;
-            Shape(ps2, kind, def, lasting);
+            Shape(system, kind, def, lasting);
             if (def.Throw > 0f)
                 child.transform.rotation = Quaternion.LookRotation(way,
                     Mathf.Abs(way.y) > 0.99f
                         ? Vector3.forward
                         : Vector3.up);
-            ps2.Play();
+            system.Play();
             // Preview bursts are emitted up front, then paused with the rest.
             if (!lasting || def.Rate <= 0f)
-                ps2.Emit(Mathf.Max(1, def.Burst));
-            ps2.Pause(true);
-            still.Legacy = ps2;
+                system.Emit(Mathf.Max(1, def.Burst));
+            system.Pause(true);
+            still.Legacy = system;
             return still;
         }
 
@@ -1407,7 +1407,7 @@ namespace Vellevan
             if (client == null || !particles || kind < 0 || kind >= client.Defs.Effects.Count) return 0;
             Follow(client);
             int running = 0;
-            foreach (EffectsView.Scripted entry in scripted.Values) if (!entry.Stopping) running++;
+            foreach (EffectsView.Scripted other in scripted.Values) if (!other.Stopping) running++;
             // Only running effects count toward MostScripted. Ending ones don't block new ones.
             if (running >= EffectsView.MostScripted) return 0;
             EffectDef def = client.Defs.Effects[kind];
@@ -1417,22 +1417,22 @@ namespace Vellevan
             EffectsView.Alive made = Make(EffectsView.Fired, kind, at, def, held);
             Aim(made, def, way);
             float now = Time.unscaledTime;
-            EffectsView.Scripted entry2 = new() { Shown = made, Lasting = lasting };
+            EffectsView.Scripted entry = new() { Shown = made, Lasting = lasting };
             if (!held)
             {
                 if (made.Layered == null) made.System.Emit(Mathf.Max(1, def.Burst));
-                entry2.Until = now;
-                entry2.Stopping = true;
-                entry2.Gone = now + (made.Layered != null
+                entry.Until = now;
+                entry.Stopping = true;
+                entry.Gone = now + (made.Layered != null
                     ? EffectsView.MostLayeredSeconds
                     : def.Life * 1.3f);
             }
             else if (!lasting)
-                entry2.Until = now + seconds;
+                entry.Until = now + seconds;
 
             // Ids start at 1. 0 is returned for refused requests.
             int id = nextScripted++;
-            scripted[id] = entry2;
+            scripted[id] = entry;
             ScriptedMade++;
             return id;
         }

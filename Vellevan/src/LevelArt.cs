@@ -224,12 +224,12 @@ namespace Vellevan
                     float covered = holds ? Covered(level, 1f) : 0f;
                     // Each level's side is half the one before. For size 64, levels 1 to 6 have
                     // sides 32, 16, 8, 4, 2 and 1.
-                    for (int at2 = 1, side2 = size / 2; at2 < art.Blocks.mipmapCount; at2++, side2 = Mathf.Max(1, side2 / 2))
+                    for (int mip = 1, side = size / 2; mip < art.Blocks.mipmapCount; mip++, side = Mathf.Max(1, side / 2))
                     {
                         // Each level is made from the previous smaller one, not from the full
                         // picture, so the source side is always twice the target side.
-                        was = Smaller(was, side2 * 2, side2, gaps);
-                        art.Blocks.SetPixels32(holds ? Holding(was, covered) : was, at, at2);
+                        was = Smaller(was, side * 2, side, gaps);
+                        art.Blocks.SetPixels32(holds ? Holding(was, covered) : was, at, mip);
                     }
                 }
                 // Only the top level was given to the engine's chain. Updating mipmaps here would
