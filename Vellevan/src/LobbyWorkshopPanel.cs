@@ -320,7 +320,7 @@ public sealed class LobbyWorkshopPanel
             if (ready)
             {
                 Label tell = Ui.Text("Tell your agent what it says here. The level was not opened.",
-                    OpeningWordsSeconds, Ui.Soft);
+                    20f, Ui.Soft);
                 tell.style.whiteSpace = WhiteSpace.Normal;
                 tell.style.marginTop = 6f;
                 notice.Add(tell);
@@ -531,7 +531,7 @@ public sealed class LobbyWorkshopPanel
                 openingWords = null;
                 missingApp = null;
                 Draw();
-            }, Settings.Agent == name ? Ui.Kind.Main : Ui.Kind.Quiet, OpeningWordsSeconds);
+            }, Settings.Agent == name ? Ui.Kind.Main : Ui.Kind.Quiet, 20f);
             choice.style.marginRight = 8f;
             agentLine.Add(choice);
         }
@@ -549,7 +549,7 @@ public sealed class LobbyWorkshopPanel
         })
         {
             string from = name;
-            Button pick = B("games-new-" + name, words, () => NewLevel(from), Ui.Kind.Plain, OpeningWordsSeconds);
+            Button pick = B("games-new-" + name, words, () => NewLevel(from), Ui.Kind.Plain, 20f);
             pick.style.marginLeft = 8f;
             starters.Add(pick);
         }
@@ -600,7 +600,7 @@ public sealed class LobbyWorkshopPanel
         line.Add(words);
         line.Add(Ui.Grow());
         Button get = B("games-get-app", "Get " + AgentApps.AppName(agent),
-            () => AgentApps.OpenPlace(AgentApps.DownloadPage(agent)), Ui.Kind.Plain, OpeningWordsSeconds);
+            () => AgentApps.OpenPlace(AgentApps.DownloadPage(agent)), Ui.Kind.Plain, 20f);
         get.style.flexShrink = 0;
         get.style.marginLeft = 12f;
         line.Add(get);
@@ -624,7 +624,7 @@ public sealed class LobbyWorkshopPanel
         // for example while uploading.
         bool fine = line?.State is { Stands: true } && line.Upload == null && line.Problem == null;
         bool held = line != null && line.Upload == null && (line.Problem != null || line.State is { Fails: true });
-        Label left = Ui.Text(status, OpeningWordsSeconds, fine ? Ui.Green : held ? Ui.Gold : Ui.Soft, fine || held, "level-servers-" + level.Id);
+        Label left = Ui.Text(status, 20f, fine ? Ui.Green : held ? Ui.Gold : Ui.Soft, fine || held, "level-servers-" + level.Id);
         left.style.marginTop = 4f;
         left.style.whiteSpace = WhiteSpace.Normal;
         words.Add(left);
