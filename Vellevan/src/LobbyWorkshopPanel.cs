@@ -485,10 +485,10 @@ public sealed class LobbyWorkshopPanel
             return row;
         }
 
-        Button ask2 = B("agent-" + level.Id, "Open agent", () => OpenAgent(level.Id), Ui.Kind.Plain, 22f);
-        ask2.style.marginRight = 10f;
-        ask2.style.flexShrink = 0;
-        row.Add(ask2);
+        Button agent = B("agent-" + level.Id, "Open agent", () => OpenAgent(level.Id), Ui.Kind.Plain, 22f);
+        agent.style.marginRight = 10f;
+        agent.style.flexShrink = 0;
+        row.Add(agent);
         Button play = B((stays ? "continue-" : "play-") + level.Id, stays ? "Continue" : "Play here",
             () => game.PlayLevel(level.Id, false, false), first ? Ui.Kind.Main : Ui.Kind.Plain, 22f);
         play.style.flexShrink = 0;
@@ -637,9 +637,9 @@ public sealed class LobbyWorkshopPanel
             notice.style.backgroundColor = new Color(1f, 0.78f, 0.18f, fine ? 0.06f : 0.12f);
             Ui.Round(notice, 10f);
             Ui.Pad(notice, 8f, 12f);
-            Label words2 = Ui.Text(reasons, 18f, fine ? Ui.Soft : Ui.Gold, false, "level-reasons-" + level.Id);
-            words2.style.whiteSpace = WhiteSpace.Normal;
-            notice.Add(words2);
+            Label reasonWords = Ui.Text(reasons, 18f, fine ? Ui.Soft : Ui.Gold, false, "level-reasons-" + level.Id);
+            reasonWords.style.whiteSpace = WhiteSpace.Normal;
+            notice.Add(reasonWords);
             if (!fine)
             {
                 Label tell = Ui.Text("Tell your agent what it says here.", 16f, Ui.Soft);

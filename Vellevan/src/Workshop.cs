@@ -897,8 +897,8 @@ namespace Vellevan
                 // .current tells the agent which level is being worked on.
                 if (levelId != null && IsLevelId(levelId)) File.WriteAllText(Path.Combine(LevelsDir, ".current"), levelId + "\n");
             }
-            catch (IOException problem2) { problem = "The agent could not be opened: " + problem2.Message; return AgentApps.Result.Failed; }
-            catch (UnauthorizedAccessException problem2) { problem = "The agent could not be opened: " + problem2.Message; return AgentApps.Result.Failed; }
+            catch (IOException e) { problem = "The agent could not be opened: " + e.Message; return AgentApps.Result.Failed; }
+            catch (UnauthorizedAccessException e) { problem = "The agent could not be opened: " + e.Message; return AgentApps.Result.Failed; }
             return AgentApps.Open(agent, Home, out problem);
         }
 
