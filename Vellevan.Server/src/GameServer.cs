@@ -262,9 +262,8 @@ public sealed class GameServer : INetEventListener
             return false;
         }
 
-        // 84 is the protocol version and 76 the content level. The same numbers are checked in
-        // OnConnectionRequest and sent in the heartbeat.
-        log.Info($"server '{cfg.Name}' on UDP {Port}, protocol {84}, content {76}, " +
+        // The same numbers are checked in OnConnectionRequest and sent in the heartbeat.
+        log.Info($"server '{cfg.Name}' on UDP {Port}, protocol {Build.Protocol}, content {Build.ContentLevel}, " +
                  $"{cfg.TickRate} ticks/s, at most {cfg.MaxPlayers} players");
 
         // Levels come first, because StartLobby reads Folders and Packages when it builds the
@@ -372,9 +371,9 @@ public sealed class GameServer : INetEventListener
         NetDataReader data = request.Data;
         if (!Codec.ReadConnect(new BitReader(data.RawData, data.Position, data.AvailableBytes),
                 out int version, out int content, out string name, out string ticket, out string roomId)
-            || version != 84)
+            || version != Build.Protocol)
         {
-            Refuse(request, $"different game version (server {84}, you {version}): update the game");
+            Refuse(request, $"different game version (server {Build.Protocol}, you {version}): update the game");
             return;
         }
         // A ticket takes precedence over any room id the client also sent.
@@ -875,7 +874,7 @@ public sealed class GameServer : INetEventListener
         heartbeatStart = sb.ToString();
 
         sb.Clear().Append(",\"version\":");
-        Json.Quote(sb, 84.ToString(CultureInfo.InvariantCulture));
+        Json.Quote(sb, Build.Protocol.ToString(CultureInfo.InvariantCulture));
         sb.Append(",\"region\":");
         Json.Quote(sb, cfg.Region);
         bool testing = cfg.TestsFor.Length != 0;
@@ -885,7 +884,7 @@ public sealed class GameServer : INetEventListener
             sb.Append(",\"packages\":true");
         sb.Append(",\"folders\":").Append(Folders ? "true" : "false")
           .Append(",\"worlds\":").Append(Worlds ? "true" : "false")
-          .Append(",\"contentLevel\":").Append(Json.Number(76));
+          .Append(",\"contentLevel\":").Append(Json.Number(Build.ContentLevel));
         if (testing)
             sb.Append(",\"testsFor\":").Append(TestsForJson());
         heartbeatEnd = sb.Append('}').ToString();
