@@ -282,8 +282,8 @@ namespace Vellevan.Scripting
                 if (key == null || Array.IndexOf(AimedOptions, key) < 0)
                     throw new ScriptFail("effect: " + (key ?? Fields.Show(opt.Key)) + " is not something an aimed effect has" + (key == null ? "" : Words.Suggest(key, AimedOptions)) + "; it has " + Words.List(AimedOptions) + ", like " + ("effect(\"breath\", a, { toward = p, seconds = 1.5 })"), 0);
                 if (key == "toward") { aim = Toward(opt.Value, "effect", "effect(\"breath\", a, { toward = p, seconds = 1.5 })", from); pointed = true; }
-                else if (opt.Value.Type != LuaValueType.Number || opt.Value.Read<double>() < LeastAnimalSize || opt.Value.Read<double>() > LongestFuse)
-                    throw new ScriptFail("effect: seconds is how long the aimed effect lasts, " + Fields.Show(LeastAnimalSize) + " to " + Fields.Show(LongestFuse) + " (" + Fields.Show(1.0) + " when not said), not " + Fields.Show(opt.Value) + "; like " + ("effect(\"breath\", a, { toward = p, seconds = 1.5 })"), 0);
+                else if (opt.Value.Type != LuaValueType.Number || opt.Value.Read<double>() < LeastAnimalSize || opt.Value.Read<double>() > 10)
+                    throw new ScriptFail("effect: seconds is how long the aimed effect lasts, " + Fields.Show(LeastAnimalSize) + " to " + Fields.Show(10.0) + " (" + Fields.Show(1.0) + " when not said), not " + Fields.Show(opt.Value) + "; like " + ("effect(\"breath\", a, { toward = p, seconds = 1.5 })"), 0);
                 else seconds = opt.Value.Read<double>();
             }
             if (!pointed) throw new ScriptFail("effect(name, from, { ... }) needs toward: whom or where it is aimed at, a player, an animal, a place, or \"ahead\" (the way from faces), like effect(\"breath\", a, { toward = p, seconds = 1.5 })", 0);

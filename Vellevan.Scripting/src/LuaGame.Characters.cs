@@ -108,7 +108,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
 			if (c.Has("walk")) def.Walk = c.Number("walk", 4.317, 0.5, ThrowSpeed);
 			if (c.Has("run")) def.Run = c.Number("run", 5.612, 0.5, ThrowSpeed);
 			if (c.Has("sneak")) def.Sneak = c.Number("sneak", 1.295, 0.5, ThrowSpeed);
-			if (c.Has("jump")) def.Jump = c.Number("jump", 1.252, 0, LongestFuse);
+			if (c.Has("jump")) def.Jump = c.Number("jump", 1.252, 0, 10);
 			// Run must be at least walk only when both are given. A lone run is checked against
 			// its own bounds only.
 			if (def.Run.HasValue && def.Walk.HasValue && def.Run.Value < def.Walk.Value) throw c.Fail($"{at}.run is how fast it runs, at least as fast as it walks ({Fields.Show(def.Walk.Value)}), not {Fields.Show(def.Run.Value)}", "run");

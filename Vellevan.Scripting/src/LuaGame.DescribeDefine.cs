@@ -180,7 +180,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                 FuseMs = b.Explode != null ? (int)Math.Round(b.Fuse * 1000) : 0,
                 Explode = ToBlast(b.Explode),
                 Slide = (int)Math.Round(b.Slide * MostAnimalSize), Bounce = (int)Math.Round(b.Bounce * MostAnimalSize),
-                Launch = (int)Math.Round(b.Launch * LongestFuse),
+                Launch = (int)Math.Round(b.Launch * 10),   // in tenths
                 SpeedOn = (int)Math.Round(b.Speed * MostAnimalSize), JumpOn = (int)Math.Round(b.Jump * MostAnimalSize),
                 Hurts = b.Hurts, Kills = b.Kills
             });

@@ -240,7 +240,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         if (kind is "sword" or "bow") ReadTiming(i, item, where, kind == "bow");
         if (kind == "bow" && i.Has("cooldown"))
         {
-            item.ShotCooldown = i.Number("cooldown", 0, 0.05, LongestFuse);
+            item.ShotCooldown = i.Number("cooldown", 0, 0.05, Weapons.MostCooldown);
             item.SaysWeapon = true;
         }
         // When there is no grip field, the item keeps a null Grip and later takes its kind's kit
@@ -381,10 +381,10 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         var t = new Fields(this, v.Read<LuaTable>(), "rules.fist", f.Call, f.CallLine,
             f.PathTo("fist"), "The fist", FistFields, false);
         // Defaults come before the limits: damage 1 (0 to MostAnimalSize), knockback 1 (0 to 40),
-        // reach 3 (1 to 8), cooldown 0.25 (0.05 to LongestFuse).
+        // reach 3 (1 to 8), cooldown 0.25 (0.05 to 10).
         var fist = new ItemDecl { Name = "fist", Kind = "sword",
             Damage = t.Number("damage", 1, 0, MostAnimalSize), Knockback = t.Number("knockback", 1, 0, 40),
-            Reach = t.Number("reach", 3, 1, 8), Cooldown = t.Number("cooldown", 0.25, 0.05, LongestFuse) };
+            Reach = t.Number("reach", 3, 1, 8), Cooldown = t.Number("cooldown", 0.25, 0.05, Weapons.MostCooldown) };
         ReadTiming(t, fist, "rules.fist", false);
         if (t.Has("grip")) fist.Grip = ReadGripUse(t, "rules.fist");
         fist.SaysWeapon = true;

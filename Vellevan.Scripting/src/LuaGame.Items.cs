@@ -87,14 +87,14 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                     it.Damage = ItemDamage(fs, "items." + name, it, 1);
                     it.Knockback = fs.Number("knockback", 1, 0, 5);
                     it.Reach = fs.Number("reach", 3, 1, 8);
-                    it.Cooldown = fs.Number("cooldown", LeastAnimalSize, .05, LongestFuse);
+                    it.Cooldown = fs.Number("cooldown", LeastAnimalSize, .05, Weapons.MostCooldown);
                     break;
                 case "bow":
                 {
                     it.Damage = ItemDamage(fs, "items." + name, it, 1);
-                    it.Draw = fs.Number("draw", 1, LeastAnimalSize, LongestFuse);
+                    it.Draw = fs.Number("draw", 1, LeastAnimalSize, 10);
                     it.Speed = fs.Number("speed", 30 * 2.0, 1, MostAnimalSize);
-                    it.Gravity = fs.Number("gravity", 1, 0, LongestFuse);
+                    it.Gravity = fs.Number("gravity", 1, 0, 10);
                     it.Knockback = fs.Number("knockback", 1, 0, 5);
                     var arrows = fs["arrows"];
                     // A string names the item this bow shoots. Anything else is read as how many
@@ -139,7 +139,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                     break;
                 case "throw":
                     it.Speed = fs.Number("speed", ThrowSpeed, 1, MostAnimalSize);
-                    it.Gravity = fs.Number("gravity", ThrowGravity, 0, LongestFuse);
+                    it.Gravity = fs.Number("gravity", ThrowGravity, 0, 10);
                     it.Count = fs.Whole("count", 1, 1, 999);
                     it.Cooldown = fs.Number("cooldown", .2, LeastAnimalSize, 60);
                     it.Damage = fs.Number("damage", 0, 0, MostAnimalSize);
@@ -176,7 +176,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
             }
             // For a tool, "speed" is dig speed. It is read after the switch because ReadToolItem
             // and the "tool" case share the entry.
-            if (kind == "tool") it.DigSpeed = fs.Number("speed", 1, LeastAnimalSize, LongestFuse);
+            if (kind == "tool") it.DigSpeed = fs.Number("speed", 1, LeastAnimalSize, 10);
             // when its holder is out: what the item says, or nothing (the level's rule keeps meaning)
             it.OnOut = fs.Text("on_out");
             // on_out may be left out, so that the level's rule applies. When it is given, it must
@@ -388,7 +388,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         if (f.Has("walk")) r.Walk = f.Number("walk", 4.317, 0.5, ThrowSpeed);
         if (f.Has("run")) r.Run = f.Number("run", 5.612, 0.5, ThrowSpeed);
         if (f.Has("sneak")) r.Sneak = f.Number("sneak", 1.295, 0.5, ThrowSpeed);
-        if (f.Has("jump")) r.Jump = f.Number("jump", 1.252, 0, LongestFuse);
+        if (f.Has("jump")) r.Jump = f.Number("jump", 1.252, 0, 10);
         // characters: how a player comes to have a character
         if (f.Has("characters"))
         {

@@ -280,7 +280,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         d.Spread = (float)opts.Number("spread", d.Spread, 0, SleepAfter);
         d.Speed = (float)opts.Number("speed", d.Speed, 0, 40);
         d.Gravity = (float)opts.Number("gravity", d.Gravity, -20, SleepAfter);
-        d.Drag = (float)opts.Number("drag", d.Drag, 0, LongestFuse);
+        d.Drag = (float)opts.Number("drag", d.Drag, 0, EffectLayer.MostDrag);
         d.Turbulence = (float)opts.Number("turbulence", d.Turbulence, 0, 4);
         d.Area = (float)opts.Number("area", d.Area, 0, 8);
         d.Spin = (float)opts.Number("spin", d.Spin, 0, 1440);

@@ -411,7 +411,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         else if (!Pictures.IsName(d.Picture)) throw f.Fail($"effects.{name}.picture: \"{d.Picture}\" cannot be a picture's name: " +
           $"small letters, digits and _, starting with a letter", "picture");
       }
-      d.Rate = (float)f.Number("rate", LongestFuse, 0, 200);
+      d.Rate = (float)f.Number("rate", 10, 0, 200);
       d.Burst = f.Whole("burst", 12, 0, 200);
       // A rate and a burst of 0 together would never show anything, so one of them must be above
       // 0.

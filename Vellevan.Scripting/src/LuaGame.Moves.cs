@@ -283,7 +283,7 @@ namespace Vellevan.Scripting
             made.Reach = (float)f.Number("reach", 8, 1, FurthestFollow);
             made.Brightness = (float)f.Number("brightness", 1, 0.1f, 3);
             made.Flicker = (float)f.Number("flicker", 0, 0, 1);
-            if (f.Has("blink")) made.Blink = (float)f.Number("blink", 0.5, 0.05f, LongestFuse);
+            if (f.Has("blink")) made.Blink = (float)f.Number("blink", 0.5, 0.05f, MovingLight.MostBlink);
             if (f.Has("colour"))
             {
                 // One colour or a list it steps through (blink sets how long each

@@ -131,9 +131,9 @@ public sealed partial class LuaGame : Vellevan.Api.Mod, Vellevan.Api.ISiteMaker,
             if (ctx.HasArgument(1) && ctx.GetArgument(1).Type != LuaValueType.Nil) {
                 LuaValue v = ctx.GetArgument(1);
                 if (v.Type != LuaValueType.Number || v.Read<double>() < 0 ||
-                    v.Read<double>() > LuaGame.LongestFuse) {
+                    v.Read<double>() > RulesSounds.MostSeconds) {
                     throw new ScriptFail("h:stop(seconds) fades it out over 0 to " +
-                        LuaGame.LongestFuse + " seconds, like h:stop(0.2); not " + Fields.Show(v), 0);
+                        RulesSounds.MostSeconds + " seconds, like h:stop(0.2); not " + Fields.Show(v), 0);
                 }
                 fade = v.Read<double>();
             }
@@ -165,8 +165,8 @@ public sealed partial class LuaGame : Vellevan.Api.Mod, Vellevan.Api.ISiteMaker,
             if (ctx.HasArgument(2) && ctx.GetArgument(2).Type != LuaValueType.Nil) {
                 LuaValue v = ctx.GetArgument(2);
                 if (v.Type != LuaValueType.Number || v.Read<double>() < 0 ||
-                    v.Read<double>() > LuaGame.LongestFuse) {
-                    throw new ScriptFail("h:set({ ... }, seconds): over 0 to " + LuaGame.LongestFuse +
+                    v.Read<double>() > RulesSounds.MostSeconds) {
+                    throw new ScriptFail("h:set({ ... }, seconds): over 0 to " + RulesSounds.MostSeconds +
                         " seconds; not " + Fields.Show(v), 0);
                 }
                 seconds = v.Read<double>();

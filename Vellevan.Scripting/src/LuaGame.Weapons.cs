@@ -479,7 +479,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                 case "damage": def.Damage = Num(v, key, 0, 100, "the health a blow takes"); break;
                 case "knockback": def.Knockback = Num(v, key, 0, 40, "how hard a blow shoves, times Minecraft's"); break;
                 case "reach": def.Reach = Fix.From(Num(v, key, 1, 8, "how far it reaches, in blocks")); break;
-                case "cooldown": def.CooldownMs = (int)System.Math.Round(Num(v, key, 0.05, LongestFuse, "the least seconds between two blows") * 1000); break;
+                case "cooldown": def.CooldownMs = (int)System.Math.Round(Num(v, key, 0.05, Weapons.MostCooldown, "the least seconds between two blows") * 1000); break;
                 case "charge": def.ChargeMs = (int)System.Math.Round(Num(v, key, 0, 5, "the seconds to full strength after a blow") * 1000); break;
                 case "combo_gap": def.ComboGapMs = (int)System.Math.Round(Num(v, key, 0.05, 5, "the seconds within which a blow goes on with the row") * 1000); break;
                 // Giving a draw also turns drawing on for this fist.

@@ -497,7 +497,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         int video = p.Video == null ? -1 : defs.OwnVideos.IndexOf(p.Video);
 
         return new() { Name = name, Min = min, Width = width, Height = height, Facing = facing,
-            Volume = (int)Math.Round(Math.Max(0, Math.Min(1, p.Loud)) * LongestFuse),
+            Volume = (int)Math.Round(Math.Max(0, Math.Min(1, p.Loud)) * Screens.Loudest),
             Play = video < 0 ? ScreenPlay.None : new ScreenPlay { Video = video, Once = p.Once } };
     }
 
