@@ -417,12 +417,12 @@ namespace Vellevan.Scripting
         {
             methods["push"] = (LuaValue)AnimalMethod("push", "a:push(p, 10)", delegate (LuaFunctionExecutionContext ctx, LuaAnimal a)
             {
-                string how = "a:push(from, strength, lift) throws it away from a player, an animal or a place: strength is how hard across, 0 to " + Fields.Show(ThrowSpeed) + " blocks a second, and lift how hard upward, 0 to " + Fields.Show(15.0) + " (0 when not said), like a:push(p, 10) or a:push(\"middle\", 6, 4)";
+                string how = "a:push(from, strength, lift) throws it away from a player, an animal or a place: strength is how hard across, 0 to " + Fields.Show(Rolling.MostPush) + " blocks a second, and lift how hard upward, 0 to " + Fields.Show(15.0) + " (0 when not said), like a:push(p, 10) or a:push(\"middle\", 6, 4)";
                 LuaValue from = Argument(ctx, 1);
                 if (from.Type == LuaValueType.Nil) throw new ScriptFail("a:push(from, strength) needs what it is thrown away from: a player, an animal or a place, like a:push(p, 10)", 0);
                 var (x, y, z) = Place(from, "a:push");
                 double strength = Number(ctx, 2, how);
-                if (strength < 0 || strength > ThrowSpeed) throw new ScriptFail("a:push(from, strength): strength is 0 to " + Fields.Show(ThrowSpeed) + " blocks a second across, not " + Fields.Show(strength), 0);
+                if (strength < 0 || strength > Rolling.MostPush) throw new ScriptFail("a:push(from, strength): strength is 0 to " + Fields.Show(Rolling.MostPush) + " blocks a second across, not " + Fields.Show(strength), 0);
                 double lift = 0;
                 // Lift is optional and defaults to 0, a push straight across; strength has no
                 // default.

@@ -220,11 +220,11 @@ namespace Vellevan.Scripting
             if (mine != null) return mine.Figure;
             return KitBodies.Has(name) ? KitBody(name) : Figures.Make(name);
         }
-        // An effect's throw, its speed in blocks a second (at most ThrowSpeed), and its cone, how far from
+        // An effect's throw, its speed in blocks a second (at most EffectDef.MostThrow), and its cone, how far from
         // its aim each one is thrown (8 when not said, at most 60), which only a thrown effect may have.
         private static void ReadThrow(Fields e, string name, EffectDef def)
         {
-            def.Throw = (float)e.Number("throw", 0, 0, ThrowSpeed);
+            def.Throw = (float)e.Number("throw", 0, 0, EffectDef.MostThrow);
             // throw is read first, so that cone can require a thrown effect. An effect with throw
             // 0 that writes cone is refused rather than ignored.
             if (!e.Has("cone")) return;

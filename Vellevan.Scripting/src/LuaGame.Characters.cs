@@ -105,9 +105,9 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
 			if (c.Has("name")) def.Text = c.Text("name", null);
 			if (c.Has("look")) def.Look = c.Text("look", null);
 			if (c.Has("kit")) def.Kit = c.Text("kit", null);
-			if (c.Has("walk")) def.Walk = c.Number("walk", 4.317, 0.5, ThrowSpeed);
-			if (c.Has("run")) def.Run = c.Number("run", 5.612, 0.5, ThrowSpeed);
-			if (c.Has("sneak")) def.Sneak = c.Number("sneak", 1.295, 0.5, ThrowSpeed);
+			if (c.Has("walk")) def.Walk = c.Number("walk", 4.317, 0.5, 30);
+			if (c.Has("run")) def.Run = c.Number("run", 5.612, 0.5, 30);
+			if (c.Has("sneak")) def.Sneak = c.Number("sneak", 1.295, 0.5, 30);
 			if (c.Has("jump")) def.Jump = c.Number("jump", 1.252, 0, 10);
 			// Run must be at least walk only when both are given. A lone run is checked against
 			// its own bounds only.

@@ -385,9 +385,9 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         if (f.Has("void_height")) r.VoidHeight = f.Whole("void_height", 0, -64, 256);
         if (f.Has("build_height")) r.BuildHeight = f.Whole("build_height", 0, 0, 256);
         if (f.Has("reach")) r.Reach = f.Number("reach", 4.5, Fix.ToFloat(Vellevan.Core.WorldRules.LeastReach), Fix.ToFloat(Vellevan.Core.WorldRules.MostReach));
-        if (f.Has("walk")) r.Walk = f.Number("walk", 4.317, 0.5, ThrowSpeed);
-        if (f.Has("run")) r.Run = f.Number("run", 5.612, 0.5, ThrowSpeed);
-        if (f.Has("sneak")) r.Sneak = f.Number("sneak", 1.295, 0.5, ThrowSpeed);
+        if (f.Has("walk")) r.Walk = f.Number("walk", 4.317, 0.5, 30);
+        if (f.Has("run")) r.Run = f.Number("run", 5.612, 0.5, 30);
+        if (f.Has("sneak")) r.Sneak = f.Number("sneak", 1.295, 0.5, 30);
         if (f.Has("jump")) r.Jump = f.Number("jump", 1.252, 0, 10);
         // characters: how a player comes to have a character
         if (f.Has("characters"))

@@ -339,7 +339,7 @@ namespace Vellevan.Scripting
             shoots.Every = a.Number("shoots_every", 2, 0.5, 60);
             shoots.Range = a.Number("range", 12, 2, 48);
             shoots.Targets = a.Text("targets", "players", null);
-            shoots.Spread = a.Number("spread", 3, 0, ThrowSpeed);
+            shoots.Spread = a.Number("spread", 3, 0, Shots.MostSpread);
             // Kind and target are only syntax-checked here; CheckShooting checks them against the
             // level's items and the card's teams once those are known.
             ReadAim(a, where, shoots);
@@ -635,7 +635,7 @@ namespace Vellevan.Scripting
             if (v.Type != LuaValueType.Table)
             {
                 throw new ScriptFail(what + ": after the item come its options in braces, like " + example
-                    + " (spread: how far off its aim each shot may be, 0 to " + Fields.Show(ThrowSpeed) + " degrees), not " + Fields.Show(v), 0);
+                    + " (spread: how far off its aim each shot may be, 0 to " + Fields.Show(Shots.MostSpread) + " degrees), not " + Fields.Show(v), 0);
             }
             // An empty options table gives spread 0, a tight shot, unlike nil, which gives -1 for
             // the item's own spread.
@@ -648,11 +648,11 @@ namespace Vellevan.Scripting
                     throw new ScriptFail(what + ": " + (key ?? Fields.Show(pair.Key)) + " is not something a shot has"
                         + (key == null ? "" : Words.Suggest(key, ShotOptions)) + "; it has " + Words.List(ShotOptions) + ", like " + example, 0);
                 }
-                // Spread runs from 0 to ThrowSpeed degrees inclusive; the value is read again once
+                // Spread runs from 0 to Shots.MostSpread degrees inclusive; the value is read again once
                 // it has passed the check.
-                if (pair.Value.Type != LuaValueType.Number || pair.Value.Read<double>() < 0 || pair.Value.Read<double>() > ThrowSpeed)
+                if (pair.Value.Type != LuaValueType.Number || pair.Value.Read<double>() < 0 || pair.Value.Read<double>() > Shots.MostSpread)
                 {
-                    throw new ScriptFail(what + ": spread is how far off its aim each shot may be, 0 to " + Fields.Show(ThrowSpeed) + " degrees, not " + Fields.Show(pair.Value), 0);
+                    throw new ScriptFail(what + ": spread is how far off its aim each shot may be, 0 to " + Fields.Show(Shots.MostSpread) + " degrees, not " + Fields.Show(pair.Value), 0);
                 }
                 spread = (double)pair.Value.Read<double>();
             }
