@@ -406,7 +406,7 @@ namespace Vellevan.Scripting
                 (d.BranchesMin, d.BranchesMax) = Range(e, "branches", 0, 0, 0, 8, where,
                     "branches = { 2, 5 } (how many branches, each with a tuft of leaves)");
                 d.Crown = e.Text("crown", "round", null);
-                d.Gaps = e.Number("gaps", 0, 0, ThrowGravity);
+                d.Gaps = e.Number("gaps", 0, 0, 0.6);
                 d.Lean = e.Number("lean", 0, 0, 0.5);
                 // thick is 1 or 2 only, so it adds at most one block to the reach below.
                 d.Thick = e.Whole("thick", 1, 1, 2);
