@@ -330,9 +330,9 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
     if (!m.Has("length"))
       throw m.Fail($"{where} needs length = how many seconds one round of it takes ({Fields.Show(LeastAnimalSize)} to {Fields.Show(60.0)}), like length = 0.9");
     double length = m.Number("length", 1, LeastAnimalSize, 60);
-    decl.Length = Units(length, 100);
+    decl.Length = Units(length, Moves.Hundredths);
     decl.Loop = m.Flag("loop", false);
-    if (m.Has("stride")) decl.Stride = Units(m.Number("stride", 1, 0.2, 40), 100);
+    if (m.Has("stride")) decl.Stride = Units(m.Number("stride", 1, 0.2, 40), Moves.Hundredths);
     decl.Body = m.Text("body");
     decl.BodyLine = m.Has("body") ? m.Line("body") : line;
     // A movement with no tracks would move nothing, so it is refused with an example sized from

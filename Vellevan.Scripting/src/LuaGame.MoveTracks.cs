@@ -122,7 +122,7 @@ namespace Vellevan.Scripting {
                 // The order is checked after rounding to hundredths. 0.101 and 0.104 both become
                 // the same unit, so they are refused as not rising even though the numbers written
                 // do rise.
-                track.At[index] = Units(at[index], 100);
+                track.At[index] = Units(at[index], Moves.Hundredths);
                 if (index > 0 && track.At[index] <= track.At[index - 1]) {
                     throw t.Fail(where + ".at: its moments rise, each later than the one before (in hundredths of a second): " + Fields.Show(at[index]) + " comes after " + Fields.Show(at[index - 1]), "at");
                 }
@@ -208,7 +208,7 @@ namespace Vellevan.Scripting {
             }
             // A cue's moment uses the same hundredths as track moments. The default is 0, but "at"
             // is already required above.
-            cue.At = Units(c.Number("at", 0, 0, move.Length / 100d), 100);
+            cue.At = Units(c.Number("at", 0, 0, move.Length / 100d), Moves.Hundredths);
             // Exactly one of sound, effect or tell must be given. With two, the message names
             // which pair was given.
             int kinds = (c.Has("sound") ? 1 : 0) + (c.Has("effect") ? 1 : 0) + (c.Has("tell") ? 1 : 0);
@@ -272,7 +272,7 @@ namespace Vellevan.Scripting {
                     }
                     cue.Kind = CueKind.Aimed;
                     cue.AtTarget = ti == 0;
-                    cue.Seconds = Units(c.Number("seconds", 1, LeastAnimalSize, 10), 100);
+                    cue.Seconds = Units(c.Number("seconds", 1, LeastAnimalSize, 10), Moves.Hundredths);
                 }
                 // Effect cues return here, so the leftover-field check below only ever sees sound
                 // and tell cues.
