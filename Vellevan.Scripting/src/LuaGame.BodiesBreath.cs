@@ -282,8 +282,8 @@ namespace Vellevan.Scripting
                 if (key == null || Array.IndexOf(AimedOptions, key) < 0)
                     throw new ScriptFail("effect: " + (key ?? Fields.Show(opt.Key)) + " is not something an aimed effect has" + (key == null ? "" : Words.Suggest(key, AimedOptions)) + "; it has " + Words.List(AimedOptions) + ", like " + ("effect(\"breath\", a, { toward = p, seconds = 1.5 })"), 0);
                 if (key == "toward") { aim = Toward(opt.Value, "effect", "effect(\"breath\", a, { toward = p, seconds = 1.5 })", from); pointed = true; }
-                else if (opt.Value.Type != LuaValueType.Number || opt.Value.Read<double>() < LeastAnimalSize || opt.Value.Read<double>() > 10)
-                    throw new ScriptFail("effect: seconds is how long the aimed effect lasts, " + Fields.Show(LeastAnimalSize) + " to " + Fields.Show(10.0) + " (" + Fields.Show(1.0) + " when not said), not " + Fields.Show(opt.Value) + "; like " + ("effect(\"breath\", a, { toward = p, seconds = 1.5 })"), 0);
+                else if (opt.Value.Type != LuaValueType.Number || opt.Value.Read<double>() < 0.1 || opt.Value.Read<double>() > 10)
+                    throw new ScriptFail("effect: seconds is how long the aimed effect lasts, " + Fields.Show(0.1) + " to " + Fields.Show(10.0) + " (" + Fields.Show(1.0) + " when not said), not " + Fields.Show(opt.Value) + "; like " + ("effect(\"breath\", a, { toward = p, seconds = 1.5 })"), 0);
                 else seconds = opt.Value.Read<double>();
             }
             if (!pointed) throw new ScriptFail("effect(name, from, { ... }) needs toward: whom or where it is aimed at, a player, an animal, a place, or \"ahead\" (the way from faces), like effect(\"breath\", a, { toward = p, seconds = 1.5 })", 0);
@@ -335,7 +335,7 @@ namespace Vellevan.Scripting
                             if (!(n >= 1 && n <= 90)) throw new ScriptFail("cone: angle is how far it opens to each side of its aim, " + Fields.Show(1.0) + " to " + Fields.Show(90.0) + " degrees (" + Fields.Show(25.0) + " when not said), not " + Fields.Show(v) + "; like " + example, 0);
                             spread = n; break;
                         case "width":
-                            if (!(n >= LeastAnimalSize && n <= 8)) throw new ScriptFail("line: width is how thick it is, " + Fields.Show(LeastAnimalSize) + " to " + Fields.Show(8.0) + " blocks (" + Fields.Show(1.0) + " when not said), not " + Fields.Show(v) + "; like " + example, 0);
+                            if (!(n >= 0.1 && n <= 8)) throw new ScriptFail("line: width is how thick it is, " + Fields.Show(0.1) + " to " + Fields.Show(8.0) + " blocks (" + Fields.Show(1.0) + " when not said), not " + Fields.Show(v) + "; like " + example, 0);
                             spread = n; break;
                         case "who":
                             string asked = v.Type == LuaValueType.String ? v.Read<string>() : null; int found = asked != null ? Array.IndexOf(SweepWhom, asked) : -1;

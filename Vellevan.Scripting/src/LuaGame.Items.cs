@@ -87,12 +87,12 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                     it.Damage = ItemDamage(fs, "items." + name, it, 1);
                     it.Knockback = fs.Number("knockback", 1, 0, 5);
                     it.Reach = fs.Number("reach", 3, 1, 8);
-                    it.Cooldown = fs.Number("cooldown", LeastAnimalSize, .05, Weapons.MostCooldown);
+                    it.Cooldown = fs.Number("cooldown", .1, .05, Weapons.MostCooldown);
                     break;
                 case "bow":
                 {
                     it.Damage = ItemDamage(fs, "items." + name, it, 1);
-                    it.Draw = fs.Number("draw", 1, LeastAnimalSize, 10);
+                    it.Draw = fs.Number("draw", 1, 0.1, 10);
                     it.Speed = fs.Number("speed", 30 * 2.0, 1, MostAnimalSize);
                     it.Gravity = fs.Number("gravity", 1, 0, 10);
                     it.Knockback = fs.Number("knockback", 1, 0, 5);
@@ -141,7 +141,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                     it.Speed = fs.Number("speed", ThrowSpeed, 1, MostAnimalSize);
                     it.Gravity = fs.Number("gravity", ThrowGravity, 0, 10);
                     it.Count = fs.Whole("count", 1, 1, 999);
-                    it.Cooldown = fs.Number("cooldown", .2, LeastAnimalSize, 60);
+                    it.Cooldown = fs.Number("cooldown", .2, .1, 60);
                     it.Damage = fs.Number("damage", 0, 0, MostAnimalSize);
                     it.Knockback = fs.Number("knockback", 0, 0, 5);
                     if (fs.Has("explode")) it.Explode = ReadBlast(fs, "items." + name);
@@ -161,7 +161,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                             fs.Has("damage") ? "damage" : "knockback");
                     break;
                 case "use":
-                    it.Cooldown = fs.Number("cooldown", 1, LeastAnimalSize, LongestTakes);
+                    it.Cooldown = fs.Number("cooldown", 1, .1, LongestTakes);
                     // An item of kind "use" is used up only when the script writes a count.
                     // Without one, the count is still 1, but the item is not used up.
                     it.UsedUp = fs.Has("count");
@@ -176,7 +176,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
             }
             // For a tool, "speed" is dig speed. It is read after the switch because ReadToolItem
             // and the "tool" case share the entry.
-            if (kind == "tool") it.DigSpeed = fs.Number("speed", 1, LeastAnimalSize, 10);
+            if (kind == "tool") it.DigSpeed = fs.Number("speed", 1, 0.1, 10);
             // when its holder is out: what the item says, or nothing (the level's rule keeps meaning)
             it.OnOut = fs.Text("on_out");
             // on_out may be left out, so that the level's rule applies. When it is given, it must
@@ -252,7 +252,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                 Counts = f.Text("counts"),
                 Gives = f.Text("gives"),
                 Count = f.Whole("count", 1, 1, 999),
-                Carry = f.Flag("carry"), Slows = f.Number("slows", 1, LeastAnimalSize, 1),
+                Carry = f.Flag("carry"), Slows = f.Number("slows", 1, 0.1, 1),
             };
             // This counts how many of the three effects are given. Each adds 1, so counts plus
             // carry gives 2 and fails.

@@ -287,7 +287,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         d.Wind = (float)opts.Number("wind", d.Wind, 0, 1);
         d.Inherit = (float)opts.Number("inherit", d.Inherit, 0, 1);
         d.Reach = (float)opts.Number("reach", d.Reach, 1, 32);
-        d.Brightness = (float)opts.Number("brightness", d.Brightness, LeastAnimalSize, 8);
+        d.Brightness = (float)opts.Number("brightness", d.Brightness, 0.1, 8);
         d.Flicker = (float)opts.Number("flicker", d.Flicker, 0, 1);
         d.Strength = (float)opts.Number("strength", d.Strength, 0, 1);
         if (opts.Has("from"))

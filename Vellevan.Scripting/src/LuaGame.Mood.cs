@@ -328,8 +328,8 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
     string where = m.Where;
     var decl = new MoveDecl { Name = name, Line = line };
     if (!m.Has("length"))
-      throw m.Fail($"{where} needs length = how many seconds one round of it takes ({Fields.Show(LeastAnimalSize)} to {Fields.Show(60.0)}), like length = 0.9");
-    double length = m.Number("length", 1, LeastAnimalSize, 60);
+      throw m.Fail($"{where} needs length = how many seconds one round of it takes ({Fields.Show(Moves.ShortestLength)} to {Fields.Show(60.0)}), like length = 0.9");
+    double length = m.Number("length", 1, Moves.ShortestLength, 60);
     decl.Length = Units(length, Moves.Hundredths);
     decl.Loop = m.Flag("loop", false);
     if (m.Has("stride")) decl.Stride = Units(m.Number("stride", 1, 0.2, 40), Moves.Hundredths);
@@ -418,7 +418,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
       if (d.Rate <= 0 && d.Burst <= 0)
         throw f.Fail($"effects.{name} would never show anything: give it a rate (how many each second) or a burst (how many at once)",
           f.Has("rate") ? "rate" : "burst");
-      d.Life = (float)f.Number("life", 1, LeastAnimalSize, SleepAfter);
+      d.Life = (float)f.Number("life", 1, 0.1, SleepAfter);
       System.ValueTuple<float, float> size = Pair(f, name, "size", 0.3, 0.02, 8,
         "size = { 0.45, 0.1 } (its width in metres when born and when it goes)");
       d.SizeFrom = size.Item1;

@@ -272,7 +272,7 @@ namespace Vellevan.Scripting {
                     }
                     cue.Kind = CueKind.Aimed;
                     cue.AtTarget = ti == 0;
-                    cue.Seconds = Units(c.Number("seconds", 1, LeastAnimalSize, 10), Moves.Hundredths);
+                    cue.Seconds = Units(c.Number("seconds", 1, 0.1, 10), Moves.Hundredths);
                 }
                 // Effect cues return here, so the leftover-field check below only ever sees sound
                 // and tell cues.
