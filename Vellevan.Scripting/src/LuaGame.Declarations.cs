@@ -252,7 +252,7 @@ public sealed partial class LuaGame {
         Launch = Act(f, name, "launch", 0, 0, 40, "the speed, in blocks a second, it throws whoever stands on it upward (20 is about 6 blocks up)", "pad = { look = \"jump_pad\", launch = 20 }"),
         Speed = Act(f, name, "speed", 1, 0.2, 3, "how many times as fast whoever stands on it moves", "track = { look = \"speed_pad\", speed = 1.8 }"),
         Jump = Act(f, name, "jump", 1, 0, 4, "how many times as high whoever stands on it jumps (0: nobody can jump on it)", "mud = { look = \"mud\", speed = 0.4, jump = 0.5 }"),
-        Hurts = Act(f, name, "hurts", 0, 0, MostAnimalSize, "the health a player touching it loses each second", "cactus = { look = \"cactus\", hurts = 2 }"),
+        Hurts = Act(f, name, "hurts", 0, 0, BlockDef.MostHurts, "the health a player touching it loses each second", "cactus = { look = \"cactus\", hurts = 2 }"),
         Kills = f.Flag("kills", false),
         Acting = Array.Exists(ActingFields, f.Has),
         // whether a blast spares it, and its own blast when it is a bomb
@@ -306,7 +306,7 @@ public sealed partial class LuaGame {
     var blast = new BlastDecl { Power = f.Number("power", double.NaN, 1, 8) };
     if (double.IsNaN(blast.Power)) throw f.Fail($"{where}.explode needs its power: how far it breaks blocks, 1 to 8, like explode = {{ power = 3 }}", null);
     // by the size of the blast, where no number is given: a little one hurts and throws less
-    blast.Damage = f.Number("damage", Math.Min(MostAnimalSize, 2 * blast.Power), 0, MostAnimalSize);
+    blast.Damage = f.Number("damage", Math.Min(Blast.MostDamage, 2 * blast.Power), 0, Blast.MostDamage);
     blast.Knockback = f.Number("knockback", Math.Min(40, 3 * blast.Power), 0, 40);
     return blast;
   }

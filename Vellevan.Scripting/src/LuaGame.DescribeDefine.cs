@@ -179,16 +179,16 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                 Shape = b.Shape, Solid = b.Solid, Aimed = b.Aimed, BlastProof = b.BlastProof,
                 FuseMs = b.Explode != null ? (int)Math.Round(b.Fuse * 1000) : 0,
                 Explode = ToBlast(b.Explode),
-                Slide = (int)Math.Round(b.Slide * MostAnimalSize), Bounce = (int)Math.Round(b.Bounce * MostAnimalSize),
+                Slide = (int)Math.Round(b.Slide * 100), Bounce = (int)Math.Round(b.Bounce * 100),   // in hundredths
                 Launch = (int)Math.Round(b.Launch * 10),   // in tenths
-                SpeedOn = (int)Math.Round(b.Speed * MostAnimalSize), JumpOn = (int)Math.Round(b.Jump * MostAnimalSize),
+                SpeedOn = (int)Math.Round(b.Speed * 100), JumpOn = (int)Math.Round(b.Jump * 100),   // in hundredths
                 Hurts = b.Hurts, Kills = b.Kills
             });
             // States are defined right after the block is added, so they can use its definition.
             DefineStates(defs, b, d);
             if (b.Shape == BlockShape.Liquid)
             {
-                d.Swim = (int)Math.Round(b.Swim * MostAnimalSize);
+                d.Swim = (int)Math.Round(b.Swim * 100);   // in hundredths
                 // Visibility in a liquid is scaled by 4, so 2.5 becomes 10.
                 d.See = (int)Math.Round(b.See * 4);
             }

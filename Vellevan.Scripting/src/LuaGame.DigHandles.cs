@@ -67,8 +67,8 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                 change.Speeds = new int[defs.Materials.Count];
                 foreach (var (m, speed) in v.Read<LuaTable>())
                 {
-                    if (speed.Type != LuaValueType.Number || !(speed.Read<double>() >= 0.05) || !(speed.Read<double>() <= MostAnimalSize))
-                        throw new ScriptFail($"{what}(\"speeds\", ...): a speed is 0.05 to {MostAnimalSize} times a hand's, not {Fields.Show(speed)}", 0);
+                    if (speed.Type != LuaValueType.Number || !(speed.Read<double>() >= 0.05) || !(speed.Read<double>() <= 100))
+                        throw new ScriptFail($"{what}(\"speeds\", ...): a speed is 0.05 to 100 times a hand's, not {Fields.Show(speed)}", 0);
                     change.Speeds[MaterialOf(m.Type == LuaValueType.String ? m.Read<string>() : Fields.Show(m), what)] = Fix.From(speed.Read<double>());
                 }
                 break;

@@ -380,10 +380,10 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                 "hit with it. Keep fist, and take punch away", "punch");
         var t = new Fields(this, v.Read<LuaTable>(), "rules.fist", f.Call, f.CallLine,
             f.PathTo("fist"), "The fist", FistFields, false);
-        // Defaults come before the limits: damage 1 (0 to MostAnimalSize), knockback 1 (0 to 40),
+        // Defaults come before the limits: damage 1 (0 to WorldRules.MostPunchDamage), knockback 1 (0 to 40),
         // reach 3 (1 to 8), cooldown 0.25 (0.05 to 10).
         var fist = new ItemDecl { Name = "fist", Kind = "sword",
-            Damage = t.Number("damage", 1, 0, MostAnimalSize), Knockback = t.Number("knockback", 1, 0, 40),
+            Damage = t.Number("damage", 1, 0, WorldRules.MostPunchDamage), Knockback = t.Number("knockback", 1, 0, 40),
             Reach = t.Number("reach", 3, 1, 8), Cooldown = t.Number("cooldown", 0.25, 0.05, Weapons.MostCooldown) };
         ReadTiming(t, fist, "rules.fist", false);
         if (t.Has("grip")) fist.Grip = ReadGripUse(t, "rules.fist");

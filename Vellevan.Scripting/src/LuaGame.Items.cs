@@ -93,7 +93,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                 {
                     it.Damage = ItemDamage(fs, "items." + name, it, 1);
                     it.Draw = fs.Number("draw", 1, 0.1, 10);
-                    it.Speed = fs.Number("speed", 30 * 2.0, 1, MostAnimalSize);
+                    it.Speed = fs.Number("speed", 30 * 2.0, 1, 100);
                     it.Gravity = fs.Number("gravity", 1, 0, 10);
                     it.Knockback = fs.Number("knockback", 1, 0, 5);
                     var arrows = fs["arrows"];
@@ -131,18 +131,18 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                     }
                     break;
                 case "food":
-                    it.Heal = fs.Number("heal", 1, 0, MostAnimalSize);
+                    it.Heal = fs.Number("heal", 1, 0, 100);
                     it.Count = fs.Whole("count", 1, 1, 999);
                     break;
                 case "armour":
                     it.Protection = fs.Number("protection", .2, 0, .8);
                     break;
                 case "throw":
-                    it.Speed = fs.Number("speed", ThrowSpeed, 1, MostAnimalSize);
+                    it.Speed = fs.Number("speed", ThrowSpeed, 1, 100);
                     it.Gravity = fs.Number("gravity", ThrowGravity, 0, 10);
                     it.Count = fs.Whole("count", 1, 1, 999);
                     it.Cooldown = fs.Number("cooldown", .2, .1, 60);
-                    it.Damage = fs.Number("damage", 0, 0, MostAnimalSize);
+                    it.Damage = fs.Number("damage", 0, 0, 100);
                     it.Knockback = fs.Number("knockback", 0, 0, 5);
                     if (fs.Has("explode")) it.Explode = ReadBlast(fs, "items." + name);
                     it.Trail = fs.Text("trail");
@@ -364,7 +364,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         r.KeepMapBlocks = f.Flag("keep_map_blocks", r.KeepMapBlocks);
         r.Building = f.Flag("building", r.Building);
         r.Health = f.Whole("health", r.Health, 0, 1000);
-        r.Regen = f.Number("regen", r.Regen, 0, MostAnimalSize);
+        r.Regen = f.Number("regen", r.Regen, 0, 100);
         // A health of 0 means players have no health. The check runs before fall_damage is read,
         // so only the fields as written count.
         if (r.Health == 0 && (f.Has("regen") || f.Has("fall_damage")))

@@ -162,7 +162,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
             if (gf.Has("coast")) g.Coast = Fix.From(gf.Number("coast", 0.5, 0, 1));
             // Each field keeps its own default and bounds. Fields that are not named keep the
             // value copied from the kind.
-            if (gf.Has("brake")) g.Brake = Fix.From(gf.Number("brake", 14.0, 0.5, MostAnimalSize));
+            if (gf.Has("brake")) g.Brake = Fix.From(gf.Number("brake", 14.0, 0.5, 100));
             if (gf.Has("reverse")) g.Reverse = Fix.From(gf.Number("reverse", 1.0, 0, 10));
             if (gf.Has("pivot")) g.Pivot = gf.Flag("pivot", true);
             // `jump` is given in its own 0 to 6 scale and turned into a speed through the kind's

@@ -130,9 +130,9 @@ namespace Vellevan.Scripting
 
 			// Defaults are read from the script's table, not from blast, because a script that
 			// sets damage to 0 must keep 0; only a missing field gets the default. With power 3
-			// damage becomes 6 (capped at MostAnimalSize) and knockback 9 (capped at 40).
+			// damage becomes 6 (capped at Blast.MostDamage) and knockback 9 (capped at 40).
 			if (got["damage"].Type == Lua.LuaValueType.Nil)
-				blast.Damage = Math.Min(MostAnimalSize, 2 * blast.Power);
+				blast.Damage = Math.Min(Core.Blast.MostDamage, 2 * blast.Power);
 
 			if (got["knockback"].Type == Lua.LuaValueType.Nil)
 				blast.Knockback = Math.Min(40, 3 * blast.Power);

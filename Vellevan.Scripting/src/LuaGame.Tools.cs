@@ -266,8 +266,8 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                 foreach (var m in Keys(s, "material"))
                 {
                     if (!Words.IsId(m)) throw s.Fail(at + $".speeds: \"{m}\" is a material's name, of small letters, digits and _, as a block says it (material = \"stone\")", m);
-                    // A speed is a multiple of hand speed, from 0.05 up to MostAnimalSize
-                    tool.Speeds.Add((m, s.Number(m, 1, 0.05, MostAnimalSize)));
+                    // A speed is a multiple of hand speed, from 0.05 up to 100
+                    tool.Speeds.Add((m, s.Number(m, 1, 0.05, 100)));
                 }
                 if (tool.Speeds.Count == 0) throw i.Fail(at + ".speeds names no material: speeds = { stone = 4 }", "speeds");
                 // The limit of 63 matches the most materials CheckTools allows across all the

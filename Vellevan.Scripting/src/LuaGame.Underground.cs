@@ -428,7 +428,7 @@ namespace Vellevan.Scripting
         {
             // A plain number is the damage; a table goes to DamageRange for a drawn range.
             if (i["damage"].Type != LuaValueType.Table)
-                return i.Number("damage", fallback, 0d, MostAnimalSize);
+                return i.Number("damage", fallback, 0d, 100d);
             var (least, most) = DamageRange(i, where);
             // A table damage also sets the chance rule's range, and the returned least becomes the
             // item's plain damage, so code reading only the number sees the low end: damage = { 2,
@@ -445,12 +445,12 @@ namespace Vellevan.Scripting
             var least = t[1d].Read<double>(); var most = t[2d].Read<double>();
             // Floor checks keep both ends whole before the casts below; a value like 2.5 fails
             // here rather than being cut to 2.
-            if (least != System.Math.Floor(least) || most != System.Math.Floor(most) || least < 0 || most > MostAnimalSize)
-                throw f.Fail($"{where}.damage = {{ {Fields.Show(least)}, {Fields.Show(most)} }}: two whole numbers from 0 to {MostAnimalSize}, like {shape}", "damage");
+            if (least != System.Math.Floor(least) || most != System.Math.Floor(most) || least < 0 || most > 100)
+                throw f.Fail($"{where}.damage = {{ {Fields.Show(least)}, {Fields.Show(most)} }}: two whole numbers from 0 to 100, like {shape}", "damage");
             if (least > most)
                 throw f.Fail($"{where}.damage = {{ {Fields.Show(least)}, {Fields.Show(most)} }}: the least first, then the most, like damage = {{ {Fields.Show(most)}, {Fields.Show(least)} }}", "damage");
             // The casts are exact because both ends were just checked whole and within 0 to
-            // MostAnimalSize.
+            // 100.
             return ((int)least, (int)most);
         }
         // An item's chances: a sword's or a bow's blow may say them, a bow or a thrown item its spread.

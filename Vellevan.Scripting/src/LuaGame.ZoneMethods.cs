@@ -45,7 +45,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                 break;
             case "hurt" or "heal":
                 double n = Number(ctx, 2, $"zone:set(\"{effect}\", n): n is the health a second, like zone(\"lava\"):set(\"{effect}\", 2)");
-                if (n < 0 || n > MostAnimalSize) throw new ScriptFail($"zone:set(\"{effect}\", n): n is 0 to {MostAnimalSize}, not {Fields.Show(n)}", 0);
+                if (n < 0 || n > 100) throw new ScriptFail($"zone:set(\"{effect}\", n): n is 0 to 100, not {Fields.Show(n)}", 0);
                 Engine("zone:set", () => match.SetZoneHealth(zone, effect == "hurt" ? n : zone.Hurt, effect == "heal" ? n : zone.Heal));
                 break;
             case "shown":

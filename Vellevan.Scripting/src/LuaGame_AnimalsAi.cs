@@ -206,7 +206,7 @@ namespace Vellevan.Scripting
                         // The default turn_fast is capped at the turn just read, so a slow turn
                         // does not inherit a faster fast turn.
                         ground.TurnFast = Fix.From(g.Number("turn_fast", Math.Min(F(def.TurnFast), F(ground.Turn)), 5, 720));
-                        ground.Brake = Fix.From(g.Number("brake", F(def.Brake), 0.5, MostAnimalSize));
+                        ground.Brake = Fix.From(g.Number("brake", F(def.Brake), 0.5, 100));
                         ground.Reverse = Fix.From(g.Number("reverse", F(def.Reverse), 0, 10));
                         ground.Pivot = g.Flag("pivot", def.Pivot);
                     }
