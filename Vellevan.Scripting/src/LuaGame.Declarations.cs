@@ -259,7 +259,7 @@ public sealed partial class LuaGame {
         BlastProof = f.Flag("blast_proof", false),
         Explode = f.Has("explode") ? ReadBlast(f, "blocks." + name) : null,
         Swim = liquid ? Act(f, name, "swim", 0.55, 0.1, 1, "how fast a body moves in it, as a share of walking", "water = { look = \"water\", shape = \"liquid\", swim = 0.55 }") : 0.55,
-        See = liquid ? Act(f, name, "see", 12, 0, FurthestFollow, "how many blocks of it one sees through (0: nothing is seen through it, as lava)", "lava = { look = \"lava\", shape = \"liquid\", see = 0 }") : 12,
+        See = liquid ? Act(f, name, "see", 12, 0, 64, "how many blocks of it one sees through (0: nothing is seen through it, as lava)", "lava = { look = \"lava\", shape = \"liquid\", see = 0 }") : 12,
       });
       // This is the block just added. The readers below change it in place, so they must run after
       // the Add.

@@ -131,7 +131,7 @@ namespace Vellevan.Scripting {
             // `turn` then `shift`, each over the axes x, y, z.
             (string field, int start, double limit, int scale, string unit)[] ways = {
                 ("turn", 0, 360, 10, "degrees"),
-                ("shift", 3, FurthestFollow, 8, "squares"),
+                ("shift", 3, Moves.MostShift, 8, "squares"),
             };
             foreach ((string field, int start, double limit, int scale, string unit) in ways) {
                 LuaTable shape = t.Table(field);

@@ -280,7 +280,7 @@ namespace Vellevan.Scripting
             // Cone is set only when given, so a light with no cone keeps whatever MovingLight
             // starts with.
             if (f.Has("cone")) made.Cone = (float)f.Number("cone", 30, 1, 89);
-            made.Reach = (float)f.Number("reach", 8, 1, FurthestFollow);
+            made.Reach = (float)f.Number("reach", 8, 1, MovingLight.MostReach);
             made.Brightness = (float)f.Number("brightness", 1, 0.1f, 3);
             made.Flicker = (float)f.Number("flicker", 0, 0, 1);
             if (f.Has("blink")) made.Blink = (float)f.Number("blink", 0.5, 0.05f, MovingLight.MostBlink);
@@ -355,7 +355,7 @@ namespace Vellevan.Scripting
                 // once.
                 if (part < 0) { var parts = new List<string>(); foreach (var p in figure.Parts) if (!parts.Contains(p.Name)) parts.Add(p.Name); throw f.Fail($@"{where}.lights[{i + 1}].part ""{partName}"" is not a part of {figure.Name}{Words.Suggest(partName, parts)}; its parts are {Words.List(parts)}", "part"); }
                 // When at is left out, the light sits at the part's middle: a zero double[3].
-                var at = f.Has("at") ? Decimals(f, "at", 3, "at = { -5, 4, 12 } (squares from the part's middle: x to the right, y up, z ahead)", -FurthestFollow, FurthestFollow, 0.25) : new double[3];
+                var at = f.Has("at") ? Decimals(f, "at", 3, "at = { -5, 4, 12 } (squares from the part's middle: x to the right, y up, z ahead)", -64, 64, 0.25) : new double[3];
                 // Tilt and turn are rounded to whole degrees, so 12.6 becomes 13.
                 float tilt = (float)Math.Round(f.Number("tilt", 0, -89, 89)), turn = (float)Math.Round(f.Number("turn", 0, -180, 180));
                 figure.Lights.Add(new BodyLight { Part = part, X = (float)at[0], Y = (float)at[1], Z = (float)at[2], Tilt = tilt, Turn = turn, Light = LightFrom(f, $"{where}.lights[{i + 1}]", ShadowRule.On) });

@@ -48,9 +48,9 @@ namespace Vellevan.Scripting
                             + (j + 1) + " is " + Fields.Show(number), j + 1);
                     }
                     // Out-of-range sides are clamped rather than refused, to -1 at the low end and
-                    // FurthestFollow at the high end, so the cast to int cannot overflow; whether
+                    // 64 at the high end, so the cast to int cannot overflow; whether
                     // a box fits the block is left to Shapes.Wrong below.
-                    sides[j] = (int)Math.Max(-1D, Math.Min(FurthestFollow, value));
+                    sides[j] = (int)Math.Max(-1D, Math.Min(64D, value));
                 }
                 read.Add(sides);
             }

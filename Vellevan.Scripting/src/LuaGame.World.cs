@@ -356,8 +356,8 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         }
         if (!fields.Has("at")) throw fields.Fail(where + ".hands." + side + " needs at = { x, y, z }: where on its part the grip is, in squares from the part's middle " +
             "(x to the right, y up, z ahead), like at = { 0, -6, 1 } for the lower end of an arm 12 tall");
-        // Grip coordinates are limited to ±FurthestFollow in steps of 0.25, a quarter square.
-        var v = Decimals(fields, "at", 3, $"at = {PointExample}", -FurthestFollow, FurthestFollow, 0.25);
+        // Grip coordinates are limited to ±64 in steps of 0.25, a quarter square.
+        var v = Decimals(fields, "at", 3, $"at = {PointExample}", -64, 64, 0.25);
         var point = new HandPoint { Part = part, X = (float)v[0], Y = (float)v[1], Z = (float)v[2] };
         var problem = Holding.HandProblem(f, point, side);
         if (problem is not null) throw fields.Fail($"{where}.hands.{side}: {problem}", "at");

@@ -152,11 +152,11 @@ public sealed partial class LuaGame
                 }
                 if (key == "height")
                 {
-                    double h = Number(ctx, 2, $"a:set(\"height\", x): x is in blocks above the ground, {Fields.Show(1d)} to {Fields.Show(FurthestFollow)}; 0 gives back its kind's");
-                    // Zero is allowed outside the 1 to FurthestFollow range, because 0 gives back
+                    double h = Number(ctx, 2, $"a:set(\"height\", x): x is in blocks above the ground, {Fields.Show(1d)} to {Fields.Show(Fauna.HighestFlight)}; 0 gives back its kind's");
+                    // Zero is allowed outside the 1 to Fauna.HighestFlight range, because 0 gives back
                     // the kind's own height.
-                    if (h != 0 && (h < 1 || h > FurthestFollow))
-                        throw new ScriptFail($"a:set(\"height\", x): x is in blocks above the ground, {Fields.Show(1d)} to {Fields.Show(FurthestFollow)} (0 gives back its kind's), not {Fields.Show(h)}");
+                    if (h != 0 && (h < 1 || h > Fauna.HighestFlight))
+                        throw new ScriptFail($"a:set(\"height\", x): x is in blocks above the ground, {Fields.Show(1d)} to {Fields.Show(Fauna.HighestFlight)} (0 gives back its kind's), not {Fields.Show(h)}");
                     int height = Fix.From(h);
                     Engine("a:set", () => a.Animal.SetHeight(height));
                     return;

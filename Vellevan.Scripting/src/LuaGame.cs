@@ -244,7 +244,7 @@ namespace Vellevan.Scripting
 				throw fields.Fail(where + ".lives = \"water\" is for a kind with flies = \"always\": it swims under the water as a bird flies in the air", "lives");
 			// A water kind may keep as little as 0.25 below the top. A flyer keeps at least 1
 			// block up.
-			kind.FlyHeight = fields.Number("fly_height", 6.0, kind.Water ? 0.25 : 1.0, FurthestFollow);
+			kind.FlyHeight = fields.Number("fly_height", 6.0, kind.Water ? 0.25 : 1.0, Fauna.HighestFlight);
 			int size = Fix.From(kind.Size);
 			kind.HalfWidth = Scaled(figure.HalfWidth, size);
 			kind.Height = Scaled(figure.Height, size);

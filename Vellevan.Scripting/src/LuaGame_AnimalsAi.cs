@@ -50,9 +50,9 @@ namespace Vellevan.Scripting
                 var p = figure.Parts[pi];
 
                 if (!f.Has("at")) throw f.Fail(at + " needs at = { x, y, z }: where on the part the rider sits, in squares from its middle (x to the right, y up, z ahead)", "at");
-                // The bound of FurthestFollow only rejects wild values; the real check against the
+                // The bound of 64 only rejects wild values; the real check against the
                 // part's size comes next.
-                var place = Decimals(f, "at", 3, "at = { 0, 7, 5 } (squares from the part's middle: x to the right, y up, z ahead)", -FurthestFollow, FurthestFollow, 0.25);
+                var place = Decimals(f, "at", 3, "at = { 0, 7, 5 } (squares from the part's middle: x to the right, y up, z ahead)", -64, 64, 0.25);
                 // A seat may sit up to one square past the part's half-size on each axis. A part
                 // 10 by 14 by 10 allows x and z in -6..6 and y in -8..8, so { 0, 7, 5 } passes.
                 if (Math.Abs(place[0]) > p.W / 2 + 1 || Math.Abs(place[1]) > p.H / 2 + 1 || Math.Abs(place[2]) > p.D / 2 + 1)
