@@ -264,7 +264,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         d.Opacity = (float)opts.Number("opacity", d.Opacity, 0, 1);
         // A trail's width may shrink to 0; every other kind is at least 0.02 metres.
         if (opts.Has("size")) (d.SizeFrom, d.SizeTo) = LayerPair(opts, here, "size", kind == LayerKind.Trail ? 0f : 0.02f, 12, "size = { 0.4, 2 } (its width in metres when born and when it goes)");
-        d.Life = (float)opts.Number("life", d.Life, 0.05f, SleepAfter);
+        d.Life = (float)opts.Number("life", d.Life, 0.05f, 20);
         // count and rate both fill d.Rate, so saying both is refused rather than letting one
         // override the other.
         if (opts.Has("count") && opts.Has("rate")) throw opts.Fail(here + " says count (how many at once) and rate (how many a second, or at once when it bursts): say one, like count = 24 for a burst of 24", "count");
@@ -276,10 +276,10 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         if (opts.Has("burst")) d.Burst = opts.Flag("burst", d.Burst);
         // A rate of 0 fails only when said outright; a kind whose default rate is 0 is left alone.
         if (opts.Has("rate") && d.Rate <= 0) throw opts.Fail(here + " would never show anything with rate = 0: give it how many pieces a second (or at once, with burst = true), like rate = " + 20, "rate");
-        d.Rise = (float)opts.Number("rise", d.Rise, -20, SleepAfter);
-        d.Spread = (float)opts.Number("spread", d.Spread, 0, SleepAfter);
+        d.Rise = (float)opts.Number("rise", d.Rise, -20, EffectLayer.MostRise);
+        d.Spread = (float)opts.Number("spread", d.Spread, 0, 20);
         d.Speed = (float)opts.Number("speed", d.Speed, 0, 40);
-        d.Gravity = (float)opts.Number("gravity", d.Gravity, -20, SleepAfter);
+        d.Gravity = (float)opts.Number("gravity", d.Gravity, -20, EffectLayer.MostGravity);
         d.Drag = (float)opts.Number("drag", d.Drag, 0, EffectLayer.MostDrag);
         d.Turbulence = (float)opts.Number("turbulence", d.Turbulence, 0, 4);
         d.Area = (float)opts.Number("area", d.Area, 0, 8);

@@ -418,14 +418,14 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
       if (d.Rate <= 0 && d.Burst <= 0)
         throw f.Fail($"effects.{name} would never show anything: give it a rate (how many each second) or a burst (how many at once)",
           f.Has("rate") ? "rate" : "burst");
-      d.Life = (float)f.Number("life", 1, 0.1, SleepAfter);
+      d.Life = (float)f.Number("life", 1, 0.1, EffectDef.MostLife);
       System.ValueTuple<float, float> size = Pair(f, name, "size", 0.3, 0.02, 8,
         "size = { 0.45, 0.1 } (its width in metres when born and when it goes)");
       d.SizeFrom = size.Item1;
       d.SizeTo = size.Item2;
-      d.Rise = (float)f.Number("rise", 1, -20, SleepAfter);
-      d.Spread = (float)f.Number("spread", 0.3, 0, SleepAfter);
-      d.Gravity = (float)f.Number("gravity", 0, -20, SleepAfter);
+      d.Rise = (float)f.Number("rise", 1, -20, 20);
+      d.Spread = (float)f.Number("spread", 0.3, 0, 20);
+      d.Gravity = (float)f.Number("gravity", 0, -20, 20);
       d.Area = (float)f.Number("area", 0.2, 0, 8);
       d.Spin = (float)f.Number("spin", 0, 0, 1440);
       d.Wind = (float)f.Number("wind", 0.5, 0, 1);

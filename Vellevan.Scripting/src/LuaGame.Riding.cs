@@ -144,7 +144,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
             if (rule.Water == null) throw new ScriptFail(call + ": water is its swimming, and a " + def.Name + " does not swim ridden");
             var wf = new Fields(this, f.Table("water", "water = { speed = 4 }"), call + ".water", call, script.CallerLine(), null, "Riding", SwimFields, false);
             var w = rule.Water;
-            if (wf.Has("speed")) w.Speed = Fix.From(wf.Number("speed", 2.5, 0.5, SleepAfter));
+            if (wf.Has("speed")) w.Speed = Fix.From(wf.Number("speed", 2.5, 0.5, 20));
             if (wf.Has("accel")) w.Accel = Fix.From(wf.Number("accel", 4, 0.5, 40));
             if (wf.Has("turn")) w.Turn = Fix.From(wf.Number("turn", 90, 10, 720));
             if (wf.Has("coast")) w.Coast = Fix.From(wf.Number("coast", 0.5, 0, 1));
@@ -190,7 +190,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
             if (af.Has("speed")) h.Speed = Fix.From(af.Number("speed", 5.0, 0.5, 40));
             if (af.Has("accel")) h.Accel = Fix.From(af.Number("accel", 6.0, 0.5, 60));
             if (af.Has("coast")) h.Coast = Fix.From(af.Number("coast", 0.8, 0, 1));
-            if (af.Has("rise")) h.Rise = Fix.From(af.Number("rise", 3.0, 0.5, SleepAfter));
+            if (af.Has("rise")) h.Rise = Fix.From(af.Number("rise", 3.0, 0.5, 20));
             if (af.Has("turn")) h.Turn = Fix.From(af.Number("turn", 180, 10, 720));
         }
         else if (f.Has("air"))
@@ -207,7 +207,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
             if (af.Has("dive")) a2.Dive = Fix.From(af.Number("dive", 60.0, 5, 89));
             if (af.Has("self_level")) a2.SelfLevel = Fix.From(af.Number("self_level", 5.0, 0, 90));
             if (af.Has("land_speed")) a2.LandSpeed = Fix.From(af.Number("land_speed", 11.0, 1, 60));
-            if (af.Has("land_angle")) a2.LandAngle = Fix.From(af.Number("land_angle", SleepAfter, 1, 60));
+            if (af.Has("land_angle")) a2.LandAngle = Fix.From(af.Number("land_angle", 20, 1, 60));
         }
         if (f.Has("crash"))
         {

@@ -255,7 +255,7 @@ namespace Vellevan.Scripting
                             Speed = Fix.From(m.Number("speed", kind.FlySpeed > 0 ? Math.Min(kind.FlySpeed, 40) : F(defh.Speed), 0.5, 40)),
                             Accel = Fix.From(m.Number("accel", F(defh.Accel), 0.5, 60)),
                             Coast = Fix.From(m.Number("coast", F(defh.Coast), 0, 1)),
-                            Rise = Fix.From(m.Number("rise", F(defh.Rise), 0.5, SleepAfter)),
+                            Rise = Fix.From(m.Number("rise", F(defh.Rise), 0.5, 20)),
                             Turn = Fix.From(m.Number("turn", F(defh.Turn), 10, 720)),
                         };
                         kind.MoreRiding = true;
@@ -292,7 +292,7 @@ namespace Vellevan.Scripting
                     var defw = new SwimRule();
                     r.Water = new SwimRule
                     {
-                        Speed = Fix.From(w.Number("speed", F(r.Water?.Speed ?? defw.Speed), 0.5, SleepAfter)),
+                        Speed = Fix.From(w.Number("speed", F(r.Water?.Speed ?? defw.Speed), 0.5, 20)),
                         Accel = Fix.From(w.Number("accel", F(defw.Accel), 0.5, 40)),
                         Turn = Fix.From(w.Number("turn", F(defw.Turn), 10, 720)),
                         Coast = Fix.From(w.Number("coast", F(defw.Coast), 0, 1)),
