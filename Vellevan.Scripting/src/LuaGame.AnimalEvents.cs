@@ -589,7 +589,7 @@ namespace Vellevan.Scripting
             state.Holds = st.Flag("holds", false);
             state.Stays = st.Flag("stays", false);
             if (st.Has("seconds"))
-                state.Seconds = (int)Math.Round(st.Number("seconds", 1, 0.1, LongestTakes) * 100);
+                state.Seconds = (int)Math.Round(st.Number("seconds", 1, 0.1, 600) * 100);
             if (st.Has("sound"))
             {
                 state.Sound = st.Text("sound", null, null);

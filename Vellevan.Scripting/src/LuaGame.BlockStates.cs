@@ -48,7 +48,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
             if (!f.Has(r)) continue;
             var rf = Entry(f, r, "reaction", ReactionFields);
             var reaction = new ReactionDecl { To = rf.Text("to", "next"), Sound = rf.Text("sound", ""), Effect = rf.Text("effect", ""),
-                BackAfter = rf.Number("back_after", 0, 0, LongestTakes), Line = f.Line(r) };
+                BackAfter = rf.Number("back_after", 0, 0, 600), Line = f.Line(r) };
             if (r == "used") block.Used = reaction; else block.Stepped = reaction;
         }
         if (f.Table("hears") is { } hears)

@@ -144,9 +144,9 @@ namespace Vellevan.Scripting
             // The speed is kept in sixteenths of a block. Speed 2 gives 32, and the clamp 8..128
             // matches the allowed 0.5..8.
             p.Speed16 = (int)Math.Max(8, Math.Min(128, Math.Round(speed * 16)));
-            // The wait is kept in tenths. Wait 1 gives 10, and it is capped at LongestTakes even
+            // The wait is kept in tenths. Wait 1 gives 10, and it is capped at Platform.MostRest even
             // though wait itself may reach 60.
-            p.Rest10 = (int)Math.Max(0, Math.Min(LongestTakes, Math.Round(wait * 10)));
+            p.Rest10 = (int)Math.Max(0, Math.Min(Platform.MostRest, Math.Round(wait * 10)));
             var loop = f.Text("loop", "back", null);
             var index = Array.IndexOf(PlatformLoops, loop);
             if (index < 0)

@@ -103,7 +103,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                     else it.Arrows = fs.Whole("arrows", 1, 1, 64);
                     // arrow_back is read, and its range checked, before the test below that
                     // refuses it on a bow that uses an ammo item.
-                    it.ArrowBack = fs.Number("arrow_back", 0, 0, LongestTakes);
+                    it.ArrowBack = fs.Number("arrow_back", 0, 0, 600);
                     if (it.Ammo != null && fs.Has("arrow_back"))
                         throw fs.Fail($"items.{name}: arrow_back is for a bow that holds its own arrows (arrows = 1); this one uses \"{it.Ammo}\"", "arrow_back");
                     break;
@@ -161,7 +161,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                             fs.Has("damage") ? "damage" : "knockback");
                     break;
                 case "use":
-                    it.Cooldown = fs.Number("cooldown", 1, .1, LongestTakes);
+                    it.Cooldown = fs.Number("cooldown", 1, .1, 600);
                     // An item of kind "use" is used up only when the script writes a count.
                     // Without one, the count is still 1, but the item is not used up.
                     it.UsedUp = fs.Has("count");

@@ -302,14 +302,14 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
             p.Use = f.Flag("use", false);
         });
         // A generator: a spot that makes a kind of pickup on its own. gives names the pickup;
-        // every is how many seconds each one takes (at most LongestTakes); holds caps how
+        // every is how many seconds each one takes (at most 600); holds caps how
         // many there are at once.
         api["generator"] = PieceMaker("generator", new[] { "name", "at", "gives", "every", "holds" }, (f, p) =>
         {
             p.Name = f.Text("name", null, "name = \"red_forge\"");
             Spot(f, p);
             p.Gives = f.Text("gives", null, "gives = \"coin\" (a kind of pickup)");
-            p.Every = f.Number("every", 1, 0.25, LongestTakes);
+            p.Every = f.Number("every", 1, 0.25, 600);
             p.Holds = f.Whole("holds", 16, 1, 64);
         });
         // A shopkeeper standing at its marking, whose menu names the script's function

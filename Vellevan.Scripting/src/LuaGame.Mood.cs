@@ -141,8 +141,8 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         InMatch("mood { ... }");
         var f = new Fields(this, t, "mood", "mood", line, null, "The mood", MoodFields, false);
         MoodChange change = ReadMood(f, "mood");
-        // A fade of 2 seconds applies when none is said; it must lie between 0 and LongestTakes.
-        double fade = f.Number("fade", 2, 0, LongestTakes);
+        // A fade of 2 seconds applies when none is said; it must lie between 0 and 600.
+        double fade = f.Number("fade", 2, 0, 600);
         // A change naming no dial would do nothing, so it is refused instead of sent to the
         // engine.
         if (change.Empty)
@@ -181,8 +181,8 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
     if (ctx.HasArgument(2) && ctx.GetArgument(2).Type != LuaValueType.Nil)
     {
       if (ctx.GetArgument(2).Type != LuaValueType.Number || ctx.GetArgument<double>(2) < 0 ||
-        ctx.GetArgument<double>(2) > LongestTakes)
-        throw new ScriptFail($"effect(name, where, seconds): seconds is how long it lasts, 0 to {LongestTakes:0} (not said: one burst)");
+        ctx.GetArgument<double>(2) > 600)
+        throw new ScriptFail($"effect(name, where, seconds): seconds is how long it lasts, 0 to 600 (not said: one burst)");
       seconds = ctx.GetArgument<double>(2);
     }
     // The effect is played one unit of 65536 above the given y, so positions here are fixed-point

@@ -69,8 +69,8 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         var v = Argument(ctx, 2);
         if (setting == "every")
         {
-            if (v.Type != LuaValueType.Number || !(v.Read<double>() >= 0.25) || !(v.Read<double>() <= LongestTakes))
-                throw new ScriptFail($"generator:set(\"every\", s): s is the seconds each one takes, 0.25 to {LongestTakes}; not {Fields.Show(v)}", 0);
+            if (v.Type != LuaValueType.Number || !(v.Read<double>() >= 0.25) || !(v.Read<double>() <= 600))
+                throw new ScriptFail($"generator:set(\"every\", s): s is the seconds each one takes, 0.25 to 600; not {Fields.Show(v)}", 0);
             every = (int)Math.Round(v.Read<double>() * 1000);
         }
         else if (setting == "holds")
