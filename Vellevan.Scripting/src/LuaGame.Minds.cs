@@ -62,9 +62,9 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules {
 				// set.
 				double below = tf.Number("below", m.TiredBelow / 1000.0, 0.001, max);
 				m.TiredBelow = (int)Math.Round(below * 1000);
-				// On a tuning, speed keeps the one it had, unless that is MostSide; a kind's speed
+				// On a tuning, speed keeps the one it had, unless that is Fix.One (full speed); a kind's speed
 				// defaults to 0.5.
-				m.TiredSpeed = Fix.From(tf.Number("speed", tuning && m.TiredSpeed != MostSide ? Fix.ToFloat(m.TiredSpeed) : 0.5, 0.1, 1));
+				m.TiredSpeed = Fix.From(tf.Number("speed", tuning && m.TiredSpeed != Fix.One ? Fix.ToFloat(m.TiredSpeed) : 0.5, 0.1, 1));
 			}
 		}
 		// This holds even when only max changes in a tuning: lowering max under an existing tired

@@ -590,11 +590,11 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
 
     private void CheckLabelCount(int labels)
     {
-        if (labels > MostSide)
+        if (labels > WorldWords.MostLabels)
         {
             // Where the map is declared: a level's labels come from its maps (its
             // sites' copies count), which a label's own line can be far from.
-            throw new ScriptFail($"map: the level has {labels} labels with its sites' copies; a level has at most {MostSide} together " +
+            throw new ScriptFail($"map: the level has {labels} labels with its sites' copies; a level has at most {WorldWords.MostLabels} together " +
                 "(a game draws only the nearest, but every one is sent to each player as they join)", declaredAt["map"]);
         }
     }
