@@ -644,7 +644,7 @@ public sealed class DrawScript
             started = true;
             // Without a seed setting, a generator takes the script's current seed(n), which is 1
             // until the script says otherwise.
-            return Wrap(Field.Noise(size, s.Whole("scale", 4, 1, MostFrames), s.Whole("octaves", 4, 1, 8), s.Number("gain", 0.5, 0.1, 1),
+            return Wrap(Field.Noise(size, s.Whole("scale", 4, 1, 64), s.Whole("octaves", 4, 1, 8), s.Number("gain", 0.5, 0.1, 1),
                 s.Whole("seed", seed, int.MinValue, int.MaxValue)));
         });
 
@@ -652,7 +652,7 @@ public sealed class DrawScript
         {
             var s = new Settings(ctx, "cells", ["count", "jitter", "seed"], "cells { count = 8 }");
             started = true;
-            var (dist, edge, id) = Field.Cells(size, s.Whole("count", 8, 1, MostFrames), s.Number("jitter", 1, 0, 1),
+            var (dist, edge, id) = Field.Cells(size, s.Whole("count", 8, 1, 64), s.Number("jitter", 1, 0, 1),
                 s.Whole("seed", seed, int.MinValue, int.MaxValue));
             return new LuaTable { ["dist"] = Wrap(dist), ["edge"] = Wrap(edge), ["id"] = Wrap(id) };
         });
@@ -661,7 +661,7 @@ public sealed class DrawScript
         {
             var s = new Settings(ctx, "bricks", ["rows", "columns", "shift", "gap", "soft", "seed"], "bricks { rows = 4, columns = 2 }");
             started = true;
-            var (mask, id, along, thickness) = Field.Bricks(size, s.Whole("rows", 4, 1, MostFrames), s.Whole("columns", 2, 1, MostFrames),
+            var (mask, id, along, thickness) = Field.Bricks(size, s.Whole("rows", 4, 1, 64), s.Whole("columns", 2, 1, 64),
                 s.Number("shift", 0.5, 0, 1), s.Number("gap", 0.03, 0, 0.5), s.Number("soft", 0.01, 0, 0.5),
                 s.Whole("seed", seed, int.MinValue, int.MaxValue));
             return new LuaTable {
@@ -673,7 +673,7 @@ public sealed class DrawScript
         {
             var s = new Settings(ctx, "planks", ["count", "lengths", "gap", "soft", "seed"], "planks { count = 4 }");
             started = true;
-            var (mask, id, along) = Field.Planks(size, s.Whole("count", 4, 1, MostFrames), s.Whole("lengths", 2, 1, 16),
+            var (mask, id, along) = Field.Planks(size, s.Whole("count", 4, 1, 64), s.Whole("lengths", 2, 1, 16),
                 s.Number("gap", 0.015, 0, 0.5), s.Number("soft", 0.008, 0, 0.5), s.Whole("seed", seed, int.MinValue, int.MaxValue));
             return new LuaTable { ["mask"] = Wrap(mask), ["id"] = Wrap(id), ["along"] = Wrap(along) };
         });

@@ -775,10 +775,10 @@ namespace Vellevan.Scripting
                 float fade = 0;
                 if (ctx.HasArgument(1) && ctx.GetArgument(1).Type != LuaValueType.Nil)
                 {
-                    // The fade is capped at GuardSeconds, which reads as 10 seconds.
-                    if (!Number(ctx.GetArgument(1), out double seconds) || seconds < 0 || seconds > GuardSeconds)
+                    // The fade is capped at 10 seconds.
+                    if (!Number(ctx.GetArgument(1), out double seconds) || seconds < 0 || seconds > 10)
                     {
-                        throw new ScriptFail("h:stop(seconds) fades a sound out over 0 to " + (int) GuardSeconds + " seconds: h:stop(0.2)");
+                        throw new ScriptFail("h:stop(seconds) fades a sound out over 0 to 10 seconds: h:stop(0.2)");
                     }
 
                     fade = (float) seconds;
@@ -961,8 +961,8 @@ namespace Vellevan.Scripting
                 LuaValue options = ctx.GetArgument(2);
                 if (options.Type == LuaValueType.Number)
                 {
-                    // The seconds may range from 0.1 to GuardSeconds × 60, that is 600.
-                    seconds = Ranged(options, 0.1, GuardSeconds * 60, "effect(\"" + name + "\", place, seconds): 0.1 to " + (int) (GuardSeconds * 60) + " seconds");
+                    // The seconds may range from 0.1 to 600.
+                    seconds = Ranged(options, 0.1, 600, "effect(\"" + name + "\", place, seconds): 0.1 to 600 seconds");
                 }
                 else if (options.TryRead<LuaTable>(out LuaTable table))
                 {
@@ -972,7 +972,7 @@ namespace Vellevan.Scripting
                         if (table["lasts"].Type != LuaValueType.Boolean) throw new ScriptFail("effect(\"" + name + "\", place, { lasts = ... }): lasts is true or false");
                         lasts = table["lasts"].Read<bool>();
                     }
-                    if (table["seconds"].Type != LuaValueType.Nil) seconds = Ranged(table["seconds"], 0.1, GuardSeconds * 60, "effect(\"" + name + "\", place, { seconds = ... }): 0.1 to " + (int) (GuardSeconds * 60) + " seconds");
+                    if (table["seconds"].Type != LuaValueType.Nil) seconds = Ranged(table["seconds"], 0.1, 600, "effect(\"" + name + "\", place, { seconds = ... }): 0.1 to 600 seconds");
                     // lasts and seconds together are refused. With neither, the effect is fired
                     // once.
                     if (lasts && seconds > 0) throw new ScriptFail("effect(\"" + name + "\", place, { ... }): an effect lasts until stopped, or lasts some seconds: not both");
