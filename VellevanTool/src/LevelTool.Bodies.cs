@@ -301,9 +301,9 @@ public static partial class LevelTool
                 // rounds up to the edge.
                 var src   = (Math.Min(pic.Height - 1, (int)(v * pic.Height)) * pic.Width + Math.Min(pic.Width - 1, (int)(u * pic.Width))) * 4;
                 var dst   = ((top + y) * side.Width + left + x) * 4;
-                // The chequer squares are MostFrames pixels wide, and they show only through
+                // The chequer squares are 12 pixels wide, and they show only through
                 // transparent pixels.
-                var back  = ((x / MostFrames + y / MostFrames) & 1) == 0 ? 205 : 160;
+                var back  = ((x / 12 + y / 12) & 1) == 0 ? 205 : 160;
                 var alpha = pic.Rgba[src + 3];
                 for (var c = 0; c < 3; c++)
                     side.Rgba[dst + c] = (byte)((pic.Rgba[src + c] * alpha + back * (255 - alpha)) / 255);

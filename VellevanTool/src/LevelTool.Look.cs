@@ -102,8 +102,8 @@ public static partial class LevelTool
         // The double modulo brings any bearing, negative or above 360, into 0..360: -90 becomes
         // 270 and 725 becomes 5.
         var d = ((degrees % 360) + 360) % 360;
-        // the eight sectors are `MapView` degrees wide, starting at north
-        int i = ((int)Math.Round(d / MapView)) % 8;
+        // the eight sectors are 45 degrees wide, starting at north
+        int i = ((int)Math.Round(d / 45)) % 8;
         return names[i];
     }
 
@@ -116,11 +116,11 @@ public static partial class LevelTool
     {
         var at = (min + max) * 0.5;
         // Both eyes Above may use are tested, the south one (bearing 0) and the north one (bearing
-        // LeastShotHeight), with the same 60 degree tilt and 1.08 margin, so a map that fits here
+        // 180), with the same 60 degree tilt and 1.08 margin, so a map that fits here
         // fits in both pictures.
         foreach (bool high in new[] { false, true })
         {
-            var up = Way(high ? LeastShotHeight : 0, 60);
+            var up = Way(high ? 180 : 0, 60);
             // The eye stands at least 8 back, matching Above, so this test and the picture agree
             // on where the eye is.
             var eye = at - up * Math.Max(8, Back(min, max, at, up, MapView, (double)w / h, 1.08));
@@ -343,7 +343,7 @@ public static partial class LevelTool
         // cell.
         var max = new BlockPlace(l.X1 + 1, l.Y1 + 1, l.Z1 + 1);
         var at = (min + max) * 0.5;
-        var way = Way(north ? LeastShotHeight : 0, 60);
+        var way = Way(north ? 180 : 0, 60);
         double back = Math.Max(8, Back(min, max, at, way, MapView, (double)w / h, 1.08));
         // The text says only part is shown when the map is built as it is walked and did not fit
         // whole.

@@ -33,7 +33,7 @@ public static partial class LevelTool
 			var first = new List<string>();
 			foreach (byte step in voice.Steps) if (step != 0 && step != 1) {
 				notes++; pause |= step == 2;
-				if (first.Count < MostFrames) first.Add(step == 2 ? "x" : Synth.NoteName(step - 3));
+				if (first.Count < 12) first.Add(step == 2 ? "x" : Synth.NoteName(step - 3));
 			}
 			var drums = voice.Wave == Wave.Noise ? voice.Pitch.ToString("0", CultureInfo.InvariantCulture) + " new levels a second" : voice.Pitch.ToString("0", CultureInfo.InvariantCulture) + " hertz (near " + Synth.NoteName(Synth.NearestNote(voice.Pitch)) + ")";
 			Console.WriteLine($"  voice {v + 1}: {voice.Wave.ToString().ToLowerInvariant()}, {notes} {(notes == 1 ? "note" : "notes")} ({string.Join(" ", first)}{(notes > first.Count ? " ..." : "")}) over {voice.Steps.Length} {(voice.Steps.Length == 1 ? "step" : "steps")} of {Seconds(voice.Time)}{(voice.Repeat ? ", starting again until the longest voice is done" : "")}"
