@@ -60,8 +60,8 @@ namespace Vellevan.Scripting
                 {
                     words--;
                     if (!int.TryParse(fields[fields.Length - 1].Substring(1), NumberStyles.None, CultureInfo.InvariantCulture, out count)
-                        || count < 1 || count > 400000)
-                        throw new BuiltMistake($"\"{show}\": *n is how many cells along x, a whole number from 1 to {400000}, like 12 9 30 plank *6", number);
+                        || count < 1 || count > LuaGame.MostBuilt)
+                        throw new BuiltMistake($"\"{show}\": *n is how many cells along x, a whole number from 1 to {LuaGame.MostBuilt}, like 12 9 30 plank *6", number);
                 }
                 if (words < 4 || !Whole(fields[0], out int x) || !Whole(fields[1], out int y) || !Whole(fields[2], out int z))
                     throw new BuiltMistake("\"" + show + "\" is not \"x y z block\": " + Like, number);
@@ -72,8 +72,8 @@ namespace Vellevan.Scripting
                 // The limit is on cells across the whole file, not per line, so many small lines
                 // fail just as one big run does.
                 cells += count;
-                if (cells > 400000)
-                    throw new BuiltMistake($"the blocks built by hand come to more than {400000} cells with this line; a level keeps at most {400000}. " +
+                if (cells > LuaGame.MostBuilt)
+                    throw new BuiltMistake($"the blocks built by hand come to more than {LuaGame.MostBuilt} cells with this line; a level keeps at most {LuaGame.MostBuilt}. " +
                         "Take some out (vellevan built says what is there), or build the big parts in game.lua, where a fill { ... } is one line for a whole box", number);
                 // Words from the fourth up to the count are joined by single spaces, so tabs or
                 // doubled spaces in a name come back as one space.

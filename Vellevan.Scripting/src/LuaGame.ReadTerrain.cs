@@ -300,8 +300,8 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
             // before decoding, so an oversized file is never read.
             if (new FileInfo(path).Length > 2 << 20) throw new ScriptFail($"terrain.pictures: {name}.png is larger than a picture may be ({2} MB)", 0);
             Picture p = Png.Decode(File.ReadAllBytes(path));
-            if (p.Width > 4096 || p.Height > 4096)
-                throw new ScriptFail($"terrain.pictures: {name}.png is {p.Width} by {p.Height}: at most {4096} a side (it is laid over the whole map, so a smaller one serves a larger map)", 0);
+            if (p.Width > MostFormulaPictureSide || p.Height > MostFormulaPictureSide)
+                throw new ScriptFail($"terrain.pictures: {name}.png is {p.Width} by {p.Height}: at most {MostFormulaPictureSide} a side (it is laid over the whole map, so a smaller one serves a larger map)", 0);
             // Width and height are both at most 4096, so this array holds at most 16,777,216
             // bytes.
             var values = new byte[p.Width * p.Height];                // bottom row first
@@ -351,7 +351,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
             LuaTable names = pix.Read<LuaTable>();
             // Only the array part is counted and read. Named keys in pictures are not looked at
             // here.
-            if (names.ArrayLength > 8) throw f.Fail($"terrain.pictures names {names.ArrayLength} pictures: at most {8}", "pictures");
+            if (names.ArrayLength > MostFormulaPictures) throw f.Fail($"terrain.pictures names {names.ArrayLength} pictures: at most {MostFormulaPictures}", "pictures");
             for (int j = 1; j <= names.ArrayLength; j++)
             {
                 LuaValue v = names[(LuaValue)(double)j];
@@ -423,7 +423,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
             var ff = new Fields(this, levels, "terrain.level", "terrain", line, f.PathTo("level"), "", System.Array.Empty<string>(), true);
             // At most 256 level places, each radius 1 to 4096 and height 0 to 1023, with at inside
             // the largest map.
-            if (ff.List.Count > 256) throw f.Fail($"terrain.level: at most {256} places made level", "level");
+            if (ff.List.Count > MostLevels) throw f.Fail($"terrain.level: at most {MostLevels} places made level", "level");
             for (int i = 0; i < ff.List.Count; i++)
             {
                 LuaValue v = ff.List[i];
@@ -467,7 +467,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
     {
         var g = new Fields(this, ground, where, "terrain", line, owner.PathTo(field), "What the ground is made of", new[] { "under", "deep", "under_depth" }, true);
         // A ground table holds at most 16 rules.
-        if (g.List.Count > 16) throw owner.Fail($"{where}: at most {16} rules", field);
+        if (g.List.Count > MostGroundRules) throw owner.Fail($"{where}: at most {MostGroundRules} rules", field);
         for (int i = 0; i < g.List.Count; i++)
         {
             LuaValue v = g.List[i];

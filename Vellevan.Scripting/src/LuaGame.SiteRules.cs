@@ -395,7 +395,7 @@ public sealed partial class LuaGame : Vellevan.Api.Mod, Vellevan.Api.ISiteMaker,
         Fields f = Top(t, "site", line, "A site", SiteFields, false);
         site.Line = line;
         // The site's area: across, up, along, from its corner.
-        int[] sz = f.Numbers("size", 3, "size = { 48, 24, 40 } (its area: across, up, along, from its corner)", new[] { 1, 1, 1 }, new[] { 256, 256, 256 }, true);
+        int[] sz = f.Numbers("size", 3, "size = { 48, 24, 40 } (its area: across, up, along, from its corner)", new[] { 1, 1, 1 }, new[] { MostSiteSide, MostSiteSide, MostSiteSide }, true);
         site.SizeX = sz[0]; site.SizeY = sz[1]; site.SizeZ = sz[2];
         string ground = f.Text("ground", "level");
         if (ground != "level" && ground != "as_is")
@@ -404,7 +404,7 @@ public sealed partial class LuaGame : Vellevan.Api.Mod, Vellevan.Api.ISiteMaker,
         // ground defaults to "level"; anything other than the two words is rejected above.
         site.Level = ground == "level";
         // wakes defaults to 48 and must lie in 16 to 128.
-        site.Wakes = f.Whole("wakes", 48, 16, 128);
+        site.Wakes = f.Whole("wakes", DefaultWakes, LeastWakes, MostWakes);
         site.Title = f.Text("title");
         if (f.Has("building")) site.Building = f.Flag("building", true);
         if (f.Has("breaking")) site.Breaking = f.Flag("breaking", true);
@@ -431,8 +431,8 @@ public sealed partial class LuaGame : Vellevan.Api.Mod, Vellevan.Api.ISiteMaker,
         names.Sort(StringComparer.Ordinal);
         // The limit of 32 is checked before any name is validated, so an overlong list fails on
         // its count.
-        if (names.Count > 32)
-            throw f.Fail($"site.{field}: a site remembers at most {32} names, and this one has {names.Count}", field);
+        if (names.Count > MostRemembers)
+            throw f.Fail($"site.{field}: a site remembers at most {MostRemembers} names, and this one has {names.Count}", field);
         foreach (string name in names)
         {
             if (!Words.IsId(name)) throw r.Fail($"site.{field}: \"{name}\" must be a short name of small letters, digits and _, like dragon_alive", name);

@@ -16,8 +16,8 @@ public sealed partial class LuaGame : Api.Mod, Api.ISiteMaker, Api.ISiteRules
 	{
 		const string example = "{ \"tall_grass\", one_in = 6, on = \"grass\" } (a plant), { \"oak\", one_in = 80 } (a tree or a structure) or { \"sheep\", herd = 4, one_in = 30 } (animals)";
 		var all = new Fields(this, grows, where, "terrain", line, owner.PathTo(field), "", Array.Empty<string>(), true);
-		if (all.List.Count > 512)
-			throw owner.Fail($"{where}: at most {512} things grow", field);
+		if (all.List.Count > MostGrows)
+			throw owner.Fail($"{where}: at most {MostGrows} things grow", field);
 		for (int i = 0; i < all.List.Count; i++)
 		{
 			LuaValue entry = all.List[i];
@@ -76,11 +76,11 @@ public sealed partial class LuaGame : Api.Mod, Api.ISiteMaker, Api.ISiteRules
 					throw all.Fail($"terrain.lakes: lake {i + 1} must be like {"{ at = { 600, 420 }, radius = 48, level = 71, depth = 7 }"}; not {Fields.Show(entry)}", i + 1);
 				var h = new Fields(this, entry.Read<LuaTable>(), $"terrain.lakes[{i + 1}]", "terrain", line, all.PathTo(i + 1), "A lake", new[] { "at", "radius", "level", "depth", "liquid" }, false);
 				int[] at = h.Numbers("at", 2, "at = { 600, 420 }", new int[2], new[] { 65535, 65535 }, true);
-				int radius = h.Whole("radius", 0, 6, 512, "radius = 48 (how far the lake reaches from its middle, its rim included)");
+				int radius = h.Whole("radius", 0, LeastLakeRadius, MostLakeRadius, "radius = 48 (how far the lake reaches from its middle, its rim included)");
 				int level = h.Whole("level", 0, 1, 1023, "level = 71 (the height its water stands at, in blocks)");
 				// Depth defaults to radius / 6, held between 2 and 12; radius 48 gives 8 and
 				// radius 6 gives 2.
-				int depth = h.Whole("depth", Math.Max(2, Math.Min(12, radius / 6)), 1, 32, null);
+				int depth = h.Whole("depth", Math.Max(2, Math.Min(12, radius / 6)), 1, MostLakeDepth, null);
 				var lake = new LakeDecl { X = at[0], Z = at[1], Radius = radius, Level = level, Depth = depth, Liquid = h.Text("liquid", null, null), Place = i + 1 };
 				// A lake at or below the sea's level would sit inside the sea, so its level must
 				// be strictly over Water; this test only applies once a sea is set (Water > 0).
@@ -286,8 +286,8 @@ public sealed partial class LuaGame : Api.Mod, Api.ISiteMaker, Api.ISiteRules
 				// Reach is half the larger footprint side plus one; for a span of 10 across it
 				// comes to 6.
 				int reach = Math.Max(structure.MaxX - structure.MinX, structure.MaxZ - structure.MinZ) / 2 + 1;
-				if (cells > 4096L || reach > 16)
-					throw new ScriptFail($"{where}: the structure \"{name}\" is too large to grow by itself: at most {4096} blocks reaching {16} from its middle (a tree, a rock, a small ruin)", d.Line);
+				if (cells > MostGrownCells || reach > MostGrownReach)
+					throw new ScriptFail($"{where}: the structure \"{name}\" is too large to grow by itself: at most {MostGrownCells} blocks reaching {MostGrownReach} from its middle (a tree, a rock, a small ruin)", d.Line);
 			}
 			else
 			{

@@ -20,8 +20,8 @@ public sealed unsafe partial class LuaGame:Mod,ISiteMaker,ISiteRules
 		if(map is null)
 			throw new ScriptFail("the file has no map { size = { ... }, ... }: a game needs somewhere to play");
 		// A flat map is at most 512 by 128 by 512; only a terrain formula allows the larger sizes.
-		if(Declared.Terrain is null&&(map.SizeX>512||map.SizeZ>512||map.SizeY>128))
-			throw new ScriptFail($"map.size {{ {map.SizeX}, {map.SizeY}, {map.SizeZ} }}: a map is at most {512} across and along and {128} up, unless its ground is a formula "+$"(terrain {{ height = \"...\" }}): then it may be up to {MostSide} across and along and {1024} up",map.Line);
+		if(Declared.Terrain is null&&(map.SizeX>MaxSide||map.SizeZ>MaxSide||map.SizeY>MaxHeight))
+			throw new ScriptFail($"map.size {{ {map.SizeX}, {map.SizeY}, {map.SizeZ} }}: a map is at most {MaxSide} across and along and {MaxHeight} up, unless its ground is a formula "+$"(terrain {{ height = \"...\" }}): then it may be up to {MostSide} across and along and {1024} up",map.Line);
 		List<string> teamIds=Declared.Card.Teams.ConvertAll(t=>t.Id);
 		var zoneNames=new Dictionary<string,Piece>();
 		var spawnNames=new Dictionary<string,Piece>();
