@@ -288,7 +288,7 @@ public sealed partial class LuaGame {
       // a fuse is only a bomb's
       if (f.Has("fuse") && block.Explode == null) throw f.Fail("blocks." + name + ".fuse is a bomb's: give it explode = { power = 3 } too", "fuse");
       // The fuse is read only for a bomb and defaults to 3.
-      if (block.Explode != null) block.Fuse = f.Number("fuse", 3, 0.5, LongestFuse);
+      if (block.Explode != null) block.Fuse = f.Number("fuse", FuseWhenNotSaid, ShortestFuse, LongestFuse);
       // a bomb cannot be blast proof
       if (block.Explode != null && block.BlastProof) throw f.Fail("blocks." + name + " is a bomb and blast_proof: a bomb goes off, so it cannot be both", "blast_proof");
       // a bomb must be breakable: breaking one in time is what stops it, and a bomb that cannot be broken can never be stopped

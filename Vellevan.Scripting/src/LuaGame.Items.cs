@@ -85,7 +85,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                     break;
                 case "sword":
                     it.Damage = ItemDamage(fs, "items." + name, it, 1);
-                    it.Knockback = fs.Number("knockback", 1, 0, 5);
+                    it.Knockback = fs.Number("knockback", 1, 0, MostKnockback);
                     it.Reach = fs.Number("reach", 3, 1, 8);
                     it.Cooldown = fs.Number("cooldown", .1, .05, Weapons.MostCooldown);
                     break;
@@ -95,7 +95,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                     it.Draw = fs.Number("draw", 1, 0.1, 10);
                     it.Speed = fs.Number("speed", 30 * 2.0, 1, 100);
                     it.Gravity = fs.Number("gravity", 1, 0, 10);
-                    it.Knockback = fs.Number("knockback", 1, 0, 5);
+                    it.Knockback = fs.Number("knockback", 1, 0, MostKnockback);
                     var arrows = fs["arrows"];
                     // A string names the item this bow shoots. Anything else is read as how many
                     // arrows the bow holds itself, from 1 to 64.
@@ -143,7 +143,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                     it.Count = fs.Whole("count", 1, 1, 999);
                     it.Cooldown = fs.Number("cooldown", .2, .1, 60);
                     it.Damage = fs.Number("damage", 0, 0, 100);
-                    it.Knockback = fs.Number("knockback", 0, 0, 5);
+                    it.Knockback = fs.Number("knockback", 0, 0, MostKnockback);
                     if (fs.Has("explode")) it.Explode = ReadBlast(fs, "items." + name);
                     it.Trail = fs.Text("trail");
                     if (it.Explode != null && it.Trail != null)
@@ -153,7 +153,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                     if (fs.Has("trail_length") && it.Trail == null) throw fs.Fail($"items.{name}.trail_length is how many blocks its trail lays: give it trail = \"wool\" too", "trail_length");
                     // When trail_length is absent, TrailWhenNotSaid is used even for an item with
                     // no trail.
-                    it.TrailLength = fs.Whole("trail_length", TrailWhenNotSaid, 1, 64);
+                    it.TrailLength = fs.Whole("trail_length", TrailWhenNotSaid, 1, MostTrail);
                     // the explosion is the thrown thing's harm and shove, so a damage or knockback listed beside an
                     // explode is refused
                     if (it.Explode != null && (fs.Has("damage") || fs.Has("knockback")))
@@ -377,7 +377,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
             throw f.Fail("rules: damage_numbers shows the health each blow takes, which needs health, like rules { health = 20, damage_numbers = true }", "damage_numbers");
         // hit_gap and the other optional numbers below change the rule only when written.
         // Otherwise the earlier value stays.
-        if (f.Has("hit_gap")) r.HitGap = f.Number("hit_gap", 0.5, 0, 5);
+        if (f.Has("hit_gap")) r.HitGap = f.Number("hit_gap", 0.5, 0, MostHitGap);
         r.Respawn = f.Flag("respawn", r.Respawn);
         r.Flying = f.Flag("flying", r.Flying);
         r.Compass = f.Flag("compass", r.Compass);

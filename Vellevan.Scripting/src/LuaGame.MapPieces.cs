@@ -338,8 +338,8 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                 var list = new Fields(this, spot.Read<LuaTable>(), "scatter.block", f.Call, f.CallLine, f.PathTo("block"), "", new string[0], true);
                 // The list must hold 1 to 8 plant names. An empty table is refused, not taken as
                 // nothing.
-                if (list.List.Count < 1 || list.List.Count > 8)
-                    throw f.Fail($"scatter.block is one plant or a list of 1 to {8} to choose among, not {list.List.Count}", "block");
+                if (list.List.Count < 1 || list.List.Count > MostScattered)
+                    throw f.Fail($"scatter.block is one plant or a list of 1 to {MostScattered} to choose among, not {list.List.Count}", "block");
                 p.Kinds = new string[list.List.Count];
                 for (int i = 0; i < p.Kinds.Length; i++)
                 {

@@ -238,10 +238,10 @@ public sealed partial class LuaGame
                 }
                 // A pixel more than 48 from every land can still be an antialiased blend of two
                 // lands. It then keeps the nearest land instead of failing.
-                if (best >= 0 && gap > 48 && BetweenTwo(red, green, blue, lands)) gap = 0;
+                if (best >= 0 && gap > RegionColourNear && BetweenTwo(red, green, blue, lands)) gap = 0;
                 // best stays -1 only when no land has a colour. ReadRegions already refuses a map
                 // like that, so this failure comes from a pixel too far from every colour.
-                if (best < 0 || gap > 48) throw fields.Fail($"terrain.regions.map: the picture {name}.png has the colour #{red:X2}{green:X2}{blue:X2} at pixel {x}, {row} (from its top left), which is no land's: " + $"the lands' colours are {string.Join(", ", lands.ConvertAll(colour => $"#{colour.Colour:X6} ({colour.Name})"))}; paint each pixel in one of them (within 48 of it), or leave it see-through for the level's own land", "map");
+                if (best < 0 || gap > RegionColourNear) throw fields.Fail($"terrain.regions.map: the picture {name}.png has the colour #{red:X2}{green:X2}{blue:X2} at pixel {x}, {row} (from its top left), which is no land's: " + $"the lands' colours are {string.Join(", ", lands.ConvertAll(colour => $"#{colour.Colour:X6} ({colour.Name})"))}; paint each pixel in one of them (within 48 of it), or leave it see-through for the level's own land", "map");
                 cells[i] = (byte)best;
             }
         }
@@ -268,7 +268,7 @@ public sealed partial class LuaGame
                 // 0.5 and lies 10 off the line.
                 double share = Math.Max(0, Math.Min(1, ((red - rx) * vx + (green - gx) * vy + (blue - bx) * vz) / length));
                 if (Math.Max(Math.Abs(red - (rx + share * vx)), Math.Max(Math.Abs(green - (gx + share * vy)), Math.Abs(blue - (bx + share * vz))))
-                    <= 48) return true;
+                    <= RegionColourNear) return true;
             }
         }
         return false;

@@ -103,9 +103,9 @@ public sealed partial class LuaGame
                 if (Argument(ctx, 2).Type != LuaValueType.Nil)
                 {
                     // Number checks the type, and the line after it checks the range. Both
-                    // messages name the same bounds, 0.5 to FurthestFollow.
-                    keep = Number(ctx, 2, $"a:follow(whom, distance): distance is how near it keeps, {Fields.Show(0.5)} to {Fields.Show(FurthestFollow)} blocks, like a:follow(p, 3)");
-                    if (keep < 0.5 || keep > FurthestFollow) throw new ScriptFail($"a:follow(whom, distance): distance is how near it keeps, {Fields.Show(0.5)} to {Fields.Show(FurthestFollow)} blocks, not {Fields.Show(keep)}");
+                    // messages name the same bounds, NearestFollow to FurthestFollow.
+                    keep = Number(ctx, 2, $"a:follow(whom, distance): distance is how near it keeps, {Fields.Show(NearestFollow)} to {Fields.Show(FurthestFollow)} blocks, like a:follow(p, 3)");
+                    if (keep < NearestFollow || keep > FurthestFollow) throw new ScriptFail($"a:follow(whom, distance): distance is how near it keeps, {Fields.Show(NearestFollow)} to {Fields.Show(FurthestFollow)} blocks, not {Fields.Show(keep)}");
                 }
                 AnimalAim aim = Aim(whom, "a:follow");
                 int keepFix = Fix.From(keep);
