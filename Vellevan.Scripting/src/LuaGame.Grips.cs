@@ -240,7 +240,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         if (kind is "sword" or "bow") ReadTiming(i, item, where, kind == "bow");
         if (kind == "bow" && i.Has("cooldown"))
         {
-            item.ShotCooldown = i.Number("cooldown", 0, 0.05, Weapons.MostCooldown);
+            item.ShotCooldown = i.Number("cooldown", 0, Weapons.LeastCooldown, Weapons.MostCooldown);
             item.SaysWeapon = true;
         }
         // When there is no grip field, the item keeps a null Grip and later takes its kind's kit
@@ -255,7 +255,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
     {
         if (f.Has("charge"))
         {
-            into.Charge = f.Number("charge", 0, 0, 5);
+            into.Charge = f.Number("charge", 0, 0, Weapons.MostCharge);
             into.SaysWeapon = true;
         }
         if (f.Has("auto")) { into.Auto = f.Flag("auto"); into.SaysWeapon = true; }
@@ -263,19 +263,19 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         {
             var combo = NumberList(f, "combo",
                 "combo = { 1, 1, 1.5 } (every third hit in a row half again as hard)",
-                0.1, 5, 1, 8);
+                Weapons.LeastFactor, Weapons.MostFactor, 1, Weapons.MostCombo);
             into.Combo = combo;
             into.SaysWeapon = true;
         }
         if (f.Has("combo_gap"))
         {
-            into.ComboGap = f.Number("combo_gap", 1, 0.05, 5);
+            into.ComboGap = f.Number("combo_gap", 1, Weapons.LeastComboGap, Weapons.MostComboGap);
             into.SaysWeapon = true;
         }
         // A bow's draw belongs to its own timing, so draw is read only for weapons that are not
         // bows. An entry draws when draw is given.
         if (bow || !f.Has("draw")) return;
-        into.Draw = f.Number("draw", 1, 0.2, 5);
+        into.Draw = f.Number("draw", 1, Weapons.LeastDraw, Weapons.MostDraw);
         into.Draws = true;
         into.SaysWeapon = true;
     }
@@ -383,8 +383,8 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         // Defaults come before the limits: damage 1 (0 to WorldRules.MostPunchDamage), knockback 1 (0 to 40),
         // reach 3 (1 to 8), cooldown 0.25 (0.05 to 10).
         var fist = new ItemDecl { Name = "fist", Kind = "sword",
-            Damage = t.Number("damage", 1, 0, WorldRules.MostPunchDamage), Knockback = t.Number("knockback", 1, 0, 40),
-            Reach = t.Number("reach", 3, 1, 8), Cooldown = t.Number("cooldown", 0.25, 0.05, Weapons.MostCooldown) };
+            Damage = t.Number("damage", 1, 0, WorldRules.MostPunchDamage), Knockback = t.Number("knockback", 1, 0, WorldRules.MostPunchKnockback),
+            Reach = t.Number("reach", 3, 1, 8), Cooldown = t.Number("cooldown", 0.25, Weapons.LeastCooldown, Weapons.MostCooldown) };
         ReadTiming(t, fist, "rules.fist", false);
         if (t.Has("grip")) fist.Grip = ReadGripUse(t, "rules.fist");
         fist.SaysWeapon = true;

@@ -87,7 +87,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                     it.Damage = ItemDamage(fs, "items." + name, it, 1);
                     it.Knockback = fs.Number("knockback", 1, 0, MostKnockback);
                     it.Reach = fs.Number("reach", 3, 1, 8);
-                    it.Cooldown = fs.Number("cooldown", .1, .05, Weapons.MostCooldown);
+                    it.Cooldown = fs.Number("cooldown", .1, Weapons.LeastCooldown, Weapons.MostCooldown);
                     break;
                 case "bow":
                 {

@@ -129,7 +129,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
             else if (v.Type == LuaValueType.Table)
             {
                 Fields p = new Fields(this, v.Read<LuaTable>(), "rules.punch", f.Call, f.CallLine, f.PathTo("punch"), "A punch", PunchFields, false);
-                rules.Punch = new PunchDecl { Damage = p.Number("damage", 1, 0, WorldRules.MostPunchDamage), Knockback = p.Number("knockback", 1, 0, 40) };
+                rules.Punch = new PunchDecl { Damage = p.Number("damage", 1, 0, WorldRules.MostPunchDamage), Knockback = p.Number("knockback", 1, 0, WorldRules.MostPunchKnockback) };
             }
             else throw f.Fail("rules.punch is true (bare hands hit: a shove, and 1 health in a game with health), false, or a table like punch = { damage = 0, knockback = 0.4 }; not " + Fields.Show(v), "punch");
         }

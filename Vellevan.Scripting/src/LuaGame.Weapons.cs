@@ -395,11 +395,11 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
     {
         methods["attack_speed"] = Method("attack_speed", "p:attack_speed(1.5)", (ctx, p) =>
         {
-            double to = Number(ctx, 1, "p:attack_speed(x): x is how many times as quick every cooldown, charge and draw of theirs is (" + Fields.Show(0.2) + " to " + Fields.Show(5d) + "; 1 as written), like p:attack_speed(1.5)");
+            double to = Number(ctx, 1, "p:attack_speed(x): x is how many times as quick every cooldown, charge and draw of theirs is (" + Fields.Show(Weapons.LeastAttackSpeed) + " to " + Fields.Show(Weapons.MostAttackSpeed) + "; 1 as written), like p:attack_speed(1.5)");
             // Written as negated ranges so NaN fails both and is refused.
-            if (!(to >= 0.2) || !(to <= 5))
+            if (!(to >= Weapons.LeastAttackSpeed) || !(to <= Weapons.MostAttackSpeed))
             {
-                throw new ScriptFail($"p:attack_speed(x): x is {Fields.Show(0.2)} to {Fields.Show(5d)} times as quick (1: as written), not {Fields.Show(to)}", 0);
+                throw new ScriptFail($"p:attack_speed(x): x is {Fields.Show(Weapons.LeastAttackSpeed)} to {Fields.Show(Weapons.MostAttackSpeed)} times as quick (1: as written), not {Fields.Show(to)}", 0);
             }
             Engine("p:attack_speed", () => p.Player.SetAttackSpeed(to));
         });
@@ -476,14 +476,14 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
             LuaValue v = entry.Value;
             switch (key)
             {
-                case "damage": def.Damage = Num(v, key, 0, 100, "the health a blow takes"); break;
-                case "knockback": def.Knockback = Num(v, key, 0, 40, "how hard a blow shoves, times Minecraft's"); break;
+                case "damage": def.Damage = Num(v, key, 0, WorldRules.MostPunchDamage, "the health a blow takes"); break;
+                case "knockback": def.Knockback = Num(v, key, 0, WorldRules.MostPunchKnockback, "how hard a blow shoves, times Minecraft's"); break;
                 case "reach": def.Reach = Fix.From(Num(v, key, 1, 8, "how far it reaches, in blocks")); break;
-                case "cooldown": def.CooldownMs = (int)System.Math.Round(Num(v, key, 0.05, Weapons.MostCooldown, "the least seconds between two blows") * 1000); break;
-                case "charge": def.ChargeMs = (int)System.Math.Round(Num(v, key, 0, 5, "the seconds to full strength after a blow") * 1000); break;
-                case "combo_gap": def.ComboGapMs = (int)System.Math.Round(Num(v, key, 0.05, 5, "the seconds within which a blow goes on with the row") * 1000); break;
+                case "cooldown": def.CooldownMs = (int)System.Math.Round(Num(v, key, Weapons.LeastCooldown, Weapons.MostCooldown, "the least seconds between two blows") * 1000); break;
+                case "charge": def.ChargeMs = (int)System.Math.Round(Num(v, key, 0, Weapons.MostCharge, "the seconds to full strength after a blow") * 1000); break;
+                case "combo_gap": def.ComboGapMs = (int)System.Math.Round(Num(v, key, Weapons.LeastComboGap, Weapons.MostComboGap, "the seconds within which a blow goes on with the row") * 1000); break;
                 // Giving a draw also turns drawing on for this fist.
-                case "draw": def.DrawMs = (int)System.Math.Round(Num(v, key, 0.2, 5, "the seconds of holding the attack key to full power") * 1000); def.Draws = true; break;
+                case "draw": def.DrawMs = (int)System.Math.Round(Num(v, key, Weapons.LeastDraw, Weapons.MostDraw, "the seconds of holding the attack key to full power") * 1000); def.Draws = true; break;
                 case "auto":
                     if (v.Type != LuaValueType.Boolean)
                     {
@@ -500,12 +500,12 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                     foreach (KeyValuePair<LuaValue, LuaValue> f in v.Read<LuaTable>())
                     {
                         // A ninth factor is refused before being read, so at most 8 are kept.
-                        if (factors.Count >= 8)
+                        if (factors.Count >= Weapons.MostCombo)
                         {
                             throw new ScriptFail("p:fist({ combo = ... }): a combo lists at most 8 factors", 0);
                         }
                         // The same fixed point as a level's combo: 1 becomes 256 << 8, 65536.
-                        factors.Add((int)System.Math.Round(Num(f.Value, "combo", 0.1, 5, "a list of factors") * 256) << 8);
+                        factors.Add((int)System.Math.Round(Num(f.Value, "combo", Weapons.LeastFactor, Weapons.MostFactor, "a list of factors") * 256) << 8);
                     }
                     // An empty table is refused rather than clearing the combo.
                     if (factors.Count == 0)
