@@ -279,11 +279,11 @@ namespace Vellevan.Scripting
             var made = new Vellevan.Core.MovingLight() { Shadows = shadows };
             // Cone is set only when given, so a light with no cone keeps whatever MovingLight
             // starts with.
-            if (f.Has("cone")) made.Cone = (float)f.Number("cone", 30, 1, 89);
-            made.Reach = (float)f.Number("reach", 8, 1, MovingLight.MostReach);
-            made.Brightness = (float)f.Number("brightness", 1, 0.1f, 3);
+            if (f.Has("cone")) made.Cone = (float)f.Number("cone", 30, 1, MovingLight.MostCone);
+            made.Reach = (float)f.Number("reach", 8, MovingLight.LeastReach, MovingLight.MostReach);
+            made.Brightness = (float)f.Number("brightness", 1, MovingLight.LeastBrightness, MovingLight.MostBrightness);
             made.Flicker = (float)f.Number("flicker", 0, 0, 1);
-            if (f.Has("blink")) made.Blink = (float)f.Number("blink", 0.5, 0.05f, MovingLight.MostBlink);
+            if (f.Has("blink")) made.Blink = (float)f.Number("blink", 0.5, MovingLight.LeastBlink, MovingLight.MostBlink);
             if (f.Has("colour"))
             {
                 // One colour or a list it steps through (blink sets how long each
