@@ -336,10 +336,10 @@ namespace Vellevan.Scripting
             // Each number has a default and a range, for example every 2 seconds within 0.5 to 60
             // and range 12 within 2 to 48; how a value outside its range is treated is left to
             // Fields.Number.
-            shoots.Every = a.Number("shoots_every", 2, 0.5, 60);
-            shoots.Range = a.Number("range", 12, 2, 48);
+            shoots.Every = a.Number("shoots_every", Shots.Every, Shots.ShortestEvery, Shots.LongestEvery);
+            shoots.Range = a.Number("range", Shots.Range, Shots.NearestRange, Shots.FurthestRange);
             shoots.Targets = a.Text("targets", "players", null);
-            shoots.Spread = a.Number("spread", 3, 0, Shots.MostSpread);
+            shoots.Spread = a.Number("spread", Shots.Spread, 0, Shots.MostSpread);
             // Kind and target are only syntax-checked here; CheckShooting checks them against the
             // level's items and the card's teams once those are known.
             ReadAim(a, where, shoots);
