@@ -303,11 +303,11 @@ public sealed partial class LuaGame {
     var f = new Fields(this, value.Read<LuaTable>(), where + ".explode", parent.Call, parent.CallLine, parent.PathTo("explode"), "An explosion", ["power", "damage", "knockback"], false);
     // NaN is the fallback because a missing power gives no number to clamp. It lets the next line
     // tell "not said" apart from a value.
-    var blast = new BlastDecl { Power = f.Number("power", double.NaN, 1, 8) };
+    var blast = new BlastDecl { Power = f.Number("power", double.NaN, 1, Blast.MostPower) };
     if (double.IsNaN(blast.Power)) throw f.Fail($"{where}.explode needs its power: how far it breaks blocks, 1 to 8, like explode = {{ power = 3 }}", null);
     // by the size of the blast, where no number is given: a little one hurts and throws less
     blast.Damage = f.Number("damage", Math.Min(Blast.MostDamage, 2 * blast.Power), 0, Blast.MostDamage);
-    blast.Knockback = f.Number("knockback", Math.Min(40, 3 * blast.Power), 0, 40);
+    blast.Knockback = f.Number("knockback", Math.Min(Blast.MostKnockback, 3 * blast.Power), 0, Blast.MostKnockback);
     return blast;
   }
 }

@@ -130,12 +130,12 @@ namespace Vellevan.Scripting
 
 			// Defaults are read from the script's table, not from blast, because a script that
 			// sets damage to 0 must keep 0; only a missing field gets the default. With power 3
-			// damage becomes 6 (capped at Blast.MostDamage) and knockback 9 (capped at 40).
+			// damage becomes 6 (capped at Blast.MostDamage) and knockback 9 (capped at Blast.MostKnockback).
 			if (got["damage"].Type == Lua.LuaValueType.Nil)
 				blast.Damage = Math.Min(Core.Blast.MostDamage, 2 * blast.Power);
 
 			if (got["knockback"].Type == Lua.LuaValueType.Nil)
-				blast.Knockback = Math.Min(40, 3 * blast.Power);
+				blast.Knockback = Math.Min(Core.Blast.MostKnockback, 3 * blast.Power);
 
 			// The blast is queued with its height raised by 32768, while Within and SiteBlast took
 			// the script's own height; the engine's vertical coordinate is offset from the one
