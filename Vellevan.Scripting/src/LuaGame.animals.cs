@@ -121,10 +121,10 @@ public sealed partial class LuaGame
                 int speed = 0;
                 if (Argument(ctx, 2).Type != LuaValueType.Nil)
                 {
-                    double s = Number(ctx, 2, $"a:go(place, speed): speed is in blocks a second, up to {12}, like a:go(\"pen\", 4)");
+                    double s = Number(ctx, 2, $"a:go(place, speed): speed is in blocks a second, up to {Fauna.Fastest}, like a:go(\"pen\", 4)");
                     // The negated form rejects NaN as well as values outside (0, 12].
-                    if (!(s > 0) || !(s <= 12))
-                        throw new ScriptFail($"a:go(place, speed): speed is in blocks a second, above 0 and up to {12}, not {Fields.Show(s)}");
+                    if (!(s > 0) || !(s <= Fauna.Fastest))
+                        throw new ScriptFail($"a:go(place, speed): speed is in blocks a second, above 0 and up to {Fauna.Fastest}, not {Fields.Show(s)}");
                     speed = Fix.From(s);
                 }
                 Engine("a:go", () => a.Animal.Go(AnimalAim.At(x, y, z), speed));
@@ -152,18 +152,18 @@ public sealed partial class LuaGame
                 }
                 if (key == "height")
                 {
-                    double h = Number(ctx, 2, $"a:set(\"height\", x): x is in blocks above the ground, {Fields.Show(1d)} to {Fields.Show(Fauna.HighestFlight)}; 0 gives back its kind's");
+                    double h = Number(ctx, 2, $"a:set(\"height\", x): x is in blocks above the ground, {Fields.Show(Fauna.LowestFlight)} to {Fields.Show(Fauna.HighestFlight)}; 0 gives back its kind's");
                     // Zero is allowed outside the 1 to Fauna.HighestFlight range, because 0 gives back
                     // the kind's own height.
-                    if (h != 0 && (h < 1 || h > Fauna.HighestFlight))
-                        throw new ScriptFail($"a:set(\"height\", x): x is in blocks above the ground, {Fields.Show(1d)} to {Fields.Show(Fauna.HighestFlight)} (0 gives back its kind's), not {Fields.Show(h)}");
+                    if (h != 0 && (h < Fauna.LowestFlight || h > Fauna.HighestFlight))
+                        throw new ScriptFail($"a:set(\"height\", x): x is in blocks above the ground, {Fields.Show(Fauna.LowestFlight)} to {Fields.Show(Fauna.HighestFlight)} (0 gives back its kind's), not {Fields.Show(h)}");
                     int height = Fix.From(h);
                     Engine("a:set", () => a.Animal.SetHeight(height));
                     return;
                 }
-                double value = Number(ctx, 2, $"a:set(\"{key}\", x): x is in blocks a second, 0 to {12}; 0 gives back its kind's");
-                if (value < 0 || value > 12)
-                    throw new ScriptFail($"a:set(\"{key}\", x): x is in blocks a second, 0 to {12} (0 gives back its kind's), not {Fields.Show(value)}");
+                double value = Number(ctx, 2, $"a:set(\"{key}\", x): x is in blocks a second, 0 to {Fauna.Fastest}; 0 gives back its kind's");
+                if (value < 0 || value > Fauna.Fastest)
+                    throw new ScriptFail($"a:set(\"{key}\", x): x is in blocks a second, 0 to {Fauna.Fastest} (0 gives back its kind's), not {Fields.Show(value)}");
                 // SetSpeed takes both speeds together. The one not being set is read back from the
                 // animal, so setting "speed" keeps the current run and setting "run" keeps the
                 // current walk.

@@ -190,10 +190,10 @@ namespace Vellevan.Scripting
 				NeedAnimalSkin(fields, where, look, figure);
 			AnimalDecl kind = new AnimalDecl { Name = name, Body = body, Look = look, Figure = figure };
 			kind.Size = fields.Number("size", 1.0, LeastAnimalSize, MostAnimalSize);
-			kind.Speed = fields.Number("speed", 2.0, 0.0, 12.0);
+			kind.Speed = fields.Number("speed", 2.0, 0.0, Fauna.Fastest);
 			// Running defaults to 1.75 times the walking speed, capped at 12. Speed 2 runs at 3.5,
 			// and speed 8 runs at 12 rather than 14.
-			kind.Run = fields.Number("run", Math.Min(12.0, 1.75 * kind.Speed), 0.0, 12.0);
+			kind.Run = fields.Number("run", Math.Min(Fauna.Fastest, 1.75 * kind.Speed), 0.0, Fauna.Fastest);
 			kind.Jumps = fields.Flag("jumps", true);
 			kind.Still = fields.Flag("still", false);
 			kind.Does = fields.Text("does", "stand", null);
@@ -211,8 +211,8 @@ namespace Vellevan.Scripting
 			// other kind gets "players", which DefineAnimals turns into -1.
 			kind.Whom = flees ? fields.Text("from", "players", null) : follows ? fields.Text("whom", "players", null) : "players";
 			kind.Within = fields.Number("within", 6.0, 0.0, FurthestFollow);
-			kind.Health = fields.Number("health", 0.0, 0.0, 1000.0);
-			kind.Harms = fields.Number("harms", 0.0, 0.0, 100.0);
+			kind.Health = fields.Number("health", 0.0, 0.0, Fauna.MostHealth);
+			kind.Harms = fields.Number("harms", 0.0, 0.0, Fauna.MostHarms);
 			ReadKindChance(fields, where, kind);
 			if (fields["drops"].Type == LuaValueType.Table)
 				kind.ItemDrops = ReadAnimalDrops(fields, where);
@@ -221,7 +221,7 @@ namespace Vellevan.Scripting
 			kind.Voice = fields.Text("voice", null, null);
 			if (fields.Has("voice_every") && kind.Voice == null)
 				throw fields.Fail(where + ".voice_every is how often its voice is heard, which only a kind with a voice has: give it voice = \"baa\" (one of the level's sounds), or leave voice_every out", "voice_every");
-			kind.VoiceEvery = fields.Whole("voice_every", 8, 2, 120, (string)null);
+			kind.VoiceEvery = fields.Whole("voice_every", Fauna.VoiceEvery, Fauna.ShortestVoice, Fauna.LongestVoice, (string)null);
 			LuaValue flies = fields["flies"];
 			// The word "always" is the only string flies accepts. Anything else that is neither
 			// nil nor true/false is an error.
@@ -235,7 +235,7 @@ namespace Vellevan.Scripting
 				if (fields.Has(field) && !kind.Flies)
 					throw fields.Fail($"{where}.{field} is {(field == "fly_speed" ? "how fast it flies" : "how high above the ground it keeps as it flies")}, which only a kind that flies has: give it flies = true (or \"always\"), or leave {field} out", field);
 			}
-			kind.FlySpeed = fields.Number("fly_speed", 0.0, 0.5, 20.0);
+			kind.FlySpeed = fields.Number("fly_speed", 0.0, Fauna.SlowestFlight, Fauna.FastestFlight);
 			string lives = fields.Text("lives", null, null);
 			if (lives != null && lives != "water" && lives != "land")
 				throw fields.Fail(where + ".lives is \"water\" (a fish: it keeps under the water's top) or \"land\", not \"" + lives + "\"", "lives");
@@ -244,7 +244,7 @@ namespace Vellevan.Scripting
 				throw fields.Fail(where + ".lives = \"water\" is for a kind with flies = \"always\": it swims under the water as a bird flies in the air", "lives");
 			// A water kind may keep as little as 0.25 below the top. A flyer keeps at least 1
 			// block up.
-			kind.FlyHeight = fields.Number("fly_height", 6.0, kind.Water ? 0.25 : 1.0, Fauna.HighestFlight);
+			kind.FlyHeight = fields.Number("fly_height", Fauna.FlyHeight, kind.Water ? 0.25 : Fauna.LowestFlight, Fauna.HighestFlight);
 			int size = Fix.From(kind.Size);
 			kind.HalfWidth = Scaled(figure.HalfWidth, size);
 			kind.Height = Scaled(figure.Height, size);
