@@ -328,11 +328,11 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
     string where = m.Where;
     var decl = new MoveDecl { Name = name, Line = line };
     if (!m.Has("length"))
-      throw m.Fail($"{where} needs length = how many seconds one round of it takes ({Fields.Show(Moves.ShortestLength)} to {Fields.Show(60.0)}), like length = 0.9");
-    double length = m.Number("length", 1, Moves.ShortestLength, 60);
+      throw m.Fail($"{where} needs length = how many seconds one round of it takes ({Fields.Show(Moves.ShortestLength)} to {Fields.Show(Moves.LongestLength)}), like length = 0.9");
+    double length = m.Number("length", 1, Moves.ShortestLength, Moves.LongestLength);
     decl.Length = Units(length, Moves.Hundredths);
     decl.Loop = m.Flag("loop", false);
-    if (m.Has("stride")) decl.Stride = Units(m.Number("stride", 1, 0.2, 40), Moves.Hundredths);
+    if (m.Has("stride")) decl.Stride = Units(m.Number("stride", 1, Moves.ShortestStride, Moves.LongestStride), Moves.Hundredths);
     decl.Body = m.Text("body");
     decl.BodyLine = m.Has("body") ? m.Line("body") : line;
     // A movement with no tracks would move nothing, so it is refused with an example sized from
@@ -341,7 +341,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
       throw m.Fail($"{where} has no tracks: after its length, write what each part does, like " +
         $"{{ part = \"head\", at = {{ 0, {Fields.Show(length / 2)}, {Fields.Show(length)} }}, turn = {{ x = {{ 0, 20, 0 }} }} }}", "length");
     // One track for each part of the body, and one for "all" at most.
-    if (m.List.Count > 17)
+    if (m.List.Count > Moves.MostTracks)
       throw m.Fail($"{where} has {m.List.Count} tracks; a movement has at most one for each part of its body and one for \"all\" (17)");
     for (var i = 0; i < m.List.Count; i++)
     {
@@ -366,7 +366,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
     {
       var c = new Fields(this, cues, $"{where}.cues", m.Call, m.CallLine, m.PathTo("cues"), "", Array.Empty<string>(), true);
       // Cues are capped at 64 per movement.
-      if (c.List.Count > 64)
+      if (c.List.Count > Moves.MostCues)
         throw m.Fail($"{where}.cues: a movement has at most 64 cues, and this one has {c.List.Count}", "cues");
       for (var i = 0; i < c.List.Count; i++)
       {

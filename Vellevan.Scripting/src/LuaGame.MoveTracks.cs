@@ -116,7 +116,7 @@ namespace Vellevan.Scripting {
             }
             // Moments range from 0 to Length/100 seconds, and a track has 2 to 64 of them. Each
             // moment is then stored in hundredths.
-            double[] at = NumberList(t, "at", "at = { 0, 0.25, 0.5 } (seconds from the round's start, rising)", 0, move.Length / 100d, 2, 64);
+            double[] at = NumberList(t, "at", "at = { 0, 0.25, 0.5 } (seconds from the round's start, rising)", 0, move.Length / 100d, Moves.FewestMoments, Moves.MostMoments);
             track.At = new ushort[at.Length];
             for (int index = 0; index < at.Length; index++) {
                 // The order is checked after rounding to hundredths. 0.101 and 0.104 both become
@@ -130,8 +130,8 @@ namespace Vellevan.Scripting {
 
             // `turn` then `shift`, each over the axes x, y, z.
             (string field, int start, double limit, int scale, string unit)[] ways = {
-                ("turn", 0, 360, 10, "degrees"),
-                ("shift", 3, Moves.MostShift, 8, "squares"),
+                ("turn", 0, Moves.MostTurn, Moves.Tenths, "degrees"),
+                ("shift", 3, Moves.MostShift, Moves.Eighths, "squares"),
             };
             foreach ((string field, int start, double limit, int scale, string unit) in ways) {
                 LuaTable shape = t.Table(field);
@@ -257,7 +257,7 @@ namespace Vellevan.Scripting {
                     // near_ground is stored in eighths, from 0.125 (1) up to 32 (256). The default
                     // of 2 (16) applies only inside the Has check, so a cue without it keeps
                     // whatever CueDecl starts with.
-                    cue.NearGround = (int)Math.Round(c.Number("near_ground", 2, 0.125, 32) * 8);
+                    cue.NearGround = (int)Math.Round(c.Number("near_ground", 2, Moves.LeastNearGround, Moves.MostNearGround) * Moves.Eighths);
                 }
                 // Aimed: `toward` says where the effect points and `seconds`
                 // how long it stays; seconds without toward is refused.

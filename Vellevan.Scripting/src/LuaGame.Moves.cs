@@ -219,8 +219,8 @@ namespace Vellevan.Scripting
                         if (key == null || Array.IndexOf(PlayFields, key) < 0) throw new ScriptFail(
                             $"a:play(\"{name}\", ...): {key ?? Fields.Show(pair.Key)} is not something a play has{(key == null ? "" : Words.Suggest(key, PlayFields))}; it has {Words.List(PlayFields)}, like {{ times = 3 }}", 0);
                         if (key == "target") target = PlayTarget(pair.Value, name, animal);
-                        else if (!Fields.Whole(pair.Value, out times) || times < 1 || times > 100) throw new ScriptFail(
-                            $"a:play(\"{name}\", {{ times = ... }}): times is how many rounds it plays, a whole number from 1 to {100}, not {Fields.Show(pair.Value)}", 0);
+                        else if (!Fields.Whole(pair.Value, out times) || times < 1 || times > Moves.MostRounds) throw new ScriptFail(
+                            $"a:play(\"{name}\", {{ times = ... }}): times is how many rounds it plays, a whole number from 1 to {Moves.MostRounds}, not {Fields.Show(pair.Value)}", 0);
                     }
                 }
                 // Sleep is checked only after every argument is read, so a bad argument is
