@@ -93,7 +93,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                 {
                     it.Damage = ItemDamage(fs, "items." + name, it, 1);
                     it.Draw = fs.Number("draw", 1, 0.1, 10);
-                    it.Speed = fs.Number("speed", 30 * 2.0, 1, 100);
+                    it.Speed = fs.Number("speed", ItemDef.DefaultArrowSpeed, 1, 100);
                     it.Gravity = fs.Number("gravity", 1, 0, 10);
                     it.Knockback = fs.Number("knockback", 1, 0, MostKnockback);
                     var arrows = fs["arrows"];
@@ -135,7 +135,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                     it.Count = fs.Whole("count", 1, 1, 999);
                     break;
                 case "armour":
-                    it.Protection = fs.Number("protection", .2, 0, .8);
+                    it.Protection = fs.Number("protection", .2, 0, ItemDef.MostProtection);
                     break;
                 case "throw":
                     it.Speed = fs.Number("speed", ThrowSpeed, 1, 100);
