@@ -305,14 +305,14 @@ public static partial class LevelTool
             : "vellevan pose kind state [--frames 6] [--ridden] [level]: the body in a state as a strip of frames, like vellevan pose chicken walk; vellevan pose horse ridden: standing with a rider on each seat";
         bool list = args.Remove("--list");
         bool ridden = args.Remove("--ridden");
-        int frames = move ? 8 : 6;
+        int frames = move ? MoveFrames : PoseFrames;
         int frameArg = args.IndexOf("--frames");
         if (frameArg >= 0)
         {
-            // NumberStyles.None lets no sign or spaces through; the count must be 2 to MostFrames.
+            // NumberStyles.None lets no sign or spaces through; the count must be FewestFrames to MostFrames.
             if (frameArg + 1 >= args.Count || !int.TryParse(args[frameArg + 1], NumberStyles.None,
-                    CultureInfo.InvariantCulture, out frames) || frames is < 2 or > MostFrames)
-                return Usage($"--frames takes how many frames, {2} to {MostFrames}, like --frames 8");
+                    CultureInfo.InvariantCulture, out frames) || frames is < FewestFrames or > MostFrames)
+                return Usage($"--frames takes how many frames, {FewestFrames} to {MostFrames}, like --frames 8");
             args.RemoveRange(frameArg, 2);
         }
         if (args.Count < 2 || args.Count > 3 || args.Exists(a => a.StartsWith("--", StringComparison.Ordinal))) return Usage(use);
