@@ -295,8 +295,8 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                 if (defs.Effects[kind].Rate <= 0f)
                     throw PieceFail(p, "kind", $"effect: \"{p.Effect}\" lasts no time (rate = 0), so nothing would show at a place: give it a rate, or fire it from the rules with effect(\"{p.Effect}\", where)");
                 // The limit is checked before adding, so at most 128 effects are ever placed.
-                if (map.World.Effects.Count >= 128)
-                    throw PieceFail(p, null, $"a map has at most {128} effects at places");
+                if (map.World.Effects.Count >= World.MostEffects)
+                    throw PieceFail(p, null, $"a map has at most {World.MostEffects} effects at places");
                 // An effect set on the ground sits one above the ground. With no ground this gives
                 // 0, which still passes the bounds check.
                 var effY = p.OnGround ? map.GroundAt(p.X, p.Z) + 1 : p.Y;

@@ -67,8 +67,8 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
 			}
 			// The cap counts distinct condition names across all states, not tests: a name used by
 			// several states counts once.
-			if (conditions.Count > 16)
-				throw new ScriptFail($"rules.states names {conditions.Count} conditions ({Words.List(conditions)}); the players' states name at most {16}", states[0].Line);
+			if (conditions.Count > PlayerStates.MostConditions)
+				throw new ScriptFail($"rules.states names {conditions.Count} conditions ({Words.List(conditions)}); the players' states name at most {PlayerStates.MostConditions}", states[0].Line);
 			// Ordinal sort gives every game the same order of conditions, whatever order the
 			// states named them in.
 			conditions.Sort(string.CompareOrdinal);
@@ -196,8 +196,8 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
 		List<string> names = Keys(recipes, "recipe");
 		// The cap counts recipes from every recipes table read so far together with this one, so
 		// it holds across several tables. Example: 240 declared and 12 new gives 252, which fails.
-		if (Declared.Recipes.Count + names.Count > 250)
-			throw recipes.Fail($"recipes: a game has at most {250} recipes, and this one has {Declared.Recipes.Count + names.Count}", null);
+		if (Declared.Recipes.Count + names.Count > Definitions.MostRecipes)
+			throw recipes.Fail($"recipes: a game has at most {Definitions.MostRecipes} recipes, and this one has {Declared.Recipes.Count + names.Count}", null);
 
 		foreach (string name in names)
 		{
@@ -218,8 +218,8 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
 				// Needs are sorted ordinally so the recipe's list has the same order whatever
 				// order the table is read in.
 				needNames.Sort(StringComparer.Ordinal);
-				if (needNames.Count > 6)
-					throw f.Fail($"{where}.needs names {needNames.Count} things; a recipe uses up at most {6} different ones (more of one is fine: needs = {{ planks = 8 }})", "needs");
+				if (needNames.Count > RecipeDef.MostNeeds)
+					throw f.Fail($"{where}.needs names {needNames.Count} things; a recipe uses up at most {RecipeDef.MostNeeds} different ones (more of one is fine: needs = {{ planks = 8 }})", "needs");
 				foreach (string need in needNames)
 					recipe.Needs.Add((need, needFields.Whole(need, 1, 1, 999, null)));
 			}
@@ -234,8 +234,8 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
 				// A single string and a list are both allowed; the list is capped at 4 names and
 				// each place must be a string.
 				var keepFields = new Fields(this, keeps.Read<LuaTable>(), where + ".keeps", f.Call, f.CallLine, f.PathTo("keeps"), "", new string[0], true);
-				if (keepFields.List.Count > 4)
-					throw f.Fail($"{where}.keeps names {keepFields.List.Count} things; a recipe asks to hold at most {4}", "keeps");
+				if (keepFields.List.Count > RecipeDef.MostKeeps)
+					throw f.Fail($"{where}.keeps names {keepFields.List.Count} things; a recipe asks to hold at most {RecipeDef.MostKeeps}", "keeps");
 				for (int i = 0; i < keepFields.List.Count; i++)
 				{
 					if (keepFields.List[i].Type != LuaValueType.String)
@@ -312,8 +312,8 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
 			case LuaValueType.Nil:
 				return;
 			case LuaValueType.Number:
-				if (!Fields.Whole(gives, out int count) || count < 1 || count > 999)
-					throw r.Fail($"{where}.gives must be a whole number from 1 to {999} (how many one makes), not {Fields.Show(gives)}", "gives");
+				if (!Fields.Whole(gives, out int count) || count < 1 || count > RecipeDef.MostOfOne)
+					throw r.Fail($"{where}.gives must be a whole number from 1 to {RecipeDef.MostOfOne} (how many one makes), not {Fields.Show(gives)}", "gives");
 				recipe.Count = count;
 				return;
 			case LuaValueType.String:
@@ -337,8 +337,8 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
 				recipe.Gives = list.List[0].Read<string>();
 				if (list.List.Count == 2)
 				{
-					if (!Fields.Whole(list.List[1], out int many) || many < 1 || many > 999)
-						throw list.Fail($"{where}.gives: how many is a whole number from 1 to {999}, like gives = {{ \"planks\", 4 }}, not {Fields.Show(list.List[1])}", 2);
+					if (!Fields.Whole(list.List[1], out int many) || many < 1 || many > RecipeDef.MostOfOne)
+						throw list.Fail($"{where}.gives: how many is a whole number from 1 to {RecipeDef.MostOfOne}, like gives = {{ \"planks\", 4 }}, not {Fields.Show(list.List[1])}", 2);
 					recipe.Count = many;
 				}
 				return;
@@ -628,14 +628,14 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
 
 		// Items and blocks named as items share one cap of 250 kinds.
 		List<string> blockItems = BlockItemNames(out Dictionary<string, int> linesOf);
-		if (Declared.Items.Count + blockItems.Count > 250)
+		if (Declared.Items.Count + blockItems.Count > Definitions.MostItems)
 		{
 			// past is the first block name over the cap. Example: 245 items and 10 block items
 			// give index 5, the sixth block, which is number 251; at 250 items or more it is index
 			// 0.
-			string past = blockItems[Math.Max(0, 250 - Declared.Items.Count)];
+			string past = blockItems[Math.Max(0, Definitions.MostItems - Declared.Items.Count)];
 			throw new ScriptFail($"the game has {Declared.Items.Count + blockItems.Count} kinds of item ({Declared.Items.Count} in items {{ ... }} and {blockItems.Count} blocks named as items; "
-				+ $"\"{past}\", named here, is one past the most); a game has at most {250}: name fewer blocks as items, or declare fewer items", linesOf.TryGetValue(past, out int at) ? at : 0);
+				+ $"\"{past}\", named here, is one past the most); a game has at most {Definitions.MostItems}: name fewer blocks as items, or declare fewer items", linesOf.TryGetValue(past, out int at) ? at : 0);
 		}
 	}
 }

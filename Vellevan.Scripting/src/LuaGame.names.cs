@@ -134,8 +134,8 @@ public sealed unsafe partial class LuaGame:Mod,ISiteMaker,ISiteRules
 					CheckPassage(p,passageNames,map.SizeX,map.SizeY,map.SizeZ);
 					// The passage is added to the set before the count is checked, so the 65th
 					// passage is the one that throws.
-					if(passageNames.Count>64)
-						throw PieceFail(p,"name",$"a map has at most {64} passages");
+					if(passageNames.Count>GameMap.MostPassages)
+						throw PieceFail(p,"name",$"a map has at most {GameMap.MostPassages} passages");
 					Inside(p);
 					break;
 				case "mark":
@@ -148,8 +148,8 @@ public sealed unsafe partial class LuaGame:Mod,ISiteMaker,ISiteRules
 						throw PieceFail(p,"block","mark.block names the mark's kind of block: it cannot be \"air\"");
 					Inside(p);
 					Named(markNames,p.Name,p,"mark");
-					if(markNames.Count>64)
-						throw PieceFail(p,null,$"a map has at most {64} marks");
+					if(markNames.Count>World.MostMarks)
+						throw PieceFail(p,null,$"a map has at most {World.MostMarks} marks");
 					CheckMarkBreakable(p);
 					break;
 				case "generator":
@@ -162,8 +162,8 @@ public sealed unsafe partial class LuaGame:Mod,ISiteMaker,ISiteRules
 					if(p.Kind=="generator")
 					{
 						Named(generatorNames,p.Name,p,"generator");
-						if(generatorNames.Count>32)
-							throw PieceFail(p,null,$"a map has at most {32} generators");
+						if(generatorNames.Count>GameMap.MostGenerators)
+							throw PieceFail(p,null,$"a map has at most {GameMap.MostGenerators} generators");
 						List<string> kinds=Declared.Pickups.ConvertAll(x=>x.Name);
 						if(!kinds.Contains(p.Gives))
 							throw PieceFail(p,"gives",kinds.Count==0
@@ -173,8 +173,8 @@ public sealed unsafe partial class LuaGame:Mod,ISiteMaker,ISiteRules
 					else
 					{
 						Named(keeperNames,p.Name,p,"keeper");
-						if(keeperNames.Count>16)
-							throw PieceFail(p,null,$"a map has at most {16} keepers");
+						if(keeperNames.Count>World.MostKeepers)
+							throw PieceFail(p,null,$"a map has at most {World.MostKeepers} keepers");
 						List<string> menus=Declared.Menus.ConvertAll(m=>m.Name);
 						if(!menus.Contains(p.Menu))
 							throw PieceFail(p,"menu",menus.Count==0
@@ -201,8 +201,8 @@ public sealed unsafe partial class LuaGame:Mod,ISiteMaker,ISiteRules
 					// Animal counts add up across all herds; the cap of 4000 applies to the map as
 					// a whole, not to each herd.
 					animals+=p.Count;
-					if(animals>4000)
-						throw PieceFail(p,"count",$"the map's animals come to {animals} with this herd; a match has at most {4000} animals at once (fewer on the map leaves room for the rules to put some)");
+					if(animals>Fauna.Most)
+						throw PieceFail(p,"count",$"the map's animals come to {animals} with this herd; a match has at most {Fauna.Most} animals at once (fewer on the map leaves room for the rules to put some)");
 					{
 						// The ! is there because CheckHerd, called above, is expected to have
 						// rejected an unknown animal.
