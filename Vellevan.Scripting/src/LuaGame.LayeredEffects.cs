@@ -195,8 +195,8 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         if (layers.List.Count == 0)
             throw e.Fail($"{here}.layers is empty: give it at least one layer, like layers = {{ {{ \"glow\", colour = {{ \"#FFFFFF\", \"#FF9020\" }} }}, {{ \"flame\", rate = 60 }}, {{ \"light\", reach = 8 }} }}", "layers");
         // At most 12 layers: the same number is shown in the message.
-        if (layers.List.Count > 12)
-            throw e.Fail($"{here} has {layers.List.Count} layers; an effect has at most {12}", "layers");
+        if (layers.List.Count > EffectLayer.MostLayers)
+            throw e.Fail($"{here} has {layers.List.Count} layers; an effect has at most {EffectLayer.MostLayers}", "layers");
         for (int k = 0; k < layers.List.Count; k++)
             def.Layers.Add(ReadLayer(layers, here, k + 1));
         // Light is a whole number from 0 to 15, 0 when not said.
@@ -335,7 +335,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
             return new[] { rgb };
         }
         if (one.Type != LuaValueType.Table)
-            throw f.Fail($"{here}.colour is one colour or a list of up to {4}, like {colours}; not {Fields.Show(one)}", "colour");
+            throw f.Fail($"{here}.colour is one colour or a list of up to {EffectLayer.MostColours}, like {colours}; not {Fields.Show(one)}", "colour");
         var t = one.Read<LuaTable>();
         var more = new List<int>();
         // Reads from 1 until the first nil, as Lua lists are read; entries after a gap are
@@ -347,8 +347,8 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
             more.Add(c);
         }
         // Zero colours, an empty table, and more than four are both refused.
-        if (more.Count == 0 || more.Count > 4)
-            throw f.Fail($"{here}.colour is one to {4} colours, like {colours}", "colour");
+        if (more.Count == 0 || more.Count > EffectLayer.MostColours)
+            throw f.Fail($"{here}.colour is one to {EffectLayer.MostColours} colours, like {colours}", "colour");
         return more.ToArray();
     }
 

@@ -140,8 +140,8 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
             if (l.List.Count == 0) throw f.Fail("rules.looks is empty; rules.looks lists the looks the rules give players during a match (p:look), like looks = { \"zombie\", \"seeker\" }", "looks");
             // Looks and skins share one limit of 32, so a level with 30 skins can declare only 2
             // looks.
-            if (rules.Skins.Count + l.List.Count > 32) throw f.Fail(
-                $"rules.looks has {l.List.Count} looks{(rules.Skins.Count > 0 ? $" and rules.skins {rules.Skins.Count}" : "")}; a level names at most {32} "
+            if (rules.Skins.Count + l.List.Count > Definitions.MostLooks) throw f.Fail(
+                $"rules.looks has {l.List.Count} looks{(rules.Skins.Count > 0 ? $" and rules.skins {rules.Skins.Count}" : "")}; a level names at most {Definitions.MostLooks} "
                 + "looks and skins together (each is a skin every player's game holds for the match)", "looks");
             // A second rules.looks replaces the first. Duplicate names in the list are kept once.
             rules.Looks.Clear();

@@ -448,14 +448,14 @@ public sealed partial class LuaGame : Api.Mod, Api.ISiteMaker, Api.ISiteRules
 				throw new ScriptFail(what + ": a price names counters, like { coin = 4 }", 0);
 			int counter = CounterNamed(name, what);
 			// Zero is allowed, so a counter can be named with no cost; {} is a free price.
-			if (!Fields.Whole(e.Value, out int amount) || amount < 0 || amount > 1000000)
-				throw new ScriptFail($"{what}: the price in {name} must be a whole number from 0 to {1000000}, not {Fields.Show(e.Value)}", 0);
+			if (!Fields.Whole(e.Value, out int amount) || amount < 0 || amount > Definitions.MostCount)
+				throw new ScriptFail($"{what}: the price in {name} must be a whole number from 0 to {Definitions.MostCount}, not {Fields.Show(e.Value)}", 0);
 			costs.Add(new Cost { Counter = counter, Amount = amount });
 		}
 		// The counter limit is checked only after the loop, so any bad entry is reported before
 		// the count is.
-		if (costs.Count > 4)
-			throw new ScriptFail($"{what}: a price names at most {4} counters", 0);
+		if (costs.Count > Definitions.MostPrices)
+			throw new ScriptFail($"{what}: a price names at most {Definitions.MostPrices} counters", 0);
 		// Sorting by counter gives the same price the same order however the table is iterated.
 		costs.Sort((a, b) => a.Counter.CompareTo(b.Counter));
 		return costs.ToArray();

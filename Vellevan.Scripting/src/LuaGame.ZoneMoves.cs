@@ -473,8 +473,8 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
 			ScreenNotInSite("p:text");
 			var slot = Name(ctx, 1, "p:text(slot, key, ...) needs a slot's name first, " +
 				"like p:text(\"role\", \"you_seek\"); p:text(\"role\") takes it away");
-			if (slot.Length > 24) throw new ScriptFail(
-				$"p:text: a slot's name is at most {24} characters", 0);
+			if (slot.Length > WorldWords.MostSlot) throw new ScriptFail(
+				$"p:text: a slot's name is at most {WorldWords.MostSlot} characters", 0);
 			var words = ctx.HasArgument(2) && ctx.GetArgument(2).Type != LuaValueType.Nil
 				? WordsFrom(ctx, 2, "p:text", "p:text(\"role\", \"lap\", 2, 5)") : null;
 			Engine("p:text", () => Wording().SetOwnLine(self.Player, slot, words));
@@ -484,8 +484,8 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
 			ScreenNotInSite("p:bar");
 			var slot = Name(ctx, 1, "p:bar(slot, value, most, key, ...) needs a slot's name first, " +
 				"like p:bar(\"xp\", 340, 500, \"xp_name\"); p:bar(\"xp\") takes it away");
-			if (slot.Length > 24) throw new ScriptFail(
-				$"p:bar: a slot's name is at most {24} characters", 0);
+			if (slot.Length > ScreenBar.MostSlot) throw new ScriptFail(
+				$"p:bar: a slot's name is at most {ScreenBar.MostSlot} characters", 0);
 			if (!ctx.HasArgument(2) || ctx.GetArgument(2).Type == LuaValueType.Nil)
 			{ Engine("p:bar", () => Wording().SetOwnBar(self.Player, slot, 0, 0, null, -1)); return; }
 			var (value, most, words, colour) = BarFrom(ctx, 2, "p:bar");

@@ -22,8 +22,8 @@ namespace Vellevan.Scripting
             var seats = new Fields(this, list, where + ".seats", b.Call, b.CallLine, b.PathTo("seats"), "A body's seats", Array.Empty<string>(), list: true);
             // An empty list and more than eight seats are both refused, so a body that has seats
             // has between one and eight.
-            if (seats.List.Count == 0 || seats.List.Count > 8)
-                throw b.Fail($"{where}.seats lists 1 to {8} seats: {Example}", "seats");
+            if (seats.List.Count == 0 || seats.List.Count > Seat.Most)
+                throw b.Fail($"{where}.seats lists 1 to {Seat.Most} seats: {Example}", "seats");
 
             var names = new HashSet<string>(StringComparer.Ordinal);
 
