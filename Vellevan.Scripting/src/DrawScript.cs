@@ -610,7 +610,7 @@ public sealed class DrawScript
             if (size * across > MostSize)
             {
                 throw new ScriptFail($"{"frames(n)"}: {count} frames of size({size}) make a sheet {size * across} pixels wide; a picture is at most "
-                    + $"{MostSize}. Draw each frame at size({MostSize / across}) or smaller (size(64) with frames(16) makes {256})", 0);
+                    + $"{MostSize}. Draw each frame at size({MostSize / across}) or smaller (size(64) with frames(16) makes 256)", 0);
             }
 
             // Saying the same count again is allowed, since each frame's run says it once. Only a

@@ -305,7 +305,7 @@ public sealed class LevelFolder
                 var most = Skin.MostSideOf(picture);
                 if (why != null) uncertain = why;
                 else if (width > most || height > most) uncertain =
-                    $"it is {width} x {height}; a picture is at most {most} x {most} (only a skin, a picture whose name begins skin_, may be {1024} a side)";
+                    $"it is {width} x {height}; a picture is at most {most} x {most} (only a skin, a picture whose name begins skin_, may be 1024 a side)";
                 // The relief is judged only once the picture itself passes, since it needs the
                 // picture's width and height.
                 if (uncertain == null && reliefs.Contains(picture))
@@ -362,7 +362,7 @@ public sealed class LevelFolder
             // 256 and 512.
             if (width != height || width % side != 0 || width > 1024)
                 return $"it is {width} x {height} pixels; a skin is square, its side {side}, {side * 2}, {side * 4} or {side * 8} pixels (size({side * 4}) in its drawing script), "
-                     + $"and at most {1024}";
+                     + "and at most 1024";
             return null;
         }
         catch (Exception error) when (error is IOException || error is UnauthorizedAccessException)

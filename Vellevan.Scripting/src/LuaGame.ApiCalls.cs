@@ -54,7 +54,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                 // error, which shows the value given.
                 if (!Fields.Whole(ctx.GetArgument(2), out count) || count < 1 || count > 64)
                 {
-                    throw new ScriptFail($"pickup.put(kind, place, count): count is 1 to {64}, not {Fields.Show(ctx.GetArgument(2))}", 0);
+                    throw new ScriptFail($"pickup.put(kind, place, count): count is 1 to 64, not {Fields.Show(ctx.GetArgument(2))}", 0);
                 }
             }
             // Assigned inside the engine action; kept at default so an Id of 0 below reads as

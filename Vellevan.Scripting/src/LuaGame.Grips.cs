@@ -326,7 +326,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                 // An attacks table must list 1 to 8 movements. An empty list is an error here, not
                 // a grip that never attacks.
                 if (t.List.Count is 0 or > 8)
-                    throw g.Fail($"{g.Where}.attacks lists 1 to {8} movements, played in " +
+                    throw g.Fail($"{g.Where}.attacks lists 1 to 8 movements, played in " +
                         $"turn for attacks in a row, like attacks = {{ \"slash_right\", \"slash_left\" }}; this one lists {t.List.Count}", "attacks");
                 grip.Attacks = new string[t.List.Count];
                 for (int k = 0; k < t.List.Count; k++)

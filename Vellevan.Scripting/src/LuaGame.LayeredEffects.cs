@@ -205,10 +205,10 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         // Flicker and light_colour say how the effect's light looks, so each needs a light above 0
         // to act on.
         if (def.Flicker > 0 && def.Light == 0)
-            throw e.Fail($"{here}.flicker is how much the light it gives the blocks round it wavers, and it gives none: give it light = {12} too (or a light layer, {{ \"light\", flicker = 0.4 }}, for a light that moves with it)", "flicker");
+            throw e.Fail($"{here}.flicker is how much the light it gives the blocks round it wavers, and it gives none: give it light = 12 too (or a light layer, {{ \"light\", flicker = 0.4 }}, for a light that moves with it)", "flicker");
         def.LightColour = ReadLightColour(e, here);
         if (def.LightColour >= 0 && def.Light == 0)
-            throw e.Fail($"{here}.light_colour is the colour of the light it gives the blocks round it, and it gives none: give it light = {10} too", "light_colour");
+            throw e.Fail($"{here}.light_colour is the colour of the light it gives the blocks round it, and it gives none: give it light = 10 too", "light_colour");
         ReadThrow(e, name, def);
         // the old effect says how much it works with two numbers; a layered one is judged from what its layers say: what streams at all, and the busiest moment of it
         float lasting = 0, instant = 0, sits = 0;
@@ -275,7 +275,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         // Read after count, so burst = false can turn a counted burst back into a stream.
         if (opts.Has("burst")) d.Burst = opts.Flag("burst", d.Burst);
         // A rate of 0 fails only when said outright; a kind whose default rate is 0 is left alone.
-        if (opts.Has("rate") && d.Rate <= 0) throw opts.Fail(here + " would never show anything with rate = 0: give it how many pieces a second (or at once, with burst = true), like rate = " + 20, "rate");
+        if (opts.Has("rate") && d.Rate <= 0) throw opts.Fail(here + " would never show anything with rate = 0: give it how many pieces a second (or at once, with burst = true), like rate = 20", "rate");
         d.Rise = (float)opts.Number("rise", d.Rise, -20, EffectLayer.MostRise);
         d.Spread = (float)opts.Number("spread", d.Spread, 0, 20);
         d.Speed = (float)opts.Number("speed", d.Speed, 0, 40);

@@ -159,7 +159,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
             // This repeats the range for the single-number form, which Fields.Whole does not
             // bound. The table form is already limited to 1 to 512 by Numbers.
             if (p.RX < 1 || p.RZ < 1 || p.RX > 512 || p.RZ > 512)
-                throw f.Fail($"island.radius must be from 1 to {512}", "radius");
+                throw f.Fail("island.radius must be from 1 to 512", "radius");
             p.Top = f.Whole("top", 0, 3, 1023, "top = 20");
         });
         api["pillar"] = PieceMaker("pillar", new[] { "at", "top", "bottom", "block" }, (f, p) =>

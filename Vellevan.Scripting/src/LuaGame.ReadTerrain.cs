@@ -298,7 +298,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
             }
             // 2 << 20 is 2,097,152 bytes, the 2 MB named in the message. The file size is checked
             // before decoding, so an oversized file is never read.
-            if (new FileInfo(path).Length > 2 << 20) throw new ScriptFail($"terrain.pictures: {name}.png is larger than a picture may be ({2} MB)", 0);
+            if (new FileInfo(path).Length > 2 << 20) throw new ScriptFail($"terrain.pictures: {name}.png is larger than a picture may be (2 MB)", 0);
             Picture p = Png.Decode(File.ReadAllBytes(path));
             if (p.Width > MostFormulaPictureSide || p.Height > MostFormulaPictureSide)
                 throw new ScriptFail($"terrain.pictures: {name}.png is {p.Width} by {p.Height}: at most {MostFormulaPictureSide} a side (it is laid over the whole map, so a smaller one serves a larger map)", 0);

@@ -255,7 +255,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
 				var counters = new List<string>(payFields.Names);
 				counters.Sort(StringComparer.Ordinal);
 				if (counters.Count > 4)
-					throw f.Fail($"{where}.pays names {counters.Count} counters; a recipe costs at most {4}, like pays = {{ mana = 10 }}", "pays");
+					throw f.Fail($"{where}.pays names {counters.Count} counters; a recipe costs at most 4, like pays = {{ mana = 10 }}", "pays");
 				foreach (string counter in counters)
 					recipe.Pays.Add((counter, payFields.Whole(counter, 1, 1, 1000000, null)));
 			}
@@ -410,7 +410,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
 						if (amount.Type == LuaValueType.Number)
 						{
 							if (!Fields.Whole(amount, out int count) || count < 1 || count > 999)
-								throw byName.Fail($"{where}.{field}.{item} is how many: a whole number from 1 to {999}, or {{ least, most }}, not {Fields.Show(amount)}", item);
+								throw byName.Fail($"{where}.{field}.{item} is how many: a whole number from 1 to 999, or {{ least, most }}, not {Fields.Show(amount)}", item);
 							drop.Least = drop.Most = count;
 						}
 						else if (amount.Type == LuaValueType.Table)
@@ -463,7 +463,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
 				if (drops.Count == 0)
 					throw owner.Fail(usage + "; {} names nothing (false is nothing)", field);
 				if (drops.Count > 4)
-					throw owner.Fail($"{where}.{field} names {drops.Count} drops; a block or an animal gives at most {4}", field);
+					throw owner.Fail($"{where}.{field} names {drops.Count} drops; a block or an animal gives at most 4", field);
 				return drops;
 			default:
 				throw owner.Fail(usage + "; not " + Fields.Show(value), field);
@@ -501,7 +501,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
 		for (int i = 0; i < count; i++)
 		{
 			if (!Fields.Whole(f.List[from + i], out numbers[i]) || numbers[i] < 1 || numbers[i] > 999)
-				throw f.Fail($"{where}: how many is a whole number from 1 to {999}, not {Fields.Show(f.List[from + i])}", from + i + 1);
+				throw f.Fail($"{where}: how many is a whole number from 1 to 999, not {Fields.Show(f.List[from + i])}", from + i + 1);
 		}
 		if (count >= 1)
 			d.Least = d.Most = numbers[0];

@@ -68,7 +68,7 @@ public sealed partial class LuaGame : Api.Mod, Api.ISiteMaker, Api.ISiteRules
 		{
 			var all = new Fields(this, lakes, "terrain.lakes", "terrain", line, f.PathTo("lakes"), "", Array.Empty<string>(), true);
 			if (all.List.Count > 64)
-				throw f.Fail($"terrain.lakes: at most {64} lakes", "lakes");
+				throw f.Fail("terrain.lakes: at most 64 lakes", "lakes");
 			for (int i = 0; i < all.List.Count; i++)
 			{
 				LuaValue entry = all.List[i];

@@ -79,7 +79,7 @@ public sealed partial class LuaGame
                 // The negated comparisons also reject NaN, since every comparison with NaN is
                 // false. A plain range test would let NaN through.
                 if (radius.Type != LuaValueType.Number || !(radius.Read<double>() >= 1) || !(radius.Read<double>() <= 256))
-                    throw new ScriptFail($"a:wander(place, radius): radius is how far from the place it may go, 1 to {256} blocks, like a:wander(\"meadow\", 8)" + (radius.Type == LuaValueType.Nil ? "" : ", not " + Fields.Show(radius)) + "; a:wander() lets it go anywhere");
+                    throw new ScriptFail($"a:wander(place, radius): radius is how far from the place it may go, 1 to 256 blocks, like a:wander(\"meadow\", 8)" + (radius.Type == LuaValueType.Nil ? "" : ", not " + Fields.Show(radius)) + "; a:wander() lets it go anywhere");
                 // The radius goes to the engine as a Fix value, converted once here rather than
                 // inside the engine call.
                 int radiusFix = Fix.From(radius.Read<double>());
