@@ -599,7 +599,7 @@ namespace Vellevan.Scripting
                 throw new ScriptFail(what + "(target, item): item is the name of a bow or a thing to throw in quotes, like " + example
                     + (v.Type == LuaValueType.Nil ? "" : ", not " + Fields.Show(v)) + "; " + Shootable(shootable), 0);
             }
-            var typed = (string)v.Read<string>();
+            var typed = v.Read<string>();
             // A name can resolve to a block as well as an item, so a block name reaches the
             // refusal that calls it a block rather than "not an item".
             var name = Named(typed, delegate(string n)
@@ -642,7 +642,7 @@ namespace Vellevan.Scripting
             double spread = 0;
             foreach (var pair in v.Read<LuaTable>())
             {
-                var key = pair.Key.Type == LuaValueType.String ? (string)pair.Key.Read<string>() : null;
+                var key = pair.Key.Type == LuaValueType.String ? pair.Key.Read<string>() : null;
                 if (key == null || Array.IndexOf(ShotOptions, key) < 0)
                 {
                     throw new ScriptFail(what + ": " + (key ?? Fields.Show(pair.Key)) + " is not something a shot has"
@@ -654,7 +654,7 @@ namespace Vellevan.Scripting
                 {
                     throw new ScriptFail(what + ": spread is how far off its aim each shot may be, 0 to " + Fields.Show(Shots.MostSpread) + " degrees, not " + Fields.Show(pair.Value), 0);
                 }
-                spread = (double)pair.Value.Read<double>();
+                spread = pair.Value.Read<double>();
             }
             return spread;
         }

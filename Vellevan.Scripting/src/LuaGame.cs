@@ -221,7 +221,7 @@ namespace Vellevan.Scripting
 			kind.Voice = fields.Text("voice", null, null);
 			if (fields.Has("voice_every") && kind.Voice == null)
 				throw fields.Fail(where + ".voice_every is how often its voice is heard, which only a kind with a voice has: give it voice = \"baa\" (one of the level's sounds), or leave voice_every out", "voice_every");
-			kind.VoiceEvery = fields.Whole("voice_every", Fauna.VoiceEvery, Fauna.ShortestVoice, Fauna.LongestVoice, (string)null);
+			kind.VoiceEvery = fields.Whole("voice_every", Fauna.VoiceEvery, Fauna.ShortestVoice, Fauna.LongestVoice, null);
 			LuaValue flies = fields["flies"];
 			// The word "always" is the only string flies accepts. Anything else that is neither
 			// nil nor true/false is an error.
@@ -457,11 +457,11 @@ namespace Vellevan.Scripting
 		{
 			p.Animal = f.Text("kind", null, "kind = \"lamb\" (a kind declared in animals { ... })");
 			Spot(f, p);
-			p.Count = f.Whole("count", 1, 1, MostInAHerd, (string)null);
+			p.Count = f.Whole("count", 1, 1, MostInAHerd, null);
 			// A herd of one is not scattered unless within is given. A bigger herd spreads up to 3
 			// cells by default.
-			p.Scatter = f.Whole("within", p.Count > 1 ? 3 : 0, 0, MostScatter, (string)null);
-			p.Stays = f.Whole("stays", 0, 0, MostStays, (string)null);
+			p.Scatter = f.Whole("within", p.Count > 1 ? 3 : 0, 0, MostScatter, null);
+			p.Stays = f.Whole("stays", 0, 0, MostStays, null);
 			p.Facing = FacingOf(f, "facing", false);
 		}
 

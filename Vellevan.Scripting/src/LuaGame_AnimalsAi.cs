@@ -349,7 +349,7 @@ namespace Vellevan.Scripting
                 if (crash.Type == LuaValueType.Boolean && !crash.Read<bool>()) r.Crashes = false;
                 else if (crash.Type == LuaValueType.Table)
                 {
-                    var cr = new Fields(this, (LuaTable)crash.Read<LuaTable>(), where + ".crash", a.Call, a.CallLine, a.PathTo("crash"), "A crash", new[] { "speed", "throw" });
+                    var cr = new Fields(this, crash.Read<LuaTable>(), where + ".crash", a.Call, a.CallLine, a.PathTo("crash"), "A crash", new[] { "speed", "throw" });
                     r.CrashSpeed = Fix.From(cr.Number("speed", F(new RideRule().CrashSpeed), 1, 60));
                     // Throw defaults to at least the crash speed and is bounded below by it, so
                     // riders are thrown only at a crash or a harder hit. speed = 20 makes the
