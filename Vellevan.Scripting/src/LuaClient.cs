@@ -126,7 +126,7 @@ namespace Vellevan.Scripting
                 for (int i = 0; i < mistakes.Count; i++)
                 {
                     // For example, "bad name" made three times reads as "bad name (3 times)".
-                    lines.Add(mistakeCounts[i] > 1 ? "" + mistakes[i] + (" (" + mistakeCounts[i]) + " times)" : mistakes[i]);
+                    lines.Add(mistakeCounts[i] > 1 ? mistakes[i] + " (" + mistakeCounts[i] + " times)" : mistakes[i]);
                 }
                 return lines;
             }
@@ -154,7 +154,7 @@ namespace Vellevan.Scripting
             ScriptError error = script.Compile(source, out LuaValue entry, 0) ?? script.Run(entry);
             script.Budget(CallSteps, CallMemory, CallMilliseconds);
             // A script that cannot start is stopped at once. No handler of it is ever called.
-            if (error != null) { Mistake(error); Halt("" + File + " could not start: " + error); return; }
+            if (error != null) { Mistake(error); Halt(File + " could not start: " + error); return; }
             if (handlers.TryGetValue("start", out LuaValue start)) Tell(start, "on.start");
         }
 
@@ -267,7 +267,7 @@ namespace Vellevan.Scripting
                 // The queue is not empty here: either branch of the check above needs a waiting
                 // call.
                 double late = clock - waiting.Peek().At;
-                Halt("" + File + " cannot keep up: " + waiting.Count + " calls wait, the oldest "
+                Halt(File + " cannot keep up: " + waiting.Count + " calls wait, the oldest "
                     + late.ToString("0.0", CultureInfo.InvariantCulture) + " s late "
                     + "(does each call do much, or is something called very often?); it is stopped for this match");
             }
@@ -295,7 +295,7 @@ namespace Vellevan.Scripting
             // dropped, leaving two.
             trips.RemoveAll(t => clock - t > GuardSeconds);
             // Halting clears the queue, so the calls still waiting in this frame do not run.
-            if (trips.Count >= GuardTrips) Halt("" + File + " used too much memory or time in one call " + GuardTrips + " times in " + (int) GuardSeconds + " seconds; it is stopped for this match");
+            if (trips.Count >= GuardTrips) Halt(File + " used too much memory or time in one call " + GuardTrips + " times in " + (int) GuardSeconds + " seconds; it is stopped for this match");
         }
 
         // The match is over for this script.

@@ -343,7 +343,7 @@ namespace Vellevan.Scripting
                         // Only walls can arrive at default, because the key has already been
                         // checked against the known option names.
                         default:
-                            if (v.Type != LuaValueType.Boolean) throw new ScriptFail("" + name + ": walls is whether blocks in the way count, true (when not said) or false, not " + Fields.Show(v), 0);
+                            if (v.Type != LuaValueType.Boolean) throw new ScriptFail(name + ": walls is whether blocks in the way count, true (when not said) or false, not " + Fields.Show(v), 0);
                             walls = v.Read<bool>(); break;
                     }
                 }
