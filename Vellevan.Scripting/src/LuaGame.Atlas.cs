@@ -435,14 +435,11 @@ namespace Vellevan.Scripting
         // Whether the level has balls at all: a body with a ball's figure, or a kind that is pushed or rolls.
         private bool UsesBalls()
         {
-            // Any one of these is enough: a body drawn with sl's figure, a pushed kind, a kind
+            // Any one of these is enough: a body drawn with a ball's figure, a pushed kind, a kind
             // drawn with it, or any state that uses a roll.
-            return Declared.Bodies.Exists(delegate (BodyDecl b) { return sl(b.Figure); })
+            return Declared.Bodies.Exists(delegate (BodyDecl b) { return Swings(b.Figure); })
                 || Declared.Animals.Exists(delegate (AnimalDecl k)
-                    { return k.Pushed || sl(k.Figure) || k.States.Exists(delegate (BodyStateDef s) { return s.Has(BodyMove.Roll); }); });
-
-            // A ball's figure: one with a round or a rolling part.
-            static bool sl(Figure f) => Swings(f);
+                    { return k.Pushed || Swings(k.Figure) || k.States.Exists(delegate (BodyStateDef s) { return s.Has(BodyMove.Roll); }); });
         }
     }
 }

@@ -227,18 +227,18 @@ namespace Vellevan.Scripting
 			SortedDictionary<int, SortedDictionary<string, SortedSet<string>>> byFile = new SortedDictionary<int, SortedDictionary<string, SortedSet<string>>>();
 			foreach (KeyValuePair<(string, string), int> declaredName in declaredNames)
 			{
-				ud(declaredName.Value, declaredName.Key.Item1, declaredName.Key.Item2);
+				Churn(declaredName.Value, declaredName.Key.Item1, declaredName.Key.Item2);
 			}
 			foreach (KeyValuePair<string, int> item in declaredAt)
 			{
 				// "kit " is 4 characters and "menu " is 5, so the substrings are the bare names.
 				if (item.Key.StartsWith("kit ", StringComparison.Ordinal))
 				{
-					ud(item.Value, "kit", item.Key.Substring(4));
+					Churn(item.Value, "kit", item.Key.Substring(4));
 				}
 				else if (item.Key.StartsWith("menu ", StringComparison.Ordinal))
 				{
-					ud(item.Value, "menu", item.Key.Substring(5));
+					Churn(item.Value, "menu", item.Key.Substring(5));
 				}
 			}
 			Dictionary<string, string> dictionary = new Dictionary<string, string>();
@@ -258,7 +258,7 @@ namespace Vellevan.Scripting
 			}
 			return dictionary;
 
-			void ud(int line, string kind, string name) => Churned(line, kind, name, byFile);
+			void Churn(int line, string kind, string name) => Churned(line, kind, name, byFile);
 		}
 
 		private void InNameOrder()

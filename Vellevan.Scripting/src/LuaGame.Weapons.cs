@@ -38,7 +38,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         // declarations of the same name are not refused as repeats of the level's.
         foreach (KeyValuePair<(string, string), int> ours in declaredNames)
         {
-            if (yy(ours.Key))
+            if (MovesOrGrips(ours.Key))
             {
                 kept.Add(ours);
             }
@@ -60,7 +60,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         List<(string, string)> shadowed = new();
         foreach ((string, string) key in declaredNames.Keys)
         {
-            if (yy(key))
+            if (MovesOrGrips(key))
             {
                 shadowed.Add(key);
             }
@@ -138,9 +138,6 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
             declaredAt.Remove("grips");
         }
         return null;
-
-        // The names a kit's grip file declares: its moves and its grips.
-        static bool yy((string, string) key) => MovesOrGrips(key);
     }
 
     /// <summary>
