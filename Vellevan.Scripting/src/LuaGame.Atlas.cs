@@ -437,9 +437,9 @@ namespace Vellevan.Scripting
         {
             // Any one of these is enough: a body drawn with a ball's figure, a pushed kind, a kind
             // drawn with it, or any state that uses a roll.
-            return Declared.Bodies.Exists(delegate (BodyDecl b) { return Swings(b.Figure); })
+            return Declared.Bodies.Exists(delegate (BodyDecl b) { return IsBall(b.Figure); })
                 || Declared.Animals.Exists(delegate (AnimalDecl k)
-                    { return k.Pushed || Swings(k.Figure) || k.States.Exists(delegate (BodyStateDef s) { return s.Has(BodyMove.Roll); }); });
+                    { return k.Pushed || IsBall(k.Figure) || k.States.Exists(delegate (BodyStateDef s) { return s.Has(BodyMove.Roll); }); });
         }
     }
 }

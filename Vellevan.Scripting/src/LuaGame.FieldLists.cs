@@ -179,7 +179,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
     }
 
     /// <summary>Whether a figure has a round or a rolling part.</summary>
-    internal static bool Swings(Figure f) => f?.Parts.Exists(p => p.Round || p.Moves == PartMoves.Roll) == true;
+    internal static bool IsBall(Figure f) => f?.Parts.Exists(p => p.Round || p.Moves == PartMoves.Roll) == true;
 
     private static readonly string[] CharacterFields = ["name", "look", "walk", "run", "sneak", "jump", "reach", "dig", "damage",
         "protection", "regen", "accuracy", "dodge", "health", "kit", "teams", "max", "attributes"];
