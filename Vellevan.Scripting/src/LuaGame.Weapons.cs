@@ -32,7 +32,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         // be cut off; the flags record whether the level had declared moves and grips itself, so
         // the kit's run cannot leave that mark behind.
         int moves = Declared.Moves.Count, grips = Declared.Grips.Count;
-        bool names = declaredAt.ContainsKey("moves"), grip = declaredAt.ContainsKey("grips");
+        bool hadMoves = declaredAt.ContainsKey("moves"), hadGrips = declaredAt.ContainsKey("grips");
         List<KeyValuePair<(string, string), int>> kept = new();
         // Names the filter picks out are lifted aside before the kit runs, so the kit's own
         // declarations of the same name are not refused as repeats of the level's.
@@ -83,7 +83,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         // What the kit added is taken off the level's lists and kept apart in kitMoves and
         // kitGrips; the level's lists end as long as they were before the run.
         List<MoveDecl> made = Declared.Moves.GetRange(moves, Declared.Moves.Count - moves);
-        List<GripDecl> grips_ = Declared.Grips.GetRange(grips, Declared.Grips.Count - grips);
+        List<GripDecl> madeGrips = Declared.Grips.GetRange(grips, Declared.Grips.Count - grips);
         Declared.Moves.RemoveRange(moves, Declared.Moves.Count - moves);
         Declared.Grips.RemoveRange(grips, Declared.Grips.Count - grips);
         foreach (MoveDecl move in made)
@@ -97,7 +97,7 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                 // Every grip of the same kit that named the old move is pointed at the new name,
                 // so the grip keeps playing the kit's move rather than the level's.
                 move.Name = theirs;
-                foreach (GripDecl g in grips_)
+                foreach (GripDecl g in madeGrips)
                 {
                     if (g.Rest == kits)
                     {
@@ -126,14 +126,14 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
             }
         }
         kitMoves.AddRange(made);
-        kitGrips.AddRange(grips_);
+        kitGrips.AddRange(madeGrips);
         // A mark the kit's run added is removed only where the level had none before, so the
         // level's own mark is never dropped.
-        if (!names)
+        if (!hadMoves)
         {
             declaredAt.Remove("moves");
         }
-        if (!grip)
+        if (!hadGrips)
         {
             declaredAt.Remove("grips");
         }
