@@ -123,11 +123,11 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
 			if (c.Has("max")) def.Max = c.Whole("max", 1, 1, 64);
 			if (c.Has("teams"))
 			{
-				var v2 = c["teams"];
+				var teamsValue = c["teams"];
 				var ids = new List<string>();
-				if (v2.Type == LuaValueType.Table)
+				if (teamsValue.Type == LuaValueType.Table)
 				{
-					var list = v2.Read<LuaTable>();
+					var list = teamsValue.Read<LuaTable>();
 					// A single non-string entry empties the list, so the check below refuses the
 					// whole teams value. A list with gaps is read only up to ArrayLength.
 					for (var it = 1; it <= list.ArrayLength; it++) if (list[it].Type == LuaValueType.String) ids.Add(list[it].Read<string>()); else { ids.Clear(); break; }

@@ -218,11 +218,11 @@ public sealed partial class LuaGame {
           ownShape = shape; shape = "cube";
         }
       }
-      var look_ = Array.IndexOf(BlockLooks, shape);
+      var shapeIndex = Array.IndexOf(BlockLooks, shape);
       // This relies on BlockLooks listing the looks in the same order as BlockShape's values.
-      var plant = look_ == (int)BlockShape.Plant;
+      var plant = shapeIndex == (int)BlockShape.Plant;
       if (plant && f.Flag("solid", false)) throw f.Fail("blocks." + name + " is a plant, and a plant cannot be solid: bodies, arrows and thrown things pass through it. Take solid = true away, or make it a block: shape = \"cube\"", "solid");
-      var liquid = look_ == (int)BlockShape.Liquid;
+      var liquid = shapeIndex == (int)BlockShape.Liquid;
       if (liquid) {
         // a liquid is never solid and the look never meets it; it cannot be broken, so the time a break takes is not said; and it has no states, nothing it can be used for and no way to tell the rules what is in it
         var kept = Array.Find(BlockFieldsFor(spec.Type == LuaValueType.Table ? spec.Read<LuaTable>() : new LuaTable()), field => f.Has(field) && Array.IndexOf(LiquidFields, field) < 0);
@@ -233,11 +233,11 @@ public sealed partial class LuaGame {
       if (material.Length > 0 && Array.IndexOf(Pictures.Materials, material) < 0) throw f.Fail($"blocks.{name}.sound says what the block is made of, for its sounds: one of {Words.List(Pictures.Materials)}, not \"{material}\"" + Words.Suggest(material, Pictures.Materials), "sound");
       // This default applies only when sound is not said. A cube with no sound keeps an empty
       // material.
-      if (material.Length == 0) material = plant || look_ == (int)BlockShape.Leaves ? "leaves" : look_ == (int)BlockShape.Glass ? "stone" : liquid ? "water" : "";
+      if (material.Length == 0) material = plant || shapeIndex == (int)BlockShape.Leaves ? "leaves" : shapeIndex == (int)BlockShape.Glass ? "stone" : liquid ? "water" : "";
       var text = f.Text("tint", "#FFFFFF");
       if (!Words.Colour(text, out var tint)) throw f.Fail($"blocks.{name}.tint must be written \"#RRGGBB\", like \"#7BE08A\", not \"{text}\"", "tint");
       Declared.Blocks.Add(new() {
-        Name = name, Look = look, Top = top, Side = side, Bottom = bottom, Sound = material, Tint = tint, Shape = (BlockShape)look_,
+        Name = name, Look = look, Top = top, Side = side, Bottom = bottom, Sound = material, Tint = tint, Shape = (BlockShape)shapeIndex,
         Solid = !liquid && f.Flag("solid", !plant), Aimed = !liquid && f.Flag("aimed", true), Shaped = f.Has("shape") || f.Has("solid") || f.Has("aimed"),
         OwnShape = ownShape, Light = f.Whole("light", 0, 0, 15),
         Glow = f.Flag("glow", f.Whole("light", 0, 0, 15) > 0),

@@ -197,17 +197,17 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         {
             if (rule.Air == null) throw new ScriptFail(call + ": air is its flying, and a " + def.Name + " does not fly ridden");
             var af = new Fields(this, f.Table("air", "air = { min_speed = 12 }"), call + ".air", call, script.CallerLine(), null, "Riding", GlideFields, false);
-            var a2 = rule.Air;
-            if (af.Has("min_speed")) a2.MinSpeed = Fix.From(af.Number("min_speed", 9.0, 1, 60));
-            if (af.Has("max_speed")) a2.MaxSpeed = Fix.From(af.Number("max_speed", 26.0, 1, 80));
-            if (af.Has("accel")) a2.Accel = Fix.From(af.Number("accel", 3.0, 0.1, 40));
-            if (af.Has("turn")) a2.Turn = Fix.From(af.Number("turn", 55.0, 5, 360));
-            if (af.Has("pitch_rate")) a2.PitchRate = Fix.From(af.Number("pitch_rate", 40.0, 5, 180));
-            if (af.Has("climb")) a2.Climb = Fix.From(af.Number("climb", 35.0, 5, 85));
-            if (af.Has("dive")) a2.Dive = Fix.From(af.Number("dive", 60.0, 5, 89));
-            if (af.Has("self_level")) a2.SelfLevel = Fix.From(af.Number("self_level", 5.0, 0, 90));
-            if (af.Has("land_speed")) a2.LandSpeed = Fix.From(af.Number("land_speed", 11.0, 1, 60));
-            if (af.Has("land_angle")) a2.LandAngle = Fix.From(af.Number("land_angle", 20, 1, 60));
+            var glide = rule.Air;
+            if (af.Has("min_speed")) glide.MinSpeed = Fix.From(af.Number("min_speed", 9.0, 1, 60));
+            if (af.Has("max_speed")) glide.MaxSpeed = Fix.From(af.Number("max_speed", 26.0, 1, 80));
+            if (af.Has("accel")) glide.Accel = Fix.From(af.Number("accel", 3.0, 0.1, 40));
+            if (af.Has("turn")) glide.Turn = Fix.From(af.Number("turn", 55.0, 5, 360));
+            if (af.Has("pitch_rate")) glide.PitchRate = Fix.From(af.Number("pitch_rate", 40.0, 5, 180));
+            if (af.Has("climb")) glide.Climb = Fix.From(af.Number("climb", 35.0, 5, 85));
+            if (af.Has("dive")) glide.Dive = Fix.From(af.Number("dive", 60.0, 5, 89));
+            if (af.Has("self_level")) glide.SelfLevel = Fix.From(af.Number("self_level", 5.0, 0, 90));
+            if (af.Has("land_speed")) glide.LandSpeed = Fix.From(af.Number("land_speed", 11.0, 1, 60));
+            if (af.Has("land_angle")) glide.LandAngle = Fix.From(af.Number("land_angle", 20, 1, 60));
         }
         if (f.Has("crash"))
         {
