@@ -1522,13 +1522,14 @@ public static class Codec {
                 if (s > (uint)BlockShape.Liquid) { s = 0; r.Refuse(); }
                 b.Shape = (BlockShape)s; b.Aimed = r.Bool();
                 if (b.Shape == BlockShape.Plant) { b.Varies = (int)r.Read(4);
-                    if (b.Varies > 10) r.Refuse(); }
+                    if (b.Varies > BlockDef.MostVaries) r.Refuse(); }
                 if (b.Shape == BlockShape.Liquid) { b.Swim = (int)r.Read(7); b.See = (int)r.Read(8);
-                    if (b.Swim < 10 || b.Swim > 100) r.Refuse(); }
+                    if (b.Swim < BlockDef.LeastSwim || b.Swim > BlockDef.MostSwim) r.Refuse(); }
             }
             if (r.Bool()) { b.Slide = (int)r.Read(7); b.Bounce = (int)r.Read(7); b.Launch = (int)r.Read(9);
                 b.SpeedOn = (int)r.Read(9); b.JumpOn = (int)r.Read(9);
-                if (b.Slide > 100 || b.Bounce > 100 || b.Launch > 400 || b.SpeedOn < 20 || b.SpeedOn > 300 || b.JumpOn > 400) r.Refuse(); }
+                if (b.Slide > BlockDef.MostSlide || b.Bounce > BlockDef.MostBounce || b.Launch > BlockDef.MostLaunch
+                    || b.SpeedOn < BlockDef.LeastSpeedOn || b.SpeedOn > BlockDef.MostSpeedOn || b.JumpOn > BlockDef.MostJumpOn) r.Refuse(); }
         }
         int owned = (int)Math.Min(8000u, r.VarUInt());
         for (int i = 0; i < owned && !r.Overrun; i++) {

@@ -134,8 +134,8 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
     /// <summary>How often a blow at this one gets in: its own rating, or what its animal was born with.</summary>
     public double DodgeOf(Animal a) => a.OwnDodge >= 0 ? a.OwnDodge : a.Def.Dodge;
     /// <summary>How often a shot from this one lands on its mark, a share of its spread: its own rating, or what its animal was born with.</summary>
-    public double AimOf(Animal a) => a.OwnAim >= 0 ? a.OwnAim : 1 - (a.Def.Shoots?.Spread ?? 3) / StrongestPush;
-    double SpreadOf(Animal a) => a.OwnAim >= 0 ? Shots.SpreadOf(a.OwnAim) : a.Def.Shoots?.Spread ?? 3;
+    public double AimOf(Animal a) => a.OwnAim >= 0 ? a.OwnAim : 1 - (a.Def.Shoots?.Spread ?? Shots.Spread) / StrongestPush;
+    double SpreadOf(Animal a) => a.OwnAim >= 0 ? Shots.SpreadOf(a.OwnAim) : a.Def.Shoots?.Spread ?? Shots.Spread;
 
     /// <summary>Sets one of an animal's own fighting numbers; below zero it goes back to what its animal was born with.</summary>
     public void SetAnimalFight(Animal a, AnimalFight what, double value)
@@ -472,7 +472,7 @@ public sealed partial class Room : IMatch, IAtlasMatch, IBreathMatch, IChestMatc
                         throw new InvalidOperationException($"{Info.Id}: the movement '{move.Name}' has an aimed cue lasting {cue.Seconds / (double)Moves.Hundredths:0.##} seconds; one lasts {Words(0.1)} to {Words(10)}");
                 }
         foreach (var effect in Defs.Effects)
-            if (float.IsNaN(effect.Throw) || effect.Throw < 0 || effect.Throw > StrongestPush || float.IsNaN(effect.Cone) || effect.Cone < 0 || effect.Cone > 60)
+            if (float.IsNaN(effect.Throw) || effect.Throw < 0 || effect.Throw > StrongestPush || float.IsNaN(effect.Cone) || effect.Cone < 0 || effect.Cone > EffectDef.MostCone)
                 throw new InvalidOperationException($"{Info.Id}: the effect '{effect.Name}' is thrown at 0 to {StrongestPush} metres a second within 0 to 60 degrees");
         // Any thrown effect or aimed cue needs content level 36.
         if (aimed && Info.ContentLevel < 36)
