@@ -10,7 +10,7 @@ namespace Vellevan
     // (docs/EFFECTS.md, docs/ANIMATION.md). One system is kept per kind, and a burst is emitted
     // from the place the server fired at, so it costs nothing to watch (docs/THEMES.md).
     // The bursts come once, the cues keep streaming and the animation heard is the one running
-    // (docs/NON-BLOCKING.md). New code goes in this file or the shim and the core.
+    // (docs/NON-BLOCKING.md).
     [DefaultExecutionOrder(75)]
     public sealed class EffectsView : MonoBehaviour
     {
