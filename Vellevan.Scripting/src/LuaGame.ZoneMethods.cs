@@ -167,9 +167,5 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
         platformMeta["__metatable"] = "locked";
     }
 
-    /// <summary>The middle of a screen's face.</summary>
-    static Cell ScreenCenter(MapScreen s) => new(s.Min.X + (s.Facing is Facing.North or Facing.South ? s.Width / 2 : 0), s.Min.Y + s.Height / 2,
-        s.Min.Z + (s.Facing is Facing.East or Facing.West ? s.Width / 2 : 0));
-
     string BlockName(ushort block) => match.Defs.Block(block).Name;
 }

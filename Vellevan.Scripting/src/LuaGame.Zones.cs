@@ -56,7 +56,6 @@ public sealed partial class LuaGame : Mod, ISiteMaker, ISiteRules
                         "depth" => turned ? max.X - min.X + 1 : max.Z - min.Z + 1,
                         _ => max.Y - min.Y + 1
                     }));
-                case "set": return new(ctx.Return(methods["set"]));
             }
             if (methods.TryGetValue(name, out var method))
                 return new(ctx.Return(method));

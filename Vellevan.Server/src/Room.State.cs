@@ -205,8 +205,9 @@ namespace Vellevan.Server
             var (start, end) = PartNamed(def, part, true);
             ChestState chest = ChestAt(at, true);
             Settle(chest);            // up to now, before what is put in starts cooking
-            int left = Chests.Put(chest, def, item, Math.Min(n, 53946), start, end, Defs, false);
-            int went = Math.Min(n, 53946) - left;
+            n = Math.Min(n, 53946);
+            int left = Chests.Put(chest, def, item, n, start, end, Defs, false);
+            int went = n - left;
             if (went > 0) ChestChanged(chest);
             return went;
         }
