@@ -53,9 +53,9 @@ public static class PlayerStatesCodec
     public static void ReadTables(BitReader r, Definitions d)
     {
         // Replacing rather than appending, so reading the same level again does not double every state.
-        if (!r.Bool()) return;
         d.PlayerConditions.Clear();
         d.PlayerStates.Clear();
+        if (!r.Bool()) return;
         // sixteen conditions, thirty-two players' states, eight movements and eight tests in each
         int conditions = (int)r.Read(5);
         if (conditions > PlayerStates.MostConditions) { r.Refuse($"{conditions} conditions of the players' states; a level names at most {PlayerStates.MostConditions}"); return; }

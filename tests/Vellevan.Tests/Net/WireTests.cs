@@ -99,6 +99,23 @@ public class WireTests
     }
 
     [Fact]
+    public void ALevelWithNoPlayersStatesReadAfterOneWithThemLeavesNone()
+    {
+        var had = Defs();
+        had.PlayerConditions.Add("tired");
+        had.PlayerStates.Add(new PlayerStateDef { Name = "resting" });
+        var read = Defs();
+        foreach (var level in new[] { had, Defs() })
+        {
+            var w = new BitWriter();
+            PlayerStatesCodec.WriteTables(w, level);
+            PlayerStatesCodec.ReadTables(new BitReader(w.ToArray()), read);
+        }
+        Assert.Empty(read.PlayerStates);
+        Assert.Empty(read.PlayerConditions);
+    }
+
+    [Fact]
     public void SavedRegionsUnpackToTheSameCells()
     {
         var defs = Defs();
